@@ -1,0 +1,303 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using System.Collections.Generic;
+using telriNor.CharacterAnimation;
+using telriNor.SceneGraph;
+
+/// <summary>
+/// Draws one character: bone visuals, skin, a center-of-mass marker, bounding rectangle, trajectory
+/// and strobes. Built either from a skinned Model or from an existing Character3D with an optional
+/// bone list.
+/// </summary>
+public sealed class CharacterView : SceneComponent
+{
+    Model model;
+    Character3D character3D;
+    Matrix[] boneTransforms;
+    ColoredModel joints;
+    CenterOfMassMarker bones;
+
+    public bool highlightBones;
+    public bool showCenterOfMass;
+
+    TimelineClip strobeRange;
+    List<BoneVisual> boneVisualizers = new List<BoneVisual>();
+    public bool showBoneVisuals = true;
+    public bool showSkin = true;
+    public bool showSkinDepth = true;
+    public float skinOpacity = 0.7f;
+    GhostStrobeRenderer strobesAnimation;
+    SkinMesh skin3D;
+    BoundingRectRenderer boundingBoxVisualizer;
+    TrajectoryRenderer trajectory;
+    SkeletonStrobeRenderer strobeVisualizer;
+
+    public TimelineClip currentClip;
+
+    public CharacterView(Model model)
+        : base()
+    {
+        StrobeRange = new TimelineClip(StringLookup.dun(-1634224076));
+        this.model = model;
+        skin3D = new SkinMesh(model);
+    }
+    /// <summary>
+    /// Character-only constructor: there is no model or skin, so every member that reaches skin3D
+    /// (DepthEnabled, the strobe pass in Draw) must not run on this path.
+    /// </summary>
+    public CharacterView(Character3D charS, List<Bone> tM)
+        : base()
+    {
+        model = null;
+        skin3D = null;
+        character3D = charS;
+        showSkinDepth = false;
+        highlightBones = false;
+        // Ghost strobes are created only when a bone list is given; Draw and LoadContent skip them
+        // when it is null.
+        if (tM != null)
+        {
+            strobesAnimation = new GhostStrobeRenderer(charS, tM.ToArray());
+        }
+    }
+    public Character3D Character
+    {
+        get { return character3D; }
+    }
+    public BoundingRectRenderer BoundingRectVisualizer
+    {
+        get { return boundingBoxVisualizer; }
+        protected set { boundingBoxVisualizer = value; }
+    }
+    public SkinMesh Skin
+    {
+        get { return skin3D; }
+    }
+    public TrajectoryRenderer Trajectory
+    {
+        get { return trajectory; }
+        protected set { trajectory = value; }
+    }
+    public SkeletonStrobeRenderer SkeletonStrobeVisualizer
+    {
+        get { return strobeVisualizer; }
+        protected set { strobeVisualizer = value; }
+    }
+    public TimelineClip StrobeRange
+    {
+        get { return strobeRange; }
+        protected set { strobeRange = value; }
+    }
+    public bool DepthEnabled
+    {
+        get { return skin3D.edd(); }
+        set { skin3D.ede(value); }
+    }
+    public AnimationFrame[] Frames
+    {
+        get
+        {
+            return strobeVisualizer.ids;
+        }
+        set
+        {
+            strobeVisualizer.ids = value;
+        }
+    }
+    /// <summary>
+    /// Reads 0 and ignores writes when there is no skin.
+    /// </summary>
+    public int LevelOfDetail
+    {
+        get
+        {
+            if (skin3D!=null)
+                return skin3D.edj();
+            return 0;
+        }
+        set
+        {
+            if (skin3D != null)
+                skin3D.edk(value);
+        }
+    }
+
+
+    /// <summary>
+    /// With a model, the skin is loaded first because it supplies character3D, and the marker,
+    /// strobe and bounding renderers all depend on that character.
+    /// </summary>
+    public override void LoadContent(Scene scene)
+    {
+        if (skin3D != null)
+        {
+            skin3D.LoadContent(scene);
+            character3D = skin3D.ecq;
+
+            joints = new ColoredModel(scene.Content.Load<Model>("DepthSenseVisualizer/Joint"));
+            joints.ebj = Color.OrangeRed;
+
+            bones = new CenterOfMassMarker(character3D);
+            bones.LoadContent(scene);
+
+            SkeletonStrobeVisualizer = new SkeletonStrobeRenderer(character3D);
+            SkeletonStrobeVisualizer.LoadContent(scene);
+
+            BoundingRectVisualizer = new BoundingRectRenderer(character3D);
+            BoundingRectVisualizer.LoadContent(scene);
+        }
+        // One transform slot per bone; routine() relies on index i here matching
+        // boneVisualizers[i].
+        boneTransforms = new Matrix[character3D.Bones.Count];
+        for (int i = 0; i < character3D.Bones.Count; i++)
+        {
+            BoneVisual bv = new BoneVisual(character3D.Bones[i]);
+            // Bones of a character without a model get their own green and orange colors, which
+            // tells them apart from skinned ones.
+            if (model == null)
+            {
+                bv.dsr = Color.Green;
+                bv.dss = Color.Orange;
+            }
+            boneVisualizers.Add(bv);
+            bv.LoadContent(scene);
+        }
+        Trajectory = new TrajectoryRenderer();
+        Trajectory.LoadContent(scene);
+        Trajectory.fbw = character3D;
+        Trajectory.fbx = StrobeRange;
+        if (strobesAnimation != null)
+            strobesAnimation.gzv(scene.Content);
+    }
+
+    /// <summary>
+    /// Bone visuals update with both flags forced on while the skin is shown, then the flags go
+    /// back to the user's settings so that Draw sees the real values.
+    /// </summary>
+    public override void Update(Scene scene)
+    {
+        routine();
+        if (showSkin)
+        {
+            for (int i = 0; i < boneVisualizers.Count; i++)
+            {
+                boneVisualizers[i].dso = true;
+                boneVisualizers[i].dsp = true;
+            }
+        }
+        for (int i = 0; i < boneVisualizers.Count; i++)
+            boneVisualizers[i].Update(scene);
+        for (int i = 0; i < boneVisualizers.Count; i++)
+        {
+            boneVisualizers[i].dso = highlightBones;
+            boneVisualizers[i].dsp = showCenterOfMass;
+        }
+    }
+
+    /// <summary>
+    /// Order matters. Transforms are refreshed first, then the opaque markers and bones are drawn,
+    /// then the translucent skin, then strobes and the trajectory.
+    /// </summary>
+    public override void Draw(Scene scene)
+    {
+        routine();
+        if (BoundingRectVisualizer != null)
+            BoundingRectVisualizer.Draw(scene);
+
+        // Needs a positive mass, since the center of mass is weighted by it. The marker is drawn
+        // twice: a flat disc projected to the ground (Y = 0) and a small sphere at the real
+        // position.
+        if (character3D.Mass > 0 && showCenterOfMass)
+        {
+            Vector3 comPosition = character3D.GetCenterOfMass(boneTransforms);
+            Vector3 vectorh = comPosition;
+            vectorh.Y = 0;
+            joints.ebo(Matrix.CreateScale(0.07f, 0.01f, 0.07f) * Matrix.CreateTranslation(vectorh));
+            joints.Draw(scene);
+            joints.ebo(Matrix.CreateScale(0.05f, 0.05f, 0.05f) * Matrix.CreateTranslation(comPosition));
+            joints.Draw(scene);
+            bones.Draw(scene);
+        }
+        if (showBoneVisuals)
+        {
+            // Bones are drawn whenever a skin exists or the skin is see-through (opacity below 1).
+            if (skin3D != null || skinOpacity<1)
+            {
+                for (int i = 0; i < boneVisualizers.Count; i++)
+                {
+                    boneVisualizers[i].dsn = showSkinDepth;
+                    boneVisualizers[i].dso = highlightBones;
+                    boneVisualizers[i].dsp = showCenterOfMass;
+                    boneVisualizers[i].Draw(scene);
+                }
+            }
+        }
+        // The skin's current value is saved, set to skinOpacity for this draw, then restored, so
+        // the value outside Draw stays unchanged.
+        if (showSkin && skinOpacity>0)
+        {
+            if (skin3D!=null)
+            {
+                float amb = skin3D.__nf18a58995167484f813000e9();
+                skin3D.__n420fd84ed8affb47279a61b4(skinOpacity);
+                skin3D.Draw(scene);
+                skin3D.__n420fd84ed8affb47279a61b4(amb);
+            }
+            if (strobesAnimation!=null)
+            {
+                strobesAnimation.gzb = ebn();
+                strobesAnimation.gzc = scene.View;
+                strobesAnimation.gzd = scene.Projection;
+                strobesAnimation.gzq(skinOpacity);
+                strobesAnimation.gzs(scene.Light.Position);
+                strobesAnimation.gzu(scene.Light.AmbientLightIntencity);
+                strobesAnimation.gzx(character3D.CurrentPose);
+            }
+        }
+        // Ghost skins are drawn every d frames from BeginFrame to the last available frame. For
+        // example, Begin 10, End 50, 30 frames available and d 5 gives 10, 15, 20, 25. The range
+        // must be non-empty. d has to be positive or the loop never ends.
+        if (StrobeRange!=null  && StrobeRange.EndFrame>StrobeRange.BeginFrame && trajectory.fbv!=null 
+            && strobeVisualizer.idv)
+        {
+            // Ghost skins are drawn faint at 0.2, then the value is reset to 1 for the skin and
+            // every bone.
+            skin3D.__n420fd84ed8affb47279a61b4(0.2f);
+            int d = strobeVisualizer.idx; 
+            int f = Math.Min(StrobeRange.EndFrame, trajectory.fbv.__n58ec11a3260fadc887d9c392() - 1);
+            int h;
+            for (h = StrobeRange.BeginFrame; h <= f; h += d)
+            {
+                if (trajectory.fbv.__n7e9e25baa9a38fc71c4c854e(h)!=null && showSkin)
+                    skin3D.edl(scene, trajectory.fbv.__n7e9e25baa9a38fc71c4c854e(h));
+            }
+            skin3D.__n420fd84ed8affb47279a61b4(1);
+            for (int i = 0; i < boneVisualizers.Count; i++)
+                boneVisualizers[i].__n420fd84ed8affb47279a61b4(1);
+        }
+        if (trajectory.fbu)
+        {
+            trajectory.fby = currentClip;
+            trajectory.Draw(scene);
+        }
+        if (strobeVisualizer!=null && showBoneVisuals)
+        {
+            strobeVisualizer.idt = StrobeRange;
+            strobeVisualizer.idu = currentClip;
+            strobeVisualizer.Draw(scene);
+        }
+    }
+    /// <summary>
+    /// Copies the absolute bone transforms and places each bone visual at its bone transform times
+    /// the component's world matrix. It runs at the start of both Update and Draw.
+    /// </summary>
+    void routine()
+    {
+        character3D.CopyAbsoluteBoneTransformsTo(boneTransforms);
+        for (int i = 0; i < boneVisualizers.Count; i++)
+        {
+            boneVisualizers[i].ebo(boneTransforms[i]*ebn());
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+
+/// <summary>
+/// Carries a WPF color, not the XNA Color used elsewhere. Handlers can replace it through SetColor.
+/// </summary>
+public sealed class ColorEventArgs : EventArgs
+{
+    private System.Windows.Media.Color color;
+
+    public ColorEventArgs(System.Windows.Media.Color color)
+    {
+        this.color = color;
+    }
+
+    public System.Windows.Media.Color GetColor()
+    {
+        ColorEventArgs self = this;
+        return self.color;
+    }
+
+    public void SetColor(System.Windows.Media.Color value)
+    {
+        this.color = value;
+    }
+}

@@ -1,0 +1,4 @@
+internal abstract class DescriptorProvider
+{
+  public abstract ItemKind GetDescriptor();
+}

@@ -1,0 +1,25 @@
+using telriNor.CharacterAnimation;
+
+public sealed class DifferentialEvolutionOperator : SurfaceGenerator
+{
+    public override void Generate(double scale, double crossoverRate, int dimension, double[] trial, double[] baseVector, double[][] donors)
+    {
+        this.ResetSamples(dimension);
+        while (this.sampleIndex++ < dimension)
+        {
+            // The last iteration always mutates, so at least one coordinate is set from the
+            // mutation. Base 1, scale 0.5 and donors 4 and 2 give 2.
+            if ((this.source.gqd() < crossoverRate) || (this.sampleIndex == dimension))
+            {
+                trial[this.sampleCount] = baseVector[this.sampleCount] + (scale * (donors[0][this.sampleCount] - donors[1][this.sampleCount]));
+            }
+            int next = this.sampleCount + 1;
+            // Wraps the coordinate index back below dimension.
+            while (next >= dimension)
+            {
+                next -= dimension;
+            }
+            this.sampleCount = next;
+        }
+    }
+}

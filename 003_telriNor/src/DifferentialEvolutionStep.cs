@@ -1,0 +1,16 @@
+public sealed class DifferentialEvolutionStep : SurfaceGenerator
+{
+    public override void Generate(double factor, double crossoverRate, int dimension, double[] trial, double[] target, double[][] donors)
+    {
+        ResetSamples(dimension);
+        // The crossover test runs after the write, so at least one component is always mutated.
+        // The index wraps, so position 2 of 3 is followed by 0.
+        do
+        {
+            trial[sampleCount] = target[sampleCount] + factor * (donors[0][sampleCount] - donors[1][sampleCount]);
+            sampleCount = (sampleCount + 1) % dimension;
+            if (!(source.NextDouble() < crossoverRate))
+                break;
+        } while (++sampleIndex < dimension);
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Threading;
+
+
+/// <summary>
+/// Runs queued frame jobs one at a time; each job's completion starts the next, so only one job is
+/// live at a time.
+/// </summary>
+public sealed class FrameSequenceRunner
+{
+	private CharacterModel model;
+
+	private Dispatcher dispatcher;
+
+	private int currentIndex;
+
+	private FrameJob currentJob;
+
+	private DateTime startTime;
+
+	private bool cancelled;
+
+	private List<FrameItem> items = new List<FrameItem>();
+
+	public bool RepaintOnFinish = true;
+
+	public Action<object> Completed;
+
+	private AnimationFrame result;
+
+	public int FrameCounter;
+
+	private int framesProcessed;
+
+	private TimeSpan elapsed;
+
+	private double elapsedSeconds;
+
+
+	public FrameSequenceRunner(CharacterModel a, Dispatcher b)
+	{
+		model = a;
+		dispatcher = b;
+	}
+
+	public int GetFramesProcessed()
+	{
+		
+		return framesProcessed;
+		
+	}
+
+	protected void SetFramesProcessed(int a)
+	{
+		framesProcessed = a;
+	}
+
+	public TimeSpan GetElapsed()
+	{
+		
+		return elapsed;
+		
+	}
+
+	protected void SetElapsed(TimeSpan a)
+	{
+		elapsed = a;
+	}
+
+	public double GetElapsedSeconds()
+	{
+		
+		return elapsedSeconds;
+		
+	}
+
+	protected void SetElapsedSeconds(double a)
+	{
+		elapsedSeconds = a;
+	}
+
+	public double GetLastMeasurement()
+	{				
+		
+		// Reads the item just finished, since currentIndex is advanced past it on completion;
+		// throws before the first job has completed.
+		return ((items[currentIndex - 1]).fbl);
+					
+	}
+
+	public AnimationFrame GetResult()
+	{
+		
+		return result;
+		
+	}
+
+	public void Cancel()
+	{
+		cancelled = true;
+		if (currentJob != null)
+		{
+			currentJob.aun();
+		}
+		model.ProgressIndicator.bje(false);
+	}
+
+	public void AddItem(FrameItem a)
+	{
+		
+		items.Add(a);					
+		
+	}
+
+	/// <summary>
+	/// Requires at least one queued item; an empty list throws at items[0].
+	/// </summary>
+	public void Start()
+	{
+		model.ProgressIndicator.bje(true);
+		startTime = DateTime.UtcNow;
+		SetFramesProcessed(0);
+		currentIndex = 0;
+		currentJob = new FrameJob(model, items[currentIndex], dispatcher);
+		currentJob.aud(OnJobCompleted);
+		currentJob.auo();
+	}
+
+	private void OnJobCompleted(object a, EventArgs  b)
+	{
+		// Overwritten by every job, so after the run only the last job's result remains.
+		result = currentJob.aum().hvf();
+		SetFramesProcessed(GetFramesProcessed() + currentJob.auf());
+		SetElapsed(GetElapsed() + currentJob.auh());
+		currentIndex++;
+		// A job reporting this stops the chain; Cancel also sets cancelled so no further job
+		// starts below.
+		if (currentJob.auc())
+		{
+			this.Cancel();
+		}
+		if (currentIndex < items.Count && !cancelled)
+		{
+			currentJob = new FrameJob(model, items[currentIndex], dispatcher);
+			currentJob.aud(OnJobCompleted);
+			currentJob.auo();
+			return;
+		}
+		// Frames per second over summed job time, e.g. 300 frames over 12 s gives 25; zero elapsed
+		// time yields infinity or NaN.
+		this.SetElapsedSeconds((double)GetFramesProcessed() / GetElapsed().TotalSeconds);
+		if (Completed != null)
+		{
+			Completed.Invoke(this);
+		}
+		if (RepaintOnFinish)
+		{
+			model.ProgressIndicator.bje(false);
+			model.RepaintAndPresent();
+		}
+	}
+
+
+}

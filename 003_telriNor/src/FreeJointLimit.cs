@@ -1,0 +1,26 @@
+using telriNor.CharacterAnimation;
+
+/// <summary>
+/// A limit that allows everything: no rotation has a cost.
+/// </summary>
+public sealed class FreeJointLimit : JointLimit3D
+{
+    public override double GetCostOfRotation(Microsoft.Xna.Framework.Quaternion rotation)
+    {
+        return 0.0;
+    }
+
+    /// <summary>
+    /// Ignores the input and always returns DefaultRotation.
+    /// </summary>
+    public override Microsoft.Xna.Framework.Quaternion Clamp(Microsoft.Xna.Framework.Quaternion rotation)
+    {
+        Microsoft.Xna.Framework.Quaternion defaultRotation = DefaultRotation;
+        return defaultRotation;
+    }
+
+    public override Microsoft.Xna.Framework.Vector3 GetMaxSwingFromX(float x)
+    {
+        return new Microsoft.Xna.Framework.Vector3(1f, 0f, 0f);
+    }
+}

@@ -1,0 +1,5 @@
+public struct GridCell
+{
+  public int Column;
+  public int Row;
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Threading;
+using System.Linq;
+using System.Diagnostics;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using telriNor.CharacterAnimation;
+using telriNor.Optimization;
+
+public sealed class LimbPoseAligner
+{
+    Limb3D limb;
+    Dictionary<Bone3D, Bone3D> boneTrans;
+    Vector3[] endPoints;
+    Pose3D pose;
+    Character3D character;
+    Quaternion[] bindWorldQterns;
+    Quaternion endOriginalWQ;
+    Bone3D endTranslatedBone;
+    LimbFitObjective limbFit;
+    NelderMeadOptimizer nelderMead;
+    DoubleVector solutionStart;
+    LimbFitObjective limbFit2;
+    NelderMeadOptimizer nelderMead2;
+    DoubleVector solutionStart2;
+    Stopwatch timer;
+    bool finishedWork;
+    object lockObject = new object();
+    AutoResetEvent resetEvent = new AutoResetEvent(false);
+
+    public LimbPoseAligner(Limb3D limb, Dictionary<Bone3D, Bone3D> charcTrans)
+    {
+        this.limb = limb;
+        this.boneTrans = charcTrans;
+        // First() throws on an empty dictionary, so at least one mapped bone is required.
+        this.character = charcTrans.Values.First().Character;
+        // Null when the end bone is unmapped. SolveLimb only uses it after checking that
+        // limb.EndBone is a key.
+        if (charcTrans.ContainsKey(limb.EndBone))
+            this.endTranslatedBone = charcTrans[limb.EndBone];
+        else this.endTranslatedBone = null;
+        this.timer = new Stopwatch();
+    }
+
+    public void SolveLimb(Vector3[] endPoints, Pose3D currentPose)
+    {
+        // Start without Reset, so the elapsed time accumulates over all calls.
+        timer.Start();
+        this.endPoints = endPoints;
+        this.pose = currentPose;
+        // World rotations captured before fitting, so the end bone's orientation can be restored
+        // afterwards.
+        this.bindWorldQterns = character.ToAbsoluteRotations(pose);
+        if (boneTrans.ContainsKey(limb.ParentBone))
+        {
+            if (boneTrans.ContainsKey(limb.ChildBone) && boneTrans.ContainsKey(limb.EndBone))
+            {
+                endOriginalWQ = bindWorldQterns[endTranslatedBone.Index];
+                this.limbFit = new LimbFitObjective(limb, boneTrans, endPoints, endOriginalWQ, currentPose, false);
+                solutionStart = new DoubleVector(limbFit.GetDimension(), 0.0);
+                this.nelderMead = new NelderMeadOptimizer(limbFit, 90);
+                nelderMead.SetZeroStep(10.0);
+                nelderMead.MinimizeFrom(solutionStart);
+                this.limbFit.ApplyDefaultParameters(currentPose);
+                // The fit moved the parents. Local rotation = inverse(parent world) * original
+                // world keeps the end bone's world rotation unchanged.
+                currentPose.Rotations[endTranslatedBone.Index] = Quaternion.Inverse(endTranslatedBone.Parent.GetAbsoluteRotation(currentPose)) * endOriginalWQ;
+                // Assumes the end bone has at least one child.
+                if (boneTrans.ContainsKey(limb.EndBone.Children[0]))
+                {
+                    this.limbFit2 = new LimbFitObjective(limb, boneTrans, endPoints, endOriginalWQ, currentPose, true);
+                    solutionStart2 = new DoubleVector(limbFit2.GetDimension(), 0.0);
+                    this.nelderMead2 = new NelderMeadOptimizer(limbFit2, 100);
+                    // The second pass starts with a step one tenth of the first pass's step.
+                    nelderMead2.SetZeroStep(1.0);
+                    nelderMead2.MinimizeFrom(solutionStart2);
+                    this.limbFit2.ApplyDefaultParameters(currentPose);
+                }
+            }
+        }
+        timer.Stop();
+    }
+
+    public void SolveLimbAsync(Vector3[] endPoints, Pose3D currentPose)
+    {
+        lock (lockObject)
+        {
+            this.endPoints = endPoints;
+            this.pose = currentPose;
+            ThreadPool.QueueUserWorkItem(delegate(Object state)
+            {
+                // Runs only after SolveLimbAsync releases the lock, so queued solves run one at a
+                // time.
+                lock (lockObject)
+                {
+                    finishedWork = true;
+                    this.SolveLimb(this.endPoints, this.pose);
+                }
+                resetEvent.Set();
+            });
+        }
+    }
+
+    public void WaitForCompletion()
+    {
+        // An AutoResetEvent releases one waiter per Set, so each finished job lets one wait
+        // through.
+        if (resetEvent.WaitOne())
+        {
+            lock (lockObject)
+            {
+                finishedWork = false;
+            }
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+public sealed class PerturbationStep : SurfaceGenerator
+{
+	 override public void Generate(double weight, double crossoverRate, int dimension, double[] trial, double[] current, double[][] donors)
+	{
+		int next;
+
+		ResetSamples(dimension);
+		// Binomial crossover: each coordinate takes donor0 + weight*(donor1 - donor2) with
+		// probability crossoverRate. The final pass always does, so at least one coordinate
+		// changes. The index wraps modulo dimension.
+		while (sampleIndex++ < dimension)
+		{
+			if (source.gqd() < crossoverRate || sampleIndex == dimension)
+			{
+				trial[sampleCount] = donors[0][sampleCount] + weight * (donors[1][sampleCount] - donors[2][sampleCount]);
+			}
+			next = sampleCount + 1;
+			sampleCount = next % dimension;
+		}
+	}
+}

@@ -1,0 +1,5 @@
+internal struct PoseClip
+{
+  public Joint Joint;
+  public int Index;
+}

@@ -1,0 +1,26 @@
+using telriNor;
+using telriNor.CharacterAnimation;
+
+public sealed class PoseRefiner : PoseProcessorBase
+{
+    public override int Order()
+    {
+        return 250;
+    }
+
+    protected override void Configure(CharacterModel model)
+    {
+        // A squared tolerance of 0.0001 corresponds to a distance of 0.01.
+        GeometricEpsilonSquared = 0.0001;
+        ApproximationFactor = 0.005f;
+        base.Configure(model);
+    }
+
+    public override void Refine(Pose3D primaryKeyPose)
+    {
+        // Preparation and both passes run in this order on the same pose object.
+        PreparePose(primaryKeyPose);
+        RefineFirstPass(primaryKeyPose);
+        RefineSecondPass(primaryKeyPose);
+    }
+}

@@ -1,0 +1,13 @@
+using telriNor.CharacterAnimation;
+using Microsoft.Xna.Framework;
+
+internal sealed class StrictCostConfig : CostWeightBase
+{
+    protected override void ConfigureCostFunction(CharacterModel a)
+    {
+        // These radii are set after the base configuration runs, so they replace its values.
+        base.ConfigureCostFunction(a);
+        this.armRadius = 0.0001f;
+        this.legRadius = 0.0001f;
+    }
+}

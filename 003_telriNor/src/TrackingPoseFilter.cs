@@ -1,0 +1,107 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using telriNor;
+using telriNor.CharacterAnimation;
+
+/// <summary>
+/// Fits a pose with weighted bone terms on Source, plus Bones as extra per-bone parameters. When
+/// head tracking is on, those bones are the head.
+/// </summary>
+public class TrackingPoseFilter : PoseRetargeter    {
+    protected float HeadAngleRadians;
+    protected float DefaultWeight = 1;
+    protected float PositionWeight = 1;
+    protected float FootWeight = 1;
+    protected float Tolerance = 0.01f;
+    protected float RootWeight = 1;
+    public TrackingPoseFilter() : base()
+    {
+    }
+    public override int GetSampleCount() {
+        return 128;
+    }
+    public override int MaxIterations() {
+        return 100;
+    }
+    public override int GetParameterCount() {
+        int hc = base.GetParameterCount();
+        // Each entry in Bones adds two parameters to the base count. With Bones null (head
+        // tracking off) only the base count remains; one head bone adds 2.
+        return hc + ((this.Bones == null) ? 0 : (this.Bones.Length * 2));
+    }
+    protected override void Initialize(CharacterModel ik) {
+        // All cost terms are cleared first, so only distance and pose count here whatever was set
+        // before, and orientation stays off.
+        ik.CostFunction.SetAllOff();
+        ik.CostFunction.SetComputeDistance(true);
+        ik.CostFunction.SetComputePose(true);
+        ik.CostFunction.SetComputeOrientation(false);
+        this.Source = new PoseTracker(ik.Character3D, this.Tolerance, this.Tolerance, this.Tolerance);
+        this.Source.AddBone(ik.Character3D.Root, 0.1f, (float)this.RootWeight, 0.1f);
+        this.Source.AddBone(ik.Character3D.Chest, 0.1f, 0.1f, 0.1f);
+        if (ik.ShoulderTrackingEnabled) {
+            this.Source.AddBone(ik.Character3D.RClavicle, 0f, 0f, 0.3f);
+            this.Source.AddBone(ik.Character3D.LClavicle, 0f, 0f, 0.3f);
+        }
+        // Depends on the child bone's rotation in the current frame of the Context cost function,
+        // so it changes with the pose at initialisation.
+        float LShoulderWeightPeriphery = this.ComputeShoulderWeight(ik.Character3D.LShoulder);
+        this.Source.AddBone(ik.Character3D.LShoulder, LShoulderWeightPeriphery, (float)this.DefaultWeight, (float)this.DefaultWeight);
+        float RShoulderWeightPeriphery = this.ComputeShoulderWeight(ik.Character3D.RShoulder);
+        this.Source.AddBone(ik.Character3D.RShoulder, RShoulderWeightPeriphery, (float)this.DefaultWeight, (float)this.DefaultWeight);
+        this.Source.AddBone(ik.Character3D.LForearm, 0f, (float)this.DefaultWeight, 0f);
+        this.Source.AddBone(ik.Character3D.RForearm, 0f, (float)this.DefaultWeight, 0f);
+        this.Source.AddBone(ik.Character3D.LThigh, (float)this.DefaultWeight, (float)this.DefaultWeight, (float)this.DefaultWeight);
+        this.Source.AddBone(ik.Character3D.RThigh, (float)this.DefaultWeight, (float)this.DefaultWeight, (float)this.DefaultWeight);
+        this.Source.AddBone(ik.Character3D.LShin, 0f, (float)this.DefaultWeight, 0f);
+        this.Source.AddBone(ik.Character3D.RShin, 0f, (float)this.DefaultWeight, 0f);
+        if (ik.FootTrackingEnabled) {
+            this.Source.AddBone(ik.Character3D.LFoot, this.FootWeight, this.FootWeight, 0f);
+            this.Source.AddBone(ik.Character3D.RFoot, this.FootWeight, this.FootWeight, 0f);
+        }
+        this.HeadAngleRadians = MathHelper.ToRadians((float)this.DefaultWeight);
+        if (ik.HeadTrackingEnabled)
+        {
+            Bone3D[] array = new Bone3D[]
+            {
+                ik.Character3D.Head
+            };
+            this.Bones = array;
+        }
+        // Runs last, once Source and Bones are filled in.
+        base.Initialize(ik);
+    }
+    protected float ComputeShoulderWeight(Bone3D bone) {
+        Microsoft.Xna.Framework.Vector3 bone_dir = bone.Limit.BoneDirection;
+        Microsoft.Xna.Framework.Vector3 child_dir =Microsoft.Xna.Framework.Vector3.Transform(bone.Children[0].Limit.BoneDirection, this.Context.CostFunction.GetCurrentFrame().pose.Rotations[bone.Children[0].Index]);
+        float angle = Math.Abs(VectorMath.AngleBetweenDegrees3D(bone_dir, child_dir));
+        // Range is (1, 3]: 3 for a straight joint (0°), about 1.74 at 20° (1 + 2·e^-1), and close
+        // to 1 for large bends.
+        float weight = 1 + 2*(float)Math.Exp(-angle*angle/400);
+        return weight;
+    }
+    public override void ApplyParameters(double[] initialPose, AnimationFrame plugInIKApply) {
+        base.ApplyParameters(initialPose, plugInIKApply);
+        this.AlignChest(plugInIKApply);
+        // Clavicles get their own bone terms when shoulder tracking is on, so they are aligned
+        // here only when it is off.
+        if (!this.Context.ShoulderTrackingEnabled) {
+            this.AlignClavicles(plugInIKApply);
+        }
+        if (this.Context.HeadTrackingEnabled) {
+            this.ApplyPositions(initialPose, plugInIKApply, this.HeadAngleRadians);
+            // After positions are applied, the neck takes the head's rotation, so both end with
+            // the same rotation.
+            plugInIKApply.pose.Rotations[this.Context.Character3D.Neck.Index] = plugInIKApply.pose.Rotations[this.Context.Character3D.Head.Index];
+        }
+    }
+    public override void OnBindPose(Pose3D previous) {
+        base.OnBindPose(previous);
+    }
+    public override void OnPoseApplied(Pose3D previous) {
+        this.AlignFeet(previous);
+        this.AlignToes(previous);
+        this.ResetHands(previous);
+    }
+}

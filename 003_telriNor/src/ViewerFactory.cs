@@ -1,0 +1,12 @@
+using telriNor.MotionCapture;
+
+internal sealed class ViewerFactory : CameraCalibrationStep
+{
+    /// <summary>
+    /// Builds a sync-delay calibration for the selected cameras on the host's graphics device.
+    /// </summary>
+    protected override CalibrationProblem CreateCalibrationProblem()
+    {
+        return new SyncDelayCalibration(this.project, this.host.GraphicsDevice, this.cameraIndices);
+    }
+}

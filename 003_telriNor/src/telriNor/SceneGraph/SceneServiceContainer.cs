@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+
+namespace telriNor.SceneGraph
+{
+    /// <summary>
+    /// Practical implementation of IServiceProvider interface for XNA game platform.
+    /// </summary>
+    /// <remarks>The implementation is a bit of a hack, since device is the only known practical usage.</remarks>
+    public sealed class SceneServiceContainer : IServiceProvider
+    {
+        private Dictionary<Type, object> onlyService = new Dictionary<Type, object>();
+
+        public SceneServiceContainer()
+        {
+        }
+
+        public void AddService(Type service, object provider)
+        {
+            // Dictionary.Add throws ArgumentException if the type is already registered.
+            onlyService.Add(service, provider);
+        }
+
+        public object GetService(Type service)
+        {
+            // A type that was never added throws KeyNotFoundException instead of returning null.
+            return onlyService[service];
+        }
+    }
+}

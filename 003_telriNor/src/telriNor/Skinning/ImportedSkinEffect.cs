@@ -1,0 +1,29 @@
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+
+namespace telriNor.Skinning
+{
+  /// <summary>
+  /// Holds handles to the parameters of the shader for imported skinned characters.
+  /// </summary>
+  public class ImportedSkinEffect : Effect
+  {
+    /// <summary>
+    /// Bone transforms are supplied through TransformsTexture, and BonesCount is their count.
+    /// </summary>
+    public EffectParamScalar BonesCount;
+    public EffectParamScalar CharacterScale;
+    public Texture2D2 TransformsTexture;
+
+    public Matrix2 WorldViewProjection;
+    public Matrix2 WorldInverseTranspose;
+    public EffectParamScalar Alpha;
+
+    public Vector32 LightPosition;
+
+    public Color2 DiffuseLightColor;
+    public Color2 AmbientLightColor;
+
+    public Texture2D2 MaterialTexture;
+  }
+}
