@@ -69,9 +69,11 @@ namespace cytaRia {
 			closed = true;
 		}
 
+#if NETFRAMEWORK
 		public override ObjRef CreateObjRef(Type requestedType) {
 			throw new NotSupportedException();
 		}
+#endif
 
 		/// <summary>
 		/// Ending also checks the closed flag, so an operation begun before Close must be ended on
