@@ -25,6 +25,27 @@ internal sealed class AnimationClip : XmlDocumentBase
 		SetRepeatCount(1);
 	}
 
+	/// <summary>
+	/// An accessor over the given values, one key per stride values.
+	/// </summary>
+	public AnimationClip(FloatBuffer values, int stride = 1)
+		: this(values.GetName(), values.GetCount(), stride)
+	{
+	}
+
+	public AnimationClip(NamedStringList2 values)
+		: this(values.GetName(), values.GetItemCount(), 1)
+	{
+	}
+
+	private AnimationClip(string source, int count, int stride)
+		: this()
+	{
+		SetLabel(StringLookup.LoadString(-1634215549) + source);
+		SetStart(count / stride);
+		SetRepeatCount(stride);
+	}
+
 	public AnimationClip(XmlReader reader)
 		: this()
 	{

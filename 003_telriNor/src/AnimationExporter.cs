@@ -74,7 +74,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 
 	private static KeyValueEntry CreateBoneChannelElement(string name, Bone3D bone)
 	{
-		return new KeyValueEntry(StringLookup.LoadString(-1634215549) + bone.Name + "_" + name + StringLookup.LoadString(-1634213067), bone.Name + StringLookup.LoadString(-1634212935));
+		return new KeyValueEntry(StringLookup.LoadString(-1634215549) + bone.Name + "_" + name + StringLookup.LoadString(-1634213067), bone.Name + StringLookup.LoadString(-1634213171) + name);
 	}
 
 	private static ItemEntry CreateBoneInterpolationAnimationElement(string name, Bone3D bone, Pose3D[] poses)
@@ -113,7 +113,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 
 		// Each Matrix is written as 16 floats, so the stride is one float4x4 per key.
 		AnimationClip accessor = new AnimationClip(values, 16);
-		accessor.GetChannels().Add(new SettingEntry2("TRANSFORM", "float4x4"));
+		accessor.GetChannels().Add(new SettingEntry2(StringLookup.LoadString(-1634215892), "float4x4"));
 		result.SetHeader(accessor);
 
 		return result;
@@ -142,7 +142,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		result.SetBody(values);
 
 		AnimationClip accessor = new AnimationClip(values);
-		accessor.GetChannels().Add(new SettingEntry2("TIME", StringLookup.LoadString(-1634212885)));
+		accessor.GetChannels().Add(new SettingEntry2(StringLookup.LoadString(-1634215464), StringLookup.LoadString(-1634212885)));
 		result.SetHeader(accessor);
 
 		return result;
@@ -167,7 +167,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 	{
 		NodeGroup result = new NodeGroup();
 
-		result.SetLabel("");
+		result.SetLabel("Scene");
 		result.SetCategory("");
 		result.GetItems().Add(CreateSkeleton(character.Root));
 
@@ -188,7 +188,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		result = new SceneNode();
 		result.SetName(boneTree.Name);
 		result.SetKind(boneTree.Name);
-		result.SetLabel("JOINT");
+		result.SetLabel(StringLookup.LoadString(-1634213894));
 
 		SceneNode bind = new SceneNode();
 		bind.SetName(boneTree.Name + "_Bind");
@@ -196,12 +196,12 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		bind.SetLabel("NODE");
 		result.GetChildren().Add(bind);
 
-		ColladaMatrixTransform transform = new ColladaMatrixTransform();
-		transform.SetSid("animation");
+		SettingsXmlWriter transform = new SettingsXmlWriter();
+		transform.SetLabel("animation");
 		transform.SetMatrix(pose);
 		result.AddElement(transform);
 
-		ColladaMatrixTransform identity = new ColladaMatrixTransform();
+		SettingsXmlWriter identity = new SettingsXmlWriter();
 		identity.SetMatrix(Matrix.Identity);
 		// GetChildren()[0] is the bind node only because it is added before the recursion below.
 		result.GetChildren()[0].AddElement(identity);

@@ -255,21 +255,21 @@ public sealed class AnimationSession : EnergyFunctionBase
 		return frameRenderer.GetOutputTexture();
 	}
 
-	public override void Initialize(int index, CharacterModel characterModel)
+	public override void PrepareFrame(int index, CharacterModel characterModel)
 	{
-		base.Initialize(index, characterModel);
+		base.PrepareFrame(index, characterModel);
 		// Only one set of components is initialized here, so set the override flag before
-		// Initialize. Switching it afterwards leaves the other set uninitialized by this call.
+		// PrepareFrame. Switching it afterwards leaves the other set uninitialized by this call.
 		if (IsPoseOverridden())
 		{
-			deformer.Initialize(index, characterModel);
+			deformer.PrepareFrame(index, characterModel);
 			return;
 		}
-		frameRenderer.Initialize(index, characterModel);
-		poseSolver.Initialize(index, characterModel);
+		frameRenderer.PrepareFrame(index, characterModel);
+		poseSolver.PrepareFrame(index, characterModel);
 		if (contactRenderer != null)
 		{
-			contactRenderer.Initialize(index, characterModel);
+			contactRenderer.PrepareFrame(index, characterModel);
 		}
 	}
 }

@@ -70,7 +70,7 @@ internal sealed partial class AnimationExportCommand : IAnimationExportCommand
     {
         var poses = new Pose3D[parameters.LengthInFrames];
         // RecenterPoses transforms these clones in place.
-        for (var i = 0; i < poses.Length; i++) poses[i] = _context.Project.Frames[parameters.BeginFrame + i].Pose.Clone();
+        for (var i = 0; i < poses.Length; i++) poses[i] = _context.Project.Frames[parameters.BeginFrame + i].pose.Clone();
         if (_context.Project.Options.RecenterOnExportEnabled) RecenterPoses(poses);
         return poses;
     }

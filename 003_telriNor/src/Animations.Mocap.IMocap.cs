@@ -52,7 +52,7 @@ public sealed class RefinementJob : FrameStepperBase
         lastFrame = startFrame;
         for (var i = startFrame + 1; i <= context.Project.RegionOfInterest.EndFrame; i++)
         {
-            if (context.Project.Frames[i].OriginalPose == null) return;
+            if (context.Project.Frames[i].blendPose == null) return;
             lastFrame = i;
             if (HasFrameGap(i)) return;
         }
@@ -94,8 +94,8 @@ public sealed class RefinementJob : FrameStepperBase
     {
         // The last frame counts as a gap, which also keeps frame + 1 in range.
         if (frame >= Context.Project.MaxFrameIndex) return true;
-        if (Context.Project.Frames[frame + 1].OriginalPose == null) return true;
-        return Context.HasDiscontinuity(Context.Project.Frames[frame].OriginalPose, Context.Project.Frames[frame + 1].OriginalPose);
+        if (Context.Project.Frames[frame + 1].blendPose == null) return true;
+        return Context.HasDiscontinuity(Context.Project.Frames[frame].blendPose, Context.Project.Frames[frame + 1].blendPose);
     }
 
     protected void InitializeFilterPasses()
@@ -109,7 +109,7 @@ public sealed class RefinementJob : FrameStepperBase
     {
         base.Stop();
         if (worker != null) worker.Cancel();
-        Context.Scene.ProgressIndicator.SetVisible(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
         Context.Scene.RepaintAndPresent();
     }
 
@@ -124,7 +124,7 @@ public sealed class RefinementJob : FrameStepperBase
     {
         base.Finish();
         Context.FilterTrajectoriesAroundCurrentFrame();
-        Context.Scene.ProgressIndicator.SetVisible(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
         Context.Scene.RepaintAndPresent();
     }
 
@@ -133,8 +133,8 @@ public sealed class RefinementJob : FrameStepperBase
         var source = Context.CurrentFrame;
         // Frames from source + 1 to startFrame are reconstructed before the worker starts at
         // source.
-        ReconstructUntil(source + 1, startFrame);
-        Context.Character3D.CurrentPose = Context.Project.Frames[source].Pose.Clone();
+        FilterRange(source + 1, startFrame, trajectoryPasses);
+        Context.Character3D.CurrentPose = Context.Project.Frames[source].pose.Clone();
         worker = new FrameSequenceRunner(Context.Scene, Context.Dispatcher);
         PrepareWorker();
         worker.Completed = onWorkerComplete;
@@ -150,27 +150,27 @@ public sealed class RefinementJob : FrameStepperBase
 
     protected void StoreWorkerPose()
     {
-        Context.Project.Frames[Context.CurrentFrame].OriginalPose = worker.GetResult().Pose.Clone();
-        Context.Project.Frames[Context.CurrentFrame].GapFillingPose = null;
-        Context.Project.Frames[Context.CurrentFrame].Pose = worker.GetResult().Pose.Clone();
+        Context.Project.Frames[Context.CurrentFrame].blendPose = worker.GetResult().pose.Clone();
+        Context.Project.Frames[Context.CurrentFrame].targetPose = null;
+        Context.Project.Frames[Context.CurrentFrame].pose = worker.GetResult().pose.Clone();
     }
 
     protected void InterpolatePreviousFrame()
     {
-        var pose = Context.Project.Frames[Context.CurrentFrame].Pose.Clone();
+        var pose = Context.Project.Frames[Context.CurrentFrame].pose.Clone();
         var interpolatedPose = pose.Clone();
         // Extrapolates from the next frame only when more than 3 frames remain before lastFrame;
         // otherwise the previous frame gets a copy of the current pose.
         if (Context.CurrentFrame < lastFrame - 3)
         {
-            var pose2 = Context.Project.Frames[Context.CurrentFrame + 1].Pose;
+            var pose2 = Context.Project.Frames[Context.CurrentFrame + 1].pose;
             var velocity = Pose3D.Diff(pose2, pose);
             var pose3 = Pose3D.Add(pose, velocity);
             var pose4 = Pose3D.Slerp(pose, pose3, 0.5f);
             CopyPose(Context.Character3D, pose4, interpolatedPose);
         }
-        Context.Project.Frames[Context.CurrentFrame - 1].Pose = interpolatedPose.Clone();
-        Context.Project.Frames[Context.CurrentFrame - 1].GapFillingPose = null;
+        Context.Project.Frames[Context.CurrentFrame - 1].pose = interpolatedPose.Clone();
+        Context.Project.Frames[Context.CurrentFrame - 1].targetPose = null;
     }
 
     protected void RefineRange(int length)
@@ -199,7 +199,7 @@ public sealed class CameraAwareRefinementJob : FrameOptimizer
         // original pose, or construction throws.
         for (var i = context.Project.RegionOfInterest.BeginFrame; i < context.Project.RegionOfInterest.EndFrame; i++)
         {
-            if (context.Project.Frames[i].OriginalPose == null) throw new Exception(StringLookup.LoadString(-1634226030));
+            if (context.Project.Frames[i].blendPose == null) throw new Exception(StringLookup.LoadString(-1634226030));
         }
     }
 

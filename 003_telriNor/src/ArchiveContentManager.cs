@@ -3,6 +3,8 @@
 
 public sealed class ArchiveContentManager : Microsoft.Xna.Framework.Content.ContentManager
 {
+    public ArchiveContentManager(System.IServiceProvider services) : base(services) { }
+
     protected override System.IO.Stream OpenStream(string assetName)
     {
         string name = assetName;

@@ -21,6 +21,14 @@ internal sealed partial class AssetInfo : XmlDocumentBase
 	ProjectInfoXml header;
 
 	/// <summary>
+	/// COLLADA's default up axis, kept when a file names none.
+	/// </summary>
+	public AssetInfo()
+	{
+		SetUpAxis(ColladaUpAxis.Y_UP);
+	}
+
+	/// <summary>
 	/// Date and time of creation.
 	/// </summary>
 	public DateTime GetCreatedAt()

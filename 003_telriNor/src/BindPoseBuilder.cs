@@ -7,6 +7,11 @@ using XnaQuaternion = Microsoft.Xna.Framework.Quaternion;
 
 public sealed class BindPoseBuilder : BoneMapping
 {
+    public BindPoseBuilder(Character3D source, Character3D target)
+        : base(source, target, CreateBoneNameMap(source, target))
+    {
+    }
+
     /// <summary>
     /// Mutates target in place and returns a name map keyed by source's bones. Target bones are
     /// renumbered by list position, bind rotations are reset to identity, and each non-root bone's

@@ -37,7 +37,7 @@ internal abstract class BoneCollisionCost : ObjectiveFunction
     {
         return 1;
     }
-    public override bool IsConvex()
+    public override bool IsDifferentialAvailable()
     {
         return false;
     }
@@ -77,7 +77,7 @@ internal abstract class BoneCollisionCost : ObjectiveFunction
     }
 
     double HeuristicParentCollisionContraint() {
-        Vector3 p0 = Vector3.Transform(Bone.CollisionObjects[0].P0, AbsolutePoseMatrices[Bone.Index]);
+        Vector3 p0 = Vector3.Transform(Bone.CollisionObjects[0].StartPoint, AbsolutePoseMatrices[Bone.Index]);
         // Penalises the child joint dropping below this height, at 10 per unit. For example,
         // limitY 0.5 and pos.Y 0.3 give a cost of 2.
         float limitY = Math.Min(p0.Y, Bone.CollisionObjects[0].Radius);

@@ -51,8 +51,8 @@ public sealed class BoneCollisionMap : PostProcessEffect
                 // The loop count comes from CollisionObjects, but the data comes from
                 // DefaultCollisionObjects. The latter must have at least as many entries per bone.
                 float radius = character.Bones[i].DefaultCollisionObjects[j].Radius;
-                this.segmentStarts[index] = new Vector4(character.Bones[i].DefaultCollisionObjects[j].P0, boneCoordinate);
-                this.segmentEnds[index] = new Vector4(character.Bones[i].DefaultCollisionObjects[j].P1, radius);
+                this.segmentStarts[index] = new Vector4(character.Bones[i].DefaultCollisionObjects[j].StartPoint, boneCoordinate);
+                this.segmentEnds[index] = new Vector4(character.Bones[i].DefaultCollisionObjects[j].EndPoint, radius);
                 index++;
             }
         }
@@ -101,7 +101,7 @@ public sealed class BoneCollisionMap : PostProcessEffect
         // Target 1 is bound after BindTarget and cleared after RestoreTarget, so later passes do
         // not write into outputTarget.
         this.device.SetRenderTarget(1, this.outputTarget);
-        this.sampler.Draw(this.effect, this.GetTarget().Width, this.GetTarget().Height, area, area);
+        this.sampler.DrawRegionWithEffect(this.effect, this.GetTarget().Width, this.GetTarget().Height, area, area);
         this.RestoreTarget();
         this.device.SetRenderTarget(1, null);
     }

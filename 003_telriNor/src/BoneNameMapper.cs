@@ -3,6 +3,11 @@ using telriNor.CharacterAnimation;
 
 public sealed class BoneNameMapper : BoneMapping
 {
+    public BoneNameMapper(Character3D character, Character3D target)
+        : base(character, target, CreateBoneNames(character, target))
+    {
+    }
+
     /// <summary>
     /// Maps each bone of character to a standard name. target is only queried to decide whether the
     /// lower spine gets a name.

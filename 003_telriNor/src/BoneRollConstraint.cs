@@ -30,7 +30,7 @@ internal sealed class BoneRollConstraint : BoneCollisionCost
 
             // here we shake the bone direction
 
-            double angle = MathHelper.ToRadians(30 * ShakeDirection(bone));
+            double angle = MathHelper.ToRadians(30 * GetMin(bone));
 
 
             Quaternion q = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)angle);
@@ -47,7 +47,7 @@ internal sealed class BoneRollConstraint : BoneCollisionCost
         }
     }
 
-    public override bool IsAligned
+    public bool IsAligned
     {
         get
         {
@@ -55,12 +55,9 @@ internal sealed class BoneRollConstraint : BoneCollisionCost
         }
     }
 
-    protected override double EvaluateTermination
+    protected override double ContraintWeight()
     {
-        get
-        {
-            return 20;
-        }
+        return 20;
     }
 
     /// <summary>
@@ -75,7 +72,7 @@ internal sealed class BoneRollConstraint : BoneCollisionCost
         return q;
     }
 
-    protected override float ShakeDirection(Bone3D bone)
+    protected override float GetMin(Bone3D bone)
     {
         if (bone == Character.LHand)
         {

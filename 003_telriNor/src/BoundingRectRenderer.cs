@@ -1,5 +1,6 @@
 using telriNor.CharacterAnimation;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 using telriNor.SceneGraph;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -37,7 +37,7 @@ public sealed class BrightSpotLocator {
   public void ProcessPair(Texture2D texOriginal, Texture2D texGray) {
     this.texEdge = this.edgeDirTexGen.ApplyTextures(texOriginal, texGray);
     this.texMax = this.maxTexGen.BuildSummedArea(this.texEdge);
-    this.texMax2 = this.maxExtractor.__n4cc1381c4359e0dccea3a8de(this.texMax);
+    this.texMax2 = this.maxExtractor.Apply(this.texMax);
   }
 
   /// <summary>

@@ -310,15 +310,15 @@ public sealed class BvhCharacterLoader : ImporterBase
         }
         if (HasBone(StringLookup.LoadString(-1634215658)))
         {
-            return BoneMapping.CreatePresetMapping1(target, GetCharacter());
+            return BoneMapping.CreateMaxInitializer(target, GetCharacter());
         }
         if (HasBone(StringLookup.LoadString(-1634215581)) && HasBone(StringLookup.LoadString(-1634215575)))
         {
-            return BoneMapping.CreatePresetMapping2(target, GetCharacter());
+            return BoneMapping.CreateMayaInitializer(target, GetCharacter());
         }
         if (HasBone(StringLookup.LoadString(-1634215560)))
         {
-            return BoneMapping.CreatePresetMapping3(target, GetCharacter());
+            return BoneMapping.CreateLXS2015Initializer(target, GetCharacter());
         }
         BoneMapping mapping = new BoneMapping(target, GetCharacter(), new Dictionary<Bone3D, string>());
         return mapping;

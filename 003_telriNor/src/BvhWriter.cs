@@ -5,6 +5,8 @@ using Microsoft.Xna.Framework;
 using telriNor.CharacterAnimation;
 using telriNor.EulerAngles;
 
+namespace telriNor.BVH;
+
 /// <summary>
 /// Writes a character and its animation as a BVH motion file.
 /// </summary>
@@ -14,7 +16,7 @@ internal sealed class BvhWriter : AnimationExporterBase
     /// When Rotation is set, the character and every pose are turned by the same quaternion so the
     /// skeleton and motion stay aligned.
     /// </summary>
-    public override void WriteMotion(string path, Character3D character, Pose3D[] poses, TimeSpan frameTime)
+    public override void ExportAnimation(string path, Character3D character, Pose3D[] poses, TimeSpan frameTime)
     {
         Character3D target;
         Pose3D[] targetPoses;
@@ -41,12 +43,13 @@ internal sealed class BvhWriter : AnimationExporterBase
     /// </summary>
     private string GetRotationChannels()
     {
+        string x = StringLookup.LoadString(-1634215642), y = StringLookup.LoadString(-1634215626), z = StringLookup.LoadString(-1634215674);
         if (EulerAnglesType == typeof(EulerAngles321))
-            return StringLookup.LoadString(-1634214911);
+            return string.Join(" ", x, y, z);
         if (EulerAnglesType == typeof(EulerAngles123))
-            return StringLookup.LoadString(-1634214803);
+            return string.Join(" ", z, y, x);
         if (EulerAnglesType == typeof(EulerAngles132))
-            return StringLookup.LoadString(-1634214839);
+            return string.Join(" ", y, z, x);
         throw new NotSupportedException();
     }
 
@@ -60,17 +63,17 @@ internal sealed class BvhWriter : AnimationExporterBase
         // line per pose. Invariant formatting keeps a period as the decimal separator in every
         // locale.
         writer.WriteLine(StringLookup.LoadString(-1634214731));
-        writer.WriteLine(StringLookup.LoadString(-1634214779), root.Name);
+        writer.WriteLine(StringLookup.LoadString(-1634213897) + " " + root.Name);
         writer.WriteLine(StringLookup.LoadString(-1634217445));
         WriteOffset(Scale * root.Offset, writer);
-        writer.WriteLine(StringLookup.LoadString(-1634214764) + GetRotationChannels());
+        writer.WriteLine(string.Join(" ", StringLookup.LoadString(-1634214301), 6, StringLookup.LoadString(-1634214223), StringLookup.LoadString(-1634214271), StringLookup.LoadString(-1634214255), GetRotationChannels()));
         foreach (Bone3D child in root.Children)
             WriteJoint(child, 1, writer);
         writer.WriteLine(StringLookup.LoadString(-1634217373));
 
         writer.WriteLine(StringLookup.LoadString(-1634214715));
-        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214698), poses.Length));
-        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214108), frameTime.TotalSeconds));
+        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0}: {1}", StringLookup.LoadString(-1634214305), poses.Length));
+        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0}: {1}", StringLookup.LoadString(-1634214240), frameTime.TotalSeconds));
         // Each frame line holds the scaled translation followed by rotations in the same
         // depth-first order in which the joints were written.
         foreach (Pose3D pose in poses)
@@ -102,7 +105,7 @@ internal sealed class BvhWriter : AnimationExporterBase
         string indent = string.Empty;
         // Indentation grows by one unit per depth level.
         for (int i = 0; i < depth; i++)
-            indent += StringLookup.LoadString(-1634214086);
+            indent += "\t";
 
         // End-site bones are written without channels, matching WriteBoneRotations, which writes
         // no values for them.
@@ -113,19 +116,19 @@ internal sealed class BvhWriter : AnimationExporterBase
         }
 
         writer.Write(indent);
-        writer.WriteLine(StringLookup.LoadString(-1634214142), bone.Name);
+        writer.WriteLine(StringLookup.LoadString(-1634213894) + " " + bone.Name);
         writer.Write(indent);
         writer.WriteLine(StringLookup.LoadString(-1634217445));
         writer.Write(indent);
         WriteOffset(Scale * bone.Offset, writer);
         writer.Write(indent);
-        writer.WriteLine(StringLookup.LoadString(-1634214126) + GetRotationChannels());
+        writer.WriteLine(string.Join(" ", StringLookup.LoadString(-1634214301), 3, GetRotationChannels()));
         foreach (Bone3D child in bone.Children)
             WriteJoint(child, depth + 1, writer);
         // A joint with no children gets a closing end site at 1% of its scaled offset. For
         // example, an offset of (0,10,0) at scale 1 gives (0,0.1,0).
         if (bone.Children.Count == 0)
-            WriteEndSite(writer, indent + StringLookup.LoadString(-1634214086), 0.01f * Scale * bone.Offset);
+            WriteEndSite(writer, indent + "\t", 0.01f * Scale * bone.Offset);
         writer.Write(indent);
         writer.WriteLine(StringLookup.LoadString(-1634217373));
     }
@@ -144,14 +147,14 @@ internal sealed class BvhWriter : AnimationExporterBase
 
     private void WriteOffset(Vector3 offset, TextWriter writer)
     {
-        writer.Write(StringLookup.LoadString(-1634214032));
+        writer.Write(StringLookup.LoadString(-1634214349) + " ");
         WriteVector(offset, writer);
         writer.WriteLine(string.Empty);
     }
 
     private void WriteVector(Vector3 vector, TextWriter writer)
     {
-        writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214078),
+        writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
             vector.X, vector.Y, vector.Z));
     }
 
@@ -162,21 +165,21 @@ internal sealed class BvhWriter : AnimationExporterBase
         if (EulerAnglesType == typeof(EulerAngles321))
         {
             EulerAngles321 angles = new EulerAngles321(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
                 angles.RXDegrees, angles.RYDegrees, angles.RZDegrees));
             return;
         }
         if (EulerAnglesType == typeof(EulerAngles123))
         {
             EulerAngles123 angles = new EulerAngles123(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
                 angles.RZDegrees, angles.RYDegrees, angles.RXDegrees));
             return;
         }
         if (EulerAnglesType == typeof(EulerAngles132))
         {
             EulerAngles132 angles = new EulerAngles132(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
                 angles.RYDegrees, angles.RZDegrees, angles.RXDegrees));
             return;
         }

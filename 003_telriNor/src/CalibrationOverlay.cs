@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using telriNor;
 using telriNor.SceneGraph;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 using telriNor.MotionCapture;
 
 using calnoTro;
@@ -16,6 +17,11 @@ public sealed class CalibrationOverlay : ColoredModel
 {
     private Project _project;
     private bool _showOverlay;
+
+    public CalibrationOverlay()
+        : base(StringLookup.LoadString(-1634223680))
+    {
+    }
 
     public Project GetProject()
     {

@@ -10,7 +10,7 @@ internal sealed class CalibrationPhase : Stage
 
 	protected override void OnInitialize()
 	{
-		dzz.Scene.ProgressIndicator.bje(true);
+		dzz.Scene.ProgressIndicator.SetEnabled(true);
 		if (dzz.Project.CalibrationFrames == null)
 		{
 			// Allocated once, one entry per project frame; later runs reuse existing calibration
@@ -42,7 +42,7 @@ internal sealed class CalibrationPhase : Stage
 		}
 		else
 		{
-			dzz.Scene.ProgressIndicator.bje(false);
+			dzz.Scene.ProgressIndicator.SetEnabled(false);
 			dzz.Scene.RepaintAndPresent();
 			base.OnFrameAdvanced();
 		}
@@ -51,7 +51,7 @@ internal sealed class CalibrationPhase : Stage
 	private void OnCalibrationCompleted(object a, EventArgs b)
 	{
 		currentStep = null;
-		dzz.Scene.ProgressIndicator.bje(false);
+		dzz.Scene.ProgressIndicator.SetEnabled(false);
 		dzz.Scene.RepaintAndPresent();
 		base.OnFrameAdvanced();
 	}
@@ -66,7 +66,7 @@ internal sealed class CalibrationPhase : Stage
 			currentStep.__nc503d67a2635019ca60e5869();
 			currentStep = null;
 		}
-		dzz.Scene.ProgressIndicator.bje(false);
+		dzz.Scene.ProgressIndicator.SetEnabled(false);
 		dzz.Scene.RepaintAndPresent();
 	}
 

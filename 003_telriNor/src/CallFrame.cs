@@ -55,7 +55,7 @@ internal sealed class CallFrame : EvalValue
         return this;
     }
 
-    public override EvalValue __n4cbde4bb6f412a2f2c8d9a7b()
+    public override EvalValue Clone()
     {
         CallFrame copy = new CallFrame();
         // The copy shares the same inner value object.

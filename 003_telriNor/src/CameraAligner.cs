@@ -29,7 +29,7 @@ sealed class CameraAligner : ProcessingStep
 
 	public override void Start()
 	{
-		context.Scene.ProgressIndicator.Show(true);
+		context.Scene.ProgressIndicator.SetEnabled(true);
 		RefreshScene();
 		InvokeOnDispatcher(new Callback(_PointsFromRender));
 	}
@@ -107,7 +107,7 @@ sealed class CameraAligner : ProcessingStep
 			context.Project.Cameras[deviceIndex].Position = new Vector3(0, -Vector3.Dot(bestPlane.VertexA, bestPlane.Normal), 3);
 			context.Scene.OnCameraChanged();
 		}
-		context.Scene.ProgressIndicator.Show(false);
+		context.Scene.ProgressIndicator.SetEnabled(false);
         RefreshScene();
 		base.OnCompleted();
 	}

@@ -59,7 +59,7 @@ internal sealed class CameraCalibrationFitter : ObjectiveFunction
             for (j = 0; j < frameIndices.Length; j++)
             {
                 ref Vector2 point = ref this.observedPoints[camera][j];
-                point = project.CalibrationFrames[frameIndices[j]].flv[camera];
+                point = project.CalibrationFrames[frameIndices[j]].Points[camera];
             }
             // The normalized points and their transform are stored under the same camera index.
             this.normalizedPoints[camera] = ProcrustesAligner.NormalizePoints(this.observedPoints[camera], out this.normalizations[camera]);
@@ -72,7 +72,7 @@ internal sealed class CameraCalibrationFitter : ObjectiveFunction
         return CameraCalibrationFitter.ComputeDimension(self.cameraIndices);
     }
 
-    public override bool __na8b7eff1e06cca1abfced937()
+    public override bool IsDifferentialAvailable()
     {
         return false;
     }
@@ -195,9 +195,9 @@ internal sealed class CameraCalibrationFitter : ObjectiveFunction
 
     private double ProjectionError(int frame, Project source, int camera)
     {
-        Vector3 worldPoint = source.CalibrationFrames[frame].flw;
+        Vector3 worldPoint = source.CalibrationFrames[frame].Position;
         // Observations are indexed by project camera index.
-        Vector2 observed = source.CalibrationFrames[frame].flv[camera];
+        Vector2 observed = source.CalibrationFrames[frame].Points[camera];
         return this.ReprojectionError(worldPoint, camera, observed);
     }
 

@@ -59,8 +59,8 @@ internal sealed class CameraCalibrationJob : TaskSequence
                     }
                     // Only the first triple runs both passes coarse; later triples use a fixed
                     // pass and then a fine pass.
-                    CustomScene.FieldOfViewMode firstMode = ((d == 0) ? CustomScene.FieldOfViewMode.Coarse : CustomScene.FieldOfViewMode.Fixed);
-                    CustomScene.FieldOfViewMode secondMode = ((d == 0) ? CustomScene.FieldOfViewMode.Coarse : CustomScene.FieldOfViewMode.Fine);
+                    CustomScene.FieldOfViewMode firstMode = ((d == 0) ? CustomScene.FieldOfViewMode.Reference : CustomScene.FieldOfViewMode.Keep);
+                    CustomScene.FieldOfViewMode secondMode = ((d == 0) ? CustomScene.FieldOfViewMode.Reference : CustomScene.FieldOfViewMode.Average);
                     // Cameras after the triple are passed along; with 5 cameras and d = 0 that is
                     // {3,4}.
                     Add(new StoredPoseReplayer(project, model, iterationCount, stepSize * 4f, triple, GetRemainingCameras(d + 2)));

@@ -64,7 +64,7 @@ internal sealed class CameraCalibrationObjective : OptimizationProblem
     {
         for (int i = 0; i < Project.CalibrationFrames.Length; i++)
         {
-            if (Project.CalibrationFrames[i].Markers != null)
+            if (Project.CalibrationFrames[i].Points != null)
             {
                 Project.CalibrationFrames[i].Position = CameraCalibrator.Triangulate(i, Project, FirstCameraIndex, SecondCameraIndex);
             }
@@ -117,12 +117,12 @@ internal sealed class CameraCalibrationObjective : OptimizationProblem
         double count = 0;
         for (int frame = Project.RegionOfInterest.BeginFrame; frame < Project.RegionOfInterest.EndFrame; frame++)
         {
-            if (Project.CalibrationFrames[frame].Markers != null)
+            if (Project.CalibrationFrames[frame].Points != null)
             {
                 // Computed even for invalid frames, since it also stores the frame's midpoint
                 // position. Only valid frames enter the mean.
                 double frameError = ComputeFrameError(frame);
-                if (Project.CalibrationFrames[frame].IsValid)
+                if (Project.CalibrationFrames[frame].IsActive)
                 {
                     sum += frameError;
                     count++;

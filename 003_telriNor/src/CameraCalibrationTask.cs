@@ -48,7 +48,7 @@ internal sealed class CameraCalibrationTask : ProcessingStep
         // Baseline between the first two indexed cameras in the starting pose. RescaleToBaseline
         // restores this length.
         focusLength0 = (camera2.Position - camera.Position).Length();
-        dlg.ProgressIndicator.HoldOff(true);
+        dlg.ProgressIndicator.SetEnabled(true);
         repeatCount = 0;
         maxScore = double.MinValue;
         optimizer = null;
@@ -109,7 +109,7 @@ internal sealed class CameraCalibrationTask : ProcessingStep
         {
             project.CalibrationFrames[i].Dirty = false;
         }
-        dlg.ProgressIndicator.HoldOff(false);
+        dlg.ProgressIndicator.SetEnabled(false);
         dlg.OnCameraChanged();
         dlg.RepaintAndPresent();
         base.OnCompleted();

@@ -50,7 +50,7 @@ internal class CameraCaptureTask : ProcessingStep
         this.solver.crossoverRate = 0.8;
         this.solver.mutationFactor = 0.9;
 
-        this.character.ProgressIndicator.Enable(true);
+        this.character.ProgressIndicator.SetEnabled(true);
         // Frame statistics are reset only when the initial camera is not auto-detected.
         if (!(this.character.AutoDetectInitialCamera))
         {
@@ -106,7 +106,7 @@ internal class CameraCaptureTask : ProcessingStep
         // The final residual is computed before the progress indicator is switched off and the
         // view repainted.
         this.captureFrame.ComputeResidual(this.stepSize / 1f);
-        this.character.ProgressIndicator.Enable(false);
+        this.character.ProgressIndicator.SetEnabled(false);
         this.Refresh();
 
         base.OnCompleted();

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 using telriNor.SceneGraph;
 using Microsoft.Xna.Framework.Graphics;
 

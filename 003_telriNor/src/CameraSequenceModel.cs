@@ -39,7 +39,7 @@ public sealed class CameraSequenceModel : PoseRetargeter
 
 	protected override void Initialize(CharacterModel model)
 	{
-		model.CostFunction.dyj(true);
+		model.CostFunction.SetFlagOne(true);
 		// Parameters are offsets from these clones, so the model's cameras are never modified.
 		cameras = new List<Camera>();
 
@@ -101,7 +101,7 @@ public sealed class CameraSequenceModel : PoseRetargeter
 		telriNor.CharacterAnimation.Pose3D pose = model.Character3D.BindPose.Clone();
 		pose.Translation = model.Character3D.CurrentPose.Translation;
 		model.Character3D.CurrentPose = pose;
-		telriNor.EulerAngles.EulerAngles123 angles = null;
+		telriNor.EulerAngles.EulerAngles123 angles;
 
 		angles = new telriNor.EulerAngles.EulerAngles123(model.Character3D.LShoulder.LocalRotation);
 		angles.RXDegrees = angles.RXDegrees - 90;

@@ -83,9 +83,9 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
             backImage = backTextureTargets[cameraIndex].GetTexture();
         }
 
-        model.Character3DVisualizer.Skin.SetCurrentImage(currentImage);
-        model.Character3DVisualizer.Skin.SetBackImage(backImage);
-        model.Character3DVisualizer.Skin.SetTileRendering(true);
+        model.Character3DVisualizer.Skin.SetTexture(currentImage);
+        model.Character3DVisualizer.Skin.SetMaskTexture(backImage);
+        model.Character3DVisualizer.Skin.SetCastingShadow(true);
         model.GraphicsDevice.RenderState.MultiSampleAntiAlias = false;
 
         model.Cameras[cameraIndex].CopyTo(viewportCamera);
@@ -110,7 +110,7 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
             int channelBegin = channelsCount * batchIndex;
             tileRenderer.DrawTile((TextureSurface)image, channelBegin);
         }
-        model.Character3DVisualizer.Skin.SetTileRendering(false);
+        model.Character3DVisualizer.Skin.SetCastingShadow(false);
     }
     public void AccumulateResults(double[] costs) {
         // This is a one-pixel-wide column, costs.Length × tile step high. The count passed below
@@ -176,7 +176,7 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
 
             viewport.Width = viewportWidth;
             viewport.Height = viewportHeight;
-            model.Character3DVisualizer.Skin.BeginBatch();
+            model.Character3DVisualizer.Skin.Reset();
             for (int row = 0; row < rowCount; row++) {
                 for (int column = 0; column < columnCount; column++) {
                     int tileIndex = row * columnCount + column;
@@ -200,7 +200,7 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
                     }
                 }
             }
-            model.Character3DVisualizer.Skin.EndBatch();
+            model.Character3DVisualizer.Skin.Release();
         }
 
         model.GraphicsDevice.RenderState.ColorWriteChannels = ColorWriteChannels.All;
@@ -230,10 +230,10 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
         Matrix view = model.Cameras[cameraIndex].View;
         Matrix projection = model.Cameras[cameraIndex].Projection;
         if (frame.weight != 1f) {
-            model.Character3DVisualizer.SetWorldTransform(Matrix.CreateScale(frame.weight));
-            model.Character3DVisualizer.Skin.SetWorldTransform(Matrix.CreateScale(frame.weight));
+            model.Character3DVisualizer.SetTransform(Matrix.CreateScale(frame.weight));
+            model.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(frame.weight));
         }
-        model.Character3DVisualizer.Skin.DrawPose(view, projection, frame.matrixCache);
+        model.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, frame.matrixCache);
     }
     private RenderTarget2D[] CopyToRenderTargets(Texture2D[] textures, RenderTarget2D[] targets) {
         if (textures == null) {
@@ -307,9 +307,9 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
             backImage = backTextureTargets[cameraIndex].GetTexture();
         }
 
-        model.Character3DVisualizer.Skin.SetCurrentImage(currentImage);
-        model.Character3DVisualizer.Skin.SetBackImage(backImage);
-        model.Character3DVisualizer.Skin.SetTileRendering(true);
+        model.Character3DVisualizer.Skin.SetTexture(currentImage);
+        model.Character3DVisualizer.Skin.SetMaskTexture(backImage);
+        model.Character3DVisualizer.Skin.SetCastingShadow(true);
 
         Camera camera = model.Cameras[cameraIndex].Clone();
         camera.ResolutionWidth = resolutionWidth;
@@ -318,7 +318,7 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
         // renderTarget directly rather than from the projector's output.
         RenderBatch(frameData, 0, 1, camera);
 
-        model.Character3DVisualizer.Skin.SetTileRendering(false);
+        model.Character3DVisualizer.Skin.SetCastingShadow(false);
         model.GraphicsDevice.SetRenderTarget(0, null);
         Texture2D texture = renderTarget.GetTexture();
         return texture;

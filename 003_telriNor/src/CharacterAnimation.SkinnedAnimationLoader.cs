@@ -17,10 +17,10 @@ public sealed class SkinnedAnimationLoader : ImporterBase
     public SkinnedAnimationLoader()
     {
     }
-    public override void SetSourcePath(string file, GraphicsDevice device)
+    public override void LoadFromFile(string file, GraphicsDevice device)
     {
         m_filename = Path.GetFullPath(file);
-        base.SetSourcePath(file, device);
+        base.LoadFromFile(file, device);
     }
     public override void LoadFromStream(Stream file, GraphicsDevice device)
     {
@@ -42,7 +42,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
             throw new Exception("Missing skeleton section in psk file.");
 
         // convert into a character
-        Character(new Character3D());
+        SetCharacter(new Character3D());
 
         // Read in all bones
         while ((str = read()).ToLowerInvariant() != "#skin")
@@ -52,32 +52,32 @@ public sealed class SkinnedAnimationLoader : ImporterBase
             Bone3D bone = new Bone3D();
             // Quotes are stripped so bone names match the plain names used by the mappings.
             bone.Name = tokens[1].Replace("\"", string.Empty);
-            bone.Character = Character();
-            bone.Index = Character().Bones.Count;
-            Character().Bones.Add(bone);
+            bone.Character = GetCharacter();
+            bone.Index = GetCharacter().Bones.Count;
+            GetCharacter().Bones.Add(bone);
 
             // Parents are looked up by index among bones already read, so a parent must appear
             // before its children; a negative index marks a bone with no parent.
             int parentID = int.Parse(tokens[2]);
             if (parentID >= 0)
             {
-                bone.Parent = Character().Bones[parentID];
-                Character().Bones[parentID].AddChild(bone);
+                bone.Parent = GetCharacter().Bones[parentID];
+                GetCharacter().Bones[parentID].AddChild(bone);
             }
         }
 
         // An "idle" bone, matched in any case, is preferred as root; otherwise the first bone is
         // used, which throws if no bones were read.
-        Bone3D idle = Character().FindBoneCaseInsensitive("idle");
+        Bone3D idle = GetCharacter().FindBoneCaseInsensitive("idle");
         if (idle != null)
         {
             // look for idle (root) bone and stick as the root
-            Character().Root = idle;
+            GetCharacter().Root = idle;
         }
         else
         {
             // take first bone as root
-            Character().Root = Character().Bones[0];
+            GetCharacter().Root = GetCharacter().Bones[0];
         }
 
         // Read in #POSE (Frame)
@@ -102,7 +102,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
                 // A new pose starts at each "frame" line and the previous one is stored first; the
                 // final pose is only added after the loop, so every frame line must precede its
                 // bone lines or pose is still null here.
-                pose = new Pose3D(Character().Bones.Count);
+                pose = new Pose3D(GetCharacter().Bones.Count);
             }
             else
             {
@@ -131,14 +131,14 @@ public sealed class SkinnedAnimationLoader : ImporterBase
                 // Only the root bone's position becomes the pose translation; other bones keep a
                 // fixed offset taken from the first frame, so per-frame positions of non-root
                 // bones are discarded after the bind pose.
-                if (boneIndex == Character().Root.Index)
+                if (boneIndex == GetCharacter().Root.Index)
                 {
                     pose.Translation = position;
                 }
                 else if (poses.Count == 0)
                 {
                     // only during the bind pose
-                    Character().Bones[boneIndex].DefaultOffset = position;
+                    GetCharacter().Bones[boneIndex].DefaultOffset = position;
                 }
             }
         }
@@ -152,16 +152,16 @@ public sealed class SkinnedAnimationLoader : ImporterBase
         stream.Close();
 
         // update bind pose
-        Character().BindPose = poses[0].Clone();
-        for (int i = 0; i < Character().Bones.Count; i++)
+        GetCharacter().BindPose = poses[0].Clone();
+        for (int i = 0; i < GetCharacter().Bones.Count; i++)
         {
-            Character().Bones[i].Limit.Orientation = Character().BindPose.Rotations[i];
+            GetCharacter().Bones[i].Limit.Orientation = GetCharacter().BindPose.Rotations[i];
         }
-        Character().DefaultBindPoseTranslation = Character().BindPose.Translation;
+        GetCharacter().DefaultBindPoseTranslation = GetCharacter().BindPose.Translation;
 
         // Set poses
-        Character().CurrentPose = poses[0].Clone();
-        Poses(poses.ToArray());
+        GetCharacter().CurrentPose = poses[0].Clone();
+        SetPoses(poses.ToArray());
     }
 
     private void ReadMeshes()
@@ -198,21 +198,21 @@ public sealed class SkinnedAnimationLoader : ImporterBase
                     verts.Add(ParseVertex(read()));
                 }
 
-                MeshData(new List<Bone>(meshDataByMaterial.Count));
+                SetTracks(new List<Bone>(meshDataByMaterial.Count));
                 for (int i = 0; i < meshDataByMaterial.Count; i++)
                 {
                     Bone m = new Bone();
                     m.CullMode = CullMode.CullClockwiseFace;
-                    m.GeometryData = meshDataByMaterial[keys[i]].ToArray();
+                    m.ImportedVertices = meshDataByMaterial[keys[i]].ToArray();
 
                     // A key without a slash is taken as a bare texture name with ".tga" appended;
                     // a key with a slash is used as given, relative to the source file's folder,
-                    // so m_filename must have been set through SetSourcePath first.
+                    // so m_filename must have been set through LoadFromFile first.
                     m.Texture = LoadTexture(g_device, System.IO.Path.GetDirectoryName(m_filename) + Path.DirectorySeparatorChar +
                         (keys[i].Contains("/") ? keys[i] : keys[i] + ".tga"));
 
-                    MeshData().Add(m);
-                    SaveMesh();
+                    GetTracks().Add(m);
+                    RaiseRefreshIfDue();
                 }
 
             }
@@ -299,7 +299,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
         return line;
     }
 
-    public override BoneMapping CreateMapping(Character3D character)
+    public override BoneMapping CreateRenderer(Character3D character)
     {
         // The up axis must be corrected before the mapping is built, since the mapping records the
         // correction; calling this twice would apply the correction to data already fixed.
@@ -309,13 +309,13 @@ public sealed class SkinnedAnimationLoader : ImporterBase
 
         // A bone named "Bone_009" selects the numbered naming scheme; otherwise the named-biped
         // scheme is assumed.
-        if (Character().Contains("Bone_009"))
+        if (GetCharacter().Contains("Bone_009"))
         {
-            map = CreateNamedMapping(character, Character());
+            map = CreateNamedMapping(character, GetCharacter());
         }
         else
         {
-            map = CreateDefaultMapping(character, Character());
+            map = CreateDefaultMapping(character, GetCharacter());
         }
 
         map.MapName = "SoldierOneMapping";
@@ -328,7 +328,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
 
     private void AdjustUpAxis()
     {
-        Vector3 translation = Character().Root.GetAbsoluteTransform(Character().BindPose).Translation;
+        Vector3 translation = GetCharacter().Root.GetAbsoluteTransform(GetCharacter().BindPose).Translation;
         // The up axis counts as wrong when the root's bind-pose position has a larger X or Z than
         // Y, i.e. the character does not stand along +Y.
         bool up_axis_wrong = translation.Y < translation.X || translation.Y < translation.Z;
@@ -338,29 +338,29 @@ public sealed class SkinnedAnimationLoader : ImporterBase
             // The root's bind rotation is taken as the wrong orientation; resetting it to identity
             // and rotating the mesh and every frame by its inverse keeps the animation looking the
             // same in the corrected frame.
-            Quaternion quat = Character().BindPose.Rotations[Character().Root.Index];
+            Quaternion quat = GetCharacter().BindPose.Rotations[GetCharacter().Root.Index];
             quat.Normalize();
             Quaternion quat2 = Quaternion.Inverse(quat);
 
             // correct root orientation
-            Character().BindPose.Rotations[Character().Root.Index] = Quaternion.Identity;
+            GetCharacter().BindPose.Rotations[GetCharacter().Root.Index] = Quaternion.Identity;
             RotateModel(quat);
 
             // correct root translation
-            Character().DefaultBindPoseTranslation =
-                Vector3.Transform(Character().DefaultBindPoseTranslation, quat2);
-            Character().BindPose.Translation = Character().DefaultBindPoseTranslation;
+            GetCharacter().DefaultBindPoseTranslation =
+                Vector3.Transform(GetCharacter().DefaultBindPoseTranslation, quat2);
+            GetCharacter().BindPose.Translation = GetCharacter().DefaultBindPoseTranslation;
 
-            // Stored so CreateMapping can hand the correction to the mapping as its rollover pose.
+            // Stored so CreateRenderer can hand the correction to the mapping as its rollover pose.
             this.upAxisCorrection = quat;
 
             // adjust each frame too
-            for (int i = 0; i < Poses().Length; i++)
+            for (int i = 0; i < GetPoses().Length; i++)
             {
-                Poses()[i].Translation = Vector3.Transform(Poses()[i].Translation, quat2);
+                GetPoses()[i].Translation = Vector3.Transform(GetPoses()[i].Translation, quat2);
                 // The inverse is applied on the left so it acts in parent space before each
                 // frame's own root rotation.
-                Poses()[i].Rotations[Character().Root.Index] = quat2 * Poses()[i].Rotations[Character().Root.Index];
+                GetPoses()[i].Rotations[GetCharacter().Root.Index] = quat2 * GetPoses()[i].Rotations[GetCharacter().Root.Index];
             }
         }
     }
@@ -368,19 +368,19 @@ public sealed class SkinnedAnimationLoader : ImporterBase
     private void RotateModel(Quaternion quat)
     {
         Bone data;
-        if (MeshData() != null)
+        if (GetTracks() != null)
         {
             // The mesh is rotated by the inverse of the given rotation, matching the inverse
             // applied to root translation and frames.
             quat = Quaternion.Inverse(quat);
 
-            foreach (var item in MeshData())
+            foreach (var item in GetTracks())
             {
                 data = item;
-                for (int j = 0; j < data.GeometryData.Length; j++)
+                for (int j = 0; j < data.ImportedVertices.Length; j++)
                 {
-                    data.GeometryData[j].Position = Vector3.Transform(data.GeometryData[j].Position, quat);
-                    data.GeometryData[j].Normal = Vector3.Transform(data.GeometryData[j].Normal, quat);
+                    data.ImportedVertices[j].Position = Vector3.Transform(data.ImportedVertices[j].Position, quat);
+                    data.ImportedVertices[j].Normal = Vector3.Transform(data.ImportedVertices[j].Normal, quat);
                 }
             }
         }

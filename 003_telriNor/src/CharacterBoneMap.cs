@@ -7,7 +7,7 @@ using System.Collections.Generic;
 public sealed class CharacterBoneMap : BoneMapping
 {
   public CharacterBoneMap(Character3D poseFile, Character3D character3D) : base(poseFile, character3D, BuildMapping(poseFile, character3D)) {
-    hcs = 0.7f;
+    BodyDistortion = 0.7f;
   }
 
   private static Dictionary<Bone3D, string> BuildMapping(Character3D poseFile, Character3D character3D) {

@@ -1,18 +1,23 @@
 using telriNor;
-using telriNor.IO;
 using telriNor.MotionCapture;
-using telriNor.Skeletal3D;
-using telriNor.SkinnedAnimation;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Windows.Controls;
 
 
 internal sealed class CharacterDataSourceFactory : CameraCalibrationStep {
+  public CharacterDataSourceFactory(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, int[] cameraIndices)
+    : base(project, host, frameUpdateInterval, errorThreshold, cameraIndices) {
+  }
+
+  public CharacterDataSourceFactory(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, bool prefilterFrames)
+    : base(project, host, frameUpdateInterval, errorThreshold, prefilterFrames) {
+  }
+
   /// <summary>
   /// Builds the calibration problem from this step's project, graphics device and camera indices.
   /// </summary>
-  protected override CalibrationProblem __n8624c8deecf2aef6f73d1066() {
+  protected override CalibrationProblem CreateCalibrationProblem() {
     return new ProjectSurface(this.project, this.host.GraphicsDevice, this.cameraIndices);
   }
 }

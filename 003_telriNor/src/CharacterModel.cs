@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 using telriNor.SceneGraph;
 using telriNor.MotionCapture.ProjectDescriptors;
 using telriNor.CharacterAnimation;
@@ -500,7 +501,7 @@ public sealed class CharacterModel : Scene
         GraphicsDevice.DeviceReset += delegate
         {
             _CreateCostFunction();
-            Character3DVisualizer.Skin.RecreateResources();
+            Character3DVisualizer.Skin.Reset();
         };
 
         PrimaryBackground = null;
@@ -778,8 +779,8 @@ public sealed class CharacterModel : Scene
         // replaces it while the mismatch view is on.
         if (ShowPoseMismatch)
         {
-            HUD.Visible = true;
-            Character3DVisualizer.BoundingRectVisualizer.Visible = true;
+            HUD.ShowDebugInfo = true;
+            Character3DVisualizer.BoundingRectVisualizer.Enabled = true;
 
             if (CostFunction != null)
             {
@@ -791,14 +792,14 @@ public sealed class CharacterModel : Scene
         }
         else
         {
-            HUD.Visible = false;
-            Character3DVisualizer.BoundingRectVisualizer.Visible = false;
+            HUD.ShowDebugInfo = false;
+            Character3DVisualizer.BoundingRectVisualizer.Enabled = false;
         }
 
         if (IsDepthVideo && HideBackground && ShowPoseMismatch == false)
         {
-            HUD.Visible = false;
-            Character3DVisualizer.BoundingRectVisualizer.Visible = false;
+            HUD.ShowDebugInfo = false;
+            Character3DVisualizer.BoundingRectVisualizer.Enabled = false;
         }
 
         Texture2D _background_texture = null;
@@ -814,8 +815,8 @@ public sealed class CharacterModel : Scene
             _foreground_texture = PrimaryForeground[CurrentCameraIndex];
         }
 
-        Character3DVisualizer.Skin.SetBackgroundTexture(_background_texture);
-        Character3DVisualizer.Skin.SetForegroundTexture(_foreground_texture);
+        Character3DVisualizer.Skin.SetTexture(_background_texture);
+        Character3DVisualizer.Skin.SetMaskTexture(_foreground_texture);
 
         if (Character3D.Selection != null)
         {
@@ -935,7 +936,7 @@ public sealed class CharacterModel : Scene
         if (_target_character != null)
         {
             TargetCharacter3DVisualizer = new CharacterView(_target_character, bones);
-            TargetCharacter3DVisualizer.LoadContent(this);
+            TargetCharacter3DVisualizer.Initialize(this);
 
             // Copies the main view's skin settings so both characters render alike.
             TargetCharacter3DVisualizer.skinOpacity = Character3DVisualizer.skinOpacity;

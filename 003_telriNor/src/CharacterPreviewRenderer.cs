@@ -41,10 +41,10 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
         batchSize = 64;
         differenceTarget = new PostProcessTarget(model.GraphicsDevice, effectName, SurfaceFormat.Single, width, height, 8, 8);
         tileScale = Matrix.CreateScale(0.125f, 0.125f, 1f);
-        tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, 128, SurfaceFormat.Vector2, differenceTarget.GetWidth(), differenceTarget.GetHeight(), differenceTarget.GetOutputCount());
+        tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, effectName, 128, SurfaceFormat.Vector2, differenceTarget.GetWidth(), differenceTarget.GetHeight(), differenceTarget.GetTileCount());
         atlasTarget = new RenderTarget2D(model.GraphicsDevice, tileWidth * 8, tileHeight * 8, 1, SurfaceFormat.Color, MultiSampleType.None, 0, RenderTargetUsage.PreserveContents);
         atlasDepth = new DepthStencilBuffer(model.GraphicsDevice, atlasTarget.Width, atlasTarget.Height, DepthFormat.Depth16, atlasTarget.MultiSampleType, atlasTarget.MultiSampleQuality);
-        blendEffect = new TextureBlendEffect(model.GraphicsDevice, effectName, width, height);
+        blendEffect = new TextureBlendEffect(model.GraphicsDevice, effectName, SurfaceFormat.Color, width, height);
         blendEffect.GetEffect().Parameters[StringLookup.LoadString(-1634217651)].SetValue(new Vector2(8f, 8f));
     }
 
@@ -106,7 +106,7 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
     /// </summary>
     public void AccumulateCoverage(double[] energies)
     {
-        Vector2[] values = new Vector2[energies.Length * differenceTarget.GetOutputCount()];
+        Vector2[] values = new Vector2[energies.Length * differenceTarget.GetTileCount()];
         // Unbinds the device target before reading the accumulated results back.
         model.GraphicsDevice.SetRenderTarget(0, null);
         Rectangle readRect = new Rectangle(0, 0, 1, values.Length);
@@ -116,9 +116,9 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
         for (int i = 0; i < energies.Length; i++)
         {
             double sum = 0d;
-            for (int j = 0; j < differenceTarget.GetOutputCount(); j++)
+            for (int j = 0; j < differenceTarget.GetTileCount(); j++)
             {
-                Vector2 value = values[i * differenceTarget.GetOutputCount() + j];
+                Vector2 value = values[i * differenceTarget.GetTileCount() + j];
                 sum += value.X;
                 sum += value.Y;
             }
@@ -202,7 +202,7 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
             model.Character3DVisualizer.SetTransform(Matrix.CreateScale(frame.weight));
             model.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(frame.weight));
         }
-        model.Character3DVisualizer.Skin.Draw(view, projection, frame.matrixCache);
+        model.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, frame.matrixCache);
     }
 
     private RenderTarget2D[] CopyImages(Texture2D[] images, RenderTarget2D[] copies)

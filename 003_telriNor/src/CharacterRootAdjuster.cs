@@ -15,7 +15,7 @@ public sealed class CharacterRootAdjuster : PoseRetargeter
 
     protected override void Initialize(CharacterModel model)
     {
-        model.CostFunction.dyr(false);
+        model.CostFunction.SetFlagFive(false);
         this.ResetToBindPose(model);
         this.Source = new PoseTracker(model.Character3D, (double) 0.01, (double) 0.01, (double) 0.01);
         this.Source.AddBone(model.Character3D.Root, 0f, 1f, 0f);

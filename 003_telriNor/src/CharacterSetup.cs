@@ -1,6 +1,9 @@
 using telriNor.CharacterAnimation;
 
 public sealed class CharacterSetup : BoneMapping {
+    public CharacterSetup(Character3D character, Character3D target) : base(character, target, CreateBoneNames(character)) {
+    }
+
     /// <summary>
     /// Scales the mapped child's offset so its length matches this bone's first child offset,
     /// keeping its direction. For example, 0.3 against 0.6 gives a scale of 0.5. Both bones need at

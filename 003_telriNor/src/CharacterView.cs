@@ -40,7 +40,7 @@ public sealed class CharacterView : SceneComponent
     {
         StrobeRange = new TimelineClip(StringLookup.dun(-1634224076));
         this.model = model;
-        skin3D = new SkinMesh(model);
+        skin3D = new SkinMesh();
     }
     /// <summary>
     /// Character-only constructor: there is no model or skin, so every member that reaches skin3D
@@ -54,7 +54,7 @@ public sealed class CharacterView : SceneComponent
         character3D = charS;
         showSkinDepth = false;
         highlightBones = false;
-        // Ghost strobes are created only when a bone list is given; Draw and LoadContent skip them
+        // Ghost strobes are created only when a bone list is given; Draw and Initialize skip them
         // when it is null.
         if (tM != null)
         {
@@ -91,18 +91,18 @@ public sealed class CharacterView : SceneComponent
     }
     public bool DepthEnabled
     {
-        get { return skin3D.edd(); }
-        set { skin3D.ede(value); }
+        get { return skin3D.IsReflective(); }
+        set { skin3D.SetReflective(value); }
     }
     public AnimationFrame[] Frames
     {
         get
         {
-            return strobeVisualizer.ids;
+            return strobeVisualizer.Frames;
         }
         set
         {
-            strobeVisualizer.ids = value;
+            strobeVisualizer.Frames = value;
         }
     }
     /// <summary>
@@ -113,13 +113,13 @@ public sealed class CharacterView : SceneComponent
         get
         {
             if (skin3D!=null)
-                return skin3D.edj();
+                return skin3D.GetSecondaryRenderPass();
             return 0;
         }
         set
         {
             if (skin3D != null)
-                skin3D.edk(value);
+                skin3D.SetSecondaryRenderPass(value);
         }
     }
 
@@ -128,24 +128,24 @@ public sealed class CharacterView : SceneComponent
     /// With a model, the skin is loaded first because it supplies character3D, and the marker,
     /// strobe and bounding renderers all depend on that character.
     /// </summary>
-    public override void LoadContent(Scene scene)
+    public override void Initialize(Scene scene)
     {
         if (skin3D != null)
         {
-            skin3D.LoadContent(scene);
-            character3D = skin3D.ecq;
+            skin3D.Initialize(scene);
+            character3D = skin3D.Character;
 
             joints = new ColoredModel(scene.Content.Load<Model>("DepthSenseVisualizer/Joint"));
-            joints.ebj = Color.OrangeRed;
+            joints.Tint = Color.OrangeRed;
 
             bones = new CenterOfMassMarker(character3D);
-            bones.LoadContent(scene);
+            bones.Initialize(scene);
 
             SkeletonStrobeVisualizer = new SkeletonStrobeRenderer(character3D);
-            SkeletonStrobeVisualizer.LoadContent(scene);
+            SkeletonStrobeVisualizer.Initialize(scene);
 
             BoundingRectVisualizer = new BoundingRectRenderer(character3D);
-            BoundingRectVisualizer.LoadContent(scene);
+            BoundingRectVisualizer.Initialize(scene);
         }
         // One transform slot per bone; routine() relies on index i here matching
         // boneVisualizers[i].
@@ -157,18 +157,18 @@ public sealed class CharacterView : SceneComponent
             // tells them apart from skinned ones.
             if (model == null)
             {
-                bv.dsr = Color.Green;
-                bv.dss = Color.Orange;
+                bv.DefaultColor = Color.Green;
+                bv.HighlightColor = Color.Orange;
             }
             boneVisualizers.Add(bv);
-            bv.LoadContent(scene);
+            bv.Initialize(scene);
         }
         Trajectory = new TrajectoryRenderer();
-        Trajectory.LoadContent(scene);
-        Trajectory.fbw = character3D;
-        Trajectory.fbx = StrobeRange;
+        Trajectory.Initialize(scene);
+        Trajectory.character = character3D;
+        Trajectory.activeClip = StrobeRange;
         if (strobesAnimation != null)
-            strobesAnimation.gzv(scene.Content);
+            strobesAnimation.Load(scene.Content);
     }
 
     /// <summary>
@@ -182,16 +182,16 @@ public sealed class CharacterView : SceneComponent
         {
             for (int i = 0; i < boneVisualizers.Count; i++)
             {
-                boneVisualizers[i].dso = true;
-                boneVisualizers[i].dsp = true;
+                boneVisualizers[i].ShowCollisions = true;
+                boneVisualizers[i].ShowMass = true;
             }
         }
         for (int i = 0; i < boneVisualizers.Count; i++)
             boneVisualizers[i].Update(scene);
         for (int i = 0; i < boneVisualizers.Count; i++)
         {
-            boneVisualizers[i].dso = highlightBones;
-            boneVisualizers[i].dsp = showCenterOfMass;
+            boneVisualizers[i].ShowCollisions = highlightBones;
+            boneVisualizers[i].ShowMass = showCenterOfMass;
         }
     }
 
@@ -213,9 +213,9 @@ public sealed class CharacterView : SceneComponent
             Vector3 comPosition = character3D.GetCenterOfMass(boneTransforms);
             Vector3 vectorh = comPosition;
             vectorh.Y = 0;
-            joints.ebo(Matrix.CreateScale(0.07f, 0.01f, 0.07f) * Matrix.CreateTranslation(vectorh));
+            joints.SetTransform(Matrix.CreateScale(0.07f, 0.01f, 0.07f) * Matrix.CreateTranslation(vectorh));
             joints.Draw(scene);
-            joints.ebo(Matrix.CreateScale(0.05f, 0.05f, 0.05f) * Matrix.CreateTranslation(comPosition));
+            joints.SetTransform(Matrix.CreateScale(0.05f, 0.05f, 0.05f) * Matrix.CreateTranslation(comPosition));
             joints.Draw(scene);
             bones.Draw(scene);
         }
@@ -226,9 +226,9 @@ public sealed class CharacterView : SceneComponent
             {
                 for (int i = 0; i < boneVisualizers.Count; i++)
                 {
-                    boneVisualizers[i].dsn = showSkinDepth;
-                    boneVisualizers[i].dso = highlightBones;
-                    boneVisualizers[i].dsp = showCenterOfMass;
+                    boneVisualizers[i].ShowDirection = showSkinDepth;
+                    boneVisualizers[i].ShowCollisions = highlightBones;
+                    boneVisualizers[i].ShowMass = showCenterOfMass;
                     boneVisualizers[i].Draw(scene);
                 }
             }
@@ -239,52 +239,52 @@ public sealed class CharacterView : SceneComponent
         {
             if (skin3D!=null)
             {
-                float amb = skin3D.__nf18a58995167484f813000e9();
-                skin3D.__n420fd84ed8affb47279a61b4(skinOpacity);
+                float amb = skin3D.GetAlpha();
+                skin3D.SetAlpha(skinOpacity);
                 skin3D.Draw(scene);
-                skin3D.__n420fd84ed8affb47279a61b4(amb);
+                skin3D.SetAlpha(amb);
             }
             if (strobesAnimation!=null)
             {
-                strobesAnimation.gzb = ebn();
-                strobesAnimation.gzc = scene.View;
-                strobesAnimation.gzd = scene.Projection;
-                strobesAnimation.gzq(skinOpacity);
-                strobesAnimation.gzs(scene.Light.Position);
-                strobesAnimation.gzu(scene.Light.AmbientLightIntencity);
-                strobesAnimation.gzx(character3D.CurrentPose);
+                strobesAnimation.worldMatrix = GetTransform();
+                strobesAnimation.viewMatrix = scene.View;
+                strobesAnimation.projectionMatrix = scene.Projection;
+                strobesAnimation.SetAlpha(skinOpacity);
+                strobesAnimation.SetLightPosition(scene.Light.Position);
+                strobesAnimation.SetAmbientLight(scene.Light.AmbientLightIntencity);
+                strobesAnimation.Draw(character3D.CurrentPose);
             }
         }
         // Ghost skins are drawn every d frames from BeginFrame to the last available frame. For
         // example, Begin 10, End 50, 30 frames available and d 5 gives 10, 15, 20, 25. The range
         // must be non-empty. d has to be positive or the loop never ends.
-        if (StrobeRange!=null  && StrobeRange.EndFrame>StrobeRange.BeginFrame && trajectory.fbv!=null 
-            && strobeVisualizer.idv)
+        if (StrobeRange!=null  && StrobeRange.EndFrame>StrobeRange.BeginFrame && trajectory.poseSequence!=null 
+            && strobeVisualizer.ShowActiveClip)
         {
             // Ghost skins are drawn faint at 0.2, then the value is reset to 1 for the skin and
             // every bone.
-            skin3D.__n420fd84ed8affb47279a61b4(0.2f);
-            int d = strobeVisualizer.idx; 
-            int f = Math.Min(StrobeRange.EndFrame, trajectory.fbv.__n58ec11a3260fadc887d9c392() - 1);
+            skin3D.SetAlpha(0.2f);
+            int d = strobeVisualizer.FrameStep; 
+            int f = Math.Min(StrobeRange.EndFrame, trajectory.poseSequence.GetCount() - 1);
             int h;
             for (h = StrobeRange.BeginFrame; h <= f; h += d)
             {
-                if (trajectory.fbv.__n7e9e25baa9a38fc71c4c854e(h)!=null && showSkin)
-                    skin3D.edl(scene, trajectory.fbv.__n7e9e25baa9a38fc71c4c854e(h));
+                if (trajectory.poseSequence.GetPose(h)!=null && showSkin)
+                    skin3D.RenderPose(scene, trajectory.poseSequence.GetPose(h));
             }
-            skin3D.__n420fd84ed8affb47279a61b4(1);
+            skin3D.SetAlpha(1);
             for (int i = 0; i < boneVisualizers.Count; i++)
-                boneVisualizers[i].__n420fd84ed8affb47279a61b4(1);
+                boneVisualizers[i].SetAlpha(1);
         }
-        if (trajectory.fbu)
+        if (trajectory.isEnabled)
         {
-            trajectory.fby = currentClip;
+            trajectory.blendClip = currentClip;
             trajectory.Draw(scene);
         }
         if (strobeVisualizer!=null && showBoneVisuals)
         {
-            strobeVisualizer.idt = StrobeRange;
-            strobeVisualizer.idu = currentClip;
+            strobeVisualizer.ActiveClip = StrobeRange;
+            strobeVisualizer.PreviousClip = currentClip;
             strobeVisualizer.Draw(scene);
         }
     }
@@ -297,7 +297,7 @@ public sealed class CharacterView : SceneComponent
         character3D.CopyAbsoluteBoneTransformsTo(boneTransforms);
         for (int i = 0; i < boneVisualizers.Count; i++)
         {
-            boneVisualizers[i].ebo(boneTransforms[i]*ebn());
+            boneVisualizers[i].SetTransform(boneTransforms[i]*GetTransform());
         }
     }
 }

@@ -2,6 +2,10 @@ using Microsoft.Xna.Framework.Graphics;
 
 public sealed class ClearScreenView : Stage
 {
+    public ClearScreenView(telriNor.MotionCapture.MocapContext context) : base(context)
+    {
+    }
+
     protected override void OnStart()
     {
     }

@@ -17,20 +17,20 @@ internal sealed class ClipDocument : XmlDocumentBase
     {
         if (reader == null) throw new ArgumentNullException("reader");
 
-        hka(reader, StringLookup.dun(-1634212327));
+        ExpectElement(reader, StringLookup.dun(-1634212327));
 
-        SetLabel(hkb(reader, StringLookup.dun(-1634215142), false));
-        SetSource(hkb(reader, StringLookup.dun(-1634215467), false));
+        SetLabel(ReadStringAttribute(reader, StringLookup.dun(-1634215142), false));
+        SetSource(ReadStringAttribute(reader, StringLookup.dun(-1634215467), false));
         // Category is passed true and the other two false; that flag alone sets category apart
-        // from label and source in how hkb reads them.
-        SetCategory(hkb(reader, StringLookup.dun(-1634212298), true));
+        // from label and source in how ReadStringAttribute reads them.
+        SetCategory(ReadStringAttribute(reader, StringLookup.dun(-1634212298), true));
 
         var parsers = new Dictionary<string, Action>
         {
             { StringLookup.dun(-1634215698), () => SetSettings(new ClipSettings(reader)) },
         };
         // Settings stay null if no settings child is present; GetHashCode treats that case as 0.
-        hke(reader, parsers);
+        ReadChildElements(reader, parsers);
         reader.Skip();
     }
 
@@ -78,10 +78,10 @@ internal sealed class ClipDocument : XmlDocumentBase
     {
         if (writer == null) throw new ArgumentNullException("writer");
         writer.WriteStartElement(StringLookup.dun(-1634212327));
-        hkh(writer, StringLookup.dun(-1634215142), GetLabel());
-        hkh(writer, StringLookup.dun(-1634215467), GetSource());
-        hkh(writer, StringLookup.dun(-1634212298), GetCategory());
-        hkk(writer, GetSettings());
+        WriteStringAttribute(writer, StringLookup.dun(-1634215142), GetLabel());
+        WriteStringAttribute(writer, StringLookup.dun(-1634215467), GetSource());
+        WriteStringAttribute(writer, StringLookup.dun(-1634212298), GetCategory());
+        WriteObject(writer, GetSettings());
         writer.WriteEndElement();
     }
 

@@ -8,7 +8,7 @@ public sealed class ClothingColorizer : ColorPoseOptimizer
 		appearance.ShirtColor = color;
 		// Only long sleeves get the shirt colour on the arms. Otherwise ArmsColor is left
 		// unchanged.
-		if (appearance.ClothingModel == ClothingModel.LongSleeves)
+		if (appearance.ClothingModel == ClothingModel.LongSleeveShirt)
 		{
 			appearance.ArmsColor = color;
 		}

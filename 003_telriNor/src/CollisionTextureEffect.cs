@@ -47,8 +47,8 @@ public sealed class CollisionTextureEffect : GpuCollisionSolver
             for (int j = 0; j < bone.CollisionObjects.Count; j++)
             {
                 // Two Vector4 per capsule, one for each endpoint, with the radius in W.
-                capsuleData[capsule * 2] = new Vector4(bone.CollisionObjects[j].P0, bone.CollisionObjects[j].Radius);
-                capsuleData[capsule * 2 + 1] = new Vector4(bone.CollisionObjects[j].P1, bone.CollisionObjects[j].Radius);
+                capsuleData[capsule * 2] = new Vector4(bone.CollisionObjects[j].StartPoint, bone.CollisionObjects[j].Radius);
+                capsuleData[capsule * 2 + 1] = new Vector4(bone.CollisionObjects[j].EndPoint, bone.CollisionObjects[j].Radius);
                 capsule++;
             }
         }
@@ -111,7 +111,7 @@ public sealed class CollisionTextureEffect : GpuCollisionSolver
         Rectangle region = new Rectangle(0, 0, CapsuleCount * 3, frames.Length);
         XnaBitmapConverter.Workaround20(Scene.GraphicsDevice);
         CapsuleData.SetData<Vector4>(0, region, transformData, 0, CapsuleCount * 3 * frames.Length, SetDataOptions.Discard);
-        transformPass.__n4cc1381c4359e0dccea3a8de(CapsuleData);
+        transformPass.Apply(CapsuleData);
         Projection.RenderWithTextures((TextureSurface)transformPass.GetTarget(), (TextureSurface)CollisionMatrix, CapsuleCount);
     }
 }

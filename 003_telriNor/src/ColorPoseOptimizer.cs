@@ -33,7 +33,7 @@ public abstract class ColorPoseOptimizer : FrameItem
 	
 	protected override void Initialize(CharacterModel projectContext)
 	{
-		projectContext.CostFunction.dyj(false);
+		projectContext.CostFunction.SetFlagOne(false);
 	}
 	
 	public override void ApplyParameters(double[] poseParameters, AnimationFrame characterPose)

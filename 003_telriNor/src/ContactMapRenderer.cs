@@ -108,7 +108,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
         this.texelRadius = this.collisionMap.GetEffect().Parameters["texelRadius"];
         this.boneOutputParam = this.collisionMap.GetEffect().Parameters[StringLookup.LoadString(-1634227026)];
 
-        this.copyPass = new EffectPass2(model.GraphicsDevice, StringLookup.LoadString(-1634227015), 1, this.SampleSize);
+        this.copyPass = new EffectPass2(model.GraphicsDevice, StringLookup.LoadString(-1634227015), SurfaceFormat.Single, 1, this.SampleSize);
         this.averageDistanceParam = this.copyPass.GetEffect().Parameters[StringLookup.LoadString(-1634227044)];
 
         // Fills every pose row with the bind pose, so the encoder holds valid data before the
@@ -156,9 +156,9 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
         this.poseEncoder.UpdateFromStates(frames);
     }
 
-    public override void LoadCameraCalibrations(int currentFrame, CharacterModel model)
+    public override void PrepareFrame(int currentFrame, CharacterModel model)
     {
-        base.LoadCameraCalibrations(currentFrame, model);
+        base.PrepareFrame(currentFrame, model);
         // AverageDistance is pushed to the copy pass after the base load, which may change it.
         this.averageDistanceParam.SetValue((float)this.AverageDistance);
     }
@@ -209,7 +209,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
         this.finalMap.GetEffect().Parameters["texelRadius"].SetValue(this.boneRenderer.GetTarget().GetTexture());
         this.finalMap.GetEffect().Parameters[StringLookup.LoadString(-1634227026)].SetValue(this.boneRenderer.outputTarget.GetTexture());
         // Uses finalMap rather than collisionMap, so the last collision result stays readable.
-        return this.finalMap.ProcessTexture(this.pairTexture);
+        return this.finalMap.Apply(this.pairTexture);
     }
 
     public float[] ReadPoseValues(AnimationFrame[] frames)

@@ -35,7 +35,7 @@ internal sealed class CustomScene : CameraCalibrationStep {
         base.OnCompleted();
     }
 
-    protected override CalibrationProblem CreateProblem() {
+    protected override CalibrationProblem CreateCalibrationProblem() {
         return new CameraFovAdjuster(project, host.GraphicsDevice, cameraIndices);
     }
 }

@@ -63,30 +63,30 @@ public sealed class BoneTrailEffect : InstancedMeshRenderer
                 var j = i - b;
 
                 // Absolute poses are built lazily and stored on the frame, so later draws reuse
-                // them. AbsolutePFB has to be assigned before the loop below reads its
+                // them. matrixCache has to be assigned before the loop below reads its
                 // translations.
-                if (MotionProject.Frames[i].AbsolutePose == null)
+                if (MotionProject.Frames[i].positions == null)
                 {
-                    MotionProject.Frames[i].AbsolutePose = new Vector3[Character.Bones.Count];
-                    MotionProject.Frames[i].AbsolutePFB = Character.ToAbsolutePose(MotionProject.Frames[i].RelativePFB);
+                    MotionProject.Frames[i].positions = new Vector3[Character.Bones.Count];
+                    MotionProject.Frames[i].matrixCache = Character.ToAbsolutePose(MotionProject.Frames[i].pose);
 
                     for (var iJoint = 0; iJoint < Character.Bones.Count; iJoint++)
                     {
-                        MotionProject.Frames[i].AbsolutePose[iJoint] = MotionProject.Frames[i].AbsolutePFB[iJoint].Translation;
+                        MotionProject.Frames[i].positions[iJoint] = MotionProject.Frames[i].matrixCache[iJoint].Translation;
                     }
                 }
 
                 // Segment i runs from frame i-1 to frame i, so the first frame of the range is
                 // only a start point. Frame i-1 already has a pose because the previous iteration
                 // built it.
-                if (MotionProject.Frames[i].AbsolutePose != null &&
+                if (MotionProject.Frames[i].positions != null &&
                     i > b)
                 {
                     foundPoints = true;
 
                     waypoints[j].Tint = new Vector4(0, 1, 0, 1);
-                    var p0 = MotionProject.Frames[i - 1].AbsolutePose[bone.Index];
-                    var p1 = MotionProject.Frames[i].AbsolutePose[bone.Index];
+                    var p0 = MotionProject.Frames[i - 1].positions[bone.Index];
+                    var p1 = MotionProject.Frames[i].positions[bone.Index];
                     var deltaP = (p1 - p0);
                     // Turns the primitive's up offset onto the step direction and stretches Y to
                     // match the step length. For example, an up offset of length 2 and a step of

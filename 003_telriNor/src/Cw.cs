@@ -209,7 +209,7 @@ internal class CameraCalibrationStep : ProcessingStep
         solver.populationSize = calibrationModel.GetPopulationSize();
         solver.crossoverRate = 0.8;
         solver.mutationFactor = 0.9;
-        host.ProgressIndicator.SetBusy(true);
+        host.ProgressIndicator.SetEnabled(true);
         if (prefilterFrames)
         {
             reprojectionCalculator.ProcessAllFrames(errorThreshold);
@@ -256,7 +256,7 @@ internal class CameraCalibrationStep : ProcessingStep
         calibrationModel.ApplyBestSolution();
         CameraCalibrator.AllocateCameraResults(project);
         UpdateCalibrationFrames(false);
-        host.ProgressIndicator.SetBusy(false);
+        host.ProgressIndicator.SetEnabled(false);
         RepaintView();
         base.OnCompleted();
     }
@@ -448,6 +448,11 @@ internal sealed class CalibrationPair : XmlDocumentBase
 
 internal sealed partial class AlternateCameraCalibrationStep : CameraCalibrationStep
 {
+    public AlternateCameraCalibrationStep(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, bool prefilterFrames)
+        : base(project, host, frameUpdateInterval, errorThreshold, prefilterFrames)
+    {
+    }
+
     protected override CalibrationProblem CreateCalibrationProblem()
     {
         return new SyncDelayCalibration(project, host.GraphicsDevice, cameraIndices);

@@ -4,10 +4,10 @@ public sealed class DefaultColorTheme : LayoutPair
 {
     public DefaultColorTheme()
     {
-        // Primary and Secondary share one hzj value and differ only in hzk.
-        Secondary.hzj = new Microsoft.Xna.Framework.Graphics.Color(128, 255, 0, 0);
-        Primary.hzj = Secondary.hzj;
-        Secondary.hzk = new Microsoft.Xna.Framework.Graphics.Color(128, 255, 0, 255);
-        Primary.hzk = new Microsoft.Xna.Framework.Graphics.Color(128, 0, 255, 0);
+        // Primary and Secondary share one FillColor value and differ only in ShadowColor.
+        Secondary.FillColor = new Microsoft.Xna.Framework.Graphics.Color(128, 255, 0, 0);
+        Primary.FillColor = Secondary.FillColor;
+        Secondary.ShadowColor = new Microsoft.Xna.Framework.Graphics.Color(128, 255, 0, 255);
+        Primary.ShadowColor = new Microsoft.Xna.Framework.Graphics.Color(128, 0, 255, 0);
     }
 }

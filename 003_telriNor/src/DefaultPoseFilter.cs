@@ -3,14 +3,14 @@ using Microsoft.Xna.Framework;
 
 public class DefaultPoseFilter : SolverConfig
 {
-    public override int GetSampleCount
+    public override int GetSampleCount()
     {
-        get { return 128; }
+        return 128;
     }
 
-    public override int MaxIterations
+    public override int MaxIterations()
     {
-        get { return 100; }
+        return 100;
     }
 
     protected override void Initialize(CharacterModel model)

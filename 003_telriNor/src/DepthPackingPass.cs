@@ -11,6 +11,20 @@ public sealed class DepthPackingPass : ProjectorBase
     private readonly ColorWriteChannels[,] m_channels;
 
     /// <summary>
+    /// Each of the two cameras draws into two colour channels, so one pass holds four poses per
+    /// tile: camera 0 in red and green, camera 1 in blue and alpha. Every pass sums into its own
+    /// Columns*Rows rows of the tile renderer.
+    /// </summary>
+    public DepthPackingPass(CharacterModel model, int renderSize, bool useAlternateTechniques, int poseCount, string[] names)
+        : base(model, renderSize, useAlternateTechniques, poseCount, names)
+    {
+        m_channels = new ColorWriteChannels[,] { { ColorWriteChannels.Red, ColorWriteChannels.Green }, { ColorWriteChannels.Blue, ColorWriteChannels.Alpha } };
+        m_posesPerPass = Columns * Rows * m_channels.GetLength(1);
+        m_passCount = (int)Math.Ceiling((double)poseCount / m_posesPerPass);
+        m_tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_passCount * Columns * Rows, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+    }
+
+    /// <summary>
     /// Index 1 holds two half floats. Index 2 holds four half floats for depth video, or 8-bit
     /// colour otherwise. Any other index throws.
     /// </summary>
@@ -126,9 +140,9 @@ public sealed class DepthPackingPass : ProjectorBase
         {
             contactRenderer.RenderPoses(frames.Length, GetPoseBatch());
         }
-        Texture2D poses = renderer.gsw.AbsPoseBatch.dqa.GetTexture();
+        Texture2D poses = renderer.batchSkinning.AbsPoseBatch.GetTarget().GetTexture();
         Texture2D packed = m_tileRenderer.GetTarget().GetTexture();
-        projector.fqp(poses, packed);
+        projector.RenderWeights(poses, packed);
         if (contactRenderer != null)
         {
             contactRenderer.CopyResult(GetProjectorTarget());
@@ -142,13 +156,13 @@ public sealed class DepthPackingPass : ProjectorBase
         BindTextures(0);
         // Camera 0 is set up here with the first camera call. Later cameras rebind their textures
         // and use the second call inside the loop.
-        renderer.gtx(CameraViews[0].View, CameraViews[0].Projection, CameraViews[0].Position, CameraViews[0].Direction, 0, CameraViews.Count);
+        renderer.BeginCameraPass(CameraViews[0].View, CameraViews[0].Projection, CameraViews[0].Position, CameraViews[0].Direction, 0, CameraViews.Count);
         for (int cameraIndex = 0; cameraIndex < CameraViews.Count; cameraIndex++)
         {
             if (cameraIndex > 0)
             {
                 BindTextures(cameraIndex);
-                renderer.gty(CameraViews[cameraIndex].View, CameraViews[cameraIndex].Projection, CameraViews[cameraIndex].Position, CameraViews[cameraIndex].Direction, cameraIndex, CameraViews.Count);
+                renderer.ApplyCameraParameters(CameraViews[cameraIndex].View, CameraViews[cameraIndex].Projection, CameraViews[cameraIndex].Position, CameraViews[cameraIndex].Direction, cameraIndex, CameraViews.Count);
             }
             for (int channel = 0; channel < m_channels.GetLength(1); channel++)
             {
@@ -167,19 +181,19 @@ public sealed class DepthPackingPass : ProjectorBase
                         scene.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1f, 0);
                     }
                     int first = firstPose + channel * Rows * Columns;
-                    renderer.gtz(first, count);
+                    renderer.DrawInstances(first, count);
                 }
             }
         }
         // State is restored: all channels writable, depth off and the depth buffer detached, so
         // later drawing is not masked.
-        renderer.gua();
+        renderer.EndPass();
         scene.GraphicsDevice.RenderState.ColorWriteChannels = ColorWriteChannels.All;
         scene.GraphicsDevice.RenderState.DepthBufferEnable = false;
         scene.GraphicsDevice.DepthStencilBuffer = null;
         // The tile count is capped at the grid size, even when a pass has more poses.
         int tileCount = Math.Min(poseCount, Rows * Columns);
-        return Options.hrj((TextureSurface)OutputTarget, tileCount);
+        return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
     }
 
     private RenderTarget2D RenderSeparately(AnimationFrame[] frames, int firstPose, int poseCount)
@@ -212,15 +226,15 @@ public sealed class DepthPackingPass : ProjectorBase
                             }
                             if (frames[index].appearance != null)
                             {
-                                renderer.gub(frames[index].appearance);
-                                renderer.gts();
+                                renderer.ApplyAppearance(frames[index].appearance);
+                                renderer.RenderShadowPass();
                             }
                             Camera camera = CameraViews[cameraIndex];
                             SetupRenderTarget();
                             scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channels[cameraIndex, channel];
-                            renderer.gtx(camera.View, camera.Projection, camera.Position, camera.Direction, cameraIndex, CameraViews.Count);
-                            renderer.gtz(index, 1);
-                            renderer.gua();
+                            renderer.BeginCameraPass(camera.View, camera.Projection, camera.Position, camera.Direction, cameraIndex, CameraViews.Count);
+                            renderer.DrawInstances(index, 1);
+                            renderer.EndPass();
                         }
                     }
                 }
@@ -230,7 +244,7 @@ public sealed class DepthPackingPass : ProjectorBase
         scene.GraphicsDevice.RenderState.DepthBufferEnable = false;
         scene.GraphicsDevice.DepthStencilBuffer = null;
         int tileCount = Math.Min(poseCount, Rows * Columns);
-        return Options.hrj((TextureSurface)OutputTarget, tileCount);
+        return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
     }
 
     protected override Vector4 GetLightPosition()
@@ -243,10 +257,10 @@ public sealed class DepthPackingPass : ProjectorBase
         return Offsets[2];
     }
 
-    protected override Texture2D __n10e0134c434598bafac861ca(int index, AnimationFrame[] frames, int firstPose, int poseCount)
+    protected override Texture2D RenderCameraBatch(int index, AnimationFrame[] frames, int firstPose, int poseCount)
     {
         UpdateEffects();
-        renderer.gtu(frames);
+        renderer.ApplyPoses(frames);
         bool allEmpty = AllPosesEmpty(frames);
         if (allEmpty)
         {
@@ -323,8 +337,8 @@ public sealed class DepthPackingPass : ProjectorBase
         // One texel per atlas row, one texel wide.
         Texture2D lookupTexture = new Texture2D(scene.GraphicsDevice, 1, lookup.Length, 1, TextureUsage.None, SurfaceFormat.Vector4);
         lookupTexture.SetData<Vector4>(lookup);
-        Texture2D poses = renderer.gsw.AbsPoseBatch.dqa.GetTexture();
-        Texture2D result = projector.fqq(poses, lookupTexture);
+        Texture2D poses = renderer.batchSkinning.AbsPoseBatch.GetTarget().GetTexture();
+        Texture2D result = projector.RenderWithTechnique(poses, lookupTexture);
         float[] values = new float[PoseCount];
         result.GetData<float>(values);
     }

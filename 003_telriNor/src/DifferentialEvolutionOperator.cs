@@ -9,7 +9,7 @@ public sealed class DifferentialEvolutionOperator : SurfaceGenerator
         {
             // The last iteration always mutates, so at least one coordinate is set from the
             // mutation. Base 1, scale 0.5 and donors 4 and 2 give 2.
-            if ((this.source.gqd() < crossoverRate) || (this.sampleIndex == dimension))
+            if ((this.source.NextFraction() < crossoverRate) || (this.sampleIndex == dimension))
             {
                 trial[this.sampleCount] = baseVector[this.sampleCount] + (scale * (donors[0][this.sampleCount] - donors[1][this.sampleCount]));
             }

@@ -39,7 +39,7 @@ public sealed class DifferentialEvolutionSolver
     public DifferentialEvolutionSolver(OptimizationProblem objective, SurfaceGenerator optilizer)
     {
         problem = objective;
-        populationSize = problem.GetSampleCount;
+        populationSize = problem.GetSampleCount();
         Optimizer = optilizer;
         Optimizer.SetSource(_rand);
 

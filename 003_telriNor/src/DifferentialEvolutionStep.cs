@@ -9,7 +9,7 @@ public sealed class DifferentialEvolutionStep : SurfaceGenerator
         {
             trial[sampleCount] = target[sampleCount] + factor * (donors[0][sampleCount] - donors[1][sampleCount]);
             sampleCount = (sampleCount + 1) % dimension;
-            if (!(source.NextDouble() < crossoverRate))
+            if (!(source.NextFraction() < crossoverRate))
                 break;
         } while (++sampleIndex < dimension);
     }

@@ -13,7 +13,7 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
         sampleIndex2 = 0;
         while (sampleIndex2 < 12)
         {
-            noiseScale += source.NextDouble();
+            noiseScale += source.NextFraction();
             sampleIndex2++;
         }
         noiseScale -= 6;
@@ -21,7 +21,7 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
         sampleIndex = 0;
         while (sampleIndex < size)
         {
-            if (source.NextDouble() < crossoverProbability)
+            if (source.NextFraction() < crossoverProbability)
             {
                 results[sampleCount] = alternatives[0][sampleCount] +
                     noiseScale * (alternatives[1][sampleCount] - alternatives[2][sampleCount]);

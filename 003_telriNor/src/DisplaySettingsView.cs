@@ -12,6 +12,8 @@ using telriNor.Optics;
 /// </summary>
 internal class DisplaySettingsView : KinectProjectDescriptor
 {
+    public DisplaySettingsView(bool sensorSupportsRgb) : base(sensorSupportsRgb) {}
+
     public override bool DefaultShowThumbnails
     {
         get { return rgbFromDepthSensor; }

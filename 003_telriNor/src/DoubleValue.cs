@@ -17,12 +17,12 @@ internal sealed class DoubleValue : EvalValue
         this.value = value;
     }
 
-    public override object GetObjectValue()
+    public override object GetValue()
     {
         return ReadDouble();
     }
 
-    public override void SetObjectValue(object value)
+    public override void SetValue(object value)
     {
         SetDouble(Convert.ToDouble(value));
     }
@@ -32,54 +32,54 @@ internal sealed class DoubleValue : EvalValue
         DoubleValue copy = new DoubleValue();
         copy.SetDouble(value);
         // The tag is copied with the number so a clone stands in fully for the original.
-        copy.SetTag(GetTag());
+        copy.SetValueType(GetValueType());
         return copy;
     }
 
-    public override ValueKind GetKind()
+    public override ValueKind Evaluate()
     {
         return ValueKind.Double;
     }
 
-    public override EvalValue CopyFrom(EvalValue source)
+    public override EvalValue Combine(EvalValue source)
     {
         // The tag is taken first, even when the kind is unsupported and the switch then throws.
-        SetTag(source.GetTag());
-        switch (source.GetKind())
+        SetValueType(source.GetValueType());
+        switch (source.Evaluate())
         {
             case ValueKind.Double:
                 SetDouble(((DoubleValue)source).ReadDouble());
                 break;
             case ValueKind.Single:
-                SetDouble(((SingleValue)source).ReadSingle());
+                SetDouble(((FloatValue)source).GetValue4());
                 break;
             case ValueKind.Index:
-                SetDouble(((IndexOperand)source).ReadIndex());
+                SetDouble(((IndexOperand)source).GetValue5());
                 break;
             case ValueKind.Int16:
-                SetDouble(((Int16Value)source).ReadInt16());
+                SetDouble(((ShortValue)source).GetValue2());
                 break;
             case ValueKind.Int32:
-                SetDouble(((Int32Value)source).ReadInt32());
+                SetDouble(((Int32Value)source).GetValue7());
                 break;
             case ValueKind.Int64:
                 // Int64 values beyond 2^53 lose precision when converted to double.
-                SetDouble(((Int64Value)source).ReadInt64());
+                SetDouble(((Int64Value)source).GetLong());
                 break;
             case ValueKind.UInt16:
-                SetDouble(((UInt16Value)source).ReadUInt16());
+                SetDouble(((IndexedValue)source).GetValue6());
                 break;
             case ValueKind.Indexed:
-                SetDouble(((IndexedValue)source).ReadValue());
+                SetDouble(((IndexedValue)source).GetValue6());
                 break;
             case ValueKind.UInt32:
-                SetDouble(((UInt32Value)source).ReadUInt32());
+                SetDouble(((UIntValue)source).Value());
                 break;
             case ValueKind.Byte:
-                SetDouble(((ByteValue)source).ReadByte());
+                SetDouble(Convert.ToByte(((ByteValue)source).GetBoolean()));
                 break;
             case ValueKind.ObjectRef:
-                SetDouble((double)((ObjectRefValue)source).ReadReference());
+                SetDouble((double)((ObjectRefValue)source).GetStoredValue());
                 break;
             default:
                 // Any kind not listed cannot be read as a number here.

@@ -14,7 +14,7 @@ public sealed class IntEffectParameter : telriNor.XnaIntegration.EffectParameter
 	/// </summary>
 	/// 
 	/// <returns>Value of the constant as a System.Int32 value.</returns>
-	public int GetInt()
+	public int GetValue()
 	{
 		// The value is read from the wrapped effect parameter each time and is not cached here.
 		return param.GetValueInt32();

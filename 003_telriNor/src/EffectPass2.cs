@@ -51,6 +51,14 @@ public class EffectPass2 : PostProcessEffect
     }
 
     /// <summary>
+    /// Binds the mask texture, the effect's second texture input.
+    /// </summary>
+    public void SetMask(Texture2D mask)
+    {
+        effect.Parameters[StringLookup.LoadString(-1634237534)].SetValue(mask);
+    }
+
+    /// <summary>
     /// Renders the texture for the given regions.
     /// </summary>
     /// <param name="texture">The texture.</param>

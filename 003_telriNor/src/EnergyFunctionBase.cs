@@ -41,7 +41,7 @@ public abstract class EnergyFunctionBase
 
 	public abstract void ComputeCollisions(AnimationFrame[] frames, double[] results);
 
-	public virtual void UpdateAverageDistance(int index, CharacterModel model)
+	public virtual void PrepareFrame(int index, CharacterModel model)
 	{
 		this.AverageDistance = EnergyFunctionBase.ComputeProjectedScale(this.GetCurrentFrame().pose.Translation, model);
 	}

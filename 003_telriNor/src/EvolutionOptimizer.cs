@@ -209,7 +209,7 @@ public sealed class EvolutionOptimizer
     {
         Optimize(problem);
         problem.BestValue = BestFitness;
-        return problem.CheckIterations();
+        return problem.IsDifferentialAvailable();
     }
 
     public int GetGenerationCount()

@@ -50,13 +50,13 @@ internal sealed class ExportFormatHandler : IDocumentIo
 
         restricted = true;
         return configStore.HasEntry(string.Concat(
-            ExportMessages.GetCategory(1),
+            ExportMessages.CameraLimit(1),
             StringLookup.LoadString(-1634235615),
-            ExportMessages.GetOpenCameraCount(parameters.CamerasCount),
+            ExportMessages.OpenCameraCount(parameters.CamerasCount),
             StringLookup.LoadString(-1634235615),
             ExportMessages.GetDepthSensor(),
             StringLookup.LoadString(-1634220364),
-            ExportMessages.GetRestriction()));
+            ExportMessages.ContinuePrompt()));
     }
 
     bool IDocumentIo.TrySave(OpenSaveParameters parameters, out bool restricted)
@@ -66,19 +66,19 @@ internal sealed class ExportFormatHandler : IDocumentIo
         restricted = parameters.IsTrialFormat;
 
         if (parameters.IsTrialFormat)
-            return configStore.HasEntry(ExportMessages.GetTrialSave());
+            return configStore.HasEntry(ExportMessages.TrialFormatSave());
 
         if (!IsFreeFormat(parameters))
         {
             restricted = true;
             return configStore.HasEntry(string.Concat(
-                ExportMessages.GetCategory(1),
+                ExportMessages.CameraLimit(1),
                 StringLookup.LoadString(-1634235615),
-                ExportMessages.GetSaveCameraCount(parameters.CamerasCount),
+                ExportMessages.SaveCameraCount(parameters.CamerasCount),
                 StringLookup.LoadString(-1634235615),
                 ExportMessages.GetDepthSensor(),
                 StringLookup.LoadString(-1634220364),
-                ExportMessages.GetRestriction()));
+                ExportMessages.ContinuePrompt()));
         }
 
         return true;
@@ -94,7 +94,7 @@ internal sealed class ExportFormatHandler : IDocumentIo
         if (parameters.IsTrialFormat)
         {
             // A trial export removes its entry and is refused.
-            configStore.RemoveEntry(ExportMessages.GetTrialExport());
+            configStore.RemoveEntry(ExportMessages.TrialExport());
             return false;
         }
 

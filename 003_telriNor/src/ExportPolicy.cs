@@ -49,13 +49,13 @@ internal sealed class ExportPolicy : IDocumentIo
 		limited = true;
 		string message = string.Concat(new string[]
 		{
-			ExportMessages.CameraLimitMessage(MaxCameras),
+			ExportMessages.CameraLimit(MaxCameras),
 			StringLookup.LoadString(-1634235615),
-			ExportMessages.OpenCamerasMessage(parameters.CamerasCount),
+			ExportMessages.OpenCameraCount(parameters.CamerasCount),
 			StringLookup.LoadString(-1634235615),
-			ExportMessages.UpgradeMessage(),
+			ExportMessages.UpgradeHint(),
 			StringLookup.LoadString(-1634220364),
-			ExportMessages.ContinueQuestion()
+			ExportMessages.ContinuePrompt()
 		});
 		return store.HasEntry(message);
 	}
@@ -66,20 +66,20 @@ internal sealed class ExportPolicy : IDocumentIo
 		limited = parameters.IsTrialFormat;
 		if (parameters.IsTrialFormat)
 		{
-			return store.HasEntry(ExportMessages.TrialSaveMessage());
+			return store.HasEntry(ExportMessages.TrialFormatSave());
 		}
 		if (parameters.CamerasCount > MaxCameras)
 		{
 			limited = true;
 			string message = string.Concat(new string[]
 			{
-				ExportMessages.CameraLimitMessage(MaxCameras),
+				ExportMessages.CameraLimit(MaxCameras),
 				StringLookup.LoadString(-1634235615),
-				ExportMessages.SaveCamerasMessage(parameters.CamerasCount),
+				ExportMessages.SaveCameraCount(parameters.CamerasCount),
 				StringLookup.LoadString(-1634235615),
-				ExportMessages.UpgradeMessage(),
+				ExportMessages.UpgradeHint(),
 				StringLookup.LoadString(-1634220364),
-				ExportMessages.ContinueQuestion()
+				ExportMessages.ContinuePrompt()
 			});
 			return store.HasEntry(message);
 		}
@@ -97,7 +97,7 @@ internal sealed class ExportPolicy : IDocumentIo
 		// A trial-format export is always refused, and its entry is removed from the store.
 		if (parameters.IsTrialFormat)
 		{
-			store.RemoveEntry(ExportMessages.TrialExportMessage());
+			store.RemoveEntry(ExportMessages.TrialExport());
 			return false;
 		}
 		return true;

@@ -72,7 +72,7 @@ internal sealed class FieldRefValue : EvalValue
 	 /// <summary>
 	 /// The copy shares the same target object and FieldInfo instance.
 	 /// </summary>
-	 public override EvalValue __n4cbde4bb6f412a2f2c8d9a7b()
+	 public override EvalValue Clone()
 	{
 		FieldRefValue copy = new FieldRefValue();
 		copy.SetBoundValue(target);

@@ -76,7 +76,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 			throw new ArgumentNullException("reader");
 		}
 
-		ExpectElement(reader, "FloatListXmlWriter");
+		ExpectElement(reader, StringLookup.LoadString(-1634212615));
 
 		_xmlWriterClassName = ReadStringAttribute(reader, "xmlWriterClassName", false);
 
@@ -102,7 +102,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 			throw new ArgumentNullException("writer");
 		}
 
-		writer.WriteStartElement("FloatListXmlWriter");
+		writer.WriteStartElement(StringLookup.LoadString(-1634212615));
 
 		WriteStringAttribute(writer, "xmlWriterClassName", GetName());
 

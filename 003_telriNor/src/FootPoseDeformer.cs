@@ -82,9 +82,9 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 		return null;
 	}
 
-	public override void Configure(int i, CharacterModel context)
+	public override void PrepareFrame(int i, CharacterModel context)
 	{
-		base.Configure(i, context);
+		base.PrepareFrame(i, context);
 		// Ankle and toe heights are applied on every Configure, not fixed at construction.
 		this.ankleHeight.SetValue(context.Character3D.AnkleHeight);
 		this.toeHeight.SetValue(context.Character3D.ToeHeight);

@@ -6,6 +6,8 @@ using telriNor.SceneGraph;
 
 sealed class SelectionPlacer : SceneNodeBase
 {
+	public SelectionPlacer(CharacterModel model) : base(model) { }
+
 	protected override void ApplyPlacement()
 	{
 		Matrix selectionTransform = Context.Selection.GetAbsoluteTransform();

@@ -63,13 +63,13 @@ public abstract class FrameItem : OptimizationProblem
     public void Prepare(CharacterModel model)
     {
         this.Context = model;
-        model.Character3DVisualizer.Skin.eda(false);
+        model.Character3DVisualizer.Skin.SetRendering(false);
         model.CostFunction.SetFlagOne(true);
         model.CostFunction.SetBackTargets(model.PrimaryForeground);
         this.costFunction = model.CostFunction;
         this.BaseState = new AnimationFrame();
         this.BaseState.motion = null;
-        this.BaseState.appearance = model.Character3DVisualizer.Skin.ecu().Clone();
+        this.BaseState.appearance = model.Character3DVisualizer.Skin.GetAppearance().Clone();
         this.OnBindPose(model.Character3D.CurrentPose);
         this.BaseState.pose = model.Character3D.CurrentPose.Clone();
         this.BaseState.matrixCache = model.Character3D.ToAbsolutePose(this.BaseState.pose);
@@ -95,7 +95,7 @@ public abstract class FrameItem : OptimizationProblem
         }
         this.runner = new ParallelRunner(this);
         this.costFunction.SetWeights(FrameItem.ComputeCameraWeights(this.BaseState.pose.Translation, model));
-        this.costFunction.__ne5ffae5a5ded8c831b5961d9(this.GetSampleCount(), model);
+        this.costFunction.PrepareFrame(this.GetSampleCount(), model);
     }
     
     /// <summary>

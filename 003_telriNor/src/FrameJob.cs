@@ -97,7 +97,7 @@ public sealed class FrameJob
     public void Cancel()
     {
         _isComplete = true;
-        _playerContext.ProgressIndicator.SetVisible(false);
+        _playerContext.ProgressIndicator.SetEnabled(false);
         _playerContext.RepaintAndPresent();
     }
 
@@ -209,7 +209,7 @@ public sealed class FrameJob
     {
         if (_lastResult.appearance != null)
         {
-            _playerContext.Character3DVisualizer.Skin.UseLocalTransform(_lastResult.appearance);
+            _playerContext.Character3DVisualizer.Skin.SetAppearance(_lastResult.appearance);
         }
 
         if (_lastResult.pose != null)
@@ -307,10 +307,10 @@ public sealed class DefaultTrackingProfile : LimbConstraintBase
 
     protected override void Initialize(CharacterModel playerContext)
     {
-        playerContext.CostFunction.ResetParameterWeight();
-        playerContext.CostFunction.EnableSparseness(true);
-        playerContext.CostFunction.UseProgressiveTrimming(false);
-        playerContext.CostFunction.AsymmetricUpperBias(false);
+        playerContext.CostFunction.SelectActive();
+        playerContext.CostFunction.SetFlagOne(true);
+        playerContext.CostFunction.SetFlagFour(false);
+        playerContext.CostFunction.SetFlagFive(false);
 
         Source = new PoseTracker(playerContext.Character3D, 1e-3, 1e-3, 1e-3);
         Source.AddBone(playerContext.Character3D.Root, 0, 0.1f, 0);

@@ -70,7 +70,7 @@ public abstract class FrameOptimizer : Stage
             optimizer.Cancel();
 
         //hide the progress bar control
-        Context.Scene.ProgressIndicator.Close(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
 
         Context.Scene.RepaintAndPresent();
     }
@@ -87,7 +87,7 @@ public abstract class FrameOptimizer : Stage
         Context.FilterTrajectoriesAroundCurrentFrame();
 
         //hide the progress bar control
-        Context.Scene.ProgressIndicator.Close(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
 
         Context.Scene.RepaintAndPresent();
     }
@@ -97,7 +97,7 @@ public abstract class FrameOptimizer : Stage
         int frameToStart = Context.CurrentFrame;
 
         //Do not set BeginFrame directly here as this part is not necessarily invoked from the GUI thread!
-        InvokeMemberFunction(BeginFrame, frameToStart - 1);
+        Context.Dispatcher.BeginInvoke(new Action<int, int>(OnProcessingComplete), BeginFrame, frameToStart - 1);
 
         //Synchronize the pose of the 3D animation character with the pose of the old frame in the project
         Context.Character3D.CurrentPose =

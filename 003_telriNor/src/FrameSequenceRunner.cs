@@ -85,7 +85,7 @@ public sealed class FrameSequenceRunner
 		
 		// Reads the item just finished, since currentIndex is advanced past it on completion;
 		// throws before the first job has completed.
-		return ((items[currentIndex - 1]).fbl);
+		return ((items[currentIndex - 1]).BestValue);
 					
 	}
 
@@ -101,9 +101,9 @@ public sealed class FrameSequenceRunner
 		cancelled = true;
 		if (currentJob != null)
 		{
-			currentJob.aun();
+			currentJob.Cancel();
 		}
-		model.ProgressIndicator.bje(false);
+		model.ProgressIndicator.SetEnabled(false);
 	}
 
 	public void AddItem(FrameItem a)
@@ -118,33 +118,33 @@ public sealed class FrameSequenceRunner
 	/// </summary>
 	public void Start()
 	{
-		model.ProgressIndicator.bje(true);
+		model.ProgressIndicator.SetEnabled(true);
 		startTime = DateTime.UtcNow;
 		SetFramesProcessed(0);
 		currentIndex = 0;
 		currentJob = new FrameJob(model, items[currentIndex], dispatcher);
-		currentJob.aud(OnJobCompleted);
-		currentJob.auo();
+		currentJob.AddCompleted(OnJobCompleted);
+		currentJob.Start();
 	}
 
 	private void OnJobCompleted(object a, EventArgs  b)
 	{
 		// Overwritten by every job, so after the run only the last job's result remains.
-		result = currentJob.aum().hvf();
-		SetFramesProcessed(GetFramesProcessed() + currentJob.auf());
-		SetElapsed(GetElapsed() + currentJob.auh());
+		result = currentJob.LatestFrame().Clone();
+		SetFramesProcessed(GetFramesProcessed() + currentJob.EvaluationCount());
+		SetElapsed(GetElapsed() + currentJob.ElapsedTime());
 		currentIndex++;
 		// A job reporting this stops the chain; Cancel also sets cancelled so no further job
 		// starts below.
-		if (currentJob.auc())
+		if (currentJob.IsStopped())
 		{
 			this.Cancel();
 		}
 		if (currentIndex < items.Count && !cancelled)
 		{
 			currentJob = new FrameJob(model, items[currentIndex], dispatcher);
-			currentJob.aud(OnJobCompleted);
-			currentJob.auo();
+			currentJob.AddCompleted(OnJobCompleted);
+			currentJob.Start();
 			return;
 		}
 		// Frames per second over summed job time, e.g. 300 frames over 12 s gives 25; zero elapsed
@@ -156,7 +156,7 @@ public sealed class FrameSequenceRunner
 		}
 		if (RepaintOnFinish)
 		{
-			model.ProgressIndicator.bje(false);
+			model.ProgressIndicator.SetEnabled(false);
 			model.RepaintAndPresent();
 		}
 	}

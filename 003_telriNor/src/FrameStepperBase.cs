@@ -1,5 +1,11 @@
+using telriNor.MotionCapture;
+
 public abstract class FrameStepperBase : MocapFilterTask
 {
+    protected FrameStepperBase(MocapContext context) : base(context)
+    {
+    }
+
     /// <summary>
     /// Run only seeks to EndFrame. StepBackward then moves one frame back per call.
     /// </summary>

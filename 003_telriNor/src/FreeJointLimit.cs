@@ -5,6 +5,16 @@ using telriNor.CharacterAnimation;
 /// </summary>
 public sealed class FreeJointLimit : JointLimit3D
 {
+    /// <summary>
+    /// Keeps the frame of the limit it replaces.
+    /// </summary>
+    public FreeJointLimit(JointLimit3D limit)
+    {
+        Orientation = limit.Orientation;
+        BoneDirection = limit.BoneDirection;
+        DefaultRotation = limit.DefaultRotation;
+    }
+
     public override double GetCostOfRotation(Microsoft.Xna.Framework.Quaternion rotation)
     {
         return 0.0;

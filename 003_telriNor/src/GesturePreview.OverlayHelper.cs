@@ -9,17 +9,17 @@ public sealed class StyleDefaults : LayoutPair
 	{
 		// Primary copies Secondary's radius, size and selected colour, so Secondary must be set
 		// first.
-		Secondary.DotRadius = 32;
-		Secondary.DotSize = 64;
-		Primary.DotRadius = Secondary.DotRadius;
-		Primary.DotSize = Secondary.DotSize;
-		Secondary.DotSelectedColor = new Color(0, 0, 255);
-		Primary.DotSelectedColor = Secondary.DotSelectedColor;
-		Secondary.DotDeselectedColor = new Color(128, 0, 255, 255);
-		Primary.DotDeselectedColor = new Color(128, 255, 255, 0);
+		Secondary.Thickness = 32;
+		Secondary.Size = 64;
+		Primary.Thickness = Secondary.Thickness;
+		Primary.Size = Secondary.Size;
+		Secondary.FillColor = new Color(0, 0, 255);
+		Primary.FillColor = Secondary.FillColor;
+		Secondary.ShadowColor = new Color(128, 0, 255, 255);
+		Primary.ShadowColor = new Color(128, 255, 255, 0);
 		// A half-dot offset of 32 moves the selected dot up and Primary's deselected dot down.
-		Secondary.DotSelectedOffset = new Vector2(0, -Secondary.DotSize / 2);
-		Primary.DotDeselectedOffset = new Vector2(0, Secondary.DotSize / 2);
-		Primary.DotSelectedOffset = new Vector2(0, -Primary.DotSize / 2);
+		Secondary.Offset = new Vector2(0, -Secondary.Size / 2);
+		Primary.Origin = new Vector2(0, Secondary.Size / 2);
+		Primary.Offset = new Vector2(0, -Primary.Size / 2);
 	}
 }

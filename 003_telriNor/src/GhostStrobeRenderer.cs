@@ -128,16 +128,16 @@ public sealed class GhostStrobeRenderer
 		_transformTexture.SetData(_transformTextureData);
 
 		_skinEffect.CharacterScale.SetValue(_character.Scale);
-		_skinEffect.TransformsTexture.SetValue(_transformTexture);
+		_skinEffect.TransformsTexture.SetTexture(_transformTexture);
 		// The inverse transpose keeps normals correct when the world matrix scales unevenly.
-		_skinEffect.WorldInverseTranspose.SetValueMatrix(Matrix.Transpose(Matrix.Invert(worldMatrix)));
-		_skinEffect.WorldViewProjection.SetValueMatrix(worldMatrix * viewMatrix * projectionMatrix);
+		_skinEffect.WorldInverseTranspose.SetMatrix(Matrix.Transpose(Matrix.Invert(worldMatrix)));
+		_skinEffect.WorldViewProjection.SetMatrix(worldMatrix * viewMatrix * projectionMatrix);
 
 		_graphicsDevice.VertexDeclaration = _skinnedVertexDeclaration;
 		for (int i = 0; i < _meshParts.Length; i++)
 		{
 			var part = _meshParts[i];
-			_skinEffect.MaterialTexture.SetValue(part.Texture);
+			_skinEffect.MaterialTexture.SetTexture(part.Texture);
 			_graphicsDevice.Vertices[0].SetSource(_vertexBuffers[i], 0, telriNor.CharacterAnimation.ImportedSkinnedVertex.SizeInBytes);
 			// SaveState restores the render state, including the CullMode set below, when End is
 			// called.

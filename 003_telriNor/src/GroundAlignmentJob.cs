@@ -31,7 +31,7 @@ internal sealed class GroundAlignmentJob : ProcessingStep
         m_principlePointOffsetZ = null;
         m_pitchOffset = null;
 
-        m_context.Scene.ProgressIndicator.Show(true);
+        m_context.Scene.ProgressIndicator.SetEnabled(true);
         UpdateScene();
 
         InvokeOnDispatcher(new Action(BackgroundDilationTask));
@@ -87,7 +87,7 @@ internal sealed class GroundAlignmentJob : ProcessingStep
             m_context.Scene.OnCameraChanged();
         }
 
-        m_context.Scene.ProgressIndicator.Show(false);
+        m_context.Scene.ProgressIndicator.SetEnabled(false);
         UpdateScene();
 
         base.OnCompleted();

@@ -262,7 +262,7 @@ internal sealed class GroundPlaneCalibrator
     void fixTranslationOfCameraSystem()
     {
         pProject.ApplyCameraSystemTransform();
-        CameraCalibrator calibrator = new CameraCalibrator(pProject);
+        CameraCalibrator calibrator = new CameraCalibrator(pProject, null);
         calibrator.CalibrateAllFrames();
         Vector3 translationToBeAdded = Vector3.Zero;
         int countNr = 0;
@@ -270,7 +270,7 @@ internal sealed class GroundPlaneCalibrator
         {
             for (int i = 0; i < pProject.Frames.Length; i++)
             {
-                if (pProject.Frames[i].CharacterDisplay != null)
+                if (pProject.Frames[i].pose != null)
                 {
                     // Any frame with a character display ends the method before a translation is
                     // stored.
@@ -300,7 +300,7 @@ internal sealed class GroundPlaneCalibrator
 
     public void RunCalibration()
     {
-        pStudio2.ProgressIndicator.Show(true);
+        pStudio2.ProgressIndicator.SetEnabled(true);
         pStudio2.RepaintAndPresent();
         // Recorded before stored calibration results overwrite the camera positions.
         heightOfCamera0 = pProject.Cameras[0].Position.Y;
@@ -314,7 +314,7 @@ internal sealed class GroundPlaneCalibrator
                 pProject.Cameras[i].Position = pProject.CalibrationHeader.CameraCalibrationResult[i].Position;
                 pProject.Cameras[i].Rotation = pProject.CalibrationHeader.CameraCalibrationResult[i].Rotation;
             }
-            CameraCalibrator calibrator = new CameraCalibrator(pProject);
+            CameraCalibrator calibrator = new CameraCalibrator(pProject, null);
             calibrator.CalibrateAllFrames();
 
         }
@@ -326,7 +326,7 @@ internal sealed class GroundPlaneCalibrator
             {
                 //apply the calibration information, transform the space coords into new cam0 coords .
                 pProject.ApplyCameraSystemTransform();
-                CameraCalibrator calibrator = new CameraCalibrator(pProject);
+                CameraCalibrator calibrator = new CameraCalibrator(pProject, null);
                 calibrator.CalibrateAllFrames();
             }
             DoPlaneFitting(featurePoints);
@@ -337,7 +337,7 @@ internal sealed class GroundPlaneCalibrator
         pDispatcher.BeginInvoke(new CompletionHandler(
         () =>
         {
-            pStudio2.ProgressIndicator.Show(false);
+            pStudio2.ProgressIndicator.SetEnabled(false);
             pStudio2.RepaintAndPresent();
             pCloseDlg.Invoke(this, new EventArgs());
         }), DispatcherPriority.Background, new object[] { });
@@ -348,7 +348,7 @@ internal sealed class GroundPlaneCalibrator
     {
         if (pProject.CalibrationFrames != null)
         {
-            pStudio2.ProgressIndicator.Show(true);
+            pStudio2.ProgressIndicator.SetEnabled(true);
 
             // The end frame is exclusive and capped at the frame count. Locks are never cleared
             // here.

@@ -9,6 +9,8 @@ using Microsoft.Xna.Framework;
 /// </summary>
 internal sealed class HiddenCalibrationPanels : DisplaySettingsView
 {
+    public HiddenCalibrationPanels(bool sensorSupportsRgb) : base(sensorSupportsRgb) {}
+
     public override System.Windows.Visibility DepthCalibrationTabVisibility
     {
         get { return System.Windows.Visibility.Collapsed; }

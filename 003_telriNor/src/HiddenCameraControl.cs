@@ -3,6 +3,8 @@
 
 internal sealed class HiddenCameraControl : KinectProjectDescriptor
 {
+    public HiddenCameraControl(bool sensorSupportsRgb) : base(sensorSupportsRgb) {}
+
     /// <summary>
     /// Always collapsed, so this descriptor never shows the camera manipulator.
     /// </summary>

@@ -31,21 +31,21 @@ internal sealed class ImageEntry : XmlDocumentBase {
             throw new ArgumentNullException("reader");
         }
 
-        // The reader must be on a FitClone element. Context is read before MeshID, the same order
+        // The reader must be on a style element. Context is read before MeshID, the same order
         // WriteXml uses.
-        XmlDocumentBase.ValidateXmlNode(reader, "FitClone");
+        XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634212409));
 
-        this.SetName(XmlDocumentBase.ReadStringValue(reader, "Context", false));
-        this.SetSource(XmlDocumentBase.ReadStringValue(reader, "MeshID", false));
+        this.SetName(XmlDocumentBase.ReadStringAttribute(reader, "Context", false));
+        this.SetSource(XmlDocumentBase.ReadStringAttribute(reader, "MeshID", false));
 
         childrenActions = new Dictionary<string, Action>();
-        // The lambda captures the reader and builds the data from the current RenderData child. If
+        // The lambda captures the reader and builds the data from the current data child. If
         // no such child is seen, data stays null.
-        childrenActions.Add("RenderData", () => this.SetData(new XmlNodeData(reader)));
+        childrenActions.Add(StringLookup.LoadString(-1634212337), () => this.SetData(new XmlNodeData(reader)));
 
-        XmlDocumentBase.ForEachChild(reader, childrenActions);
+        XmlDocumentBase.ReadChildElements(reader, childrenActions);
 
-        // Skip moves the reader past the whole FitClone element.
+        // Skip moves the reader past the whole style element.
         reader.Skip();
     }
 
@@ -121,12 +121,12 @@ internal sealed class ImageEntry : XmlDocumentBase {
             throw new ArgumentNullException("writer");
         }
 
-        writer.WriteStartElement("FitClone");
+        writer.WriteStartElement(StringLookup.LoadString(-1634212409));
 
-        XmlDocumentBase.WriteValueElement(writer, "Context", this.GetName());
-        XmlDocumentBase.WriteValueElement(writer, "MeshID", this.GetSource());
+        XmlDocumentBase.WriteStringAttribute(writer, "Context", this.GetName());
+        XmlDocumentBase.WriteStringAttribute(writer, "MeshID", this.GetSource());
 
-        XmlDocumentBase.WriteObjectElement(writer, this.GetData());
+        XmlDocumentBase.WriteObject(writer, this.GetData());
 
         writer.WriteEndElement();
     }

@@ -12,6 +12,10 @@ sealed class ImageItem : ItemBase
     private int[][][] _boneIndices;
     private float[][][] _boneWeights;
 
+    public ImageItem(System.Xml.XmlReader reader) : base(reader)
+    {
+    }
+
     public override string GetElementName()
     {
         return StringLookup.LoadString(-1634212143);
@@ -19,12 +23,12 @@ sealed class ImageItem : ItemBase
 
     public IList<int> GetPositionIndices()
     {
-        return Keyframes[0].bfx;
+        return Keyframes[0].Indices;
     }
 
     public IList<int> GetNormalIndices()
     {
-        return Bones[0].cqc;
+        return Bones[0].Indices;
     }
 
     /// <summary>
@@ -47,7 +51,7 @@ sealed class ImageItem : ItemBase
     /// </summary>
     private int GetSourceIndex(int offset, int vertex)
     {
-        IList<int> indices = Bones[0].cqc;
+        IList<int> indices = Bones[0].Indices;
         return indices[vertex * GetChildren().Count + offset];
     }
 
@@ -103,7 +107,7 @@ sealed class ImageItem : ItemBase
                 ItemEntry source = ItemEntry.FindByName(sources, input.GetLabel());
                 // Inputs apply in child order, so a later input of the same kind overwrites values
                 // an earlier one set.
-                Positions = source.GetBody().gxz();
+                Positions = source.GetBody().ToVector3Array();
                 int vertex = 0;
                 for (int p = 0; p < GetVersion(); p++)
                 {
@@ -118,7 +122,7 @@ sealed class ImageItem : ItemBase
             else if (input.GetName() == StringLookup.LoadString(-1634213495))
             {
                 ItemEntry source = ItemEntry.FindByName(sources, input.GetLabel());
-                Normals = source.GetBody().gxz();
+                Normals = source.GetBody().ToVector3Array();
                 int vertex = 0;
                 for (int p = 0; p < GetVersion(); p++)
                 {
@@ -133,7 +137,7 @@ sealed class ImageItem : ItemBase
             else if (input.GetName() == StringLookup.LoadString(-1634213478))
             {
                 ItemEntry source = ItemEntry.FindByName(sources, input.GetLabel());
-                TextureCoords = source.GetBody().gya();
+                TextureCoords = source.GetBody().ToVector2Array();
                 int vertex = 0;
                 for (int p = 0; p < GetVersion(); p++)
                 {
@@ -200,7 +204,7 @@ sealed class ImageItem : ItemBase
     public override void ApplyPose(ContentModel model)
     {
         // Weights are reassigned from the model on every call, replacing any defaults.
-        AssignBoneWeights(model.Animation.arx, model.Animation.ary);
+        AssignBoneWeights(model.Animation.Indices, model.Animation.Weights);
         for (int p = 0; p < _polygons.Length; p++)
         {
             for (int v = 0; v < _polygons[p].Length; v++)

@@ -97,7 +97,7 @@ public abstract class ImporterBase
         }
     }
 
-    public static char[] XmlWhitespaceCharacters = new char[] { ' ', '\t', '\r', '\n' };
+    public static char[] Separators = new char[] { ' ', '\t', '\r', '\n' };
 
     public static float ParseFloat(string str)
     {
@@ -111,7 +111,7 @@ public abstract class ImporterBase
         return Double.Parse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
     }
 
-    public static Int32 ParseInt(string str)
+    public static Int32 ParseInt32(string str)
     {
         return Int32.Parse(str, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
     }

@@ -92,7 +92,7 @@ internal sealed class IndexedValue : EvalValue
             // Each kind is cast to its matching class, so a mismatched object throws
             // InvalidCastException. Unknown kinds throw.
             case ValueKind.Boolean:
-                SetValue(Convert.ToByte(((ByteValue)other).GetBool()));
+                SetValue(Convert.ToByte(((ByteValue)other).GetBoolean()));
                 break;
             case ValueKind.Char:
                 SetValue(((IndexOperand)other).GetValue5());

@@ -51,7 +51,7 @@ internal sealed class Int32Value : EvalValue
     /// <summary>
     /// The copy carries both the value and the value type.
     /// </summary>
-    public override EvalValue __n4cbde4bb6f412a2f2c8d9a7b()
+    public override EvalValue Clone()
     {
         Int32Value copy = new Int32Value();
         copy.SetValue(this.value);
@@ -73,7 +73,7 @@ internal sealed class Int32Value : EvalValue
         switch (other.Evaluate())
         {
             case ValueKind.Byte:
-                this.SetValue(Convert.ToByte(((ByteValue) other).gjo()));
+                this.SetValue(Convert.ToByte(((ByteValue) other).GetBoolean()));
                 return this;
 
             case ValueKind.Index:

@@ -58,7 +58,7 @@ internal sealed class Int64Value : EvalValue
         switch (pSourceUnit.Evaluate())
         {
             case ValueKind.Byte:
-                SetLong(Convert.ToByte(((ByteValue)pSourceUnit).GetByte()));
+                SetLong(Convert.ToByte(((ByteValue)pSourceUnit).GetBoolean()));
                 break;
             case ValueKind.UShort:
                 SetLong(((IndexOperand)pSourceUnit).GetValue5());

@@ -7,7 +7,7 @@ public sealed class IntegrationStepper : SurfaceGenerator
         {
             // The step where sampleIndex reaches count always writes. Other steps write with
             // probability rate.
-            if (source.NextDouble() < rate || sampleIndex == count)
+            if (source.NextFraction() < rate || sampleIndex == count)
             {
                 target[sampleCount] = origin[sampleCount] + scale * (differences[0][sampleCount] + differences[1][sampleCount] + differences[2][sampleCount]
                     - differences[3][sampleCount] - differences[4][sampleCount] - differences[5][sampleCount]);

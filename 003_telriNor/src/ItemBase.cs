@@ -37,7 +37,7 @@ internal abstract class ItemBase : XmlDocumentBase
 
     protected readonly List<IndexGroup> Bones = new List<IndexGroup>();
 
-    protected readonly List<dx> Keyframes = new List<dx>();
+    protected readonly List<IndexGroup> Keyframes = new List<IndexGroup>();
 
     public ItemBase()
     {
@@ -58,7 +58,7 @@ internal abstract class ItemBase : XmlDocumentBase
         ReadChildElements(reader, new Dictionary<string, Action>
         {
             { StringLookup.LoadString(-1634220772), () => GetChildren().Add(new SettingEntry(reader)) },
-            { StringLookup.LoadString(-1634213395), () => Keyframes.Add(new dx(reader, GetVersion())) },
+            { StringLookup.LoadString(-1634213395), () => Keyframes.Add(new IndexGroup(reader, GetVersion())) },
             { StringLookup.LoadString(-1634213459), () => Bones.Add(new IndexGroup(reader, GetFormatVersion())) }
         });
 
@@ -91,9 +91,9 @@ internal abstract class ItemBase : XmlDocumentBase
 
         for (int i = 0; i < indices.Length; i++)
         {
-            Matrix root = pose.Root.fer();
-            Matrix bindPose = pose.Skeleton.acf[indices[i]];
-            Matrix boneTransform = pose.Skeleton.ace[indices[i]].eep();
+            Matrix root = pose.Root;
+            Matrix bindPose = pose.Skeleton.InverseBindMatrices[indices[i]];
+            Matrix boneTransform = pose.Skeleton.Joints[indices[i]].GetWorldMatrix();
             // With XNA row vectors, root is applied first, then the bind pose, then the bone
             // transform.
             Matrix skin = root * bindPose * boneTransform;

@@ -104,3 +104,9 @@ sealed class ItemContext
         _path = path;
     }
 }
+
+/// <summary>
+/// The licensed parts an item concerns; the licence dialog tests them as flags.
+/// </summary>
+[System.Flags]
+enum FileType { Project = 1, Html = 2, Model = 4, Link = 8, Configuration = 16 }

@@ -14,6 +14,10 @@ internal sealed class ItemEntry : XmlDocumentBase
     private NamedStringList2 footer;
     private NamedStringList trailer;
 
+    public ItemEntry()
+    {
+    }
+
     public ItemEntry(XmlReader reader)
     {
         if (reader == null) throw new ArgumentNullException(StringLookup.LoadString(-1634215541));

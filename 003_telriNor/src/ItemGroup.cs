@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Xml;
 
 /// <summary>
-/// Named list of GroupItem entries stored as an XML element whose child elements are items.
+/// Named list of NameValuePair entries stored as an XML element whose child elements are items.
 /// </summary>
 internal sealed class ItemGroup : XmlDocumentBase
 {
     private string name;
-    private readonly IList<GroupItem> items = new List<GroupItem>();
+    private readonly IList<NameValuePair> items = new List<NameValuePair>();
 
     public ItemGroup()
     {
@@ -16,15 +16,15 @@ internal sealed class ItemGroup : XmlDocumentBase
 
     public ItemGroup(XmlReader reader)
     {
-        items = new List<GroupItem>();
+        items = new List<NameValuePair>();
         if (reader == null) throw new ArgumentNullException(StringLookup.dun(-1634215541));
-        XmlDocumentBase.ReadStartElement(reader, StringLookup.dun(-1634215810));
-        SetName(XmlDocumentBase.ReadAttribute(reader, StringLookup.dun(-1634215831), false));
+        XmlDocumentBase.ExpectElement(reader, StringLookup.dun(-1634215810));
+        SetName(XmlDocumentBase.ReadStringAttribute(reader, StringLookup.dun(-1634215831), false));
         Dictionary<string, Action> handlers = new Dictionary<string, Action>();
-        // Each matching child element is parsed by GroupItem from the shared reader, appending in
+        // Each matching child element is parsed by NameValuePair from the shared reader, appending in
         // document order.
-        handlers.Add(StringLookup.dun(-1634220772), () => items.Add(new GroupItem(reader)));
-        XmlDocumentBase.ReadChildren(reader, handlers);
+        handlers.Add(StringLookup.dun(-1634220772), () => items.Add(new NameValuePair(reader)));
+        XmlDocumentBase.ReadChildElements(reader, handlers);
         // Moves past the group's end element so the caller's reader is positioned at the next
         // sibling.
         reader.Skip();
@@ -34,8 +34,8 @@ internal sealed class ItemGroup : XmlDocumentBase
     {
         if (writer == null) throw new ArgumentNullException(StringLookup.dun(-1634215426));
         writer.WriteStartElement(StringLookup.dun(-1634215810));
-        XmlDocumentBase.WriteAttribute(writer, StringLookup.dun(-1634215831), GetName());
-        XmlDocumentBase.WriteList<GroupItem>(writer, GetItems(), null);
+        XmlDocumentBase.WriteStringAttribute(writer, StringLookup.dun(-1634215831), GetName());
+        XmlDocumentBase.WriteObjects<NameValuePair>(writer, GetItems(), null);
         writer.WriteEndElement();
     }
 
@@ -49,7 +49,7 @@ internal sealed class ItemGroup : XmlDocumentBase
         this.name = name;
     }
 
-    public IList<GroupItem> GetItems()
+    public IList<NameValuePair> GetItems()
     {
         return items;
     }
@@ -59,14 +59,14 @@ internal sealed class ItemGroup : XmlDocumentBase
         ItemGroup other = obj as ItemGroup;
         if (ReferenceEquals(other, null)) return false;
         // Equal only when names match and items compare equal.
-        return other.GetName() == GetName() && XmlDocumentBase.ListEquals<GroupItem>(other.GetItems(), GetItems());
+        return other.GetName() == GetName() && XmlDocumentBase.SequenceEquals<NameValuePair>(other.GetItems(), GetItems());
     }
 
     public override int GetHashCode()
     {
         // A null name contributes 0, so unnamed groups hash without throwing.
         int nameHash = GetName() == null ? 0 : GetName().GetHashCode();
-        return nameHash ^ XmlDocumentBase.GetListHashCode<GroupItem>(GetItems());
+        return nameHash ^ XmlDocumentBase.GetSequenceHash<NameValuePair>(GetItems());
     }
 
     public static bool operator ==(ItemGroup left, ItemGroup right)

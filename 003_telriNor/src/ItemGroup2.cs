@@ -51,17 +51,17 @@ internal sealed class ItemGroup2 : XmlDocumentBase
             if (pair.GetName() == StringLookup.LoadString(-1634213498))
             {
                 ItemEntry entry = ItemEntry.FindByName(entries, pair.GetValue());
-                Vertices = entry.GetBody().GetVector3Array();
+                Vertices = entry.GetBody().ToVector3Array();
             }
             if (pair.GetName() == StringLookup.LoadString(-1634213495))
             {
                 ItemEntry entry = ItemEntry.FindByName(entries, pair.GetValue());
-                Normals = entry.GetBody().GetVector3Array();
+                Normals = entry.GetBody().ToVector3Array();
             }
             if (pair.GetName() == StringLookup.LoadString(-1634213478))
             {
                 ItemEntry entry = ItemEntry.FindByName(entries, pair.GetValue());
-                TexCoords = entry.GetBody().GetVector2Array();
+                TexCoords = entry.GetBody().ToVector2Array();
             }
         }
     }

@@ -1,3 +1,5 @@
+using ValueKind2 = System.Reflection.Emit.OperandType;
+
 /// <summary>
 /// Keys compare and hash by id alone; the owner plays no part.
 /// </summary>

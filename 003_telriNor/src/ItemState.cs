@@ -76,3 +76,8 @@ internal sealed class ItemState
 
     #endregion Methods
 }
+
+/// <summary>
+/// The node an ItemState belongs to; nothing reads more of it than its identity.
+/// </summary>
+internal sealed class SceneNode2 { }

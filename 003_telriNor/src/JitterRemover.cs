@@ -29,7 +29,7 @@ static class JitterRemover
 
     public static void RemoveJitter(MocapContext context)
     {
-        context.Scene.ProgressIndicator.Reset(true);
+        context.Scene.ProgressIndicator.SetEnabled(true);
         context.Scene.RepaintAndPresent();
 
         int b, e;
@@ -37,7 +37,7 @@ static class JitterRemover
         float[] jitterMultipliers = CreateBoneMultipiers(context.Character3D, context.Project.Options.JitterRemovalOptions);
         RemoveJitter(context.Project, context.Scene, jitterMultipliers, b, e);
 
-        context.Scene.ProgressIndicator.Reset(false);
+        context.Scene.ProgressIndicator.SetEnabled(false);
         context.Scene.RepaintAndPresent();
     }
 

@@ -1,11 +1,11 @@
 using Microsoft.Xna.Framework;
 
 /// <summary>
-/// The default value has Time, Value and Blend all zero.
+/// The default value has Orientation, Coordinate and Blend all zero.
 /// </summary>
 public struct Keyframe
 {
-  public float Time;
-  public Vector2 Value;
+  public float Orientation;
+  public Vector2 Coordinate;
   public float Blend;
 }

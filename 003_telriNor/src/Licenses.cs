@@ -208,15 +208,46 @@ internal static partial class AssemblyBridge
             // A null key and an empty key both count as no key.
             return !string.IsNullOrEmpty(Key);
         }
+
+        // The activation wizard's view of the licence: this bridge keeps no activation state of
+        // its own, so there is no activation string, no local licence file and no retry.
+
+        public string ActivationString
+        {
+            get { return null; }
+        }
+
+        public double Age
+        {
+            get { return 0; }
+        }
+
+        public bool HasLocalLicenseFile()
+        {
+            return false;
+        }
+
+        public bool ShouldTryAgainToSetAnswer()
+        {
+            return false;
+        }
     }
 
     // license type
     public enum LicenseEdition { None = 0, Express = 1, Basic = 2, Standard = 3 };
+
+    // license state; Unlicensed is the default
+    public enum LicenseStatus { Unlicensed, Free, Trial, Commercial, Full, Production };
 }
 
 internal sealed class ProjectViewFactory : CameraCalibrationStep
 {
-    protected override CalibrationProblem CreateProblem()
+    public ProjectViewFactory(telriNor.MotionCapture.Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, bool prefilterFrames)
+        : base(project, host, frameUpdateInterval, errorThreshold, prefilterFrames)
+    {
+    }
+
+    protected override CalibrationProblem CreateCalibrationProblem()
     {
         return new CoarseStepTracker(project, host.GraphicsDevice, cameraIndices);
     }

@@ -77,7 +77,7 @@ public abstract class LimbConstraintBase : PoseRetargeter {
 
     private void ApplyLimbParameters(double[] parameters, AnimationFrame frame) {
         // Limb parameters start at Source's offset, and each limb advances index by four.
-        int index = this.Source.GetParameterOffset();
+        int index = this.Source.GetAxisCount();
         for (int i = 0; i < this.limbs.Count; i++) {
             this.ApplyLimbParameter(this.limbs[i], parameters, frame, this.mInterestEndpoints[i], this.mInterestTwists[i], ref index);
         }

@@ -78,7 +78,7 @@ internal sealed class LimbFitObjective : ObjectiveFunction
         return 4;
     }
 
-    public override bool HasGradient()
+    public override bool IsDifferentialAvailable()
     {
         return false;
     }

@@ -52,7 +52,7 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
     }
 
     [global::System.Runtime.CompilerServices.SpecialName]
-    public override bool UsesGradient()
+    public override bool IsDifferentialAvailable()
     {
         return false;
     }

@@ -57,7 +57,7 @@ internal sealed class LimbPoseOptimizer2 : ObjectiveFunction
         return 4;
     }
 
-    public override bool IsBoundless()
+    public override bool IsDifferentialAvailable()
     {
         return false;
     }

@@ -6,14 +6,14 @@ public sealed class LimbStiffnessModifier : PoseConstraint
     protected override void Initialize(CharacterModel model)
     {
         base.Initialize(model);
-        Source.Update(model.Character3D.LShoulder, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.RShoulder, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.LForearm, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.RForearm, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.LThigh, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.RThigh, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.LShin, AngleDegrees, AngleDegrees, AngleDegrees);
-        Source.Update(model.Character3D.RShin, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.LShoulder, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.RShoulder, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.LForearm, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.RForearm, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.LThigh, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.RThigh, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.LShin, AngleDegrees, AngleDegrees, AngleDegrees);
+        Source.AddBone(model.Character3D.RShin, AngleDegrees, AngleDegrees, AngleDegrees);
     }
 
     public override void ApplyParameters(double[] v, AnimationFrame f)

@@ -22,9 +22,9 @@ public  sealed class LimitTextureEffect : PostProcessEffect
 			while ( objectIndex < objectCount )
 			{
 				float normalizedIndex = PostProcessEffect.ToNormalized( character.Bones[ boneIndex ].Index, character.Bones.Count );
-				// xyz holds the object's P0 and w the bone index normalized by bone count; entries
+				// xyz holds the object's StartPoint and w the bone index normalized by bone count; entries
 				// go bone by bone.
-				Vector4 point = new  Vector4( character.Bones[ boneIndex ].DefaultCollisionObjects[ objectIndex ].P0, normalizedIndex );
+				Vector4 point = new  Vector4( character.Bones[ boneIndex ].DefaultCollisionObjects[ objectIndex ].StartPoint, normalizedIndex );
 				collisionData[ index ] = point;
 				index++;
 				objectIndex++;
@@ -49,7 +49,7 @@ public  sealed class LimitTextureEffect : PostProcessEffect
 		// The pass draws between BindTarget and RestoreTarget, so the previous target is switched
 		// back afterwards.
 		BindTarget();
-		sampler.ies( effect, GetTarget().Width, GetTarget().Height, rectangle, rectangle );
+		sampler.DrawRegionWithEffect( effect, GetTarget().Width, GetTarget().Height, rectangle, rectangle );
 		RestoreTarget();
 	}
 

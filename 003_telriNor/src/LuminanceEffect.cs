@@ -13,7 +13,7 @@ public sealed class LuminanceEffect : EffectPass2 {
     private EffectParameter edgeFilterSigma;
 
     public LuminanceEffect(GraphicsDevice device, SurfaceFormat depthfmt, int width, int height) : base(device, "WholeBodyShader", depthfmt, width, height) {
-        this.templateMatcher = new TextureBlendEffect2(device, "KernelTemplate", width, height);
+        this.templateMatcher = new TextureBlendEffect2(device, "KernelTemplate", SurfaceFormat.Single, width, height);
         Texture2D templateImage = PostProcessEffect.LoadTexture(device, "template.png");
         this.threshold = this.effect.Parameters["threshold"].GetValueVector2();
         this.edgeFilterSigma = this.effect.Parameters["edgeFilterSigma"];
@@ -85,7 +85,7 @@ public sealed class LuminanceEffect : EffectPass2 {
         // The template is passed first. Output receives the raw match image, not the zero-centred
         // one that is searched.
         Texture2D kernel = this.templateMatcher.ApplyTextures(templateImage, objectImage);
-        Texture2D negkernel = this.ComputeDifferenceCenteredAroundZero(kernel);
+        Texture2D negkernel = this.Apply(kernel);
         this.Output = kernel;
         return this.FindBrightestPixel(negkernel);
     }

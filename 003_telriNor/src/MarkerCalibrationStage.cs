@@ -29,7 +29,7 @@ internal sealed class MarkerCalibrationStage : Stage
 
     protected override void OnStart()
     {
-        Context.Scene.ProgressIndicator.bje(true);
+        Context.Scene.ProgressIndicator.SetEnabled(true);
         for (int cameraIndex = 0; cameraIndex < Context.Scene.Cameras.Count; cameraIndex++)
         {
             Texture2D cost = Context.Scene.CostFunction.GetRenderTargets()[cameraIndex];
@@ -71,7 +71,7 @@ internal sealed class MarkerCalibrationStage : Stage
     protected override void Finish()
     {
         Context.AutoSave();
-        Context.Scene.ProgressIndicator.bje(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
         Context.Scene.RepaintAndPresent();
         // The calibration job starts only when the stage reaches the end frame.
         if (Context.CurrentFrame >= EndFrame)
@@ -91,7 +91,7 @@ internal sealed class MarkerCalibrationStage : Stage
         {
             m_calibrationJob.Cancel();
         }
-        Context.Scene.ProgressIndicator.bje(false);
+        Context.Scene.ProgressIndicator.SetEnabled(false);
         Context.Scene.RepaintAndPresent();
     }
 }

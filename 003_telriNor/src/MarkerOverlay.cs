@@ -135,18 +135,18 @@ public sealed class MarkerOverlay : SceneComponent
             instances[i].World = Matrix.Identity;
             // Frames without a marker point keep an identity transform and a zero tint.
             instances[i].Tint = Vector4.Zero;
-            if (project.CalibrationFrames[i].flv != null)
+            if (project.CalibrationFrames[i].Points != null)
             {
                 Vector3 scale = new Vector3(1f);
                 Color color;
                 float alpha = 1f;
-                if (project.CalibrationFrames[i].flx)
+                if (project.CalibrationFrames[i].IsActive)
                 {
-                    // Counts the cameras for which fmd reports false.
+                    // Counts the cameras for which IsFlagSet reports false.
                     int visibleCount = 0;
                     for (int camera = 0; camera < project.Cameras.Count; camera++)
                     {
-                        if (!project.CalibrationFrames[i].fmd(camera))
+                        if (!project.CalibrationFrames[i].IsFlagSet(camera))
                         {
                             visibleCount++;
                         }
@@ -155,7 +155,7 @@ public sealed class MarkerOverlay : SceneComponent
                     // With more than two cameras, two or fewer counted dims the marker to 0.3.
                     color = visibleCount < project.Cameras.Count ? Color.GreenYellow : Color.Green;
                     alpha = visibleCount > 2 || project.Cameras.Count <= 2 ? 1f : 0.3f;
-                    if (project.CalibrationFrames[i].fly)
+                    if (project.CalibrationFrames[i].IsLocked)
                     {
                         color = Color.Orange;
                         scale = new Vector3(4f, 1f, 4f);
@@ -166,8 +166,8 @@ public sealed class MarkerOverlay : SceneComponent
                     color = Color.Red;
                     alpha = 0.3f;
                 }
-                // Checked after the flx branch, so fma overrides its colour, alpha and scale.
-                if (project.CalibrationFrames[i].fma)
+                // Checked after the IsActive branch, so Dirty overrides its colour, alpha and scale.
+                if (project.CalibrationFrames[i].Dirty)
                 {
                     color = Color.Yellow;
                     alpha = 1f;
@@ -187,7 +187,7 @@ public sealed class MarkerOverlay : SceneComponent
                     scale = Vector3.Zero;
                     alpha = 0f;
                 }
-                instances[i].World = Matrix.CreateScale(scale) * Matrix.CreateTranslation(project.CalibrationFrames[i].flw);
+                instances[i].World = Matrix.CreateScale(scale) * Matrix.CreateTranslation(project.CalibrationFrames[i].Position);
                 instances[i].Tint = new Vector4(color.ToVector3(), alpha);
             }
         }
@@ -200,15 +200,15 @@ public sealed class MarkerOverlay : SceneComponent
     {
         // Assumes CurrentFrame indexes CalibrationFrames, and CurrentCameraIndex indexes both
         // Cameras and the frame's point array.
-        if (project.CalibrationFrames != null && project.CalibrationFrames[project.CurrentFrame].flv != null)
+        if (project.CalibrationFrames != null && project.CalibrationFrames[project.CurrentFrame].Points != null)
         {
             telriNor.Optics.Camera camera = project.Cameras[project.CurrentCameraIndex];
-            Vector2 point = project.CalibrationFrames[project.CurrentFrame].flv[project.CurrentCameraIndex];
+            Vector2 point = project.CalibrationFrames[project.CurrentFrame].Points[project.CurrentCameraIndex];
             pointOverlay.SetFromPoint(point, camera.ResolutionWidth, camera.ResolutionHeight);
             pointOverlay.SetTransform(GetTransform());
-            // Light green only when flx holds and fmd is false for the current camera; red
+            // Light green only when IsActive holds and IsFlagSet is false for the current camera; red
             // otherwise.
-            pointOverlay.Tint = project.CalibrationFrames[project.CurrentFrame].flx && !project.CalibrationFrames[project.CurrentFrame].fmd(project.CurrentCameraIndex) ? Color.LightGreen : Color.Red;
+            pointOverlay.Tint = project.CalibrationFrames[project.CurrentFrame].IsActive && !project.CalibrationFrames[project.CurrentFrame].IsFlagSet(project.CurrentCameraIndex) ? Color.LightGreen : Color.Red;
             pointOverlay.Draw(scene);
         }
     }

@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.Graphics;
 /// Locates the peak of a marker's response around a given position
 /// </summary>
 public sealed class MarkerPeakLocator
-    : BatchBase
+    : EffectPass2
 {
     #region Public Fields
     /// <summary>
@@ -33,7 +33,7 @@ public sealed class MarkerPeakLocator
     readonly int _width;
     readonly int _height;
 
-    BatchBase _drawReductionBatch;
+    EffectPass2 _drawReductionBatch;
     #endregion
 
     #region Constructors and Internals
@@ -50,10 +50,10 @@ public sealed class MarkerPeakLocator
         _width = width;
         _height = height;
 
-        var blurKernelParameter = ShaderDirectory.Parameters[@"blur_kernel"];
+        var blurKernelParameter = effect.Parameters[@"blur_kernel"];
         Vector2 textureCoordinatesStep = new Vector2(
             1f / width, 1f / height);
-        TexelStep.SetValue(textureCoordinatesStep);
+        sizeParameter.SetValue(textureCoordinatesStep);
 
         #region Initialize Gaussian Blur Texture
         _blurKernelSize = KernelRadius;
@@ -89,7 +89,7 @@ public sealed class MarkerPeakLocator
         blurKernelParameter.SetValue(KernelTexture);
         #endregion
 
-        _drawReductionBatch = new BatchBase
+        _drawReductionBatch = new EffectPass2
          (device, @"markerReductionDraw",
          SurfaceFormat.Vector4, width, height);
     }
@@ -117,8 +117,8 @@ public sealed class MarkerPeakLocator
     /// </summary>
     public Texture2D ProcessCurrentTexture()
     {
-        Texture2D current = Output.GetTexture();
-        return _drawReductionBatch.ProcessRegion(current, _searchWindow, _expandedWindow);
+        Texture2D current = target.GetTexture();
+        return _drawReductionBatch.ProcessTextureRegion(current, _searchWindow, _expandedWindow);
     }
 
     /// <summary>
@@ -143,7 +143,7 @@ public sealed class MarkerPeakLocator
         _expandedWindow.X = 0;
         _expandedWindow.Y = 0;
 
-        Texture2D processed = ProcessRegion(texture, _expandedWindow, _searchWindow);
+        Texture2D processed = ProcessTextureRegion(texture, _expandedWindow, _searchWindow);
         // The search window is upsampled five times into the expanded window, so dividing by 5
         // gives subpixel steps of 0.2 pixel relative to the window origin.
         Vector2 peak = FindMaximum(processed, _expandedWindow) / 5f;

@@ -14,7 +14,7 @@ using Microsoft.Xna.Framework;
 /// A batch of frames of marker reprojections
 /// </summary>
 public sealed class MarkerReprojectionBatch
-    : MeasurementBatch
+    : PostProcessEffect
 {
     #region Embedded Types
     /// <summary>
@@ -134,7 +134,7 @@ public sealed class MarkerReprojectionBatch
         // the resolved camera list even when null was passed in.
         activeCameraIndices = _cameraIndices;
         // Effect parameters must be bound before the camera limit can be read from the shader.
-        SetParameters(_pars, ShaderDirectory);
+        BindFields(_pars, effect);
         // The shader's camera limit is checked before any texture is created, so an oversized
         // camera set allocates nothing.
         if (_cameraIndices.Length > _pars.MaxCamerasCount.GetValueInt32())
@@ -191,9 +191,9 @@ public sealed class MarkerReprojectionBatch
 
                     // Frames without reprojections keep the default zero vector; the occlusion
                     // mask marks them occluded instead.
-                    if (frame.Reprojections != null)
+                    if (frame.Points != null)
                     {
-                        _measurements[b][outputIndex] = frame.Reprojections[activeCameraIndices[cameraIndex]];
+                        _measurements[b][outputIndex] = frame.Points[activeCameraIndices[cameraIndex]];
                     }
                 }
 
@@ -265,7 +265,7 @@ public sealed class MarkerReprojectionBatch
         _pars.SyncDelayTexture.SetValue(_syncDelayTexture);
         #endregion
 
-        _reprojectionReductionBatch = new ReprojectionReductionBatch(
+        _reprojectionReductionBatch = new TiledRenderPass(
             device, @"markerReductionDraw", SurfaceFormat.Single,
             _framesCount, reprojectionsCount);
         _reductionOutputArray = new float[reprojectionsCount];
@@ -275,22 +275,22 @@ public sealed class MarkerReprojectionBatch
         switch (activeCameraIndices.Length)
         {
             case 2:
-                ShaderDirectory.CurrentTechnique = _pars.Technique2Cameras;
+                effect.CurrentTechnique = _pars.Technique2Cameras;
                 break;
             case 3:
-                ShaderDirectory.CurrentTechnique = _pars.Technique3Cameras;
+                effect.CurrentTechnique = _pars.Technique3Cameras;
                 break;
             case 4:
-                ShaderDirectory.CurrentTechnique = _pars.Technique4Cameras;
+                effect.CurrentTechnique = _pars.Technique4Cameras;
                 break;
             case 5:
-                ShaderDirectory.CurrentTechnique = _pars.Technique5Cameras;
+                effect.CurrentTechnique = _pars.Technique5Cameras;
                 break;
             case 6:
-                ShaderDirectory.CurrentTechnique = _pars.Technique6Cameras;
+                effect.CurrentTechnique = _pars.Technique6Cameras;
                 break;
             default:
-                ShaderDirectory.CurrentTechnique = _pars.TechniqueAnyCameras;
+                effect.CurrentTechnique = _pars.TechniqueAnyCameras;
                 break;
         }
     }
@@ -324,11 +324,11 @@ public sealed class MarkerReprojectionBatch
                 // inverse texture.
                 Matrix modelViewProjection = cam.View * cam.Projection;
 
-                CopyToVectorArray(modelViewProjection,
+                CopyMatrixRows(modelViewProjection,
                     _viewProjectionData, batchIndex * 4);
                 Matrix meshSpaceMatrix = Matrix.Invert(modelViewProjection);
 
-                CopyToVectorArray(meshSpaceMatrix,
+                CopyMatrixRows(meshSpaceMatrix,
                     _inverseViewProjectionData, batchIndex * 4);
 
                 // W is zero, so this is stored as a direction-like vector; the shader reads only
@@ -352,7 +352,7 @@ public sealed class MarkerReprojectionBatch
     public void UpdateOcclusionMasks()
     {
         // Run before any texture upload in this method.
-        XnaBitmapConverter.Workaround20(Device);
+        XnaBitmapConverter.Workaround20(device);
         for (int b = 0; b < _batchesCount; b++)
         {
             int framesLeft = _framesCount - b * _framesPerBatch;
@@ -371,10 +371,10 @@ public sealed class MarkerReprojectionBatch
 
                     // Frames that are uninitialised or lack reprojections always count as
                     // occluded, so they add nothing to the error.
-                    if (frame.IsInitialized && frame.Reprojections != null)
+                    if (frame.IsActive && frame.Points != null)
                     {
                         _occlusionData[b][outputIndex] =
-                            frame.IsMarkerOccluded(_cameraIndices[cameraIndex]) ?
+                            frame.IsFlagSet(_cameraIndices[cameraIndex]) ?
                             1 : 0;
                     }
                     else
@@ -393,7 +393,7 @@ public sealed class MarkerReprojectionBatch
     /// </summary>
     public void RenderBatches(Camera[][] localCameras, double[] output)
     {
-        XnaBitmapConverter.Workaround20(Device);
+        XnaBitmapConverter.Workaround20(device);
         FillProjectionArray(localCameras);
         // This counts localCameras entries, one per reprojection, and is used as the output height
         // in rows.
@@ -409,13 +409,11 @@ public sealed class MarkerReprojectionBatch
 
             // Blending is switched off so each pixel is overwritten rather than accumulated across
             // passes.
-            Device.RenderState.AlphaBlendEnable = false;
-            BeginDraw();
-            Device.Clear(ClearOptions.Target, Color.TransparentBlack, 1f, 0);
+            device.RenderState.AlphaBlendEnable = false;
+            Clear(Color.TransparentBlack);
 
-            Draw(framesInCurrentBatch, _reprojectionsCount, target, target);
+            ProcessRegion(framesInCurrentBatch, _reprojectionsCount, target, target);
 
-            EndDraw();
             // Each batch's sums are added into output, so callers must zero output before
             // rendering.
             ComputeNextReduction(cameras, output);
@@ -425,12 +423,12 @@ public sealed class MarkerReprojectionBatch
     private void ComputeNextReduction(int camerasCount, double[] output)
     {
         // Unbinding the render target afterwards is required before its texture can be read back.
-        _reprojectionReductionBatch.ReduceSums(Output.GetTexture());
-        Device.SetRenderTarget(0, (RenderTarget2D) null);
+        _reprojectionReductionBatch.Render(target.GetTexture());
+        device.SetRenderTarget(0, (RenderTarget2D) null);
 
         Rectangle reducedOutputRect =
             new Rectangle(0, 0, 1, camerasCount);
-        _reprojectionReductionBatch.Output.GetTexture().GetData(
+        _reprojectionReductionBatch.GetTarget().GetTexture().GetData(
             0, reducedOutputRect, _reductionOutputArray, 0, camerasCount);
 
         // output may not be longer than the reprojection count, otherwise indexing fails.
@@ -440,10 +438,10 @@ public sealed class MarkerReprojectionBatch
         }
     }
 
-    protected override void Dispose2(bool disposing)
+    protected override void Dispose3(bool disposing)
     {
         // The base class is disposed first, before the disposed guard, so it runs on every call.
-        base.Dispose2(disposing);
+        base.Dispose3(disposing);
 
         if (_disposed)
             return;
@@ -491,7 +489,7 @@ public sealed class MarkerReprojectionBatch
     Texture2D _syncDelayTexture;
     float[] _syncDelayData;
 
-    ReprojectionReductionBatch _reprojectionReductionBatch;
+    TiledRenderPass _reprojectionReductionBatch;
 
     float[] _reductionOutputArray;
 

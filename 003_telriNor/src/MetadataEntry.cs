@@ -11,6 +11,16 @@ internal sealed class MetadataEntry : XmlDocumentBase
     private string category;
     private string description;
 
+    public MetadataEntry(XmlReader reader)
+    {
+        ExpectElement(reader, StringLookup.LoadString(-1634215723));
+        SetName(ReadStringAttribute(reader, StringLookup.LoadString(-1634215142), false));
+        SetTitle(ReadStringAttribute(reader, StringLookup.LoadString(-1634215467), false));
+        SetCategory(ReadStringAttribute(reader, StringLookup.LoadString(-1634215163), false));
+        SetDescription(ReadStringAttribute(reader, StringLookup.LoadString(-1634212239), false));
+        reader.Skip();
+    }
+
     public string GetName() { return name; }
     public void SetName(string value) { name = value; }
     public string GetTitle() { return title; }

@@ -37,7 +37,7 @@ public sealed class MultiCameraStage : PoseRetargeter
 
     protected override void Initialize(CharacterModel model)
     {
-        model.CostFunction.dyj(true);
+        model.CostFunction.SetFlagOne(true);
 
         // Clones, so tuning positions never changes the model's cameras.
         cameras = new List<Camera>();

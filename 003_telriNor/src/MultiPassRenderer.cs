@@ -16,6 +16,19 @@ public sealed class MultiPassRenderer : ProjectorBase
     private readonly ColorWriteChannels[] m_channelMasks;
 
     /// <summary>
+    /// One tile per frame and one colour channel per camera; every batch sums into its own
+    /// Columns*Rows rows of the result renderer.
+    /// </summary>
+    public MultiPassRenderer(CharacterModel model, int renderSize, bool useAlternateTechniques, int poseCount, string[] names)
+        : base(model, renderSize, useAlternateTechniques, poseCount, names)
+    {
+        m_channelMasks = new ColorWriteChannels[] { ColorWriteChannels.Red, ColorWriteChannels.Green, ColorWriteChannels.Blue, ColorWriteChannels.Alpha };
+        m_batchSize = Columns * Rows;
+        m_batchCount = (int)Math.Ceiling((double)poseCount / m_batchSize);
+        m_results = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_batchCount * m_batchSize, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+    }
+
+    /// <summary>
     /// Sizes 1 and 2 always get a two-component half format. Larger sizes get four half components
     /// for depth video and 8-bit colour otherwise.
     /// </summary>
@@ -125,9 +138,9 @@ public sealed class MultiPassRenderer : ProjectorBase
         if (contactMap != null)
             contactMap.RenderPoses(frames.Length, GetPoseBatch());
 
-        Texture2D effectTexture = renderer.batchSkinning.AbsPoseBatch.Target.GetTexture();
+        Texture2D effectTexture = renderer.batchSkinning.AbsPoseBatch.GetTarget().GetTexture();
         Texture2D antialiasedResultTexture = m_results.GetTarget().GetTexture();
-        projector.Project(effectTexture, antialiasedResultTexture);
+        projector.RenderWeights(effectTexture, antialiasedResultTexture);
 
         if (contactMap != null)
             contactMap.CopyResult(GetProjectorTarget());
@@ -171,7 +184,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         scene.GraphicsDevice.DepthStencilBuffer = null;
 
         int draws = Math.Min(size, Rows * Columns);
-        RenderTarget2D rt = Options.Resolve((TextureSurface)OutputTarget, draws);
+        RenderTarget2D rt = Options.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
         return rt;
     }
 
@@ -227,7 +240,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         scene.GraphicsDevice.DepthStencilBuffer = null;
 
         int draws = Math.Min(size, Rows * Columns);
-        RenderTarget2D rt = Options.Resolve((TextureSurface)OutputTarget, draws);
+        RenderTarget2D rt = Options.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
 
         return rt;
     }
@@ -237,7 +250,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         return Offsets[scene.CurrentCameraIndex];
     }
 
-    protected override Texture2D RenderBatch(int index, AnimationFrame[] frames, int start, int size)
+    protected override Texture2D RenderCameraBatch(int index, AnimationFrame[] frames, int start, int size)
     {
         UpdateEffects();
         renderer.ApplyPoses(frames);

@@ -122,7 +122,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         skinRenderer.SetLightPosition(model.Light.Position); // Set LightSource to proper position
         skinRenderer.SetAmbientLight(model.Light.AmbientLightIntencity); // Set Ambient Intensity to proper level
-        skinRenderer.ApplyAppearance(model.Character3DVisualizer.Skin.ecu()); // Setup Effect File with proper Skin reference
+        skinRenderer.ApplyAppearance(model.Character3DVisualizer.Skin.GetAppearance()); // Setup Effect File with proper Skin reference
         skinRenderer.RenderShadowPass();
         skinRenderer.ApplyPoses(target);
     }
@@ -482,7 +482,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
             }
             else
             {
-                smoothed[i] = smoothers[i].__n4cc1381c4359e0dccea3a8de(source[i]);
+                smoothed[i] = smoothers[i].Apply(source[i]);
             }
 
         }
@@ -499,9 +499,9 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
     /// The base update runs first, then the input images are refreshed, and then the lights,
     /// appearance and cameras are reapplied from the model.
     /// </summary>
-    public override void __ne5ffae5a5ded8c831b5961d9(int index, CharacterModel character)
+    public override void PrepareFrame(int index, CharacterModel character)
     {
-        base.__ne5ffae5a5ded8c831b5961d9(index, character);
+        base.PrepareFrame(index, character);
         UpdateInputTextures();
         ResetLighting();
     }
@@ -512,7 +512,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         skinRenderer.SetLightPosition(model.Light.Position); // Reset Light Source
         skinRenderer.SetAmbientLight(model.Light.AmbientLightIntencity);  // Reset Ambient Light Source
-        skinRenderer.ApplyAppearance(model.Character3DVisualizer.Skin.ecu());
+        skinRenderer.ApplyAppearance(model.Character3DVisualizer.Skin.GetAppearance());
         skinRenderer.RenderShadowPass();
     }
 
@@ -538,11 +538,11 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
                 // outputs, which are at the render resolution, are used for both colour and depth.
                 if (depthTextures[i].Width == resolutionWidth && depthTextures[i].Height == resolutionHeight)
                 {
-                    compositedDepthTextures[i] = cameraEffects[i].__n78b44f5803094dec1b1e08c5(depthTextures[i], colorTextures[i], cameras[i]);
+                    compositedDepthTextures[i] = cameraEffects[i].Render(depthTextures[i], colorTextures[i], cameras[i]);
                 }
                 else
                 {
-                    compositedDepthTextures[i] = cameraEffects[i].__n78b44f5803094dec1b1e08c5(depthSmoothers[i].GetTarget().GetTexture(), colorSmoothers[i].GetTarget().GetTexture(), cameras[i]);
+                    compositedDepthTextures[i] = cameraEffects[i].Render(depthSmoothers[i].GetTarget().GetTexture(), colorSmoothers[i].GetTarget().GetTexture(), cameras[i]);
                 }
 
             }

@@ -16,10 +16,10 @@ internal sealed class NamedColor : XmlDocumentBase
     public NamedColor(XmlReader reader)
     {
         if (reader == null) throw new ArgumentNullException(StringLookup.dun(-1634215541));
-        XmlDocumentBase.ReadStartElement(reader, StringLookup.dun(-1634215146));
-        SetName(XmlDocumentBase.ReadAttribute(reader, StringLookup.dun(-1634215142), false));
+        XmlDocumentBase.ExpectElement(reader, StringLookup.dun(-1634215146));
+        SetName(XmlDocumentBase.ReadStringAttribute(reader, StringLookup.dun(-1634215142), false));
         // Exactly four components are read, in X, Y, Z, W order, matching the write format.
-        string[] parts = XmlDocumentBase.ReadValues(reader, 4);
+        string[] parts = XmlDocumentBase.ReadStringArray(reader, 4);
         List<float> components = new List<float>(4);
         foreach (string part in parts)
         {
@@ -44,7 +44,7 @@ internal sealed class NamedColor : XmlDocumentBase
     {
         if (writer == null) throw new ArgumentNullException(StringLookup.dun(-1634215426));
         writer.WriteStartElement(StringLookup.dun(-1634215146));
-        XmlDocumentBase.WriteAttribute(writer, StringLookup.dun(-1634215142), GetName());
+        XmlDocumentBase.WriteStringAttribute(writer, StringLookup.dun(-1634215142), GetName());
         // Invariant culture keeps the decimal separator a dot, so files read back the same on any
         // locale.
         writer.WriteString(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.dun(-1634215072),

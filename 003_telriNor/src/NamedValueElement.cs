@@ -10,6 +10,17 @@ internal sealed class NamedValueElement : XmlDocumentBase
 {
     private string value;
 
+    public NamedValueElement()
+    {
+    }
+
+    public NamedValueElement(XmlReader reader)
+    {
+        ExpectElement(reader, StringLookup.LoadString(-1634212812));
+        SetValue(ReadStringAttribute(reader, StringLookup.LoadString(-1634212298), false));
+        reader.Skip();
+    }
+
     public string GetValue()
     {
         NamedValueElement self = this;

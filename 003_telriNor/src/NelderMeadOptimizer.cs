@@ -288,4 +288,14 @@ public sealed partial class NelderMeadOptimizer
 	{
 		return this.objective.Evaluate(point.data);
 	}
+
+	public enum SimplexStep
+	{
+		Initial,
+		Reflection,
+		Expansion,
+		OutsideContraction,
+		InsideContraction,
+		Shrink
+	}
 }

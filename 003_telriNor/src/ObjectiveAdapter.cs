@@ -27,7 +27,7 @@ public sealed class ObjectiveAdapter : OptimizationProblem
 
     public override bool IsMaximizing()
     {
-        return _objective.IsMaximizing();
+        return _objective.IsDifferentialAvailable();
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ public sealed class OverlayStyle
     public int Depth;
     public Vector2 Origin;
     public Vector2 Offset;
+    public int PartIndex;
     public OverlayStyle()
     {
         FillColor = new Color(255, 255, 255);

@@ -79,7 +79,7 @@ public sealed class PeakDetector : EffectPass2
         // The intermediate and final textures stay reachable through the public fields after each
         // call.
         filteredTexture = filtered;
-        Texture2D result = __n4cc1381c4359e0dccea3a8de(filtered);
+        Texture2D result = Apply(filtered);
         resultTexture = result;
         return LocatePeak(result);
     }

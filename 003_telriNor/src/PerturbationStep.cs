@@ -13,7 +13,7 @@ public sealed class PerturbationStep : SurfaceGenerator
 		// changes. The index wraps modulo dimension.
 		while (sampleIndex++ < dimension)
 		{
-			if (source.gqd() < crossoverRate || sampleIndex == dimension)
+			if (source.NextFraction() < crossoverRate || sampleIndex == dimension)
 			{
 				trial[sampleCount] = donors[0][sampleCount] + weight * (donors[1][sampleCount] - donors[2][sampleCount]);
 			}

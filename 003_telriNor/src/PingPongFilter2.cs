@@ -36,11 +36,11 @@ public sealed class PingPongFilter2 : EffectPass2
         Result = null;
     }
 
-    public override Texture2D Process(Texture2D source)
+    public override Texture2D Apply(Texture2D source)
     {
         // Null after ClearTargets, so the first pass sees no previous result.
         previousParameter.SetValue(Result);
-        Result = base.Process(source);
+        Result = base.Apply(source);
         // The next pass writes the other target, leaving Result intact. Example: pass 1 uses
         // targets[0], pass 2 uses targets[1].
         currentIndex++;

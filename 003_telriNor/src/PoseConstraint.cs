@@ -35,10 +35,10 @@ public abstract class PoseConstraint : PoseRetargeter
         // after Initialize is not picked up.
         Radians = MathHelper.ToRadians(AngleDegrees);
 
-        model.CostFunction.dzb();
-        model.CostFunction.dyj(true);
-        model.CostFunction.dyp(true);
-        model.CostFunction.dyr(false);
+        model.CostFunction.SelectActive();
+        model.CostFunction.SetFlagOne(true);
+        model.CostFunction.SetFlagFour(true);
+        model.CostFunction.SetFlagFive(false);
 
         // Smoothing is 0.01, which is above zero, so all three translation axes are active.
         Source = new PoseTracker(model.Character3D, Smoothing, Smoothing, Smoothing);

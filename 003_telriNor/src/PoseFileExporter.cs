@@ -8,14 +8,14 @@ using Microsoft.Xna.Framework;
 internal sealed class PoseFileExporter : AnimationExporterBase {
     public PoseFileExporter() {
         // The default root rotation is -90 degrees about X.
-        this.RootRotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitX, MathHelper.PiOver2);
-        this.RootRotation.Value.Normalize();
+        this.Rotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitX, MathHelper.PiOver2);
+        this.Rotation.Value.Normalize();
     }
 
-    public override void ExportPoses(string path, Character3D character, Pose3D[] poses, TimeSpan frameTime) {
-        // A null RootRotation falls back to identity.
-        if (!this.RootRotation.HasValue) {
-            this.RootRotation = Quaternion.Identity;
+    public override void ExportAnimation(string path, Character3D character, Pose3D[] poses, TimeSpan frameTime) {
+        // A null Rotation falls back to identity.
+        if (!this.Rotation.HasValue) {
+            this.Rotation = Quaternion.Identity;
         }
         StreamWriter writer = new StreamWriter(path);
         writer.WriteLine(StringLookup.LoadString(-1634211409));
@@ -37,13 +37,13 @@ internal sealed class PoseFileExporter : AnimationExporterBase {
                 Vector3 position = character.Bones[i].Offset;
                 EulerAngles123 angles = new EulerAngles123(poses[frame].Rotations[i]);
                 angles.ToQuaternion();
-                // Only a root bone writes the frame's translation, rotated by RootRotation. Other
+                // Only a root bone writes the frame's translation, rotated by Rotation. Other
                 // bones write their fixed Offset.
                 if (character.Bones[i].Parent == null) {
-                    position = Vector3.Transform(poses[frame].Translation, this.RootRotation.Value);
-                    // RootRotation is applied to the root orientation as well as its position, so
+                    position = Vector3.Transform(poses[frame].Translation, this.Rotation.Value);
+                    // Rotation is applied to the root orientation as well as its position, so
                     // the whole skeleton is reoriented.
-                    angles = new EulerAngles123(this.RootRotation.Value * poses[frame].Rotations[i]);
+                    angles = new EulerAngles123(this.Rotation.Value * poses[frame].Rotations[i]);
                 }
                 // Scale applies to positions only. Angles are written unscaled.
                 position *= this.Scale;

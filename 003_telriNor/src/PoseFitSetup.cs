@@ -11,10 +11,10 @@ public sealed class PoseFitSetup : LimbConstraintBase
 
     protected override void Initialize(CharacterModel model)
     {
-        model.CostFunction.ClearTerms();
-        model.CostFunction.SetTerm_ManualRootTraj(true);
-        model.CostFunction.SetTerm_RootFlatness(true);
-        model.CostFunction.SetTerm_ParentChildRelation(false);
+        model.CostFunction.SelectActive();
+        model.CostFunction.SetFlagOne(true);
+        model.CostFunction.SetFlagFour(true);
+        model.CostFunction.SetFlagFive(false);
         // The root and both thighs are tracked, with only the root and the arms going through the
         // limb setup below.
         Source = new PoseTracker(model.Character3D, 0.001, 0.001, 0.001);

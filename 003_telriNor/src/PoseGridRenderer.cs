@@ -69,8 +69,8 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
         _depthToPositionsConverter = new PostProcessTarget(game.GraphicsDevice, _contentFolder, SurfaceFormat.Single, width, height, NUM_VIEWS_X, NUM_VIEWS_Y);
         _normalizer = Matrix.CreateScale(1.0f / NUM_VIEWS_X, 1.0f / NUM_VIEWS_Y, 1.0f);
 
-        _shrinkedImageStandard = new ScreenSpaceTileRenderer(game.GraphicsDevice, 128, SurfaceFormat.Vector2, _depthToPositionsConverter.GetWidth(), _depthToPositionsConverter.GetHeight(), _depthToPositionsConverter.GetPositionCount());
-        _colorTextureProvider = new TextureBlendEffect(game.GraphicsDevice, _contentFolder, width, height);
+        _shrinkedImageStandard = new ScreenSpaceTileRenderer(game.GraphicsDevice, _contentFolder, 128, SurfaceFormat.Vector2, _depthToPositionsConverter.GetWidth(), _depthToPositionsConverter.GetHeight(), _depthToPositionsConverter.GetTileCount());
+        _colorTextureProvider = new TextureBlendEffect(game.GraphicsDevice, _contentFolder, SurfaceFormat.Color, width, height);
 
         // Tells the blend shader the grid layout of 8 x 8 tiles.
         _colorTextureProvider.GetEffect().Parameters["Size"].SetValue(new Vector2(NUM_VIEWS_X, NUM_VIEWS_Y));
@@ -127,7 +127,7 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
 
     public void ComputeCosts(double[] costs)
     {
-        int numPositions = _depthToPositionsConverter.GetPositionCount();
+        int numPositions = _depthToPositionsConverter.GetTileCount();
         // One Vector2 per pose per position, read as a one-pixel-wide column; costs.Length must
         // not exceed the poses drawn.
         Vector2[] values = new Vector2[costs.Length * numPositions];
@@ -143,9 +143,9 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
         for (int i = 0; i < costs.Length; i++)
         {
             double cost = 0;
-            for (int j = 0; j < _depthToPositionsConverter.GetPositionCount(); j++)
+            for (int j = 0; j < _depthToPositionsConverter.GetTileCount(); j++)
             {
-                Vector2 value = values[i * _depthToPositionsConverter.GetPositionCount() + j];
+                Vector2 value = values[i * _depthToPositionsConverter.GetTileCount() + j];
                 cost += value.X;
                 cost += value.Y;
             }
@@ -220,7 +220,7 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
         // Null appearance or cameras keep the previous settings, which then also apply to the
         // following poses.
         if (pose.appearance != null)
-            _game.Character3DVisualizer.Skin.SetActorAppearance(pose.appearance);
+            _game.Character3DVisualizer.Skin.SetAppearance(pose.appearance);
 
         if (pose.cameras != null)
             _game.Cameras = pose.cameras;
@@ -236,7 +236,7 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
             _game.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(pose.weight));
         }
 
-        _game.Character3DVisualizer.Skin.DepthRender(view, projection, pose.matrixCache);
+        _game.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, pose.matrixCache);
     }
 
     /// <summary>

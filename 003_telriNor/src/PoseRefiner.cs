@@ -8,19 +8,19 @@ public sealed class PoseRefiner : PoseProcessorBase
         return 250;
     }
 
-    protected override void Configure(CharacterModel model)
+    protected override void Initialize(CharacterModel model)
     {
         // A squared tolerance of 0.0001 corresponds to a distance of 0.01.
         GeometricEpsilonSquared = 0.0001;
         ApproximationFactor = 0.005f;
-        base.Configure(model);
+        base.Initialize(model);
     }
 
-    public override void Refine(Pose3D primaryKeyPose)
+    public override void OnPoseApplied(Pose3D primaryKeyPose)
     {
         // Preparation and both passes run in this order on the same pose object.
-        PreparePose(primaryKeyPose);
-        RefineFirstPass(primaryKeyPose);
-        RefineSecondPass(primaryKeyPose);
+        AlignFeet(primaryKeyPose);
+        AlignToes(primaryKeyPose);
+        ResetHands(primaryKeyPose);
     }
 }

@@ -140,7 +140,7 @@ public sealed class PoseSolver : EnergyFunctionBase
     {
         costFieldRenderer.SetCurrentFrame(frame);
         frameSource.SetCurrentFrame(frame);
-        twistEnergy.Frame = frame;
+        twistEnergy.SetCurrentFrame(frame);
         footSlide.SetCurrentFrame(frame);
         footHeight.SetCurrentFrame(frame);
         poseScorer.SetCurrentFrame(frame);
@@ -162,7 +162,7 @@ public sealed class PoseSolver : EnergyFunctionBase
 
         costFieldRenderer.ComputeCollisions(frames, costs);            
 
-        twistEnergy.AccumulatePoses(frames, costs);
+        twistEnergy.ComputeCollisions(frames, costs);
 
         poseScorer.ComputeCollisions(frames, costs);
 
@@ -210,34 +210,34 @@ public sealed class PoseSolver : EnergyFunctionBase
     /// again on every call, so changing them between the two calls changes which terms are set up
     /// and which are scored.
     /// </summary>
-    public override void __ne5ffae5a5ded8c831b5961d9(int index, CharacterModel model)
+    public override void PrepareFrame(int index, CharacterModel model)
     {
-        base.__ne5ffae5a5ded8c831b5961d9(index, model);
+        base.PrepareFrame(index, model);
 
-        rotationError.__ne5ffae5a5ded8c831b5961d9(index, model);
-        costFieldRenderer.__ne5ffae5a5ded8c831b5961d9(index, model);
-        twistEnergy.__ne5ffae5a5ded8c831b5961d9(index, model);
-        poseScorer.__ne5ffae5a5ded8c831b5961d9(index, model);
+        rotationError.PrepareFrame(index, model);
+        costFieldRenderer.PrepareFrame(index, model);
+        twistEnergy.PrepareFrame(index, model);
+        poseScorer.PrepareFrame(index, model);
 
         if (UseToes)
         {
-            rotationDeltaSource.__ne5ffae5a5ded8c831b5961d9(index, model);
+            rotationDeltaSource.PrepareFrame(index, model);
         }
 
         if (UseArms)
         {
-            clavicleTracker.__ne5ffae5a5ded8c831b5961d9(index, model);
+            clavicleTracker.PrepareFrame(index, model);
         }
 
         if (UseLimbs)
         {
-            footSlide.__ne5ffae5a5ded8c831b5961d9(index, model);
-            footHeight.__ne5ffae5a5ded8c831b5961d9(index, model);
+            footSlide.PrepareFrame(index, model);
+            footHeight.PrepareFrame(index, model);
         }
 
         if (UseAbsolutePose)
         {
-            frameSource.__ne5ffae5a5ded8c831b5961d9(index, model);
+            frameSource.PrepareFrame(index, model);
         }
     }
 }

@@ -81,7 +81,7 @@ public sealed class PoseSolver2 : EnergyFunctionBase
         costFieldRenderer.SetCurrentFrame(value);
         collisionEvaluator.SetCurrentFrame(value);
         frameSource.SetCurrentFrame(value);
-        twistCalculator.Frame = value;
+        twistCalculator.SetCurrentFrame(value);
     }
 
     public override void ComputeCollisions(AnimationFrame[] frames, double[] results)
@@ -132,7 +132,7 @@ public sealed class PoseSolver2 : EnergyFunctionBase
         // All terms write into the same results array.
         costFieldRenderer.ComputeCollisions(frames, results);
         collisionEvaluator.ComputeCollisions(frames, results);
-        twistCalculator.AccumulatePoses(frames, results);
+        twistCalculator.ComputeCollisions(frames, results);
         poseScorer.ComputeCollisions(frames, results);
 
         if (EnableSecondaryMotion)

@@ -2,15 +2,15 @@ using telriNor.CharacterAnimation;
 
 public sealed class PoseSolver3 : PoseProcessorBase
 {
-    protected override void Configure(CharacterModel model)
+    protected override void Initialize(CharacterModel model)
     {
         // Set before base.Configure so the base reads these values.
-        gle = 0.001;
-        glf = 0.1f;
-        base.Configure(model);
+        GeometricEpsilonSquared = 0.001;
+        ApproximationFactor = 0.1f;
+        base.Initialize(model);
     }
 
-    public override void Update(Pose3D pose)
+    public override void OnPoseApplied(Pose3D pose)
     {
     }
 }

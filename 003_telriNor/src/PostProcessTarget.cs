@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework.Graphics;
 /// Post-processing pass that hands its shader the source texture size, typically for texel-offset
 /// sampling.
 /// </summary>
-public sealed class PostProcessTarget : PostProcessPass
+public sealed class PostProcessTarget : TiledRenderTarget2
 {
     private EffectParameter textureSizeParameter;
 
@@ -17,8 +17,13 @@ public sealed class PostProcessTarget : PostProcessPass
         textureSizeParameter.SetValue(new Vector2(textureWidth, textureHeight));
     }
 
-    public RenderTarget2D Combine(RenderSource first, RenderSource second, RenderSource third, int pass)
+    public RenderTarget2D Combine(TextureSurface first, TextureSurface second, TextureSurface third, int pass)
     {
-        return Render(first, second, third, pass);
+        return Apply(first, second, third, pass);
+    }
+
+    public int GetTileCount()
+    {
+        return TileCount;
     }
 }

@@ -9,6 +9,11 @@ public sealed class ProgressReportingStream : StreamWrapper
     private int percent;
     private ProgressChangedEventHandler Progressed;
 
+    public ProgressReportingStream(System.IO.Stream stream)
+        : base(stream)
+    {
+    }
+
     /// <summary>
     /// Synchronized methods lock on the instance, so adding and removing listeners do not race each
     /// other.

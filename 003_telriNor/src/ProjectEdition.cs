@@ -28,6 +28,12 @@ internal sealed class ProjectEdition {
     public readonly LicenseEdition Addon;
 
     /// <summary>
+    /// The kind of sales licence (<see cref="telriNor.License.LicenseType"/>) of the edition; 0 for
+    /// none, as no edition here comes from a sales key.
+    /// </summary>
+    public readonly short Type;
+
+    /// <summary>
     /// The constructor is private and the class sealed, so the static fields below are the only
     /// instances and editions can be compared by reference.
     /// </summary>

@@ -1,5 +1,12 @@
+using telriNor.MotionCapture;
+
 internal sealed class ProjectExportTask : CameraCaptureTask
 {
+    public ProjectExportTask(Project project, CharacterModel character, int frameIndex, int frameCount, float stepSize)
+        : base(project, character, frameIndex, frameCount, stepSize)
+    {
+    }
+
     protected override CameraCalibrationObjective CreateCaptureFrame()
     {
         return new CameraCalibrationObjective(project, frameIndex, frameCount, 0.09f, 0.09f);
@@ -15,7 +22,7 @@ internal sealed class ProjectExportTask : CameraCaptureTask
         solver.crossoverRate = 0.8;
         solver.mutationFactor = 0.9;
 
-        character.ProgressIndicator.BeginLoading(true);
+        character.ProgressIndicator.SetEnabled(true);
 
         captureFrame.ComputeResidual(stepSize);
 

@@ -17,10 +17,10 @@ abstract class ProjectOptimizerBase : PoseRetargeter
 	
 	protected override void Initialize(CharacterModel projectContext)
 	{
-		projectContext.CostFunction.dzb();
-		projectContext.CostFunction.dyj(true);
-		projectContext.CostFunction.dyp(false);
-		projectContext.CostFunction.dyr(false);
+		projectContext.CostFunction.SelectActive();
+		projectContext.CostFunction.SetFlagOne(true);
+		projectContext.CostFunction.SetFlagFour(false);
+		projectContext.CostFunction.SetFlagFive(false);
 		this.Source = new PoseTracker(projectContext.Character3D, 0.0, 0.0, 0.0);
 	}
 }

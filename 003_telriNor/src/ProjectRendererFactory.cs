@@ -3,7 +3,12 @@
 /// </summary>
 internal sealed class ProjectRendererFactory : CameraCalibrationStep
 {
-    protected override CalibrationProblem CreateProblem()
+    public ProjectRendererFactory(telriNor.MotionCapture.Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, bool prefilterFrames)
+        : base(project, host, frameUpdateInterval, errorThreshold, prefilterFrames)
+    {
+    }
+
+    protected override CalibrationProblem CreateCalibrationProblem()
     {
         return new CameraFovAdjuster(project, host.GraphicsDevice, cameraIndices);
     }

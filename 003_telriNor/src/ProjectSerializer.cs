@@ -706,6 +706,12 @@ internal static partial class ProjectSerializer
 	}
 	#endregion
 
+	private enum PropChannelKind { Next, Current, Previous }
+
+	private enum CalibrationChannelKind { Points, Position, IsActive, IsLocked, Mask }
+
+	private enum CharacterChannelKind { Pose, BlendPose, TargetPose }
+
 	private sealed class PropChannel
 	{
 		public PropChannelKind Kind;

@@ -6,8 +6,8 @@ internal sealed class ProjectSurface : CalibrationProblem
     public ProjectSurface(Project project, GraphicsDevice device, int[] cameraIndices)
         : base(project, device, cameraIndices)
     {
-        // Replaces the base values of gjz and gka after the base constructor has run.
-        gjz = 0.1f;
-        gka = 0.1f;
+        // Replaces the base values of cameraPositionOptimizationRangeDelta and cameraOrientationOptimizationRangeDelta after the base constructor has run.
+        cameraPositionOptimizationRangeDelta = 0.1f;
+        cameraOrientationOptimizationRangeDelta = 0.1f;
     }
 }

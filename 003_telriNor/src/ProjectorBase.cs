@@ -44,6 +44,56 @@ public abstract class ProjectorBase : EnergyFunctionBase
     protected readonly List<Camera> CameraViews;
     protected readonly Vector4[] Offsets;
 
+    /// <summary>
+    /// The render target is renderSize square and holds GetTileColumns x GetTileRows tiles for
+    /// poseCount poses; the flag picks the tile-sum pass's alternate techniques.
+    /// </summary>
+    protected ProjectorBase(CharacterModel model, int renderSize, bool useAlternateTechniques, int poseCount, string[] names)
+    {
+        GraphicsDevice device = model.GraphicsDevice;
+        this.scene = model;
+        this.PoseCount = poseCount;
+        this.Columns = this.GetTileColumns(poseCount);
+        this.Rows = this.GetTileRows(poseCount);
+        this.TileWidth = renderSize / this.Columns;
+        this.TileHeight = renderSize / this.Rows;
+        this.ClearColor = Color.TransparentBlack;
+        // Colour targets hold signed values around 0.5.
+        this.Baseline = 0.5f;
+        this.TargetFormat = this.GetFormat(1);
+        this.ResultFormat = this.GetFormat(2);
+        this.OutputTarget = new RenderTarget2D(device, renderSize, renderSize, 1, this.ResultFormat, MultiSampleType.None, 0, RenderTargetUsage.PreserveContents);
+        this.DepthBuffer = new DepthStencilBuffer(device, renderSize, renderSize, DepthFormat.Depth16);
+        this.Options = new BlurEffectPass(device, "TileSum", SurfaceFormat.Single, this.TileWidth, this.TileHeight, this.Columns, this.Rows, useAlternateTechniques);
+        this.renderer = new SkinnedCharacterRenderer(model.Character3D, this.Columns, this.Rows, model.Content, poseCount, names);
+        this.CameraViews = new List<Camera>();
+        foreach (Camera camera in model.Cameras)
+        {
+            this.CameraViews.Add(camera.Clone());
+        }
+        this.CameraBuffers = new ShadowPass(device, poseCount, model.Character3D, this.CameraViews, 0);
+        this.projector = new CameraVisibilityEffect("CameraVisibility", model, poseCount, renderSize, this.Columns * this.Rows);
+        this.ReadBuffer = new float[poseCount];
+        this.Compositor = new TextureBlendEffect(device, "PoseCompositor", SurfaceFormat.Color, this.TileWidth, this.TileHeight);
+        this.DepthWarper = new EffectPass2(device, "Resample", SurfaceFormat.HalfVector4, this.TileWidth, this.TileHeight);
+        this.ColorWarper = new EffectPass2(device, "Resample", SurfaceFormat.Color, this.TileWidth, this.TileHeight);
+        int count = this.CameraViews.Count;
+        this.Mergers = new CameraEffect[count];
+        this.MergedTextures = new Texture2D[count];
+        this.Resamplers = new EffectPass2[count];
+        this.Offsets = new Vector4[Math.Max(3, count)];
+        for (int i = 0; i < count; i++)
+        {
+            Camera camera = this.CameraViews[i];
+            this.Mergers[i] = new CameraEffect(device, SurfaceFormat.HalfVector4, camera.ResolutionWidth, camera.ResolutionHeight);
+            this.Resamplers[i] = new EffectPass2(device, "Resample", SurfaceFormat.Color, camera.ResolutionWidth, camera.ResolutionHeight);
+        }
+        for (int i = 0; i < this.Offsets.Length; i++)
+        {
+            this.Offsets[i] = new Vector4(model.Light.Position, 1f);
+        }
+    }
+
     protected abstract SurfaceFormat GetFormat(int cameraIndex);
 
     protected abstract int GetTileColumns(int cameraIndex);
@@ -92,12 +142,12 @@ public abstract class ProjectorBase : EnergyFunctionBase
 
     public bool GetProjectorFps()
     {
-        return this.projector.fps;
+        return this.projector.useAllCameras;
     }
 
     public void SetProjectorFps(bool value)
     {
-        this.projector.fps = value;
+        this.projector.useAllCameras = value;
     }
 
     public PoseTextureEncoder GetPoseBatch()
@@ -265,11 +315,11 @@ public abstract class ProjectorBase : EnergyFunctionBase
     {
     }
 
-    public override void SetCurrentFrame(int frameIndex, CharacterModel model)
+    public override void PrepareFrame(int frameIndex, CharacterModel model)
     {
         // The base call must come first, because UpdateEffects reads the pose of the new current
         // frame.
-        base.SetCurrentFrame(frameIndex, model);
+        base.PrepareFrame(frameIndex, model);
         this.MergeDepth();
         this.UpdateEffects();
     }
@@ -298,7 +348,7 @@ public abstract class ProjectorBase : EnergyFunctionBase
         {
             for (int i = 0; i < this.DepthTextures.Length; i++)
             {
-                this.MergedTextures[i] = this.Mergers[i].Merge(this.DepthTextures[i], this.ColorTextures[i], this.CameraViews[i]);
+                this.MergedTextures[i] = this.Mergers[i].Render(this.DepthTextures[i], this.ColorTextures[i], this.CameraViews[i]);
             }
         }
     }

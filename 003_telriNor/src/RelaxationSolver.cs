@@ -11,7 +11,7 @@ public sealed class RelaxationSolver : SurfaceGenerator
             sampleCount = (sampleCount + 1) % count;
 
             // A draw at or above threshold ends the pass early.
-            if (!(source.NextDouble() < threshold))
+            if (!(source.NextFraction() < threshold))
                 break;
 
             sampleIndex++;

@@ -5,6 +5,11 @@ using Microsoft.Xna.Framework.Graphics;
 /// </summary>
 public sealed class RenderTargetBuilder : TiledRenderTarget2
 {
+    public RenderTargetBuilder(GraphicsDevice device, string effectName, SurfaceFormat format, int width, int height)
+        : base(device, effectName, format, width, height, 1, 1)
+    {
+    }
+
     public RenderTarget2D CreateRenderTarget(TextureSurface source)
     {
         return Apply(source, null, null, 1);

@@ -34,8 +34,8 @@ public sealed class RotationErrorEvaluator : EnergyFunctionBase {
         this.mUser = value;
     }
 
-    public override void Initialize(int index, CharacterModel scene) {
-        base.Initialize(index, scene);
+    public override void PrepareFrame(int index, CharacterModel scene) {
+        base.PrepareFrame(index, scene);
         // The weight scales with AverageDistance, so with an AverageDistance of 2.0 the weight is
         // 0.2.
         this.mDistancesWeight = 0.1 * AverageDistance;

@@ -109,7 +109,7 @@ internal sealed class SByteVariant : EvalValue
             case ValueKind.Byte:
                 // Byte and Enum go through Convert, which throws above 127 instead of wrapping
                 // like the casts below.
-                SetSByte(System.Convert.ToSByte(((ByteValue)other).GetByte()));
+                SetSByte(System.Convert.ToSByte(((ByteValue)other).GetBoolean()));
                 break;
             case ValueKind.SByte:
                 SetSByte(((SByteVariant)other).GetSByte());

@@ -1,5 +1,4 @@
 using telriNor;
-using telriNor.IO;
 
 internal sealed class SaveMenuHandler : IDocumentIo {
   private readonly IConfigStore host;
@@ -49,11 +48,11 @@ internal sealed class SaveMenuHandler : IDocumentIo {
   bool IDocumentIo.TryOpen(OpenSaveParameters osp, out bool isCancel) {
     isCancel = true;
     return this.host.HasEntry(
-        kj.cyz() +
+        ExportMessages.cyz() +
         "\n" +
-        kj.cyv() +
+        ExportMessages.UpgradeHint() +
         StringLookup.LoadString(-1634220364) +
-        kj.cyw());
+        ExportMessages.ContinuePrompt());
   }
 
   bool IDocumentIo.TrySave(OpenSaveParameters osp, out bool isCancel) {
@@ -61,22 +60,22 @@ internal sealed class SaveMenuHandler : IDocumentIo {
     // checks the composed one.
     isCancel = osp.IsTrialFormat;
     if (osp.IsTrialFormat) {
-      return this.host.HasEntry(kj.cyx());
+      return this.host.HasEntry(ExportMessages.TrialFormatSave());
     }
     isCancel = true;
     return this.host.HasEntry(
-        kj.cyz() +
+        ExportMessages.cyz() +
         "\n" +
-        kj.cyv() +
+        ExportMessages.UpgradeHint() +
         StringLookup.LoadString(-1634220364) +
-        kj.cyw());
+        ExportMessages.ContinuePrompt());
   }
 
   /// <summary>
   /// Always returns false after removing the entry.
   /// </summary>
   bool IDocumentIo.TryExport(ExportParameters expp) {
-    this.host.RemoveEntry(kj.cyy());
+    this.host.RemoveEntry(ExportMessages.TrialExport());
     return false;
   }
 

@@ -7,7 +7,7 @@ using XnaMatrix = Microsoft.Xna.Framework.Matrix;
 using XnaQuaternion = Microsoft.Xna.Framework.Quaternion;
 
 /// <summary>
-/// Scene-graph node stored as a "MultiResolutionBone" XML element. Its local transform is the
+/// Scene-graph node stored as the XML element NodeGroup reads its items from. Its local transform is the
 /// running product of its transform elements.
 /// </summary>
 internal sealed class SceneNode : XmlDocumentBase
@@ -17,7 +17,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
     public SceneNode Parent;
 
-    private ColladaMatrixTransform cachedTransform;
+    private SettingsXmlWriter cachedTransform;
 
     private string name;
 
@@ -27,7 +27,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
     private string label;
 
-    private ColladaMatrixTransform localTransform = new ColladaMatrixTransform();
+    private SettingsXmlWriter localTransform = new SettingsXmlWriter();
 
     private readonly IList<MatrixNode> elements = new List<MatrixNode>();
 
@@ -45,11 +45,11 @@ internal sealed class SceneNode : XmlDocumentBase
 
     /// <summary>
     /// Reads one node. Child elements are dispatched by element name, and nested
-    /// "MultiResolutionBone" elements recurse into new nodes.
+    /// node elements recurse into new nodes.
     /// </summary>
     public SceneNode(XmlReader reader)
     {
-        this.localTransform = new ColladaMatrixTransform();
+        this.localTransform = new SettingsXmlWriter();
         this.elements = new List<MatrixNode>();
         this.children = new List<SceneNode>();
         this.Attributes = new List<SpriteEntry>();
@@ -57,7 +57,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
         if (reader == null)
             throw new ArgumentNullException("reader");
-        ExpectElement(reader, "MultiResolutionBone");
+        ExpectElement(reader, StringLookup.LoadString(-1634213515));
 
         this.SetName(ReadStringAttribute(reader, "Name", false));
         this.SetKind(ReadStringAttribute(reader, "ModelName", false));
@@ -78,7 +78,7 @@ internal sealed class SceneNode : XmlDocumentBase
                                 this.Attributes.Add(new SpriteEntry(reader))},
                         {StringLookup.LoadString(-1634212327), () =>
                                 this.Annotations.Add(new ClipDocument(reader))},
-                        {"MultiResolutionBone", () =>
+                        {StringLookup.LoadString(-1634213515), () =>
                                 this.GetChildren().Add(new SceneNode(reader))}
                     };
         ReadChildElements(reader, handlers);
@@ -97,7 +97,7 @@ internal sealed class SceneNode : XmlDocumentBase
             // node loaded from XML holds at least one element.
             if (this.GetElementCount() == 0)
             {
-                ColladaMatrixTransform transform = new ColladaMatrixTransform();
+                SettingsXmlWriter transform = new SettingsXmlWriter();
                 transform.SetLabel(StringLookup.LoadString(-1634213539));
                 this.AddElement(transform);
             }
@@ -110,7 +110,7 @@ internal sealed class SceneNode : XmlDocumentBase
     #region Methods
     private void OnReadMatrixTransform(XmlReader reader)
     {
-        ColladaMatrixTransform transform = new ColladaMatrixTransform(reader);
+        SettingsXmlWriter transform = new SettingsXmlWriter(reader);
         this.AddElement(transform);
     }
 
@@ -159,7 +159,7 @@ internal sealed class SceneNode : XmlDocumentBase
             throw new ArgumentNullException("writer");
         }
         // Children are written as nested elements after this node's own transform elements.
-        writer.WriteStartElement("MultiResolutionBone");
+        writer.WriteStartElement(StringLookup.LoadString(-1634213515));
         {
             WriteStringAttribute(writer, "Name", this.GetName());
             WriteStringAttribute(writer, "ModelName", this.GetKind());
@@ -244,13 +244,13 @@ internal sealed class SceneNode : XmlDocumentBase
     /// The cache is used only after SetCachedTransform has been called. Otherwise the value is
     /// rebuilt up the parent chain on every call and is never stored.
     /// </summary>
-    public ColladaMatrixTransform GetAbsoluteTransform()
+    public SettingsXmlWriter GetAbsoluteTransform()
     {
         if (this.cachedTransform != null)
         {
             return this.cachedTransform;
         }
-        ColladaMatrixTransform result = new ColladaMatrixTransform();
+        SettingsXmlWriter result = new SettingsXmlWriter();
         if (this.Parent != null)
         {
             result.SetMatrix(this.GetLocalMatrix() * this.Parent.GetAbsoluteTransform().GetStoredMatrix());
@@ -268,7 +268,7 @@ internal sealed class SceneNode : XmlDocumentBase
     /// </summary>
     public void SetCachedTransform(XnaMatrix absoluteTransform)
     {
-        this.cachedTransform = new ColladaMatrixTransform();
+        this.cachedTransform = new SettingsXmlWriter();
         this.cachedTransform.SetMatrix(absoluteTransform);
     }
 
@@ -276,13 +276,13 @@ internal sealed class SceneNode : XmlDocumentBase
     /// absolute * inverse(parentAbsolute) takes the parent's contribution back out. With no caches
     /// set, this gives back the local matrix.
     /// </summary>
-    public ColladaMatrixTransform GetRelativeTransform()
+    public SettingsXmlWriter GetRelativeTransform()
     {
         if (this.Parent == null)
         {
             return this.GetAbsoluteTransform();
         }
-        ColladaMatrixTransform result = new ColladaMatrixTransform();
+        SettingsXmlWriter result = new SettingsXmlWriter();
         result.SetMatrix(this.GetAbsoluteTransform().GetStoredMatrix() * XnaMatrix.Invert(this.Parent.GetAbsoluteTransform().GetStoredMatrix()));
         return result;
     }

@@ -27,6 +27,14 @@ internal abstract class SerializableTransform
 
     #region Constructors
     /// <summary>
+    /// Starts as the identity, so a product of elements can be built on it
+    /// </summary>
+    protected SerializableTransform()
+    {
+        SetMatrix(Matrix.Identity);
+    }
+
+    /// <summary>
     /// Reads a transform from the given element
     /// </summary>
     public SerializableTransform(XmlReader reader, string elementName)
@@ -34,15 +42,15 @@ internal abstract class SerializableTransform
         if (reader == null)
             throw new ArgumentNullException(@"reader");
 
-        XmlDocumentBase.ReadStartElement(reader, elementName);
+        XmlDocumentBase.ExpectElement(reader, elementName);
         // The label attribute is optional.
-        SetLabel(XmlDocumentBase.ReadAttribute(reader, LabelAttribute, false));
+        SetLabel(XmlDocumentBase.ReadStringAttribute(reader, LabelAttribute, false));
 
         // Exactly 16 values are read, in column-major order.
-        string[] texts = XmlDocumentBase.ReadValues(reader, 16);
+        string[] texts = XmlDocumentBase.ReadStringArray(reader, 16);
         var values = new List<float>(16);
         foreach (string text in texts)
-            values.Add(XmlDocumentBase.ParseSingle(text.Trim()));
+            values.Add(XmlDocumentBase.ParseFloat(text.Trim()));
 
         // Values are stored column by column
         SetMatrix(new Matrix(
@@ -63,7 +71,7 @@ internal abstract class SerializableTransform
             throw new ArgumentNullException(@"writer");
 
         writer.WriteStartElement(elementName);
-        XmlDocumentBase.WriteAttribute(writer, LabelAttribute, GetLabel());
+        XmlDocumentBase.WriteStringAttribute(writer, LabelAttribute, GetLabel());
 
         Matrix matrix = GetStoredMatrix();
         WriteColumn(writer, matrix.M11, matrix.M21, matrix.M31, matrix.M41);
@@ -80,7 +88,7 @@ internal abstract class SerializableTransform
         float first, float second, float third, float fourth)
     {
         // Invariant culture keeps the decimal separator as a point regardless of locale, matching
-        // ParseSingle on read.
+        // ParseFloat on read.
         writer.WriteString(string.Format(
             CultureInfo.InvariantCulture.NumberFormat, RowFormat,
             Environment.NewLine, first, second, third, fourth));

@@ -9,7 +9,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
   /// The first argument becomes the key and the second the type. Only the key is checked for null
   /// or empty.
   /// </summary>
-  public SettingEntry2(string value, string valueType) {
+  public SettingEntry2(string value, string valueType = null) {
     if (string.IsNullOrEmpty(value)) {
       throw new ArgumentNullException("value");
     }
@@ -23,7 +23,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
       throw new ArgumentNullException("reader");
     }
 
-    XmlDocumentBase.ExpectElement(reader, "Value"); // check if current node is correct
+    XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634215446)); // check if current node is correct
     this.valueText = XmlDocumentBase.ReadStringAttribute(reader, "type", false);
     // The "value" attribute is read as the key.
     this.keyText = XmlDocumentBase.ReadStringAttribute(reader, "value", true);
@@ -37,7 +37,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
       throw new ArgumentNullException("writer");
     }
 
-    writer.WriteStartElement("Value");
+    writer.WriteStartElement(StringLookup.LoadString(-1634215446));
     XmlDocumentBase.WriteStringAttribute(writer, "type", this.GetValue());
     XmlDocumentBase.WriteStringAttribute(writer, "value", this.GetKey());
     writer.WriteEndElement();

@@ -3,7 +3,7 @@ internal class SettingsBase : SolverConfigBase {
         base.Initialize(model);
         // Runs after base.Initialize and before InitializeLimbs, so the left arm is already in
         // limbs when the limbs are set up.
-        limbs.Add(Source.byb().LeftArm);
+        limbs.Add(Source.GetCharacter().LeftArm);
         InitializeLimbs();
     }
 }

@@ -2,10 +2,17 @@ using System.Xml;
 
 sealed class SettingsXmlWriter : SerializableTransform
 {	
-	public override void WriteSettingsXml(XmlWriter xmlWriter)
+	public SettingsXmlWriter()
 	{
-		emf(null);
+	}
+
+	public SettingsXmlWriter(XmlReader reader) : base(reader, StringLookup.LoadString(-1634212191))
+	{
+	}
+
+	public override void WriteXml(XmlWriter xmlWriter)
+	{
 		// Writes the XML under a name loaded from the string table.
-		WriteXml(xmlWriter, StringLookup.LoadString(-1634215123));
+		WriteXml(xmlWriter, StringLookup.LoadString(-1634212191));
 	}
 }

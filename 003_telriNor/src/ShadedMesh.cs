@@ -58,8 +58,8 @@ public abstract class ShadedMesh : SceneComponent
     {
         Vector3 toPrevious = vertices[previous].Position - vertices[current].Position;
         Vector3 toNext = vertices[next].Position - vertices[current].Position;
-        vertices[current].hit = Vector3.Cross(toPrevious, toNext);
-        vertices[current].hit.Normalize();
+        vertices[current].Normal = Vector3.Cross(toPrevious, toNext);
+        vertices[current].Normal.Normalize();
     }
 
     private SkinnedVertex2[] TransformVertices(SkinnedVertex2[] source, Matrix transform)
@@ -69,8 +69,8 @@ public abstract class ShadedMesh : SceneComponent
             source[i].Position = Vector3.Transform(source[i].Position, transform);
             // TransformNormal ignores translation. Normals are renormalised because scaling
             // changes their length.
-            source[i].hit = Vector3.TransformNormal(source[i].hit, transform);
-            source[i].hit.Normalize();
+            source[i].Normal = Vector3.TransformNormal(source[i].Normal, transform);
+            source[i].Normal.Normalize();
         }
         return source;
     }

@@ -11,7 +11,7 @@ public sealed class ShirtFitModel : PoseRetargeter {
   protected override void Initialize(CharacterModel record) {
     Source = new PoseTracker(record.Character3D, 0.1, 0.1, 0.1);
 
-    record.Character3DVisualizer.Skin.eda(true);
+    record.Character3DVisualizer.Skin.SetRendering(true);
   }
 
   public override void ApplyParameters(double[] x, AnimationFrame character) {

@@ -89,7 +89,7 @@ internal sealed class ShortValue : EvalValue
         switch (src.Evaluate())
         {
             case ValueKind.Boolean:
-                SetValue(Convert.ToByte(((ByteValue)src).GetRawValue()));
+                SetValue(Convert.ToByte(((ByteValue)src).GetBoolean()));
                 break;
             case ValueKind.Byte:
                 SetValue(((IndexOperand)src).GetValue5());

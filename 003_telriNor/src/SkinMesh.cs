@@ -142,13 +142,13 @@ public sealed class SkinMesh : SceneComponent
         // The appearance is seeded from the realtime actor's colours and character, but it is not
         // applied to the actors here.
         m_appearance = new ActorAppearance();
-        GetAppearance().HandsColor = m_realtimeActor.AppearanceColors.Hands.ToColor();
-        GetAppearance().HeadColor = m_realtimeActor.AppearanceColors.Head.ToColor();
-        GetAppearance().PantsColor = m_realtimeActor.AppearanceColors.Pants.ToColor();
-        GetAppearance().ShirtColor = m_realtimeActor.AppearanceColors.Shirt.ToColor();
-        GetAppearance().ShoesColor = m_realtimeActor.AppearanceColors.Shoes.ToColor();
-        GetAppearance().HairColor = m_realtimeActor.AppearanceColors.Hair.ToColor();
-        GetAppearance().ArmsColor = m_realtimeActor.AppearanceColors.Arms.ToColor();
+        GetAppearance().HandsColor = m_realtimeActor.AppearanceColors.layer0.ResolveColor();
+        GetAppearance().HeadColor = m_realtimeActor.AppearanceColors.layer1.ResolveColor();
+        GetAppearance().PantsColor = m_realtimeActor.AppearanceColors.layer3.ResolveColor();
+        GetAppearance().ShirtColor = m_realtimeActor.AppearanceColors.layer2.ResolveColor();
+        GetAppearance().ShoesColor = m_realtimeActor.AppearanceColors.layer4.ResolveColor();
+        GetAppearance().HairColor = m_realtimeActor.AppearanceColors.layer5.ResolveColor();
+        GetAppearance().ArmsColor = m_realtimeActor.AppearanceColors.layer6.ResolveColor();
         GetAppearance().Height = Character.Height;
         GetAppearance().Weight = Character.Mass;
         GetAppearance().ClothingModel = ClothingModel.LongSleeveShirt;

@@ -320,7 +320,7 @@ public sealed class SkinnedCharacterRenderer
 
     public float GetAmbientBrightness()
     {
-        return effect.AmbientLightColor.GetValue().ToVector4().X;
+        return effect.AmbientLightColor.GetColor().ToVector4().X;
     }
 
     /// <summary>
@@ -329,9 +329,9 @@ public sealed class SkinnedCharacterRenderer
     /// </summary>
     public void SetAmbientLight(float brightness)
     {
-        effect.AmbientLightColor.SetValue(new Color(new Vector4(brightness, brightness, brightness, 1.0f)));
+        effect.AmbientLightColor.SetColor(new Color(new Vector4(brightness, brightness, brightness, 1.0f)));
         float diffuse = 1.0f - brightness;
-        effect.DiffuseLightColor.SetValue(new Color(new Vector4(diffuse, diffuse, diffuse, 1.0f)));
+        effect.DiffuseLightColor.SetColor(new Color(new Vector4(diffuse, diffuse, diffuse, 1.0f)));
     }
 
     public Texture2D GetBackgroundTexture()
@@ -552,16 +552,16 @@ public sealed class SkinnedCharacterRenderer
 
     public void ApplyAppearance(ActorAppearance appearance)
     {
-        AppearanceColors.layer0.SetIntensity(appearance.HandsColor);
-        AppearanceColors.layer1.SetIntensity(appearance.HeadColor);
-        AppearanceColors.layer2.SetIntensity(appearance.ShirtColor);
-        AppearanceColors.layer3.SetIntensity(appearance.PantsColor);
-        AppearanceColors.layer4.SetIntensity(appearance.ShoesColor);
-        AppearanceColors.layer5.SetIntensity(appearance.HairColor);
-        AppearanceColors.layer6.SetIntensity(appearance.ArmsColor);
-        AppearanceColors.surface0.SetLength(appearance.ShirtLength);
-        AppearanceColors.surface1.SetLength(appearance.ShortSleeveLength);
-        AppearanceColors.surface2.SetLength(appearance.LongSleeveLength);
+        AppearanceColors.layer0.SetColor(appearance.HandsColor);
+        AppearanceColors.layer1.SetColor(appearance.HeadColor);
+        AppearanceColors.layer2.SetColor(appearance.ShirtColor);
+        AppearanceColors.layer3.SetColor(appearance.PantsColor);
+        AppearanceColors.layer4.SetColor(appearance.ShoesColor);
+        AppearanceColors.layer5.SetColor(appearance.HairColor);
+        AppearanceColors.layer6.SetColor(appearance.ArmsColor);
+        AppearanceColors.surface0.SetProgress(appearance.ShirtLength);
+        AppearanceColors.surface1.SetProgress(appearance.ShortSleeveLength);
+        AppearanceColors.surface2.SetProgress(appearance.LongSleeveLength);
         // Body shape goes to the reference character first. Its bone scales are then copied by
         // name onto the drawn character.
         AppearanceColors.DisposeAll();

@@ -11,6 +11,6 @@ public sealed class SmoothingOptimizer : SurfaceGenerator
         {
             t[sampleCount] += alpha * (r[sampleCount] - t[sampleCount] + (X_s[0][sampleCount] - X_s[1][sampleCount]));
             sampleCount = ++sampleCount % max_iter;
-        } while ((source.NextDouble() < eps) && (++sampleIndex < max_iter));
+        } while ((source.NextFraction() < eps) && (++sampleIndex < max_iter));
     }
 }

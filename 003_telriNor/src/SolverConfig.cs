@@ -20,10 +20,10 @@ public class SolverConfig : LimbConstraintBase
     }
     protected override void Initialize(CharacterModel a)
     {
-        a.CostFunction.ResetTerms();
-        a.CostFunction.SetFirstTermEnabled(true);
-        a.CostFunction.SetSecondTermEnabled(true);
-        a.CostFunction.SetThirdTermEnabled(false);
+        a.CostFunction.SelectActive();
+        a.CostFunction.SetFlagOne(true);
+        a.CostFunction.SetFlagFour(true);
+        a.CostFunction.SetFlagFive(false);
         this.Source = new PoseTracker(a.Character3D, positionTolerance, positionTolerance, positionTolerance);
         this.Source.AddBone(a.Character3D.Root, 0.1f, RootWeight, 0.1f);
         this.Source.AddBone(a.Character3D.Chest, 0.1f, 0.1f, 0.1f);

@@ -15,10 +15,10 @@ internal abstract class SolverConfigBase : LimbConstraintBase
     }
     protected override void Initialize(CharacterModel a)
     {
-        a.CostFunction.ResetTerms();
-        a.CostFunction.SetFirstTermEnabled(true);
-        a.CostFunction.SetSecondTermEnabled(true);
-        a.CostFunction.SetThirdTermEnabled(false);
+        a.CostFunction.SelectActive();
+        a.CostFunction.SetFlagOne(true);
+        a.CostFunction.SetFlagFour(true);
+        a.CostFunction.SetFlagFive(false);
         // The tracker gets zero tolerances and no bones here.
         this.Source = new PoseTracker(a.Character3D, 0d, 0d, 0d);
     }

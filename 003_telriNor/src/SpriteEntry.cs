@@ -42,20 +42,20 @@ internal sealed class SpriteEntry : XmlDocumentBase
 
 		#endregion
 
-		XmlDocumentBase.ExpectElement(reader, "Skeleton");
+		XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634211888));
 
 		// The name attribute is read with the flag set to true, unlike the attributes of
 		// ContentReference.
 		SetName(XmlDocumentBase.ReadStringAttribute(reader, "name", true));
 
-		// Each "BoneInfos" child adds one item, in document order. Only the last "BoneTranslator"
+		// Each "BoneInfos" child adds one item, in document order. Only the last settings child
 		// is kept, and the target stays null if there is none.
 		XmlDocumentBase.ReadChildElements(
 			reader,
 			new System.Collections.Generic.Dictionary<string, System.Action>
 			{
 				{ "BoneInfos", delegate { Items.Add(new TextValue(reader)); } },
-				{ "BoneTranslator", delegate { SetTarget(new ClipSettings(reader)); } },
+				{ StringLookup.LoadString(-1634215698), delegate { SetTarget(new ClipSettings(reader)); } },
 			});
 
 		// Moves the reader past this element so the caller continues with whatever follows it.
@@ -118,7 +118,7 @@ internal sealed class SpriteEntry : XmlDocumentBase
 
 		#endregion
 
-		writer.WriteStartElement("Skeleton");
+		writer.WriteStartElement(StringLookup.LoadString(-1634211888));
 
 		XmlDocumentBase.WriteStringAttribute(writer, "name", GetName());
 

@@ -48,12 +48,12 @@ sealed class StandardEditionHandler : IDocumentIo
 
     bool IDocumentIo.TrySave(OpenSaveParameters s, out bool usedAsDefault)
     {
-        // A trial-format save succeeds only when the store has the cyx entry. Other formats always
+        // A trial-format save succeeds only when the store has the trial-save entry. Other formats always
         // succeed.
         usedAsDefault = s.IsTrialFormat;
 
         if (s.IsTrialFormat)
-            return Parent.HasEntry(ExportMessages.cyx());
+            return Parent.HasEntry(ExportMessages.TrialFormatSave());
 
         return true;
     }
@@ -62,8 +62,8 @@ sealed class StandardEditionHandler : IDocumentIo
     {
         if (format.IsTrialFormat)
         {
-            // The cyy entry is removed before the trial-format export is refused.
-            Parent.RemoveEntry(ExportMessages.cyy());
+            // The trial-export entry is removed before the trial-format export is refused.
+            Parent.RemoveEntry(ExportMessages.TrialExport());
             return false;
         }
 
@@ -75,9 +75,9 @@ sealed class StandardEditionHandler : IDocumentIo
         return !format.IsTrialFormat;
     }
 
-    public string GetDirectory
+    public string GetDirectory()
     {
-        get { return StringLookup.LoadString(-1634232275); }
+        return StringLookup.LoadString(-1634232275);
     }
 
     #endregion

@@ -13,7 +13,7 @@ public sealed class StepSolver : SurfaceGenerator
             // At least one coordinate is always written. The run continues while each random draw
             // stays below crossoverRate, and coordinates it does not reach are left unchanged in
             // trial.
-            if (!(source.NextDouble() < crossoverRate))
+            if (!(source.NextFraction() < crossoverRate))
             {
                 break;
             }

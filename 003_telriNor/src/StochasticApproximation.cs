@@ -15,7 +15,7 @@ public sealed class StochasticApproximation : SurfaceGenerator
             sampleCount = (sampleCount + 1) % aDimension;
 
             // Stops at the first draw not below the crossover rate, or after aDimension steps.
-            if (!(source.gqd() < aCrossoverRate))
+            if (!(source.NextFraction() < aCrossoverRate))
                 break;
 
             sampleIndex = next = sampleIndex + 1;

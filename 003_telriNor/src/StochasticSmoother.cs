@@ -7,7 +7,7 @@ public sealed class StochasticSmoother : SurfaceGenerator
 		while (sampleIndex++ < steps)
 		{
 			// Each step is applied with probability endCondition. The last step is always applied.
-			if (source.NextDouble() < endCondition || sampleIndex == steps)
+			if (source.NextFraction() < endCondition || sampleIndex == steps)
 			{
 				values[sampleCount] += speed * (targets[sampleCount] - values[sampleCount] + (deltas[0][sampleCount] - deltas[1][sampleCount]));
 			}

@@ -43,7 +43,7 @@ internal sealed class StoredPoseReplayer : CameraCalibrationStep
 
     protected override void OnCompleted()
     {
-        this.calibrationModel.Refresh();
+        this.calibrationModel.ApplyBestSolution();
 
         var common = this.project.Cameras[this.cameraIndices[this.cameraIndices.Length - 1]];
         var cr = common.Rotation;
@@ -59,7 +59,7 @@ internal sealed class StoredPoseReplayer : CameraCalibrationStep
 
         CameraCalibrator.AllocateCameraResults(this.project);
         this.UpdateCalibrationFrames(false);
-        this.host.ProgressIndicator.BeginBusyIndicator(false);
+        this.host.ProgressIndicator.SetEnabled(false);
         this.RepaintView();
         base.OnCompleted();
     }

@@ -3,10 +3,10 @@ using Microsoft.Xna.Framework;
 
 internal sealed class StrictCostConfig : CostWeightBase
 {
-    protected override void ConfigureCostFunction(CharacterModel a)
+    protected override void Initialize(CharacterModel a)
     {
         // These radii are set after the base configuration runs, so they replace its values.
-        base.ConfigureCostFunction(a);
+        base.Initialize(a);
         this.armRadius = 0.0001f;
         this.legRadius = 0.0001f;
     }

@@ -201,8 +201,8 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 		this.poseProvider.ComputeCollisions(frames, pose);
 	}
 
-	public override void Prepare(int index, CharacterModel model) {
-		this.poseProvider.Prepare(index, model);
+	public override void PrepareFrame(int index, CharacterModel model) {
+		this.poseProvider.PrepareFrame(index, model);
 	}
 
 	public override Texture2D GetOutputTexture()

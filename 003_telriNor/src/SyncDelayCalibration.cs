@@ -15,29 +15,29 @@ internal class SyncDelayCalibration : CalibrationProblem
     public SyncDelayCalibration(Project project, GraphicsDevice device, int[] cameraIndices)
         : base(project, device, cameraIndices)
     {
-        this.gjz = 0.05f;
-        this.gka = 0.1f;
-        this.initialDelays = new float[this.gjt.Length];
+        this.cameraPositionOptimizationRangeDelta = 0.05f;
+        this.cameraOrientationOptimizationRangeDelta = 0.1f;
+        this.initialDelays = new float[this.optimizableCameraIndices.Length];
         for (int i = 0; i < cameraIndices.Length; i++)
         {
-            this.initialDelays[i] = project.Cameras[this.gjt[i]].SyncDelay;
+            this.initialDelays[i] = project.Cameras[this.optimizableCameraIndices[i]].SyncDelay;
         }
     }
 
-    public override int SampleCount()
+    public override int ActiveCameraCount()
     {
         // One extra parameter for every camera except the first.
-        return base.SampleCount() + this.gjt.Length - 1;
+        return base.ActiveCameraCount() + this.optimizableCameraIndices.Length - 1;
     }
 
     protected override void ApplyParameters(double[] parameters)
     {
         base.ApplyParameters(parameters);
-        for (int i = 1; i < this.gjt.Length; i++)
+        for (int i = 1; i < this.optimizableCameraIndices.Length; i++)
         {
             // Delay parameters follow the base ones, so slot i reads base count + i - 1. The value
             // is an offset from the delay at construction: parameter 4 at scale 0.1 adds 0.4.
-            this.gju.Cameras[this.gjt[i]].SyncDelay = (this.initialDelays[i] + (this.SyncScale * ((float)parameters[(base.SampleCount() + i) - 1])));
+            this.database.Cameras[this.optimizableCameraIndices[i]].SyncDelay = (this.initialDelays[i] + (this.SyncScale * ((float)parameters[(base.ActiveCameraCount() + i) - 1])));
         }
     }
 

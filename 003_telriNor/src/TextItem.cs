@@ -4,6 +4,10 @@ using Microsoft.Xna.Framework.Graphics;
 
 internal sealed class TextItem : ItemBase
 {
+	public TextItem(System.Xml.XmlReader reader) : base(reader)
+	{
+	}
+
 	public override string GetElementName()
 	{
 		return StringLookup.LoadString(-1634212159);
@@ -46,7 +50,7 @@ internal sealed class TextItem : ItemBase
 	public override void ApplyPose(ContentModel model)
 	{
 		// Weights are reassigned from the model on every call, before blending.
-		AssignBoneWeights(model.Animation.BoneIndices, model.Animation.BoneWeights);
+		AssignBoneWeights(model.Animation.Indices, model.Animation.Weights);
 		for (int i = 0; i < Vertices.Length; i++)
 		{
 			int[] indices = BoneIndices[i];

@@ -7,6 +7,11 @@ using telriNor;
 internal sealed class TextValue : XmlDocumentBase
 {
     private string activeKeyframeProperties;
+    public TextValue(System.Xml.XmlReader reader)
+    {
+        SetText(reader.ReadElementContentAsString());
+    }
+
     public string GetText() { return activeKeyframeProperties; }
     public void SetText(string value) { activeKeyframeProperties = value; }
     public override void WriteXml(System.Xml.XmlWriter writer)

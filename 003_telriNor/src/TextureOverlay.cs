@@ -3,6 +3,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using velveMex;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 using telriNor.SceneGraph;
 
 /// <summary>

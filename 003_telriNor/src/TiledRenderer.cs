@@ -63,10 +63,10 @@ public abstract class TiledRenderer
         this.uvScaleMatrix = Matrix.CreateScale(1f / this.divider, 1f / this.divider2, 1f);
 
         this.accumulationPipeline = new ScreenSpaceTileRenderer(
-            scene.GraphicsDevice, 1024, SurfaceFormat.Single,
-            this.deferredTarget.GetWidth(), this.deferredTarget.GetHeight(), this.deferredTarget.GetChannelCount());
+            scene.GraphicsDevice, effectFileName, 1024, SurfaceFormat.Single,
+            this.deferredTarget.GetWidth(), this.deferredTarget.GetHeight(), this.deferredTarget.GetTileCount());
 
-        this.screenEffect = new TextureBlendEffect(scene.GraphicsDevice, effectFileName, screenWidth, screenHeight);
+        this.screenEffect = new TextureBlendEffect(scene.GraphicsDevice, effectFileName, SurfaceFormat.Color, screenWidth, screenHeight);
         // Gives the effect the tile grid size.
         this.screenEffect.GetEffect().Parameters[StringLookup.LoadString(-1634217651)].SetValue(new Vector2(this.divider, this.divider2));
     }
@@ -126,7 +126,7 @@ public abstract class TiledRenderer
     public void AccumulateTiles(double[] values)
     {
         // The buffer holds channel-count floats per view, read back as a column one texel wide.
-        var buffer = new Single[values.Length * this.deferredTarget.GetChannelCount()];
+        var buffer = new Single[values.Length * this.deferredTarget.GetTileCount()];
         // The accumulation target has to be unbound before its texture can be read.
         this.Scene.GraphicsDevice.SetRenderTarget(0, null);
         var rects = new Rectangle(0, 0, 1, buffer.Length);
@@ -139,9 +139,9 @@ public abstract class TiledRenderer
         for (var j = 0; j < values.Length; j++)
         {
             double total = 0;
-            for (var i = 0; i < this.deferredTarget.GetChannelCount(); i++)
+            for (var i = 0; i < this.deferredTarget.GetTileCount(); i++)
             {
-                total += buffer[j * this.deferredTarget.GetChannelCount() + i];
+                total += buffer[j * this.deferredTarget.GetTileCount() + i];
             }
             total /= totalSize;
             // Adds to values rather than overwriting them, so callers must pass zeroed entries.

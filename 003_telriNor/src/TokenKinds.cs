@@ -6,3 +6,8 @@ static class TokenKinds
         return (MetadataTokenKind)(token & unchecked((int)0xFF000000));
     }
 }
+
+/// <summary>
+/// The table part (top byte) of a metadata token; values are ECMA-335 token types.
+/// </summary>
+enum MetadataTokenKind { }

@@ -1,11 +1,11 @@
 internal sealed class ToleranceDefaults : SettingsBase
 {
-	protected override void ApplyDefaults(CharacterModel a)
+	protected override void Initialize(CharacterModel a)
 	{
-		base.ApplyDefaults(a);
+		base.Initialize(a);
 		// Both tolerances default to 0.0001, applied after the base defaults so they take
 		// precedence.
-		hnc = 0.0001f;
-		hnd = 0.0001f;
+		armRadius = 0.0001f;
+		legRadius = 0.0001f;
 	}
 }

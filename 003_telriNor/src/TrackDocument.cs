@@ -20,13 +20,13 @@ internal sealed class TrackDocument : XmlDocumentBase
 
     /// <summary>
     /// Reads the element's children by name into entries, groups or one of three item kinds.
-    /// Unknown names are left to hke.
+    /// Unknown names are left to ReadChildElements.
     /// </summary>
     public TrackDocument(XmlReader reader)
     {
         if (reader == null) throw new ArgumentNullException("reader");
 
-        hka(reader, StringLookup.dun(-1634211966));
+        ExpectElement(reader, StringLookup.dun(-1634211966));
 
         var parsers = new Dictionary<string, Action>
         {
@@ -36,18 +36,18 @@ internal sealed class TrackDocument : XmlDocumentBase
             { StringLookup.dun(-1634212143), () => GetItems().Add(new ImageItem(reader)) },
             { StringLookup.dun(-1634213600), () => GetItems().Add(new MarkerItem(reader)) },
         };
-        hke(reader, parsers);
+        ReadChildElements(reader, parsers);
 
         // Links are resolved only after the whole element is read, so a reference can point to an
         // entry or group that appears later in the XML. Groups resolve against entries, and items
         // against both.
         foreach (var group in GetGroups())
         {
-            group.ewh(GetEntries());
+            group.LoadGeometry(GetEntries());
         }
         foreach (var item in GetItems())
         {
-            item.__n52978a5df5ccd3cd7ce3b70b(GetEntries(), GetGroups());
+            item.Build(GetEntries(), GetGroups());
         }
         // Moves the reader past this element so the caller continues with the next sibling.
         reader.Skip();
@@ -59,9 +59,9 @@ internal sealed class TrackDocument : XmlDocumentBase
         writer.WriteStartElement(StringLookup.dun(-1634211966));
         // Writes entries, then groups, then items, the same order in which the reader resolves
         // links.
-        hkl<ItemEntry>(writer, GetEntries(), null);
-        hkl<ItemGroup2>(writer, GetGroups(), null);
-        hkl<ItemBase>(writer, GetItems(), null);
+        WriteObjects<ItemEntry>(writer, GetEntries(), null);
+        WriteObjects<ItemGroup2>(writer, GetGroups(), null);
+        WriteObjects<ItemBase>(writer, GetItems(), null);
         writer.WriteEndElement();
     }
 
@@ -114,18 +114,18 @@ internal sealed class TrackDocument : XmlDocumentBase
 
         return other.GetVersion() == GetVersion()
             && other.GetTitle() == GetTitle()
-            && hkm<ItemEntry>(other.GetEntries(), GetEntries())
-            && hkm<ItemGroup2>(other.GetGroups(), GetGroups())
-            && hkm<ItemBase>(other.GetItems(), GetItems());
+            && SequenceEquals<ItemEntry>(other.GetEntries(), GetEntries())
+            && SequenceEquals<ItemGroup2>(other.GetGroups(), GetGroups())
+            && SequenceEquals<ItemBase>(other.GetItems(), GetItems());
     }
 
     public override int GetHashCode()
     {
         var hash = (GetTitle() ?? string.Empty).GetHashCode();
         hash ^= (GetVersion() ?? string.Empty).GetHashCode();
-        hash ^= hkn<ItemEntry>(GetEntries());
-        hash ^= hkn<ItemGroup2>(GetGroups());
-        hash ^= hkn<ItemBase>(GetItems());
+        hash ^= GetSequenceHash<ItemEntry>(GetEntries());
+        hash ^= GetSequenceHash<ItemGroup2>(GetGroups());
+        hash ^= GetSequenceHash<ItemBase>(GetItems());
         return hash;
     }
 

@@ -33,10 +33,10 @@ public class TrackingPoseFilter : PoseRetargeter    {
     protected override void Initialize(CharacterModel ik) {
         // All cost terms are cleared first, so only distance and pose count here whatever was set
         // before, and orientation stays off.
-        ik.CostFunction.SetAllOff();
-        ik.CostFunction.SetComputeDistance(true);
-        ik.CostFunction.SetComputePose(true);
-        ik.CostFunction.SetComputeOrientation(false);
+        ik.CostFunction.SelectActive();
+        ik.CostFunction.SetFlagOne(true);
+        ik.CostFunction.SetFlagFour(true);
+        ik.CostFunction.SetFlagFive(false);
         this.Source = new PoseTracker(ik.Character3D, this.Tolerance, this.Tolerance, this.Tolerance);
         this.Source.AddBone(ik.Character3D.Root, 0.1f, (float)this.RootWeight, 0.1f);
         this.Source.AddBone(ik.Character3D.Chest, 0.1f, 0.1f, 0.1f);

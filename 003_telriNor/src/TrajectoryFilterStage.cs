@@ -9,6 +9,9 @@ using telriNor.MotionCapture;
 /// </summary>
 public sealed class TrajectoryFilterStage : FrameOptimizer {
 
+    public TrajectoryFilterStage(MocapContext context) : base(context) {
+    }
+
     public override int BeginFrame {
         get { return Context.Project.RegionOfInterest.BeginFrame; }
     }
@@ -33,7 +36,7 @@ public sealed class TrajectoryFilterStage : FrameOptimizer {
         Context.TrajectoryFilterPasses = 1;
         Context.FilterTrajectoriesAroundRegion(Context.Project.RegionOfInterest.BeginFrame, Context.Project.RegionOfInterest.EndFrame);
         Context.AutoSave();
-        Context.Scene.ProgressIndicator.IsVisible = false;
+        Context.Scene.ProgressIndicator.SetEnabled(false);
     }
 
     public override void Stop() {
@@ -52,13 +55,13 @@ public sealed class TrajectoryFilterStage : FrameOptimizer {
 
     protected override void StoreResultPose() {
         // Each field gets its own clone, so the target pose and the pose never share one instance.
-        Context.Project.Frames[Context.CurrentFrame].targetPose = optimizer.Get().pose.Clone();
-        Context.Project.Frames[Context.CurrentFrame].pose = optimizer.Get().pose.Clone();
+        Context.Project.Frames[Context.CurrentFrame].targetPose = optimizer.GetResult().pose.Clone();
+        Context.Project.Frames[Context.CurrentFrame].pose = optimizer.GetResult().pose.Clone();
     }
 
     protected override void ConfigureOptimizer() {
-        optimizer.Set(new PoseSolver3());
-        optimizer.Set(new PoseRefiner());
-        optimizer.useAltPose = false;
+        optimizer.AddItem(new PoseSolver3());
+        optimizer.AddItem(new PoseRefiner());
+        optimizer.RepaintOnFinish = false;
     }
 }

@@ -32,7 +32,7 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
 
     public override void Draw(Scene scene)
     {
-        if (isEnabled && poseSequence != null && poseSequence.GetPoseCount() > 0)
+        if (isEnabled && poseSequence != null && poseSequence.GetCount() > 0)
         {
             // Visually represent position and position change of the character
             Vector3 pre_pos;
@@ -48,7 +48,7 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
                 pre_pos = poseSequence.GetPose(0).Translation;
             }
             
-            var charts = new List<InstancedMeshRenderer.InstanceData>(poseSequence.GetPoseCount());
+            var charts = new List<InstancedMeshRenderer.InstanceData>(poseSequence.GetCount());
 
             var min_color = Color.Pink.ToVector4();
 
@@ -57,7 +57,7 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
             // 3 or more frames, so those poses are dropped by the alpha check below.
             if (blendClip == null || (blendClip.EndFrame - blendClip.BeginFrame) < 3) { shrink = 0.7f; }
 
-            for (var i = 0; i < poseSequence.GetPoseCount(); i++)
+            for (var i = 0; i < poseSequence.GetCount(); i++)
             {
                 var cur = poseSequence.GetPose(i);
 

@@ -57,9 +57,9 @@ sealed class TrialEditionHandler : IDocumentIo
         return Parent.HasEntry(string.Concat(
             ExportMessages.cza(),
             StringLookup.LoadString(-1634235615),
-            ExportMessages.cyv(),
+            ExportMessages.UpgradeHint(),
             StringLookup.LoadString(-1634220364),
-            ExportMessages.cyw()));
+            ExportMessages.ContinuePrompt()));
     }
 
     bool IDocumentIo.TrySave(OpenSaveParameters s, out bool usedAsDefault)
@@ -67,7 +67,7 @@ sealed class TrialEditionHandler : IDocumentIo
         usedAsDefault = s.IsTrialFormat;
 
         if (s.IsTrialFormat)
-            return Parent.HasEntry(ExportMessages.cyx());
+            return Parent.HasEntry(ExportMessages.TrialFormatSave());
 
         // A non-trial save always reports usedAsDefault and is checked against the same composed
         // entry used for open.
@@ -75,15 +75,15 @@ sealed class TrialEditionHandler : IDocumentIo
         return Parent.HasEntry(string.Concat(
             ExportMessages.cza(),
             StringLookup.LoadString(-1634235615),
-            ExportMessages.cyv(),
+            ExportMessages.UpgradeHint(),
             StringLookup.LoadString(-1634220364),
-            ExportMessages.cyw()));
+            ExportMessages.ContinuePrompt()));
     }
 
     bool IDocumentIo.TryExport(ExportParameters format)
     {
-        // Removes cyy and refuses the export whatever the format.
-        Parent.RemoveEntry(ExportMessages.cyy());
+        // Removes the trial-export entry and refuses the export whatever the format.
+        Parent.RemoveEntry(ExportMessages.TrialExport());
         return false;
     }
 
@@ -92,9 +92,9 @@ sealed class TrialEditionHandler : IDocumentIo
         return false;
     }
 
-    public string GetDirectory
+    public string GetDirectory()
     {
-        get { return StringLookup.LoadString(-1634235646); }
+        return StringLookup.LoadString(-1634235646);
     }
 
     #endregion

@@ -23,34 +23,43 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
   }
 
-  public override Texture2D[] BoneTextures
+  public override Texture2D[] GetRenderTargets()
   {
-    get { return mTextures; }
-    set { mTextures = value; }
+    return mTextures;
   }
 
-  public override Texture2D[] OverlayTextures
+  public override void SetRenderTargets(Texture2D[] value)
   {
-    get { return mTextures2; }
-    set { mTextures2 = value; }
+    mTextures = value;
+  }
+
+  public override Texture2D[] GetBackTargets()
+  {
+    return mTextures2;
+  }
+
+  public override void SetBackTargets(Texture2D[] value)
+  {
+    mTextures2 = value;
   }
 
 
-  public override Texture2D GetFallbackTexture()
+  public override Texture2D GetOutputTexture()
   {
     return null;
   }
 
-  public override AnimationFrame Frame
+  public override void SetCurrentFrame(AnimationFrame value)
   {
-    set
-    {
-      base.Frame = value;
-      Update();
-    }
+    base.SetCurrentFrame(value);
+    Update();
+  }
+
+  AnimationFrame Frame
+  {
     get
     {
-      return base.Frame;
+      return GetCurrentFrame();
     }
   }
 
@@ -64,7 +73,7 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
     if (Frame == null) return;
 
-    if (Frame.Pose != null)
+    if (Frame.pose != null)
     {
       GetStretchAmount(Character.Character3D.LShoulder);
       GetStretchAmount(Character.Character3D.RShoulder);
@@ -82,10 +91,10 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
     // Needs at least one child bone; only the first child decides the weight.
     Vector3 childDir =
       Vector3.Transform(bone.Children[0].Limit.BoneDirection,
-      Frame.Pose.Rotations[bone.Children[0].Index]);
-    float angle = Math.Abs(VectorMath.Angle(myDir, childDir));
+      Frame.pose.Rotations[bone.Children[0].Index]);
+    float angle = Math.Abs(VectorMath.AngleBetweenDegrees3D(myDir, childDir));
 
-    // Weights are in the units VectorMath.Angle returns; below 10 the child counts as fully
+    // Weights are in degrees; below 10 the child counts as fully
     // straight (1), from 10 to 30 the weight rises linearly, e.g. angle 20 gives (20-10)/20 = 0.5,
     // and 30 or more gives 0.
     float tolerate = 10f;
@@ -105,14 +114,14 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
     }
 
   }
-  public override void AccumulatePoses(AnimationFrame[] buffer, double[] result)
+  public override void ComputeCollisions(AnimationFrame[] buffer, double[] result)
   {
     for (int i = 0; i < buffer.Length; i++)       
     {
-      result[i] += GetStretchAmount(buffer[i].Pose);
+      result[i] += GetStretchAmount(buffer[i].pose);
     }
-    // Compression runs over the whole result array once all poses have been added.
-    EnergyFunctionBase.LogisticCompress(result);
+    // Discard runs over the whole result array once all poses have been added.
+    EnergyFunctionBase.Discard(result);
   }
 
   double GetStretchAmount(Pose3D pose)
@@ -130,7 +139,7 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
     result += 2.0f * AccumulateStretches(pose, Character3D.LThigh);
     result += 2.0f * AccumulateStretches(pose, Character3D.RThigh);
-    result *= 1.0f * GainAdjust;
+    result *= 1.0f * AverageDistance;
 
 
     return result;

@@ -82,7 +82,7 @@ internal sealed class UInt64Value2 : EvalValue
         switch (other.Evaluate())
         {
             case ValueKind.Boolean:
-                SetValue(Convert.ToByte(((ByteValue)other).GetByteValue()));
+                SetValue(Convert.ToByte(((ByteValue)other).GetBoolean()));
                 break;
             case ValueKind.UInt16:
                 SetValue(((IndexOperand)other).GetValue5());

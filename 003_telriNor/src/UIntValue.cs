@@ -83,7 +83,7 @@ internal sealed class UIntValue : EvalValue
         switch (other.Evaluate())
         {
             case ValueKind.Byte:
-                SetValue(Convert.ToByte(((ByteValue)other).GetByteValue()));
+                SetValue(Convert.ToByte(((ByteValue)other).GetBoolean()));
                 break;
             case ValueKind.UInt16:
                 SetValue(((IndexOperand)other).GetValue5());

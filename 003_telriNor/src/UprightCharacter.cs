@@ -8,8 +8,8 @@ public sealed class UprightCharacter : RestPoseCharacter
         : base(character)
     {
         // Quarter turn about X. Normalize keeps the quaternion at unit length.
-        RotationYX = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathHelper.PiOver2);
-        RotationYX.Normalize();
-        Angle = 0.1f;
+        RolloverPose = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathHelper.PiOver2);
+        RolloverPose.Normalize();
+        BodyDistortion = 0.1f;
     }
 }

@@ -22,7 +22,7 @@ internal static class ValueWatcher
         args[1] = directoryChangedNotification;
         // Arguments are passed by position in an object array, so their order must match what the
         // handler expects.
-        handlers.dkd(stream, "2@%gbeCE.%", args, null, null);
+        handlers.Execute(stream, "2@%gbeCE.%", args, null, null);
     }
 
     static public bool Matches(Func<IDocumentIo, bool> predicate)
@@ -31,12 +31,12 @@ internal static class ValueWatcher
         Stream stream = SharedResources.GetResourceStream();
         object[] args = new object[1];
         args[0] = predicate;
-        return (bool)handlers.dkd(stream, "b6unQeCE.%", args, null, null);
+        return (bool)handlers.Execute(stream, "b6unQeCE.%", args, null, null);
     }
 
     static public void Refresh()
     {
-        SharedResources.GetSharedStore().dkd(SharedResources.GetResourceStream(), "MJC_oeCE.%", null, null, null);
+        SharedResources.GetSharedStore().Execute(SharedResources.GetResourceStream(), "MJC_oeCE.%", null, null, null);
     }
 
     static public string GetLabel()
@@ -79,7 +79,7 @@ internal static class ValueWatcher
         args[2] = default(ProjectEdition);
         // Out values come back through the args array. Slots 1 and 2 are seeded with defaults and
         // read back after the call.
-        object result = handlers.dkd(stream, "auIu(eCE.%", args, null, null);
+        object result = handlers.Execute(stream, "auIu(eCE.%", args, null, null);
         path = (string)args[1];
         edition = (ProjectEdition)args[2];
         return (bool)result;

@@ -112,7 +112,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 		}
 		this.renderer.SetLightPosition(this.model.Light.Position);
 		this.renderer.SetAmbientLight(this.model.Light.AmbientLightIntencity);
-		this.renderer.ApplyAppearance(this.model.Character3DVisualizer.Skin.ecu());
+		this.renderer.ApplyAppearance(this.model.Character3DVisualizer.Skin.GetAppearance());
 		this.renderer.RenderShadowPass();
 		this.renderer.ApplyPoses(poses);
 	}
@@ -468,7 +468,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			}
 			else
 			{
-				privateResolveTextures[i] = privateResolveTargets[i].__n4cc1381c4359e0dccea3a8de(sensorTextures[i]);
+				privateResolveTextures[i] = privateResolveTargets[i].Apply(sensorTextures[i]);
 			}
 		}
 		this.model.GraphicsDevice.SetRenderTarget(0, null);
@@ -478,9 +478,9 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 	}
 	
 	[System.Runtime.CompilerServices.SpecialName]
-	public override void __ne5ffae5a5ded8c831b5961d9(int value, CharacterModel p)
+	public override void PrepareFrame(int value, CharacterModel p)
 	{
-		base.__ne5ffae5a5ded8c831b5961d9(value, p);
+		base.PrepareFrame(value, p);
 		// Sensor textures are resolved before the scene is prepared.
 		this.UpdateSensorTextures();
 		this.PrepareScene();
@@ -491,7 +491,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 		this.SyncCameras();
 		this.renderer.SetLightPosition(this.model.Light.Position);
 		this.renderer.SetAmbientLight(this.model.Light.AmbientLightIntencity);
-		this.renderer.ApplyAppearance(this.model.Character3DVisualizer.Skin.ecu());
+		this.renderer.ApplyAppearance(this.model.Character3DVisualizer.Skin.GetAppearance());
 		this.renderer.RenderShadowPass();
 	}
 	
@@ -516,11 +516,11 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			{
 				if (this.irTextures[i].Width == this.resolutionWidth && this.irTextures[i].Height == this.resolutionHeight)
 				{
-					this.depthTextures[i] = this.depthEffects[i].__n78b44f5803094dec1b1e08c5(this.irTextures[i], this.prefilteredTextures[i], this.cameras[i]);
+					this.depthTextures[i] = this.depthEffects[i].Render(this.irTextures[i], this.prefilteredTextures[i], this.cameras[i]);
 				}
 				else
 				{
-					this.depthTextures[i] = this.depthEffects[i].__n78b44f5803094dec1b1e08c5(this.irResolvers[i].GetTarget().GetTexture(), this.prefilteredResolvers[i].GetTarget().GetTexture(), this.cameras[i]);
+					this.depthTextures[i] = this.depthEffects[i].Render(this.irResolvers[i].GetTarget().GetTexture(), this.prefilteredResolvers[i].GetTarget().GetTexture(), this.cameras[i]);
 				}
 			}
 		}

@@ -51,10 +51,10 @@ public sealed class VideoRecorder
             Quality = -1,
             SampleSize = 0
         };
-        streamInfo.Frame.fjm = 0;
-        streamInfo.Frame.fjl = 0;
-        streamInfo.Frame.fjo = (uint) height;
-        streamInfo.Frame.fjn = (uint) width;
+        streamInfo.Frame.Left = 0;
+        streamInfo.Frame.Top = 0;
+        streamInfo.Frame.Bottom = (uint) height;
+        streamInfo.Frame.Right = (uint) width;
         streamInfo.EditCount = 0;
         streamInfo.FormatChangeCount = 0;
         streamInfo.Name = new ushort[0x40];

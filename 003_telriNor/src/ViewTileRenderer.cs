@@ -15,6 +15,19 @@ public sealed class ViewTileRenderer : ProjectorBase
 	private readonly ScreenSpaceTileRenderer tileRenderer;
 	private readonly ColorWriteChannels[] channelMasks;
 
+	/// <summary>
+	/// Each view draws four batches of Columns*Rows poses at once, one per colour channel; every
+	/// view and pass sums into its own Columns*Rows rows of the tile renderer.
+	/// </summary>
+	public ViewTileRenderer(CharacterModel model, int renderSize, bool useAlternateTechniques, int poseCount, string[] names)
+		: base(model, renderSize, useAlternateTechniques, poseCount, names)
+	{
+		channelMasks = new ColorWriteChannels[] { ColorWriteChannels.Red, ColorWriteChannels.Green, ColorWriteChannels.Blue, ColorWriteChannels.Alpha };
+		batchSize = Columns * Rows * channelMasks.Length;
+		batchCount = (int)Math.Ceiling((double)poseCount / batchSize);
+		tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", CameraViews.Count * batchCount * Columns * Rows, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+	}
+
 	protected override SurfaceFormat GetFormat(int index)
 	{
 		if (scene.IsDepthVideo)
@@ -151,9 +164,9 @@ public sealed class ViewTileRenderer : ProjectorBase
 		{
 			contactRenderer.RenderPoses(frames.Length, GetPoseBatch());
 		}
-		Texture2D poseTexture = renderer.gsw.AbsPoseBatch.dqa.GetTexture();
+		Texture2D poseTexture = renderer.batchSkinning.AbsPoseBatch.GetTarget().GetTexture();
 		Texture2D tileTexture = tileRenderer.GetTarget().GetTexture();
-		projector.fqp(poseTexture, tileTexture);
+		projector.RenderWeights(poseTexture, tileTexture);
 		if (contactRenderer != null)
 		{
 			contactRenderer.CopyResult(GetProjectorTarget());
@@ -163,7 +176,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 	{
 		SetupRenderTarget();
 		scene.GraphicsDevice.Clear(ClearColor);
-		renderer.gtx(CameraViews[view].View, CameraViews[view].Projection, CameraViews[view].Position, CameraViews[view].Direction, view, CameraViews.Count);
+		renderer.BeginCameraPass(CameraViews[view].View, CameraViews[view].Projection, CameraViews[view].Position, CameraViews[view].Direction, view, CameraViews.Count);
 
 		int channel = 0;
 		while (channel < channelMasks.Length)
@@ -180,16 +193,16 @@ public sealed class ViewTileRenderer : ProjectorBase
 					scene.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1, 0);
 				}
 				int start = first + channel * Rows * Columns;
-				renderer.gtz(start, channelCount);
+				renderer.DrawInstances(start, channelCount);
 			}
 			channel = channel + 1;
 		}
-		renderer.gua();
+		renderer.EndPass();
 		scene.GraphicsDevice.RenderState.ColorWriteChannels = ColorWriteChannels.All;
 		scene.GraphicsDevice.RenderState.DepthBufferEnable = false;
 		scene.GraphicsDevice.DepthStencilBuffer = null;
 		int tileCount = Math.Min(count, Rows * Columns);
-		return Options.hrj((TextureSurface)OutputTarget, tileCount);
+		return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
 	}
 	 private RenderTarget2D RenderPerFramePass(int view, AnimationFrame[] frames, int first, int count)
 	{
@@ -221,16 +234,16 @@ public sealed class ViewTileRenderer : ProjectorBase
 						}
 						if (frames[index].appearance != null)
 						{
-							renderer.gub(frames[index].appearance);
-							renderer.gts();
+							renderer.ApplyAppearance(frames[index].appearance);
+							renderer.RenderShadowPass();
 						}
 
 						telriNor.Optics.Camera camera = CameraViews[view];
 						SetupRenderTarget();
 						scene.GraphicsDevice.RenderState.ColorWriteChannels = channelMasks[channel];
-						renderer.gtx(camera.View, camera.Projection, camera.Position, camera.Direction, view, CameraViews.Count);
-						renderer.gtz(index, 1);
-						renderer.gua();
+						renderer.BeginCameraPass(camera.View, camera.Projection, camera.Position, camera.Direction, view, CameraViews.Count);
+						renderer.DrawInstances(index, 1);
+						renderer.EndPass();
 					}
 					column = column + 1;
 				}
@@ -243,7 +256,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 		scene.GraphicsDevice.DepthStencilBuffer = null;
 
 		int tileCount = Math.Min(count, Rows * Columns);
-		return Options.hrj((TextureSurface)OutputTarget, tileCount);
+		return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
 	}
 	/// <summary>
 	/// Builds a one-pixel-wide texture mapping each tile row to four pose indices, one per channel.
@@ -308,8 +321,8 @@ public sealed class ViewTileRenderer : ProjectorBase
 		Texture2D indexTexture = new Texture2D(scene.GraphicsDevice, 1, indexData.Length, 1, TextureUsage.None, SurfaceFormat.Vector4);
 		indexTexture.SetData(indexData);
 
-		Texture2D poseTexture = renderer.gsw.AbsPoseBatch.dqa.GetTexture();
-		Texture2D resultTexture = projector.fqq(poseTexture, indexTexture);
+		Texture2D poseTexture = renderer.batchSkinning.AbsPoseBatch.GetTarget().GetTexture();
+		Texture2D resultTexture = projector.RenderWithTechnique(poseTexture, indexTexture);
 
 		float[] results = new float[PoseCount];
 		resultTexture.GetData(results);
@@ -318,11 +331,11 @@ public sealed class ViewTileRenderer : ProjectorBase
 	{
 		return Offsets[0];
 	}
-	protected override Texture2D __n10e0134c434598bafac861ca(int view, AnimationFrame[] frames, int first, int count)
+	protected override Texture2D RenderCameraBatch(int view, AnimationFrame[] frames, int first, int count)
 	{
 		BindTextures(view);
 		UpdateEffects();
-		renderer.gtu(frames);
+		renderer.ApplyPoses(frames);
 
 		bool allEmpty = ProjectorBase.AllPosesEmpty(frames);
 		if (allEmpty)

@@ -2,6 +2,11 @@ using telriNor.MotionCapture;
 
 internal sealed class ViewerFactory : CameraCalibrationStep
 {
+    public ViewerFactory(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, int[] cameraIndices)
+        : base(project, host, frameUpdateInterval, errorThreshold, cameraIndices)
+    {
+    }
+
     /// <summary>
     /// Builds a sync-delay calibration for the selected cameras on the host's graphics device.
     /// </summary>

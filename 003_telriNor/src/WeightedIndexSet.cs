@@ -65,7 +65,7 @@ internal sealed class WeightedIndexSet : XmlDocumentBase
             // Matched by the item's label against the track pool.
             ItemEntry trackedPoint = ItemEntry.FindByName(trackPool, p.GetLabel());
 
-            float[] allSetsP = trackedPoint.GetBody().getAllSetsDimensions();
+            float[] allSetsP = trackedPoint.GetBody().ToArray();
 
             Indices = new int[_sizesSet.Length][];
             Weights = new float[_sizesSet.Length][];

@@ -35,7 +35,7 @@ internal static class WrapperFactory
                 result.SetValueType(value.GetType());
         }
         else if (IsOfType<Array>(type))
-            result = new ArrayValue();
+            result = new ObjectRefValue();
         else if (IsOfType<string>(type))
             result = new StringVariant();
         else if (IsOfType<IntPtr>(type))
@@ -65,7 +65,7 @@ internal static class WrapperFactory
         else if (IsOfType<bool>(type))
             result = new ByteValue();
         else if (IsOfType<char>(type))
-            result = new CharValue();
+            result = new ObjectRefValue();
         else
         {
             // Enums must be tested before ValueType, since they derive from it. A null value

@@ -4,7 +4,7 @@ using System.Xml;
 
 internal sealed class XmlConfigElement : XmlDocumentBase
 {
-    private StringElement m_config;
+    private TextValue m_config;
 
     public XmlConfigElement(XmlReader reader)
     {
@@ -15,20 +15,20 @@ internal sealed class XmlConfigElement : XmlDocumentBase
 
         XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634213613));
         Dictionary<string, Action> handlers = new Dictionary<string, Action>();
-        // The lambda captures reader, so StringElement reads from wherever the reader stands when
+        // The lambda captures reader, so TextValue reads from wherever the reader stands when
         // the handler runs. Each run replaces m_config, so the last one read is kept.
-        handlers.Add(StringLookup.LoadString(-1634216275), () => SetConfig(new StringElement(reader)));
+        handlers.Add(StringLookup.LoadString(-1634216275), () => SetConfig(new TextValue(reader)));
         XmlDocumentBase.ReadChildElements(reader, handlers);
         // Advances the reader past its current node once the children are handled.
         reader.Skip();
     }
 
-    public StringElement Config()
+    public TextValue Config()
     {
         return m_config;
     }
 
-    public void SetConfig(StringElement value)
+    public void SetConfig(TextValue value)
     {
         m_config = value;
     }
@@ -52,7 +52,7 @@ internal sealed class XmlConfigElement : XmlDocumentBase
         {
             return false;
         }
-        // Configs are compared with StringElement's ==, and GetHashCode must agree with it for
+        // Configs are compared with TextValue's ==, and GetHashCode must agree with it for
         // hashing to stay consistent.
         return other.Config() == Config();
     }

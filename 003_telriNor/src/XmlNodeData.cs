@@ -8,6 +8,13 @@ internal sealed class XmlNodeData : XmlDocumentBase
 {
     private string value;
 
+    public XmlNodeData(XmlReader reader)
+    {
+        ExpectElement(reader, StringLookup.LoadString(-1634212337));
+        SetValue(ReadStringAttribute(reader, StringLookup.LoadString(-1634212298), false));
+        reader.Skip();
+    }
+
     public string GetValue()
     {
         return this.value;

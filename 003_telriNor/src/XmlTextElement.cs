@@ -5,6 +5,13 @@ internal sealed class XmlTextElement : XmlDocumentBase
 {
     private string m_text;
 
+    public XmlTextElement(XmlReader reader)
+    {
+        ExpectElement(reader, StringLookup.LoadString(-1634214973));
+        SetText(ReadStringAttribute(reader, StringLookup.LoadString(-1634214973), false));
+        reader.Skip();
+    }
+
     public string Text()
     {
         return m_text;

@@ -132,12 +132,12 @@ internal sealed class CameraCalibrationSolver {
 
         // Обнуляем это, чтобы все синхро кадры автоматически НЕ шли в расчет.
         for (int i = 0; i < this.mProject.Frames.Length; ++i)
-            this.mProject.CalibrationFrames[i].fma = false;
+            this.mProject.CalibrationFrames[i].IsActive = false;
 
         for (int i = 0; i < this.mCalibrFrames2d.Length; ++i) {
             int frameId = this.mCalibrFrames2d[i];
-            this.mProject.CalibrationFrames[frameId].fma = true;
-            Microsoft.Xna.Framework.Vector2[] fr2d = this.mProject.CalibrationFrames[frameId].flv;
+            this.mProject.CalibrationFrames[frameId].IsActive = true;
+            Microsoft.Xna.Framework.Vector2[] fr2d = this.mProject.CalibrationFrames[frameId].Points;
             cam1Frames[i] = Image2Cam(fr2d[baseCameraId], baseCameraId);
             cam2Frames[i] = Image2Cam(fr2d[targetCameraId], targetCameraId);
         }
@@ -403,11 +403,11 @@ internal sealed class CameraCalibrationSolver {
 
     public void ClearCalibrationFlags() {
         for (int i = 0; i < mProject.Frames.Length; ++i)
-            this.mProject.CalibrationFrames[i].fma = false;
+            this.mProject.CalibrationFrames[i].IsActive = false;
 
         // Leaves only the sampled frames flagged.
         for (int i = 0; i < mCalibrFrames2d.Length; ++i)
-            this.mProject.CalibrationFrames[this.mCalibrFrames2d[i]].fma = true;
+            this.mProject.CalibrationFrames[this.mCalibrFrames2d[i]].IsActive = true;
     }
 }
 
@@ -440,7 +440,7 @@ public sealed class ActorAppearanceColorer : ColorPoseOptimizer
         }
     }
 
-    public override void __n4e1c627b6e6e5baff67f3ded(ActorAppearance appearance) {
+    public override void OnAppearanceApplied(ActorAppearance appearance) {
         // Copies hands regardless of the clothing model.
         if (this.handsFromHeadColor)
             appearance.HandsColor = appearance.HeadColor;
@@ -450,6 +450,8 @@ public sealed class ActorAppearanceColorer : ColorPoseOptimizer
 
 public abstract class Stage : MocapFilterTask
 {
+    protected Stage(telriNor.MotionCapture.MocapContext context) : base(context) {}
+
     #region Methods
     public sealed override void Run() {
         OnStart();
@@ -482,14 +484,14 @@ public sealed class FivePointSmoother : SplineSmoother {
         this.recDelta = frequency;
     }
 
-    protected override Quaternion __ne75d533aabab863c8e10b651(int i, Quaternion rotation, Vector3[] values) {
+    protected override Quaternion SmoothRotationAt(int i, Quaternion rotation, Vector3[] values) {
         // Weights 1,-3,3,-1 sum to 0, so constant input yields a zero vector. Reads values from
         // i-2 to i+1.
         Quaternion r = rotation * SplineSmoother.ToQuaternion(recDelta/24f*(values[i-2] - 3f*values[i-1] + 3f*values[i] - values[i+1]));
         return r;
     }
 
-    protected override Vector3 __n9f1a357af5f7dec77d5dcabf(int i, Vector3[] values) {
+    protected override Vector3 SmoothPositionAt(int i, Vector3[] values) {
         // Weights -1,4,18,4,-1 sum to 24, so a constant input v gives recDelta * v. Needs values
         // from i-2 to i+2.
         var p = -1f*values[i-2] + 4f*values[i-1] + 18f*values[i] + 4f*values[i+1] - 1f*values[i+2];
@@ -722,12 +724,12 @@ internal class FootTrackingStep : SolverConfigBase
         base.Initialize(options);
 
         if(options.FootTrackingEnabled) {
-            Source.bye(options.Character3D.RFoot, 0.1f, 0f, 0f);
+            Source.AddBone(options.Character3D.RFoot, 0.1f, 0f, 0f);
         }
 
         // The right leg is added whether or not foot tracking is enabled; InitializeLimbs runs
         // after limbs is filled.
-        limbs.Add(Source.byb().RightLeg);
+        limbs.Add(Source.GetCharacter().RightLeg);
         InitializeLimbs();
     }
     #endregion

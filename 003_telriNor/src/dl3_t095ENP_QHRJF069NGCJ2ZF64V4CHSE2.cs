@@ -1,3 +1,4 @@
+using ValueKind2 = System.Reflection.Emit.OperandType;
 using System;
 using System.IO;
 using System.Windows;
@@ -263,21 +264,21 @@ internal sealed class LicenseDialogController : IConfigStore
         Stream stream = SharedResources.GetResourceStream();
         // Each call fetches the store and stream again and nothing is cached between calls. A
         // result of another type throws InvalidCastException at this cast.
-        return (IDocumentIo)handlers.dkd(stream, "nr_MTeCE.%", new object[]{this}, null, null);
+        return (IDocumentIo)handlers.Execute(stream, "nr_MTeCE.%", new object[]{this}, null, null);
     }
 
     private void Initialize()
     {
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
-        handlers.dkd(stream, "o:+=_eCE.%", new object[]{this}, null, null);
+        handlers.Execute(stream, "o:+=_eCE.%", new object[]{this}, null, null);
     }
 
     void IConfigStore.SetEnabled(bool productionMode)
     {
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
-        handlers.dkd(stream, "R=j)BeCE.%", new object[]{this, productionMode}, null, null);
+        handlers.Execute(stream, "R=j)BeCE.%", new object[]{this, productionMode}, null, null);
     }
 
     bool IConfigStore.TryApply(ItemContext context)
@@ -285,21 +286,21 @@ internal sealed class LicenseDialogController : IConfigStore
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
         // The result is unboxed to bool, so a null result throws here instead of returning false.
-        return (bool)handlers.dkd(stream, "QAF,DeCE.%", new object[]{this, context}, null, null);
+        return (bool)handlers.Execute(stream, "QAF,DeCE.%", new object[]{this, context}, null, null);
     }
 
     bool IConfigStore.HasEntry(string warning)
     {
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
-        return (bool)handlers.dkd(stream, "8l=0keCE.%", new object[]{this, warning}, null, null);
+        return (bool)handlers.Execute(stream, "8l=0keCE.%", new object[]{this, warning}, null, null);
     }
 
     void IConfigStore.RemoveEntry(string message)
     {
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
-        handlers.dkd(stream, ":0Q6#eCE.%", new object[]{this, message}, null, null);
+        handlers.Execute(stream, ":0Q6#eCE.%", new object[]{this, message}, null, null);
     }
 
     bool? IConfigStore.TryCompare(string message, string name)
@@ -307,14 +308,14 @@ internal sealed class LicenseDialogController : IConfigStore
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
         // Cast to bool? rather than bool, so a null result passes through as no answer.
-        return (bool?)handlers.dkd(stream, ",Z!\"CeCE.%", new object[]{this, message, name}, null, null);
+        return (bool?)handlers.Execute(stream, ",Z!\"CeCE.%", new object[]{this, message, name}, null, null);
     }
 
     bool IConfigStore.IsDirty()
     {
         OpcodeHandlerTable handlers = SharedResources.GetSharedStore();
         Stream stream = SharedResources.GetResourceStream();
-        return (bool)handlers.dkd(stream, "07ML(eCE.%", new object[]{this}, null, null);
+        return (bool)handlers.Execute(stream, "07ML(eCE.%", new object[]{this}, null, null);
     }
 
     /// <summary>

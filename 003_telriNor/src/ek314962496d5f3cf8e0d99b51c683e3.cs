@@ -194,7 +194,7 @@ public sealed class ModelSkinner
             vertexBonesTexture.SetData(vertexBones);
             _offscreenSurface.GetEffect().Parameters[StringLookup.LoadString(-1634253032)].SetValue(skinTexture);
 
-            Texture2D outputTexture = _offscreenSurface.__n4cc1381c4359e0dccea3a8de(vertexBonesTexture);
+            Texture2D outputTexture = _offscreenSurface.Apply(vertexBonesTexture);
 
             outputTexture.GetData(_vertexBones);
         
@@ -254,63 +254,63 @@ public sealed class ModelSkinner
 
     void ProcessVertexData()
     {
-        BodyProfile profile = BodyProfile.cyl;
+        BodyProfile profile = BodyProfile.Reference;
 
         // scaling
-        Vector3 torsoScale = new Vector3(profile.cxt, profile.cxu, profile.cxw);
+        Vector3 torsoScale = new Vector3(profile.ShoulderWidth, profile.TorsoHeight, profile.ChestDepth);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217266)].Index] = torsoScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217218)].Index] = torsoScale;
 
-        Vector3 chestScale = new Vector3(profile.cxv, profile.cxu, profile.cxw);
+        Vector3 chestScale = new Vector3(profile.ChestWidth, profile.TorsoHeight, profile.ChestDepth);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217321)].Index] = chestScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217287)].Index] = chestScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217291)].Index] = chestScale;
 
         // translation
         int firstOffsetBone = _skinnedModel.Bones[StringLookup.LoadString(-1634253093)].Index;
-        // The offset is (cxz - 1) times the relative position, so the bone ends at cxz times it.
-        // For example, cxz = 1.2 and relative (0,5,0) give an offset of (0,1,0) and a result of
+        // The offset is (BellyFactor - 1) times the relative position, so the bone ends at BellyFactor times it.
+        // For example, BellyFactor = 1.2 and relative (0,5,0) give an offset of (0,1,0) and a result of
         // (0,6,0).
-        _individualJointOffsets[firstOffsetBone] = _relativePositions[firstOffsetBone] * (profile.cxz - 1f);
+        _individualJointOffsets[firstOffsetBone] = _relativePositions[firstOffsetBone] * (profile.BellyFactor - 1f);
 
-        // The factor is applied per component. For example, cya = 1.1 gives (0.1, -0.1, 0.4),
+        // The factor is applied per component. For example, BustFactor = 1.1 gives (0.1, -0.1, 0.4),
         // which is multiplied into X, Y and Z of the relative position.
-        Vector3 offsetFactor = (profile.cya - 1f) * new Vector3(1f, -1f, 4f);
+        Vector3 offsetFactor = (profile.BustFactor - 1f) * new Vector3(1f, -1f, 4f);
         int secondOffsetBone = _skinnedModel.Bones[StringLookup.LoadString(-1634254543)].Index;
         _individualJointOffsets[secondOffsetBone] = _relativePositions[secondOffsetBone] * offsetFactor;
         int thirdOffsetBone = _skinnedModel.Bones[StringLookup.LoadString(-1634254545)].Index;
         _individualJointOffsets[thirdOffsetBone] = _relativePositions[thirdOffsetBone] * offsetFactor;
 
-        // X gets no offset. Y gains cyc times itself (no minus 1), and Z ends at cyb times itself.
-        // For example, relative (2,3,4) with cyc = 0.5 and cyb = 1.5 gives (2, 4.5, 6).
-        Vector3 secondOffsetFactor = new Vector3(0f, profile.cyc, profile.cyb - 1f);
+        // X gets no offset. Y gains ButtocksLift times itself (no minus 1), and Z ends at ButtocksDepth times itself.
+        // For example, relative (2,3,4) with ButtocksLift = 0.5 and ButtocksDepth = 1.5 gives (2, 4.5, 6).
+        Vector3 secondOffsetFactor = new Vector3(0f, profile.ButtocksLift, profile.ButtocksDepth - 1f);
         int fourthOffsetBone = _skinnedModel.Bones[StringLookup.LoadString(-1634254570)].Index;
         _individualJointOffsets[fourthOffsetBone] = _relativePositions[fourthOffsetBone] * secondOffsetFactor;
         int fifthOffsetBone = _skinnedModel.Bones[StringLookup.LoadString(-1634254589)].Index;
         _individualJointOffsets[fifthOffsetBone] = _relativePositions[fifthOffsetBone] * secondOffsetFactor;
 
         // scaling
-        Vector3 rootScale = new Vector3(profile.cxx, 1f, profile.cxy);
+        Vector3 rootScale = new Vector3(profile.HipsWidth, 1f, profile.HipsDepth);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634254563)].Index] = rootScale;
 
-        Vector3 upperLimbScale = new Vector3(profile.cye, profile.cyg, profile.cyg);
+        Vector3 upperLimbScale = new Vector3(profile.UpperArmScale, profile.LimbThickness, profile.LimbThickness);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214610)].Index] = upperLimbScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217250)].Index] = upperLimbScale;
 
-        Vector3 lowerLimbScale = new Vector3(profile.cyf, profile.cyg, profile.cyg);
+        Vector3 lowerLimbScale = new Vector3(profile.ForearmScale, profile.LimbThickness, profile.LimbThickness);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214655)].Index] = lowerLimbScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214594)].Index] = lowerLimbScale;
 
         float depthFactor = 1f;
-        Vector3 upperLegScale = new Vector3(profile.cyj, profile.cyh, profile.cyj * depthFactor);
+        Vector3 upperLegScale = new Vector3(profile.LegThickness, profile.ThighLength, profile.LegThickness * depthFactor);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214531)].Index] = upperLegScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214552)].Index] = upperLegScale;
 
-        Vector3 lowerLegScale = new Vector3(profile.cyj, profile.cyi, profile.cyj * depthFactor);
+        Vector3 lowerLegScale = new Vector3(profile.LegThickness, profile.ShinLength, profile.LegThickness * depthFactor);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214574)].Index] = lowerLegScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634214578)].Index] = lowerLegScale;
 
-        Vector3 endScale = new Vector3(1f, profile.cyd, 1f);
+        Vector3 endScale = new Vector3(1f, profile.HandLength, 1f);
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217237)].Index] = endScale;
         _individualJointScales[_skinnedModel.Bones[StringLookup.LoadString(-1634217244)].Index] = endScale;
 
@@ -318,7 +318,7 @@ public sealed class ModelSkinner
         float upperLength = Math.Abs(_skinnedModel.Bones[StringLookup.LoadString(-1634214578)].Transform.Translation.Y);
         float lowerLength = Math.Abs(_skinnedModel.Bones[StringLookup.LoadString(-1634214486)].Transform.Translation.Y);
         float originalLength = upperLength + lowerLength;
-        float scaledLength = upperLength * profile.cyh + lowerLength * profile.cyi;
+        float scaledLength = upperLength * profile.ThighLength + lowerLength * profile.ShinLength;
         float heightChange = scaledLength - originalLength;
         ModelBone rootBone = _skinnedModel.Bones[_skippingLevel];
         _individualJointOffsets[rootBone.Index] = new Vector3(0f, heightChange, 0f);
@@ -541,7 +541,7 @@ public sealed class DifferentialMutation : SurfaceGenerator
         {
             // The final pass always takes a mutated value, so at least one coordinate changes. The
             // others change with probability crossoverRate.
-            if (source.gqd() < crossoverRate || sampleIndex == dimension)
+            if (source.NextFraction() < crossoverRate || sampleIndex == dimension)
             {
                 // This uses candidate 0 plus two scaled differences. For example, 1 + 0.5 * (3 + 2
                 // - 1 - 2) = 2.

@@ -19,10 +19,10 @@ public sealed class FootIkPoseModifier : LimbConstraintBase
 
     protected override void Initialize(CharacterModel model)
     {
-        model.CostFunction.dzb();
-        model.CostFunction.dyj(true);
-        model.CostFunction.dyp(true);
-        model.CostFunction.dyr(false);
+        model.CostFunction.SelectActive();
+        model.CostFunction.SetFlagOne(true);
+        model.CostFunction.SetFlagFour(true);
+        model.CostFunction.SetFlagFive(false);
         Source = new PoseTracker(model.Character3D, 0.001, 0.001, 0.001);
         Source.AddBone(model.Character3D.Root, 0.1f, 0.1f, 0.1f);
         Source.AddBone(model.Character3D.Chest, 0.1f, 0.1f, 0.1f);
@@ -86,7 +86,7 @@ public sealed class PoseTileRenderer : EnergyFunctionBase
         tiledTarget = new TiledRenderTarget(model.GraphicsDevice, effectName, SurfaceFormat.Single, tileWidth, tileHeight, columns, rows);
         tileScale = Matrix.CreateScale(1f / columns, 1f / rows, 1f);
         effectPass = new EffectPass2(model.GraphicsDevice, StringLookup.LoadString(-1634234877), SurfaceFormat.Single, 1, 1024);
-        blendEffect = new TextureBlendEffect(model.GraphicsDevice, effectName, tileWidth, tileHeight);
+        blendEffect = new TextureBlendEffect(model.GraphicsDevice, effectName, SurfaceFormat.Color, tileWidth, tileHeight);
     }
 
     public override Texture2D[] GetRenderTargets()
@@ -226,7 +226,7 @@ public sealed class PoseTileRenderer : EnergyFunctionBase
         Pose3D pose = model.Character3D.CurrentPose;
         if (frame.appearance != null)
         {
-            model.Character3DVisualizer.Skin.ecv(frame.appearance);
+            model.Character3DVisualizer.Skin.SetAppearance(frame.appearance);
         }
 
         if (frame.pose != null)
@@ -243,7 +243,7 @@ public sealed class PoseTileRenderer : EnergyFunctionBase
 
         Matrix view = model.Cameras[cameraIndex].View;
         Matrix projection = model.Cameras[cameraIndex].Projection;
-        model.Character3DVisualizer.Skin.edm(view, projection, pose);
+        model.Character3DVisualizer.Skin.UpdateTransforms(view, projection, pose);
     }
 
     RenderTarget2D[] TileTextures(Texture2D[] textures, RenderTarget2D[] targets)

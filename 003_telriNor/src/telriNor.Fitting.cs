@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using telriNor.Optics;
 using telriNor.SceneGraph;
+using Camera = telriNor.Optics.Camera;
 
 /// <summary>
 /// Draws the three joint points of a triangle as small green markers placed through the camera
@@ -34,6 +35,11 @@ public sealed class CameraOverlay : ColoredModel
     }
 
     #region Constructions
+
+    public CameraOverlay()
+        : base(StringLookup.LoadString(-1634223680))
+    {
+    }
 
     public override void Initialize(Scene scene)
     {

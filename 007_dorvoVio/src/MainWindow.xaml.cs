@@ -117,6 +117,7 @@ namespace dorvoVio
                 if (animationEditor.Scene != null)
                 {
                     context = new MocapContext(animationEditor.Scene);
+                    context.AnimationEditor = animationEditor;
                     context.CurrentTimeInvalidated += new EventHandler(player_CurrentTimeInvalidated);
                     context.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(context_PropertyChanged);
                     context.Scene.Character3DVisualizer.StrobeRange.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Strobe_PropertyChanged);
@@ -295,9 +296,9 @@ namespace dorvoVio
 			dlg.Title = "Open File";
 			dlg.RestoreDirectory = true;
 			dlg.InitialDirectory = "../..";
-			dlg.Filter = "Supported Files (*.avi;*.mpg;*.wmv;*.mocap)|*.avi;*.mpg;*.wmv;*.mocap";
+			dlg.Filter = "Supported Files (*.avi;*.mpg;*.wmv;*.zalleLixMocap;*.zalleLixMocapTrial)|*.avi;*.mpg;*.wmv;*.zalleLixMocap;*.zalleLixMocapTrial";
 			dlg.Filter += "|Video Clip (*.avi;*.mpg;*.wmv)|*.avi;*.mpg;*.wmv";
-			dlg.Filter += "|Motion Capture Project (*.mocap)|*.mocap";
+			dlg.Filter += "|Motion Capture Project (*.zalleLixMocap;*.zalleLixMocapTrial)|*.zalleLixMocap;*.zalleLixMocapTrial";
 			dlg.DefaultExt = ".avi";
 			
 			bool? result = dlg.ShowDialog(this);
@@ -349,7 +350,7 @@ namespace dorvoVio
 			// One radio button is built per scene camera. Its DataContext holds the camera's
 			// zero-based index, which CameraButton_Click reads back. The label is one-based, so
 			// index 0 shows as "Camera 1".
-			for (int c=0; c < context.Scene.Camera.Count; c++)
+			for (int c=0; c < context.Scene.Cameras.Count; c++)
 			{
 				RadioButton button = new RadioButton();
 				button.Content = "Camera "+(c+1);
@@ -373,7 +374,7 @@ namespace dorvoVio
 
 			// Two or more cameras mean multi-view mode. Calibration and foot tracking are offered,
 			// and the single-view balance and Z tools are turned off.
-			if (context.Scene.Camera.Count >= 2)
+			if (context.Scene.Cameras.Count >= 2)
 			{
 				CalibrationTab.Visibility = Visibility.Visible;
 				FootTrackingCheckBox.Visibility = Visibility.Visible;
@@ -407,7 +408,7 @@ namespace dorvoVio
 			}
 
 			// Auto field-of-view adjustment is only offered with three or more cameras.
-			if (context.Scene.Camera.Count >= 3)
+			if (context.Scene.Cameras.Count >= 3)
 			{
 				AutoAdjustFOVCheckBox.Visibility = Visibility.Visible;
 			}
@@ -425,12 +426,12 @@ namespace dorvoVio
 
 		void CameraButton_Click(object sender, RoutedEventArgs e)
 		{
-			if (context.Project.Camera != null)
+			if (context.Project.Cameras != null)
 			{
 				// Every camera button is unchecked before the clicked one is checked. The buttons
 				// are created in code and selection is handled here. The loop uses the project
 				// camera count, so it relies on the toolbar holding at least that many items.
-				for (int c = 0; c < context.Project.Camera.Count; c++)
+				for (int c = 0; c < context.Project.Cameras.Count; c++)
 				{
 					RadioButton btn = (RadioButton)CameraToolbar.Items[c];
 
@@ -490,8 +491,8 @@ namespace dorvoVio
                 dlg.Title = "Save Motion Capture Project";
                 dlg.RestoreDirectory = true;
                 dlg.InitialDirectory = "../..";
-                dlg.Filter = "Motion Capture Project (*.mocap)|*.mocap";
-                dlg.DefaultExt = ".mocap";
+                dlg.DefaultExt = context.Project.GetDefaultExtensionForProjectFile();
+                dlg.Filter = "Motion Capture Project (*" + dlg.DefaultExt + ")|*" + dlg.DefaultExt;
                 dlg.FileName = context.Project.SuggestProjectName();
 
                 bool? result = dlg.ShowDialog(this);
@@ -748,7 +749,7 @@ namespace dorvoVio
 		}
 		void CopyBg_Click(object sender, RoutedEventArgs e)
 		{
-			BitmapSource img = XnaBitmapConverter.Convert(context.Scene.Background[context.Scene.CurrentCameraIndex]);
+			BitmapSource img = XnaBitmapConverter.Convert(context.Scene.PrimaryBackground[context.Scene.CurrentCameraIndex]);
 			System.Windows.Clipboard.SetImage(img);
 		}
 		void ZCorrect_Click(object sender, RoutedEventArgs e)
@@ -861,7 +862,7 @@ namespace dorvoVio
                     // case-insensitive.
                     if (dlg.FileName.ToLowerInvariant().EndsWith(".xml"))
                     {
-					    context.Project.SaveCamerasAndLightAsXml(dlg.FileName);
+					    context.Project.SaveCamerasAndLightAsXml(dlg.FileName, false);
                     }
                     else
                     {
@@ -1052,15 +1053,15 @@ namespace dorvoVio
 			// T-shirt options maps to long sleeve.
 			if (TShirt.IsChecked == true)
 			{
-				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ActorAppearance.ClothingModels.TShirt;
+				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ClothingModel.TShirt;
 			}
 			else if (TShirtOverLongSleeveShirt.IsChecked == true)
 			{
-				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ActorAppearance.ClothingModels.TShirt_Over_LongSleeve;
+				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ClothingModel.TShirtOverLongSleeveShirt;
 			}
 			else
 			{
-				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ActorAppearance.ClothingModels.LongSleeve;
+				context.ActorProperties.ClothingModel = telriNor.CharacterAnimation.ClothingModel.LongSleeveShirt;
 			}
 
 			animationEditor.Invalidate();

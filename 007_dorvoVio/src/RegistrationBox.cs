@@ -5,8 +5,6 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Documents;
 using System.Windows.Input;
-using zalleLix.Studio.Controls;
-using zalleLix.Studio;
 using System.Diagnostics;
 
 namespace dorvoVio

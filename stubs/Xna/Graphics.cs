@@ -22,7 +22,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum IndexElementSize { SixteenBits, ThirtyTwoBits }
     public enum CullMode { None, CullClockwiseFace, CullCounterClockwiseFace }
     public enum FillMode { Solid }
-    public enum ColorWriteChannels { All = 15 }
+    public enum ColorWriteChannels { Red = 1, Green = 2, Blue = 4, Alpha = 8, All = 15 }
     public enum Blend { One, SourceAlpha, InverseSourceAlpha }
     public enum BlendFunction { Add }
     public enum PrimitiveType { PointList, LineList, LineStrip, TriangleList }

@@ -12,6 +12,10 @@ namespace telriNor
         public int BeginFrame { get; private set; }
         public Int32 LengthInFrames { get; set; }
         /// <summary>
+        /// Exclusive, like TimelineClip.EndFrame.
+        /// </summary>
+        public int EndFrame { get { return BeginFrame + LengthInFrames; } }
+        /// <summary>
         /// Setting Length truncates to whole frames: 100 ms at 40 ms per frame gives 2. A zero
         /// TimePerFrame throws.
         /// </summary>

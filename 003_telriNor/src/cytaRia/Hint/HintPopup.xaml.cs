@@ -5,6 +5,11 @@ namespace cytaRia.Hint
 {
 	public partial class HintPopup : Window
 	{
+		public HintPopup()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Last instance of the hint popup.
 		/// </summary>

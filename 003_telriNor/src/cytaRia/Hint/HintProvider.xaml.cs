@@ -9,6 +9,11 @@ namespace cytaRia.Hint
 	/// </summary>
 	public partial class HintProvider : UserControl
 	{
+		public HintProvider()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Hint content.
 		/// </summary>

@@ -35,7 +35,7 @@ namespace telriNor.AnimationEditor
         protected override void LoadContent()
         {
             toolVisualizer = new SelectionPlacer(scene);
-            toolVisualizer.LoadContent(scene);
+            toolVisualizer.RegisterScene(scene);
         }
 
         protected override void OnAttach()

@@ -54,13 +54,13 @@ namespace telriNor.AnimationEditor
                 if ((object)handler == (object)this.toolVisualizer.refiner)
                 {
                     initialRotation = character.CurrentPose.Rotations[character.Root.Index];
-                    toolVisualizer.refiner.center = -character.BindPose.Translation;
+                    toolVisualizer.refiner.pivotOffset = -character.BindPose.Translation;
                     
                     // The ring is oriented by UnitY taken through the inverse of the root rotation
                     // at mouse-down.
                     Vector3 lookAt = Vector3.Transform(Vector3.UnitY, Quaternion.Inverse(initialRotation));
 
-                    toolVisualizer.refiner.AddRotationRing(character.Root, lookAt, point);
+                    toolVisualizer.refiner.BeginDrag(character.Root, lookAt, point);
                     toolVisualizer.refiner.Tint = toolVisualizer.EightRingActive;
                     animationEditor.Capture = true;
                     isRotating = true;
@@ -109,7 +109,7 @@ namespace telriNor.AnimationEditor
 
             if (isRotating)
             {
-                Quaternion q = toolVisualizer.refiner.GetRotationBetween(newPoint);
+                Quaternion q = toolVisualizer.refiner.ComputeRotation(newPoint);
 
                 // The delta is applied to the rotation captured at mouse-down, so each move
                 // replaces the previous result instead of stacking on it.

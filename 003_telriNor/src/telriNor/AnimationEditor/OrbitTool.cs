@@ -4,6 +4,7 @@ using telriNor.XnaIntegration;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using telriNor.Optics;
+using Camera = telriNor.Optics.Camera;
 
 namespace telriNor.AnimationEditor
 {
@@ -92,9 +93,9 @@ namespace telriNor.AnimationEditor
             if (e.Button == MouseButtons.Left)
             {
                 // A left click only toggles the thumbnails when it hits them.
-                if (scene.Thumbnails.OnMouseDown(scene, new Vector2(e.X, e.Y)))
+                if (scene.Thumbnails.HitTest(scene, new Vector2(e.X, e.Y)))
                 {
-                    scene.Thumbnails.Active = !scene.Thumbnails.Active;
+                    scene.Thumbnails.useFixedTileSize = !scene.Thumbnails.useFixedTileSize;
                     ae.Invalidate();
                 }
             }

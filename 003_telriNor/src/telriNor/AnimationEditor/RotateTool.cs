@@ -370,12 +370,12 @@ namespace telriNor.AnimationEditor
 		void CopyInitialRotations()
 		{
         	var strobeRange = scene.Character3DVisualizer.StrobeRange;
-        	var trajectory = scene.Character3DVisualizer.Trajectory.Poses;
+        	var trajectory = scene.Character3DVisualizer.Trajectory.poseSequence;
         	// The array is indexed by absolute frame. Only strobe-range entries are filled, and
         	// frames past the trajectory end are skipped.
-        	initialLocalRotations = new Quaternion[trajectory.GetFrameCount()];
+        	initialLocalRotations = new Quaternion[trajectory.GetCount()];
         	for (var frame = strobeRange.BeginFrame; frame <= strobeRange.EndFrame
-            	&& frame < trajectory.GetFrameCount(); frame++)
+            	&& frame < trajectory.GetCount(); frame++)
 			{
             	ref var rotation = ref initialLocalRotations[frame];
             	rotation = trajectory.GetPose(frame).Rotations[character.Selection.Index];
@@ -385,7 +385,7 @@ namespace telriNor.AnimationEditor
 		void ApplyRotationToStrobeRange(Quaternion localRotationDelta)
 		{
         	var strobeRange = scene.Character3DVisualizer.StrobeRange;
-        	var trajectory = scene.Character3DVisualizer.Trajectory.Poses;
+        	var trajectory = scene.Character3DVisualizer.Trajectory.poseSequence;
 
         	// A range of one frame, or an empty range, changes nothing here.
         	if (strobeRange.EndFrame <= strobeRange.BeginFrame)
@@ -393,7 +393,7 @@ namespace telriNor.AnimationEditor
 
         	// Only frames after BeginFrame receive the delta.
         	for (var frame = strobeRange.BeginFrame + 1; frame <= strobeRange.EndFrame
-            	&& frame < trajectory.GetFrameCount(); frame++)
+            	&& frame < trajectory.GetCount(); frame++)
         	{
             	// Each frame keeps its own starting rotation, with the same delta on top.
             	var q = localRotationDelta * initialLocalRotations[frame];

@@ -169,17 +169,17 @@ namespace telriNor.AnimationEditor
 		void CopyInitialRotations()
 		{
         	var strobeRange = scene.Character3DVisualizer.StrobeRange;
-        	var trajectory = scene.Character3DVisualizer.Trajectory.Poses;
-        	initialRotations = new Quaternion[trajectory.GetFrameCount()];
+        	var trajectory = scene.Character3DVisualizer.Trajectory.poseSequence;
+        	initialRotations = new Quaternion[trajectory.GetCount()];
         	for (var frame = strobeRange.BeginFrame; frame <= strobeRange.EndFrame
-            	&& frame < trajectory.GetFrameCount(); frame++)
+            	&& frame < trajectory.GetCount(); frame++)
 			{
             	ref var rotation = ref initialRotations[frame];
             	rotation = trajectory.GetPose(frame).Rotations[character.Selection.Index];
 	        }
 	        // With an empty trajectory, the current pose fills entry 0, so a BeginFrame of 0 still
 	        // has an entry.
-	        if(trajectory.GetFrameCount() == 0)
+	        if(trajectory.GetCount() == 0)
 	        {
 				initialRotations = new Quaternion[1];
             	ref var rotation = ref initialRotations[0];
@@ -190,13 +190,13 @@ namespace telriNor.AnimationEditor
 		void ApplyRotationToStrobeRange(Quaternion localRotationDelta)
 		{
         	var strobeRange = scene.Character3DVisualizer.StrobeRange;
-        	var trajectory = scene.Character3DVisualizer.Trajectory.Poses;
+        	var trajectory = scene.Character3DVisualizer.Trajectory.poseSequence;
 
         	if (strobeRange.EndFrame <= strobeRange.BeginFrame)
             	return;
 
         	for (var frame = strobeRange.BeginFrame + 1; frame <= strobeRange.EndFrame
-            	&& frame < trajectory.GetFrameCount(); frame++)
+            	&& frame < trajectory.GetCount(); frame++)
         	{
             	ref var pose = ref trajectory.GetPose(frame).Rotations[character.Selection.Index];
             	// These frames are always clamped to the joint limit, regardless of any setting.

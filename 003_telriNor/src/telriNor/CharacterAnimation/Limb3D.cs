@@ -46,6 +46,14 @@ namespace telriNor.CharacterAnimation
         #endregion
         #region Constructor
         /// <summary>
+        /// A limb from parentBone down its first children: the child joint and the end effector.
+        /// </summary>
+        public Limb3D(Bone3D parentBone)
+            : this(parentBone, parentBone.Children[0], parentBone.Children[0].Children[0])
+        {
+        }
+
+        /// <summary>
         /// Create a new pair of parent-child bone which form a limb
         /// </summary>
         /// <param name="parentBone">Parent bone index</param>

@@ -39,6 +39,10 @@ namespace telriNor.CharacterAnimation
         [NonSerialized]
         public Func<TimelineClip, bool, TimeSpan, TimeSpan> CallbackForSnap;
 
+        public TimelineClip()
+        {
+        }
+
         public TimelineClip(string description)
         {
             this.description = description;

@@ -1,5 +1,9 @@
 namespace telriNor.Controls {
     public sealed partial class BarChartControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+        public BarChartControl() {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// Draws one vertical line per value at x = i, from 0 up to the value capped at 30, so a
         /// value of 45 draws to 30. The drawing is frozen, which makes it immutable, before it

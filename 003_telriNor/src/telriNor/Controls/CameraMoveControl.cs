@@ -6,6 +6,12 @@ namespace telriNor.Controls {
         private Microsoft.Xna.Framework.Vector3 initialCameraTarget;
         private Microsoft.Xna.Framework.Vector3 initialCameraPosition;
 
+        public CameraMoveControl() {
+            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
+            this.MouseMove += CameraPanControl_MouseMove;
+        }
+
         /// <summary>
         /// The press records the mouse point and the camera. Each move is then computed from these
         /// rather than from the previous move, so returning the mouse to its start restores the

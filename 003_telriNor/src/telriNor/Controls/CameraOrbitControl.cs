@@ -6,6 +6,12 @@ namespace telriNor.Controls {
         private Microsoft.Xna.Framework.Vector3 target;
         private Microsoft.Xna.Framework.Vector3 initialCameraPosition;
 
+        public CameraOrbitControl() {
+            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
+            this.MouseMove += CameraPanControl_MouseMove;
+        }
+
         private void CameraPanControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.point = System.Windows.Input.Mouse.GetPosition(this);
             this.target = this.Scene.DefaultCamera.Target;

@@ -6,6 +6,12 @@ namespace telriNor.Controls {
         private float initialAltitude;
         private float initialAzimuth;
 
+        public CameraPanControl() {
+            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
+            this.MouseMove += CameraPanControl_MouseMove;
+        }
+
         private void CameraPanControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.initialPosition = System.Windows.Input.Mouse.GetPosition(this);
             this.initialAltitude = this.Scene.DefaultCamera.Altitude;

@@ -3,6 +3,10 @@ namespace telriNor.Controls {
     /// Interaction logic for ColorComb.xaml
     /// </summary>
     public sealed partial class ColorComb : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+        public ColorComb() {
+            InitializeComponent();
+        }
+
         private System.Windows.Media.Color myColor;
         private System.EventHandler<ColorEventArgs> colorChanged;
         private HoverButton root;

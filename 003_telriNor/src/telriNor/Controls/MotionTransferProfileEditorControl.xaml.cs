@@ -4,6 +4,10 @@ using System.Windows.Controls;
 using telriNor.CharacterAnimation;
 namespace telriNor.Controls {
 	public partial class MotionTransferProfileEditorControl : UserControl {
+		public MotionTransferProfileEditorControl() {
+			InitializeComponent();
+		}
+
 		public Action ProfileChanged;
 		public static readonly DependencyProperty SelectedSourceBoneNameProperty = DependencyProperty.Register("SelectedSourceBoneName", typeof(string), typeof(MotionTransferProfileEditorControl));
 		public static readonly DependencyProperty SelectedTargetBoneNameProperty = DependencyProperty.Register("SelectedTargetBoneName", typeof(string), typeof(MotionTransferProfileEditorControl));

@@ -6,6 +6,10 @@ namespace telriNor.Controls {
 	/// Interaction logic for RestrictionWarningDialog.xaml
 	/// </summary>
 	public sealed partial class RestrictionWarningDialog : Window {
+		public RestrictionWarningDialog() {
+			InitializeComponent();
+		}
+
 		internal static bool ShowRestrictionWarning(Window owner, string text) {
 			var d = new RestrictionWarningDialog { Owner = owner, MessageText = { Text = text } };
 			// Only an explicit OK counts as accepted; Cancel or closing the window returns false.

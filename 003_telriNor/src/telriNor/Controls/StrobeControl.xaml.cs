@@ -6,6 +6,10 @@ using System.Windows.Input;
 using telriNor.CharacterAnimation;
 namespace telriNor.Controls {
 	public sealed partial class StrobeControl : UserControl {
+		public StrobeControl() {
+			InitializeComponent();
+		}
+
 		private Point lastMouseDown;
 		private TimeSpan duration;
 		public static readonly DependencyProperty StartProperty = DependencyProperty.Register("InPoint", typeof(TimeSpan), typeof(StrobeControl),
@@ -78,13 +82,13 @@ namespace telriNor.Controls {
 		private void UpdateControl(object sender, DependencyPropertyChangedEventArgs e) {
 			var data = e.NewValue;
 			Binding binding;
-			binding = new Binding("InPoint");
+			binding = new Binding("BeginTime");
 			binding.Source = data;
 			this.SetBinding(StartProperty, binding);
-			binding = new Binding("OutPoint");
+			binding = new Binding("Duration");
 			binding.Source = data;
 			this.SetBinding(LengthProperty, binding);
-			binding = new Binding("Duration");
+			binding = new Binding("ParentDuration");
 			binding.Source = data;
 			this.SetBinding(TotalProperty, binding);
 		}

@@ -6,6 +6,10 @@ namespace telriNor.Controls {
 	/// Interaction logic for TakeRenameDialog.xaml
 	/// </summary>
 	public sealed partial class TakeRenameDialog : Window {
+		public TakeRenameDialog() {
+			InitializeComponent();
+		}
+
 		public static string ShowRenameDialog(string name) {
 			var dialog = new TakeRenameDialog();
 			dialog.NameTextBox.Text = name;

@@ -6,6 +6,10 @@ using System.Windows.Controls.Primitives;
 
 namespace telriNor.Controls {
 	public partial class TakesEditorControl : UserControl {
+		public TakesEditorControl() {
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Direct routing means only handlers attached to this control itself receive the event.
 		/// </summary>

@@ -6,6 +6,11 @@ namespace telriNor.Controls
 {
   public sealed partial class TimelineTrackControl : UserControl
   {
+    public TimelineTrackControl()
+    {
+      InitializeComponent();
+    }
+
 
   }
 }

@@ -13,6 +13,18 @@ namespace telriNor.MotionCapture
 		private double angleSigma;
 		private double distanceSigma;
 
+		KinectCalibrationStatistics()
+		{
+		}
+
+		KinectCalibrationStatistics( int goodFramesCount, double angleSigma, double distanceSigma )
+		{
+			this.Calculated = true;
+			this.GoodFramesCount = goodFramesCount;
+			this.AngleSigma = angleSigma;
+			this.DistanceSigma = distanceSigma;
+		}
+
 		public bool Calculated { get { return calculated; } private set { calculated = value; } }
 		public int GoodFramesCount { get { return goodFramesCount; } private set { goodFramesCount = value; } }
 		public double AngleSigma { get { return angleSigma; } private set { angleSigma = value; } }

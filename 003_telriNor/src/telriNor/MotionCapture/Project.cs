@@ -117,7 +117,7 @@ namespace telriNor.MotionCapture
             get { return this.projectHeader.Kind == ProjectKind.V1_0Trial; }
             internal set
             {
-                var newKind = value ? ProjectKind.V1_0Trial : ProjectKind.V1_0;
+                var newKind = value ? ProjectKind.V1_0Trial : ProjectKind.V1_0Full;
                 if (newKind != this.projectHeader.Kind)
                 {
                     this.ProjectPath = null;
@@ -272,6 +272,21 @@ namespace telriNor.MotionCapture
         public IPoseSequence Poses3D
         {
             get { return this.poses3D; }
+        }
+
+        /// <summary>
+        /// True when every frame from begin up to, but not including, end exists and has a pose.
+        /// </summary>
+        public bool IsRangeExportable(int begin, int end)
+        {
+            if (begin < 0 || end > this.FramesCount)
+                return false;
+            for (int i = begin; i < end; i++)
+            {
+                if (this.Frames[i].pose == null)
+                    return false;
+            }
+            return true;
         }
 
         public bool CanSave
@@ -527,6 +542,16 @@ namespace telriNor.MotionCapture
             writer.Formatting = System.Xml.Formatting.Indented;
             document.WriteContentTo(writer);
             writer.Close();
+        }
+
+        public void SaveCamerasAndLight(string path)
+        {
+            IFormatter formatter = new BinaryFormatter();
+            using (Stream streamWrite = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                formatter.Serialize(streamWrite, this.Cameras);
+                formatter.Serialize(streamWrite, this.Light);
+            }
         }
 
         public void LoadCamerasAndLight(string path)

@@ -325,7 +325,7 @@ namespace telriNor.Optimization
         #endregion
 
         #region ICollection, IList Interfaces
-        public IEnumerator GetEnumerator() { return new DoubleVectorEnumerator(this); }
+        public IEnumerator GetEnumerator() { return data.GetEnumerator(); }
 
         public int GetCount() { return GetLength(); }
 

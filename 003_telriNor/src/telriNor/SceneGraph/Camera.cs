@@ -8,6 +8,7 @@ using System.Xml.XPath;
 using Microsoft.Xna.Framework;
 
 using telriNor.CharacterAnimation;
+using telriNor.EulerAngles;
 
 namespace telriNor.SceneGraph
 {
@@ -352,9 +353,9 @@ namespace telriNor.SceneGraph
             // Altitude maps to the X angle, negated azimuth to Y, and roll to Z. ResetView
             // reverses the same mapping, so the sign on azimuth must match in both places.
             EulerAngles132 rot = new EulerAngles132();
-            rot.RX = (double)MathHelper.ToRadians(altitude);
-            rot.RY = (double)MathHelper.ToRadians(-azimuth);
-            rot.RZ = (double)MathHelper.ToRadians(roll);
+            rot.RX = MathHelper.ToRadians(altitude);
+            rot.RY = MathHelper.ToRadians(-azimuth);
+            rot.RZ = MathHelper.ToRadians(roll);
 
             Quaternion pr = rot.ToQuaternion();
 
@@ -372,7 +373,7 @@ namespace telriNor.SceneGraph
             Vector2 vz = new Vector2(v1.X, v1.Z);
             Vector2 vb = new Vector2(v2.X, v2.Z);
 
-            return VectorMath.AngleBetween(vz, vb);
+            return VectorMath.SignedAngleBetween2D(vz, vb);
         }
 
         /// <summary>
@@ -388,7 +389,7 @@ namespace telriNor.SceneGraph
             Vector2 vz = new Vector2(v1.Y, v1.Z);
             Vector2 vb = new Vector2(v2.Y, v2.Z);
 
-            return VectorMath.AngleBetween(vz, vb);
+            return VectorMath.SignedAngleBetween2D(vz, vb);
         }
 
         /// <summary>
@@ -639,9 +640,9 @@ namespace telriNor.SceneGraph
 
             // Only the FOV, position and rotation are written. Resolution, k1, k2, sync delay and
             // distance fall back to their defaults on load.
-            XmlExtensions.WriteAttribute(doc, element, AttributeFOV, this.FieldOfView);
-            XmlExtensions.WriteAttribute(doc, element, this.Position);
-            XmlExtensions.WriteAttribute(doc, element, this.Rotation);
+            PoseXml.AppendFloatAttribute(doc, element, AttributeFOV, this.FieldOfView);
+            PoseXml.AppendVector3Element(doc, element, this.Position);
+            PoseXml.AppendEulerRotation(doc, element, this.Rotation);
         }
 
         public static List<Camera> Deserialize(XPathDocument doc)
@@ -679,8 +680,8 @@ namespace telriNor.SceneGraph
 
                 // Position and rotation are read after the attribute loop and set directly, with
                 // OnDeserialized then rebuilding all the matrices.
-                cam.rotation = XmlExtensions.ReadQuaternionAttribute(node, nspace);
-                cam.position = node.ReadVector3Attribute(nspace);
+                cam.rotation = PoseXml.ReadRotation(node, nspace);
+                cam.position = PoseXml.ReadVector3(node, nspace);
                 cam.OnDeserialized();
 
                 ret.Add(cam);

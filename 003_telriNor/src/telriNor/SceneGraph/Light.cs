@@ -71,12 +71,12 @@ namespace telriNor.SceneGraph
         {
             XmlElement ambLight = doc.CreateElement(AmbientLightNodeName);
             node.AppendChild(ambLight);
-            XmlExtensions.WriteAttribute(doc, ambLight, ValueAttributeName,
+            PoseXml.AppendFloatAttribute(doc, ambLight, ValueAttributeName,
                 this.AmbientLightIntencity);
 
             XmlElement pointLight = doc.CreateElement(PointLightNodeName);
             node.AppendChild(pointLight);
-            XmlExtensions.WriteAttribute(doc, pointLight, this.Position);
+            PoseXml.AppendVector3Element(doc, pointLight, this.Position);
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace telriNor.SceneGraph
                     lv_ret = new Light();
 
                 // A later PointLight element overwrites the position from an earlier one.
-                lv_ret.Position = poiiter.Current.ReadVector3Attribute(nspace);
+                lv_ret.Position = PoseXml.ReadVector3(poiiter.Current, nspace);
             }
 
             return lv_ret;

@@ -79,7 +79,7 @@ namespace telriNor.SceneGraph
             }
         }
         
-        private Camera _camera;
+        private telriNor.Optics.Camera _camera;
     /// <summary>
     /// These statics are read only when a camera or light is created. Changing them later does not
     /// move existing cameras or lights.
@@ -90,7 +90,7 @@ namespace telriNor.SceneGraph
 /// <summary>
     /// The camera configuration in the scene.
     /// </summary>
-    public Camera DefaultCamera {
+    public telriNor.Optics.Camera DefaultCamera {
             get
             {
                 return _camera;
@@ -145,11 +145,11 @@ namespace telriNor.SceneGraph
         /// through scene.Content property.
         /// </summary>
         public ContentManager Content { get { return ContentManager; } }
-        private Light _light;
+        private telriNor.Optics.Light _light;
         /// <summary>
         /// The light configuration of the scene.
         /// </summary>
-        public Light Light
+        public telriNor.Optics.Light Light
         {
             get {
                 return _light;
@@ -163,15 +163,15 @@ namespace telriNor.SceneGraph
         /// Creates a simple light source placed above and behind the default camera position.
         /// </summary>
         /// <returns>A simple lightsource</returns>
-        public static Light CreateDefaultLight()
+        public static telriNor.Optics.Light CreateDefaultLight()
         {
             // With the default camera at (0, 1.5, 3.5), the light sits at (0, 2.5, 2.5).
-            return new Light() { Position = Scene.DefaultCameraPosition + new Vector3(0, 1.0f, -1.0f), AmbientLightIntencity = 0.5f };
+            return new telriNor.Optics.Light() { Position = Scene.DefaultCameraPosition + new Vector3(0, 1.0f, -1.0f), AmbientLightIntencity = 0.5f };
         }
         //Creates one camera for the scene
-        public static Camera CreateDefaultCamera()
+        public static telriNor.Optics.Camera CreateDefaultCamera()
         {
-            return new Camera()
+            return new telriNor.Optics.Camera()
             {
                 Position = Scene.DefaultCameraPosition,
                 Target = Scene.DefaultCameraTarget,
@@ -198,7 +198,7 @@ namespace telriNor.SceneGraph
             this.DepthStencilBuffer = this.GraphicsDevice.DepthStencilBuffer;
             //Set the ambient light source
             this.Light = CreateDefaultLight();
-            this.DefaultCamera = new Camera();
+            this.DefaultCamera = new telriNor.Optics.Camera();
             // Resolution and camera parameters are all set before View and Projection are copied
             // below.
             this.DefaultCamera.ResolutionWidth = this.GraphicsDevice.Viewport.Width;

@@ -7,34 +7,39 @@ namespace telriNor.Skinning
   /// </summary>
   class BatchRenderingEffect : Effect
   {
+    public BatchRenderingEffect(Effect source) : base(source.GraphicsDevice, source)
+    {
+      telriNor.XnaIntegration.EffectParameterWrapper.BindParameters(this, this);
+    }
+
     public Vector22 CellScale;
 
 		public Vector22 LeftTopClip;
 		public Vector22 RightBottomClip;
     
-    public EffectParamScalar Alpha;
+    public EffectFloatParameter Alpha;
 
     /// <summary>
     /// Far and near plane distances of the depth range.
     /// </summary>
-    public EffectParamScalar KinectFarPlaneDistance;
-    public EffectParamScalar KinectNearPlaneDistance;
+    public EffectFloatParameter KinectFarPlaneDistance;
+    public EffectFloatParameter KinectNearPlaneDistance;
 
     /// <summary>
     /// The Max fields give the array capacities, which bound the sizes of ColorPalette and
     /// LayerDepth.
     /// </summary>
-    public EffectParamInt MaxColorPaletteSize;
+    public IntEffectParameter MaxColorPaletteSize;
     public EffectParameter ColorPalette;
 
-    public EffectParamInt MaxLayers;
+    public IntEffectParameter MaxLayers;
     public EffectParameter LayerDepth;
 
     public Matrix2 ViewProjection;
 
     public Vector32 CameraPosition;
     public Vector32 CameraDirection;
-    public EffectParamScalar CameraCoord;
+    public EffectFloatParameter CameraCoord;
 
     public Vector32 LightPosition;
 

@@ -8,16 +8,21 @@ namespace telriNor.Skinning
   /// </summary>
   public class ImportedSkinEffect : Effect
   {
+    public ImportedSkinEffect(Effect source) : base(source.GraphicsDevice, source)
+    {
+      telriNor.XnaIntegration.EffectParameterWrapper.BindParameters(this, this);
+    }
+
     /// <summary>
     /// Bone transforms are supplied through TransformsTexture, and BonesCount is their count.
     /// </summary>
-    public EffectParamScalar BonesCount;
-    public EffectParamScalar CharacterScale;
+    public EffectFloatParameter BonesCount;
+    public EffectFloatParameter CharacterScale;
     public Texture2D2 TransformsTexture;
 
     public Matrix2 WorldViewProjection;
     public Matrix2 WorldInverseTranspose;
-    public EffectParamScalar Alpha;
+    public EffectFloatParameter Alpha;
 
     public Vector32 LightPosition;
 

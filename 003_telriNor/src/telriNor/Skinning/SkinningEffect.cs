@@ -8,18 +8,18 @@ namespace telriNor.Skinning
   /// </summary>
   public class SkinningEffect : Effect
   {
-    public EffectParamScalar Alpha;
+    public EffectFloatParameter Alpha;
 
-    public EffectParamInt MaxColorPaletteSize;
+    public IntEffectParameter MaxColorPaletteSize;
     public EffectParameter ColorPalette;
 
     /// <summary>
     /// The Max fields give the array capacities for morph weights and bone data.
     /// </summary>
-    public EffectParamInt MaxMorphTargets;
+    public IntEffectParameter MaxMorphTargets;
     public EffectParameter MorphWeights;
 
-    public EffectParamInt MaxBones;
+    public IntEffectParameter MaxBones;
     public EffectParameter BoneTransforms;
     public EffectParameter BoneMorphs;
 

@@ -113,7 +113,7 @@ namespace telriNor.Video
             if ((!colorVideo && !depthVideo) || (colorAndDepthVideo && colorChannelsCount != depthChannelsCount))
                 throw new InvalidOperationException("Could not play video " + path);
 
-            VideoFormat format = colorAndDepthVideo ? VideoFormat.ColorPlusDepth : depthVideo ? VideoFormat.Depth : VideoFormat.Color;
+            VideoFormat format = colorAndDepthVideo ? VideoFormat.DepthAndColor : depthVideo ? VideoFormat.Depth : VideoFormat.Color;
             int camerasCount = Math.Max(colorChannelsCount, depthChannelsCount);
             videoLayout = new VideoLayout(format, camerasCount);
 

@@ -6,6 +6,11 @@ namespace telriNor.License.UI
 {
     internal sealed partial class DebugLicenseStrategyChooser : Window
     {
+        public DebugLicenseStrategyChooser()
+        {
+            InitializeComponent();
+        }
+
         private string _licenseIntentText;
 
         /// <summary>

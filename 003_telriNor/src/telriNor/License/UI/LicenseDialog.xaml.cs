@@ -13,6 +13,11 @@ namespace telriNor.License.UI
     /// </summary>
     sealed partial class LicenseDialog : Window
     {
+        public LicenseDialog()
+        {
+            InitializeComponent();
+        }
+
         private IEnumerable<Image> Images()
         {
             foreach (var element in ImageGrid.Children)

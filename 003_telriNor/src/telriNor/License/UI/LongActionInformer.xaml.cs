@@ -9,6 +9,11 @@ namespace telriNor.License.UI
     /// </summary>
     sealed partial class LongActionInformer : Window
     {
+        public LongActionInformer()
+        {
+            InitializeComponent();
+        }
+
         private Action Action;
 
         private void OnTick(object o, EventArgs e)

@@ -14,6 +14,11 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// </summary>
         private NewProjectViewModel viewModel;
 
+        public ActorStep()
+        {
+            InitializeComponent();
+        }
+
         internal ActorStep(NewProjectViewModel viewModel) : this()
         {
             this.SetViewModel(viewModel);

@@ -9,6 +9,11 @@ namespace telriNor.MotionCapture.NewProjectWizard
     {
         private NewProjectViewModel viewModel;
 
+        public CalibrationParameters()
+        {
+            InitializeComponent();
+        }
+
         internal CalibrationParameters(NewProjectViewModel viewModel) : this()
         {
             this.SetViewModel(viewModel);

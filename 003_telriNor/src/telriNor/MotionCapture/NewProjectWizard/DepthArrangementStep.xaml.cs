@@ -9,6 +9,11 @@ namespace telriNor.MotionCapture.NewProjectWizard
     {
         private NewProjectViewModel viewModel;
 
+        public DepthArrangementStep()
+        {
+            InitializeComponent();
+        }
+
         internal DepthArrangementStep(NewProjectViewModel viewModel) : this()
         {
             this.SetViewModel(viewModel);

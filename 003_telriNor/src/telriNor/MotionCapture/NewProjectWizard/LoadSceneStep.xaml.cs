@@ -16,6 +16,11 @@ namespace telriNor.MotionCapture.NewProjectWizard
     {
         private NewProjectViewModel viewModel;
 
+        public LoadSceneStep()
+        {
+            InitializeComponent();
+        }
+
         internal LoadSceneStep(NewProjectViewModel viewModel) : this()
         {
             this.SetViewModel(viewModel);

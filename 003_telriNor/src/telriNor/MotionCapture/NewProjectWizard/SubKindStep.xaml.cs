@@ -9,6 +9,11 @@ namespace telriNor.MotionCapture.NewProjectWizard
     {
         private NewProjectViewModel viewModel;
 
+        public SubKindStep()
+        {
+            InitializeComponent();
+        }
+
         internal SubKindStep(NewProjectViewModel viewModel) : this()
         {
             this.SetViewModel(viewModel);

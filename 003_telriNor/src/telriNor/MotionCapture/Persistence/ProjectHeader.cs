@@ -6,9 +6,6 @@ using telriNor.Optics;
 using telriNor.Video;
 using telriNor.CharacterAnimation;
 
-using Matrix = calnoTro.Matrix;
-using Vector = calnoTro.Vector;
-using BoundingBox = calnoTro.BoundingBox;
 using Quaternion = calnoTro.Quaternion;
 using Color = Microsoft.Xna.Framework.Graphics.Color;
 using calnoTro;

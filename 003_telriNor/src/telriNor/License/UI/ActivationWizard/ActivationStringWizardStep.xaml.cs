@@ -12,6 +12,11 @@ namespace telriNor.License.UI.ActivationWizard
 	/// </summary>
 	internal partial class ActivationStringWizardStep : HyperlinkControl, ISessionNode
 	{
+		public ActivationStringWizardStep()
+		{
+			InitializeComponent();
+		}
+
 		#region ISessionNode implementation
 
 		Session ISessionNode.GetSession()
@@ -22,7 +27,7 @@ namespace telriNor.License.UI.ActivationWizard
 		String ISessionNode.GetLabel()
 		{
                 // Trial and any state not listed here share the trial label.
-                switch (AssemblyBridge.GetLicense().State)
+                switch (AssemblyBridge.GetLicense().Licensee)
                 {
                     case AssemblyBridge.LicenseStatus.Full:
                         return "3D-Capture Activation";

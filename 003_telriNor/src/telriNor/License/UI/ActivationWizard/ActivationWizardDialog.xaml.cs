@@ -10,6 +10,11 @@ namespace telriNor.License.UI.ActivationWizard
     /// </summary>
     internal partial class ActivationWizardDialog : Window
     {
+        public ActivationWizardDialog()
+        {
+            InitializeComponent();
+        }
+
         #region Public API
 
         /// <summary>
@@ -208,4 +213,9 @@ namespace telriNor.License.UI.ActivationWizard
 
         #endregion Private members
     }
+
+    /// <summary>
+    /// How the wizard ended; None while no Accept or Cancel step has been shown.
+    /// </summary>
+    internal enum WizardOutcome { None, Activate, Cancel }
 }

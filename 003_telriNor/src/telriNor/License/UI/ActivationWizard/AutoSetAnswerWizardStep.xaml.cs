@@ -13,6 +13,11 @@ namespace telriNor.License.UI.ActivationWizard
 	/// </summary>
 	internal partial class AutoSetAnswerWizardStep : HyperlinkControl, ISessionNode
 	{
+		public AutoSetAnswerWizardStep()
+		{
+			InitializeComponent();
+		}
+
 		#region Button handler
 
 		/// <summary>

@@ -9,6 +9,11 @@ namespace telriNor.License.UI.ActivationWizard
 	/// </summary>
 	internal partial class ConfirmDeactivationWizardStep : HyperlinkControl, ISessionNode
 	{
+		public ConfirmDeactivationWizardStep()
+		{
+			InitializeComponent();
+		}
+
 		#region ISessionNode implementation
 
 		Session ISessionNode.GetSession()

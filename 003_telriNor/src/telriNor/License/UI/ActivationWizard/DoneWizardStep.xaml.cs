@@ -9,6 +9,11 @@ namespace telriNor.License.UI.ActivationWizard
 	/// </summary>
 	internal partial class DoneWizardStep : HyperlinkControl, ISessionNode
 	{
+		public DoneWizardStep()
+		{
+			InitializeComponent();
+		}
+
 		#region ISessionNode implementation
 
 		Session ISessionNode.GetSession()
@@ -28,7 +33,7 @@ namespace telriNor.License.UI.ActivationWizard
             messageText.Text = ValueWatcher.GetLabel();
             // Notices are only ever made visible, never hidden. A new instance is created each
             // time this step is reached, so only one notice shows. Full and Commercial show none.
-            switch (AssemblyBridge.GetLicense().State)
+            switch (AssemblyBridge.GetLicense().Licensee)
             {
                 case AssemblyBridge.LicenseStatus.Free:
                     firstNoticeText.Visibility = System.Windows.Visibility.Visible;

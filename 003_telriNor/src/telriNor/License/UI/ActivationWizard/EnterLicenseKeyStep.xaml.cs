@@ -296,6 +296,9 @@ namespace telriNor.License.UI.ActivationWizard
 
 		#endregion
 
+		//	The key box shows no placeholder text, so an empty box is the placeholder.
+		const String _uiLicenseInputEmptyKey = "";
+
 		readonly DispatcherTimer _checkTimer;
 		String _lastActivationKey;
 		String _activationKeyToCheck;

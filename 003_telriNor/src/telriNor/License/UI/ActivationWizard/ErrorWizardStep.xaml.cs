@@ -5,6 +5,12 @@ namespace telriNor.License.UI.ActivationWizard
 {
     internal sealed partial class ErrorWizardStep : HyperlinkControl, ISessionNode
     {
+        public ErrorWizardStep(string message)
+        {
+            InitializeComponent();
+            DetailText.Text = message;
+        }
+
         #region ISessionNode Members
 
         Session ISessionNode.GetSession()
@@ -23,7 +29,7 @@ namespace telriNor.License.UI.ActivationWizard
         /// </summary>
         void ISessionNode.Refresh()
         {
-            if (AssemblyBridge.GetLicense().Status == AssemblyBridge.LicenseStatus.Production)
+            if (AssemblyBridge.GetLicense().Licensee == AssemblyBridge.LicenseStatus.Production)
             {
                 this.MessageText.Text = StringLookup.LoadString(-1634229215);
             }
@@ -52,7 +58,7 @@ namespace telriNor.License.UI.ActivationWizard
                 // Reset runs before the status is read, so the rejection message follows the
                 // status after the reset.
                 AssemblyBridge.Reset();
-                switch (AssemblyBridge.GetLicense().Status)
+                switch (AssemblyBridge.GetLicense().Licensee)
                 {
                     case AssemblyBridge.LicenseStatus.Production:
                         return new RejectedWizardStep(StringLookup.LoadString(-1634229129));

@@ -8,6 +8,11 @@ namespace telriNor.License.UI.ActivationWizard
 {
     internal sealed partial class ManualSetAnswerWizardStep : HyperlinkControl, ISessionNode
     {
+        public ManualSetAnswerWizardStep()
+        {
+            InitializeComponent();
+        }
+
         public static readonly string ACTIVATION_SERVICE_URL = StringLookup.LoadString(-1634234088);
 
         #region ISessionNode Members
@@ -22,7 +27,7 @@ namespace telriNor.License.UI.ActivationWizard
 
         string ISessionNode.GetLabel()
         {
-            if (AssemblyBridge.GetLicense().Status == AssemblyBridge.LicenseStatus.Production)
+            if (AssemblyBridge.GetLicense().Licensee == AssemblyBridge.LicenseStatus.Production)
             {
                 return StringLookup.LoadString(-1634228441);
             }

@@ -4,6 +4,12 @@ namespace telriNor.License.UI.ActivationWizard
 {
     internal sealed partial class RejectedWizardStep : HyperlinkControl, ISessionNode
     {
+        public RejectedWizardStep(string reason)
+        {
+            InitializeComponent();
+            ReasonText.Text = reason;
+        }
+
         #region ISessionNode Members
 
         /// <summary>

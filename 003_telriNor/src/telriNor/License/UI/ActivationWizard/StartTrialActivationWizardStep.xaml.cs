@@ -5,6 +5,11 @@ namespace telriNor.License.UI.ActivationWizard
 {
     internal sealed partial class StartTrialActivationWizardStep : HyperlinkControl, ISessionNode
     {
+        public StartTrialActivationWizardStep()
+        {
+            InitializeComponent();
+        }
+
         #region ISessionNode Members
 
         Session ISessionNode.GetSession()

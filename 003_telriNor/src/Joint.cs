@@ -1,0 +1,6 @@
+internal enum Joint
+{
+    SizeOfArray,
+    SizeOfRef,
+    SizeOfPointer
+}

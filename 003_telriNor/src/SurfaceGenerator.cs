@@ -1,0 +1,23 @@
+/// <summary>
+/// Base of the differential-evolution strategies: each Generate call builds one trial vector.
+/// </summary>
+public abstract class SurfaceGenerator
+{
+    protected RandomSource2 source;
+    protected int sampleCount;
+    protected int sampleIndex;
+
+    public abstract void Generate(double scale, double crossoverRate, int dimension, double[] trial, double[] baseVector, double[][] donors);
+
+    public void SetSource(RandomSource2 random)
+    {
+        source = random;
+    }
+
+    // Starts the coordinate walk at a random index below dimension.
+    protected void ResetSamples(int dimension)
+    {
+        sampleCount = source.NextIndex(dimension);
+        sampleIndex = 0;
+    }
+}
