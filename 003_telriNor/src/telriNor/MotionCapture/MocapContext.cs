@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework;
 using telriNor.BVH;
 using telriNor.CharacterAnimation;
 using telriNor.SceneGraph;
+using telriNor.SMD;
 
 namespace telriNor.MotionCapture
 {
@@ -184,7 +185,7 @@ namespace telriNor.MotionCapture
 		#region Import and export
 		private ImporterBase LoadCharacter( string path )
 		{
-			BvhCharacterLoader loader = new BvhCharacterLoader();
+			ImporterBase loader = Path.GetExtension( path ).ToLowerInvariant() == ".smd" ? new SmdCharacterLoader() : (ImporterBase) new BvhCharacterLoader();
 			loader.LoadFromFile( path, GraphicsDevice );
 			return loader;
 		}
@@ -225,7 +226,7 @@ namespace telriNor.MotionCapture
 		{
 			CheckLicense();
 			string extension = Path.GetExtension( path ).ToLowerInvariant();
-			AnimationExporterBase exporter = extension == ".bvh" ? new BvhWriter() : extension == ".dae" ? (AnimationExporterBase) new AnimationExporter() : null;
+			AnimationExporterBase exporter = extension == ".bvh" ? new BvhWriter() : extension == ".smd" ? new SmdWriter() : extension == ".dae" ? (AnimationExporterBase) new AnimationExporter() : null;
 			if( exporter == null )
 				throw new NotSupportedException( extension );
 			exporter.ExportAnimation( path, Character3D, GetRegionPoses(), Project.TimePerFrame );

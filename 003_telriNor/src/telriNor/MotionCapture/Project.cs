@@ -505,6 +505,7 @@ namespace telriNor.MotionCapture
             {
                 this.Cameras[i].Serialize(document, root);
             }
+            this.Light.Serialize(document, root);
 
             if (savePointCloud && this.CalibrationFrames != null)
             {
@@ -590,11 +591,13 @@ namespace telriNor.MotionCapture
                 document = new System.Xml.XPath.XPathDocument(reader);
             }
             var cameras = Camera.Deserialize(document);
+            var light = Light.Deserialize(document);
 
             if (cameras.Count != this.Cameras.Count)
                 throw new Exception("Project has wrong number of cameras.");
 
             this.Cameras = cameras;
+            this.Light = light ?? this.Light;
 
             for (int i = 0; i < this.Cameras.Count; i++)
             {

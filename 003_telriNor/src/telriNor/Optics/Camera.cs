@@ -769,9 +769,9 @@ namespace telriNor.Optics
 				var c = new Camera();
 				var currNode = it.Current;
 
-				// Only FOV and pixel aspect ratio are matched among the grandchildren. Anything
+				// Only FOV and pixel aspect ratio are matched among the attributes. Anything
 				// not found keeps the constructor values (75, 1).
-				var descIterator = currNode.Select("*/*");
+				var descIterator = currNode.Select("@*");
 				while (descIterator.MoveNext())
 				{
 					var descName = descIterator.Current.Name;
