@@ -11,7 +11,7 @@ public class AnimationFormatTests
 	static readonly TimeSpan FrameTime = TimeSpan.FromTicks(333333);
 
 	// Hips > Spine > Head > end site, as the scene character's bones are set up.
-	static Character3D CreateCharacter(Vector3 headOffset)
+	internal static Character3D CreateCharacter(Vector3 headOffset)
 	{
 		var character = new Character3D();
 		Bone3D parent = null;
@@ -30,7 +30,7 @@ public class AnimationFormatTests
 		return character;
 	}
 
-	static Pose3D[] CreatePoses()
+	internal static Pose3D[] CreatePoses()
 	{
 		return Enumerable.Range(0, 2).Select(f =>
 		{
@@ -42,13 +42,13 @@ public class AnimationFormatTests
 		}).ToArray();
 	}
 
-	static void AssertSameRotation(Quaternion expected, Quaternion actual)
+	internal static void AssertSameRotation(Quaternion expected, Quaternion actual)
 	{
 		float dot = expected.X * actual.X + expected.Y * actual.Y + expected.Z * actual.Z + expected.W * actual.W;
 		Assert.True(Math.Abs(dot) > 0.99999f, expected + " != " + actual);
 	}
 
-	static void AssertNear(Vector3 expected, Vector3 actual)
+	internal static void AssertNear(Vector3 expected, Vector3 actual)
 	{
 		Assert.True((expected - actual).Length() < 1e-4f, expected + " != " + actual);
 	}
