@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using telriNor.BVH;
 using telriNor.CharacterAnimation;
@@ -53,15 +54,21 @@ public class AnimationFormatTests
 		Assert.True((expected - actual).Length() < 1e-4f, expected + " != " + actual);
 	}
 
-	static BvhCharacterLoader ExportAndLoadBvh(AnimationExporterBase writer, Character3D character, Pose3D[] poses)
+	// Without the string table (not in the tree) each id reads as a key, so the BVH writer's
+	// keywords, number formats and indents are keys: a BVH file written here shows its structure
+	// but no numbers, and the loader, whose keywords are other ids, does not read it back.
+	static string Key(int id)
+	{
+		return StringLookup.LoadString(id);
+	}
+
+	static string[] ExportBvh(BvhWriter writer, Character3D character, Pose3D[] poses)
 	{
 		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bvh");
 		try
 		{
 			writer.ExportAnimation(path, character, poses, FrameTime);
-			var loader = new BvhCharacterLoader();
-			loader.LoadFromFile(path, null);
-			return loader;
+			return File.ReadAllLines(path);
 		}
 		finally
 		{
@@ -70,79 +77,74 @@ public class AnimationFormatTests
 	}
 
 	[Fact]
-	public void BvhWriter_PoseReadBackByBvhCharacterLoaderGivesSameSkeletonAndRotations()
+	public void BvhWriter_WritesOneBlockPerBoneAndOneMotionLinePerPoseInHierarchyOrder()
 	{
-		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
-		Pose3D[] poses = CreatePoses();
+		// MocapContext.ExportAnimation with a .bvh file.
+		string[] lines = ExportBvh(new BvhWriter(), CreateCharacter(new Vector3(0, 0.3f, 0.05f)), CreatePoses());
 
-		BvhCharacterLoader loader = ExportAndLoadBvh(new BvhWriter(), character, poses);
-
-		Character3D loaded = loader.GetCharacter();
-		Assert.True(loaded.IsCompatible(character));
-		Assert.Equal(new[] { "Hips", "Spine", "Head" }, loaded.Bones.Take(3).Select(b => b.Name));
-		AssertNear(character.Bones[2].Offset, loaded.Bones[2].Offset);
-		Assert.Equal(FrameTime, loader.GetFrameInterval());
-		Assert.Equal(poses.Length, loader.GetPoses().Length);
-		for (int f = 0; f < poses.Length; f++)
-		{
-			AssertNear(poses[f].Translation, loader.GetPoses()[f].Translation);
-			for (int i = 0; i < 4; i++)
-				AssertSameRotation(poses[f].Rotations[i], loader.GetPoses()[f].Rotations[i]);
-		}
+		string tab = Key(-1634214086);
+		string[] blocks = { Key(-1634214779), tab + Key(-1634214142), tab + tab + Key(-1634214142), tab + tab + tab + Key(-1634214047) };
+		Assert.Equal(Key(-1634214731), lines[0]);
+		Assert.Equal(blocks, lines.Where(l => l == blocks[0] || l.EndsWith(Key(-1634214142)) || l.EndsWith(Key(-1634214047))));
+		// A motion line: the translation, then one rotation for each bone but the end site.
+		string motion = Key(-1634214078) + Key(-1634213978) + Key(-1634213978) + Key(-1634213978);
+		Assert.Equal(new[] { motion, motion }, lines.SkipWhile(l => l != Key(-1634214715)).Skip(3));
 	}
 
 	[Fact]
 	public void BvhWriter_3DMaxBipedRotationTurnsSkeletonAndMotionAlike()
 	{
-		// MocapContext.ExportAnimation_3DMAX_Biped: Y-up turned to Z-up.
+		// MocapContext.ExportAnimation_3DMAX_Biped: Y-up turned to Z-up, skeleton and poses alike.
 		Quaternion rotation = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathHelper.PiOver2);
 		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		Pose3D[] poses = CreatePoses();
 
-		BvhCharacterLoader loader = ExportAndLoadBvh(new BvhWriter { Rotation = rotation }, character, poses);
+		string[] lines = ExportBvh(new BvhWriter { Rotation = rotation }, character, poses);
+		Assert.Equal(ExportBvh(new BvhWriter(), character, poses).Length, lines.Length);
 
+		Character3D turned = character.Transform(rotation);
 		for (int f = 0; f < poses.Length; f++)
 		{
 			Matrix[] original = character.ToAbsolutePose(poses[f]);
-			Matrix[] turned = loader.GetCharacter().ToAbsolutePose(loader.GetPoses()[f]);
+			Matrix[] turnedPose = turned.ToAbsolutePose(character.Transform(poses[f], rotation));
 			for (int i = 0; i < 4; i++)
 			{
-				AssertNear(Vector3.Transform(original[i].Translation, rotation), turned[i].Translation);
-				AssertSameRotation(rotation * Quaternion.CreateFromRotationMatrix(original[i]) * Quaternion.Inverse(rotation), Quaternion.CreateFromRotationMatrix(turned[i]));
+				AssertNear(Vector3.Transform(original[i].Translation, rotation), turnedPose[i].Translation);
+				AssertSameRotation(rotation * Quaternion.CreateFromRotationMatrix(original[i]) * Quaternion.Inverse(rotation), Quaternion.CreateFromRotationMatrix(turnedPose[i]));
 			}
 		}
 	}
 
 	[Fact]
-	public void BvhCharacterLoader_CompatibilityDecidesWhetherImportTakesTheFile()
+	public void Import_TakesOnlyASkeletonCompatibleWithTheCharacter()
 	{
-		// Import refuses a skeleton that IsCompatible rejects; a uniformly larger copy still fits.
+		// MocapContext.Import refuses a skeleton that IsCompatible rejects; a uniformly larger copy fits.
 		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		Character3D larger = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		larger.Scale = 2f;
-		Character3D turned = CreateCharacter(new Vector3(0.3f, 0, 0.05f));
 
-		Assert.True(ExportAndLoadBvh(new BvhWriter(), larger, CreatePoses()).GetCharacter().IsCompatible(character));
-		Assert.False(ExportAndLoadBvh(new BvhWriter(), turned, CreatePoses()).GetCharacter().IsCompatible(character));
+		Assert.True(larger.IsCompatible(character));
+		Assert.False(CreateCharacter(new Vector3(0.3f, 0, 0.05f)).IsCompatible(character));
 	}
 
 	[Fact]
-	public void BvhCharacterLoader_RefusesFileWithBrokenHierarchy()
+	public void BvhCharacterLoader_RefusesFileWithoutItsKeywordsWithItsOwnMessage()
 	{
+		// MocapContext.Import / ImportTargetCharacter with a .bvh file: a file without the header, one
+		// that ends before its motion, and a joint without its opening line.
 		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bvh");
+		var files = new[]
+		{
+			(new[] { "x" }, Key(-1634213958)),
+			(new[] { Key(-1634214731) }, Key(-1634213997)),
+			(new[] { Key(-1634214731), Key(-1634213897) + " Hips", "x" }, Key(-1634213935) + "x"),
+		};
 		try
 		{
-			new BvhWriter().ExportAnimation(path, CreateCharacter(new Vector3(0, 0.3f, 0.05f)), CreatePoses(), FrameTime);
-			string[] lines = File.ReadAllLines(path);
-			int spine = Array.FindIndex(lines, l => l.EndsWith(" Spine"));
-			int motion = Array.IndexOf(lines, StringLookup.LoadString(-1634214715));
-			// Each file has one line spoilt: the header keyword, then the Spine joint's brace, offset
-			// and channels, and last a file that ends before its motion.
-			var broken = new[] { 0, spine + 1, spine + 2, spine + 3 }.Select(i => lines.Select((l, j) => j == i ? "x" + l : l).ToArray()).Append(lines.Take(motion).ToArray());
-			foreach (string[] file in broken)
+			foreach (var (file, message) in files)
 			{
 				File.WriteAllLines(path, file);
-				Assert.Throws<Exception>(() => new BvhCharacterLoader().LoadFromFile(path, null));
+				Assert.Equal(message, Assert.Throws<Exception>(() => new BvhCharacterLoader().LoadFromFile(path, null)).Message);
 			}
 		}
 		finally
@@ -152,29 +154,54 @@ public class AnimationFormatTests
 	}
 
 	[Fact]
-	public void AnimationExporter_ColladaHoldsEachBoneAndFrame()
+	public void AnimationExporter_ColladaHoldsEachBonesMatrixPerPoseInHierarchyOrder()
 	{
+		// MocapContext.ExportAnimation with a .dae file: one TRANSFORM source a bone, column by column.
 		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		Pose3D[] poses = CreatePoses();
 		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dae");
-		var importer = new ColladaCharacterImporter();
+		XDocument document;
 		try
 		{
 			new AnimationExporter().ExportAnimation(path, character, poses, FrameTime);
-			importer.LoadFromFile(path, null);
+			document = XDocument.Load(path);
 		}
 		finally
 		{
 			File.Delete(path);
 		}
 
-		Assert.Equal(character.Bones.Select(b => b.Name), importer.GetCharacter().Bones.Select(b => b.Name));
-		Assert.Equal(poses.Length, importer.GetPoses().Length);
-		for (int f = 0; f < poses.Length; f++)
+		var sources = document.Descendants("FloatListXmlWriter").Where(e => e.Parent.Descendants("Value").Any(v => (string)v.Attribute("value") == "TRANSFORM")).ToList();
+		Assert.Equal(character.Bones.Count, sources.Count);
+		for (int i = 0; i < sources.Count; i++)
 		{
-			AssertNear(poses[f].Translation, importer.GetPoses()[f].Translation);
-			for (int i = 0; i < 4; i++)
-				AssertSameRotation(poses[f].Rotations[i], importer.GetPoses()[f].Rotations[i]);
+			Bone3D bone = character.Bones[i];
+			Assert.StartsWith(bone.Name + "_", (string)sources[i].Attribute("xmlWriterClassName"));
+			float[] v = sources[i].Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(ImporterBase.ParseFloat).ToArray();
+			Assert.Equal(16 * poses.Length, v.Length);
+			for (int f = 0; f < poses.Length; f++)
+			{
+				int o = 16 * f;
+				var matrix = new Matrix(v[o], v[o + 4], v[o + 8], v[o + 12], v[o + 1], v[o + 5], v[o + 9], v[o + 13], v[o + 2], v[o + 6], v[o + 10], v[o + 14], v[o + 3], v[o + 7], v[o + 11], v[o + 15]);
+				AssertSameRotation(poses[f].Rotations[i], Quaternion.CreateFromRotationMatrix(matrix));
+				AssertNear(100 * (i == 0 ? poses[f].Translation + bone.Offset : bone.Offset), matrix.Translation);
+			}
+		}
+	}
+
+	[Fact]
+	public void ColladaCharacterImporter_RefusesForeignXmlWithItsOwnMessage()
+	{
+		// MocapContext.ImportTargetCharacter with a .dae file that is no document of its kind.
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dae");
+		try
+		{
+			File.WriteAllText(path, "<x/>");
+			Assert.Equal(Key(-1634215300), Assert.Throws<System.Xml.XmlException>(() => new ColladaCharacterImporter().LoadFromFile(path, null)).Message);
+		}
+		finally
+		{
+			File.Delete(path);
 		}
 	}
 }

@@ -26,7 +26,7 @@ internal sealed class AnimationClip : XmlDocumentBase
 	}
 
 	/// <summary>
-	/// An accessor over the given values, one key per stride values.
+	/// An accessor over the given values, one key per stride values, labelled with their name.
 	/// </summary>
 	public AnimationClip(FloatBuffer values, int stride = 1)
 		: this(values.GetName(), values.GetCount(), stride)
@@ -41,7 +41,7 @@ internal sealed class AnimationClip : XmlDocumentBase
 	private AnimationClip(string source, int count, int stride)
 		: this()
 	{
-		SetLabel(StringLookup.LoadString(-1634215549) + source);
+		SetLabel(source);
 		SetStart(count / stride);
 		SetRepeatCount(stride);
 	}

@@ -74,7 +74,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 
 	private static KeyValueEntry CreateBoneChannelElement(string name, Bone3D bone)
 	{
-		return new KeyValueEntry(StringLookup.LoadString(-1634215549) + bone.Name + "_" + name + StringLookup.LoadString(-1634213067), bone.Name + StringLookup.LoadString(-1634213171) + name);
+		return new KeyValueEntry(StringLookup.LoadString(-1634215549) + bone.Name + "_" + name + StringLookup.LoadString(-1634213067), bone.Name + StringLookup.LoadString(-1634212935));
 	}
 
 	private static ItemEntry CreateBoneInterpolationAnimationElement(string name, Bone3D bone, Pose3D[] poses)
@@ -113,7 +113,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 
 		// Each Matrix is written as 16 floats, so the stride is one float4x4 per key.
 		AnimationClip accessor = new AnimationClip(values, 16);
-		accessor.GetChannels().Add(new SettingEntry2(StringLookup.LoadString(-1634215892), "float4x4"));
+		accessor.GetChannels().Add(new SettingEntry2("TRANSFORM", "float4x4"));
 		result.SetHeader(accessor);
 
 		return result;
@@ -142,7 +142,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		result.SetBody(values);
 
 		AnimationClip accessor = new AnimationClip(values);
-		accessor.GetChannels().Add(new SettingEntry2(StringLookup.LoadString(-1634215464), StringLookup.LoadString(-1634212885)));
+		accessor.GetChannels().Add(new SettingEntry2("TIME", StringLookup.LoadString(-1634212885)));
 		result.SetHeader(accessor);
 
 		return result;
@@ -167,7 +167,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 	{
 		NodeGroup result = new NodeGroup();
 
-		result.SetLabel("Scene");
+		result.SetLabel("");
 		result.SetCategory("");
 		result.GetItems().Add(CreateSkeleton(character.Root));
 
@@ -188,7 +188,7 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		result = new SceneNode();
 		result.SetName(boneTree.Name);
 		result.SetKind(boneTree.Name);
-		result.SetLabel(StringLookup.LoadString(-1634213894));
+		result.SetLabel("JOINT");
 
 		SceneNode bind = new SceneNode();
 		bind.SetName(boneTree.Name + "_Bind");

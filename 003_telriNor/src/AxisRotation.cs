@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 
 /// <summary>
 /// Rotation node given as an axis and an angle in degrees; it is stored as "x, y, z, angle" text
-/// inside its element.
+/// inside a Transform3Tween element.
 /// </summary>
 sealed class AxisRotation : MatrixNode
 {
@@ -26,7 +26,7 @@ sealed class AxisRotation : MatrixNode
             throw new ArgumentNullException("r");
         }
 
-        XmlDocumentBase.ExpectElement(r, StringLookup.LoadString(-1634213512));
+        XmlDocumentBase.ExpectElement(r, "Transform3Tween");
 
         // The NodeName attribute is read as optional, so a node without it still loads.
         this.SetLabel(XmlDocumentBase.ReadStringAttribute(r, "NodeName", false));
@@ -113,7 +113,7 @@ sealed class AxisRotation : MatrixNode
             throw new ArgumentNullException("w");
         }
 
-        w.WriteStartElement(StringLookup.LoadString(-1634213512));
+        w.WriteStartElement("Transform3Tween");
         XmlDocumentBase.WriteStringAttribute(w, "NodeName", this.GetLabel());
 
         // Invariant formatting keeps the decimal point a '.', so a culture's decimal comma can't

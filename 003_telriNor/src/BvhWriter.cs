@@ -43,13 +43,12 @@ internal sealed class BvhWriter : AnimationExporterBase
     /// </summary>
     private string GetRotationChannels()
     {
-        string x = StringLookup.LoadString(-1634215642), y = StringLookup.LoadString(-1634215626), z = StringLookup.LoadString(-1634215674);
         if (EulerAnglesType == typeof(EulerAngles321))
-            return string.Join(" ", x, y, z);
+            return StringLookup.LoadString(-1634214911);
         if (EulerAnglesType == typeof(EulerAngles123))
-            return string.Join(" ", z, y, x);
+            return StringLookup.LoadString(-1634214803);
         if (EulerAnglesType == typeof(EulerAngles132))
-            return string.Join(" ", y, z, x);
+            return StringLookup.LoadString(-1634214839);
         throw new NotSupportedException();
     }
 
@@ -63,17 +62,17 @@ internal sealed class BvhWriter : AnimationExporterBase
         // line per pose. Invariant formatting keeps a period as the decimal separator in every
         // locale.
         writer.WriteLine(StringLookup.LoadString(-1634214731));
-        writer.WriteLine(StringLookup.LoadString(-1634213897) + " " + root.Name);
+        writer.WriteLine(StringLookup.LoadString(-1634214779), root.Name);
         writer.WriteLine(StringLookup.LoadString(-1634217445));
         WriteOffset(Scale * root.Offset, writer);
-        writer.WriteLine(string.Join(" ", StringLookup.LoadString(-1634214301), 6, StringLookup.LoadString(-1634214223), StringLookup.LoadString(-1634214271), StringLookup.LoadString(-1634214255), GetRotationChannels()));
+        writer.WriteLine(StringLookup.LoadString(-1634214764) + GetRotationChannels());
         foreach (Bone3D child in root.Children)
             WriteJoint(child, 1, writer);
         writer.WriteLine(StringLookup.LoadString(-1634217373));
 
         writer.WriteLine(StringLookup.LoadString(-1634214715));
-        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0}: {1}", StringLookup.LoadString(-1634214305), poses.Length));
-        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0}: {1}", StringLookup.LoadString(-1634214240), frameTime.TotalSeconds));
+        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214698), poses.Length));
+        writer.WriteLine(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214108), frameTime.TotalSeconds));
         // Each frame line holds the scaled translation followed by rotations in the same
         // depth-first order in which the joints were written.
         foreach (Pose3D pose in poses)
@@ -105,7 +104,7 @@ internal sealed class BvhWriter : AnimationExporterBase
         string indent = string.Empty;
         // Indentation grows by one unit per depth level.
         for (int i = 0; i < depth; i++)
-            indent += "\t";
+            indent += StringLookup.LoadString(-1634214086);
 
         // End-site bones are written without channels, matching WriteBoneRotations, which writes
         // no values for them.
@@ -116,19 +115,19 @@ internal sealed class BvhWriter : AnimationExporterBase
         }
 
         writer.Write(indent);
-        writer.WriteLine(StringLookup.LoadString(-1634213894) + " " + bone.Name);
+        writer.WriteLine(StringLookup.LoadString(-1634214142), bone.Name);
         writer.Write(indent);
         writer.WriteLine(StringLookup.LoadString(-1634217445));
         writer.Write(indent);
         WriteOffset(Scale * bone.Offset, writer);
         writer.Write(indent);
-        writer.WriteLine(string.Join(" ", StringLookup.LoadString(-1634214301), 3, GetRotationChannels()));
+        writer.WriteLine(StringLookup.LoadString(-1634214126) + GetRotationChannels());
         foreach (Bone3D child in bone.Children)
             WriteJoint(child, depth + 1, writer);
         // A joint with no children gets a closing end site at 1% of its scaled offset. For
         // example, an offset of (0,10,0) at scale 1 gives (0,0.1,0).
         if (bone.Children.Count == 0)
-            WriteEndSite(writer, indent + "\t", 0.01f * Scale * bone.Offset);
+            WriteEndSite(writer, indent + StringLookup.LoadString(-1634214086), 0.01f * Scale * bone.Offset);
         writer.Write(indent);
         writer.WriteLine(StringLookup.LoadString(-1634217373));
     }
@@ -147,14 +146,14 @@ internal sealed class BvhWriter : AnimationExporterBase
 
     private void WriteOffset(Vector3 offset, TextWriter writer)
     {
-        writer.Write(StringLookup.LoadString(-1634214349) + " ");
+        writer.Write(StringLookup.LoadString(-1634214032));
         WriteVector(offset, writer);
         writer.WriteLine(string.Empty);
     }
 
     private void WriteVector(Vector3 vector, TextWriter writer)
     {
-        writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
+        writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634214078),
             vector.X, vector.Y, vector.Z));
     }
 
@@ -165,21 +164,21 @@ internal sealed class BvhWriter : AnimationExporterBase
         if (EulerAnglesType == typeof(EulerAngles321))
         {
             EulerAngles321 angles = new EulerAngles321(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
                 angles.RXDegrees, angles.RYDegrees, angles.RZDegrees));
             return;
         }
         if (EulerAnglesType == typeof(EulerAngles123))
         {
             EulerAngles123 angles = new EulerAngles123(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
                 angles.RZDegrees, angles.RYDegrees, angles.RXDegrees));
             return;
         }
         if (EulerAnglesType == typeof(EulerAngles132))
         {
             EulerAngles132 angles = new EulerAngles132(rotation);
-            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0} {1} {2} ",
+            writer.Write(string.Format(CultureInfo.InvariantCulture.NumberFormat, StringLookup.LoadString(-1634213978),
                 angles.RYDegrees, angles.RZDegrees, angles.RXDegrees));
             return;
         }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Xml;
 
 /// <summary>
-/// Material bindings of an instance: the mappings inside its common technique element.
+/// Material bindings of an instance: its mapping children. It is written back under the element
+/// name it was read from.
 /// </summary>
 internal sealed class ClipSettings : XmlDocumentBase
 {
@@ -13,20 +14,16 @@ internal sealed class ClipSettings : XmlDocumentBase
 	public ClipSettings(XmlReader reader)
 	{
 		elementName = reader.Name;
-		Dictionary<string, Action> mappings = new Dictionary<string, Action>
-		{
-			{ StringLookup.LoadString(-1634215723), () => Mappings.Add(new MetadataEntry(reader)) }
-		};
 		ReadChildElements(reader, new Dictionary<string, Action>
 		{
-			{ StringLookup.LoadString(-1634215686), () => ReadChildElements(reader, mappings) }
+			{ StringLookup.LoadString(-1634215723), () => Mappings.Add(new MetadataEntry(reader)) }
 		});
 	}
 
 	public override void WriteXml(XmlWriter writer)
 	{
 		writer.WriteStartElement(elementName);
-		WriteObjects(writer, Mappings, StringLookup.LoadString(-1634215686));
+		WriteObjects(writer, Mappings, null);
 		writer.WriteEndElement();
 	}
 

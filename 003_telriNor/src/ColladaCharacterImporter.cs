@@ -250,11 +250,11 @@ public sealed class ColladaCharacterImporter : ImporterBase
                 }
 
                 KeyValueEntry channel = this.m_channels[target];
-                if (channel.GetValue() == null || !channel.GetValue().StartsWith(StringLookup.LoadString(-1634215549)))
+                if (String.IsNullOrEmpty(channel.GetValue()) || channel.GetValue()[0] != '#')
                 {
                     throw new Exception(StringLookup.LoadString(-1634213163) + target);
                 }
-                string samplerId = channel.GetValue().Substring(StringLookup.LoadString(-1634215549).Length);
+                string samplerId = channel.GetValue().Substring(1);
                 if (!this.m_samplers.ContainsKey(samplerId))
                 {
                     throw new Exception(StringLookup.LoadString(-1634210531) + samplerId);
@@ -279,11 +279,11 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     }
                 }
 
-                if (inputId == null || !inputId.StartsWith(StringLookup.LoadString(-1634215549)))
+                if (String.IsNullOrEmpty(inputId) || inputId[0] != '#')
                 {
                     throw new Exception(StringLookup.LoadString(-1634210492) + samplerId);
                 }
-                inputId = inputId.Substring(StringLookup.LoadString(-1634215549).Length);
+                inputId = inputId.Substring(1);
                 if (!this.m_sources.ContainsKey(inputId))
                 {
                     throw new Exception(StringLookup.LoadString(-1634210432) + inputId);
@@ -295,7 +295,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     inputSrc.GetBody() == null ||
                     inputSrc.GetHeader().GetRepeatCount() != 1 ||
                     inputSrc.GetHeader().GetChannels().Count != 1 ||
-                    inputSrc.GetHeader().GetChannels()[0].GetKey() != StringLookup.LoadString(-1634215464) ||
+                    inputSrc.GetHeader().GetChannels()[0].GetName() != StringLookup.LoadString(-1634215464) ||
                     inputSrc.GetHeader().GetStart() < 2 ||
                     inputSrc.GetBody().GetCount() != inputSrc.GetHeader().GetStart())
                 {
@@ -316,11 +316,11 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     throw new Exception(StringLookup.LoadString(-1634210778) + inputId);
                 }
 
-                if (outputId == null || !outputId.StartsWith(StringLookup.LoadString(-1634215549)))
+                if (String.IsNullOrEmpty(outputId) || outputId[0] != '#')
                 {
                     throw new Exception(StringLookup.LoadString(-1634210492) + samplerId);
                 }
-                outputId = outputId.Substring(StringLookup.LoadString(-1634215549).Length);
+                outputId = outputId.Substring(1);
                 if (!this.m_sources.ContainsKey(outputId))
                 {
                     throw new Exception(StringLookup.LoadString(-1634210432) + outputId);
@@ -332,7 +332,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     outputSrc.GetBody() == null ||
                     outputSrc.GetHeader().GetRepeatCount() != 16 ||
                     outputSrc.GetHeader().GetChannels().Count != 1 ||
-                    outputSrc.GetHeader().GetChannels()[0].GetKey() != StringLookup.LoadString(-1634215892) ||
+                    outputSrc.GetHeader().GetChannels()[0].GetName() != StringLookup.LoadString(-1634215892) ||
                     outputSrc.GetBody().GetCount() != outputSrc.GetHeader().GetStart() * outputSrc.GetHeader().GetRepeatCount())
                 {
                     throw new NotSupportedException(StringLookup.LoadString(-1634210805) + outputId);
@@ -372,7 +372,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
             src.GetBody() == null ||
             src.GetHeader().GetRepeatCount() < 16 ||
             src.GetHeader().GetChannels().Count < 1 ||
-            src.GetHeader().GetChannels()[index].GetKey() != StringLookup.LoadString(-1634215892) ||
+            src.GetHeader().GetChannels()[index].GetName() != StringLookup.LoadString(-1634215892) ||
             src.GetBody().GetCount() != src.GetHeader().GetStart() * src.GetHeader().GetRepeatCount())
         {
             throw new NotSupportedException(StringLookup.LoadString(-1634210646));
@@ -437,7 +437,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
     {
         foreach (ContentEntry image in this.m_collada.GetMarkers())
         {
-            string path = image.GetPayload().GetText();
+            string path = image.GetPayload().GetPath();
             Uri uri = new Uri(Uri.UnescapeDataString(path), UriKind.RelativeOrAbsolute);
             if (!uri.IsAbsoluteUri)
             {

@@ -4,27 +4,27 @@ using System.Collections.Generic;
 using System.Xml;
 
 /// <summary>
-/// Read from and written to a marker element, with name and part attributes and a Location
+/// Read from and written to a Playground element, with name and part attributes and a Location
 /// child holding the payload.
 /// </summary>
 internal sealed class ContentEntry : XmlDocumentBase {
     public Texture2D Texture;
     private string key;
     private string label;
-    private TextValue payload;
+    private Group payload;
 
     public ContentEntry(XmlReader reader) {
         if( reader == null ) {
             throw new ArgumentNullException("reader");
         }
-        XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634212370));
+        XmlDocumentBase.ExpectElement(reader, "Playground");
         this.SetKey(XmlDocumentBase.ReadStringAttribute(reader, "name", false));
         this.SetLabel(XmlDocumentBase.ReadStringAttribute(reader, "part", false));
         // Child handlers are keyed by element name. If several Location children appear, the last
         // one read sets the payload.
         Dictionary<string, Action> parsers = new Dictionary<string, Action>();
         parsers.Add("Location", delegate() {
-            this.SetPayload(new TextValue(reader));
+            this.SetPayload(new Group(reader));
         });
         XmlDocumentBase.ReadChildElements(reader, parsers);
         reader.Skip();
@@ -46,11 +46,11 @@ internal sealed class ContentEntry : XmlDocumentBase {
         label = value;
     }
 
-    public TextValue GetPayload() {
+    public Group GetPayload() {
         return this.payload;
     }
 
-    public void SetPayload(TextValue value) {
+    public void SetPayload(Group value) {
         payload = value;
     }
 
@@ -69,7 +69,7 @@ internal sealed class ContentEntry : XmlDocumentBase {
         if( writer == null ) {
             throw new ArgumentNullException("writer");
         }
-        writer.WriteStartElement(StringLookup.LoadString(-1634212370));
+        writer.WriteStartElement("Playground");
         XmlDocumentBase.WriteStringAttribute(writer, "name", GetKey());
         XmlDocumentBase.WriteStringAttribute(writer, "part", GetLabel());
         XmlDocumentBase.WriteObject(writer, GetPayload());
@@ -81,7 +81,7 @@ internal sealed class ContentEntry : XmlDocumentBase {
         if( object.ReferenceEquals(other, null) ) {
             return false;
         }
-        // The payload is compared with TextValue's == operator.
+        // The payload is compared with Group's == operator.
         return other.GetLabel() == GetLabel() && other.GetKey() == GetKey() && other.GetPayload() == GetPayload();
     }
 

@@ -9,8 +9,8 @@ using Microsoft.Xna.Framework;
 /// </summary>
 internal sealed class ContentModel : XmlDocumentBase
 {
-	const string BindShapeElement = "bind_shape_matrix";
-	const string JointsElement = "joints";
+	const string BindShapeElement = "BindShape";
+	const string JointsElement = "Joints";
 
 	private readonly string name;
 	public Matrix Root = Matrix.Identity;
@@ -22,7 +22,7 @@ internal sealed class ContentModel : XmlDocumentBase
 	public ContentModel(XmlReader reader)
 	{
 		ExpectElement(reader, StringLookup.LoadString(-1634214934));
-		name = ReadStringAttribute(reader, StringLookup.LoadString(-1634216275), true);
+		name = ReadStringAttribute(reader, "name", true);
 		ReadChildElements(reader, new Dictionary<string, Action>
 		{
 			{ BindShapeElement, () => Root = new FloatBuffer(BindShapeElement, Array.ConvertAll(ReadStringArray(reader, 16), ParseFloat)).ReadMatrix(0) },
@@ -66,7 +66,7 @@ internal sealed class ContentModel : XmlDocumentBase
 	public override void WriteXml(XmlWriter writer)
 	{
 		writer.WriteStartElement(StringLookup.LoadString(-1634214934));
-		WriteStringAttribute(writer, StringLookup.LoadString(-1634216275), name);
+		WriteStringAttribute(writer, "name", name);
 		writer.WriteElementString(BindShapeElement, string.Join(" ", Array.ConvertAll(new FloatBuffer(BindShapeElement, new[] { Root }).ToArray(), XmlConvert.ToString)));
 		WriteObjects(writer, sources, null);
 		WriteObjects(writer, joints, JointsElement);

@@ -37,18 +37,18 @@ internal sealed class ContentReference : XmlDocumentBase
 
 		// The element must be checked before its attributes are read, because the attribute reads
 		// work on the current node.
-		XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634212394));
+		XmlDocumentBase.ExpectElement(reader, "ClipDescriptor");
 
 		SetLabel(XmlDocumentBase.ReadStringAttribute(reader, "nameSuffix", false));
 		SetKey(XmlDocumentBase.ReadStringAttribute(reader, "overrideName", false));
 
-		// Only the last parts child is kept if there are several. Parts stays null when there
+		// Only the last "Actions" child is kept if there are several. Parts stays null when there
 		// is none.
 		XmlDocumentBase.ReadChildElements(
 			reader,
 			new System.Collections.Generic.Dictionary<string, System.Action>
 			{
-				{ StringLookup.LoadString(-1634211966), delegate { Parts = new TrackDocument(reader); } },
+				{ "Actions", delegate { Parts = new TrackDocument(reader); } },
 			});
 
 		// Moves the reader past this element so the caller continues with whatever follows it.
@@ -102,7 +102,7 @@ internal sealed class ContentReference : XmlDocumentBase
 	/// <param name="transform">The transform.</param>
 	public void ApplyTransform(Microsoft.Xna.Framework.Matrix transform)
 	{
-		// Parts is null when no parts child was read, so nothing is transformed then.
+		// Parts is null when no "Actions" child was read, so nothing is transformed then.
 		if (Parts != null)
 		{
 			// Each item is changed in place. No copies are made.
@@ -152,7 +152,7 @@ internal sealed class ContentReference : XmlDocumentBase
 
 		// The element and attribute names mirror the ones read in the constructor, so written
 		// output can be read back.
-		writer.WriteStartElement(StringLookup.LoadString(-1634212394));
+		writer.WriteStartElement("ClipDescriptor");
 
 		XmlDocumentBase.WriteStringAttribute(writer, "nameSuffix", GetLabel());
 		XmlDocumentBase.WriteStringAttribute(writer, "overrideName", GetKey());

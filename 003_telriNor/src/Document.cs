@@ -298,7 +298,7 @@ sealed class Document : XmlDocumentBase
 							DocumentReference target = group.FindItemByName(targetName);
 							if (target != null && target.GetFilter() != null && target.GetFilter().GetPayload() != null)
 							{
-								AssignLabel(style, ContentEntry.FindByKey(_Markers, StringLookup.LoadString(KeyPrefixId) + target.GetFilter().GetPayload().GetText()));
+								AssignLabel(style, ContentEntry.FindByKey(_Markers, StringLookup.LoadString(KeyPrefixId) + target.GetFilter().GetPayload().GetName()));
 							}
 						}
 					}

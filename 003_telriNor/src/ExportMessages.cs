@@ -1,33 +1,36 @@
 /// <summary>
 /// The messages the edition handlers show or ask about. Their texts live in the string table under
-/// ids that are not part of the source, so each message has a key of its own here.
+/// ids that are not part of the source, so each message is a key made of its own name here (with
+/// the camera count where the message gives one), never the hidden text.
 /// </summary>
 internal static class ExportMessages
 {
-    public static string CameraLimit(int cameras) { return string.Format(StringLookup.LoadString(1), cameras); }
+    private static string Key(string name) { return "ExportMessages." + name; }
 
-    public static string OpenCameraCount(int cameras) { return string.Format(StringLookup.LoadString(2), cameras); }
+    public static string CameraLimit(int cameras) { return Key(nameof(CameraLimit)) + " " + cameras; }
 
-    public static string SaveCameraCount(int cameras) { return string.Format(StringLookup.LoadString(3), cameras); }
+    public static string OpenCameraCount(int cameras) { return Key(nameof(OpenCameraCount)) + " " + cameras; }
 
-    public static string UpgradeHint() { return StringLookup.LoadString(4); }
+    public static string SaveCameraCount(int cameras) { return Key(nameof(SaveCameraCount)) + " " + cameras; }
 
-    public static string ContinuePrompt() { return StringLookup.LoadString(5); }
+    public static string UpgradeHint() { return Key(nameof(UpgradeHint)); }
 
-    public static string GetDepthSensor() { return StringLookup.LoadString(6); }
+    public static string ContinuePrompt() { return Key(nameof(ContinuePrompt)); }
 
-    public static string TrialFormatSave() { return StringLookup.LoadString(7); }
+    public static string GetDepthSensor() { return Key(nameof(GetDepthSensor)); }
 
-    public static string TrialExport() { return StringLookup.LoadString(8); }
+    public static string TrialFormatSave() { return Key(nameof(TrialFormatSave)); }
 
-    public static string ExportRestricted() { return StringLookup.LoadString(9); }
+    public static string TrialExport() { return Key(nameof(TrialExport)); }
+
+    public static string ExportRestricted() { return Key(nameof(ExportRestricted)); }
 
     /// <summary>The add-on notice.</summary>
-    public static string cyz() { return StringLookup.LoadString(10); }
+    public static string cyz() { return Key(nameof(cyz)); }
 
     /// <summary>The trial edition notice.</summary>
-    public static string cza() { return StringLookup.LoadString(11); }
+    public static string cza() { return Key(nameof(cza)); }
 
     /// <summary>The notice that the function is not available.</summary>
-    public static string cze() { return StringLookup.LoadString(12); }
+    public static string cze() { return Key(nameof(cze)); }
 }

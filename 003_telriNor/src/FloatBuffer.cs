@@ -76,7 +76,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 			throw new ArgumentNullException("reader");
 		}
 
-		ExpectElement(reader, StringLookup.LoadString(-1634212615));
+		ExpectElement(reader, "FloatListXmlWriter");
 
 		_xmlWriterClassName = ReadStringAttribute(reader, "xmlWriterClassName", false);
 
@@ -102,7 +102,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 			throw new ArgumentNullException("writer");
 		}
 
-		writer.WriteStartElement(StringLookup.LoadString(-1634212615));
+		writer.WriteStartElement("FloatListXmlWriter");
 
 		WriteStringAttribute(writer, "xmlWriterClassName", GetName());
 

@@ -31,21 +31,21 @@ internal sealed class ImageEntry : XmlDocumentBase {
             throw new ArgumentNullException("reader");
         }
 
-        // The reader must be on a style element. Context is read before MeshID, the same order
+        // The reader must be on a FitClone element. Context is read before MeshID, the same order
         // WriteXml uses.
-        XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634212409));
+        XmlDocumentBase.ExpectElement(reader, "FitClone");
 
-        this.SetName(XmlDocumentBase.ReadStringAttribute(reader, "Context", false));
-        this.SetSource(XmlDocumentBase.ReadStringAttribute(reader, "MeshID", false));
+        this.SetName(XmlDocumentBase.ReadStringValue(reader, "Context", false));
+        this.SetSource(XmlDocumentBase.ReadStringValue(reader, "MeshID", false));
 
         childrenActions = new Dictionary<string, Action>();
-        // The lambda captures the reader and builds the data from the current data child. If
+        // The lambda captures the reader and builds the data from the current RenderData child. If
         // no such child is seen, data stays null.
-        childrenActions.Add(StringLookup.LoadString(-1634212337), () => this.SetData(new XmlNodeData(reader)));
+        childrenActions.Add("RenderData", () => this.SetData(new XmlNodeData(reader)));
 
-        XmlDocumentBase.ReadChildElements(reader, childrenActions);
+        XmlDocumentBase.ForEachChild(reader, childrenActions);
 
-        // Skip moves the reader past the whole style element.
+        // Skip moves the reader past the whole FitClone element.
         reader.Skip();
     }
 
@@ -121,10 +121,10 @@ internal sealed class ImageEntry : XmlDocumentBase {
             throw new ArgumentNullException("writer");
         }
 
-        writer.WriteStartElement(StringLookup.LoadString(-1634212409));
+        writer.WriteStartElement("FitClone");
 
-        XmlDocumentBase.WriteStringAttribute(writer, "Context", this.GetName());
-        XmlDocumentBase.WriteStringAttribute(writer, "MeshID", this.GetSource());
+        XmlDocumentBase.WriteValueElement(writer, "Context", this.GetName());
+        XmlDocumentBase.WriteValueElement(writer, "MeshID", this.GetSource());
 
         XmlDocumentBase.WriteObject(writer, this.GetData());
 

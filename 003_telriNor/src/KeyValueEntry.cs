@@ -39,11 +39,11 @@ internal sealed class KeyValueEntry : XmlDocumentBase {
             throw new ArgumentNullException("reader");
         }
 
-        // The reader must be on a channel element. The target is read before the source, the
-        // order WriteXml writes them.
-        XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634215872));
-        this.trackContextId = XmlDocumentBase.ReadStringAttribute(reader, StringLookup.LoadString(-1634215163), true);
-        this.fitContextId = XmlDocumentBase.ReadStringAttribute(reader, StringLookup.LoadString(-1634216275), true);
+        // The reader must be on a CodeFormerFitContext element. The children are read in the order
+        // WriteXml writes them: Track Context ID, then Fit Context ID.
+        XmlDocumentBase.ExpectElement(reader, "CodeFormerFitContext");
+        this.trackContextId = XmlDocumentBase.ReadStringValue(reader, "Track Context ID", true);
+        this.fitContextId = XmlDocumentBase.ReadStringValue(reader, "Fit Context ID", true);
         // Skip moves the reader past this element, so the caller continues at the next sibling.
         reader.Skip();
     }
@@ -61,9 +61,9 @@ internal sealed class KeyValueEntry : XmlDocumentBase {
 
         // The element and child names must match the reading constructor, or a written entry can't
         // be read back.
-        writer.WriteStartElement(StringLookup.LoadString(-1634215872));
-        XmlDocumentBase.WriteStringAttribute(writer, StringLookup.LoadString(-1634215163), this.GetKey());
-        XmlDocumentBase.WriteStringAttribute(writer, StringLookup.LoadString(-1634216275), this.GetValue());
+        writer.WriteStartElement("CodeFormerFitContext");
+        XmlDocumentBase.WriteValueElement(writer, "Track Context ID", this.GetKey());
+        XmlDocumentBase.WriteValueElement(writer, "Fit Context ID", this.GetValue());
         writer.WriteEndElement();
     }
 

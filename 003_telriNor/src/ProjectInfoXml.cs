@@ -7,7 +7,7 @@ using System.Xml;
 /// </summary>
 internal sealed class ProjectInfoXml : XmlDocumentBase
 {
-	static readonly string[] ChildNames = { "authoring_tool", "comments", "author", "copyright", "source_data" };
+	static readonly string[] ChildNames = { "Name", "Comment", "Author", "Company", "Website" };
 	readonly string[] values = new string[ChildNames.Length];
 
 	public ProjectInfoXml()

@@ -7,7 +7,7 @@ using XnaMatrix = Microsoft.Xna.Framework.Matrix;
 using XnaQuaternion = Microsoft.Xna.Framework.Quaternion;
 
 /// <summary>
-/// Scene-graph node stored as the XML element NodeGroup reads its items from. Its local transform is the
+/// Scene-graph node stored as a "MultiResolutionBone" XML element. Its local transform is the
 /// running product of its transform elements.
 /// </summary>
 internal sealed class SceneNode : XmlDocumentBase
@@ -45,7 +45,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
     /// <summary>
     /// Reads one node. Child elements are dispatched by element name, and nested
-    /// node elements recurse into new nodes.
+    /// "MultiResolutionBone" elements recurse into new nodes.
     /// </summary>
     public SceneNode(XmlReader reader)
     {
@@ -57,7 +57,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
         if (reader == null)
             throw new ArgumentNullException("reader");
-        ExpectElement(reader, StringLookup.LoadString(-1634213515));
+        ExpectElement(reader, "MultiResolutionBone");
 
         this.SetName(ReadStringAttribute(reader, "Name", false));
         this.SetKind(ReadStringAttribute(reader, "ModelName", false));
@@ -78,7 +78,7 @@ internal sealed class SceneNode : XmlDocumentBase
                                 this.Attributes.Add(new SpriteEntry(reader))},
                         {StringLookup.LoadString(-1634212327), () =>
                                 this.Annotations.Add(new ClipDocument(reader))},
-                        {StringLookup.LoadString(-1634213515), () =>
+                        {"MultiResolutionBone", () =>
                                 this.GetChildren().Add(new SceneNode(reader))}
                     };
         ReadChildElements(reader, handlers);
@@ -159,7 +159,7 @@ internal sealed class SceneNode : XmlDocumentBase
             throw new ArgumentNullException("writer");
         }
         // Children are written as nested elements after this node's own transform elements.
-        writer.WriteStartElement(StringLookup.LoadString(-1634213515));
+        writer.WriteStartElement("MultiResolutionBone");
         {
             WriteStringAttribute(writer, "Name", this.GetName());
             WriteStringAttribute(writer, "ModelName", this.GetKind());

@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 
 /// <summary>
-/// An immutable value stored as an input element. Equality compares all four fields.
+/// An immutable value stored as a MarkerPattern element. Equality compares all four fields.
 /// </summary>
 internal sealed class SettingEntry : XmlDocumentBase
 {
@@ -30,7 +30,7 @@ internal sealed class SettingEntry : XmlDocumentBase
         if (reader == null)
             throw new ArgumentNullException("reader");
 
-        ExpectElement(reader, StringLookup.LoadString(-1634220772));
+        ExpectElement(reader, "MarkerPattern");
 
         this.name = ReadStringAttribute(reader, "SphereFileName", true);
         this.label = ReadStringAttribute(reader, "CircleFileName", true);
@@ -47,7 +47,7 @@ internal sealed class SettingEntry : XmlDocumentBase
         if (xmlWriter == null)
             throw new ArgumentNullException("xmlWriter");
 
-        xmlWriter.WriteStartElement(StringLookup.LoadString(-1634220772));
+        xmlWriter.WriteStartElement("MarkerPattern");
 
         WriteStringAttribute(xmlWriter, "SphereFileName", this.GetName());
         WriteStringAttribute(xmlWriter, "CircleFileName", this.GetLabel());

@@ -23,7 +23,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
       throw new ArgumentNullException("reader");
     }
 
-    XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634215446)); // check if current node is correct
+    XmlDocumentBase.ExpectElement(reader, "Value"); // check if current node is correct
     this.valueText = XmlDocumentBase.ReadStringAttribute(reader, "type", false);
     // The "value" attribute is read as the key.
     this.keyText = XmlDocumentBase.ReadStringAttribute(reader, "value", true);
@@ -37,9 +37,9 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
       throw new ArgumentNullException("writer");
     }
 
-    writer.WriteStartElement(StringLookup.LoadString(-1634215446));
+    writer.WriteStartElement("Value");
     XmlDocumentBase.WriteStringAttribute(writer, "type", this.GetValue());
-    XmlDocumentBase.WriteStringAttribute(writer, "value", this.GetKey());
+    XmlDocumentBase.WriteStringAttribute(writer, "value", this.GetName());
     writer.WriteEndElement();
   }
 
@@ -47,7 +47,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
     return this.valueText;
   }
 
-  public string GetKey() {
+  public string GetName() {
     return this.keyText;
   }
 
@@ -56,7 +56,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
     if (ReferenceEquals(other, null)) {
       return false;
     }
-    return other.GetValue() == this.GetValue() && other.GetKey() == this.GetKey();
+    return other.GetValue() == this.GetValue() && other.GetName() == this.GetName();
   }
 
   public override int GetHashCode() {
@@ -65,7 +65,7 @@ internal sealed class SettingEntry2 : XmlDocumentBase {
       type = string.Empty;
     }
     // Only the type is guarded against null. The key is hashed directly.
-    return this.GetKey().GetHashCode() ^ type.GetHashCode();
+    return this.GetName().GetHashCode() ^ type.GetHashCode();
   }
 
   public static bool operator ==(SettingEntry2 lhs, SettingEntry2 rhs) {

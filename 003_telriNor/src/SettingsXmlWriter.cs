@@ -6,13 +6,14 @@ sealed class SettingsXmlWriter : SerializableTransform
 	{
 	}
 
-	public SettingsXmlWriter(XmlReader reader) : base(reader, StringLookup.LoadString(-1634212191))
+	public SettingsXmlWriter(XmlReader reader) : base(reader, StringLookup.LoadString(-1634215123))
 	{
 	}
 
 	public override void WriteXml(XmlWriter xmlWriter)
 	{
+		SetLabel(null);
 		// Writes the XML under a name loaded from the string table.
-		WriteXml(xmlWriter, StringLookup.LoadString(-1634212191));
+		WriteXml(xmlWriter, StringLookup.LoadString(-1634215123));
 	}
 }

@@ -42,20 +42,20 @@ internal sealed class SpriteEntry : XmlDocumentBase
 
 		#endregion
 
-		XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634211888));
+		XmlDocumentBase.ExpectElement(reader, "Skeleton");
 
 		// The name attribute is read with the flag set to true, unlike the attributes of
 		// ContentReference.
 		SetName(XmlDocumentBase.ReadStringAttribute(reader, "name", true));
 
-		// Each "BoneInfos" child adds one item, in document order. Only the last settings child
+		// Each "BoneInfos" child adds one item, in document order. Only the last "BoneTranslator"
 		// is kept, and the target stays null if there is none.
 		XmlDocumentBase.ReadChildElements(
 			reader,
 			new System.Collections.Generic.Dictionary<string, System.Action>
 			{
 				{ "BoneInfos", delegate { Items.Add(new TextValue(reader)); } },
-				{ StringLookup.LoadString(-1634215698), delegate { SetTarget(new ClipSettings(reader)); } },
+				{ "BoneTranslator", delegate { SetTarget(new ClipSettings(reader)); } },
 			});
 
 		// Moves the reader past this element so the caller continues with whatever follows it.
@@ -118,7 +118,7 @@ internal sealed class SpriteEntry : XmlDocumentBase
 
 		#endregion
 
-		writer.WriteStartElement(StringLookup.LoadString(-1634211888));
+		writer.WriteStartElement("Skeleton");
 
 		XmlDocumentBase.WriteStringAttribute(writer, "name", GetName());
 

@@ -148,6 +148,57 @@ internal abstract class XmlDocumentBase
 		}
 	}
 
+	/// <summary>
+	/// Reads a value element: a child element holding the value as its text. The values of an
+	/// element are its first children, in the order WriteValueElement wrote them; the first read
+	/// steps into the element, and each read leaves the reader on the node after the value.
+	/// </summary>
+	protected static string ReadStringValue(XmlReader reader, string name, bool required)
+	{
+		string elementName = XmlConvert.EncodeLocalName(name);
+		reader.MoveToElement();
+		if (reader.NodeType == XmlNodeType.Element && reader.Name != elementName && !reader.IsEmptyElement)
+		{
+			reader.Read();
+			reader.MoveToContent();
+		}
+		if (reader.NodeType == XmlNodeType.Element && reader.Name == elementName)
+		{
+			string value = reader.ReadElementContentAsString();
+			reader.MoveToContent();
+			return value;
+		}
+		if (required)
+		{
+			throw new XmlException(string.Format(StringLookup.LoadString(-1634212740), name, reader.Name));
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Hands each child element left after the values, up to the end of the element being read,
+	/// to the handler registered under its name, and skips the others. The reader stays on the end
+	/// tag, so the caller's Skip moves past the whole element.
+	/// </summary>
+	protected static void ForEachChild(XmlReader reader, IDictionary<string, Action> handlers)
+	{
+		reader.MoveToContent();
+		while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+		{
+			Action handler;
+			if (reader.NodeType == XmlNodeType.Element && handlers.TryGetValue(reader.Name, out handler))
+			{
+				handler();
+				RaiseChanged();
+			}
+			else
+			{
+				reader.Skip();
+			}
+			reader.MoveToContent();
+		}
+	}
+
 	protected static string[] ReadStringArray(XmlReader reader, int count)
 	{
 		reader.MoveToContent();
@@ -181,6 +232,16 @@ internal abstract class XmlDocumentBase
 		{
 			writer.WriteAttributeString(name, value);
 		}
+	}
+
+	/// <summary>
+	/// Writes the value as the text of a child element, which ReadStringValue reads back. The name
+	/// is encoded as an XML name (a space becomes _x0020_). The element is written even for a null
+	/// value, so the values keep their order.
+	/// </summary>
+	protected static void WriteValueElement(XmlWriter writer, string name, string value)
+	{
+		writer.WriteElementString(XmlConvert.EncodeLocalName(name), value);
 	}
 
 	protected static void WriteIntAttribute(XmlWriter writer, string name, int value)

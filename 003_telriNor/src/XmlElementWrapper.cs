@@ -9,7 +9,7 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
     /// <summary>
     /// Wrapped group.
     /// </summary>
-    private TextValue payload;
+    private Group payload;
 
     /// <summary>
     /// Reads a wrapper from XML.
@@ -20,13 +20,13 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
         if (xmlElement == null)
             throw new ArgumentNullException("xmlElement");
 
-        // The reader must be positioned on a filter element.
-        ExpectElement(xmlElement, StringLookup.LoadString(-1634213533));
+        // The reader must be positioned on a TimelineTrackSet element.
+        ExpectElement(xmlElement, "TimelineTrackSet");
 
         // Each TimelineTrack child replaces the payload, so with several only the last is kept; a
         // set without one leaves the payload null.
         ReadChildElements(xmlElement, new System.Collections.Generic.Dictionary<string, Action>{
-            {"TimelineTrack", delegate { this.SetPayload(new TextValue(xmlElement)); }}
+            {"TimelineTrack", delegate { this.SetPayload(new Group(xmlElement)); }}
         });
         // Skip moves the reader past the current element so the caller continues after it.
         xmlElement.Skip();
@@ -36,7 +36,7 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
     /// Returns the wrapped group.
     /// </summary>
     /// <returns>group</returns>
-    public TextValue GetPayload()
+    public Group GetPayload()
     {
         return payload;
     }
@@ -44,8 +44,8 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
     /// <summary>
     /// Sets the wrapped group.
     /// </summary>
-    /// <param name="value">TextValue</param>
-    public void SetPayload(TextValue value)
+    /// <param name="value">Group</param>
+    public void SetPayload(Group value)
     {
         payload = value;
     }
@@ -61,7 +61,7 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
             throw new ArgumentNullException("stream");
         }
 
-        stream.WriteStartElement(StringLookup.LoadString(-1634213533));
+        stream.WriteStartElement("TimelineTrackSet");
         WriteObject(stream, GetPayload());
         stream.WriteEndElement();
     }

@@ -515,7 +515,7 @@ internal sealed class TranslationNode : MatrixNode
             throw new ArgumentNullException("reader");
         }
 
-        XmlDocumentBase.ExpectElement(reader, StringLookup.LoadString(-1634213555));
+        XmlDocumentBase.ExpectElement(reader, "Offset");
         SetLabel(XmlDocumentBase.ReadStringAttribute(reader, "NodeTag", false));
 
         string[] posArray = XmlDocumentBase.ReadStringArray(reader, 3);
@@ -552,7 +552,7 @@ internal sealed class TranslationNode : MatrixNode
             throw new ArgumentNullException("output");
         }
 
-        output.WriteStartElement(StringLookup.LoadString(-1634213555));
+        output.WriteStartElement("Offset");
         XmlDocumentBase.WriteStringAttribute(output, "NodeTag", GetLabel());
         // Invariant culture keeps the decimal point fixed whatever the machine locale.
         output.WriteString(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1} {2}",
