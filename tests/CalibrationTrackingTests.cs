@@ -1,10 +1,13 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using telriNor.MotionCapture;
 using telriNor.Optics;
 using Vector3d = calnoTro.Vector3d;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using SceneServiceContainer = telriNor.SceneGraph.SceneServiceContainer;
 using Xunit;
 
 public class CalibrationTrackingTests
@@ -103,5 +106,76 @@ public class CalibrationTrackingTests
 		Vector3 expected = (Vector3.Transform(new Vector3(1f, 2f, 3f), tilt) + new Vector3(0f, 0.5f, 0f)) * 2f;
 		Assert.True((project.Cameras[0].Position - expected).Length() < 1e-5f, project.Cameras[0].Position.ToString());
 		Assert.True(SplineSmoother.GetShortestAngleBetween(tilt, project.Cameras[0].Rotation) < 1e-5f);
+	}
+
+	// Stands in for the AnimationEditor control, which serves its device to Scene.Init.
+	sealed class DeviceService : IGraphicsDeviceService
+	{
+		public GraphicsDevice GraphicsDevice { get; set; }
+	}
+
+	[Fact]
+	public void CameraCalibration_FirstStageOverTwoImages_MovesOnlyTheLastImagesPose()
+	{
+		var services = new SceneServiceContainer();
+		services.AddService(typeof(IGraphicsDeviceService), new DeviceService { GraphicsDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, DeviceType.Hardware, IntPtr.Zero, new PresentationParameters { BackBufferWidth = 640, BackBufferHeight = 480, EnableAutoDepthStencil = true, AutoDepthStencilFormat = DepthFormat.Depth24Stencil8 }) });
+		var scene = new CalibrationScene(services);
+		// Two photos of the pattern, 64x48 (a bitmap header is all the texture reads here).
+		string photo = Path.Combine(Path.GetTempPath(), "CalibrationTrackingTests_" + Guid.NewGuid().ToString("N") + ".bmp");
+		var bitmap = new byte[54];
+		(bitmap[0], bitmap[1]) = ((byte)'B', (byte)'M');
+		BitConverter.GetBytes(64).CopyTo(bitmap, 18);
+		BitConverter.GetBytes(48).CopyTo(bitmap, 22);
+		File.WriteAllBytes(photo, bitmap);
+		scene.AddImage(photo);
+		scene.AddImage(photo);
+		File.Delete(photo);
+
+		// As CalibrationViewModel sets up and runs its first stage, whose Step1 queues itself on a WPF Dispatcher.
+		CalibrationRefiner.EnablePrincipalPoint = CalibrationRefiner.EnableSkew = CalibrationRefiner.EnableRadialDistortion = CalibrationRefiner.EnableK2 = true;
+		var objective = new CalibrationObjective(scene) { MaxEvaluations = 3 };
+		var solver = new DifferentialEvolutionSolver(objective, new DifferentialEvolutionOperator()) { range = 1d, populationSize = objective.GetSampleCount(), crossoverRate = 0.8, mutationFactor = 0.9 };
+		do
+		{
+			solver.Solve();
+			objective.ApplyLatestPose();
+		}
+		while (!objective.IsMaximizing());
+
+		// The fitted vector holds the intrinsics, then the pose of the last image only.
+		double[] best = objective.GetParameters();
+		Assert.Equal(CalibrationRefiner.PoseParameters.IntrinsicCount + 6, best.Length);
+		CalibrationRefiner.PoseParameters fitted = CalibrationRefiner.PoseParameters.FromVector(best);
+		Assert.Equal(fitted.TranslationDelta, scene.Positions[1]);
+		Assert.Equal(fitted.RotationDelta, scene.Rotations[1]);
+		Assert.NotEqual(Vector3.Zero, scene.Positions[1]);
+		Assert.Equal(75f + fitted.FieldOfViewDelta, scene.DefaultCamera.FieldOfView);
+		Assert.Equal(Vector3.Zero, scene.Positions[0]);
+		Assert.Equal(Quaternion.Identity, scene.Rotations[0]);
+	}
+
+	[Fact]
+	public void CameraCalibrationSolver_MarksSampledFramesDirtyAndLeavesIsActive()
+	{
+		// Two cameras that see a wand marker in twelve frames.
+		var cameras = new List<Camera> { new Camera { Position = new Vector3(0f, 1.5f, 4f) }, new Camera { Position = new Vector3(3f, 1.5f, 3f) } };
+		cameras.ForEach(c => c.Target = new Vector3(0f, 1f, 0f));
+		var project = new Project(null) { Cameras = cameras };
+		project.Resize(12, new telriNor.CharacterAnimation.Pose3D(1));
+		project.RegionOfInterest.SetEndFrame(project.MaxFrameIndex);
+		var random = new Random(3);
+		project.CalibrationFrames = Enumerable.Range(0, 12).Select(f => new Vector3((float)random.NextDouble() - 0.5f, 0.5f + (float)random.NextDouble(), (float)random.NextDouble() - 0.5f))
+			.Select(p => new CalibrationFrame { Points = cameras.Select(c => new Vector2(c.Project(p).X, c.Project(p).Y)).ToArray(), IsActive = true }).ToArray();
+
+		// One attempt as CameraCalibrationTask.ProcessCalibration runs it. The error model gives
+		// each frame its IsActive verdict; marking the sampled frames must leave it.
+		var solver = new CameraCalibrationSolver(project, new[] { 0, 1 }, 2, 0.01f);
+		solver.RestoreCameras();
+		solver.PrepareErrorModel();
+		bool[] verdicts = project.CalibrationFrames.Select(f => f.IsActive).ToArray();
+		solver.ClearCalibrationFlags();
+
+		Assert.Equal(8, project.CalibrationFrames.Count(f => f.Dirty));
+		Assert.Equal(verdicts, project.CalibrationFrames.Select(f => f.IsActive));
 	}
 }

@@ -6,8 +6,8 @@ using telriNor.Optics;
 /// <summary>
 /// Renders the calibration pattern of image PatternIndex under candidate parameters and compares it
 /// with the image set by SetSecondaryTexture. A parameter vector holds the intrinsic deltas (field
-/// of view, then the principal point, skew, K1, K2 and pixel aspect when enabled), then per image a
-/// translation and a yaw/pitch/roll delta from BasePositions/BaseRotations.
+/// of view, then the principal point, skew, K1, K2 and pixel aspect when enabled), then image
+/// PatternIndex's translation and yaw/pitch/roll delta from BasePositions/BaseRotations.
 /// </summary>
 public sealed class CalibrationRefiner : TiledRenderer
 {
@@ -45,7 +45,6 @@ public sealed class CalibrationRefiner : TiledRenderer
     public void CommitPose(double[] parameters)
     {
         PoseParameters f = PoseParameters.FromVector(parameters);
-        PoseParameters.ReadPose(ref f, parameters, PatternIndex);
         ApplyIntrinsics(f, scene.DefaultCamera);
         scene.Positions[PatternIndex] = BasePositions[PatternIndex] + f.TranslationDelta;
         scene.Rotations[PatternIndex] = f.RotationDelta * BaseRotations[PatternIndex];
@@ -67,7 +66,6 @@ public sealed class CalibrationRefiner : TiledRenderer
         if (parameters != null)
         {
             PoseParameters f = PoseParameters.FromVector(parameters);
-            PoseParameters.ReadPose(ref f, parameters, PatternIndex);
             camera = camera.Clone();
             ApplyIntrinsics(f, camera);
             world = Matrix.CreateFromQuaternion(f.RotationDelta * BaseRotations[PatternIndex]) *

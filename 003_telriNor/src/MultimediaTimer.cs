@@ -89,6 +89,10 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
             MultimediaTimer.timeKillEvent(this.id);
     }
 
+    public MultimediaTimer() {
+        this.Construct();
+    }
+
     private void Construct() {
         this.mode = TimerMode.Periodic;
         // The default resolution is the lowest value SetResolution would accept.

@@ -132,11 +132,11 @@ internal sealed class CameraCalibrationSolver {
 
         // Обнуляем это, чтобы все синхро кадры автоматически НЕ шли в расчет.
         for (int i = 0; i < this.mProject.Frames.Length; ++i)
-            this.mProject.CalibrationFrames[i].IsActive = false;
+            this.mProject.CalibrationFrames[i].Dirty = false;
 
         for (int i = 0; i < this.mCalibrFrames2d.Length; ++i) {
             int frameId = this.mCalibrFrames2d[i];
-            this.mProject.CalibrationFrames[frameId].IsActive = true;
+            this.mProject.CalibrationFrames[frameId].Dirty = true;
             Microsoft.Xna.Framework.Vector2[] fr2d = this.mProject.CalibrationFrames[frameId].Points;
             cam1Frames[i] = Image2Cam(fr2d[baseCameraId], baseCameraId);
             cam2Frames[i] = Image2Cam(fr2d[targetCameraId], targetCameraId);
@@ -403,11 +403,11 @@ internal sealed class CameraCalibrationSolver {
 
     public void ClearCalibrationFlags() {
         for (int i = 0; i < mProject.Frames.Length; ++i)
-            this.mProject.CalibrationFrames[i].IsActive = false;
+            this.mProject.CalibrationFrames[i].Dirty = false;
 
         // Leaves only the sampled frames flagged.
         for (int i = 0; i < mCalibrFrames2d.Length; ++i)
-            this.mProject.CalibrationFrames[this.mCalibrFrames2d[i]].IsActive = true;
+            this.mProject.CalibrationFrames[this.mCalibrFrames2d[i]].Dirty = true;
     }
 }
 

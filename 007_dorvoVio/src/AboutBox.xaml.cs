@@ -31,7 +31,7 @@ namespace dorvoVio
             string navigateUri = link.NavigateUri.ToString();
             // Marking the event handled keeps WPF from also navigating; the link opens in the
             // default browser.
-            Process.Start(new ProcessStartInfo(navigateUri));
+            Process.Start(new ProcessStartInfo(navigateUri) { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -1010,7 +1010,7 @@ namespace dorvoVio
 			// executable's folder.
 			string htmlPath = System.IO.Path.GetFullPath("Help/dorvoVioHelp.html");
 
-			ProcessStartInfo info = new ProcessStartInfo(htmlPath);
+			ProcessStartInfo info = new ProcessStartInfo(htmlPath) { UseShellExecute = true };
 
 			Process.Start(info);
 		}
@@ -1018,7 +1018,7 @@ namespace dorvoVio
 		{
 			string htmlPath = "http://www.community.example/forum";
 			
-			ProcessStartInfo info = new ProcessStartInfo(htmlPath);
+			ProcessStartInfo info = new ProcessStartInfo(htmlPath) { UseShellExecute = true };
 			
 			Process.Start(info);
 		}
@@ -1026,7 +1026,7 @@ namespace dorvoVio
 		{
 			string htmlPath = "http://www.community.example/forum/viewforum.php?f=3";
 
-			ProcessStartInfo info = new ProcessStartInfo(htmlPath);
+			ProcessStartInfo info = new ProcessStartInfo(htmlPath) { UseShellExecute = true };
 
 			Process.Start(info);
 		}
@@ -1035,7 +1035,7 @@ namespace dorvoVio
 		{
 			string htmlPath = System.IO.Path.GetFullPath("Help/ReleaseNotes.txt");
 
-			ProcessStartInfo info = new ProcessStartInfo(htmlPath);
+			ProcessStartInfo info = new ProcessStartInfo(htmlPath) { UseShellExecute = true };
 			
 			Process.Start(info);
 		}

@@ -18,7 +18,7 @@ namespace dorvoVio
         {
             Hyperlink link = (Hyperlink)sender;
             string navigateUri = link.NavigateUri.ToString();
-            Process.Start(new ProcessStartInfo(navigateUri));
+            Process.Start(new ProcessStartInfo(navigateUri) { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -93,9 +93,9 @@ namespace dorvoVio
         {
             Hyperlink hlink = (Hyperlink)sender;
             string uri = hlink.NavigateUri.ToString();
-            // On .NET Framework, shell execution is the default, so the URL opens in the default
-            // browser.
-            Process.Start(new ProcessStartInfo(uri));
+            // Shell execution opens the URL in the default browser; it is not the default on
+            // .NET Core and later, so it is set here.
+            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -152,7 +152,7 @@ namespace telriNor.MotionCapture
 		{
 			CheckLicense();
 			Project.ActorAppearance = Scene.Character3DVisualizer.Skin.GetAppearance();
-			if( Project.CanSave )
+			if( Project.ProjectDescriptor.IsSaveEnabled )
 				Project.Save( Character3D );
 		}
 
@@ -176,6 +176,9 @@ namespace telriNor.MotionCapture
 		protected override void OnCurrentTimeInvalidated()
 		{
 			Project.CurrentFrame = CurrentFrame;
+			// The video player builds new texture arrays for each frame.
+			Scene.PrimaryForeground = GetVideoPlayer()?.PrimaryVideoTextures;
+			Scene.SecondaryForeground = GetVideoPlayer()?.SecondaryVideoTextures;
 			base.OnCurrentTimeInvalidated();
 			if( task != null )
 				task.OnFrameChanged();

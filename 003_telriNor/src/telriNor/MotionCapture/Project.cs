@@ -306,7 +306,8 @@ namespace telriNor.MotionCapture
             {
                 string projectDirectory = Path.GetDirectoryName(ProjectPath);
 
-                this.VideoFilePath = PathHelper.MakeRelativePath(projectDirectory, VideoFilePath);
+                if (VideoFilePath != null)
+                    this.VideoFilePath = PathHelper.MakeRelativePath(projectDirectory, VideoFilePath);
 
                 // Encrypt parts of the header.
 
@@ -388,7 +389,8 @@ namespace telriNor.MotionCapture
             if (Path.IsPathRooted(project.VideoFilePath))
                 project.VideoFilePath = Path.GetFileName(project.VideoFilePath);
 
-            project.VideoFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(project.ProjectPath ?? path), project.VideoFilePath));
+            if (project.VideoFilePath != null)
+                project.VideoFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(project.ProjectPath ?? path), project.VideoFilePath));
 
             // Re-compute derived params of the cameras.
 
