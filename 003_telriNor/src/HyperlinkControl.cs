@@ -8,7 +8,7 @@ internal class HyperlinkControl : UserControl {
     string uri = e.Uri.ToString();
     // If the link can't be started, the error is ignored. The event is marked handled either way.
     try {
-      Process.Start(new ProcessStartInfo(uri));
+      Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
     }
     catch (Exception) {
     }

@@ -62,7 +62,7 @@ namespace telriNor.License.UI
 
             try
             {
-                Process.Start(new ProcessStartInfo(navigateUri));
+                Process.Start(new ProcessStartInfo(navigateUri) { UseShellExecute = true });
             }
             catch (Exception)
             {
