@@ -1,7 +1,6 @@
+using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using Cylarel.Licensing;
 using telriNor;
 using telriNor.MotionCapture;
 using Xunit;
@@ -73,23 +72,6 @@ public class LicensingTests
 
 		Assert.Null(ProcessingModeDescriptor.FindByMode(AssemblyBridge.LicenseEdition.None).CreateProcessor(user));
 		Assert.Null(ProcessingModeDescriptor.FindByMode((AssemblyBridge.LicenseEdition)7).CreateProcessor(user));
-		// No licence controller: no current document, so no edition handler to open, save or export.
-		Assert.Equal(-1, ValueWatcher.GetId());
-	}
-
-	[Fact]
-	public void EvaluationLicence_StaysInvalidWhenAnUnlockKeyIsEntered()
-	{
-		// Built as MocapContext builds the licence it hands to RegistrationBox.
-		var license = (Cylarel.Licensing.License)new EvaluationLicenseProvider().GetLicense(LicenseManager.CurrentContext, typeof(MocapContext), null, false);
-
-		Assert.True(license.IsEvaluation);
-		Assert.False(license.IsValid);
-
-		// As RegistrationBox.EnterUnlockKey does.
-		license.ClearUnlockKeys();
-		license.UnlockKey = "ABCDE-FGHIJ-KLMNO-PQRST";
-		Assert.False(license.IsValid);
 	}
 
 	[Fact]
@@ -97,6 +79,13 @@ public class LicensingTests
 	{
 		// ProductTrialKeyBox shuts the program down (exit code 2) when this is false.
 		Assert.False(MocapContext.IsValidProductKey("ABCDE-FGHIJ-KLMNO-PQRST"));
+	}
+
+	[Fact]
+	public void ActivationAnswer_IsRefusedWithoutTheLicensingRuntime()
+	{
+		// ManualSetAnswerWizardStep checks the answer so; the wizard shows what is thrown as its refusal.
+		Assert.Throws<NotSupportedException>(() => AssemblyBridge.ValidateKey("ABCDE-FGHIJ-KLMNO-PQRST"));
 	}
 
 	[Fact]

@@ -1,3 +1,5 @@
+// Stand-in for the sales server's activation-key check (LicenseVerificationForSalesAPI) and the key's
+// types, not in the tree: the key format and its check are unknown, so no key verifies.
 using System;
 
 namespace telriNor.License
