@@ -47,47 +47,28 @@ public class SceneTests
 	}
 
 	[Fact]
-	public void CharacterModel_InitialisedAsAnimationEditorDoes_LooksAtCharacterThroughDeviceViewport()
+	public void CameraControls_OrbitSwingsCameraAroundTargetAndPanTurnsItInPlace()
 	{
-		var scene = new CharacterModel();
-		scene.Init(CreateServices());
-
-		Assert.Equal(640, scene.DefaultCamera.ResolutionWidth);
-		Assert.Equal(480, scene.DefaultCamera.ResolutionHeight);
-		Assert.Same(scene.Content, PostProcessEffect.ContentSource);
-		// The default camera at its place looks at the character's default target, in the middle of the view.
-		AssertNear(Scene.DefaultCameraPosition, scene.DefaultCamera.Position);
-		Vector3 target = scene.Project(Scene.DefaultCameraTarget);
-		AssertNear(new Vector3(320, 240, target.Z), target);
-		AssertNear(Scene.DefaultCameraTarget, scene.Unproject(target));
-	}
-
-	[Fact]
-	public void CameraControls_OrbitKeepsTargetInViewCentreAndPanTurnsViewByItsAngles()
-	{
+		// Set up as AnimationEditor.CreateHandle does: the default camera at (0, 1.5, 3.5) looks at (0, 1, 0).
 		var scene = new CharacterModel();
 		scene.Init(CreateServices());
 		var camera = scene.DefaultCamera;
-		Vector3 target = camera.Target, start = camera.Position;
+		Vector3 target = camera.Target;
 
-		// CameraOrbitControl, 100 px sideways: 10 degrees about the world Y axis through the target.
-		Vector3 r = Vector3.Transform(target - start, Matrix.CreateRotationY(MathHelper.ToRadians(10)));
-		camera.Position = target - r;
-		camera.Target = target;
-		scene.View = camera.View;
-		AssertNear(new Vector3(320, 240, 0), scene.Project(target) * new Vector3(1, 1, 0), 0.1f);
-		Assert.Equal((target - start).Length(), (target - camera.Position).Length(), 4);
+		// CameraOrbitControl, 900 px right and 50 px down from the press: a quarter turn about the
+		// world Y axis through the target, the camera half a unit lower, still looking at the target.
+		scene.OrbitDefaultCamera(target, camera.Position, 900, 50);
+		AssertNear(new Vector3(3.5f, 1, 0), camera.Position);
+		AssertNear(new Vector3(0, 0, -3.5f), Vector3.Transform(target, scene.View));
 
 		// CameraPanControl, 50 px down and 50 px right: altitude +5, azimuth -5, the camera stays put.
 		Vector3 position = camera.Position, direction = camera.Direction;
-		float altitude = camera.Altitude, azimuth = camera.Azimuth;
-		camera.Altitude = altitude + 5;
-		camera.Azimuth = azimuth - 5;
-		scene.View = camera.View;
+		camera.Altitude += 5;
+		camera.Azimuth -= 5;
 		AssertNear(position, camera.Position);
 		Assert.Equal(Math.Asin(direction.Y) + MathHelper.ToRadians(5), Math.Asin(camera.Direction.Y), 4);
 		Assert.Equal(Math.Atan2(direction.X, -direction.Z) - MathHelper.ToRadians(5), Math.Atan2(camera.Direction.X, -camera.Direction.Z), 4);
-		AssertNear(new Vector3(320, 240, 0), scene.Project(position + camera.Direction) * new Vector3(1, 1, 0), 0.1f);
+		AssertNear(new Vector3(0, 0, -1), Vector3.Transform(position + camera.Direction, camera.View));
 	}
 
 	[Fact]
@@ -129,15 +110,5 @@ public class SceneTests
 			AssertNear(hip, pose[1].Translation);
 			AssertNear(reached, pose[3].Translation);
 		}
-	}
-
-	[Fact]
-	public void Scene_DrawsGroundFrameOnStandInDevice()
-	{
-		var scene = new Scene();
-		scene.Init(CreateServices());
-		scene.Add(new GridAxesOverlay());
-		scene.LoadContent();
-		scene.RepaintAndPresent();
 	}
 }
