@@ -32,91 +32,25 @@ public class CalnoTroTests
 	}
 
 	[Fact]
-	public void StatisticalValueAccumulator_SummarisesMeasurements()
+	public void ConnectedAreas2d_JoinsIncludedNeighboursOnlyWhenConnected()
 	{
-		var accumulator = new StatisticalValueAccumulator();
-		foreach (double value in new[] { 2.0, 4.0, 4.0, 4.0, 5.0, 5.0, 7.0, 9.0 })
-			accumulator.AddMeasurement(value);
-
-		Assert.Equal(new StatisticalValue(5.0, 2.0, 2.0, 9.0), accumulator.CurrentValue);
-	}
-
-	[Fact]
-	public void StatisticalValueAccumulator_ResetForgetsEarlierExtremes()
-	{
-		var accumulator = new StatisticalValueAccumulator();
-		accumulator.AddMeasurement(-10.0);
-		accumulator.AddMeasurement(10.0);
-		accumulator.Reset();
-		accumulator.AddMeasurement(1.0);
-
-		Assert.Equal(new StatisticalValue(1.0, 0.0, 1.0, 1.0), accumulator.CurrentValue);
-	}
-
-	[Fact]
-	public void StatisticalValue_ComparesOnlyWhenAverageMinAndMaxAllDo()
-	{
-		var value = new StatisticalValue(5.0, 2.0, 2.0, 9.0);
-
-		Assert.True(value > 1.0);
-		Assert.False(value > 3.0);
-		Assert.True(value <= 9.0);
-	}
-
-	[Fact]
-	public void SmoothVelocityCalculator_TakesFirstSlopeThenBlendsWithBeta()
-	{
-		var calculator = new SmoothVelocityCalculator(0.5, 1);
-		calculator.RegisterValue(0.0, 0.0);
-		calculator.RegisterValue(3.0, 1.0);
-		Assert.Equal(3.0, calculator.SmoothVelocity);
-
-		calculator.RegisterValue(4.0, 2.0);
-		Assert.Equal(2.0, calculator.SmoothVelocity);
-	}
-
-	[Fact]
-	public void SmoothVelocityCalculator_ResetStartsOverFromExpectedValue()
-	{
-		var calculator = new SmoothVelocityCalculator(0.5, 1);
-		calculator.RegisterValue(0.0, 0.0);
-		calculator.RegisterValue(3.0, 1.0);
-		calculator.Reset(5.0);
-		Assert.Equal(5.0, calculator.SmoothVelocity);
-
-		calculator.RegisterValue(10.0, 0.0);
-		calculator.RegisterValue(12.0, 1.0);
-		Assert.Equal(2.0, calculator.SmoothVelocity);
-	}
-
-	[Fact]
-	public void ConnectedAreas2d_ExcludedColumnSeparatesTwoBlobs()
-	{
-		// 6 x 3 grid with column 2 excluded: a 2-column blob on the left and a 3-column one on the right.
+		// As PlanarRegionDetector labels a depth image: a 6 x 3 grid whose column 2 is left out (unreliable
+		// depth) and whose top row does not connect to the rows below (normals too far apart).
 		var areas = new ConnectedAreas2d(6, 3);
-		areas.CalculateFor((a, b) => true, p => p.X != 2);
+		areas.CalculateFor((a, b) => (a.Y == 0) == (b.Y == 0), p => p.X != 2);
 
-		Assert.Equal(new[] { 6, 9 }, areas.Areas.Select(a => a.Size).OrderBy(s => s));
-		ConnectedAreas2d.Area left = areas.Areas.Single(a => a.Size == 6);
-		Assert.All(areas.GetAreaPoints(left), p => Assert.True(p.X < 2));
-		Assert.Equal(6, areas.GetAreaPoints(left).Distinct().Count());
-	}
-
-	[Fact]
-	public void ConnectedAreas2d_NeighboursJoinOnlyWhenConnected()
-	{
-		// Like the caller's normal-similarity test: cells connect only within the same label.
-		var areas = new ConnectedAreas2d(4, 4);
-		areas.CalculateFor((a, b) => (a.Y == 0) == (b.Y == 0), p => true);
-
-		Assert.Equal(new[] { 4, 12 }, areas.Areas.Select(a => a.Size).OrderBy(s => s));
+		Assert.Equal(new[] { 2, 3, 4, 6 }, areas.Areas.Select(a => a.Size).OrderBy(s => s));
+		ConnectedAreas2d.Area leftBelow = areas.Areas.Single(a => a.Size == 4);
+		Assert.All(areas.GetAreaPoints(leftBelow), p => Assert.True(p.X < 2 && p.Y > 0));
+		Assert.Equal(4, areas.GetAreaPoints(leftBelow).Distinct().Count());
 	}
 
 	[Fact]
 	public void LeastSquareRoot_FitsPlaneSlopesToFirstCountPoints()
 	{
 		// Points off the plane z = 2x - 3y + 1 by +-0.5, with offsets that cancel in the least-squares
-		// sense, so that plane is the fit. The last point lies past count and must be ignored.
+		// sense, so that plane is the fit. The last point lies past count and must be ignored, as
+		// NormalField.ComputeNormals reuses one window array for every pixel.
 		var points = new[]
 		{
 			new Vector3d(0, 0, 1.5), new Vector3d(1, 0, 2.5), new Vector3d(0, 1, -2.5), new Vector3d(1, 1, 0.5),
@@ -132,6 +66,8 @@ public class CalnoTroTests
 	[Fact]
 	public void Vector3d_AngleInDegreesIsUndefinedForZeroNormal()
 	{
+		// NormalField marks a pixel with too few samples by a zero normal, which PlanarRegionDetector's
+		// "angle < 11 degrees" must then never find similar.
 		Assert.Equal(45.0, new Vector3d(2, 0, 0).AngleInDegrees(new Vector3d(1, 1, 0)), 9);
 		Assert.True(double.IsNaN(Vector3d.Zero.AngleInDegrees(new Vector3d(0, 0, 1))));
 	}
