@@ -11,16 +11,9 @@ namespace Microsoft.Xna.Framework.Content
 {
     public class ContentManager
     {
-        public ContentManager(IServiceProvider serviceProvider) : this(serviceProvider, "") { }
+        readonly IServiceProvider serviceProvider;
 
-        public ContentManager(IServiceProvider serviceProvider, string rootDirectory)
-        {
-            ServiceProvider = serviceProvider;
-            RootDirectory = rootDirectory;
-        }
-
-        public IServiceProvider ServiceProvider { get; }
-        public string RootDirectory { get; set; }
+        public ContentManager(IServiceProvider serviceProvider) => this.serviceProvider = serviceProvider;
 
         // A model with one empty mesh (one part drawn by a BasicEffect) and one root bone, a 1x1
         // texture, an effect with no code, a font with no glyphs.
@@ -29,7 +22,7 @@ namespace Microsoft.Xna.Framework.Content
             GraphicsDevice device = null;
             try
             {
-                device = ((IGraphicsDeviceService)ServiceProvider.GetService(typeof(IGraphicsDeviceService))).GraphicsDevice;
+                device = ((IGraphicsDeviceService)serviceProvider.GetService(typeof(IGraphicsDeviceService))).GraphicsDevice;
             }
             catch (Exception)
             {
@@ -47,9 +40,7 @@ namespace Microsoft.Xna.Framework.Content
             return (T)asset;
         }
 
-        protected virtual Stream OpenStream(string assetName) => File.OpenRead(Path.Combine(RootDirectory, assetName + ".xnb"));
-
-        public virtual void Unload() { }
+        protected virtual Stream OpenStream(string assetName) => File.OpenRead(assetName + ".xnb");
     }
 }
 

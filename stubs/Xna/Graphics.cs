@@ -11,7 +11,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum TextureFilter { Linear }
     public enum ImageFileFormat { Bmp, Jpg, Tga, Png, Dds, Ppm, Dib, Hdr, Pfm }
     public enum MultiSampleType { None, TwoSamples = 2, FourSamples = 4 }
-    public enum RenderTargetUsage { DiscardContents, PreserveContents }
+    public enum RenderTargetUsage { PreserveContents }
     public enum DepthFormat { Depth16, Depth24Stencil8 }
     public enum DeviceType { Hardware, NullReference }
     public enum PresentInterval { Immediate }
@@ -254,19 +254,18 @@ namespace Microsoft.Xna.Framework.Graphics
     public struct Viewport
     {
         public int X, Y, Width, Height;
-        public float MinDepth, MaxDepth;
         public Rectangle Bounds => new Rectangle(X, Y, Width, Height);
         public float AspectRatio => Height == 0 ? 0 : (float)Width / Height;
 
         public Vector3 Project(Vector3 source, Matrix projection, Matrix view, Matrix world)
         {
             Vector4 v = Transform(new Vector4(source, 1), world * view * projection);
-            return new Vector3((v.X + 1) * 0.5f * Width + X, (1 - v.Y) * 0.5f * Height + Y, v.Z * (MaxDepth - MinDepth) + MinDepth);
+            return new Vector3((v.X + 1) * 0.5f * Width + X, (1 - v.Y) * 0.5f * Height + Y, v.Z);
         }
 
         public Vector3 Unproject(Vector3 source, Matrix projection, Matrix view, Matrix world)
         {
-            Vector4 v = new Vector4((source.X - X) / Width * 2 - 1, 1 - (source.Y - Y) / Height * 2, (source.Z - MinDepth) / (MaxDepth - MinDepth), 1);
+            Vector4 v = new Vector4((source.X - X) / Width * 2 - 1, 1 - (source.Y - Y) / Height * 2, source.Z, 1);
             v = Transform(v, Matrix.Invert(world * view * projection));
             return new Vector3(v.X, v.Y, v.Z);
         }
@@ -334,7 +333,7 @@ namespace Microsoft.Xna.Framework.Graphics
                 DepthStencilBuffer = new DepthStencilBuffer(this, Viewport.Width, Viewport.Height, pp.AutoDepthStencilFormat, pp.MultiSampleType, pp.MultiSampleQuality);
         }
 
-        Viewport BackBufferViewport => new Viewport { Width = Math.Max(1, PresentationParameters.BackBufferWidth), Height = Math.Max(1, PresentationParameters.BackBufferHeight), MaxDepth = 1 };
+        Viewport BackBufferViewport => new Viewport { Width = Math.Max(1, PresentationParameters.BackBufferWidth), Height = Math.Max(1, PresentationParameters.BackBufferHeight) };
 
         public void Reset(PresentationParameters presentationParameters)
         {
@@ -347,7 +346,7 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             targets[renderTargetIndex] = renderTarget;
             if (renderTargetIndex == 0)
-                Viewport = renderTarget == null ? BackBufferViewport : new Viewport { Width = renderTarget.Width, Height = renderTarget.Height, MaxDepth = 1 };
+                Viewport = renderTarget == null ? BackBufferViewport : new Viewport { Width = renderTarget.Width, Height = renderTarget.Height };
         }
 
         public RenderTarget GetRenderTarget(int renderTargetIndex) => targets[renderTargetIndex];

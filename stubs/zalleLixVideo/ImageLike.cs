@@ -22,14 +22,11 @@ namespace zalleLixVideo.Codecs.ImageLike
     {
         byte[] Mean { get; }
         byte[] Max { get; }
-        bool IsEmpty { get; }
     }
 
     public interface ILockableBits
     {
         void AccessBits(Action<byte[]> action);
-        byte[] LockBits();
-        void UnlockBits();
     }
 
     public interface IDecodedFrameData
@@ -71,15 +68,8 @@ namespace zalleLixVideo.Codecs.ImageLike.Depth
 
 namespace zalleLixVideo.WpfTools
 {
-    using zalleLixVideo.Codecs.ImageLike;
+    // The player hands a channel's frames to its renderer; no frame is decoded here, so none is handed on.
+    public interface IImageRenderer { }
 
-    public interface IImageRenderer
-    {
-        void Render(IProducedImage image);
-    }
-
-    public interface IDecodedRenderer
-    {
-        void Render(IDecodedFrameData frame);
-    }
+    public interface IDecodedRenderer { }
 }
