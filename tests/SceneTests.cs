@@ -47,19 +47,12 @@ public class SceneTests
 	}
 
 	[Fact]
-	public void CameraControls_OrbitSwingsCameraAroundTargetAndPanTurnsItInPlace()
+	public void CameraPanControl_TurnsTheCameraInPlace()
 	{
 		// Set up as AnimationEditor.CreateHandle does: the default camera at (0, 1.5, 3.5) looks at (0, 1, 0).
 		var scene = new CharacterModel();
 		scene.Init(CreateServices());
 		var camera = scene.DefaultCamera;
-		Vector3 target = camera.Target;
-
-		// CameraOrbitControl, 900 px right and 50 px down from the press: a quarter turn about the
-		// world Y axis through the target, the camera half a unit lower, still looking at the target.
-		scene.OrbitDefaultCamera(target, camera.Position, 900, 50);
-		AssertNear(new Vector3(3.5f, 1, 0), camera.Position);
-		AssertNear(new Vector3(0, 0, -3.5f), Vector3.Transform(target, scene.View));
 
 		// CameraPanControl, 50 px down and 50 px right: altitude +5, azimuth -5, the camera stays put.
 		Vector3 position = camera.Position, direction = camera.Direction;

@@ -444,28 +444,6 @@ public sealed class CharacterModel : Scene
         NotifyPropertyChanged(StringLookup.LoadString(-1634223803));
     }
 
-    /// <summary>
-    /// The orbit control's drag, from the target and camera position taken at the press.
-    /// </summary>
-    public void OrbitDefaultCamera(Vector3 target, Vector3 initialCameraPosition, float deltaX, float deltaY)
-    {
-        // 0.1 degree per pixel sideways: a 100 px drag turns the camera 10° around the
-        // world Y axis through the target.
-        float x = 0.1F * deltaX;
-        // Vertical drag is a straight shift, not a rotation. Because the position is
-        // target − r, dragging 100 px down lowers the camera by 1 unit and changes its
-        // distance to the target.
-        float y = 0.01F * deltaY;
-        Matrix m = Matrix.CreateRotationY(MathHelper.ToRadians(x));
-        Vector3 r = Vector3.Transform(target - initialCameraPosition, m);
-        r.Y += y;
-        DefaultCamera.Position = target - r;
-        // The target stays fixed; only the camera position moves.
-        DefaultCamera.Target = target;
-        OnCameraChanged();
-        View = DefaultCamera.View;
-    }
-
     public override void LoadContent()
     {
         _cameras = new List<Camera>();

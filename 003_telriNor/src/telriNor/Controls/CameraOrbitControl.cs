@@ -33,7 +33,21 @@ namespace telriNor.Controls {
         private void CameraPanControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
             if (this.IsMouseCaptured) {
                 System.Windows.Vector delta = e.GetPosition(this) - this.point;
-                this.Scene.OrbitDefaultCamera(this.target, this.initialCameraPosition, (float)delta.X, (float)delta.Y);
+                // 0.1 degree per pixel sideways: a 100 px drag turns the camera 10° around the
+                // world Y axis through the target.
+                float x = 0.1F * (float)delta.X;
+                // Vertical drag is a straight shift, not a rotation. Because the position is
+                // target − r, dragging 100 px down lowers the camera by 1 unit and changes its
+                // distance to the target.
+                float y = 0.01F * (float)delta.Y;
+                Microsoft.Xna.Framework.Matrix m = Microsoft.Xna.Framework.Matrix.CreateRotationY(Microsoft.Xna.Framework.MathHelper.ToRadians(x));
+                Microsoft.Xna.Framework.Vector3 r = Microsoft.Xna.Framework.Vector3.Transform(this.target - this.initialCameraPosition, m);
+                r.Y += y;
+                this.Scene.DefaultCamera.Position = this.target - r;
+                // The target stays fixed; only the camera position moves.
+                this.Scene.DefaultCamera.Target = this.target;
+                this.Scene.OnCameraChanged();
+                this.Scene.View = this.Scene.DefaultCamera.View;
                 this.Scene.RepaintAndPresent();
             }
         }
