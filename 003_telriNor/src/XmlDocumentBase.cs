@@ -122,29 +122,10 @@ internal abstract class XmlDocumentBase
 			return;
 		}
 		reader.Read();
-		while (!reader.EOF)
+		ForEachChild(reader, handlers);
+		if (reader.NodeType == XmlNodeType.EndElement)
 		{
-			XmlNodeType nodeType = reader.NodeType;
-			if (nodeType == XmlNodeType.Element)
-			{
-				Action handler;
-				if (handlers.TryGetValue(reader.Name, out handler))
-				{
-					handler();
-					RaiseChanged();
-				}
-				else
-				{
-					reader.Skip();
-				}
-				continue;
-			}
-			if (nodeType == XmlNodeType.EndElement)
-			{
-				reader.ReadEndElement();
-				return;
-			}
-			reader.Read();
+			reader.ReadEndElement();
 		}
 	}
 
@@ -176,9 +157,10 @@ internal abstract class XmlDocumentBase
 	}
 
 	/// <summary>
-	/// Hands each child element left after the values, up to the end of the element being read,
-	/// to the handler registered under its name, and skips the others. The reader stays on the end
-	/// tag, so the caller's Skip moves past the whole element.
+	/// Hands each child element from the reader's position (after the values, or inside the
+	/// element) up to the end of the element being read to the handler registered under its name,
+	/// and skips the others. The reader stays on the end tag, so the caller's Skip moves past the
+	/// whole element.
 	/// </summary>
 	protected static void ForEachChild(XmlReader reader, IDictionary<string, Action> handlers)
 	{
