@@ -72,7 +72,8 @@ sealed class CameraAligner : ProcessingStep
         // Asynchronous Calls for Better Performance
         for (int i = 0; i < RANSAC_RANGE; ++i)
         {
-            results[i] = action.BeginInvoke(i, null, null);
+            int slot = i;
+            results[i] = System.Threading.Tasks.Task.Run(() => action(slot));
         }
         for (int i = 0; i < RANSAC_RANGE; ++i)
         {

@@ -128,9 +128,9 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
         if( this.IsRunning() )
             return;
         if( this.GetMode() == TimerMode.Periodic ) {
-            this.id = MultimediaTimer.timeSetEvent(this.GetPeriod(), this.GetResolution(), this.timeProc, 0, (int)this.GetMode());
+            this.id = MultimediaTimer.timeSetEvent(this.GetResolution(), this.GetPeriod(), this.timeProc, 0, (int)this.GetMode());
         } else {
-            this.id = MultimediaTimer.timeSetEvent(this.GetPeriod(), this.GetResolution(), this.killProc, 0, (int)this.GetMode());
+            this.id = MultimediaTimer.timeSetEvent(this.GetResolution(), this.GetPeriod(), this.killProc, 0, (int)this.GetMode());
         }
         // An id of zero means winmm did not create the event. The running flag is set only after
         // success.

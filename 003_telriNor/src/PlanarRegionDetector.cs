@@ -145,9 +145,9 @@ internal sealed class PlanarRegionDetector
             if (callback != null)
                 callback();
         };
-        // BeginInvoke runs Detect on a thread-pool thread, and the callback is invoked on that
+        // Task.Run runs Detect on a thread-pool thread, and the callback is invoked on that
         // thread, not the caller's.
-        run.BeginInvoke(null, null);
+        System.Threading.Tasks.Task.Run(run);
     }
 
     /// <summary>

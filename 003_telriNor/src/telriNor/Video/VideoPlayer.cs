@@ -388,14 +388,14 @@ namespace telriNor.Video
                             player.PlayForward();
                         }
                     };
-                    restartAction.BeginInvoke(null, null);
+                    System.Threading.Tasks.Task.Run(restartAction);
                 }
             }
             else 
             if (region == null && player.FrameIndex >= MaxFrameIndex)
             {
                 Action pause = Pause;
-                pause.BeginInvoke(null, null);
+                System.Threading.Tasks.Task.Run(pause);
             }
         }
 
