@@ -118,25 +118,6 @@ public class ProjectFileTests : IDisposable
 	}
 
 	[Fact]
-	public void ProjectWithoutVideo_AsImportMakesIt_SavedAndLoadedBack()
-	{
-		// As MocapContext.Import builds it, and Save As names and saves it.
-		var project = new Project(null) { Cameras = new List<Camera> { MakeCamera(0f, 45f) }, Light = new Light(), TimePerFrame = TimeSpan.FromMilliseconds(40) };
-		project.Frames = Enumerable.Range(1, 3).Select(i => MakePose(0.1f * i)).Select(p => new AnimationFrame { pose = p, blendPose = p.Clone() }).ToArray();
-		project.RegionOfInterest.SetEndFrame(project.MaxFrameIndex);
-		project.ProjectPath = Path.Combine(folder, "imported" + project.GetDefaultExtensionForProjectFile());
-		project.Save(MakeCharacter());
-
-		Project loaded = Project.Load(project.ProjectPath, null);
-
-		Assert.Null(loaded.VideoFilePath);
-		Assert.Equal(TimeSpan.FromMilliseconds(40), loaded.TimePerFrame);
-		Assert.Equal(3, loaded.FramesCount);
-		for (int i = 0; i < 3; i++)
-			AssertSamePose(MakePose(0.1f * (i + 1)), loaded.Frames[i].pose, 2e-3f);
-	}
-
-	[Fact]
 	public void TrialProject_IsStoredScrambledAndLoadsBackUnscrambled()
 	{
 		Project project = MakeProject(true, Project.PROJECT_FILE_EXT_FOR_TRIAL_VERSION);

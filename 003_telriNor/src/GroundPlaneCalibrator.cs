@@ -270,10 +270,9 @@ internal sealed class GroundPlaneCalibrator
         {
             for (int i = 0; i < pProject.Frames.Length; i++)
             {
-                if (pProject.Frames[i].pose != null)
+                if (pProject.Frames[i].blendPose != null)
                 {
-                    // Any frame with a character display ends the method before a translation is
-                    // stored.
+                    // Any tracked frame ends the method before a translation is stored.
                     return;
                 }
                 else

@@ -23,6 +23,7 @@ namespace telriNor.MotionCapture
 		private Pose3D copiedPose;
 		private static Cylarel.Licensing.License license;
 		private Project project;
+		private telriNor.AnimationEditor.AnimationEditor animationEditor;
 
 		public MocapContext( CharacterModel scene ) : base( scene.Character3D, scene.GraphicsDevice, Dispatcher.CurrentDispatcher )
 		{
@@ -34,7 +35,8 @@ namespace telriNor.MotionCapture
 		public CharacterModel Scene { get; private set; }
 
 		/// <summary>
-		/// The trajectory and strobe views show the open project's poses.
+		/// The trajectory and strobe views show the open project's poses; the markers and the bone
+		/// trail its frames.
 		/// </summary>
 		public Project Project
 		{
@@ -44,11 +46,25 @@ namespace telriNor.MotionCapture
 				project = value;
 				Scene.Character3DVisualizer.Trajectory.poseSequence = value.Poses3D;
 				Scene.Character3DVisualizer.Frames = value.Frames;
+				Scene.WorldNode.project = value;
+				Scene.TargetMarkers.MotionProject = value;
+				Scene.TargetMarkers.Character = Scene.Character3D;
 			}
 		}
 
 		public ActorProperties ActorProperties { get; private set; }
-		public telriNor.AnimationEditor.AnimationEditor AnimationEditor { get; set; }
+		/// <summary>
+		/// Picking a marker in the editor goes to its frame.
+		/// </summary>
+		public telriNor.AnimationEditor.AnimationEditor AnimationEditor
+		{
+			get { return animationEditor; }
+			set
+			{
+				animationEditor = value;
+				animationEditor.GoToFrameAction = Seek;
+			}
+		}
 		public TimelineTrack Takes { get { return Project.TakesTrack ?? ( Project.TakesTrack = new TimelineTrack() ); } }
 		public TimelineTrack MainTimelineTrack { get { return Takes; } }
 		public bool BalanceEnabled { get { return Scene.BalanceEnabled; } set { Scene.BalanceEnabled = value; } }
@@ -152,7 +168,7 @@ namespace telriNor.MotionCapture
 		{
 			CheckLicense();
 			Project.ActorAppearance = Scene.Character3DVisualizer.Skin.GetAppearance();
-			if( Project.ProjectDescriptor.IsSaveEnabled )
+			if( Project.CanSave )
 				Project.Save( Character3D );
 		}
 
@@ -179,6 +195,9 @@ namespace telriNor.MotionCapture
 			// The video player builds new texture arrays for each frame.
 			Scene.PrimaryForeground = GetVideoPlayer()?.PrimaryVideoTextures;
 			Scene.SecondaryForeground = GetVideoPlayer()?.SecondaryVideoTextures;
+			// The editing tools take the strobe's first frame as the frame being edited.
+			TimelineClip strobe = Scene.Character3DVisualizer.StrobeRange;
+			strobe.BeginTime = TimeSpan.FromTicks( strobe.TimePerFrame.Ticks * CurrentFrame );
 			base.OnCurrentTimeInvalidated();
 			if( task != null )
 				task.OnFrameChanged();
@@ -344,6 +363,7 @@ namespace telriNor.MotionCapture
 			Scene.ResetCameraPositions( Scene.Cameras.Count > 4 ? ( reverse ? ResetCameraPositionsMode.FullCircleReverse : ResetCameraPositionsMode.FullCircle )
 				: ( reverse ? ResetCameraPositionsMode.HalfCircleReverse : ResetCameraPositionsMode.HalfCircle ) );
 			Project.Light = Scene.Light;
+			SelectCamera( Project.CurrentCameraIndex );
 		}
 
 		public void LoadCamerasAndLight( string path )
@@ -585,6 +605,7 @@ namespace telriNor.MotionCapture
 		public void JitterRemoval_CalculateTrajectories()
 		{
 			JitterRemover.RemoveJitter( this );
+			Scene.ShowTrajectoryTargets = true;
 		}
 
 		public void JitterRemoval_RefitFrame()

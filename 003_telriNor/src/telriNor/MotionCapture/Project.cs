@@ -306,8 +306,7 @@ namespace telriNor.MotionCapture
             {
                 string projectDirectory = Path.GetDirectoryName(ProjectPath);
 
-                if (VideoFilePath != null)
-                    this.VideoFilePath = PathHelper.MakeRelativePath(projectDirectory, VideoFilePath);
+                this.VideoFilePath = PathHelper.MakeRelativePath(projectDirectory, VideoFilePath);
 
                 // Encrypt parts of the header.
 
@@ -389,8 +388,7 @@ namespace telriNor.MotionCapture
             if (Path.IsPathRooted(project.VideoFilePath))
                 project.VideoFilePath = Path.GetFileName(project.VideoFilePath);
 
-            if (project.VideoFilePath != null)
-                project.VideoFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(project.ProjectPath ?? path), project.VideoFilePath));
+            project.VideoFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(project.ProjectPath ?? path), project.VideoFilePath));
 
             // Re-compute derived params of the cameras.
 

@@ -366,7 +366,7 @@ namespace telriNor.Video
             // reading textures see the new frame.
             UpdateForegroundTextures();
             CurrentFrameIndex = player.FrameIndex;
-            OnPropertyChanged("CurrentFrameIndex");
+            OnPropertyChanged("CurrentFrame");
             OnPropertyChanged("IsPlaying");
             OnCurrentTimeInvalidated();
             // playRegion is copied once, so a concurrent Pause that nulls the field cannot change
