@@ -8,7 +8,7 @@ namespace cytaRia {
 			// Only a value equal to a declared member has a field with this name. Other values,
 			// such as combined flags, give null here.
 			var fi = value.GetType().GetField(value.ToString());
-			var attribute = Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute)) as DescriptionAttribute;
+			var attribute = fi == null ? null : Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute)) as DescriptionAttribute;
 
 			if (attribute != null) {
 				return attribute.Description;
