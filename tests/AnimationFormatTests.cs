@@ -156,14 +156,16 @@ public class AnimationFormatTests
 	[Fact]
 	public void AnimationExporter_ColladaHoldsEachBonesMatrixPerPoseInHierarchyOrder()
 	{
-		// MocapContext.ExportAnimation with a .dae file: one TRANSFORM source a bone, column by column.
+		// MocapContext.ExportAnimation with a .dae file: one TRANSFORM source a bone, column by column,
+		// keyed one frame time apart (here NTSC video's, which is no whole fraction of a second).
 		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		Pose3D[] poses = CreatePoses();
+		TimeSpan frameTime = TimeSpan.FromTicks(333667);
 		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dae");
 		XDocument document;
 		try
 		{
-			new AnimationExporter().ExportAnimation(path, character, poses, FrameTime);
+			new AnimationExporter().ExportAnimation(path, character, poses, frameTime);
 			document = XDocument.Load(path);
 		}
 		finally
@@ -171,6 +173,8 @@ public class AnimationFormatTests
 			File.Delete(path);
 		}
 
+		foreach (var times in document.Descendants("FloatListXmlWriter").Where(e => e.Parent.Descendants("Value").Any(v => (string)v.Attribute("value") == "TIME")))
+			Assert.Equal(new[] { 0f, (float)frameTime.TotalSeconds }, times.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(ImporterBase.ParseFloat));
 		var sources = document.Descendants("FloatListXmlWriter").Where(e => e.Parent.Descendants("Value").Any(v => (string)v.Attribute("value") == "TRANSFORM")).ToList();
 		Assert.Equal(character.Bones.Count, sources.Count);
 		for (int i = 0; i < sources.Count; i++)

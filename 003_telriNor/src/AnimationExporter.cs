@@ -156,10 +156,8 @@ internal sealed class AnimationExporter : AnimationExporterBase
 		{
 			// The first key is always at time zero. Time is summed in double and cast per key.
 			yield return (float)time;
-			// The step is the reciprocal of whole frames per second. 0.04 s gives 25 fps and 0.04
-			// s steps. 0.03 s floors 33.3 to 33, so the step is about 0.0303 s. An interval above
-			// one second floors to 0, which makes every time after the first infinite.
-			time += 1 / Math.Floor(1 / timeBetweenPoses.TotalSeconds);
+			// The step is the interval between poses, in seconds.
+			time += timeBetweenPoses.TotalSeconds;
 		}
 	}
 
