@@ -87,13 +87,19 @@ sealed class AxisRotation : MatrixNode
 
 
     /// <summary>
-    /// CreateFromAxisAngle gives a unit quaternion only for a unit axis. Normalizing keeps the
-    /// resulting matrix a pure rotation when the stored axis has any other length.
+    /// CreateFromAxisAngle gives a unit quaternion only for a unit axis. Normalizing the axis
+    /// first keeps the resulting matrix a pure rotation by the stored angle when the stored axis
+    /// has any other length.
     /// </summary>
     public Quaternion GetRotation()
     {
         float radians = MathHelper.ToRadians(this.GetAngle());
-        Quaternion result = Quaternion.CreateFromAxisAngle(this.GetAxis(), radians);
+        Vector3 unitAxis = this.GetAxis();
+        if (unitAxis != Vector3.Zero)
+        {
+            unitAxis.Normalize();
+        }
+        Quaternion result = Quaternion.CreateFromAxisAngle(unitAxis, radians);
         result.Normalize();
         return result;
     }
