@@ -68,6 +68,7 @@ public sealed class BrightestPixelFinder : PostProcessEffect
     private Vector4 CalculateFrameLocation()
     {
         peakValue = new Vector4(0);
+        peakPosition = new Vector2(0, 0);
         Vector4[] texels = new Vector4[resultTexture.Width * resultTexture.Height];
         resultTexture.GetData(texels);
         Vector4 p;
