@@ -128,6 +128,30 @@ public class AnimationFormatTests
 	}
 
 	[Fact]
+	public void BvhCharacterLoader_ReadsMotionFollowedByBlankLines()
+	{
+		// MocapContext.Import with a .bvh file whose frame data ends in empty lines, as many files do.
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bvh");
+		try
+		{
+			File.WriteAllLines(path, new[]
+			{
+				Key(-1634214731), Key(-1634213897) + " Hips", Key(-1634217445), Key(-1634214349) + " 0 0 0",
+				Key(-1634214301) + " 3 " + Key(-1634215674) + " " + Key(-1634215642) + " " + Key(-1634215626),
+				Key(-1634214047), Key(-1634217445), Key(-1634214349) + " 0 1 0", Key(-1634217373), Key(-1634217373),
+				Key(-1634214715), Key(-1634214305) + ": 1", Key(-1634214240) + ": 0.04", "10 20 30", "", ""
+			});
+			var loader = new BvhCharacterLoader();
+			loader.LoadFromFile(path, null);
+			Assert.Single(loader.GetPoses());
+		}
+		finally
+		{
+			File.Delete(path);
+		}
+	}
+
+	[Fact]
 	public void BvhCharacterLoader_RefusesFileWithoutItsKeywordsWithItsOwnMessage()
 	{
 		// MocapContext.Import / ImportTargetCharacter with a .bvh file: a file without the header, one

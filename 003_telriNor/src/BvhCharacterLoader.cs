@@ -178,6 +178,10 @@ public sealed class BvhCharacterLoader : ImporterBase
         List<Pose3D> poses = new List<Pose3D>();
         while ((line = ReadLine()) != null)
         {
+            if (line.Length == 0)
+            {
+                continue;
+            }
             // Values are consumed per bone and channel in map order. A line with too few values
             // throws.
             string[] values = line.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
