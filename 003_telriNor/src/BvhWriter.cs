@@ -54,6 +54,7 @@ internal sealed class BvhWriter : AnimationExporterBase
 
     private void WriteBvh(string path, Character3D character, Pose3D[] poses, TimeSpan frameTime)
     {
+        var savedScale = Scale;
         Scale /= BvhCharacterLoader.importScale;
         Bone3D root = FindRootBone(character);
 
@@ -82,6 +83,7 @@ internal sealed class BvhWriter : AnimationExporterBase
             writer.WriteLine(string.Empty);
         }
         writer.Close();
+        Scale = savedScale;
     }
 
     /// <summary>
