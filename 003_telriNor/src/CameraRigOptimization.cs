@@ -175,6 +175,8 @@ internal sealed class CameraRigOptimization : OptimizationProblem
                 var lb = frame.VisibilityCache[l];
                 var rs = frame.ChildCache[r];
                 var rb = frame.VisibilityCache[r];
+                if (lb == null || rb == null)
+                    continue;
 
                 for (var i = 0; i < ls.Length; i++)
                 {
@@ -185,11 +187,12 @@ internal sealed class CameraRigOptimization : OptimizationProblem
                         {
                             if (rb[j] == false)
                             {
-                                // When the right list is at least as long, only j ≥ i is paired.
+                                // When the right list is longer, only j ≥ i is paired.
                                 // When the left list is longer, only j ≤ i. With equal lengths
                                 // only i == j is paired.
-                                if ((rs.Length >= ls.Length && i <= j) ||
-                                    (rs.Length <= ls.Length && i >= j))
+                                if ((rs.Length > ls.Length && i <= j) ||
+                                    (rs.Length < ls.Length && i >= j) ||
+                                    i == j)
                                 {
                                     var p1 = ls[i];
 
