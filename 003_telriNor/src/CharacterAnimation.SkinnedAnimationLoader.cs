@@ -318,6 +318,9 @@ public sealed class SkinnedAnimationLoader : ImporterBase
             map = CreateDefaultMapping(character, GetCharacter());
         }
 
+        if (map == null)
+            return null;
+
         map.MapName = "SoldierOneMapping";
         map.RolloverPose = upAxisCorrection;
         map.BodyDistortion = 0.7f;
