@@ -605,6 +605,7 @@ public sealed class CharacterModel : Scene
         // Requires Cameras to hold at least one camera. Camera 0 is reused and reset, not
         // replaced.
         DefaultCamera = Cameras[0];
+        CurrentCameraIndex = 0;
         DefaultCamera.ResolutionWidth = resolution_width;
         DefaultCamera.ResolutionHeight = resolution_height;
         DefaultCamera.Position = Scene.DefaultCameraPosition;
@@ -760,7 +761,7 @@ public sealed class CharacterModel : Scene
             {
                 if (ShowBackground)
                 {
-                    depthVisualizer.SetOutputTexture(PrimaryBackground[CurrentCameraIndex]);
+                    depthVisualizer.SetOutputTexture((PrimaryBackground == null) ? null : PrimaryBackground[CurrentCameraIndex]);
                 }
                 else
                 {
