@@ -232,6 +232,9 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
         if (frame.weight != 1f) {
             model.Character3DVisualizer.SetTransform(Matrix.CreateScale(frame.weight));
             model.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(frame.weight));
+        } else {
+            model.Character3DVisualizer.SetTransform(Matrix.Identity);
+            model.Character3DVisualizer.Skin.SetTransform(Matrix.Identity);
         }
         model.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, frame.matrixCache);
     }

@@ -202,6 +202,11 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
             model.Character3DVisualizer.SetTransform(Matrix.CreateScale(frame.weight));
             model.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(frame.weight));
         }
+        else
+        {
+            model.Character3DVisualizer.SetTransform(Matrix.Identity);
+            model.Character3DVisualizer.Skin.SetTransform(Matrix.Identity);
+        }
         model.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, frame.matrixCache);
     }
 
