@@ -208,7 +208,7 @@ public sealed class CharacterView : SceneComponent
         // Needs a positive mass, since the center of mass is weighted by it. The marker is drawn
         // twice: a flat disc projected to the ground (Y = 0) and a small sphere at the real
         // position.
-        if (character3D.Mass > 0 && showCenterOfMass)
+        if (character3D.Mass > 0 && showCenterOfMass && joints != null && bones != null)
         {
             Vector3 comPosition = character3D.GetCenterOfMass(boneTransforms);
             Vector3 vectorh = comPosition;
