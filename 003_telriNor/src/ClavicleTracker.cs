@@ -58,7 +58,7 @@ public sealed class ClavicleTracker : EnergyFunctionBase
 
     private Vector3 GetPreferredChildOffset(Bone3D bone, Pose3D pose)
     {
-        float angle = this.character.GetPreferedClavicleAngleInDegrees(this.character.LClavicle, pose);
+        float angle = this.character.GetPreferedClavicleAngleInDegrees(bone, pose);
         EulerAngles123 rotation = default(EulerAngles123);
         rotation.RZDegrees = angle;
         // Only the first child counts, so each clavicle needs at least one child.
