@@ -470,6 +470,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     {
                         ModelEntry controller = this.m_collada.FindToken(instance.GetName());
                         ReadSkinnedMesh(controller);
+                        break;
                     }
                 }
                 else
