@@ -228,9 +228,9 @@ public sealed class CornerDetectPass : EffectPass2
                 if (i != j)
                 {
                     Vector2 closeness = edgeData[i].Offset - edgeData[j].Offset;
-                    // The difference is signed, so the test is not symmetric: (i, j) may pass
-                    // while (j, i) fails.
-                    float normalDifference = edgeData[i].Tint.Z - edgeData[j].Tint.Z;
+                    // The difference is absolute, so the test is symmetric: (i, j) passes
+                    // exactly when (j, i) does.
+                    float normalDifference = Math.Abs(edgeData[i].Tint.Z - edgeData[j].Tint.Z);
 
                     // When both offset lengths are equal, each visit picks the other point, so
                     // both points can be removed.
