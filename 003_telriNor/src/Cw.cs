@@ -108,11 +108,11 @@ public sealed class CapsuleCollisionTerm : EnergyFunctionBase
             }
         }
 
-        var region = new Rectangle(0, 0, 1, 1);
+        var region = new Rectangle(0, 0, frameCount, pairDataSize);
         // XNA refuses SetData on a texture that is still bound to the device, so sampler 0 is
         // cleared first.
         _host.GraphicsDevice.Textures[0] = null;
-        _capsuleTexture.SetData(0, region, data, 0, 1, SetDataOptions.Discard);
+        _capsuleTexture.SetData(0, region, data, 0, data.Length, SetDataOptions.Discard);
         _renderTargetBuilder.CreateRenderTarget((TextureSurface)_capsuleTexture);
         ReadResults(resultsBuffer);
     }
