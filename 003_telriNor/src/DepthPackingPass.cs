@@ -207,7 +207,7 @@ public sealed class DepthPackingPass : ProjectorBase
             {
                 scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channels[cameraIndex, channel];
                 scene.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1f, 0);
-                int cameraFirst = firstPose + cameraIndex * Rows * Columns * m_channels.GetLength(1);
+                int cameraFirst = firstPose;
                 int channelFirst = cameraFirst + channel * Rows * Columns;
                 for (int row = 0; row < Rows; row++)
                 {
