@@ -92,7 +92,7 @@ public sealed class DifferentialEvolutionSolver
                 for (int i = 0; i < 6; i++)
                     _randVectors[i] = _arhsPop[_randNumTab[i]];
 
-                Optimizer.Generate(crossoverRate, mutationFactor, _nJ, _nPop[j], _tmp, _randVectors);
+                Optimizer.Generate(mutationFactor, crossoverRate, _nJ, _nPop[j], _tmp, _randVectors);
             }
 
             // The whole trial population is scored at once. f must hold at least populationSize

@@ -130,7 +130,7 @@ public sealed class EvolutionOptimizer
                     // The trial starts as a copy of member i. MinTol holds the best vector as of
                     // the start of this generation, because it is only refreshed after the whole
                     // population is processed.
-                    model.Generate(CrossoverRate, ScaleFactor, Dimensions, PtsLow, MinTol, ModelPool);
+                    model.Generate(ScaleFactor, CrossoverRate, Dimensions, PtsLow, MinTol, ModelPool);
 
                     double s = function.Evaluate(PtsLow);
                     ++Evaluations;
