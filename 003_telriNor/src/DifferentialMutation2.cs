@@ -16,7 +16,7 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
             noiseScale += source.NextFraction();
             sampleIndex2++;
         }
-        noiseScale -= 6;
+        noiseScale = (noiseScale - 6) * standartDeviation;
 
         sampleIndex = 0;
         while (sampleIndex < size)
