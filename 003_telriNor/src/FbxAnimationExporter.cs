@@ -20,7 +20,8 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
     public override void Export(string filePath, Character3D skeleton, Pose3D[] poses, TimeSpan timePerFrame)
     {
         // This must run before createNode, which scales bone offsets by positionScale. The
-        // division is applied to the field on every call.
+        // field is restored once the node animations are built.
+        var basePositionScale = positionScale;
         positionScale /= BvhCharacterLoader.importScale;
 
         zalleLixFbxScene scene;
@@ -37,6 +38,7 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
         }
         // Nodes are later indexed by bone index, so the depth-first skeleton-node order must match
         // bone order.
+        nodes.Clear();
         crawlNodes(scene.RootNode);
 
         List<NodeAnimation> nodeAnimations = new List<NodeAnimation>();
@@ -145,6 +147,8 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
 
             nodeAnimations.Add(nodeAnimation);
         }
+
+        positionScale = basePositionScale;
 
         // Euler angles are derived after the offset correction, so they match the exported
         // quaternions.
