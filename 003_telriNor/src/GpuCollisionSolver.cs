@@ -158,6 +158,10 @@ public class GpuCollisionSolver : EnergyFunctionBase
 	public Vector4[] ComputeCollisionResults(AnimationFrame[] array)
 	{
 		// This replaces the shared CapsuleData texture and builds a separate effect on each call.
+		if (this.CapsuleData != null)
+		{
+			this.CapsuleData.Dispose();
+		}
 		this.CapsuleData = new Texture2D(this.Scene.GraphicsDevice, 68, 256, 1, TextureUsage.None, SurfaceFormat.Vector4);
 		TextureBlendEffect2 blendEffect = new TextureBlendEffect2(this.Scene.GraphicsDevice, this.EffectName, SurfaceFormat.Vector4, 34, 256);
 		Vector4[] array2 = new Vector4[this.CapsuleCount * 2 * array.Length];
