@@ -309,12 +309,12 @@ internal sealed class GroundAlignmentJob : ProcessingStep
                              midSum * midSum;
         if (Math.Abs(denominator) > Double.Epsilon)
         {
-            m_principlePointOffsetX = (((wSum * yzSum - yOffset * zOffset)
+            m_principlePointOffsetX = (((yOffset * zOffset - wSum * yzSum)
                                         * (wSum * xzSum - xOffset * zOffset) -
                                         (xOffset * yOffset - wSum * xySum)
                                         * (wSum * zzSum - zOffset * zOffset))) / denominator;
 
-            m_principlePointOffsetZ = ((xySum * wSum - xOffset * yOffset)
+            m_principlePointOffsetZ = ((xOffset * yOffset - xySum * wSum)
                                       * (wSum * xzSum - xOffset * zOffset) -
                                       (yOffset * zOffset - wSum * yzSum)
                                       * (wSum * xxSum - xOffset * xOffset)) / denominator;
