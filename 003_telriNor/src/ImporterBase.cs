@@ -198,6 +198,8 @@ public abstract class ImporterBase
             System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
         System.Runtime.InteropServices.Marshal.Copy(btmmap.Scan0, imageData, 0, imageData.Length);
+        bmp.UnlockBits(btmmap);
+        bmp.Dispose();
 
         dummyTexture.SetData(imageData);
         return dummyTexture;
