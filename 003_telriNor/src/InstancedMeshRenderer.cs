@@ -115,7 +115,9 @@ public abstract class InstancedMeshRenderer : ShadedMesh {
         // Both streams are unbound so later draws do not inherit the instance buffer or its
         // frequency.
         streams[0].SetSource(null, 0, 0);
+        streams[0].SetFrequency(1);
         streams[1].SetSource(null, 0, 0);
+        streams[1].SetFrequency(1);
     }
 
     /// <summary>
