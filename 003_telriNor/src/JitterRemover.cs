@@ -112,7 +112,7 @@ static class JitterRemover
             e = i;
         }
 
-        for (int i = b; i < e; i++)
+        for (int i = b; i <= e; i++)
         {
             context.Project.Frames[i].targetPose = null;
             // This requires blendPose in every frame of the range. AreFramesComplete reports the
