@@ -27,6 +27,7 @@ public sealed class LimbPoseAligner
     bool finishedWork;
     object lockObject = new object();
     AutoResetEvent resetEvent = new AutoResetEvent(false);
+    int completedJobs;
 
     public LimbPoseAligner(Limb3D limb, Dictionary<Bone3D, Bone3D> charcTrans)
     {
@@ -94,7 +95,8 @@ public sealed class LimbPoseAligner
                 lock (lockObject)
                 {
                     finishedWork = true;
-                    this.SolveLimb(this.endPoints, this.pose);
+                    this.SolveLimb(endPoints, currentPose);
+                    completedJobs++;
                 }
                 resetEvent.Set();
             });
@@ -103,14 +105,20 @@ public sealed class LimbPoseAligner
 
     public void WaitForCompletion()
     {
-        // An AutoResetEvent releases one waiter per Set, so each finished job lets one wait
-        // through.
-        if (resetEvent.WaitOne())
+        // Each finished job is counted, so each one lets one wait through; the event only wakes
+        // the waiter to check the count again.
+        while (true)
         {
             lock (lockObject)
             {
-                finishedWork = false;
+                if (completedJobs > 0)
+                {
+                    completedJobs--;
+                    finishedWork = false;
+                    return;
+                }
             }
+            resetEvent.WaitOne();
         }
     }
 }
