@@ -13,7 +13,7 @@ public  sealed class LimitTextureEffect : PostProcessEffect
 	{
 		character = model.Character3D;
 		cameraCount = model.Cameras.Count;
-		collisionData = new Vector4[ objectCount ];
+		collisionData = new Vector4[ character.Bones.Count * objectCount ];
 		int index = 0;
 		int boneIndex = 0;
 		while ( boneIndex < character.Bones.Count )
@@ -31,7 +31,7 @@ public  sealed class LimitTextureEffect : PostProcessEffect
 			}
 			boneIndex++;
 		}
-		collisionTexture = new  Texture2D( device, cameraCount, objectCount, 1, TextureUsage.None, SurfaceFormat.Vector4 );
+		collisionTexture = new  Texture2D( device, collisionData.Length, 1, 1, TextureUsage.None, SurfaceFormat.Vector4 );
 		collisionTexture.SetData<Vector4>( collisionData );
 		effect.Parameters[ StringLookup.LoadString(-1634237545) ].SetValue( collisionTexture );
 		limitParameter = effect.Parameters[ StringLookup.LoadString(-1634237843) ];
