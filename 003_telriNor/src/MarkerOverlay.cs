@@ -42,7 +42,10 @@ public sealed class MarkerOverlay : SceneComponent
         UpdateInstances();
         for (int i = 0; i < instances.Length; i++)
         {
-            instances[i].Tint = pickColor;
+            if (instances[i].Tint.W > 0f)
+            {
+                instances[i].Tint = pickColor;
+            }
         }
         renderer.DrawUnlit(scene, instances);
     }
