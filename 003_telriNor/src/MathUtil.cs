@@ -348,7 +348,7 @@ public sealed class CameraCalibrator
         {
             if (camera.SyncDelay > 0)
             {
-                Microsoft.Xna.Framework.Vector2 val2 = Vector2.Zero;
+                Microsoft.Xna.Framework.Vector2 val2 = val;
                 if (frameIndex < project.Frames.Length - 1)
                 {
                     if (project.CalibrationFrames[frameIndex + 1].Points != null)
@@ -361,7 +361,7 @@ public sealed class CameraCalibrator
             }
             else if (camera.SyncDelay < 0)
             {
-                Microsoft.Xna.Framework.Vector2 val1 = Vector2.Zero;
+                Microsoft.Xna.Framework.Vector2 val1 = val;
                 if (frameIndex > 0 && project.CalibrationFrames[frameIndex - 1].Points != null)
                 {
                     val1 = project.CalibrationFrames[frameIndex - 1].Points[cameraIndex];
@@ -654,6 +654,8 @@ public sealed class CameraCalibrator
                 pair_dist[p] = (prev.Value - res).Length();
             }
 
+            da -= Project.Cameras[c].Position;
+            db -= Project.Cameras[d].Position;
             da.Normalize();
             db.Normalize();
 
