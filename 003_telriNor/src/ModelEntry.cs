@@ -69,9 +69,8 @@ internal sealed class ModelEntry : XmlDocumentBase
 
     public override int GetHashCode()
     {
-        // Needs Model to be set. An entry read without a model child cannot be hashed, although
-        // Equals still works on it.
-        return (GetKey() ?? string.Empty).GetHashCode() ^ (GetTag() ?? string.Empty).GetHashCode() ^ Model.GetHashCode();
+        // An entry read without a model child has a null Model, which contributes 0 to the hash.
+        return (GetKey() ?? string.Empty).GetHashCode() ^ (GetTag() ?? string.Empty).GetHashCode() ^ (object.ReferenceEquals(Model, null) ? 0 : Model.GetHashCode());
     }
 
     public static bool operator ==(ModelEntry lhs, ModelEntry rhs)
