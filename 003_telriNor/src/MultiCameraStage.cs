@@ -68,7 +68,7 @@ public sealed class MultiCameraStage : PoseRetargeter
             for (int i = 0; i < cameras.Count; ++i)
             {
                 lastEstimate.cameras.Add(cameras[i].Clone());
-                if (i > 1)
+                if (i > 0)
                 {
                     float altitude = cameras[i].Altitude;
                     float azimuth = cameras[i].Azimuth;
