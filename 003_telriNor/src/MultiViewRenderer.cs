@@ -352,9 +352,9 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
                     model.GraphicsDevice.RenderState.ColorWriteChannels = writeChannels[j];
 
-                    // Depth is cleared between chunks only when clearBetweenPasses is set and only
-                    // after the first camera and the first chunk.
-                    if (j > 0 && camera > 0 && clearBetweenPasses)
+                    // Depth is cleared before every chunk except the first of the first camera,
+                    // which the clear above already covers.
+                    if (j > 0 || camera > 0)
                     {
                         model.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1.0f, 0);
                     }
