@@ -246,7 +246,7 @@ public sealed partial class NelderMeadOptimizer
 			}
 			else
 			{
-				for (int j = 1; j < this.simplex.Length - 1; j++)
+				for (int j = 1; j < this.simplex.Length; j++)
 				{
 					// Shrink keeps the best vertex fixed and pulls the others toward it by the
 					// shrink factor.
@@ -270,7 +270,7 @@ public sealed partial class NelderMeadOptimizer
 			}
 			else
 			{
-				for (int k = 1; k < this.simplex.Length - 1; k++)
+				for (int k = 1; k < this.simplex.Length; k++)
 				{
 					this.simplex[k] = this.simplex[0] + this.shrink * (this.simplex[k] - this.simplex[0]);
 					this.values[k] = this.Evaluate(this.simplex[k]);
