@@ -28,7 +28,7 @@ sealed class PlaneFitProblem : OptimizationProblem
         // Two directions for tilting the normal. Near UnitX or UnitZ, the cross product with that
         // axis would be close to zero, so fixed axes are used instead.
         if (
-            (optimalPlane.Normal - Vector3.UnitX).Length() < VectorMath.Epsilon
+            Vector3.Cross(optimalPlane.Normal, Vector3.UnitX).Length() < VectorMath.Epsilon
         )
         {
             this.gradMove1 = Vector3.UnitY;
@@ -36,7 +36,7 @@ sealed class PlaneFitProblem : OptimizationProblem
         }
         else
             if (
-                (optimalPlane.Normal - Vector3.UnitZ).Length() < VectorMath.Epsilon
+                Vector3.Cross(optimalPlane.Normal, Vector3.UnitZ).Length() < VectorMath.Epsilon
             )
             {
                 this.gradMove1 = Vector3.UnitY;
