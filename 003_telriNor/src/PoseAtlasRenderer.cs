@@ -97,10 +97,10 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
                     // Row k, column i * entriesPerSensor + j. Each row holds sensorCount *
                     // entriesPerSensor texels.
                     int arrayIndex = (sensorCount * entriesPerSensor) * k + i * entriesPerSensor + j;
-                    texIndices[arrayIndex].X = getUvNumber(0, k);
-                    texIndices[arrayIndex].Y = getUvNumber(1, k);
-                    texIndices[arrayIndex].Z = getUvNumber(2, k);
-                    texIndices[arrayIndex].W = getUvNumber(3, k);
+                    texIndices[arrayIndex].X = getUvNumber(0, j * 4 * width * height + k);
+                    texIndices[arrayIndex].Y = getUvNumber(1, j * 4 * width * height + k);
+                    texIndices[arrayIndex].Z = getUvNumber(2, j * 4 * width * height + k);
+                    texIndices[arrayIndex].W = getUvNumber(3, j * 4 * width * height + k);
                     // Each column maps to its sensor number i. The value does not depend on k, so
                     // repeating it across rows leaves the same result.
                     sensorIndices[i * entriesPerSensor + j] = i;
