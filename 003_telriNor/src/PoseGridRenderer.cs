@@ -228,12 +228,16 @@ public sealed class PoseGridRenderer : EnergyFunctionBase
         Matrix view = _game.Cameras[ActiveCameraIndex].View;
         Matrix projection = _game.Cameras[ActiveCameraIndex].Projection;
 
-        // Only weights other than 1 change the transforms; with weight 1 the last transform set
-        // stays in effect.
+        // Weights other than 1 scale the transforms; with weight 1 the identity transform is set.
         if (pose.weight != 1.0f)
         {
             _game.Character3DVisualizer.SetTransform(Matrix.CreateScale(pose.weight));
             _game.Character3DVisualizer.Skin.SetTransform(Matrix.CreateScale(pose.weight));
+        }
+        else
+        {
+            _game.Character3DVisualizer.SetTransform(Matrix.Identity);
+            _game.Character3DVisualizer.Skin.SetTransform(Matrix.Identity);
         }
 
         _game.Character3DVisualizer.Skin.UpdateBoneTransforms(view, projection, pose.matrixCache);
