@@ -67,7 +67,7 @@ public sealed class PoseTextureEncoder : PostProcessEffect
         this.parentTexture = new Microsoft.Xna.Framework.Graphics.Texture2D(graphicsDevice, character.Bones.Count, 1, 1, Microsoft.Xna.Framework.Graphics.TextureUsage.None, Microsoft.Xna.Framework.Graphics.SurfaceFormat.Single);
         this.parentTexture.SetData<float>(this.parentIndices);
         this.effect.Parameters[StringLookup.LoadString(-1634253815)].SetValue(this.parentTexture);
-        this.effect.Parameters[StringLookup.LoadString(-1634253713)].GetValueInt32();
+        this.effect.Parameters[StringLookup.LoadString(-1634253713)].SetValue(this.maxDepth);
         this.effect.Parameters[StringLookup.LoadString(-1634253702)].SetValue(this.rotationTexture);
         this.effect.Parameters[StringLookup.LoadString(-1634253739)].SetValue(this.TranslationTexture);
         // Puts the bind pose into every row, so rows that a later upload of fewer than capacity
