@@ -246,9 +246,11 @@ public sealed class RadialBlurEffect : EffectPass2
             Texture2D bluredTemporary = RenderRotated(temporary.Result, a, centre);
             unblurred.Apply(bluredTemporary);
 
-            // Draws and presents the running result after every rotation, leaving the back buffer
-            // as the render target.
+            // When DEBUG_RADIAL_BLUR is defined, draws and presents the running result after every
+            // rotation, leaving the back buffer as the render target.
+#if DEBUG_RADIAL_BLUR
             TemporaryBlurRender(unblurred.Result);
+#endif
         }
 
         return unblurred.Result;
