@@ -6,7 +6,7 @@ internal static class ResourceStreamLoader
 {
     public static Stream OpenResource(string relativePath)
     {
-        var assemblyName = typeof(ResourceStreamLoader).Assembly.FullName;
+        var assemblyName = typeof(ResourceStreamLoader).Assembly.GetName().Name;
 
         // Pack URIs need forward slashes, e.g. "img\a.png" becomes
         // "/<assembly>;component/img/a.png".

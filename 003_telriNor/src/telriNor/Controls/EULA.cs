@@ -29,7 +29,7 @@ namespace telriNor.Controls
         {
             // The RTF is a resource of the owner's assembly, so Owner must be set before this
             // runs.
-            string s = Owner.GetType().Assembly.FullName;
+            string s = Owner.GetType().Assembly.GetName().Name;
             string uri = "/" + s + ";component/Tools/EULA.rtf";
             Uri rtfUri = new Uri(uri, UriKind.Relative);
             StreamResourceInfo resourceInfo = 
