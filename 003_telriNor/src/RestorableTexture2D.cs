@@ -44,10 +44,16 @@ public sealed class RestorableTexture2D : Texture2D
         // Copies the source's texels into this texture straight away.
         NotifyContextReset();
 
-        // The handler is never removed, so the device holds a reference to this texture.
-        GraphicsDevice.DeviceReset += delegate(object sender, EventArgs e)
+        // The handler is removed when this texture is disposed.
+        GraphicsDevice device = GraphicsDevice;
+        EventHandler onReset = delegate(object sender, EventArgs e)
         {
             NotifyContextReset();
+        };
+        device.DeviceReset += onReset;
+        Disposing += delegate(object sender, EventArgs e)
+        {
+            device.DeviceReset -= onReset;
         };
     }
 
@@ -74,9 +80,15 @@ public sealed class RestorableTexture2D : Texture2D
         m_scratchAreaForRetrieve = new byte[width * height * bpp];
         // The copy is read back after SetData, so it matches what the texture holds.
         GetData(m_scratchAreaForRetrieve);
-        GraphicsDevice.DeviceReset += delegate(object sender, EventArgs e)
+        GraphicsDevice device = GraphicsDevice;
+        EventHandler onReset = delegate(object sender, EventArgs e)
         {
             NotifyContextReset();
+        };
+        device.DeviceReset += onReset;
+        Disposing += delegate(object sender, EventArgs e)
+        {
+            device.DeviceReset -= onReset;
         };
     }
 

@@ -32,7 +32,12 @@ namespace Microsoft.Xna.Framework.Graphics
         internal byte[] store;
         public GraphicsDevice GraphicsDevice { get; internal set; }
         public bool IsDisposed { get; private set; }
-        public void Dispose() => IsDisposed = true;
+        public event EventHandler Disposing;
+        public void Dispose()
+        {
+            Disposing?.Invoke(this, EventArgs.Empty);
+            IsDisposed = true;
+        }
 
         // Copies rows of a rectangle (rowBytes * rows) between the store and a typed array.
         internal void Copy<T>(bool set, T[] data, int startIndex, int elementCount, int offset = 0, int rowBytes = -1, int rows = 1, int pitch = 0) where T : struct
