@@ -61,7 +61,7 @@ internal sealed class Triangle
         if (IsDegenerate() || other.IsDegenerate())
             return 0f;
 
-        float cosine = Vector3.Dot(Normal, other.Normal);
+        float cosine = MathHelper.Clamp(Vector3.Dot(Normal, other.Normal), -1f, 1f);
         return (float)Math.Acos(cosine);
     }
 
