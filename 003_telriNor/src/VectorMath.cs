@@ -139,7 +139,7 @@ public sealed class VectorMath
 
         Vector3 cross = Vector3.Cross(from, to);
         float dot = Vector3.Dot(from, to);
-        float angle = (float)Math.Acos(dot);
+        float angle = (float)Math.Acos(MathHelper.Clamp(dot, -1f, 1f));
         // For unit vectors, (cross, 1 + dot) is twice the half-angle quaternion, so normalizing it
         // gives the rotation. For example, X to Y gives (0,0,1,1), which is 90° about Z.
         Quaternion rotation = new Quaternion(cross.X, cross.Y, cross.Z, 1f + dot);
@@ -172,7 +172,7 @@ public sealed class VectorMath
         Vector3 cross = Vector3.Cross(from, to);
         float dot = Vector3.Dot(from, to);
         Quaternion rotation = new Quaternion(cross.X, cross.Y, cross.Z, 1f + dot);
-        float angle = (float)Math.Acos(dot);
+        float angle = (float)Math.Acos(MathHelper.Clamp(dot, -1f, 1f));
         if (Math.Abs(Math.Abs(angle) - MathHelper.Pi) < AngleTolerance)
         {
             Vector3 axis = Vector3.Cross(from, Vector3.UnitX);
