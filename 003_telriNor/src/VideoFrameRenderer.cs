@@ -51,7 +51,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 	private PoseAtlasRenderer atlasRenderer;
 	
 	private System.Collections.Generic.List<Camera> cameras;
-	private bool clearDepthPerChannel = false;
+	private bool clearDepthPerChannel = true;
 
 
 	public int GetResolutionWidth()
