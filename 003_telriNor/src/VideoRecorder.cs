@@ -141,11 +141,14 @@ public sealed class VideoRecorder
         };
         // 3 offers key-frame and data-rate choices; 1 is the stream count.
         bool accepted = AviNative.AVISaveOptions(ownerHandle, 3, 1, ref recorder.compressedStream, ref options);
-        AviNative.AVISaveOptionsFree(1, ref options);
         // Options are kept only when the user confirms.
         if (accepted)
         {
             DefaultOptions = options;
+        }
+        else
+        {
+            AviNative.AVISaveOptionsFree(1, ref options);
         }
         recorder.Release();
     }
