@@ -6,6 +6,7 @@ public sealed class ViewportOverlay : SceneComponent
 {
     public Vector2 scaleFactor, offset;
     protected Vector3[] frameVertices;
+    private VertexDeclaration vertexDeclaration;
 
     public ViewportOverlay()
     {
@@ -81,7 +82,9 @@ public sealed class ViewportOverlay : SceneComponent
         scene.DefaultEffect.Begin(SaveStateMode.SaveState);
 
         scene.GraphicsDevice.RenderState.CullMode = CullMode.None;
-        scene.GraphicsDevice.VertexDeclaration = new VertexDeclaration(scene.GraphicsDevice, VertexPositionColorTexture.VertexElements);
+        if (vertexDeclaration == null)
+            vertexDeclaration = new VertexDeclaration(scene.GraphicsDevice, VertexPositionColorTexture.VertexElements);
+        scene.GraphicsDevice.VertexDeclaration = vertexDeclaration;
 
         // Draw the lines.
         for (int technique = 0; technique < scene.DefaultEffect.Techniques.Count; technique++)
