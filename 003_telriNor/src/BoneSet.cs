@@ -25,7 +25,6 @@ internal sealed class BoneSet : XmlDocumentBase
         {
             { StringLookup.LoadString(-1634212856), () => Bones.Add(new NamedGroup(reader)) }
         });
-        reader.Skip();
     }
 
     public string GetBoneName()

@@ -31,7 +31,6 @@ internal sealed class ClipDocument : XmlDocumentBase
         };
         // Settings stay null if no settings child is present; GetHashCode treats that case as 0.
         ReadChildElements(reader, parsers);
-        reader.Skip();
     }
 
     public string GetLabel()

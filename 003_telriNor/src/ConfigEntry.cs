@@ -29,7 +29,6 @@ internal sealed class ConfigEntry : XmlDocumentBase
             { StringLookup.LoadString(-1634213798), () => this.SetTarget(new ContainerElement(reader, StringLookup.LoadString(-1634213798))) },
             { StringLookup.LoadString(-1634213716), () => this.SetTarget(new ContainerElement(reader, StringLookup.LoadString(-1634213716))) }
         });
-        reader.Skip();
     }
 
     public override bool Equals(object obj)

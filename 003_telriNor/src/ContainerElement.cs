@@ -36,9 +36,6 @@ sealed class ContainerElement : XmlDocumentBase
         // the first.
         handlers.Add(StringLookup.LoadString(-1634214927), () => this.SetContent(new CalibrationPair(r)));
         XmlDocumentBase.ReadChildElements(r, handlers);
-
-        // Moves the reader past the current node before returning to the caller.
-        r.Skip();
     }
 
     public CalibrationPair GetContent()

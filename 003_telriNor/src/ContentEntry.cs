@@ -27,7 +27,6 @@ internal sealed class ContentEntry : XmlDocumentBase {
             this.SetPayload(new Group(reader));
         });
         XmlDocumentBase.ReadChildElements(reader, parsers);
-        reader.Skip();
     }
 
     public string GetKey() {

@@ -50,9 +50,6 @@ internal sealed class ContentReference : XmlDocumentBase
 			{
 				{ "Actions", delegate { Parts = new TrackDocument(reader); } },
 			});
-
-		// Moves the reader past this element so the caller continues with whatever follows it.
-		reader.Skip();
 	}
 
 	/// <summary>

@@ -377,7 +377,6 @@ internal sealed class CalibrationPair : XmlDocumentBase
             { StringLookup.LoadString(-1634214973), () => SetPrimaryEntry(new XmlTextElement(reader)) },
             { StringLookup.LoadString(-1634215146), () => SetSecondaryEntry(new NamedColor(reader)) }
         });
-        reader.Skip();
     }
 
     public XmlTextElement GetPrimaryEntry()

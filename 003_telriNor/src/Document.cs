@@ -552,7 +552,6 @@ sealed class Document : XmlDocumentBase
 				}
 			}
 		});
-		reader.Skip();
 	}
 	public override bool Equals(object obj)
 	{

@@ -27,7 +27,6 @@ internal sealed class DocumentReference : XmlDocumentBase
         elementOpenHandlers.Add(StringLookup.LoadString(-1634213613), () => SetCalibration(new XmlConfigElement(xmlReader)));
         elementOpenHandlers.Add(StringLookup.LoadString(-1634213533), () => SetFilter(new XmlElementWrapper(xmlReader)));
         ReadChildElements(xmlReader, elementOpenHandlers);
-        xmlReader.Skip();
     }
 
     public string GetLabel()

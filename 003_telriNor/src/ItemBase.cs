@@ -61,9 +61,6 @@ internal abstract class ItemBase : XmlDocumentBase
             { StringLookup.LoadString(-1634213395), () => Keyframes.Add(new IndexGroup(reader, GetVersion())) },
             { StringLookup.LoadString(-1634213459), () => Bones.Add(new IndexGroup(reader, GetFormatVersion())) }
         });
-
-        // Moves the reader past this element's end, so the next sibling can be read.
-        reader.Skip();
     }
 
     public void TransformVertices(Matrix transform)

@@ -46,8 +46,6 @@ internal sealed class ItemEntry : XmlDocumentBase
             SetTrailer(new NamedStringList(reader));
         });
         ReadChildElements(reader, dictionary);
-        // Moves the reader past the current node before returning to the caller.
-        reader.Skip();
     }
 
     private bool HasContent()

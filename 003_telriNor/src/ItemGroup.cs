@@ -25,9 +25,6 @@ internal sealed class ItemGroup : XmlDocumentBase
         // document order.
         handlers.Add(StringLookup.dun(-1634220772), () => items.Add(new NameValuePair(reader)));
         XmlDocumentBase.ReadChildElements(reader, handlers);
-        // Moves past the group's end element so the caller's reader is positioned at the next
-        // sibling.
-        reader.Skip();
     }
 
     public override void WriteXml(XmlWriter writer)

@@ -37,9 +37,6 @@ internal sealed class ItemGroup2 : XmlDocumentBase
             { StringLookup.LoadString(-1634220772), () => Children().Add(new NameValuePair(reader)) },
         };
         XmlDocumentBase.ReadChildElements(reader, inputs);
-
-        // Skip moves past the rest of this element, so the caller continues at the next node.
-        reader.Skip();
     }
 
     public void LoadGeometry(IList<ItemEntry> entries)

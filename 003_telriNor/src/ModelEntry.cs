@@ -25,7 +25,6 @@ internal sealed class ModelEntry : XmlDocumentBase
         {
             { StringLookup.LoadString(-1634214934), () => Model = new ContentModel(reader) }
         });
-        reader.Skip();
     }
 
     public override void WriteXml(XmlWriter writer)

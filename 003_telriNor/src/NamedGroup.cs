@@ -33,9 +33,6 @@ internal sealed class NamedGroup : XmlDocumentBase
         elementActions.Add(StringLookup.LoadString(-1634213632), () => Items.Add(new DocumentReference(reader)));
         elementActions.Add(StringLookup.LoadString(-1634213378), () => SetSource(new ConfigEntry(reader)));
         ReadChildElements(reader, elementActions);
-
-        // Leaves the reader past this element.
-        reader.Skip();
     }
 
     public string GetGroupName()

@@ -25,9 +25,6 @@ internal sealed class NodeGroup : XmlDocumentBase
         {
             { StringLookup.LoadString(-1634213515), () => GetItems().Add(new SceneNode(reader)) }
         });
-        // Skip moves the reader past the current node and its children before control returns to
-        // the caller.
-        reader.Skip();
     }
 
     public override void WriteXml(XmlWriter writer)

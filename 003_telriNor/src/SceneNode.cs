@@ -101,7 +101,6 @@ internal sealed class SceneNode : XmlDocumentBase
                 transform.SetLabel(StringLookup.LoadString(-1634213539));
                 this.AddElement(transform);
             }
-            reader.Skip();
         }
 
     }

@@ -57,9 +57,6 @@ internal sealed class SpriteEntry : XmlDocumentBase
 				{ "BoneInfos", delegate { Items.Add(new TextValue(reader)); } },
 				{ "BoneTranslator", delegate { SetTarget(new ClipSettings(reader)); } },
 			});
-
-		// Moves the reader past this element so the caller continues with whatever follows it.
-		reader.Skip();
 	}
 
 	/// <summary>

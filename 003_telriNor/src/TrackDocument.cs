@@ -49,8 +49,6 @@ internal sealed class TrackDocument : XmlDocumentBase
         {
             item.Build(GetEntries(), GetGroups());
         }
-        // Moves the reader past this element so the caller continues with the next sibling.
-        reader.Skip();
     }
 
     public override void WriteXml(XmlWriter writer)

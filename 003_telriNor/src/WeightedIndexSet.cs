@@ -34,7 +34,6 @@ internal sealed class WeightedIndexSet : XmlDocumentBase
                                       { StringLookup.LoadString(-1634213395), () => _sizesSet = ReadIntArray(reader, GetColumnCount()) },
                                       { StringLookup.LoadString(-1634213633), () => _idx = ReadIntArray(reader, SumSetsSize()) },
                                   });
-        reader.Skip();
     }
 
 

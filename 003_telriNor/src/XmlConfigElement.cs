@@ -19,8 +19,6 @@ internal sealed class XmlConfigElement : XmlDocumentBase
         // the handler runs. Each run replaces m_config, so the last one read is kept.
         handlers.Add(StringLookup.LoadString(-1634216275), () => SetConfig(new TextValue(reader)));
         XmlDocumentBase.ReadChildElements(reader, handlers);
-        // Advances the reader past its current node once the children are handled.
-        reader.Skip();
     }
 
     public TextValue Config()

@@ -28,8 +28,6 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
         ReadChildElements(xmlElement, new System.Collections.Generic.Dictionary<string, Action>{
             {"TimelineTrack", delegate { this.SetPayload(new Group(xmlElement)); }}
         });
-        // Skip moves the reader past the current element so the caller continues after it.
-        xmlElement.Skip();
     }
 
     /// <summary>
