@@ -20,6 +20,7 @@ namespace cytaRia
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			var param = parameter;
+			if (value is bool && !(bool)value) return Binding.DoNothing;
 			return param;
 		}
 	}
