@@ -383,7 +383,7 @@ public sealed class ModelSkinner
             mat += blendWeights.W * _renderTransformsMatrix[(int)Math.Round(blendIndices.W) + _skippingLevel];
 
             position = Vector3.Transform(position, mat);
-            normal = Vector3.Transform(normal, mat);
+            normal = Vector3.TransformNormal(normal, mat);
             normal.Normalize();
             _vertices[i].Position = position;
             _vertices[i].Normal = normal;
