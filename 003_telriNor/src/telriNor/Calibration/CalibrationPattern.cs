@@ -37,13 +37,13 @@ namespace telriNor.Calibration
         public static VertexPositionColor[] UniqueVertexes;
         private VertexBuffer uniqueVertexBuffer;
         /// <summary>
-        /// With 19 columns the far value is 18/38 ≈ 0.474, while -1/2 is the board's outer edge.
+        /// With 19 columns the far value is 19/38 = 0.5, and -1/2 is the board's opposite outer edge.
         /// </summary>
         public static Vector3[] Corners = new Vector3[] {
             new Vector3(-1/2f, -1/2f, 0),
-            new Vector3( (COLUMNS-1)/(2f*COLUMNS), -1/2f, 0),
-            new Vector3(-1/2f,  (ROWS-1)/(2f*ROWS), 0),
-            new Vector3( (COLUMNS-1)/(2f*COLUMNS),  (ROWS-1)/(2f*ROWS), 0)
+            new Vector3( COLUMNS/(2f*COLUMNS), -1/2f, 0),
+            new Vector3(-1/2f,  ROWS/(2f*ROWS), 0),
+            new Vector3( COLUMNS/(2f*COLUMNS),  ROWS/(2f*ROWS), 0)
         };
         #endregion
 
