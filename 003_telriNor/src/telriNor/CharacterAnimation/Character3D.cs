@@ -311,8 +311,9 @@ namespace telriNor.CharacterAnimation
 
         public float Diff(Pose3D pose1, Pose3D pose2)
         {
-            // Assigning the field swaps poses without notifications. When this method returns, the
-            // character's current pose is left as pose2.
+            // Assigning the field swaps poses without notifications. The character's current pose
+            // is restored before this method returns.
+            var savedPose = currentPose;
             currentPose = pose1;
             Quaternion[] selectionAbsOri1 = new Quaternion[Bones.Count];
             CopyAbsoluteBoneTransformsTo(selectionAbsOri1);
@@ -327,9 +328,10 @@ namespace telriNor.CharacterAnimation
 
             var dif = selectionQuat1 * selectionQuat2;
             dif.Normalize();
-            // This converts |W| of the normalized difference quaternion, as a raw number, to
+            currentPose = savedPose;
+            // This converts |W| of the normalized difference quaternion to its rotation angle in
             // degrees.
-            var q = MathHelper.ToDegrees((float)Math.Abs(dif.W));
+            var q = MathHelper.ToDegrees(2f * (float)Math.Acos(Math.Min(1f, Math.Abs(dif.W))));
             return q;
         }
 
