@@ -62,13 +62,13 @@ namespace telriNor.CharacterAnimation
         public Quaternion ToQuaternion()
         {
             Vector3 axis = new Vector3(0f,
-                                       (float)Math.Sin(Swing1),
-                                       (float)Math.Sin(Swing2)
+                                       (float)Math.Sin(Swing2),
+                                       (float)Math.Sin(Swing1)
                                        );
             float length = axis.Length();
             // Asin needs a length no greater than 1. The rebuilt direction always keeps X at zero
             // or above.
-            axis.X = (float)Math.Cos(Math.Asin(length));
+            axis.X = (float)Math.Cos(Math.Asin(Math.Min(length, 1f)));
 
             Quaternion swing = VectorMath.RotationBetween(Vector3.UnitX, axis);
             Vector3 swingAxis = Vector3.Transform(Vector3.UnitX, swing);
