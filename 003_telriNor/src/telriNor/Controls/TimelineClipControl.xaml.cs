@@ -218,6 +218,8 @@ namespace telriNor.Controls
     void UpdatePosition()
     {
       TimelineClip timelineClip = this.DataContext as TimelineClip;
+      if (timelineClip == null)
+        return;
       TimeSpan frameTime = timelineClip.TimePerFrame;
 
       double maximum = Math.Max(GetParentDuration().TotalSeconds, frameTime.TotalSeconds);
@@ -230,6 +232,7 @@ namespace telriNor.Controls
     {
       var c = d as TimelineClipControl;
       c.UpdatePosition();
+      c.UpdateSize();
     }
 
     #endregion GrabAndLeftMove
@@ -239,12 +242,14 @@ namespace telriNor.Controls
     void UpdateSize()
     {
       TimelineClip timelineClip = this.DataContext as TimelineClip;
+      if (timelineClip == null)
+        return;
       TimeSpan frameTime = timelineClip.TimePerFrame;
 
       double maximum = Math.Max(GetParentDuration().TotalSeconds, frameTime.TotalSeconds);
 
       // Width uses the same divisor as the position. For example, 600 px, 1 s and 10 s give 60 px.
-      var clippedDuration = Math.Max(GetDuration().TotalSeconds, 0); //0 or smaller makes no sense
+      var clippedDuration = Math.Max((GetDuration() - GetBeginTime()).TotalSeconds, 0); //0 or smaller makes no sense
 
       var width = ((this.ActualWidth * clippedDuration) / maximum);
       ClipGrid.Width = width;
