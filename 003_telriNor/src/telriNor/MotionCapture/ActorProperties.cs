@@ -234,7 +234,8 @@ namespace telriNor.MotionCapture
             set
             {
                 this.skin.GetAppearance().ShirtColor = value;
-                if (this.ClothingModel == CharacterAnimation.ClothingModel.TShirt)
+                if (this.ClothingModel != CharacterAnimation.ClothingModel.TShirt &&
+                    this.ClothingModel != CharacterAnimation.ClothingModel.TShirtOverLongSleeveShirt)
                     this.skin.GetAppearance().ArmsColor = value;
                 OnChanged();
             }
