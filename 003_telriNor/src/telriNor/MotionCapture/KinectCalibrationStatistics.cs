@@ -91,6 +91,8 @@ namespace telriNor.MotionCapture
 						var cam1IsVisible = frame.VisibilityCache[ cam1Index ];
 						var cam2Projections = frame.ChildCache[ cam2Index ];
 						var cam2IsVisible = frame.VisibilityCache[ cam2Index ];
+						if( cam1IsVisible == null || cam2IsVisible == null )
+							continue;
 						for( int i = 0; i < cam1Projections.Length; i++ )
 						{
 							// Markers whose entry is true take no part in the comparison.
@@ -102,8 +104,8 @@ namespace telriNor.MotionCapture
 									continue;
 								// Index pairing rule. With 3 markers against 5, marker 2 pairs
 								// only with markers 2 to 4. With equal counts, only i == j pairs.
-								if( !( ( cam2Projections.Length >= cam1Projections.Length && i <= j ) ||
-									( cam2Projections.Length <= cam1Projections.Length && i >= j ) ) )
+								if( !( ( cam2Projections.Length > cam1Projections.Length && i <= j ) ||
+									( cam2Projections.Length < cam1Projections.Length && i >= j ) || i == j ) )
 									continue;
 
 								var p1Pair = cam1Projections[ i ];
@@ -174,7 +176,8 @@ namespace telriNor.MotionCapture
 				var foreignMarkers = new bool[ cameras.Count ][];
 				for( int i = 0; i < cameras.Count; i++ )
 				{
-					foreignMarkers[i] = new bool[frame.VisibilityCache[i].Length];
+					if( frame.VisibilityCache[i] != null )
+						foreignMarkers[i] = new bool[frame.VisibilityCache[i].Length];
 				}
 
 				for( int cam1Index = 0; cam1Index < cameras.Count - 1; cam1Index++ )
@@ -189,6 +192,8 @@ namespace telriNor.MotionCapture
 						var cam2Projections = frame.ChildCache[ cam2Index ];
 						var cam2IsVisible = frame.VisibilityCache[ cam2Index ];
 						var cam2Foreign = foreignMarkers[ cam2Index ];
+						if( cam1IsVisible == null || cam2IsVisible == null )
+							continue;
 						for( int i = 0; i < cam1Projections.Length; i++ )
 						{
 							if( cam1IsVisible[ i ] )
@@ -197,8 +202,8 @@ namespace telriNor.MotionCapture
 							{
 								if( cam2IsVisible[j] )
 									continue;
-								if( !( ( cam2Projections.Length >= cam1Projections.Length && i <= j ) ||
-									( cam2Projections.Length <= cam1Projections.Length && i >= j ) ) )
+								if( !( ( cam2Projections.Length > cam1Projections.Length && i <= j ) ||
+									( cam2Projections.Length < cam1Projections.Length && i >= j ) || i == j ) )
 									continue;
 
 								var p1Pair = cam1Projections[ i ];
@@ -240,6 +245,8 @@ namespace telriNor.MotionCapture
 				{
 					var camIsVisible = frame.VisibilityCache[ camIndex ];
 					var camForeign = foreignMarkers[ camIndex ];
+					if( camIsVisible == null )
+						continue;
 					for( int markerIndex = 0; markerIndex < camIsVisible.Length; markerIndex++ )
 					{
 						// The OR keeps earlier exclusions, so this pass only adds them. Calling it
