@@ -24,10 +24,16 @@ namespace telriNor.MotionCapture
     {
         /// <summary>
         /// OptionalField lets data serialized without Scale still load; Scale then stays at its
-        /// default value.
+        /// default value of 1.
         /// </summary>
         [System.Runtime.Serialization.OptionalField]
         public float Scale = 1.0f;
+
+        [System.Runtime.Serialization.OnDeserializing]
+        private void OnDeserializing(System.Runtime.Serialization.StreamingContext context)
+        {
+            Scale = 1.0f;
+        }
 
         public Pose3D Pose3D;
 
