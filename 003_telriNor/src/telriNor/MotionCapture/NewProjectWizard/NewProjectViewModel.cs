@@ -123,7 +123,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
 
         public string CameraFovAsString
         {
-            get { return this.CameraFov.ToString("p"); }
+            get { return this.CameraFov.ToString("F1"); }
         }
         public double CameraFov
         {
