@@ -141,6 +141,12 @@ namespace telriNor.MotionCapture.Persistence
 			set { importExportMetersPerUnit = value; }
 		}
 
+		[OnDeserialized]
+		void RestoreImportExportMetersPerUnit(StreamingContext context)
+		{
+			importExportMetersPerUnit = 0.01f;
+		}
+
 		JitterRemovalOptions jitterRemovalOptions = new JitterRemovalOptions();
 		public JitterRemovalOptions JitterRemovalOptions
 		{
