@@ -190,8 +190,7 @@ namespace telriNor.SceneGraph
             // PostProcessEffect.
             this.ContentManager = new ArchiveContentManager(Services);
             PostProcessEffect.ContentSource = this.ContentManager;
-            // The provider must hold an IGraphicsDeviceService entry. With SceneServiceContainer,
-            // a missing entry throws KeyNotFoundException.
+            // The provider must hold an IGraphicsDeviceService entry.
             this.GraphicsDevice = ((IGraphicsDeviceService)Services.GetService(typeof(IGraphicsDeviceService))).GraphicsDevice;
             // Keeps the device's own depth buffer so HitTest and ResetGraphicsDevice can restore
             // it after switching to the hit-test depth buffer.

@@ -23,8 +23,10 @@ namespace telriNor.SceneGraph
 
         public object GetService(Type service)
         {
-            // A type that was never added throws KeyNotFoundException instead of returning null.
-            return onlyService[service];
+            // A type that was never added returns null.
+            object provider;
+            onlyService.TryGetValue(service, out provider);
+            return provider;
         }
     }
 }
