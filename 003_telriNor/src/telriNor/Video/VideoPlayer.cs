@@ -407,10 +407,10 @@ namespace telriNor.Video
             // A new array is built on every frame. The Texture2D objects inside are the providers'
             // reused textures.
             if (primaryVideoTextureProviders != null)
-                PrimaryVideoTextures = primaryVideoTextureProviders.Select(p => p.GetTexture()).ToArray();
+                PrimaryVideoTextures = primaryVideoTextureProviders.Select(p => p == null ? null : p.GetTexture()).ToArray();
 
             if (secondaryVideoTextureProviders != null)
-                SecondaryVideoTextures = secondaryVideoTextureProviders.Select(p => p.GetTexture()).ToArray();
+                SecondaryVideoTextures = secondaryVideoTextureProviders.Select(p => p == null ? null : p.GetTexture()).ToArray();
         }
 
         #endregion

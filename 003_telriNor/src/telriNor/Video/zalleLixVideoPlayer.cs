@@ -420,9 +420,9 @@ namespace telriNor.Video
             XnaIntegration.XnaBitmapConverter.Workaround20(graphicsDevice);
 
             if (videoTextureProviders != null)
-                VideoTexture = videoTextureProviders.Select(p => p.GetTexture()).ToArray();
+                VideoTexture = videoTextureProviders.Select(p => p == null ? null : p.GetTexture()).ToArray();
             if (additionalTextureProviders != null)
-                AdditionalTexture = additionalTextureProviders.Select(p => p.GetTexture()).ToArray();
+                AdditionalTexture = additionalTextureProviders.Select(p => p == null ? null : p.GetTexture()).ToArray();
         }
 
         /// <summary>
