@@ -42,9 +42,9 @@ namespace telriNor.XnaIntegration
 
         for (int i = 0; i < bitmap.Length; i++)
         {
-          bitmap2[i * 4 + 0] = (byte)(bitmap[i].X * 255);
+          bitmap2[i * 4 + 0] = (byte)(bitmap[i].Z * 255);
           bitmap2[i * 4 + 1] = (byte)(bitmap[i].Y * 255);
-          bitmap2[i * 4 + 2] = (byte)(bitmap[i].Z * 255);
+          bitmap2[i * 4 + 2] = (byte)(bitmap[i].X * 255);
           bitmap2[i * 4 + 3] = (byte)(bitmap[i].W * 255);
         }
 
@@ -64,9 +64,9 @@ namespace telriNor.XnaIntegration
         {
           var bitmap = bitmap0[i].ToVector4();
 
-          bitmap2[i * 4 + 0] = (byte)(bitmap.X * 255);
+          bitmap2[i * 4 + 0] = (byte)(bitmap.Z * 255);
           bitmap2[i * 4 + 1] = (byte)(bitmap.Y * 255);
-          bitmap2[i * 4 + 2] = (byte)(bitmap.Z * 255);
+          bitmap2[i * 4 + 2] = (byte)(bitmap.X * 255);
           bitmap2[i * 4 + 3] = (byte)(bitmap.W * 255);
         }
 
