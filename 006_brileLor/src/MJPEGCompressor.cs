@@ -286,8 +286,7 @@ namespace brileLor
         }
 
         /// <summary>
-        /// Only the codec frame and context are released here; the data buffers allocated with new
-        /// are left as they are.
+        /// Releases the codec frame and context, and the data buffers allocated with new.
         /// </summary>
         protected unsafe void DestroyContext()
         {
@@ -296,6 +295,12 @@ namespace brileLor
 
             Module1.zallelix_mjpeg_close_codec_context(pCodecCtx);
             // Close the codec
+
+            // Free the native buffers
+            Module1.delete((void*)yuv420p_buffer);
+            yuv420p_buffer = null;
+            Module1.delete((void*)compressedData);
+            compressedData = null;
         }
 
 

@@ -126,6 +126,10 @@ namespace brileLor
 
         Module1.zallelix_mjpeg_close_codec_context(pCodecCtx);
         // Close the codec
+
+        // Free the RGB24 output buffer
+        Module1.delete((void*)uncompressedData);
+        uncompressedData = null;
     }
 
     /// <summary>
