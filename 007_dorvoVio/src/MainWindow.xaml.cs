@@ -156,7 +156,7 @@ namespace dorvoVio
 
 		void OpenFileOnStartup()
 		{
-			if (App.FileNameArg != null)
+			if (App.FileNameArg != null && context != null)
 			{
 				context.Open(App.FileNameArg);
 
@@ -481,6 +481,10 @@ namespace dorvoVio
             {
                 ShowLicenseExeption(ex, "Project saving");
             }
+            catch (Exception exception)
+            {
+                MessageBox.Show(this, exception.Message, "Cannot save project", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
 		}
 		
 		void OnSaveAs(object sender, RoutedEventArgs e)
@@ -504,6 +508,10 @@ namespace dorvoVio
             catch (System.ComponentModel.LicenseException ex)
             {
                 ShowLicenseExeption(ex, "Project saving");
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(this, exception.Message, "Cannot save project", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 		}
         
@@ -766,12 +774,16 @@ namespace dorvoVio
 			if (e.Key == System.Windows.Input.Key.Return)
 			{
 				TextBox box = (TextBox)sender;
-				// float.Parse uses the current culture and throws on text it cannot parse. After
+				// float.TryParse uses the current culture and text it cannot parse is ignored. After
 				// the field of view changes, the scene projection is copied from the default
 				// camera.
-				context.Scene.DefaultCamera.FieldOfView = float.Parse(box.Text);
-				context.Scene.Projection = context.Scene.DefaultCamera.Projection;
-				animationEditor.Invalidate();
+				float fieldOfView;
+				if (float.TryParse(box.Text, out fieldOfView))
+				{
+					context.Scene.DefaultCamera.FieldOfView = fieldOfView;
+					context.Scene.Projection = context.Scene.DefaultCamera.Projection;
+					animationEditor.Invalidate();
+				}
 			}
 		}
 
@@ -976,8 +988,16 @@ namespace dorvoVio
 			bool? result = dlg.ShowDialog(this);
 			if (result == true)
 			{
-				// Unlike loading, saving the actor has no error handler here.
-				context.ActorProperties.Save(dlg.FileName);
+				// As with loading, a failed save is reported in a message box.
+				try
+				{
+					context.ActorProperties.Save(dlg.FileName);
+				}
+				catch (Exception exception)
+				{
+					string msg = String.Format("Cannot save file '{0}'.\n{1}", dlg.FileName, exception.Message);
+					MessageBox.Show(this, msg, "Cannot save actor", MessageBoxButton.OK, MessageBoxImage.Hand);
+				}
 			}
 		}
 		void LoadActor_Click(object sender, RoutedEventArgs e)
