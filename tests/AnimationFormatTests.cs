@@ -128,6 +128,30 @@ public class AnimationFormatTests
 	}
 
 	[Fact]
+	public void BvhCharacterLoader_ReadsMotionFollowedByBlankLines()
+	{
+		// MocapContext.Import with a .bvh file whose frame data ends in empty lines, as many files do.
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bvh");
+		try
+		{
+			File.WriteAllLines(path, new[]
+			{
+				Key(-1634214731), Key(-1634213897) + " Hips", Key(-1634217445), Key(-1634214349) + " 0 0 0",
+				Key(-1634214301) + " 3 " + Key(-1634215674) + " " + Key(-1634215642) + " " + Key(-1634215626),
+				Key(-1634214047), Key(-1634217445), Key(-1634214349) + " 0 1 0", Key(-1634217373), Key(-1634217373),
+				Key(-1634214715), Key(-1634214305) + ": 1", Key(-1634214240) + ": 0.04", "10 20 30", "", ""
+			});
+			var loader = new BvhCharacterLoader();
+			loader.LoadFromFile(path, null);
+			Assert.Single(loader.GetPoses());
+		}
+		finally
+		{
+			File.Delete(path);
+		}
+	}
+
+	[Fact]
 	public void BvhCharacterLoader_RefusesFileWithoutItsKeywordsWithItsOwnMessage()
 	{
 		// MocapContext.Import / ImportTargetCharacter with a .bvh file: a file without the header, one
@@ -156,14 +180,16 @@ public class AnimationFormatTests
 	[Fact]
 	public void AnimationExporter_ColladaHoldsEachBonesMatrixPerPoseInHierarchyOrder()
 	{
-		// MocapContext.ExportAnimation with a .dae file: one TRANSFORM source a bone, column by column.
+		// MocapContext.ExportAnimation with a .dae file: one TRANSFORM source a bone, column by column,
+		// keyed one frame time apart (here NTSC video's, which is no whole fraction of a second).
 		Character3D character = CreateCharacter(new Vector3(0, 0.3f, 0.05f));
 		Pose3D[] poses = CreatePoses();
+		TimeSpan frameTime = TimeSpan.FromTicks(333667);
 		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dae");
 		XDocument document;
 		try
 		{
-			new AnimationExporter().ExportAnimation(path, character, poses, FrameTime);
+			new AnimationExporter().ExportAnimation(path, character, poses, frameTime);
 			document = XDocument.Load(path);
 		}
 		finally
@@ -171,6 +197,8 @@ public class AnimationFormatTests
 			File.Delete(path);
 		}
 
+		foreach (var times in document.Descendants("FloatListXmlWriter").Where(e => e.Parent.Descendants("Value").Any(v => (string)v.Attribute("value") == "TIME")))
+			Assert.Equal(new[] { 0f, (float)frameTime.TotalSeconds }, times.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(ImporterBase.ParseFloat));
 		var sources = document.Descendants("FloatListXmlWriter").Where(e => e.Parent.Descendants("Value").Any(v => (string)v.Attribute("value") == "TRANSFORM")).ToList();
 		Assert.Equal(character.Bones.Count, sources.Count);
 		for (int i = 0; i < sources.Count; i++)
