@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Graphics.PackedVector;
+using telriNor.CharacterAnimation;
+using telriNor.Skinning;
+
+public sealed class DifferentialMutation : SurfaceGenerator
+{
+    public override void Generate(double scaleFactor, double crossoverRate, int dimension, double[] trial, double[] current, double[][] candidates)
+    {
+        ResetSamples(dimension);
+        while (sampleIndex++ < dimension)
+        {
+            // The final pass always takes a mutated value, so at least one coordinate changes. The
+            // others change with probability crossoverRate.
+            if (source.NextFraction() < crossoverRate || sampleIndex == dimension)
+            {
+                // This uses candidate 0 plus two scaled differences. For example, 1 + 0.5 * (3 + 2
+                // - 1 - 2) = 2.
+                trial[sampleCount] = candidates[0][sampleCount] + scaleFactor * (candidates[1][sampleCount] + candidates[2][sampleCount] - candidates[3][sampleCount] - candidates[4][sampleCount]);
+            }
+            // The modulo wraps the coordinate back to 0 after the last one.
+            sampleCount = (sampleCount + 1) % dimension;
+        }
+    }
+}
