@@ -71,7 +71,7 @@ namespace brileLor
 
                 // Total I420 input size in bytes; for 640x480 that is 307200 + 76800 + 76800 =
                 // 460800, checked below against the final V cursor.
-                int bag2 = height * width + half_height * half_width + half_height * half_width;
+                int src_size = height * width + half_height * half_width + half_height * half_width;
 
                 // Two Y bytes per output pixel, because only every second Y sample in a row is
                 // used.
@@ -79,8 +79,8 @@ namespace brileLor
 
                 n = 0;
                 var dst_yuv24 = (sbyte*)dst.ToPointer();
-                var src_yuv422 = (sbyte*)src.ToPointer();
-                var src_u420p = src_yuv422 + width * height;
+                var src_y420p = (sbyte*)src.ToPointer();
+                var src_u420p = src_y420p + width * height;
                 var src_v420p = src_u420p + half_width * half_height;
 
                 // src+w*h: after Y plane
@@ -97,8 +97,8 @@ namespace brileLor
                     while (dst_yuv24 < cur_dst)
                     {
                         // Y first, then U, then V, pixel by pixel to be written
-                        (*dst_yuv24) = (*src_yuv422);  // Y output
-                        src_yuv422 += stepY_w01; // Y input cursor
+                        (*dst_yuv24) = (*src_y420p);  // Y output
+                        src_y420p += stepY_w01; // Y input cursor
                         dst_yuv24++;
                         (*dst_yuv24) = (*src_u420p);  // UV output
                         src_u420p += w0;    // U input cursor
@@ -113,17 +113,17 @@ namespace brileLor
                     dst_yuv24 = cur_dst;
                     // After one row the Y cursor has moved width bytes; skipping another width
                     // drops every odd Y row, so each output row advances two source rows.
-                    src_yuv422 += width;    // skip the next Y row
+                    src_y420p += width;    // skip the next Y row
                 }
 
 
-                sbyte* lastsrc = (sbyte*)src.ToPointer() + bag2;
+                sbyte* lastsrc = (sbyte*)src.ToPointer() + src_size;
                 // The V cursor must end exactly at the end of the I420 buffer; with odd dimensions
                 // the halved sizes would not line up.
                 Debug.Assert(src_v420p == lastsrc);
 
-                int wdby4z = buffrm_w0 * buffrm_h0 * 3;
-                sbyte* lastDst = (sbyte*)dst.ToPointer() + wdby4z;
+                int dst_size = buffrm_w0 * buffrm_h0 * 3;
+                sbyte* lastDst = (sbyte*)dst.ToPointer() + dst_size;
                 // Output size is (width/2) * (height/2) * 3, e.g. 320 * 240 * 3 = 230400 for
                 // 640x480.
                 Debug.Assert(dst_yuv24 == lastDst);
@@ -155,9 +155,7 @@ namespace brileLor
             // 640x480 gives 460800 bytes.
             yuv420p_image_size = this.image_width * this.image_height + this.image_width * this.image_height / 2;
 
-            sbyte* yuv420p_buffer;
-            yuv420p_buffer = (sbyte*)Module1.@new((uint)yuv420p_image_size);
-            this.yuv420p_buffer = yuv420p_buffer;
+            this.yuv420p_buffer = (sbyte*)Module1.@new((uint)yuv420p_image_size);
 
             // assume 1, 2 or 4 byte per pixel this.image_width * this.image_height * 4 is actually large
             max_compressed_size = yuyv422_image_size;
@@ -168,9 +166,7 @@ namespace brileLor
             if (max_compressed_size < MIN_COMPRESSED_SIZE)
                 max_compressed_size = MIN_COMPRESSED_SIZE;
             
-            sbyte* compressedData;
-            compressedData = (sbyte*)Module1.@new((uint)max_compressed_size);
-            this.compressedData = compressedData;
+            this.compressedData = (sbyte*)Module1.@new((uint)max_compressed_size);
             last_compressed_size = 0;
 
             // create context
@@ -196,7 +192,7 @@ namespace brileLor
             //
             Module1.zallelix_yuyv422_to_yuv420p (input_buffer, yuv420p_buffer, this.image_width, this.image_height);
             //
-            IntPtr ptr = new IntPtr((void*)yuv420p_buffer);
+            IntPtr ptr = new IntPtr(yuv420p_buffer);
             // The converted frame in yuv420p_buffer is reused on every call, so calls on one
             // instance must not overlap.
             CompressI420(ptr);
@@ -229,8 +225,7 @@ namespace brileLor
         {
             get
             {
-                IntPtr intptr = new IntPtr((void*)compressedData);
-                return intptr;
+                return new IntPtr(compressedData);
             }
         }
         
@@ -261,8 +256,7 @@ namespace brileLor
         { 
             get 
             {
-                double result = ActualMaxCompressedFrameSizeInBytes / (1024.0 * 1024.0);
-                return result;
+                return ActualMaxCompressedFrameSizeInBytes / (1024.0 * 1024.0);
             } 
         }
 

@@ -36,9 +36,7 @@ namespace brileLor
         // RGB24 uses 3 bytes per pixel: 640x480 gives 921600 bytes.
         image_size = image_width * image_height * 3;    // 24 bits per pixel
 
-        sbyte* uncompressedData;
-        uncompressedData = (sbyte*)Module1.@new((uint)image_size);  // can hold an RGB24 image
-        this.uncompressedData = uncompressedData;         
+        this.uncompressedData = (sbyte*)Module1.@new((uint)image_size);  // can hold an RGB24 image
 
         // Managed buffer of the same size as the native output; Decompress does not fill it, so
         // callers copy into it themselves.
@@ -62,7 +60,7 @@ namespace brileLor
 
         // The decoder writes RGB24 into uncompressedData, which must hold image_size bytes; its
         // return value is not checked.
-        int dbg = Module1.zallelix_mjpeg_decode(
+        Module1.zallelix_mjpeg_decode(
                     pCodecCtx,  // ctx
                     pFrame,     // frames
                     sdata,
@@ -80,8 +78,7 @@ namespace brileLor
         // again.
         get
         {
-            IntPtr intptr = new IntPtr((void*)uncompressedData);
-            return intptr;
+            return new IntPtr(uncompressedData);
         }
     }
 

@@ -52,8 +52,8 @@ namespace calnoTro
 			int[,] verticalHistogram = new int[angleCount, verticalDiscretsCount + 1];
 			// A zero-width range on either axis makes the step zero, and the divisions below then
 			// yield infinities or NaN.
-			double horizontalStep = (range.MaxX - range.MinX) / (double)horizontalDiscretsCount;
-			double verticalStep = (range.MaxY - range.MinY) / (double)verticalDiscretsCount;
+			double horizontalStep = (range.MaxX - range.MinX) / horizontalDiscretsCount;
+			double verticalStep = (range.MaxY - range.MinY) / verticalDiscretsCount;
 			// Bins up to horizontalIndexMin are searched for one edge and bins from
 			// horizontalIndexMax on for the other, keeping the minimum half size clear between
 			// them.
@@ -63,11 +63,9 @@ namespace calnoTro
 			int verticalIndexMax = (int)((minVerticalHalfSize - range.MinY) / verticalStep);
 			for (int i = 0; i < angleCount; i++)
 			{
-				double angle = (double)(i * angleStep - angleDeltaInDegrees) * 3.1415926535897931 / 180.0;
-				Vector2d unit = Vector2d.UnitX;
-				Vector2d horizontalAxis = unit.Rotate(angle);
-				unit = Vector2d.UnitY;
-				Vector2d verticalAxis = unit.Rotate(angle);
+				double angle = (i * angleStep - angleDeltaInDegrees) * Math.PI / 180.0;
+				Vector2d horizontalAxis = Vector2d.UnitX.Rotate(angle);
+				Vector2d verticalAxis = Vector2d.UnitY.Rotate(angle);
 				for (int j = 0; j < points.Length; j++)
 				{
 					Vector2d point = points[j];
@@ -97,24 +95,23 @@ namespace calnoTro
 				// Score is the sum of the peak counts found on both sides of both axes, since
 				// MinValueForAngle holds negated counts.
 				int score = horizontalOptimum.MaxValueForAngle[i] - horizontalOptimum.MinValueForAngle[i] + verticalOptimum.MaxValueForAngle[i] - verticalOptimum.MinValueForAngle[i];
-				if ((double)score > bestScore)
+				if (score > bestScore)
 				{
-					bestScore = (double)score;
+					bestScore = score;
 					bestAngleIndex = i;
 				}
 			}
-			double bestAngle = (double)(bestAngleIndex * angleStep - angleDeltaInDegrees) * 3.1415926535897931 / 180.0;
+			double bestAngle = (bestAngleIndex * angleStep - angleDeltaInDegrees) * Math.PI / 180.0;
 			Rectangulator.Rectangle2d result = default(Rectangulator.Rectangle2d);
-			Vector2d unitX = Vector2d.UnitX;
-			result.HorizontalAxis = unitX.Rotate(bestAngle);
+			result.HorizontalAxis = Vector2d.UnitX.Rotate(bestAngle);
 			result.VerticalAxis = Vector2d.UnitY.Rotate(bestAngle);
 			// Half size is half the bin distance between the two peak bins times the step, e.g.
 			// bins 3 and 9 with step 0.5 give 1.5.
-			result.HorizontalHalfSize = (double)(horizontalOptimum.IndexOfMinValueForAngle[bestAngleIndex] - horizontalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * horizontalStep / 2.0;
-			result.VerticalHalfSize = (double)(verticalOptimum.IndexOfMinValueForAngle[bestAngleIndex] - verticalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * verticalStep / 2.0;
+			result.HorizontalHalfSize = (horizontalOptimum.IndexOfMinValueForAngle[bestAngleIndex] - horizontalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * horizontalStep / 2.0;
+			result.VerticalHalfSize = (verticalOptimum.IndexOfMinValueForAngle[bestAngleIndex] - verticalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * verticalStep / 2.0;
 			// Center is the midpoint of the peak bins on each rotated axis, offset by the range
 			// minimum and mapped back through the axes.
-			result.Center = (range.MinX + (double)(horizontalOptimum.IndexOfMinValueForAngle[bestAngleIndex] + horizontalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * horizontalStep / 2.0) * result.HorizontalAxis + (range.MinY + (double)(verticalOptimum.IndexOfMinValueForAngle[bestAngleIndex] + verticalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * verticalStep / 2.0) * result.VerticalAxis;
+			result.Center = (range.MinX + (horizontalOptimum.IndexOfMinValueForAngle[bestAngleIndex] + horizontalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * horizontalStep / 2.0) * result.HorizontalAxis + (range.MinY + (verticalOptimum.IndexOfMinValueForAngle[bestAngleIndex] + verticalOptimum.IndexOfMaxValueForAngle[bestAngleIndex]) * verticalStep / 2.0) * result.VerticalAxis;
 			return result;
 		}
 		/// <summary>

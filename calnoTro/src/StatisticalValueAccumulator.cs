@@ -16,10 +16,10 @@ namespace calnoTro
 				{
 					return default(StatisticalValue);
 				}
-				double average = this.sum / (double)this.count;
+				double average = this.sum / this.count;
 				// Variance as mean of squares minus squared mean; rounding can make it slightly
 				// negative, hence the check below.
-				double variance = this.squaresSum / (double)this.count - Math.Pow(this.sum / (double)this.count, 2.0);
+				double variance = this.squaresSum / this.count - Math.Pow(this.sum / this.count, 2.0);
 				double deviation = (variance > double.Epsilon) ? Math.Sqrt(variance) : 0.0;
 				return new StatisticalValue(average, deviation, this.min, this.max);
 			}

@@ -49,8 +49,8 @@ namespace dorvoVio
 		{
 			try
 			{
-				int versionPS = (int) animationEditor.GraphicsDevice.GraphicsDeviceCapabilities.PixelShaderVersion.Major;
-				int versionVS = (int) animationEditor.GraphicsDevice.GraphicsDeviceCapabilities.VertexShaderVersion.Major;
+				int versionPS = animationEditor.GraphicsDevice.GraphicsDeviceCapabilities.PixelShaderVersion.Major;
+				int versionVS = animationEditor.GraphicsDevice.GraphicsDeviceCapabilities.VertexShaderVersion.Major;
 
 				int requiredVersion = 3;
 

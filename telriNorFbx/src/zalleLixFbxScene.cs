@@ -59,7 +59,7 @@ namespace telriNor.Fbx
             this.ReleaseUnmanaged();
             if (marshaler != null)
             {
-                ((IDisposable)marshaler).Dispose();
+                marshaler.Dispose();
             }
         }
 
@@ -138,10 +138,10 @@ namespace telriNor.Fbx
             RootNode.Children = new telriNor.Fbx.Node[1];
             RootNode.Children[0] = rootNode;
             FbxNode* fbxNode = fbxScene->GetRootNode();
-            System.IntPtr item = new System.IntPtr((void*)fbxNode);
+            System.IntPtr fbxNodePtr = new System.IntPtr(fbxNode);
             // fbxNodeList and nodeList are filled in parallel, so the same index refers to the
             // same node. The root goes in first so that it takes index zero.
-            this.fbxNodeList.Add(item);
+            this.fbxNodeList.Add(fbxNodePtr);
             this.nodeList.Add(RootNode);
             this.AddNode(rootNode, fbxNode);
             rootNode.Parent = RootNode;
@@ -157,8 +157,7 @@ namespace telriNor.Fbx
             set
             {
                 // If the SDK rejects the camera name, an exception is thrown.
-                bool flag = fbxScene->GetGlobalSettings()->SetDefaultCamera(marshaler.ToUtf8String(value));
-                if (!flag)
+                if (!fbxScene->GetGlobalSettings()->SetDefaultCamera(marshaler.ToUtf8String(value)))
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
@@ -218,8 +217,7 @@ namespace telriNor.Fbx
             }
             // Example: 30 fps gives 10,000,000 / 30 = 333,333.3, which rounds to 333,333 ticks.
             // After rounding, a value read back can differ slightly from the one that was set.
-            TimeSpan timePerFrame = new TimeSpan((int)Math.Round(TimeSpan.TicksPerSecond / realFrameRate));
-            this.timePerFrame = timePerFrame;
+            this.timePerFrame = new TimeSpan((int)Math.Round(TimeSpan.TicksPerSecond / realFrameRate));
         }
 
         /// <summary>
@@ -229,7 +227,7 @@ namespace telriNor.Fbx
         {
             int index;
             Node zallelixMeshNode;
-            System.IntPtr fbxNodePtr = new System.IntPtr((void*)fbxNode);
+            System.IntPtr fbxNodePtr = new System.IntPtr(fbxNode);
             // Every FbxNode in the traversed subtree must already be in fbxNodeToNodeMap, or the
             // indexer throws KeyNotFoundException.
             zallelixMeshNode = fbxNodeToNodeMap[fbxNodePtr];

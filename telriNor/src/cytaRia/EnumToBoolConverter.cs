@@ -12,16 +12,13 @@ namespace cytaRia
 		/// </summary>
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			var param = parameter;
-			var val = value;
-			return param.Equals(val) ? true : false;
+			return parameter.Equals(value) ? true : false;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			var param = parameter;
 			if (value is bool && !(bool)value) return Binding.DoNothing;
-			return param;
+			return parameter;
 		}
 	}
 }

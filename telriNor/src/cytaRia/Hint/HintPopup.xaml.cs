@@ -36,14 +36,14 @@ namespace cytaRia.Hint
 				Current.Close();
 
 			// Определяем положение и размер клиентской области
-			Rect workscrRect = new Rect(source.PointToScreen(new Point(0, 0)), new Size(source.ActualWidth, source.ActualHeight));
+			Rect srcRect = new Rect(source.PointToScreen(new Point(0, 0)), new Size(source.ActualWidth, source.ActualHeight));
 
 			// Определяем ориентацию относительно
 			var hintPosition = source.HintPosition;
 			if (hintPosition == HintPosition.Auto)
 			{
 				// Auto picks the side of the source with more room inside its window.
-				hintPosition = GetAutoPosition(workscrRect, GetWorkRect(source));
+				hintPosition = GetAutoPosition(srcRect, GetWorkRect(source));
 			}
 
 			// Отображаем всплывающую подсказку
@@ -56,7 +56,7 @@ namespace cytaRia.Hint
 			var opacity = hint.Opacity;
 			hint.Opacity = 0;
 			hint.Show();
-			hint.Position(workscrRect, hintPosition);
+			hint.Position(srcRect, hintPosition);
 			hint.Opacity = opacity;
 			Current = hint;
 			return hint;

@@ -197,11 +197,11 @@ namespace zalleLix.Video {
             float offsetX = offset / Width2;
             float offsetY = offset / Height2;
 
-            float Left = (ClipRegion.Left - Width2) / (float)Width2 + offsetX;
-            float Top = (Height2 - ClipRegion.Top) / (float)Height2 - offsetY;
+            float Left = (ClipRegion.Left - Width2) / Width2 + offsetX;
+            float Top = (Height2 - ClipRegion.Top) / Height2 - offsetY;
 
-            float Right = (ClipRegion.Right - Width2) / (float)Width2 + offsetX;
-            float Bottom = (Height2 - ClipRegion.Bottom) / (float)Height2 - offsetY;
+            float Right = (ClipRegion.Right - Width2) / Width2 + offsetX;
+            float Bottom = (Height2 - ClipRegion.Bottom) / Height2 - offsetY;
 
             // A zero lWidth or lHeight gives infinite or NaN coordinates.
             float leftu = TextureRegion.Left / (float)lWidth;
