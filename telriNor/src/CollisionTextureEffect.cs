@@ -109,7 +109,7 @@ public sealed class CollisionTextureEffect : GpuCollisionSolver
         }
         // The width matches the stride used above, so rows are packed without gaps.
         Rectangle region = new Rectangle(0, 0, CapsuleCount * 3, frames.Length);
-        XnaBitmapConverter.Workaround20(Scene.GraphicsDevice);
+        XnaBitmapConverter.UnbindAllTextures(Scene.GraphicsDevice);
         CapsuleData.SetData<Vector4>(0, region, transformData, 0, CapsuleCount * 3 * frames.Length, SetDataOptions.Discard);
         transformPass.Apply(CapsuleData);
         Projection.RenderWithTextures((TextureSurface)transformPass.GetTarget(), (TextureSurface)CollisionMatrix, CapsuleCount);

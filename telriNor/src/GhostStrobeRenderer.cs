@@ -123,7 +123,7 @@ public sealed class GhostStrobeRenderer
 		}
 
 		// workaround, see: http://forums.xna.com/forums/t/19147.aspx
-		XnaBitmapConverter.Workaround20(_graphicsDevice);
+		XnaBitmapConverter.UnbindAllTextures(_graphicsDevice);
 
 		_transformTexture.SetData(_transformTextureData);
 

@@ -352,7 +352,7 @@ public sealed class MarkerReprojectionBatch
     public void UpdateOcclusionMasks()
     {
         // Run before any texture upload in this method.
-        XnaBitmapConverter.Workaround20(device);
+        XnaBitmapConverter.UnbindAllTextures(device);
         for (int b = 0; b < _batchesCount; b++)
         {
             int framesLeft = _framesCount - b * _framesPerBatch;
@@ -393,7 +393,7 @@ public sealed class MarkerReprojectionBatch
     /// </summary>
     public void RenderBatches(Camera[][] localCameras, double[] output)
     {
-        XnaBitmapConverter.Workaround20(device);
+        XnaBitmapConverter.UnbindAllTextures(device);
         FillProjectionArray(localCameras);
         // This counts localCameras entries, one per reprojection, and is used as the output height
         // in rows.

@@ -89,7 +89,7 @@ public sealed class PoseTextureDeformer: EnergyFunctionBase
 			{
 				this.bonePositions[i] = new Vector4(this.GetCurrentFrame().positions[i], 0f);
 			}
-			XnaBitmapConverter.Workaround20(this.model.GraphicsDevice);
+			XnaBitmapConverter.UnbindAllTextures(this.model.GraphicsDevice);
 			this.positionTexture.SetData<Vector4>(this.bonePositions);
 		}
 		this.fitnessTerm.SetCurrentFrame(frame);

@@ -100,7 +100,7 @@ public sealed class PoseTextureEncoder : PostProcessEffect
     
     public void UpdateFromStates(AnimationFrame[] frames)
     {
-        telriNor.XnaIntegration.XnaBitmapConverter.Workaround20(this.device);
+        telriNor.XnaIntegration.XnaBitmapConverter.UnbindAllTextures(this.device);
         // frames.Length must not exceed capacity, or the copy into the rotation and translation
         // arrays throws.
         for (int i = 0; (i < frames.Length); i = (i + 1))
@@ -113,7 +113,7 @@ public sealed class PoseTextureEncoder : PostProcessEffect
     
     public void UpdateFromPoses(telriNor.CharacterAnimation.Pose3D[] importPose)
     {
-        telriNor.XnaIntegration.XnaBitmapConverter.Workaround20(this.device);
+        telriNor.XnaIntegration.XnaBitmapConverter.UnbindAllTextures(this.device);
         // importPose.Length must not exceed capacity, for the same reason as UpdateFromStates.
         for (int i = 0; (i < importPose.Length); i = (i + 1))
         {

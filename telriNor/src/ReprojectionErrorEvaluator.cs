@@ -139,7 +139,7 @@ public sealed class ReprojectionErrorEvaluator
             }
         }
 
-        XnaBitmapConverter.Workaround20(m_scene.GraphicsDevice);
+        XnaBitmapConverter.UnbindAllTextures(m_scene.GraphicsDevice);
         // Both textures are uploaded once after every candidate is filled; then one render runs
         // per image.
         m_modelPointTexture.SetData(m_mappedPointValues);

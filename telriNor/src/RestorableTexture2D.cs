@@ -37,7 +37,7 @@ public sealed class RestorableTexture2D : Texture2D
                 }
         }
         
-        XnaBitmapConverter.Workaround20(GraphicsDevice);
+        XnaBitmapConverter.UnbindAllTextures(GraphicsDevice);
 
         m_scratchAreaForRetrieve = new byte[tex.Width * tex.Height * bpp];
         tex.GetData(m_scratchAreaForRetrieve);
@@ -60,7 +60,7 @@ public sealed class RestorableTexture2D : Texture2D
     public RestorableTexture2D(GraphicsDevice graphicsDevice, int width, int height, byte[] data)
         : base(graphicsDevice, width, height, 1, TextureUsage.None, GetSurfaceFormat(width, height, data))
     {
-        XnaBitmapConverter.Workaround20(GraphicsDevice);
+        XnaBitmapConverter.UnbindAllTextures(GraphicsDevice);
 
         SetData(data);
         int bpp;

@@ -151,7 +151,7 @@ public sealed class SkinRenderer : PostProcessEffect
 
     public void RenderSkin()
     {
-        XnaBitmapConverter.Workaround20(device);
+        XnaBitmapConverter.UnbindAllTextures(device);
         // Bone matrices and morphs are re-read from the character on every call.
         UpdateBoneTextures();
         bonesParameter.SetValue(bonesTexture);

@@ -85,10 +85,10 @@ namespace telriNor.AnimationEditor
 
             if (isMoving)
             {
-                Vector2 translationDelta2 = point - newPoint;
+                Vector2 screenDelta = point - newPoint;
                 
-                this.translationDelta.X = -translationDelta2.X;
-                this.translationDelta.Y = -translationDelta2.Y;
+                this.translationDelta.X = -screenDelta.X;
+                this.translationDelta.Y = -screenDelta.Y;
                 this.translationDelta.Z = 0;
 
                 Vector3 initialDepthInScreenSpace = scene.Project(initialTranslation);

@@ -47,7 +47,7 @@ namespace telriNor.AnimationEditor
         {
             if (cytaRia.Hint.HintPopup.Current != null)
                 return;
-            bool f = ae.Focus();
+            ae.Focus();
         }
 
         public void Reset()
@@ -156,10 +156,10 @@ namespace telriNor.AnimationEditor
         private Vector3 ToTranslationDelta(Vector2 newPoint)
         {
             // Old minus new, so the camera moves against the drag.
-            Vector2 translationDelta2 = point - newPoint;
+            Vector2 screenDelta = point - newPoint;
 
             Vector3 initialDepthInScreenSpace = new Vector3(point.X, point.Y, targetDepthInScreenSpace);
-            Vector3 newPosInScreenSpace = initialDepthInScreenSpace + new Vector3(translationDelta2.X, translationDelta2.Y, 0);
+            Vector3 newPosInScreenSpace = initialDepthInScreenSpace + new Vector3(screenDelta.X, screenDelta.Y, 0);
             Vector3 initialPosInWorldSpace = scene.DefaultViewport.Unproject(initialDepthInScreenSpace, projection, view, Matrix.Identity);
             Vector3 newPosInWorldSpace = scene.DefaultViewport.Unproject(newPosInScreenSpace, projection, view, Matrix.Identity);
             Vector3 translationDelta = newPosInWorldSpace - initialPosInWorldSpace;
@@ -168,7 +168,7 @@ namespace telriNor.AnimationEditor
         }
         private Quaternion ToRotationDelta(Vector2 newPoint)
         {
-            Vector3 axis = GetRotationAxis2(newPoint);
+            Vector3 axis = GetRotationAxis(newPoint);
             // The axis length is read as degrees. For example, length 30 gives 30° = 0.5236 rad.
             float f = axis.Length();
             float a = MathHelper.ToRadians(f);
@@ -185,7 +185,7 @@ namespace telriNor.AnimationEditor
             
             return rotationDelta;
         }
-        private Vector3 GetRotationAxis2(Vector2 newPoint)
+        private Vector3 GetRotationAxis(Vector2 newPoint)
         {
             // Both points are unprojected at depth 0. P is the drag as a world vector.
             Vector3 initialDepthInScreenSpace = new Vector3(point.X, point.Y, 0);

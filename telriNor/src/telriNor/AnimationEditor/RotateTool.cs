@@ -182,14 +182,14 @@ namespace telriNor.AnimationEditor
 			// The axis is taken into the parent's frame, because the rotation is local. The
 			// translation is zeroed because only a direction is transformed. The root uses the
 			// identity.
-			Matrix absoluteMatrixInverse = Matrix.Identity;
+			Matrix parentRotationMatrix = Matrix.Identity;
 			if(character.Selection.Parent != null)
 			{
-				absoluteMatrixInverse = character.Selection.Parent.GetAbsoluteTransform();
-				absoluteMatrixInverse.Translation = new Vector3(0,0,0);
+				parentRotationMatrix = character.Selection.Parent.GetAbsoluteTransform();
+				parentRotationMatrix.Translation = new Vector3(0,0,0);
 			}
 			
-			result = Vector3.Transform(result, Matrix.Invert(absoluteMatrixInverse));
+			result = Vector3.Transform(result, Matrix.Invert(parentRotationMatrix));
 			
 			return result;
    		}
@@ -231,7 +231,7 @@ namespace telriNor.AnimationEditor
 	    }
 
 	    /// <summary>
-	    /// Limits the delta so that A plus the angle stays within ±piVector. A is the angle between
+	    /// Limits the delta so that A plus the angle stays within ±angleLimit. A is the angle between
 	    /// the limit direction and the bone direction under the initial rotation. Degenerate
 	    /// geometry returns q unchanged.
 	    /// </summary>
@@ -266,7 +266,7 @@ namespace telriNor.AnimationEditor
 	        if (R < Eps)
 	            return q;
 
-	        var piVector = 2.9452431f;
+	        var angleLimit = 2.9452431f;
 	        var A = VectorMath.AngleBetween3D(limitDirection, correctedLimitDirection);
 
 	        var normal = Vector3.Cross(limitDirection, correctedLimitDirection);
@@ -285,11 +285,11 @@ namespace telriNor.AnimationEditor
 	        if(planeD<0)
 	            A*=planeD;
 
-	        if (A + angle > piVector)
-	            angle = piVector - A;
+	        if (A + angle > angleLimit)
+	            angle = angleLimit - A;
 
-	        if (A + angle < -piVector)
-	            angle = -piVector - A;
+	        if (A + angle < -angleLimit)
+	            angle = -angleLimit - A;
 
 	        var clampedQ = Quaternion.CreateFromAxisAngle(axis, angle);
 	        clampedQ.Normalize();

@@ -106,10 +106,10 @@ namespace telriNor.AnimationEditor
 		
 		Vector3 GetViewDirection() 
 		{ 
-			var fq = character.Selection.GetAbsoluteTransform();
-			var sq = character.Selection.Children[0].GetAbsoluteTransform();
+			var boneTransform = character.Selection.GetAbsoluteTransform();
+			var childTransform = character.Selection.Children[0].GetAbsoluteTransform();
 
-			Vector3 centerOfSelection = (sq.Translation+fq.Translation)*0.5f;
+			Vector3 centerOfSelection = (childTransform.Translation+boneTransform.Translation)*0.5f;
 			
 			Vector3 viewVectorToCenter = centerOfSelection - scene.DefaultCamera.Position;
 			viewVectorToCenter.Normalize();

@@ -70,7 +70,7 @@ namespace telriNor.CharacterAnimation
         /// <summary>
         /// This is the current height, written only by the Scale setter.
         /// </summary>
-        private float height2;
+        private float scaledHeight;
 
         public BoundingBox SkinBoundingBox;
 
@@ -117,29 +117,29 @@ namespace telriNor.CharacterAnimation
 
             // The head size is converted from the 2D character's units into this pose's pixel
             // scale.
-            headSize.X = headSize.X * (float)pose2d.Scale;
-            headSize.Y = headSize.Y * (float)pose2d.Scale;
+            headSize.X = headSize.X * pose2d.Scale;
+            headSize.Y = headSize.Y * pose2d.Scale;
 
-            var hipCenter = pose2d.Items[character2D.HeadBoundingBox.PartIndex].Coordinate;
+            var headCenter = pose2d.Items[character2D.HeadBoundingBox.PartIndex].Coordinate;
 
             // Simulate necklace position
-            var necklace = hipCenter + new Vector2(0, headSize.Y / 2);
+            var necklace = headCenter + new Vector2(0, headSize.Y / 2);
 
             // Depth grows as the 2D pose scale shrinks. For example, DistanceToFoot 2 at scale 0.5
             // gives 4.
-            float depth = (float)character2D.DistanceToFoot / (float)pose2d.Scale;
+            float depth = character2D.DistanceToFoot / pose2d.Scale;
 
             float depthOffset = -(depth - distanceToCamera);
 
             // World units per pixel, taken from the known lifting height over the head's height on
             // screen. For example, 0.25 over 50 px gives 0.005, so a necklace 100 px right of
             // centre moves the root +0.5 in X.
-            var pos3Depth = (float)character2D.LiftingHeight / headSize.Y;
+            var worldUnitsPerPixel = character2D.LiftingHeight / headSize.Y;
 
-            float xOffset = pos3Depth * (necklace.X - (viewportWidth / 2));
+            float xOffset = worldUnitsPerPixel * (necklace.X - (viewportWidth / 2));
             // Screen Y grows downward, so it is flipped here. viewportHeight / 2 is integer
             // division and drops the half pixel for odd sizes.
-            float yOffset = pos3Depth * ((viewportHeight / 2) - necklace.Y);
+            float yOffset = worldUnitsPerPixel * ((viewportHeight / 2) - necklace.Y);
 
             var pose = BindPose.Clone();
             pose.Translation.X += xOffset;
@@ -331,8 +331,7 @@ namespace telriNor.CharacterAnimation
             currentPose = savedPose;
             // This converts |W| of the normalized difference quaternion to its rotation angle in
             // degrees.
-            var q = MathHelper.ToDegrees(2f * (float)Math.Acos(Math.Min(1f, Math.Abs(dif.W))));
-            return q;
+            return MathHelper.ToDegrees(2f * (float)Math.Acos(Math.Min(1f, Math.Abs(dif.W))));
         }
 
         /// <summary>
@@ -344,9 +343,9 @@ namespace telriNor.CharacterAnimation
             float sum = 0;
             for (int i = 0; i < Collisions.Count; i++)
             {
-                var obj = Collisions[i];
+                var pair = Collisions[i];
 
-                sum = sum + obj.Key.Intersect(Collisions[i].Value, absolutePose);
+                sum = sum + pair.Key.Intersect(Collisions[i].Value, absolutePose);
             }
             return sum;
         }
@@ -375,7 +374,7 @@ namespace telriNor.CharacterAnimation
         /// </summary>
         public float Height
         {
-            get { return height2; }
+            get { return scaledHeight; }
             set
             {
                 // DefaultHeight must be non-zero. For example, a default of 1.7 and a Height of
@@ -390,18 +389,18 @@ namespace telriNor.CharacterAnimation
             set
             {
                 scale = value;
-                // height2 is written only here, so Height always reads DefaultHeight × Scale.
-                height2 = DefaultHeight * scale;
+                // scaledHeight is written only here, so Height always reads DefaultHeight × Scale.
+                scaledHeight = DefaultHeight * scale;
 
                 int count = Bones.Count;
-                float l = 0;
+                float totalMass = 0;
                 for (int i = 0; i < count; i++)
                 {
                     this.Bones[i].Scale = scale;
-                    l = l + Bones[i].Mass;
+                    totalMass = totalMass + Bones[i].Mass;
                 }
                 // Mass is recomputed from the bones after each bone's Scale is set.
-                Mass = l;
+                Mass = totalMass;
 
                 this.BindPose.Translation = scale * DefaultBindPoseTranslation;
 
@@ -1005,12 +1004,12 @@ namespace telriNor.CharacterAnimation
             get { return ankleHeight; }
         }
 
-        private float ankle2Height;
+        private float maxAnkleHeight;
         public float MaxAnkleHeight
         {
             get
             {
-                return ankle2Height;
+                return maxAnkleHeight;
             }
         }
 
@@ -1027,8 +1026,7 @@ namespace telriNor.CharacterAnimation
             // The support point is the position of the bone's first child in the given absolute
             // pose. The bone must have a child.
             Matrix rs = pose[bone.Children[0].Index];
-            Vector3 rShinPos = rs.Translation;
-            return rShinPos;
+            return rs.Translation;
         }
 
         public bool IsStandingOnGround()
@@ -1558,7 +1556,7 @@ namespace telriNor.CharacterAnimation
                 ankleHeight = rs.Translation.Y;
                 // MaxAnkleHeight and the support radius scale with the bind-pose ankle height. For
                 // example, 0.08 gives a maximum of 0.24 and a radius of 0.16.
-                ankle2Height = ankleHeight * 3;
+                maxAnkleHeight = ankleHeight * 3;
                 var rs2 = RToe.GetAbsoluteTransform(bindPose);
                 toeHeight = rs2.Translation.Y;
                 supportAreaRadius = ankleHeight * 2;

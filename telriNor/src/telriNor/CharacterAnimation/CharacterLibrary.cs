@@ -138,7 +138,7 @@ namespace telriNor.CharacterAnimation
             set{
                 localScale = value;
                 AdjustOffset();
-                Transform();
+                AdjustChildOffsets();
             }
         }
         private Vector3 ParentLocalScale
@@ -157,7 +157,7 @@ namespace telriNor.CharacterAnimation
         {
             get { return defaultOffset*ParentLocalScale; }
         }
-        private void Transform(){
+        private void AdjustChildOffsets(){
             foreach (Bone3D child in Children){
                 child.AdjustOffset(); 
             }
@@ -172,7 +172,7 @@ namespace telriNor.CharacterAnimation
             Microsoft.Xna.Framework.Matrix m = Microsoft.Xna.Framework.Matrix.CreateScale(localScale*scale);
             if (CollisionObjects != null){
                 for (int i = 0; i < CollisionObjects.Count; ++i){
-                    Capsule c = (Capsule)Capsule.Transform(DefaultCollisionObjects[i], m);
+                    Capsule c = Capsule.Transform(DefaultCollisionObjects[i], m);
                     // Stretch along the capsule axis. A capsule along Y with localScale (1,2,1)
                     // and scale 1 gives 2, which doubles the radius.
                     float lengthScale = (c.Direction*localScale).Length()/c.Direction.Length();
@@ -351,9 +351,9 @@ namespace telriNor.CharacterAnimation
             Microsoft.Xna.Framework.Matrix m = pose[Index];
             Microsoft.Xna.Framework.Matrix m2 = pose[bone.Index];
             for (int i = 0; i < CollisionObjects.Count; ++i){
-                Capsule capsule1 = (Capsule)Capsule.Transform(CollisionObjects[i], m);
+                Capsule capsule1 = Capsule.Transform(CollisionObjects[i], m);
                 for (int j = 0; j < bone.CollisionObjects.Count; ++j){
-                    Capsule capsule2 = (Capsule)Capsule.Transform(bone.CollisionObjects[j], m2);
+                    Capsule capsule2 = Capsule.Transform(bone.CollisionObjects[j], m2);
                     intersectionSize += Capsule.Intersect(capsule1, capsule2);
                 }
             }

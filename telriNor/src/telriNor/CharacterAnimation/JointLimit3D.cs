@@ -244,7 +244,7 @@ namespace telriNor.CharacterAnimation
             Vector3 localBoneY = Vector3.Transform(
                 this.boneDirectionY, localRotation);
             localBoneY.Normalize();
-            float rotation = (float)VectorMath.SignedAngleAroundAxis(boneY, localBoneY, bone);
+            float rotation = VectorMath.SignedAngleAroundAxis(boneY, localBoneY, bone);
             return rotation - defaultTwist;
         }
 

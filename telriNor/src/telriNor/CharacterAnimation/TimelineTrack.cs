@@ -88,36 +88,36 @@ namespace telriNor.CharacterAnimation {
         /// wins.
         /// </summary>
         public TimelineClip GetAt(int frameIndex) {
-            TimelineClip prev = null, prev2 = null;
+            TimelineClip clip = null, found = null;
             foreach (TimelineClip curr in this) {
-                prev = curr;
-                if (prev.BeginFrame > frameIndex) {
+                clip = curr;
+                if (clip.BeginFrame > frameIndex) {
                     continue;
                 }
-                if (frameIndex <= prev.EndFrame) {
-                    prev2 = prev;
+                if (frameIndex <= clip.EndFrame) {
+                    found = clip;
                     break;
                 }
             }
-            return prev2;
+            return found;
         }
 
         /// <summary>
         /// Same search by time, with BeginTime and EndTime both inclusive.
         /// </summary>
         public TimelineClip GetAt(System.TimeSpan moment) {
-            TimelineClip prev = null, prev2 = null;
+            TimelineClip clip = null, found = null;
             foreach (TimelineClip curr in this) {
-                prev = curr;
-                if (prev.BeginTime > moment) {
+                clip = curr;
+                if (clip.BeginTime > moment) {
                     continue;
                 }
-                if (moment <= prev.EndTime) {
-                    prev2 = prev;
+                if (moment <= clip.EndTime) {
+                    found = clip;
                     break;
                 }
             }
-            return prev2;
+            return found;
         }
 
         /// <summary>

@@ -7,9 +7,9 @@ namespace telriNor.Controls {
         private Microsoft.Xna.Framework.Vector3 initialCameraPosition;
 
         public CameraMoveControl() {
-            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
-            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
-            this.MouseMove += CameraPanControl_MouseMove;
+            this.MouseLeftButtonDown += CameraMoveControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraMoveControl_MouseLeftButtonUp;
+            this.MouseMove += CameraMoveControl_MouseMove;
         }
 
         /// <summary>
@@ -17,7 +17,7 @@ namespace telriNor.Controls {
         /// rather than from the previous move, so returning the mouse to its start restores the
         /// camera.
         /// </summary>
-        private void CameraPanControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraMoveControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.point = System.Windows.Input.Mouse.GetPosition(this);
             this.initialCameraTarget = this.Scene.DefaultCamera.Target;
             this.initialCameraPosition = this.Scene.DefaultCamera.Position;
@@ -26,12 +26,12 @@ namespace telriNor.Controls {
             this.Background = System.Windows.Media.Brushes.LightGray;
         }
 
-        private void CameraPanControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraMoveControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.Background = this.bg;
             this.ReleaseMouseCapture();
         }
 
-        private void CameraPanControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
+        private void CameraMoveControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
             if (this.IsMouseCaptured) {
                 Microsoft.Xna.Framework.Vector3 front = this.initialCameraTarget - this.initialCameraPosition;
                 // The sideways axis is perpendicular to the view direction and to world up. If the

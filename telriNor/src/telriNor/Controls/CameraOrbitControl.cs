@@ -7,12 +7,12 @@ namespace telriNor.Controls {
         private Microsoft.Xna.Framework.Vector3 initialCameraPosition;
 
         public CameraOrbitControl() {
-            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
-            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
-            this.MouseMove += CameraPanControl_MouseMove;
+            this.MouseLeftButtonDown += CameraOrbitControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraOrbitControl_MouseLeftButtonUp;
+            this.MouseMove += CameraOrbitControl_MouseMove;
         }
 
-        private void CameraPanControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraOrbitControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.point = System.Windows.Input.Mouse.GetPosition(this);
             this.target = this.Scene.DefaultCamera.Target;
             this.initialCameraPosition = this.Scene.DefaultCamera.Position;
@@ -21,7 +21,7 @@ namespace telriNor.Controls {
             this.Background = System.Windows.Media.Brushes.LightGray;
         }
 
-        private void CameraPanControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraOrbitControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.Background = this.bg;
             this.ReleaseMouseCapture();
         }
@@ -30,7 +30,7 @@ namespace telriNor.Controls {
         /// Each move starts again from the offset captured at the press, so the drag does not
         /// accumulate.
         /// </summary>
-        private void CameraPanControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
+        private void CameraOrbitControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
             if (this.IsMouseCaptured) {
                 System.Windows.Vector delta = e.GetPosition(this) - this.point;
                 // 0.1 degree per pixel sideways: a 100 px drag turns the camera 10° around the

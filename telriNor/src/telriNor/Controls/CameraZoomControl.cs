@@ -7,12 +7,12 @@ namespace telriNor.Controls {
         private Microsoft.Xna.Framework.Vector3 initialCameraPosition;
 
         public CameraZoomControl() {
-            this.MouseLeftButtonDown += CameraPanControl_MouseLeftButtonDown;
-            this.MouseLeftButtonUp += CameraPanControl_MouseLeftButtonUp;
-            this.MouseMove += CameraPanControl_MouseMove;
+            this.MouseLeftButtonDown += CameraZoomControl_MouseLeftButtonDown;
+            this.MouseLeftButtonUp += CameraZoomControl_MouseLeftButtonUp;
+            this.MouseMove += CameraZoomControl_MouseMove;
         }
 
-        private void CameraPanControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraZoomControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.point = System.Windows.Input.Mouse.GetPosition(this);
             this.target = this.Scene.DefaultCamera.Target;
             this.initialCameraPosition = this.Scene.DefaultCamera.Position;
@@ -21,12 +21,12 @@ namespace telriNor.Controls {
             this.Background = System.Windows.Media.Brushes.LightGray;
         }
 
-        private void CameraPanControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+        private void CameraZoomControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             this.Background = this.bg;
             this.ReleaseMouseCapture();
         }
 
-        private void CameraPanControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
+        private void CameraZoomControl_MouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
             if (this.IsMouseCaptured) {
                 System.Windows.Vector delta = e.GetPosition(this) - this.point;
                 // 0.002 per pixel. A 100 px drag down scales the target-to-camera offset by 1.2,

@@ -63,8 +63,7 @@ namespace telriNor.Controls {
 			double travel = curMousePos.X - this.lastMouseDown.X;
 			// Pixel travel scales to time by the total-to-width ratio: 50 px on a 200 px strip
 			// with a 10 s total is 2.5 s.
-			TimeSpan newOut = TimeSpan.FromSeconds(GetTotal().TotalSeconds * travel / ActualWidth);
-			return newOut;
+			return TimeSpan.FromSeconds(GetTotal().TotalSeconds * travel / ActualWidth);
 		}
 		private void onPropChanged() {
 			// Start and length map to pixels by the same ratio, and the handle sits at the strip's

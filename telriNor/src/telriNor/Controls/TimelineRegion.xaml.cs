@@ -70,22 +70,22 @@ namespace telriNor.Controls
             Point p = Mouse.GetPosition(this);
             double offsetX = p.X - mouseOffset.X;
 
-            double offsetEnd = Canvas.GetLeft(this);
+            double offsetStart = Canvas.GetLeft(this);
             // The right edge stays fixed; only the left edge and width change. With left 50, width
             // 100 and pointer +20, left becomes 70 and width 80.
-            double newOffsetStart = offsetEnd + this.ActualWidth;
-            double newEndOffset = offsetEnd + offsetX;
+            double offsetEnd = offsetStart + this.ActualWidth;
+            double newStartOffset = offsetStart + offsetX;
             // The region cannot shrink below the two 4-pixel borders, so the left edge stops 8
             // pixels before the fixed right edge.
-            double maxStart = newOffsetStart - leftBorder.ActualWidth - rightBorder.ActualWidth;
+            double maxStart = offsetEnd - leftBorder.ActualWidth - rightBorder.ActualWidth;
 
-            if (newEndOffset < 0)
-                newEndOffset = 0;
-            if (newEndOffset > maxStart)
-                newEndOffset = maxStart;
+            if (newStartOffset < 0)
+                newStartOffset = 0;
+            if (newStartOffset > maxStart)
+                newStartOffset = maxStart;
 
-            Canvas.SetLeft(this, newEndOffset);
-            this.Width = newOffsetStart - newEndOffset;
+            Canvas.SetLeft(this, newStartOffset);
+            this.Width = offsetEnd - newStartOffset;
             // Forces layout now so ActualWidth matches the new width on the next move event.
             this.UpdateLayout();
         }

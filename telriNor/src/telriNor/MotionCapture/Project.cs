@@ -49,7 +49,7 @@ namespace telriNor.MotionCapture
             if (projectHeader == null)
             {
                 this.projectHeader = new ProjectHeader();
-                this.TimePerFrame = TimeSpan.FromTicks(333333);
+                this.TimePerFrame = TimelineClip.DefaultTimePerFrame;
                 this.Characters = new CharacterHeader[1] {new CharacterHeader()};
                 this.Characters[0].Frames = new AnimationFrame[0];
                 this.Characters[0].Appearance = new ActorAppearance();

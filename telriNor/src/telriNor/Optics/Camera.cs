@@ -521,8 +521,8 @@ namespace telriNor.Optics
 		{
 			targetDistance = viewDirection.Length();
 
-			var y = Vector3.Cross(up, Vector3.Cross(viewDirection, up));
-			var azm = GetRotationY(Vector3.Forward, y);
+			var horizontalDirection = Vector3.Cross(up, Vector3.Cross(viewDirection, up));
+			var azm = GetRotationY(Vector3.Forward, horizontalDirection);
 			azimuth = MathHelper.ToDegrees(azm);
 
 			var vd = Vector3.Transform(viewDirection, Matrix.CreateRotationY(azm));
@@ -557,9 +557,9 @@ namespace telriNor.Optics
 			inverseViewProjection = Matrix.Invert(viewProjection);
 
 			var ea = new EulerAngles132(rotation);
-			altitude = MathHelper.ToDegrees((float)ea.RX);
-			azimuth = MathHelper.ToDegrees((float)-ea.RY);
-			roll = MathHelper.ToDegrees((float)ea.RZ);
+			altitude = MathHelper.ToDegrees(ea.RX);
+			azimuth = MathHelper.ToDegrees(-ea.RY);
+			roll = MathHelper.ToDegrees(ea.RZ);
 		}
 
 		/// <summary>
@@ -698,7 +698,7 @@ namespace telriNor.Optics
 		private static bool WithinEpsilon(float a, float b)
 		{
 			var num = a - b;
-			return ((-1E-45f <= num) && (num <= PositiveEpsilon));
+			return ((NegativeEpsilon <= num) && (num <= PositiveEpsilon));
 		}
 
 		/// <summary>
@@ -756,14 +756,14 @@ namespace telriNor.Optics
 		{
 			var list = new List<Camera>();
 
-			var doc2 = doc.CreateNavigator();
-			doc2.MoveToChild(XPathNodeType.Element);
+			var nav = doc.CreateNavigator();
+			nav.MoveToChild(XPathNodeType.Element);
 			var uri = string.Empty;
-			if (doc2.HasAttributes)
+			if (nav.HasAttributes)
 			{
-				uri = doc2.NamespaceURI;
+				uri = nav.NamespaceURI;
 			}
-			var it = doc2.SelectChildren(typeof(Camera).Name, uri);
+			var it = nav.SelectChildren(typeof(Camera).Name, uri);
 			while (it.MoveNext())
 			{
 				var c = new Camera();

@@ -80,16 +80,16 @@ namespace telriNor.Optimization
         /// </summary>
         public override bool Equals(object obj)
         {
-            DoubleVector DoubleVector2 = obj as DoubleVector;
+            DoubleVector other = obj as DoubleVector;
 
-            if (DoubleVector2 == null) 
+            if (other == null) 
                 return false;
 
-            if (data.Length != DoubleVector2.data.Length)
+            if (data.Length != other.data.Length)
                 return false;
 
             for (int i = 0; i < data.Length; i++)
-                if (data[i] != DoubleVector2.data[i])
+                if (data[i] != other.data[i])
                     return false;
 
             return true;
@@ -169,13 +169,13 @@ namespace telriNor.Optimization
 
         public Double Norm()
         {
-            Double DoubleNm = 0;
+            Double norm = 0;
 
             for (int i = 0; i < data.Length; i++)
-                DoubleNm += data[i] * data[i];
+                norm += data[i] * data[i];
 
-            DoubleNm = Math.Sqrt(DoubleNm);
-            return DoubleNm;
+            norm = Math.Sqrt(norm);
+            return norm;
         }
 
         /// <summary>
@@ -255,37 +255,37 @@ namespace telriNor.Optimization
             return vector;
         }
 
-        public static DoubleVector operator *(Double Double, DoubleVector vector)
+        public static DoubleVector operator *(Double scalar, DoubleVector vector)
         {
             DoubleVector prodVector = new DoubleVector(vector);
 
             for (int i = 0; i < vector.data.Length; i++)
-                prodVector.data[i] = Double * vector.data[i];
+                prodVector.data[i] = scalar * vector.data[i];
 
             return prodVector;
         }
 
-        public static DoubleVector Multiply(Double Double, DoubleVector vector)
+        public static DoubleVector Multiply(Double scalar, DoubleVector vector)
         {
-            return Double * vector;
+            return scalar * vector;
         }
 
-        public static DoubleVector operator *(DoubleVector vector, Double Double)
+        public static DoubleVector operator *(DoubleVector vector, Double scalar)
         {
-            return Double * vector;
+            return scalar * vector;
         }
 
-        public static DoubleVector operator /(DoubleVector vector, Double Double)
+        public static DoubleVector operator /(DoubleVector vector, Double scalar)
         {
             DoubleVector quotientVector = new DoubleVector(vector);
             for (int i = 0; i < vector.data.Length; i++)
-                quotientVector.SetElement(i, vector.data[i] / Double);
+                quotientVector.SetElement(i, vector.data[i] / scalar);
             return quotientVector;
         }
 
-        public static DoubleVector Divide(DoubleVector vector, Double Double)
+        public static DoubleVector Divide(DoubleVector vector, Double scalar)
         {
-            return vector / Double;
+            return vector / scalar;
         }
  
         public DoubleVector CloneVector()

@@ -409,15 +409,15 @@ namespace telriNor.SceneGraph
             // for the azimuth.
             Vector3 axis = Vector3.Cross(up, Vector3.Cross(direction, Up));
 
-            float ax = GetRotationY(Vector3.Forward, axis);
-            azimuth = MathHelper.ToDegrees(ax);
+            float azimuthRadians = GetRotationY(Vector3.Forward, axis);
+            azimuth = MathHelper.ToDegrees(azimuthRadians);
 
             //rotate about y
-            Vector3 vc = Vector3.Transform(viewDirection, Matrix.CreateRotationY(ax));
+            Vector3 vc = Vector3.Transform(viewDirection, Matrix.CreateRotationY(azimuthRadians));
 
-            float ay = GetRotationX(Vector3.Forward, vc);
+            float altitudeRadians = GetRotationX(Vector3.Forward, vc);
 
-            altitude = MathHelper.ToDegrees(ay);
+            altitude = MathHelper.ToDegrees(altitudeRadians);
             // Aiming at a target always clears roll.
             roll = 0;
 
@@ -456,9 +456,9 @@ namespace telriNor.SceneGraph
             inverseViewProjection = Matrix.Invert(viewProjection);
 
             EulerAngles132 e = new EulerAngles132(this.rotation);
-            this.altitude = MathHelper.ToDegrees((float)e.RX);
-            this.azimuth = MathHelper.ToDegrees((float)(-e.RY));
-            this.roll = MathHelper.ToDegrees((float)(e.RZ));
+            this.altitude = MathHelper.ToDegrees(e.RX);
+            this.azimuth = MathHelper.ToDegrees(-e.RY);
+            this.roll = MathHelper.ToDegrees(e.RZ);
         }
 
         /// <summary>

@@ -299,7 +299,7 @@ namespace telriNor.SceneGraph
         public void Remove(SceneComponent item)
         {
             // Removing an object that is not in the scene returns false and does nothing.
-            bool b = SceneObjects.Remove(item);
+            SceneObjects.Remove(item);
         }
 
         /// <summary>

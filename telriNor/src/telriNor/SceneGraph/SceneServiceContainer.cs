@@ -9,7 +9,7 @@ namespace telriNor.SceneGraph
     /// <remarks>The implementation is a bit of a hack, since device is the only known practical usage.</remarks>
     public sealed class SceneServiceContainer : IServiceProvider
     {
-        private Dictionary<Type, object> onlyService = new Dictionary<Type, object>();
+        private Dictionary<Type, object> services = new Dictionary<Type, object>();
 
         public SceneServiceContainer()
         {
@@ -18,14 +18,14 @@ namespace telriNor.SceneGraph
         public void AddService(Type service, object provider)
         {
             // Dictionary.Add throws ArgumentException if the type is already registered.
-            onlyService.Add(service, provider);
+            services.Add(service, provider);
         }
 
         public object GetService(Type service)
         {
             // A type that was never added returns null.
             object provider;
-            onlyService.TryGetValue(service, out provider);
+            services.TryGetValue(service, out provider);
             return provider;
         }
     }

@@ -112,7 +112,7 @@ namespace telriNor.SceneGraph
 		/// Gets the depth texture map.
 		/// </summary>
 		/// <returns>The depth texture map.</returns>
-		public Texture2D GetRenderedTexture()
+		public Texture2D GetDepthTexture()
 		{
 			return this.depthTexture;
 		}
@@ -121,7 +121,7 @@ namespace telriNor.SceneGraph
 		/// Gets the radius of kernel.
 		/// </summary>
 		/// <returns>The radius of kernel.</returns>
-		public float GetScalar()
+		public float GetRadius()
 		{
 			return this.radiusParameter.GetValueSingle();
 		}
@@ -130,7 +130,7 @@ namespace telriNor.SceneGraph
 		/// Sets the radius of kernel.
 		/// </summary>
 		/// <param name="value">Value.</param>
-		public void SetScalar(float value)
+		public void SetRadius(float value)
 		{
 			this.radiusParameter.SetValue(value);
 		}
@@ -159,7 +159,7 @@ namespace telriNor.SceneGraph
 		/// Gets the _OffsetX parameter in the kernel depth texture map
 		/// </summary>
 		/// <returns>The offset x.</returns>
-		public float GetModulation()
+		public float GetOffsetX()
 		{
 			return this.offsetXParameter.GetValueVector4().X;
 		}
@@ -168,7 +168,7 @@ namespace telriNor.SceneGraph
 		/// Sets the _OffsetX parameter in the kernel depth textture map.
 		/// </summary>
 		/// <param name="value">Value.</param>
-		public void SetModulation(float value)
+		public void SetOffsetX(float value)
 		{
 			// The value fills x, y and z with w fixed at 1, and the getter reads x back.
 			this.offsetXParameter.SetValue(new Vector4(value, value, value, 1));
@@ -178,7 +178,7 @@ namespace telriNor.SceneGraph
 		/// Gets the _OffsetY parameter in the kernel depth texture map
 		/// </summary>
 		/// <returns>The offset y.</returns>
-		public float GetSecondaryModulation()
+		public float GetOffsetY()
 		{
 			return this.offsetYParameter.GetValueVector4().X;
 		}
@@ -187,7 +187,7 @@ namespace telriNor.SceneGraph
 		/// Sets the _OffsetY parameter in the kernel depth textture map.
 		/// </summary>
 		/// <param name="value">Value.</param>
-		public void SetSecondaryModulation(float value)
+		public void SetOffsetY(float value)
 		{
 			this.offsetYParameter.SetValue(new Vector4(value, value, value, 1));
 		}
@@ -344,7 +344,7 @@ namespace telriNor.SceneGraph
 		/// Gets array of bone influances
 		/// </summary>
 		/// <returns>The bone influances.</returns>
-		public float[] GetExtraWeights()
+		public float[] GetBoneImportances()
 		{
 			return this.boneImportances;
 		}
@@ -405,9 +405,9 @@ namespace telriNor.SceneGraph
 					this.depthMapResolution = effect.Parameters[StringLookup.LoadString(-1634223362)].GetValueInt32();//texture width
 					this.offsetXParameter = effect.Parameters[StringLookup.LoadString(-1634223924)]; // _OffsetX
 					// Must follow the assignment above, since it writes through offsetXParameter.
-					SetModulation(0.5f); // set default value
+					SetOffsetX(0.5f); // set default value
 					this.offsetYParameter = effect.Parameters[StringLookup.LoadString(-1634223414)]; // _OffsetY
-					SetSecondaryModulation(0.5f); // set default value
+					SetOffsetY(0.5f); // set default value
 					this.poseParameters.Add(effect.Parameters[StringLookup.LoadString(-1634253534)]); // pose
 					this.worldViewInverseParameters.Add(effect.Parameters[StringLookup.LoadString(-1634223961)]); // WorldViewInverse
 					this.worldViewProjectionParameters.Add(effect.Parameters[StringLookup.LoadString(-1634253506)]); // WorldViewProjection
@@ -535,10 +535,7 @@ namespace telriNor.SceneGraph
 
 		private void SetTechnique(int techniqueIndex)
 		{
-			ModelMesh mesh;
-
-			foreach (var val in SkinModel.Meshes) { // for all the meshes - this is just one in our case
-				mesh = val;
+			foreach (var mesh in SkinModel.Meshes) { // for all the meshes - this is just one in our case
 
 				foreach (var effect in mesh.Effects) // for all effect objects of the mesh
 					effect.CurrentTechnique = effect.Techniques[techniqueIndex]; // set the technique
@@ -614,7 +611,7 @@ namespace telriNor.SceneGraph
 			// match the stride of the first mesh's vertex data.
 			buffer.GetData(vertices); // retrieve the mesh data
 			for (int i = 0; i < vertices.Length; i++) // check all vertices
-				maxHeight = (float)Math.Max(vertices[i].Position.Y, maxHeight); // check for the largest height. This height is used fo the depth map generation so We get threashold to find fine details
+				maxHeight = Math.Max(vertices[i].Position.Y, maxHeight); // check for the largest height. This height is used fo the depth map generation so We get threashold to find fine details
 		}
 
 		public void SkinVertices()
@@ -662,16 +659,16 @@ namespace telriNor.SceneGraph
 				// Each of the four influences pushes the vertex along that normal by
 				// boneImportances[index] times its weight, so indices must be below
 				// skinnedBoneCount.
-				newSkinnedVertex[i].Position += originalNormal * GetExtraWeights()[index1] * weight1;
+				newSkinnedVertex[i].Position += originalNormal * GetBoneImportances()[index1] * weight1;
 				var index2 = (int)Math.Round(blendIndex.Y);
 				var weight2 = blendWeight.Y;
-				newSkinnedVertex[i].Position += originalNormal * GetExtraWeights()[index2] * weight2;
+				newSkinnedVertex[i].Position += originalNormal * GetBoneImportances()[index2] * weight2;
 				var index3 = (int)Math.Round(blendIndex.Z);
 				var weight3 = blendWeight.Z;
-				newSkinnedVertex[i].Position += originalNormal * GetExtraWeights()[index3] * weight3;
+				newSkinnedVertex[i].Position += originalNormal * GetBoneImportances()[index3] * weight3;
 				var index4 = (int)Math.Round(blendIndex.W);
 				var weight4 = blendWeight.W;
-				newSkinnedVertex[i].Position += originalNormal * GetExtraWeights()[index4] * weight4;
+				newSkinnedVertex[i].Position += originalNormal * GetBoneImportances()[index4] * weight4;
 			}
 
 			var buffer = SkinModel.Meshes[0].VertexBuffer;

@@ -12,10 +12,10 @@ namespace telriNor.Skinning
       telriNor.XnaIntegration.EffectParameterWrapper.BindParameters(this, this);
     }
 
-    public Vector22 CellScale;
+    public Vector2ParameterWrapper CellScale;
 
-		public Vector22 LeftTopClip;
-		public Vector22 RightBottomClip;
+		public Vector2ParameterWrapper LeftTopClip;
+		public Vector2ParameterWrapper RightBottomClip;
     
     public EffectFloatParameter Alpha;
 
@@ -35,27 +35,27 @@ namespace telriNor.Skinning
     public IntEffectParameter MaxLayers;
     public EffectParameter LayerDepth;
 
-    public Matrix2 ViewProjection;
+    public MatrixParameterWrapper ViewProjection;
 
-    public Vector32 CameraPosition;
-    public Vector32 CameraDirection;
+    public Vector3ParameterWrapper CameraPosition;
+    public Vector3ParameterWrapper CameraDirection;
     public EffectFloatParameter CameraCoord;
 
-    public Vector32 LightPosition;
+    public Vector3ParameterWrapper LightPosition;
 
-    public Color2 DiffuseLightColor;
-    public Color2 AmbientLightColor;
+    public ColorParameterWrapper DiffuseLightColor;
+    public ColorParameterWrapper AmbientLightColor;
 
-    public Texture2D2 PositionsTexture;
-    public Texture2D2 NormalsTexture;
-    public Texture2D2 CellCoordsTexture;
+    public Texture2DParameterWrapper PositionsTexture;
+    public Texture2DParameterWrapper NormalsTexture;
+    public Texture2DParameterWrapper CellCoordsTexture;
 
-    public Texture2D2 UVShiftTexture;
+    public Texture2DParameterWrapper UVShiftTexture;
 
-    public Texture2D2 BackgroundTexture;
-    public Texture2D2 ForegroundTexture;
+    public Texture2DParameterWrapper BackgroundTexture;
+    public Texture2DParameterWrapper ForegroundTexture;
 
-    public Texture2D2 DiffuseTexture;
+    public Texture2DParameterWrapper DiffuseTexture;
 
     public EffectTechnique MainTechnique;
     /// <summary>

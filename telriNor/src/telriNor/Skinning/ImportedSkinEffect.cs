@@ -18,17 +18,17 @@ namespace telriNor.Skinning
     /// </summary>
     public EffectFloatParameter BonesCount;
     public EffectFloatParameter CharacterScale;
-    public Texture2D2 TransformsTexture;
+    public Texture2DParameterWrapper TransformsTexture;
 
-    public Matrix2 WorldViewProjection;
-    public Matrix2 WorldInverseTranspose;
+    public MatrixParameterWrapper WorldViewProjection;
+    public MatrixParameterWrapper WorldInverseTranspose;
     public EffectFloatParameter Alpha;
 
-    public Vector32 LightPosition;
+    public Vector3ParameterWrapper LightPosition;
 
-    public Color2 DiffuseLightColor;
-    public Color2 AmbientLightColor;
+    public ColorParameterWrapper DiffuseLightColor;
+    public ColorParameterWrapper AmbientLightColor;
 
-    public Texture2D2 MaterialTexture;
+    public Texture2DParameterWrapper MaterialTexture;
   }
 }

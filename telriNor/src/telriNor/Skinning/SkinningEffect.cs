@@ -23,22 +23,22 @@ namespace telriNor.Skinning
     public EffectParameter BoneTransforms;
     public EffectParameter BoneMorphs;
 
-    public Matrix2 WorldViewProjection;
-    public Matrix2 WorldInverseTranspose;
+    public MatrixParameterWrapper WorldViewProjection;
+    public MatrixParameterWrapper WorldInverseTranspose;
     /// <summary>
     /// Used to map positions into the light's projection space.
     /// </summary>
-    public Matrix2 WorldViewToLightProjection;
+    public MatrixParameterWrapper WorldViewToLightProjection;
 
-    public Vector32 InverseLightDirection;
+    public Vector3ParameterWrapper InverseLightDirection;
 
-    public Color2 LightColor;
-    public Color2 AmbientLightColor;
+    public ColorParameterWrapper LightColor;
+    public ColorParameterWrapper AmbientLightColor;
 
-    public Texture2D2 MorphTargetsTexture;
+    public Texture2DParameterWrapper MorphTargetsTexture;
 
-    public Texture2D2 BackgroundTexture;
-    public Texture2D2 ForegroundTexture;
+    public Texture2DParameterWrapper BackgroundTexture;
+    public Texture2DParameterWrapper ForegroundTexture;
 
     public EffectTechnique SkinnedTechnique;
     public EffectTechnique MorphableTechnique;

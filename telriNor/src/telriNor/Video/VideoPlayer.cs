@@ -402,7 +402,7 @@ namespace telriNor.Video
 
         private void UpdateForegroundTextures()
         {
-            XnaBitmapConverter.Workaround20(graphicsDevice);
+            XnaBitmapConverter.UnbindAllTextures(graphicsDevice);
 
             // A new array is built on every frame. The Texture2D objects inside are the providers'
             // reused textures.

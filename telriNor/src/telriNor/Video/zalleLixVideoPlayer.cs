@@ -125,16 +125,16 @@ namespace telriNor.Video
                  group c by GetChannelGroupingKey(c) into g
                  select g.ToArray()).ToArray();
 
-            bool doBackgrounds = true;
+            bool doColorBackgrounds = true;
             var colorProviders = (
                 from g in channelsByDevice
-                select CreateColor(ref doBackgrounds, g)
+                select CreateColor(ref doColorBackgrounds, g)
             ).ToArray();
 
-            bool doBackgrounds2 = true;
+            bool doDepthBackgrounds = true;
             var depthProviders = (
                 from g in channelsByDevice
-                select CreateDepth(ref doBackgrounds2, g)
+                select CreateDepth(ref doDepthBackgrounds, g)
             ).ToArray();
 
             switch (VideoLayout.Format)
@@ -143,8 +143,8 @@ namespace telriNor.Video
                     videoTextureProviders = colorProviders;
                     // The background comes from the mean; the calibration background comes from
                     // the max.
-                    backgroundTextures = doBackgrounds ? GetColorBackgroundTextures(channelsByDevice, true) : null;
-                    calibrationBackgroundTextures = doBackgrounds ? GetColorBackgroundTextures(channelsByDevice, false) : null;
+                    backgroundTextures = doColorBackgrounds ? GetColorBackgroundTextures(channelsByDevice, true) : null;
+                    calibrationBackgroundTextures = doColorBackgrounds ? GetColorBackgroundTextures(channelsByDevice, false) : null;
                     additionalTextureProviders = null;
                     break;
                 case VideoFormat.DEPTH:
@@ -152,7 +152,7 @@ namespace telriNor.Video
                     videoTextureProviders = depthProviders;
                     // For depth video the same array serves as both background and calibration
                     // background; only the mean background is used.
-                    calibrationBackgroundTextures = backgroundTextures = doBackgrounds2 ? GetDepthBackgroundTextures(channelsByDevice).ToArray() : null;
+                    calibrationBackgroundTextures = backgroundTextures = doDepthBackgrounds ? GetDepthBackgroundTextures(channelsByDevice).ToArray() : null;
                     // For DEPTH_AND_RGB, depth is the main texture and color becomes the
                     // additional texture.
                     additionalTextureProviders = this.VideoLayout.Format == VideoFormat.DEPTH_AND_RGB ? colorProviders : null;
@@ -417,7 +417,7 @@ namespace telriNor.Video
 
         private void UpdateForegroundTextures()
         {
-            XnaIntegration.XnaBitmapConverter.Workaround20(graphicsDevice);
+            XnaIntegration.XnaBitmapConverter.UnbindAllTextures(graphicsDevice);
 
             if (videoTextureProviders != null)
                 VideoTexture = videoTextureProviders.Select(p => p == null ? null : p.GetTexture()).ToArray();

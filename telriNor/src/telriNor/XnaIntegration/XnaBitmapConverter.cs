@@ -79,7 +79,7 @@ namespace telriNor.XnaIntegration
       // 32-bit format.
       var bitmap3 = new byte[t.Width * t.Height * 4];
       // Clears device texture bindings before GetData, the same as Copy does.
-      Workaround20(t.GraphicsDevice);
+      UnbindAllTextures(t.GraphicsDevice);
       t.GetData(bitmap3);
 
       var output2 = BitmapSource.Create(t.Width, t.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, BitmapPalettes.WebPalette, bitmap3, t.Width * 4);
@@ -109,7 +109,7 @@ namespace telriNor.XnaIntegration
     public static Texture2D Copy(Texture2D t, Rectangle region)
     {
       // Workaround for D3D error on Texture2D.GetData.  "You cannot resolve multisameple data directly to system memory."
-      Workaround20(t.GraphicsDevice);
+      UnbindAllTextures(t.GraphicsDevice);
 
       // Pull original data out of the texture.
       var bitmap = new Color[region.Width * region.Height];
@@ -129,7 +129,7 @@ namespace telriNor.XnaIntegration
     /// Unbinds all 16 pixel sampler slots and 4 vertex sampler slots so that no texture stays bound
     /// to the device while it is read.
     /// </summary>
-    public static void Workaround20(GraphicsDevice device)
+    public static void UnbindAllTextures(GraphicsDevice device)
     {
       for (int i = 0; i < 16; i++)
       {

@@ -38,7 +38,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// True marks this as the last step: the dialog's Next button closes the wizard instead of
         /// asking for a following step.
         /// </summary>
-        bool IObservableState.IsValid()
+        bool IObservableState.IsLastStep()
         {
             return true;
         }
@@ -46,10 +46,10 @@ namespace telriNor.MotionCapture.NewProjectWizard
         {
         }
         /// <summary>
-        /// Never reached, because IsValid always returns true. A null here would make the dialog
+        /// Never reached, because IsLastStep always returns true. A null here would make the dialog
         /// beep and stay on this step.
         /// </summary>
-        IObservableState IObservableState.Clone()
+        IObservableState IObservableState.CreateNextStep()
         {
             return null;
         }
@@ -58,7 +58,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// The dialog uses this result as the Next button's enabled state, so Next is always
         /// enabled here.
         /// </summary>
-        bool IObservableState.IsEmpty()
+        bool IObservableState.IsNextEnabled()
         {
             return true;
         }

@@ -32,7 +32,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// <summary>
         /// True makes this a final step: Next finishes the wizard with DialogResult true.
         /// </summary>
-        bool IObservableState.IsValid()
+        bool IObservableState.IsLastStep()
         {
             return true;
         }
@@ -40,7 +40,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         {
         }
 
-        IObservableState IObservableState.Clone()
+        IObservableState IObservableState.CreateNextStep()
         {
             return null;
         }
@@ -49,7 +49,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// The dialog uses this to enable Next. It is constant, so the change listeners below have
         /// nothing to raise.
         /// </summary>
-        bool IObservableState.IsEmpty()
+        bool IObservableState.IsNextEnabled()
         {
             return true;
         }

@@ -33,7 +33,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// True makes this a final step. Next closes the wizard with the arrangement chosen in the
         /// bound view model.
         /// </summary>
-        bool IObservableState.IsValid()
+        bool IObservableState.IsLastStep()
         {
             return true;
         }
@@ -41,7 +41,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         {
         }
 
-        IObservableState IObservableState.Clone()
+        IObservableState IObservableState.CreateNextStep()
         {
             return null;
         }
@@ -49,7 +49,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// <summary>
         /// Next is always enabled, because any arrangement value is accepted.
         /// </summary>
-        bool IObservableState.IsEmpty()
+        bool IObservableState.IsNextEnabled()
         {
             return true;
         }

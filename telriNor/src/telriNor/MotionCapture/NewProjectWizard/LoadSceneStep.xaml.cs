@@ -27,9 +27,9 @@ namespace telriNor.MotionCapture.NewProjectWizard
             this.DataContext = viewModel;
             // The view model's ScenePath changes only when a scene passes validation. Forwarding
             // that change lets the dialog re-check whether Next is enabled.
-            this.GetViewModel().PropertyChanged += ExportViewModel_PropertyChanged;
+            this.GetViewModel().PropertyChanged += ViewModel_PropertyChanged;
         }
-        void ExportViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "ScenePath")
             {
@@ -51,9 +51,9 @@ namespace telriNor.MotionCapture.NewProjectWizard
         #region UI
 
         /// <summary>
-        /// False means Next asks Clone for the following step rather than finishing the wizard.
+        /// False means Next asks CreateNextStep for the following step rather than finishing the wizard.
         /// </summary>
-        bool IObservableState.IsValid()
+        bool IObservableState.IsLastStep()
         {
             return false;
         }
@@ -65,7 +65,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// <summary>
         /// A loaded scene is followed by the actor step, which ends the wizard.
         /// </summary>
-        IObservableState IObservableState.Clone()
+        IObservableState IObservableState.CreateNextStep()
         {
             return new ActorStep(this.GetViewModel());
         }
@@ -73,7 +73,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         /// The dialog enables Next from this, so Next stays disabled until a scene path has been
         /// stored.
         /// </summary>
-        bool IObservableState.IsEmpty()
+        bool IObservableState.IsNextEnabled()
         {
             return !String.IsNullOrEmpty(this.GetViewModel().ScenePath);
         }

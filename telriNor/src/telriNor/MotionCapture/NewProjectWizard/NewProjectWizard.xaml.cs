@@ -55,14 +55,14 @@ namespace telriNor.MotionCapture.NewProjectWizard
 
         private void btnWizardNext_Click(object sender, RoutedEventArgs e)
         {
-            // False means the step has a successor. Its Clone builds the next step, and a null
+            // False means the step has a successor. Its CreateNextStep builds the next step, and a null
             // successor only produces a beep.
-            if (!this.currentStep.IsValid())
+            if (!this.currentStep.IsLastStep())
             {
                 try
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
-                    this.SetCurrentStep(this.currentStep.Clone());
+                    this.SetCurrentStep(this.currentStep.CreateNextStep());
                     Mouse.OverrideCursor = null;
                 }
                 catch (System.Exception ex)
@@ -141,14 +141,14 @@ namespace telriNor.MotionCapture.NewProjectWizard
             this.grdWizardPages.Content = this.currentStep;
             // This is read before Reset, so Reset must raise its change event if it alters the
             // enabled state.
-            this.btnWizardNext.IsEnabled = this.currentStep.IsEmpty();
+            this.btnWizardNext.IsEnabled = this.currentStep.IsNextEnabled();
 
             this.currentStep.Reset();
         }
         private void HasNextStepChangedListener(object o, EventArgs e)
         {
             this.btnWizardNext.IsEnabled =
-                this.GetCurrentStep().IsEmpty();
+                this.GetCurrentStep().IsNextEnabled();
         }
 
         #endregion

@@ -30,10 +30,10 @@ namespace telriNor.MotionCapture.NewProjectWizard
         #region UI
 
         /// <summary>
-        /// Always false, so Next uses Clone to choose the next page from the selected project
+        /// Always false, so Next uses CreateNextStep to choose the next page from the selected project
         /// sub-kind.
         /// </summary>
-        bool IObservableState.IsValid()
+        bool IObservableState.IsLastStep()
         {
             return false;
         }
@@ -41,7 +41,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
         {
 
         }
-        IObservableState IObservableState.Clone()
+        IObservableState IObservableState.CreateNextStep()
         {
             // Calibration goes to the FOV page for colour-only layouts and to the depth
             // arrangement page when the layout has depth. Any other sub-kind goes to scene
@@ -57,7 +57,7 @@ namespace telriNor.MotionCapture.NewProjectWizard
             return new LoadSceneStep(this.GetViewModel());
         }
 
-        bool IObservableState.IsEmpty()
+        bool IObservableState.IsNextEnabled()
         {
             return true;
         }

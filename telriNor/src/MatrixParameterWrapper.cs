@@ -5,7 +5,7 @@ using telriNor.CharacterAnimation;
 using telriNor.XnaIntegration;
 using Colors = Microsoft.Xna.Framework.Graphics.Color;
 
-public sealed class Matrix2 : EffectParameterWrapper
+public sealed class MatrixParameterWrapper : EffectParameterWrapper
 {
     public Matrix GetMatrix()
     {

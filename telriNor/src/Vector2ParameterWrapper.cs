@@ -1,7 +1,7 @@
 /// <summary>
 /// Reads and writes the wrapped effect parameter as a Vector2.
 /// </summary>
-public sealed class Vector22 : telriNor.XnaIntegration.EffectParameterWrapper
+public sealed class Vector2ParameterWrapper : telriNor.XnaIntegration.EffectParameterWrapper
 {
     public Microsoft.Xna.Framework.Vector2 GetValue()
     {

@@ -1,7 +1,7 @@
 /// <summary>
 /// Reads and writes the wrapped effect parameter as a Texture2D.
 /// </summary>
-public sealed class Texture2D2 : telriNor.XnaIntegration.EffectParameterWrapper
+public sealed class Texture2DParameterWrapper : telriNor.XnaIntegration.EffectParameterWrapper
 {
     public Microsoft.Xna.Framework.Graphics.Texture2D GetTexture()
     {

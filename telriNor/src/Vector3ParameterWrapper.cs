@@ -1,7 +1,7 @@
 /// <summary>
 /// Reads and writes the wrapped effect parameter as a Vector3.
 /// </summary>
-public sealed class Vector32 : telriNor.XnaIntegration.EffectParameterWrapper
+public sealed class Vector3ParameterWrapper : telriNor.XnaIntegration.EffectParameterWrapper
 {
     public Microsoft.Xna.Framework.Vector3 GetValue()
     {

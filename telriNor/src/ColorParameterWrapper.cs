@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework.Graphics;
 /// <summary>
 /// Exposes an effect parameter as a colour, stored as a Vector4 of 0–1 RGBA.
 /// </summary>
-public sealed class Color2 : telriNor.XnaIntegration.EffectParameterWrapper
+public sealed class ColorParameterWrapper : telriNor.XnaIntegration.EffectParameterWrapper
 {
     public Color GetColor()
     {
