@@ -8,10 +8,10 @@ using System.Xml;
 /// </summary>
 internal sealed class AnimationClip : XmlDocumentBase
 {
-	private int _start;
+	private int _count;
 	private int _delay;
 	private string _label;
-	private int _repeatCount;
+	private int _stride;
 	private readonly IList<SettingEntry2> _channels = new List<SettingEntry2>();
 
 	/// <summary>
@@ -20,9 +20,9 @@ internal sealed class AnimationClip : XmlDocumentBase
 	/// </summary>
 	public AnimationClip()
 	{
-		SetStart(0);
+		SetCount(0);
 		SetDelay(0);
-		SetRepeatCount(1);
+		SetStride(1);
 	}
 
 	/// <summary>
@@ -42,8 +42,8 @@ internal sealed class AnimationClip : XmlDocumentBase
 		: this()
 	{
 		SetLabel(source);
-		SetStart(count / stride);
-		SetRepeatCount(stride);
+		SetCount(count / stride);
+		SetStride(stride);
 	}
 
 	public AnimationClip(XmlReader reader)
@@ -55,10 +55,10 @@ internal sealed class AnimationClip : XmlDocumentBase
 		}
 
 		ExpectElement(reader, StringLookup.LoadString(-1634215525));
-		SetStart(ReadIntAttribute(reader, StringLookup.LoadString(-1634221003), null));
+		SetCount(ReadIntAttribute(reader, StringLookup.LoadString(-1634221003), null));
 		SetLabel(ReadStringAttribute(reader, StringLookup.LoadString(-1634216275), true));
 		SetDelay(ReadIntAttribute(reader, StringLookup.LoadString(-1634220193), 0));
-		SetRepeatCount(ReadIntAttribute(reader, StringLookup.LoadString(-1634215604), 1));
+		SetStride(ReadIntAttribute(reader, StringLookup.LoadString(-1634215604), 1));
 
 		// Each matching child element appends one SettingEntry2 in document order. That order
 		// matters, because Equals compares the channels as a sequence.
@@ -76,22 +76,22 @@ internal sealed class AnimationClip : XmlDocumentBase
 		}
 
 		writer.WriteStartElement(StringLookup.LoadString(-1634215525));
-		WriteIntAttribute(writer, StringLookup.LoadString(-1634221003), GetStart());
+		WriteIntAttribute(writer, StringLookup.LoadString(-1634221003), GetCount());
 		WriteIntAttribute(writer, StringLookup.LoadString(-1634220193), GetDelay());
-		WriteIntAttribute(writer, StringLookup.LoadString(-1634215604), GetRepeatCount());
+		WriteIntAttribute(writer, StringLookup.LoadString(-1634215604), GetStride());
 		WriteStringAttribute(writer, StringLookup.LoadString(-1634216275), GetLabel());
 		WriteObjects<SettingEntry2>(writer, GetChannels(), null);
 		writer.WriteEndElement();
 	}
 
-	public int GetStart()
+	public int GetCount()
 	{
-		return _start;
+		return _count;
 	}
 
-	public void SetStart(int value)
+	public void SetCount(int value)
 	{
-		_start = value;
+		_count = value;
 	}
 
 	public int GetDelay()
@@ -114,14 +114,14 @@ internal sealed class AnimationClip : XmlDocumentBase
 		_label = value;
 	}
 
-	public int GetRepeatCount()
+	public int GetStride()
 	{
-		return _repeatCount;
+		return _stride;
 	}
 
-	public void SetRepeatCount(int value)
+	public void SetStride(int value)
 	{
-		_repeatCount = value;
+		_stride = value;
 	}
 
 	public IList<SettingEntry2> GetChannels()
@@ -137,10 +137,10 @@ internal sealed class AnimationClip : XmlDocumentBase
 			return false;
 		}
 
-		return other.GetStart() == GetStart()
+		return other.GetCount() == GetCount()
 			&& other.GetDelay() == GetDelay()
 			&& other.GetLabel() == GetLabel()
-			&& other.GetRepeatCount() == GetRepeatCount()
+			&& other.GetStride() == GetStride()
 			&& SequenceEquals<SettingEntry2>(other.GetChannels(), GetChannels());
 	}
 
@@ -148,7 +148,7 @@ internal sealed class AnimationClip : XmlDocumentBase
 	{
 		// Uses the same fields as Equals. A null label hashes like an empty string, though Equals
 		// treats the two as different.
-		return GetStart() ^ GetDelay() ^ GetRepeatCount() ^ (GetLabel() ?? string.Empty).GetHashCode() ^ GetSequenceHash<SettingEntry2>(GetChannels());
+		return GetCount() ^ GetDelay() ^ GetStride() ^ (GetLabel() ?? string.Empty).GetHashCode() ^ GetSequenceHash<SettingEntry2>(GetChannels());
 	}
 
 	/// <summary>

@@ -20,8 +20,8 @@ public sealed class RefinementJob : FrameStepperBase
         onWorkerComplete = sender =>
         {
             Context.ProcessingTimePerFrame = worker.GetElapsed();
-            Context.Evaluations = worker.GetFramesProcessed();
-            Context.EvaluationsPerSecond = worker.GetElapsedSeconds();
+            Context.Evaluations = worker.GetEvaluationCount();
+            Context.EvaluationsPerSecond = worker.GetEvaluationsPerSecond();
             StoreWorkerPose();
             if (!IsFinished)
             {
@@ -163,11 +163,11 @@ public sealed class RefinementJob : FrameStepperBase
         // otherwise the previous frame gets a copy of the current pose.
         if (Context.CurrentFrame < lastFrame - 3)
         {
-            var pose2 = Context.Project.Frames[Context.CurrentFrame + 1].pose;
-            var velocity = Pose3D.Diff(pose2, pose);
-            var pose3 = Pose3D.Add(pose, velocity);
-            var pose4 = Pose3D.Slerp(pose, pose3, 0.5f);
-            CopyPose(Context.Character3D, pose4, interpolatedPose);
+            var nextPose = Context.Project.Frames[Context.CurrentFrame + 1].pose;
+            var velocity = Pose3D.Diff(nextPose, pose);
+            var extrapolatedPose = Pose3D.Add(pose, velocity);
+            var blendedPose = Pose3D.Slerp(pose, extrapolatedPose, 0.5f);
+            CopyPose(Context.Character3D, blendedPose, interpolatedPose);
         }
         Context.Project.Frames[Context.CurrentFrame - 1].pose = interpolatedPose.Clone();
         Context.Project.Frames[Context.CurrentFrame - 1].targetPose = null;

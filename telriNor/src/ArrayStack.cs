@@ -186,12 +186,12 @@ internal sealed class ArrayStack<T> : IEnumerable<T>, ICollection
     {
         // Threshold is 90% of capacity, truncated: with 10 slots it is 9, so 8 or fewer elements
         // trigger a shrink to exactly length slots, while 9 do not.
-        int num = (int)(storage.Length * DefaultTrimFactor);
-        if (length < num)
+        int threshold = (int)(storage.Length * DefaultTrimFactor);
+        if (length < threshold)
         {
-            T[] objArray = new T[length];
-            Array.Copy(storage, 0, objArray, 0, length);
-            storage = objArray;
+            T[] trimmed = new T[length];
+            Array.Copy(storage, 0, trimmed, 0, length);
+            storage = trimmed;
             version++;
         }
     }

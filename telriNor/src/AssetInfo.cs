@@ -8,11 +8,11 @@ internal sealed partial class AssetInfo : XmlDocumentBase
 	/// <summary>
 	/// Date and time of creation.
 	/// </summary>
-	DateTime date;
+	DateTime createdAt;
 	/// <summary>
 	/// Date and time of the last update.
 	/// </summary>
-	DateTime time;
+	DateTime updatedAt;
 	ScaleUnit metadata;
 	/// <summary>
 	/// UpAxis used to export.
@@ -33,12 +33,12 @@ internal sealed partial class AssetInfo : XmlDocumentBase
 	/// </summary>
 	public DateTime GetCreatedAt()
 	{
-		return date;
+		return createdAt;
 	}
 
 	public void SetCreatedAt(DateTime value)
 	{
-		date = value;
+		createdAt = value;
 	}
 
 	/// <summary>
@@ -46,12 +46,12 @@ internal sealed partial class AssetInfo : XmlDocumentBase
 	/// </summary>
 	public DateTime GetUpdatedAt()
 	{
-		return time;
+		return updatedAt;
 	}
 
 	public void SetUpdatedAt(DateTime value)
 	{
-		time = value;
+		updatedAt = value;
 	}
 
 	public ScaleUnit GetMetadata()
@@ -160,14 +160,14 @@ internal sealed partial class AssetInfo : XmlDocumentBase
 		AssetInfo other = obj as AssetInfo;
 		if (ReferenceEquals(other, null))
 			return false;
-		return other.header == header && other.date == date && other.time == time && other.metadata == metadata && other.upAxis == upAxis;
+		return other.header == header && other.createdAt == createdAt && other.updatedAt == updatedAt && other.metadata == metadata && other.upAxis == upAxis;
 	}
 
 	public override int GetHashCode()
 	{
 		// Uses the same fields as Equals, so equal instances hash equally. A null header or
 		// metadata contributes 0.
-		return (header == null ? 0 : header.GetHashCode()) ^ date.GetHashCode() ^ time.GetHashCode() ^ (metadata == null ? 0 : metadata.GetHashCode()) ^ (int)upAxis;
+		return (header == null ? 0 : header.GetHashCode()) ^ createdAt.GetHashCode() ^ updatedAt.GetHashCode() ^ (metadata == null ? 0 : metadata.GetHashCode()) ^ (int)upAxis;
 	}
 
 	public static bool operator ==(AssetInfo a, AssetInfo b)

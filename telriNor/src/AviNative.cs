@@ -161,8 +161,7 @@ public sealed class AviNative
         chars[1] = (char)(byte)(code >> 8);
         chars[2] = (char)(byte)(code >> 16);
         chars[3] = (char)(byte)(code >> 24);
-        string text = new string(chars);
-        return text;
+        return new string(chars);
     }
 
     public struct AudioFormat

@@ -24,9 +24,7 @@ internal sealed class BatchWorker
 
     public void Run(double[][] parameters, AnimationFrame[] frames)
     {
-        double[][] input = parameters;
-        AnimationFrame[] output = frames;
-        Prepare(input, output);
+        Prepare(parameters, frames);
         Process();
     }
 

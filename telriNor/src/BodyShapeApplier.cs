@@ -28,40 +28,40 @@ internal sealed class BodyShapeApplier
     }
     public void ApplyAppearance(telriNor.CharacterAnimation.ActorAppearance a)
     {
-        BodyProfile k;
+        BodyProfile profile;
         if (a.Gender == telriNor.CharacterAnimation.Gender.Female)
         {
-            k = BodyProfile.Female;
+            profile = BodyProfile.Female;
         }
         else
         {
-            k = BodyProfile.Male;
+            profile = BodyProfile.Male;
         }
         // Each scale is the chosen profile divided by Reference. A profile equal to Reference
         // gives 1 and leaves that axis unchanged.
-        float v = k.ShoulderWidth / BodyProfile.Reference.ShoulderWidth;
+        float v = profile.ShoulderWidth / BodyProfile.Reference.ShoulderWidth;
         Vector3 d = new Vector3(v, 1f, 1f);
         this.character.LClavicle.LocalScale = d;
         this.character.RClavicle.LocalScale = d;
-        Vector3 bn = new Vector3(k.ChestWidth / BodyProfile.Reference.ChestWidth, 1f, k.ChestDepth / BodyProfile.Reference.ChestDepth);
-        this.character.Chest.LocalScale = bn;
-        this.character.MiddleSpine.LocalScale = bn;
-        this.character.LowerSpine.LocalScale = bn;
-        Vector3 bs = new Vector3(k.HipsWidth / BodyProfile.Reference.HipsWidth, 1f, k.HipsDepth / BodyProfile.Reference.HipsDepth);
+        Vector3 torsoScale = new Vector3(profile.ChestWidth / BodyProfile.Reference.ChestWidth, 1f, profile.ChestDepth / BodyProfile.Reference.ChestDepth);
+        this.character.Chest.LocalScale = torsoScale;
+        this.character.MiddleSpine.LocalScale = torsoScale;
+        this.character.LowerSpine.LocalScale = torsoScale;
+        Vector3 hipsScale = new Vector3(profile.HipsWidth / BodyProfile.Reference.HipsWidth, 1f, profile.HipsDepth / BodyProfile.Reference.HipsDepth);
         if (a.Gender == telriNor.CharacterAnimation.Gender.Female)
         {
             // Only a positive HipsSize widens female hips, by exp(0.05 * HipsSize). For example,
             // HipsSize 2 gives about x1.105.
             if (a.HipsSize > 0f)
             {
-                bs.X *= (float)System.Math.Exp((double)(a.HipsSize * 0.05f));
+                hipsScale.X *= (float)System.Math.Exp((double)(a.HipsSize * 0.05f));
             }
         }
-        this.character.Root.LocalScale = bs;
+        this.character.Root.LocalScale = hipsScale;
         // With BustSize -1 or BustFactor 1, f is zero and the bust offset and morph vanish. With
         // BustSize 0 and BustFactor 1.5, f is 0.35, the offset factor is (0, -0.525, 0.7) and the
         // morph is 0.175.
-        float f = (a.BustSize + 1f) * 0.7f * (k.BustFactor - 1f);
+        float f = (a.BustSize + 1f) * 0.7f * (profile.BustFactor - 1f);
         Vector3 bt = f * new Vector3(0f, -1.5f, 2f);
         this.bustBone1.ExtraOffset = this.bustBone1.DefaultOffset * bt;
         this.bustBone2.ExtraOffset = this.bustBone2.DefaultOffset * bt;
@@ -71,14 +71,14 @@ internal sealed class BodyShapeApplier
         this.bellyBone.ExtraOffset = this.bellyBone.DefaultOffset * a.BellySize * 0.7f;
         // ExponentialMorph(0) is 0, so BodyMassIndex -0.5 gives no mass morph. BodyMassIndex 0
         // gives 0.9 * (e^0.5 - 1) * 0.02, about 0.0117.
-        float m = 0.9f * this.ExponentialMorph(a.BodyMassIndex + 0.5f);
+        float massMorph = 0.9f * this.ExponentialMorph(a.BodyMassIndex + 0.5f);
         float n = this.LinearMorph(a.ChestSize);
         float o = this.LinearMorph(a.WaistSize * 5f);
-        float p = this.LinearMorph(2f * (k.HipsWidth / BodyProfile.Reference.HipsWidth - 1f));
+        float p = this.LinearMorph(2f * (profile.HipsWidth / BodyProfile.Reference.HipsWidth - 1f));
         float j = this.ExponentialMorph((a.HipsSize + p) * 1f);
-        this.character.LShoulder.Parent.Morph = new Vector3(m + n);
-        this.character.RShoulder.Parent.Morph = new Vector3(m + n);
-        float x = m * 0.5f;
+        this.character.LShoulder.Parent.Morph = new Vector3(massMorph + n);
+        this.character.RShoulder.Parent.Morph = new Vector3(massMorph + n);
+        float x = massMorph * 0.5f;
         float c = x + 0.5f * n;
         this.character.LShoulder.Morph = new Vector3(c);
         this.character.RShoulder.Morph = new Vector3(c);
@@ -87,10 +87,10 @@ internal sealed class BodyShapeApplier
         this.character.RForearm.Morph = new Vector3(l);
         Vector3 q = new Vector3(n, n, 0.5f * n);
         Vector3 y = new Vector3(o, 0f, 0.2f * o);
-        this.character.Chest.Morph = new Vector3(m) + (q);
-        this.character.MiddleSpine.Morph = new Vector3(m) + 0.9f * q + 0.1f * y;
-        this.character.LowerSpine.Morph = new Vector3(m) + (y);
-        this.character.Neck.Morph = new Vector3(m) + (q);
+        this.character.Chest.Morph = new Vector3(massMorph) + (q);
+        this.character.MiddleSpine.Morph = new Vector3(massMorph) + 0.9f * q + 0.1f * y;
+        this.character.LowerSpine.Morph = new Vector3(massMorph) + (y);
+        this.character.Neck.Morph = new Vector3(massMorph) + (q);
         Vector3 e = new Vector3(j);
         if (a.Gender == telriNor.CharacterAnimation.Gender.Female)
         {
@@ -107,17 +107,17 @@ internal sealed class BodyShapeApplier
             e *= 4f;
             e.X *= 0.5f;
         }
-        this.character.Root.Morph = new Vector3(m) + (e);
-        float w = m + 0.3f * j;
+        this.character.Root.Morph = new Vector3(massMorph) + (e);
+        float w = massMorph + 0.3f * j;
         this.character.LThigh.Morph = new Vector3(w);
         this.character.RThigh.Morph = new Vector3(w);
-        float r = System.Math.Min(m, w);
+        float r = System.Math.Min(massMorph, w);
         this.character.LShin.Morph = new Vector3(r);
         this.character.RShin.Morph = new Vector3(r);
-        this.character.LShoulder.LocalScale = new Vector3(k.UpperArmScale, 1f, 1f);
-        this.character.RShoulder.LocalScale = new Vector3(k.UpperArmScale, 1f, 1f);
-        this.character.LForearm.LocalScale = new Vector3(k.ForearmScale, 1f, 1f);
-        this.character.RForearm.LocalScale = new Vector3(k.ForearmScale, 1f, 1f);
+        this.character.LShoulder.LocalScale = new Vector3(profile.UpperArmScale, 1f, 1f);
+        this.character.RShoulder.LocalScale = new Vector3(profile.UpperArmScale, 1f, 1f);
+        this.character.LForearm.LocalScale = new Vector3(profile.ForearmScale, 1f, 1f);
+        this.character.RForearm.LocalScale = new Vector3(profile.ForearmScale, 1f, 1f);
     }
     /// <summary>
     /// Returns (e^a - 1) * morphScale. It is 0 at a = 0 and negative for negative a.

@@ -10,7 +10,7 @@ using Microsoft.Xna.Framework.Graphics;
 internal sealed class BoneAxisGizmo : ShadedMesh
 {
     private Bone3D bone;
-    private GradientPrimitive yaxis;
+    private GradientPrimitive axisArrow;
 	
     public BoneAxisGizmo(Bone3D b)
     {
@@ -23,17 +23,17 @@ internal sealed class BoneAxisGizmo : ShadedMesh
     {
         base.Initialize(scene);
 
-        yaxis = new GradientPrimitive();
-        yaxis.Initialize(scene);
+        axisArrow = new GradientPrimitive();
+        axisArrow.Initialize(scene);
         float size = 0.2f;
 		float y = 0.4f * size;
         // Scales the primitive so its length is 0.08 (0.4 × 0.2) whatever its own up offset. The
         // -90° turn about Z points it along +X.
         float magnitude = GradientPrimitive.GetUpOffset().Length();
 		float ymag = y/magnitude;
-        yaxis.ApplyTransform(Matrix.CreateScale(1, ymag, 1) * Matrix.CreateRotationZ(-MathHelper.PiOver2));
-        yaxis.IsVisible = false;
-        yaxis.SetAlpha(1);
+        axisArrow.ApplyTransform(Matrix.CreateScale(1, ymag, 1) * Matrix.CreateRotationZ(-MathHelper.PiOver2));
+        axisArrow.IsVisible = false;
+        axisArrow.SetAlpha(1);
     }
 	public override void Update(Scene scene)
     {
@@ -66,18 +66,18 @@ internal sealed class BoneAxisGizmo : ShadedMesh
 		cullMode = CullMode.None;
 		
 		// x, y, z axis
-        yaxis.Tint = Color.Red;
-        yaxis.SetTransform(GetTransform());
-        yaxis.Draw(scene);
+        axisArrow.Tint = Color.Red;
+        axisArrow.SetTransform(GetTransform());
+        axisArrow.Draw(scene);
 
-        yaxis.Tint = Color.Green;
+        axisArrow.Tint = Color.Green;
         // +90° about Z turns the X arrow to +Y, and -90° about Y turns it to +Z.
-        yaxis.SetTransform(Matrix.CreateRotationZ(MathHelper.PiOver2) * GetTransform());
-        yaxis.Draw(scene);
+        axisArrow.SetTransform(Matrix.CreateRotationZ(MathHelper.PiOver2) * GetTransform());
+        axisArrow.Draw(scene);
 
-        yaxis.Tint = Color.Blue;
-        yaxis.SetTransform(Matrix.CreateRotationY(-MathHelper.PiOver2) * GetTransform());
-        yaxis.Draw(scene);
+        axisArrow.Tint = Color.Blue;
+        axisArrow.SetTransform(Matrix.CreateRotationY(-MathHelper.PiOver2) * GetTransform());
+        axisArrow.Draw(scene);
         // Restores the node transform so the next Draw starts from it and not from the limit
         // frame.
         SetTransform(transform);

@@ -94,8 +94,7 @@ internal abstract class BoneCollisionCost : ObjectiveFunction
         Vector3 diff = offset - RestOffset;
         // Costs 0.1 per unit that the child offset moves away from its bind-pose offset, so a
         // shift of 2 costs 0.2.
-        double cost = weight * diff.Length();
-        return cost;
+        return weight * diff.Length();
     }
     public static void RunOptimization(BoneCollisionCost constraint)
     {

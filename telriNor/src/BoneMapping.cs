@@ -34,7 +34,7 @@ public class BoneMapping
     /// <summary>
     /// The available character's bone mapped to the given desired bone, or null.
     /// </summary>
-    protected Bone3D hek(Bone3D bone)
+    protected Bone3D GetMappedBone(Bone3D bone)
     {
         string name;
         return map.TryGetValue(bone, out name) ? available[name] : null;

@@ -88,8 +88,7 @@ internal sealed class BoneNode : XmlDocumentBase
 
     public string Name()
     {
-        BoneNode self = this;
-        return self.name;
+        return this.name;
     }
 
     public void SetName(string value)
@@ -99,8 +98,7 @@ internal sealed class BoneNode : XmlDocumentBase
 
     public string Label()
     {
-        BoneNode self = this;
-        return self.label;
+        return this.label;
     }
 
     public void SetLabel(string value)
@@ -113,26 +111,22 @@ internal sealed class BoneNode : XmlDocumentBase
     /// </summary>
     public IList<BoneNode> GetChildBones()
     {
-        BoneNode self = this;
-        return self.childBones;
+        return this.childBones;
     }
 
     public IList<ItemEntry> GetSegments()
     {
-        BoneNode self = this;
-        return self.segments;
+        return this.segments;
     }
 
     public IList<ItemGroup> GetJoints()
     {
-        BoneNode self = this;
-        return self.joints;
+        return this.joints;
     }
 
     public IList<KeyValueEntry> GetMarkers()
     {
-        BoneNode self = this;
-        return self.markers;
+        return this.markers;
     }
 
     public override bool Equals(object obj)
@@ -158,21 +152,17 @@ internal sealed class BoneNode : XmlDocumentBase
 
     public static bool operator ==(BoneNode left, BoneNode right)
     {
-        BoneNode first = left;
         // The cast to object keeps this null test from calling the operator again.
-        if ((object)first == null)
+        if ((object)left == null)
         {
-            BoneNode second = right;
-            return (object)second == null;
+            return (object)right == null;
         }
         return left.Equals(right);
     }
 
     public static bool operator !=(BoneNode left, BoneNode right)
     {
-        BoneNode first = left;
-        BoneNode second = right;
         // Written in terms of == so the two operators always agree.
-        return !(first == second);
+        return !(left == right);
     }
 }

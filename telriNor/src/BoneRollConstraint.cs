@@ -67,9 +67,7 @@ internal sealed class BoneRollConstraint : BoneCollisionCost
     {
         float radAngle = MathHelper.ToRadians(angle);
 
-        Quaternion q = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)radAngle);
-
-        return q;
+        return Quaternion.CreateFromAxisAngle(Vector3.UnitZ, radAngle);
     }
 
     protected override float GetMin(Bone3D bone)

@@ -106,8 +106,7 @@ internal sealed class BoneRotationDragger : ColoredModel
         mousePos1 = _character.Unproject(mousePos1);
         mousePos2 = _character.Unproject(mousePos2);
 
-        var vector = new Ray(mousePos1, Vector3.Normalize(mousePos2 - mousePos1));
-        return vector;
+        return new Ray(mousePos1, Vector3.Normalize(mousePos2 - mousePos1));
     }
 
     private float AngleBetweenMousePositions(Vector2 mousePos1, Vector2 mousePos2)
@@ -143,9 +142,9 @@ internal sealed class BoneRotationDragger : ColoredModel
         // When the posed axis is within 10 degrees of perpendicular to the view ray through the
         // pivot, the rotation plane is seen nearly edge-on, so mouse travel along the screen is
         // used instead of plane intersection.
-        bool test = Math.Abs(newAngle - 90) < 10;
+        bool isEdgeOn = Math.Abs(newAngle - 90) < 10;
 
-        if (test)
+        if (isEdgeOn)
         {
             xFormVector.Normalize();
             var cross = Vector3.Cross(newGimbalRotationVector, xFormVector);
@@ -160,8 +159,7 @@ internal sealed class BoneRotationDragger : ColoredModel
             var dotResult = Vector3.Dot(cross, projVector);
             // 62.831856 is 20π; movement along the cross direction is scaled by the model's
             // bounding radius.
-            var newAngle2 = 62.831856f * dotResult / GetBounds().Radius;
-            return newAngle2;
+            return 62.831856f * dotResult / GetBounds().Radius;
         }
 
         // The plane passes through the pivot, perpendicular to the axis in its posed orientation.

@@ -11,11 +11,11 @@ using Microsoft.Xna.Framework.Graphics;
 public sealed class BoneVisual : SceneComponent
 {
     private Bone3D bone;
-    private ScaledModelDrawer local;
-    private JointLimitRenderer ik;
-    private BoneAxisGizmo joint;
+    private ScaledModelDrawer sphere;
+    private JointLimitRenderer jointLimits;
+    private BoneAxisGizmo axisGizmo;
     private SceneMassRenderer massObj;
-    private CapsuleVisual jointObj;
+    private CapsuleVisual capsule;
 
     private List<SceneComponent> elements = new List<SceneComponent>();
     public bool ShowDirection = true;
@@ -38,20 +38,20 @@ public sealed class BoneVisual : SceneComponent
 
     public override void Initialize(Scene scene)
     {
-        local = new ScaledModelDrawer(scene.Content.Load<Model>(@"Resources\Models\sphere_100x100x100"));
-        elements.Add(local);
+        sphere = new ScaledModelDrawer(scene.Content.Load<Model>(@"Resources\Models\sphere_100x100x100"));
+        elements.Add(sphere);
 
         // Kept out of elements. A single capsule visual is reused for every collision object.
-        jointObj = new CapsuleVisual();
-        jointObj.Initialize(scene);
+        capsule = new CapsuleVisual();
+        capsule.Initialize(scene);
 
         massObj = new SceneMassRenderer(bone.MassObject);
         elements.Add(massObj);
-        ik = new JointLimitRenderer(bone);
-        elements.Add(ik);
+        jointLimits = new JointLimitRenderer(bone);
+        elements.Add(jointLimits);
 
-        joint = new BoneAxisGizmo(bone);
-        elements.Add(joint);
+        axisGizmo = new BoneAxisGizmo(bone);
+        elements.Add(axisGizmo);
         // Only the parts added so far are initialized here. Child visuals are initialized one by
         // one below, so none is initialized twice.
         foreach (var element in elements)
@@ -82,12 +82,10 @@ public sealed class BoneVisual : SceneComponent
 
     public override void Update(Scene scene)
     {
-        SceneComponent element;
         // Every part shares one hit-test color, so picking any part picks this bone.
         Vector3 color = scene.RegisterForHitTest(this);
-        foreach (var ele in elements)
+        foreach (var element in elements)
         {
-            element = ele;
             element.SetTransform(GetTransform());
             // Only the mass, child axis and sphere parts get UpdateTarget. The joint limits and
             // gizmo do not.
@@ -107,19 +105,17 @@ public sealed class BoneVisual : SceneComponent
             // visual stands for every collision object.
             for (int i = 0; i < bone.CollisionObjects.Count; i++)
             {
-                jointObj.SetTransform(GetTransform());
-                jointObj.Capsule = bone.CollisionObjects[i];
-                jointObj.UpdateTarget(scene, color);
+                capsule.SetTransform(GetTransform());
+                capsule.Capsule = bone.CollisionObjects[i];
+                capsule.UpdateTarget(scene, color);
             }
         }
     }
 
     public override void Draw(Scene scene)
     {
-        SceneComponent element;
-        foreach (var ele in elements)
+        foreach (var element in elements)
         {
-            element = ele;
             // Selected: parts take SelectedColor with IsVisible false. Otherwise they are white,
             // and the sphere uses ScaledModelDrawer.highlightColor.
             if (bone.IsSelected)
@@ -151,8 +147,8 @@ public sealed class BoneVisual : SceneComponent
         // Joint limits and the gizmo appear only for a selected bone that has a parent.
         if (ShowDirection && bone.Parent != null && bone.IsSelected)
         {
-            ik.Draw(scene);
-            joint.Draw(scene);
+            jointLimits.Draw(scene);
+            axisGizmo.Draw(scene);
         }
 
         // Mass is drawn whenever ShowMass is set, selected or not.
@@ -162,19 +158,19 @@ public sealed class BoneVisual : SceneComponent
         }
 
         if (ShowCollisions) {
-            jointObj.SetTransform(GetTransform());
+            capsule.SetTransform(GetTransform());
             if (bone.IsSelected)
             {
-                jointObj.Tint = SelectedColor;
+                capsule.Tint = SelectedColor;
             }
             else
             {
-                jointObj.Tint = Color.White;
+                capsule.Tint = Color.White;
             }
             for (int i = 0; i < bone.CollisionObjects.Count; i++)
             {
-                jointObj.Capsule = bone.CollisionObjects[i];
-                jointObj.Draw(scene);
+                capsule.Capsule = bone.CollisionObjects[i];
+                capsule.Draw(scene);
             }
         }
     }

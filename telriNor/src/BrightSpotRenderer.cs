@@ -35,15 +35,15 @@ internal sealed class BrightSpotRenderer : PostProcessEffect
                     // Maps the pixel to -1..1 with Y pointing up. For a width of 64 and j = 48:
                     // (48 − 32)/32 = 0.5, then minus 1/64 = 0.484375. Integer halving makes odd
                     // sizes slightly off-centre.
-                    float num = bounds.Width / 2;
-                    float num2 = bounds.Height / 2;
-                    vector.X = 1f * (j - num) / num;
-                    vector.Y = 1f * (num2 - i) / num2;
-                    float num3 = 1f / (float)bounds.Width;
-                    float num4 = 1f / (float)bounds.Height;
+                    float halfWidth = bounds.Width / 2;
+                    float halfHeight = bounds.Height / 2;
+                    vector.X = 1f * (j - halfWidth) / halfWidth;
+                    vector.Y = 1f * (halfHeight - i) / halfHeight;
+                    float halfPixelX = 1f / (float)bounds.Width;
+                    float halfPixelY = 1f / (float)bounds.Height;
                     // 1/width is half a pixel in this -1..1 range.
-                    vector.X -= num3;
-                    vector.Y -= num4;
+                    vector.X -= halfPixelX;
+                    vector.Y -= halfPixelY;
                     SpotOffsetParameter.SetValue(vector);
                     splatter.Draw(effect);
                 }

@@ -304,7 +304,7 @@ public sealed class BvhCharacterLoader : ImporterBase
         }
     }
 
-    public override BoneMapping CreateRenderer(Character3D target)
+    public override BoneMapping CreateBoneMapping(Character3D target)
     {
         // Null means no remapping is needed. Otherwise the first preset whose marker bones exist
         // wins, and an empty mapping is the fallback.
@@ -324,7 +324,6 @@ public sealed class BvhCharacterLoader : ImporterBase
         {
             return BoneMapping.CreateLXS2015Initializer(target, GetCharacter());
         }
-        BoneMapping mapping = new BoneMapping(target, GetCharacter(), new Dictionary<Bone3D, string>());
-        return mapping;
+        return new BoneMapping(target, GetCharacter(), new Dictionary<Bone3D, string>());
     }
 }

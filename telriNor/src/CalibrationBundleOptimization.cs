@@ -129,17 +129,17 @@ internal sealed class CalibrationObjective : OptimizationProblem
     public void ProjectCalibrationPattern()
     {
         int index = CV.Images.Count - 1;
-        for (int index3 = 0; index3 < CalibrationPattern.UniqueVertexes.Length; index3++)
+        for (int vertexIndex = 0; vertexIndex < CalibrationPattern.UniqueVertexes.Length; vertexIndex++)
         {
 
             Matrix matrix = CV.GetImageTransform(index);
 
-            var tempVec = Vector3.Transform(CalibrationPattern.UniqueVertexes[index3].Position,
+            var tempVec = Vector3.Transform(CalibrationPattern.UniqueVertexes[vertexIndex].Position,
                       matrix);
 
-            var AAA = CV.DefaultCamera.Project(tempVec);
+            var projected = CV.DefaultCamera.Project(tempVec);
 
-            CV.DetectedPoints[index][index3] = new Vector2(AAA.X, AAA.Y);
+            CV.DetectedPoints[index][vertexIndex] = new Vector2(projected.X, projected.Y);
         }
     }
 }

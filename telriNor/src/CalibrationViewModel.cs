@@ -12,7 +12,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
     private System.Windows.Threading.Dispatcher Dispatcher;
     private CalibrationObjective frameProvider;
     private CalibrationOptimizer frame;
-    private CalibrationScene vm;
+    private CalibrationScene scene;
     private DifferentialEvolutionSolver solver;
     private DifferentialEvolutionSolver frameSolver;
     private DateTime startTime;
@@ -25,7 +25,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
         // Step1 and Step2 queue themselves on this dispatcher, so they run on the thread that
         // built the view model.
         Dispatcher = Dispatcher.CurrentDispatcher;
-        vm = model;
+        scene = model;
         CalibrationRefiner.EnablePrincipalPoint = true;
         CalibrationRefiner.EnableSkew = true;
         CalibrationRefiner.EnableRadialDistortion = true;
@@ -45,40 +45,40 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
 
     public float FieldOfView
     {
-        get { return vm.DefaultCamera.FieldOfView; }
+        get { return scene.DefaultCamera.FieldOfView; }
     }
 
     public string PrincipalPoint
     {
-        get { return vm.DefaultCamera.PrincipalPointInPixels.ToString(); }
+        get { return scene.DefaultCamera.PrincipalPointInPixels.ToString(); }
     }
 
     public float Skew
     {
-        get { return vm.DefaultCamera.Skew; }
+        get { return scene.DefaultCamera.Skew; }
     }
 
     public float PixelAspectRatio
     {
-        get { return vm.DefaultCamera.PixelAspectRatio; }
+        get { return scene.DefaultCamera.PixelAspectRatio; }
     }
 
     public float K1
     {
-        get { return vm.DefaultCamera.K1; }
+        get { return scene.DefaultCamera.K1; }
     }
 
     public float K2
     {
-        get { return vm.DefaultCamera.K2; }
+        get { return scene.DefaultCamera.K2; }
     }
 
     public float ImageAngle
     {
         get
         {
-            Vector3 view = vm.DefaultCamera.Direction;
-            Vector3 tview = Vector3.Transform(view, vm.Rotations[vm.CurrentIndex]);
+            Vector3 view = scene.DefaultCamera.Direction;
+            Vector3 tview = Vector3.Transform(view, scene.Rotations[scene.CurrentIndex]);
             return VectorMath.AngleBetweenDegrees3D(tview, view);
         }
     }
@@ -99,20 +99,20 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
     /// </summary>
     private void Calc2DPatternCorners()
     {
-        int fi = vm.CurrentIndex;
+        int fi = scene.CurrentIndex;
         Vector2 A = Vector2.Zero;
-        Vector2 B = new Vector2((float)vm.DefaultCamera.ResolutionWidth, 0);
-        Vector2 C = new Vector2(0, (float)vm.DefaultCamera.ResolutionHeight);
-        Vector2 D = new Vector2((float)vm.DefaultCamera.ResolutionWidth, (float)vm.DefaultCamera.ResolutionHeight);
+        Vector2 B = new Vector2((float)scene.DefaultCamera.ResolutionWidth, 0);
+        Vector2 C = new Vector2(0, (float)scene.DefaultCamera.ResolutionHeight);
+        Vector2 D = new Vector2((float)scene.DefaultCamera.ResolutionWidth, (float)scene.DefaultCamera.ResolutionHeight);
 
         UL = D;
         UR = C;
         BL = B;
         BR = A;
 
-        for (int i = 0; i < vm.DetectedPoints[fi].Length; i++)
+        for (int i = 0; i < scene.DetectedPoints[fi].Length; i++)
         {
-            Vector2 v = vm.DetectedPoints[fi][i];
+            Vector2 v = scene.DetectedPoints[fi][i];
             // The comparison is strict, so on a tie the earlier detected point is kept.
             if (Vector2.Distance(A, v) < Vector2.Distance(A, UL)) UL = v;
             if (Vector2.Distance(B, v) < Vector2.Distance(B, UR)) UR = v;
@@ -133,8 +133,8 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
 
     public bool EnableDebugRepaint
     {
-        get { return vm.IsPreviewing(); }
-        set { vm.SetPreviewing(value); }
+        get { return scene.IsPreviewing(); }
+        set { scene.SetPreviewing(value); }
     }
     private Vector2 UL, BR, BL, UR;
 
@@ -159,7 +159,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
     {
         solver.Solve();
         // Sends drawing back to the back buffer before the pose is applied and repainted.
-        vm.GraphicsDevice.SetRenderTarget(0, null);
+        scene.GraphicsDevice.SetRenderTarget(0, null);
         frameProvider.ApplyLatestPose();
         Step1Progress(solver.GetGenerationCount(), frameProvider.MaxEvaluations);
         Step1ProgressDraw();
@@ -184,7 +184,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
     public void StartReprojection()
     {
         // Does nothing unless stage 1 has converged and at least two images are loaded.
-        if (frameProvider.IsMaximizing() && vm.Images.Count >= 2)
+        if (frameProvider.IsMaximizing() && scene.Images.Count >= 2)
         {
             startTime = DateTime.Now;
             CalibrationRefiner.EnablePrincipalPoint = true;
@@ -193,7 +193,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
             CalibrationRefiner.EnableSkew = true;
             // Pixel aspect is enabled only for this stage; the constructor leaves it as it was.
             CalibrationRefiner.EnablePixelAspect = true;
-            frame = new CalibrationOptimizer(vm);
+            frame = new CalibrationOptimizer(scene);
             frameSolver = new DifferentialEvolutionSolver(frame, new DifferentialEvolutionOperator());
             frameSolver.range = 1d;
             frameSolver.populationSize = frame.GetSampleCount();
@@ -202,7 +202,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
             // The first pass runs synchronously inside this call; later passes are queued.
             frameSolver.Solve();
             frame.ApplyDefaultParameters();
-            vm.RepaintAndPresent();
+            scene.RepaintAndPresent();
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(Step2));
         }
     }
@@ -215,7 +215,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
         // 2 only.
         Step1Progress(frameSolver.GetGenerationCount(), frame.MaxEvaluations);
         Step1ProgressDraw();
-        vm.RepaintAndPresent();
+        scene.RepaintAndPresent();
         if (frame.IsMaximizing())
         {
             // Evaluates the final parameters once more before the last refresh.
@@ -232,7 +232,7 @@ public sealed class CalibrationViewModel : INotifyPropertyChanged
     #region Command
     private void Step1ProgressDraw()
     {
-        vm.RepaintAndPresent();
+        scene.RepaintAndPresent();
 
         OnPropertyChanged("K1");
         OnPropertyChanged("K2");

@@ -64,10 +64,10 @@ sealed class CameraAligner : ProcessingStep
         Triangle[] tryPlanes = new Triangle[RANSAC_RANGE];
         double[] tryScores = new double[RANSAC_RANGE];
         // Each parallel trial writes only its own slot, so the arrays need no lock.
-        Action<int> action = new Action<int>(delegate(int param)
+        Action<int> action = new Action<int>(delegate(int slot)
         {
-            tryPlanes[param] = PlaneFromRandomPoints(random);
-            tryScores[param] = ScorePlaneMSSC(tryPlanes[param]);
+            tryPlanes[slot] = PlaneFromRandomPoints(random);
+            tryScores[slot] = ScorePlaneMSSC(tryPlanes[slot]);
         });
         // Asynchronous Calls for Better Performance
         for (int i = 0; i < RANSAC_RANGE; ++i)
@@ -200,10 +200,10 @@ sealed class CameraAligner : ProcessingStep
         int width = colorImage.Width;
         int height = colorImage.Height;
 		Vector4[] data = new Vector4[width * height];
-		using (DepthEffect renderText = new DepthEffect(context.GraphicsDevice, width, height))
+		using (DepthEffect depthEffect = new DepthEffect(context.GraphicsDevice, width, height))
 		{
-			renderText.ApplyCamera(colorImage, camera);
-			renderText.GetTarget().GetTexture().GetData<Vector4>(data);
+			depthEffect.ApplyCamera(colorImage, camera);
+			depthEffect.GetTarget().GetTexture().GetData<Vector4>(data);
 		}
 		// Only the second half of the buffer, the lower image rows, is sampled.
 		int start = data.Length / 2;

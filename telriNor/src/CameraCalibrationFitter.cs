@@ -68,8 +68,7 @@ internal sealed class CameraCalibrationFitter : ObjectiveFunction
 
     public override int GetDimension()
     {
-        CameraCalibrationFitter self = this;
-        return CameraCalibrationFitter.ComputeDimension(self.cameraIndices);
+        return CameraCalibrationFitter.ComputeDimension(this.cameraIndices);
     }
 
     public override bool IsDifferentialAvailable()
@@ -84,14 +83,12 @@ internal sealed class CameraCalibrationFitter : ObjectiveFunction
     private static int ComputeDimension(int[] indices)
     {
         int parametersPerCamera = 6;
-        int[] cameras = indices;
-        return parametersPerCamera * (cameras.Length - 1);
+        return parametersPerCamera * (indices.Length - 1);
     }
 
     public void ApplyCurrentParameters()
     {
-        CameraCalibrationFitter self = this;
-        self.ApplyVector(self.GetParameters());
+        this.ApplyVector(this.GetParameters());
     }
 
     public override double Evaluate(double[] parameters)

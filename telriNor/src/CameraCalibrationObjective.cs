@@ -75,9 +75,9 @@ internal sealed class CameraCalibrationObjective : OptimizationProblem
     /// X needs at least GetSampleCount rows. Afterwards the live second camera holds the last
     /// sample's pose, and frame positions are overwritten.
     /// </summary>
-    public override double[] Evaluate(DifferentialEvolutionSolver error, double[][] X)
+    public override double[] Evaluate(DifferentialEvolutionSolver solver, double[][] X)
     {
-        _generation = error.GetGenerationCount();
+        _generation = solver.GetGenerationCount();
         var values = new double[GetSampleCount()];
         for (int i = 0; i < GetSampleCount(); i++)
         {

@@ -320,7 +320,7 @@ internal sealed class CameraCalibrationSolver {
     }
 
     private double GetAdditionalPenalty() {
-        float same = 0;
+        float angleSum = 0;
         for (int i = 0; i < this.mPoseEstimator.cameraPairs.Count; ++i) {
             System.Collections.Generic.KeyValuePair<int, int> pair =
                 this.mPoseEstimator.cameraPairs[i];
@@ -331,7 +331,7 @@ internal sealed class CameraCalibrationSolver {
             float angle = VectorMath.AngleBetween3D(
                 camOne.Direction, camTwo.Direction);
 
-            same += System.Math.Abs(angle);
+            angleSum += System.Math.Abs(angle);
         }
 
         // pi/8 radians, 22.5 degrees per pair.
@@ -343,9 +343,9 @@ internal sealed class CameraCalibrationSolver {
         // Penalty grows linearly from 0 at the threshold to -100 when all pair angles are zero.
         // Example: 2 pairs, threshold 0.785, angle sum 0.393 gives -50. No pairs gives threshold 0
         // and no penalty, so no division by zero.
-        if (same < threshold) {
+        if (angleSum < threshold) {
             additionalPenalty = -100.0
-                * ((threshold - same) / threshold);
+                * ((threshold - angleSum) / threshold);
         }
 
         return additionalPenalty;

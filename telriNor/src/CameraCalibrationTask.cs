@@ -10,20 +10,20 @@ internal sealed class CameraCalibrationTask : ProcessingStep
 {
     private readonly Project project;
     private readonly Camera[] bakedCameras;
-    private readonly CharacterModel dlg;
+    private readonly CharacterModel model;
     private readonly int[] indices;
     private readonly int checkingCount;
-    private readonly float focusLength;
-    private float focusLength0;
+    private readonly float trustCoefficient;
+    private float baselineLength;
     private int repeatCount;
     private CameraCalibrationSolver optimizer;
     private double maxScore;
 
-    public CameraCalibrationTask(Project prj, CharacterModel pd, int[] idx, float zoom)
+    public CameraCalibrationTask(Project prj, CharacterModel pd, int[] idx, float trustCoefficient)
     {
         project = prj;
-        dlg = pd;
-        focusLength = zoom;
+        model = pd;
+        this.trustCoefficient = trustCoefficient;
 
         indices = idx;
 
@@ -47,8 +47,8 @@ internal sealed class CameraCalibrationTask : ProcessingStep
         Camera camera2 = bakedCameras[indices[1]];
         // Baseline between the first two indexed cameras in the starting pose. RescaleToBaseline
         // restores this length.
-        focusLength0 = (camera2.Position - camera.Position).Length();
-        dlg.ProgressIndicator.SetEnabled(true);
+        baselineLength = (camera2.Position - camera.Position).Length();
+        model.ProgressIndicator.SetEnabled(true);
         repeatCount = 0;
         maxScore = double.MinValue;
         optimizer = null;
@@ -64,7 +64,7 @@ internal sealed class CameraCalibrationTask : ProcessingStep
             repeatCount++;
             // Each attempt starts from the same snapshot, not from the previous result.
             BakeCameras();
-            CameraCalibrationSolver optimizer = new CameraCalibrationSolver(project, indices, checkingCount, focusLength);
+            CameraCalibrationSolver optimizer = new CameraCalibrationSolver(project, indices, checkingCount, trustCoefficient);
             double score = optimizer.GetCost();
             if (score > maxScore)
             {
@@ -80,8 +80,8 @@ internal sealed class CameraCalibrationTask : ProcessingStep
                 this.optimizer.PrepareErrorModel();
             }
             optimizer.ClearCalibrationFlags();
-            dlg.OnCameraChanged();
-            dlg.RepaintAndPresent();
+            model.OnCameraChanged();
+            model.RepaintAndPresent();
         }
         // Stops after 1000 attempts or on cancel. OnCompleted is queued in either case.
         if (!IsCancelled && repeatCount < 1000)
@@ -109,9 +109,9 @@ internal sealed class CameraCalibrationTask : ProcessingStep
         {
             project.CalibrationFrames[i].Dirty = false;
         }
-        dlg.ProgressIndicator.SetEnabled(false);
-        dlg.OnCameraChanged();
-        dlg.RepaintAndPresent();
+        model.ProgressIndicator.SetEnabled(false);
+        model.OnCameraChanged();
+        model.RepaintAndPresent();
         base.OnCompleted();
     }
 
@@ -132,8 +132,8 @@ internal sealed class CameraCalibrationTask : ProcessingStep
     {
         Camera camera = project.Cameras[indices[0]];
         Camera camera2 = project.Cameras[indices[1]];
-        float focus = (camera2.Position - camera.Position).Length();
-        float ratio = focusLength0 / focus;
+        float currentBaseline = (camera2.Position - camera.Position).Length();
+        float ratio = baselineLength / currentBaseline;
         for (int i = 1; i < checkingCount; i++)
         {
             Camera camera3 = project.Cameras[indices[i]];

@@ -8,45 +8,45 @@ internal class CameraCaptureTask : ProcessingStep
 {
     protected Project project;
     protected CharacterModel character;
-    protected int frameIndex;
-    protected int frameCount;
+    protected int firstCameraIndex;
+    protected int secondCameraIndex;
     protected float stepSize;
 
     protected DifferentialEvolutionSolver solver;
-    protected CameraCalibrationObjective captureFrame;
+    protected CameraCalibrationObjective objective;
 
     public CameraCaptureTask(
         Project project,
         CharacterModel character,
-        int frameIndex,
-        int frameCount,
+        int firstCameraIndex,
+        int secondCameraIndex,
         float stepSize)
     {
         this.project = project;
         this.character = character;
-        this.frameIndex = frameIndex;
-        this.frameCount = frameCount;
+        this.firstCameraIndex = firstCameraIndex;
+        this.secondCameraIndex = secondCameraIndex;
         this.stepSize = stepSize;
     }
 
-    protected virtual CameraCalibrationObjective CreateCaptureFrame()
+    protected virtual CameraCalibrationObjective CreateObjective()
     {
         return new CameraCalibrationObjective(
             this.project,
-            this.frameIndex,
-            this.frameCount,
+            this.firstCameraIndex,
+            this.secondCameraIndex,
             0.9f,
             0.9f);
     }
 
     public override void Start()
     {
-        this.captureFrame = this.CreateCaptureFrame();
-        this.solver = new DifferentialEvolutionSolver(this.captureFrame, new DifferentialEvolutionOperator());
+        this.objective = this.CreateObjective();
+        this.solver = new DifferentialEvolutionSolver(this.objective, new DifferentialEvolutionOperator());
 
         this.solver.range = 1d;
         // The population size follows the objective's sample count.
-        this.solver.populationSize = this.captureFrame.GetSampleCount();
+        this.solver.populationSize = this.objective.GetSampleCount();
         this.solver.crossoverRate = 0.8;
         this.solver.mutationFactor = 0.9;
 
@@ -67,21 +67,21 @@ internal class CameraCaptureTask : ProcessingStep
         {
             bool success = this.solver.Solve();
 
-            this.captureFrame.Calibrate();
+            this.objective.Calibrate();
 
             // The residual is recomputed at generations 100, 150 and 200, and once more in
             // OnCompleted. stepSize / 1f equals stepSize.
             if (this.solver.GetGenerationCount() == 100)
             {
-                this.captureFrame.ComputeResidual(this.stepSize / 1f);
+                this.objective.ComputeResidual(this.stepSize / 1f);
             }
             else if (this.solver.GetGenerationCount() == 150)
             {
-                this.captureFrame.ComputeResidual(this.stepSize / 1f);
+                this.objective.ComputeResidual(this.stepSize / 1f);
             }
             else if (this.solver.GetGenerationCount() == 200)
             {
-                this.captureFrame.ComputeResidual(this.stepSize / 1f);
+                this.objective.ComputeResidual(this.stepSize / 1f);
             }
 
             CameraCalibrator.AllocateCameraResults(this.project);
@@ -105,7 +105,7 @@ internal class CameraCaptureTask : ProcessingStep
     {
         // The final residual is computed before the progress indicator is switched off and the
         // view repainted.
-        this.captureFrame.ComputeResidual(this.stepSize / 1f);
+        this.objective.ComputeResidual(this.stepSize / 1f);
         this.character.ProgressIndicator.SetEnabled(false);
         this.Refresh();
 

@@ -55,9 +55,9 @@ public sealed class CameraMarkerOverlay : SceneComponent
             if (screenPosition.Z > 0 && screenPosition.Z < 1)
             {
                 // Labels are numbered from 1, so index 0 shows as C1.
-                string C = string.Format("C{0}", i + 1);
+                string label = string.Format("C{0}", i + 1);
                 scene.SpriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.SaveState);
-                scene.SpriteBatch.DrawString(Font, C, new Vector2(screenPosition.X, screenPosition.Y), Color.Red);
+                scene.SpriteBatch.DrawString(Font, label, new Vector2(screenPosition.X, screenPosition.Y), Color.Red);
                 scene.SpriteBatch.End();
             }
         }

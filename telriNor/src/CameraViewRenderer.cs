@@ -106,8 +106,8 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
 
             // The offset grows by framesInBatch / channel count per batch. With 16 frames and 4
             // channels, batch 2 starts at 8.
-            int channelsCount = (framesInBatch / writeChannels.Length);
-            int channelBegin = channelsCount * batchIndex;
+            int framesPerChannel = (framesInBatch / writeChannels.Length);
+            int channelBegin = framesPerChannel * batchIndex;
             tileRenderer.DrawTile((TextureSurface)image, channelBegin);
         }
         model.Character3DVisualizer.Skin.SetCastingShadow(false);
@@ -323,8 +323,7 @@ public sealed class CameraViewRenderer : EnergyFunctionBase {
 
         model.Character3DVisualizer.Skin.SetCastingShadow(false);
         model.GraphicsDevice.SetRenderTarget(0, null);
-        Texture2D texture = renderTarget.GetTexture();
-        return texture;
+        return renderTarget.GetTexture();
     }
     public double MeasureBrightness(AnimationFrame frameData) {
         AnimationFrame[] frameDatasArray = new AnimationFrame[1];

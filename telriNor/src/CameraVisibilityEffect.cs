@@ -85,7 +85,7 @@ public sealed class CameraVisibilityEffect : PostProcessEffect
 
     public void UploadCameraWeights(Pose3D pose)
     {
-        float[] array = FrameItem.ComputeCameraWeights(pose.Translation, model);
+        float[] baseWeights = FrameItem.ComputeCameraWeights(pose.Translation, model);
         // Unused slots get camera 0's position, a scale of 1 and a weight of 0, so they add
         // nothing. This needs at least one camera.
         for (int i = 0; i < maxCameras; i++)
@@ -100,7 +100,7 @@ public sealed class CameraVisibilityEffect : PostProcessEffect
             cameraScales[j] = ShadowPass.ComputeScale(model.Cameras[j], character);
             // With aspect 1.5 and resolution 64: 1/(1.5 × 4096) = 1/6144 ≈ 0.000163.
             double num = 1.0 / (model.Cameras[j].AspectRatio * resolution * resolution);
-            cameraWeights[j] = (float)((double)array[j] * num);
+            cameraWeights[j] = (float)((double)baseWeights[j] * num);
         }
         cameraPositionsParameter.SetValue(cameraPositions);
         cameraScalesParameter.SetValue(cameraScales);
@@ -160,8 +160,8 @@ public sealed class CameraVisibilityEffect : PostProcessEffect
     public float GetWeight(AnimationFrame frame, int cameraIndex)
     {
         Vector3 translation = spineBone.GetAbsoluteTransform(frame.pose).Translation;
-        float num = (model.Cameras[cameraIndex].Position - translation).Length();
-        float num2 = cameraScales[cameraIndex] / num;
-        return num2 * num2 * cameraWeights[cameraIndex];
+        float distance = (model.Cameras[cameraIndex].Position - translation).Length();
+        float scaleRatio = cameraScales[cameraIndex] / distance;
+        return scaleRatio * scaleRatio * cameraWeights[cameraIndex];
     }
 }

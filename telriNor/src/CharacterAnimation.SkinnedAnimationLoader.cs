@@ -299,7 +299,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
         return line;
     }
 
-    public override BoneMapping CreateRenderer(Character3D character)
+    public override BoneMapping CreateBoneMapping(Character3D character)
     {
         // The up axis must be corrected before the mapping is built, since the mapping records the
         // correction; calling this twice would apply the correction to data already fixed.
@@ -354,7 +354,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
                 Vector3.Transform(GetCharacter().DefaultBindPoseTranslation, quat2);
             GetCharacter().BindPose.Translation = GetCharacter().DefaultBindPoseTranslation;
 
-            // Stored so CreateRenderer can hand the correction to the mapping as its rollover pose.
+            // Stored so CreateBoneMapping can hand the correction to the mapping as its rollover pose.
             this.upAxisCorrection = quat;
 
             // adjust each frame too
@@ -370,16 +370,14 @@ public sealed class SkinnedAnimationLoader : ImporterBase
 
     private void RotateModel(Quaternion quat)
     {
-        Bone data;
         if (GetTracks() != null)
         {
             // The mesh is rotated by the inverse of the given rotation, matching the inverse
             // applied to root translation and frames.
             quat = Quaternion.Inverse(quat);
 
-            foreach (var item in GetTracks())
+            foreach (var data in GetTracks())
             {
-                data = item;
                 for (int j = 0; j < data.ImportedVertices.Length; j++)
                 {
                     data.ImportedVertices[j].Position = Vector3.Transform(data.ImportedVertices[j].Position, quat);
@@ -441,9 +439,7 @@ public sealed class SkinnedAnimationLoader : ImporterBase
         map.Add(desiredCharacter.RForearm, "Bone_013");
         map.Add(desiredCharacter.RHand, "Bone_014");
 
-        BoneMapping pose = new BoneMapping(desiredCharacter, availableCharacter, map);
-
-        return pose;
+        return new BoneMapping(desiredCharacter, availableCharacter, map);
     }
 
     public static BoneMapping
@@ -485,8 +481,6 @@ public sealed class SkinnedAnimationLoader : ImporterBase
         map.Add(desiredCharacter.LFoot, "Bip001-L-Foot");
         map.Add(desiredCharacter.LToe, "Bip001-L-Toe0");
 
-        BoneMapping pose = new BoneMapping(desiredCharacter, availableCharacter, map);
-
-        return pose;
+        return new BoneMapping(desiredCharacter, availableCharacter, map);
     }
 }

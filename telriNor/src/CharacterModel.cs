@@ -860,29 +860,29 @@ public sealed class CharacterModel : Scene
         // Skips the current camera, whose data the main pass has already drawn.
         if (Cameras.Count > 1 && ShowDepthFromAllSensors)
         {
-            for (int offset = 0; offset < Cameras.Count; offset++)
+            for (int cameraIndex = 0; cameraIndex < Cameras.Count; cameraIndex++)
             {
-                if (offset != CurrentCameraIndex)
+                if (cameraIndex != CurrentCameraIndex)
                 {
-                    _Visualization(offset, original_viewport);
+                    _Visualization(cameraIndex, original_viewport);
                 }
             }
         }
     }
 
-    private void _Visualization(int offset, Viewport original_viewport)
+    private void _Visualization(int cameraIndex, Viewport original_viewport)
     {
         GraphicsDevice.RenderState.DepthBufferEnable = false;
         GraphicsDevice.DepthStencilBuffer = null;
         GraphicsDevice.RenderState.AlphaBlendEnable = false;
         GraphicsDevice.RenderState.MultiSampleAntiAlias = false;
 
-        Texture2D _foreground_texture = (PrimaryForeground == null) ? null : PrimaryForeground[offset];
-        RestorableTexture2D _background_texture = (PrimaryBackground == null) ? null : PrimaryBackground[offset];
+        Texture2D _foreground_texture = (PrimaryForeground == null) ? null : PrimaryForeground[cameraIndex];
+        RestorableTexture2D _background_texture = (PrimaryBackground == null) ? null : PrimaryBackground[cameraIndex];
 
         // backgroundVisualizer is reused for each extra sensor and keeps the last one's textures.
         // Draw assigns them again at the start of every frame.
-        backgroundVisualizer.SetTextures(GraphicsDevice, _foreground_texture, _background_texture, _cameras[offset]);
+        backgroundVisualizer.SetTextures(GraphicsDevice, _foreground_texture, _background_texture, _cameras[cameraIndex]);
 
         GraphicsDevice.SetRenderTarget(0, null);
         GraphicsDevice.Viewport = original_viewport;
@@ -899,13 +899,13 @@ public sealed class CharacterModel : Scene
     }
 
     /// <summary>
-    /// offset must be a valid index into Cameras. If either frame array is set, CostFunction must
+    /// cameraIndex must be a valid index into Cameras. If either frame array is set, CostFunction must
     /// already exist.
     /// </summary>
-    public void SelectCamera(int offset)
+    public void SelectCamera(int cameraIndex)
     {
-        CurrentCameraIndex = offset;
-        DefaultCamera = Cameras[offset];
+        CurrentCameraIndex = cameraIndex;
+        DefaultCamera = Cameras[cameraIndex];
 
         if (PrimaryBackground != null)
         {

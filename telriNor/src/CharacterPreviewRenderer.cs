@@ -112,7 +112,7 @@ public sealed class CharacterPreviewRenderer : EnergyFunctionBase
         Rectangle readRect = new Rectangle(0, 0, 1, values.Length);
         tileRenderer.GetTarget().GetTexture().GetData(0, readRect, values, 0, values.Length);
         // Atlas pixels divided by 64 is one tile's pixel count. With 160x120 tiles, that is 19200.
-        float pixelCount = atlasTarget.Width * atlasTarget.Height / 64;
+        float pixelCount = atlasTarget.Width * atlasTarget.Height / batchSize;
         for (int i = 0; i < energies.Length; i++)
         {
             double sum = 0d;

@@ -17,7 +17,7 @@ public sealed class CharacterRootAdjuster : PoseRetargeter
     {
         model.CostFunction.SetFlagFive(false);
         this.ResetToBindPose(model);
-        this.Source = new PoseTracker(model.Character3D, (double) 0.01, (double) 0.01, (double) 0.01);
+        this.Source = new PoseTracker(model.Character3D, 0.01, 0.01, 0.01);
         this.Source.AddBone(model.Character3D.Root, 0f, 1f, 0f);
         this.Source.AddBone(model.Character3D.LShoulder, 0f, 0f, 5f);
         this.Source.AddBone(model.Character3D.RShoulder, 0f, 0f, 5f);

@@ -11,10 +11,8 @@ public sealed class CharacterScreenBounds
 {
     public static Rectangle GetCharacterBounds(Character3D character, Matrix[] absolutePose, Camera camera)
     {
-        Rectangle bounds = default(Rectangle);
         int margin = ComputeScreenScale(character, absolutePose, camera);
-        bounds = ComputeBodyBounds(character, absolutePose, camera, margin);
-        return bounds;
+        return ComputeBodyBounds(character, absolutePose, camera, margin);
     }
 
     public static int ComputeScreenScale(Character3D character, Matrix[] absolutePose, Camera camera)

@@ -10,7 +10,7 @@ public sealed class CharacterSetup : BoneMapping {
     /// least one child.
     /// </summary>
     private void ScaleChildOffset(Bone3D bone) {
-        var mappedChild = hek(bone).Children[0];
+        var mappedChild = GetMappedBone(bone).Children[0];
         var scale = bone.Children[0].Offset.Length() / mappedChild.Offset.Length();
         mappedChild.DefaultOffset = scale * mappedChild.Offset;
     }

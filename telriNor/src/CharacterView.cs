@@ -16,7 +16,7 @@ public sealed class CharacterView : SceneComponent
     Character3D character3D;
     Matrix[] boneTransforms;
     ColoredModel joints;
-    CenterOfMassMarker bones;
+    CenterOfMassMarker centerOfMassMarker;
 
     public bool highlightBones;
     public bool showCenterOfMass;
@@ -138,8 +138,8 @@ public sealed class CharacterView : SceneComponent
             joints = new ColoredModel(scene.Content.Load<Model>("DepthSenseVisualizer/Joint"));
             joints.Tint = Color.OrangeRed;
 
-            bones = new CenterOfMassMarker(character3D);
-            bones.Initialize(scene);
+            centerOfMassMarker = new CenterOfMassMarker(character3D);
+            centerOfMassMarker.Initialize(scene);
 
             SkeletonStrobeVisualizer = new SkeletonStrobeRenderer(character3D);
             SkeletonStrobeVisualizer.Initialize(scene);
@@ -147,7 +147,7 @@ public sealed class CharacterView : SceneComponent
             BoundingRectVisualizer = new BoundingRectRenderer(character3D);
             BoundingRectVisualizer.Initialize(scene);
         }
-        // One transform slot per bone; routine() relies on index i here matching
+        // One transform slot per bone; UpdateBoneTransforms() relies on index i here matching
         // boneVisualizers[i].
         boneTransforms = new Matrix[character3D.Bones.Count];
         for (int i = 0; i < character3D.Bones.Count; i++)
@@ -177,7 +177,7 @@ public sealed class CharacterView : SceneComponent
     /// </summary>
     public override void Update(Scene scene)
     {
-        routine();
+        UpdateBoneTransforms();
         if (showSkin)
         {
             for (int i = 0; i < boneVisualizers.Count; i++)
@@ -201,23 +201,23 @@ public sealed class CharacterView : SceneComponent
     /// </summary>
     public override void Draw(Scene scene)
     {
-        routine();
+        UpdateBoneTransforms();
         if (BoundingRectVisualizer != null)
             BoundingRectVisualizer.Draw(scene);
 
         // Needs a positive mass, since the center of mass is weighted by it. The marker is drawn
         // twice: a flat disc projected to the ground (Y = 0) and a small sphere at the real
         // position.
-        if (character3D.Mass > 0 && showCenterOfMass && joints != null && bones != null)
+        if (character3D.Mass > 0 && showCenterOfMass && joints != null && centerOfMassMarker != null)
         {
             Vector3 comPosition = character3D.GetCenterOfMass(boneTransforms);
-            Vector3 vectorh = comPosition;
-            vectorh.Y = 0;
-            joints.SetTransform(Matrix.CreateScale(0.07f, 0.01f, 0.07f) * Matrix.CreateTranslation(vectorh));
+            Vector3 comOnGround = comPosition;
+            comOnGround.Y = 0;
+            joints.SetTransform(Matrix.CreateScale(0.07f, 0.01f, 0.07f) * Matrix.CreateTranslation(comOnGround));
             joints.Draw(scene);
             joints.SetTransform(Matrix.CreateScale(0.05f, 0.05f, 0.05f) * Matrix.CreateTranslation(comPosition));
             joints.Draw(scene);
-            bones.Draw(scene);
+            centerOfMassMarker.Draw(scene);
         }
         if (showBoneVisuals)
         {
@@ -239,10 +239,10 @@ public sealed class CharacterView : SceneComponent
         {
             if (skin3D!=null)
             {
-                float amb = skin3D.GetAlpha();
+                float savedAlpha = skin3D.GetAlpha();
                 skin3D.SetAlpha(skinOpacity);
                 skin3D.Draw(scene);
-                skin3D.SetAlpha(amb);
+                skin3D.SetAlpha(savedAlpha);
             }
             if (strobesAnimation!=null)
             {
@@ -292,7 +292,7 @@ public sealed class CharacterView : SceneComponent
     /// Copies the absolute bone transforms and places each bone visual at its bone transform times
     /// the component's world matrix. It runs at the start of both Update and Draw.
     /// </summary>
-    void routine()
+    void UpdateBoneTransforms()
     {
         character3D.CopyAbsoluteBoneTransformsTo(boneTransforms);
         for (int i = 0; i < boneVisualizers.Count; i++)

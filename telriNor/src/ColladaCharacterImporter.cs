@@ -290,14 +290,14 @@ public sealed class ColladaCharacterImporter : ImporterBase
                 }
                 ItemEntry inputSrc = this.m_sources[inputId];
                 // Key times must be a single-value source with at least two keys and exactly
-                // GetStart values in its body.
+                // GetCount values in its body.
                 if (inputSrc.GetHeader() == null ||
                     inputSrc.GetBody() == null ||
-                    inputSrc.GetHeader().GetRepeatCount() != 1 ||
+                    inputSrc.GetHeader().GetStride() != 1 ||
                     inputSrc.GetHeader().GetChannels().Count != 1 ||
                     inputSrc.GetHeader().GetChannels()[0].GetName() != StringLookup.LoadString(-1634215464) ||
-                    inputSrc.GetHeader().GetStart() < 2 ||
-                    inputSrc.GetBody().GetCount() != inputSrc.GetHeader().GetStart())
+                    inputSrc.GetHeader().GetCount() < 2 ||
+                    inputSrc.GetBody().GetCount() != inputSrc.GetHeader().GetCount())
                 {
                     throw new NotSupportedException(StringLookup.LoadString(-1634210328) + inputId);
                 }
@@ -305,13 +305,13 @@ public sealed class ColladaCharacterImporter : ImporterBase
                 // every later input and output must match that count.
                 if (this.GetPoses() == null)
                 {
-                    this.SetPoses(new telriNor.CharacterAnimation.Pose3D[inputSrc.GetHeader().GetStart()]);
+                    this.SetPoses(new telriNor.CharacterAnimation.Pose3D[inputSrc.GetHeader().GetCount()]);
                     float[] times = inputSrc.GetBody().ToArray();
                     // Only the first two key times are used, so keys are taken as evenly spaced:
                     // times 0 and 0.04 give a 40 ms interval.
                     this.SetFrameInterval(TimeSpan.FromSeconds(times[1] - times[0]));
                 }
-                else if (this.GetPoses().Length != inputSrc.GetHeader().GetStart())
+                else if (this.GetPoses().Length != inputSrc.GetHeader().GetCount())
                 {
                     throw new Exception(StringLookup.LoadString(-1634210778) + inputId);
                 }
@@ -330,14 +330,14 @@ public sealed class ColladaCharacterImporter : ImporterBase
                 // values.
                 if (outputSrc.GetHeader() == null ||
                     outputSrc.GetBody() == null ||
-                    outputSrc.GetHeader().GetRepeatCount() != 16 ||
+                    outputSrc.GetHeader().GetStride() != 16 ||
                     outputSrc.GetHeader().GetChannels().Count != 1 ||
                     outputSrc.GetHeader().GetChannels()[0].GetName() != StringLookup.LoadString(-1634215892) ||
-                    outputSrc.GetBody().GetCount() != outputSrc.GetHeader().GetStart() * outputSrc.GetHeader().GetRepeatCount())
+                    outputSrc.GetBody().GetCount() != outputSrc.GetHeader().GetCount() * outputSrc.GetHeader().GetStride())
                 {
                     throw new NotSupportedException(StringLookup.LoadString(-1634210805) + outputId);
                 }
-                if (outputSrc.GetHeader().GetStart() != this.GetPoses().Length)
+                if (outputSrc.GetHeader().GetCount() != this.GetPoses().Length)
                 {
                     throw new Exception(StringLookup.LoadString(-1634210696) + outputId);
                 }
@@ -370,16 +370,16 @@ public sealed class ColladaCharacterImporter : ImporterBase
     {
         if (src.GetHeader() == null ||
             src.GetBody() == null ||
-            src.GetHeader().GetRepeatCount() < 16 ||
+            src.GetHeader().GetStride() < 16 ||
             src.GetHeader().GetChannels().Count < 1 ||
             src.GetHeader().GetChannels()[index].GetName() != StringLookup.LoadString(-1634215892) ||
-            src.GetBody().GetCount() != src.GetHeader().GetStart() * src.GetHeader().GetRepeatCount())
+            src.GetBody().GetCount() != src.GetHeader().GetCount() * src.GetHeader().GetStride())
         {
             throw new NotSupportedException(StringLookup.LoadString(-1634210646));
         }
 
         int inputOffset = GetInputOffset(src.GetHeader(), index);
-        if (src.GetHeader().GetStart() != this.GetPoses().Length)
+        if (src.GetHeader().GetCount() != this.GetPoses().Length)
         {
             throw new Exception(StringLookup.LoadString(-1634210670));
         }
@@ -388,7 +388,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
         {
             // Key i starts at i times the repeat count plus the offset; with 16 and offset 0, key
             // 2 starts at float 32.
-            Microsoft.Xna.Framework.Matrix m = src.GetBody().ReadMatrix(i * src.GetHeader().GetRepeatCount() + inputOffset);
+            Microsoft.Xna.Framework.Matrix m = src.GetBody().ReadMatrix(i * src.GetHeader().GetStride() + inputOffset);
 
             // Frames are created lazily with identity rotations, so the elements of later bones
             // find an initialized frame.
@@ -511,8 +511,8 @@ public sealed class ColladaCharacterImporter : ImporterBase
         int[] bindingMap = GetBindPoseIndex(controller.Model.Skeleton);
         foreach (ItemBase part in geometry.Parts.GetItems())
         {
-            Bone neoMesh = new Bone();
-            neoMesh.CullMode = Microsoft.Xna.Framework.Graphics.CullMode.CullClockwiseFace;
+            Bone mesh = new Bone();
+            mesh.CullMode = Microsoft.Xna.Framework.Graphics.CullMode.CullClockwiseFace;
             if (part.Vertices != null)
             {
                 telriNor.CharacterAnimation.ImportedSkinnedVertex[] vertices = new telriNor.CharacterAnimation.ImportedSkinnedVertex[part.Vertices.Length];
@@ -527,18 +527,18 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     vertices[vertIndex].BlendWeight = GetBlendWeights(part.BoneWeights[vertIndex]);
                     UpdateBoundingBox(ref vertices[vertIndex].Position);
                 }
-                neoMesh.ImportedVertices = vertices;
+                mesh.ImportedVertices = vertices;
             }
-            neoMesh.Name = controller.Model.GetName();
-            SetMeshTexture(neoMesh, part.Root);
+            mesh.Name = controller.Model.GetName();
+            SetMeshTexture(mesh, part.Root);
             // Parts with three vertices or fewer, a single triangle included, are dropped.
-            if (neoMesh.ImportedVertices != null && neoMesh.ImportedVertices.Length > 3)
+            if (mesh.ImportedVertices != null && mesh.ImportedVertices.Length > 3)
             {
                 if (this.GetTracks() == null)
                 {
                     this.SetTracks(new List<Bone>());
                 }
-                this.GetTracks().Add(neoMesh);
+                this.GetTracks().Add(mesh);
             }
 
             this.RaiseRefreshIfDue();
@@ -578,8 +578,8 @@ public sealed class ColladaCharacterImporter : ImporterBase
         geometry.ApplyTransform(node.GetWorldMatrix());
         foreach (ItemBase part in geometry.Parts.GetItems())
         {
-            Bone skinnedMesh = new Bone();
-            skinnedMesh.CullMode = Microsoft.Xna.Framework.Graphics.CullMode.CullClockwiseFace;
+            Bone mesh = new Bone();
+            mesh.CullMode = Microsoft.Xna.Framework.Graphics.CullMode.CullClockwiseFace;
             if (part.Vertices != null)
             {
                 telriNor.CharacterAnimation.ImportedSkinnedVertex[] vertices = new telriNor.CharacterAnimation.ImportedSkinnedVertex[part.Vertices.Length];
@@ -594,18 +594,18 @@ public sealed class ColladaCharacterImporter : ImporterBase
                     vertices[vertIndex].BlendWeight = new Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4(1, 0, 0, 0);
                     UpdateBoundingBox(ref vertices[vertIndex].Position);
                 }
-                skinnedMesh.ImportedVertices = vertices;
+                mesh.ImportedVertices = vertices;
             }
-            skinnedMesh.Name = geometry.GetLabel();
-            SetMeshTexture(skinnedMesh, part.Root);
+            mesh.Name = geometry.GetLabel();
+            SetMeshTexture(mesh, part.Root);
             // Same three-vertex cutoff as for skinned meshes.
-            if (skinnedMesh.ImportedVertices != null && skinnedMesh.ImportedVertices.Length > 3)
+            if (mesh.ImportedVertices != null && mesh.ImportedVertices.Length > 3)
             {
                 if (this.GetTracks() == null)
                 {
                     this.SetTracks(new List<Bone>());
                 }
-                this.GetTracks().Add(skinnedMesh);
+                this.GetTracks().Add(mesh);
             }
 
             this.RaiseRefreshIfDue();
@@ -637,12 +637,12 @@ public sealed class ColladaCharacterImporter : ImporterBase
     /// </summary>
     private Microsoft.Xna.Framework.Vector3 TransformUnitsAndUpAxis(ref Microsoft.Xna.Framework.Vector3 vector)
     {
-        Microsoft.Xna.Framework.Vector3 neoVector = vector;
-        neoVector = this.m_lengthConverter.ScaleVector(neoVector);
+        Microsoft.Xna.Framework.Vector3 result = vector;
+        result = this.m_lengthConverter.ScaleVector(result);
 
-        neoVector = Microsoft.Xna.Framework.Vector3.Transform(neoVector, m_orientation);
+        result = Microsoft.Xna.Framework.Vector3.Transform(result, m_orientation);
 
-        return neoVector;
+        return result;
     }
 
     /// <summary>
@@ -797,7 +797,7 @@ public sealed class ColladaCharacterImporter : ImporterBase
     /// name, and null is returned when no meshes were loaded. Otherwise bone-name checks run in a
     /// fixed order and the first match picks the mapping; no match gives an empty table.
     /// </summary>
-    public override BoneMapping CreateRenderer(telriNor.CharacterAnimation.Character3D character)
+    public override BoneMapping CreateBoneMapping(telriNor.CharacterAnimation.Character3D character)
     {
         if (this.GetCharacter().IsCompatible(character))
         {
@@ -828,12 +828,12 @@ public sealed class ColladaCharacterImporter : ImporterBase
         }
         if (this.HasBone(StringLookup.LoadString(-1634215581)) && this.HasBone(StringLookup.LoadString(-1634215575)))
         {
-            BoneMapping linearMeshInitializer = BoneMapping.CreateMayaInitializer(character, this.GetCharacter());
+            BoneMapping mapping = BoneMapping.CreateMayaInitializer(character, this.GetCharacter());
             if (this.m_collada.GetHeader().GetHeader().GetComments().Contains(StringLookup.LoadString(-1634209982)))
             {
-                linearMeshInitializer.SkipBonePriorityOnNotMatch = StringLookup.LoadString(-1634209965);
+                mapping.SkipBonePriorityOnNotMatch = StringLookup.LoadString(-1634209965);
             }
-            return linearMeshInitializer;
+            return mapping;
         }
         if (this.HasBone(StringLookup.LoadString(-1634215560)))
         {

@@ -39,15 +39,15 @@ public sealed class CollisionCostEvaluator : EnergyFunctionBase
         return null;
     }
     
-    public override void ComputeCollisions(AnimationFrame[] pose3Ds, double[] costs)
+    public override void ComputeCollisions(AnimationFrame[] frames, double[] costs)
     {
-        for (int i = 0; (i < pose3Ds.Length); i = (i + 1))
+        for (int i = 0; (i < frames.Length); i = (i + 1))
         {
             // Fills the frame's matrix cache, which the collision cost below reads.
-            pose3Ds[i].matrixCache = this.character.ToAbsolutePose(pose3Ds[i].pose);
+            frames[i].matrixCache = this.character.ToAbsolutePose(frames[i].pose);
             // Adds to whatever the caller already put in costs, so the caller must clear or seed
             // the array first.
-            costs[i] += this.CollisionCost(pose3Ds[i].matrixCache);
+            costs[i] += this.CollisionCost(frames[i].matrixCache);
         }
         EnergyFunctionBase.Discard(costs);
     }

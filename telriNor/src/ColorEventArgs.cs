@@ -14,8 +14,7 @@ public sealed class ColorEventArgs : EventArgs
 
     public System.Windows.Media.Color GetColor()
     {
-        ColorEventArgs self = this;
-        return self.color;
+        return this.color;
     }
 
     public void SetColor(System.Windows.Media.Color value)

@@ -43,8 +43,8 @@ public abstract class ColorPoseOptimizer : FrameItem
 		characterPose.appearance = this.BaseState.appearance.Clone();
 		characterPose.pose = null;
 		int i = 0;
-		Microsoft.Xna.Framework.Graphics.Color unityColor = this.ReadColor(poseParameters, ref i);
-		this.ApplyColorAppearance(unityColor, characterPose.appearance);
+		Microsoft.Xna.Framework.Graphics.Color color = this.ReadColor(poseParameters, ref i);
+		this.ApplyColorAppearance(color, characterPose.appearance);
 	}
 
    	private Microsoft.Xna.Framework.Graphics.Color ReadColor(double[] values, ref int index)
@@ -52,8 +52,7 @@ public abstract class ColorPoseOptimizer : FrameItem
 		float red = (float)values[index++];
 		float green = (float)values[index++];
 		float blue = (float)values[index++];
-		Microsoft.Xna.Framework.Graphics.Color result = new Microsoft.Xna.Framework.Graphics.Color(new Microsoft.Xna.Framework.Vector3(red, green, blue));
-		return result;
+		return new Microsoft.Xna.Framework.Graphics.Color(new Microsoft.Xna.Framework.Vector3(red, green, blue));
 	}
 
 	protected override double ExtraCost(double[] t)

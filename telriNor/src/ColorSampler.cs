@@ -26,7 +26,7 @@ public sealed class ColorSampler : IDisposable
     public ColorSampler(GraphicsDevice device, int width, int height)
     {
         _graphics = device;
-        device.SetRenderTarget(0, (RenderTarget2D)null);
+        device.SetRenderTarget(0, null);
 
         bounds = new Rectangle(0, 0, width, height);
 
@@ -114,8 +114,7 @@ public sealed class ColorSampler : IDisposable
 
         var dd = cc / (float)(r.Width * r.Height);
 
-        var discoColor = new Color(dd);
-        return discoColor;
+        return new Color(dd);
     }
 
 
@@ -135,8 +134,7 @@ public sealed class ColorSampler : IDisposable
         var getPixel = new Vector4[1];
         // Reads one texel back from the GPU per call, four per sample.
         _texture.GetData<Vector4>(0, new Rectangle(x, y, 1, 1), getPixel, 0, 1);
-        Vector4 gottenPixel = getPixel[0];
-        return gottenPixel;
+        return getPixel[0];
     }
 
     public void Dispose()

@@ -10,7 +10,7 @@ using telriNor.CharacterAnimation;
 /// </summary>
 public sealed class ContactMapRenderer : EnergyFunctionBase
 {
-    protected CharacterModel character;
+    protected CharacterModel model;
     protected BoneCollisionMap boneRenderer;
     protected TiledRenderPass collisionMap;
     protected EffectPass2 finalMap;
@@ -37,7 +37,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
 
     public ContactMapRenderer(CharacterModel model)
     {
-        this.character = model;
+        this.model = model;
         this.boneRenderer = new BoneCollisionMap(model.GraphicsDevice, model.Character3D, this.SampleSize);
 
         // Gives every collision object a global index in bone order. BoneCollisionMap lays out its
@@ -150,7 +150,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
         for (int i = 0; i < frames.Length; i++)
         {
             frames[i] = new AnimationFrame();
-            frames[i].pose = this.character.Character3D.BindPose.Clone();
+            frames[i].pose = this.model.Character3D.BindPose.Clone();
         }
 
         this.poseEncoder.UpdateFromStates(frames);
@@ -171,7 +171,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
             // array.
             if (frames[i].pose == null)
             {
-                frames[i].pose = this.character.Character3D.CurrentPose.Clone();
+                frames[i].pose = this.model.Character3D.CurrentPose.Clone();
             }
         }
 
@@ -229,7 +229,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
 
         // Unbinding the render target resolves it, so the texture holds the rendered results
         // before GetData.
-        this.character.GraphicsDevice.SetRenderTarget(0, null);
+        this.model.GraphicsDevice.SetRenderTarget(0, null);
 
         Texture2D collisionTex = this.collisionMap.GetTarget().GetTexture();
         if (collisionTex.Height == retArr.Length)
@@ -247,9 +247,7 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
         for (int i = 0; i < opt.Length; i++)
         {
             // Costs are added to opt, not assigned, so the caller decides the starting values.
-            double val1 = CollisionCostEvaluator.SmoothCost(retArr[i], this.AverageDistance);
-
-            opt[i] += val1;
+            opt[i] += CollisionCostEvaluator.SmoothCost(retArr[i], this.AverageDistance);
         }
 
         EnergyFunctionBase.Discard(opt);
@@ -257,12 +255,12 @@ public sealed class ContactMapRenderer : EnergyFunctionBase
 
     public void CopyResult(RenderTarget2D output)
     {
-        this.character.GraphicsDevice.SetRenderTarget(0, null);
+        this.model.GraphicsDevice.SetRenderTarget(0, null);
 
         Texture2D collisionTex = this.collisionMap.GetTarget().GetTexture();
         Rectangle sourceRect = new Rectangle(0, 0, collisionTex.Width, collisionTex.Height);
 
-        this.copyPass.DrawWithAlphaBlend((TextureSurface)collisionTex, output, sourceRect, sourceRect);
+        this.copyPass.DrawAdditive((TextureSurface)collisionTex, output, sourceRect, sourceRect);
     }
 
     /// <summary>

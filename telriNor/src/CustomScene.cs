@@ -11,8 +11,8 @@ internal sealed class CustomScene : CameraCalibrationStep {
 
     private readonly FieldOfViewMode fieldOfViewMode;
 
-    public CustomScene(Project project, CharacterModel model, int frameIndex, float tolerance, int[] cameraIndices, FieldOfViewMode fieldOfViewMode)
-        : base(project, model, frameIndex, tolerance, cameraIndices) {
+    public CustomScene(Project project, CharacterModel model, int frameUpdateInterval, float errorThreshold, int[] cameraIndices, FieldOfViewMode fieldOfViewMode)
+        : base(project, model, frameUpdateInterval, errorThreshold, cameraIndices) {
         this.fieldOfViewMode = fieldOfViewMode;
     }
 

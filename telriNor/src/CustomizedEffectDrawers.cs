@@ -132,7 +132,7 @@ public sealed class SpinnerOverlay : ShadedMesh
     /// Counts Draw calls while the spinner is shown. Disabling it resets the count, so the spinner
     /// restarts at angle 0.
     /// </summary>
-    private int AnimationFrame;
+    private int drawCount;
     private bool ShowCircle = true;
     public SpinnerOverlay() : base()
     {
@@ -148,7 +148,7 @@ public sealed class SpinnerOverlay : ShadedMesh
         ShowCircle = enableBlinking;
         if (!enableBlinking)
         {
-            AnimationFrame = 0;
+            drawCount = 0;
         }
     }
 
@@ -205,8 +205,8 @@ public sealed class SpinnerOverlay : ShadedMesh
             scene.GraphicsDevice.RenderState.AlphaBlendEnable = true;
             // The spinner turns one slice (12°) per Draw, clockwise. A full turn takes 30 draws,
             // so its speed follows the frame rate rather than time.
-            var angle = -(float) AnimationFrame*MathHelper.Pi*2/30;
-            AnimationFrame++;
+            var angle = -(float) drawCount*MathHelper.Pi*2/30;
+            drawCount++;
             scene.DefaultEffect.World = Matrix.CreateRotationZ(angle);
             // With an identity view and a Y scale by the viewport's width/height ratio, the ring
             // is placed directly in clip space at the centre of the screen.
@@ -290,17 +290,17 @@ public sealed class BrightnessSampler : PostProcessEffect
     {
         Color[] textureColor = new Color[this.sampleTexture.Width * this.sampleTexture.Height];
         this.sampleTexture.GetData<Color>(textureColor);
-        double redSum = 0;
+        double sum = 0;
         for ( var i = 0; i < textureColor.Length; ++i)
         {
-            redSum += textureColor[i].R;
-            redSum += textureColor[i].G;
-            redSum += textureColor[i].B;
+            sum += textureColor[i].R;
+            sum += textureColor[i].G;
+            sum += textureColor[i].B;
         }
 
         // Normalises to 0..1 and ignores alpha. For example, one pure red pixel gives 255/(255*3)
         // = 1/3. A zero-sized texture gives NaN.
-        double average = redSum / (255d * 3 * textureColor.Length);
+        double average = sum / (255d * 3 * textureColor.Length);
         return average;
     }
     public double AverageSingle()
@@ -308,14 +308,14 @@ public sealed class BrightnessSampler : PostProcessEffect
         var rect = new Rectangle(0, 0, this.sampleTexture.Width, this.sampleTexture.Height);
         float[] floatArray = new float[rect.Width * rect.Height];
         sampleTexture.GetData(0, rect, floatArray, 0, floatArray.Length);
-        double redSum = 0;
+        double sum = 0;
         for ( var i = 0; i < floatArray.Length; ++i)
         {
-            redSum += floatArray[i];
+            sum += floatArray[i];
         }
 
         // A single-channel float texture is averaged raw, so values above 1 pass through.
-        double average = redSum / floatArray.Length;
+        double average = sum / floatArray.Length;
         return average;
     }
 
@@ -352,11 +352,11 @@ public sealed class BrightnessSampler : PostProcessEffect
         double alphaSum = 0;
         for ( var i = 0; i < floatArray.Length; ++i)
         {
-            Vector4 bla = floatArray[i].ToVector4();
-            redSum += bla.X;
-            greenSum += bla.Y;
-            blueSum += bla.Z;
-            alphaSum += bla.W;
+            Vector4 texel = floatArray[i].ToVector4();
+            redSum += texel.X;
+            greenSum += texel.Y;
+            blueSum += texel.Z;
+            alphaSum += texel.W;
             
         }
 

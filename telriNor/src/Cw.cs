@@ -161,7 +161,7 @@ public sealed class CapsuleCollisionTerm : EnergyFunctionBase
 
 internal class CameraCalibrationStep : ProcessingStep
 {
-    protected int frameThreshold;
+    protected int generationLimit;
     protected int[] cameraIndices;
     protected Project project;
     protected CharacterModel host;
@@ -176,7 +176,7 @@ internal class CameraCalibrationStep : ProcessingStep
     /// cameras give 700 generations, and eight or more give 2700. With zero or one camera the limit
     /// is 0, so the first Iterate already finishes.
     /// </summary>
-    protected int[] frameMilestones = new int[] { 0, 0, 600, 700, 1400, 1800, 2100, 2400, 2700 };
+    protected int[] generationLimits = new int[] { 0, 0, 600, 700, 1400, 1800, 2100, 2400, 2700 };
 
     public CameraCalibrationStep(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, int[] cameraIndices)
     {
@@ -187,7 +187,7 @@ internal class CameraCalibrationStep : ProcessingStep
         this.frameUpdateInterval = frameUpdateInterval;
         this.errorThreshold = errorThreshold;
         reprojectionCalculator = new CameraCalibrator(project, cameraIndices);
-        frameThreshold = frameMilestones[Math.Min(this.cameraIndices.Length, frameMilestones.Length - 1)];
+        generationLimit = generationLimits[Math.Min(this.cameraIndices.Length, generationLimits.Length - 1)];
     }
 
     public CameraCalibrationStep(Project project, CharacterModel host, int frameUpdateInterval, float errorThreshold, bool prefilterFrames)
@@ -223,7 +223,7 @@ internal class CameraCalibrationStep : ProcessingStep
         solver.Solve();
         calibrationModel.ApplyBestSolution();
         CameraCalibrator.AllocateCameraResults(project);
-        var finished = IsCancelled || !(solver.GetGenerationCount() < frameThreshold);
+        var finished = IsCancelled || !(solver.GetGenerationCount() < generationLimit);
         if (frameUpdateInterval > 0)
         {
             // Frames are re-filtered with measured errors every frameUpdateInterval generations.
@@ -641,28 +641,28 @@ public sealed class CircleDrawer
 
     private float _radius;
 
-    private int _numberIndices;
+    private int _segmentCount;
 
-    public CircleDrawer(GraphicsDevice graphicsDevice, float radius, int numberIndices)
+    public CircleDrawer(GraphicsDevice graphicsDevice, float radius, int segmentCount)
     {
         this.graphicsDevice = graphicsDevice;
         _radius = radius;
-        _numberIndices = numberIndices;
+        _segmentCount = segmentCount;
         vertexDeclaration = new VertexDeclaration(graphicsDevice, VertexPositionColor.VertexElements);
 
-        // The circle is a fan with the centre vertex plus numberIndices + 1 rim points. The first
+        // The circle is a fan with the centre vertex plus segmentCount + 1 rim points. The first
         // rim point is repeated at the end to close the fan. For example, 4 segments give 6
         // vertices.
-        _vertices = new VertexPositionColor[numberIndices + 2];
+        _vertices = new VertexPositionColor[segmentCount + 2];
         // The white centre sits at z 0.1 and the black rim at z 0.5, so colour and depth both vary
         // from centre to edge.
         _vertices[0].Position = new Vector3(0, 0, 0.1f);
         _vertices[0].Color = Color.White;
 
-        for (var i = 0; i <= numberIndices; i++)
+        for (var i = 0; i <= segmentCount; i++)
         {
-            // i runs up to numberIndices inclusive, so the angle covers 0 through 2π.
-            var a = (float)(i * Math.PI * 2 / numberIndices);
+            // i runs up to segmentCount inclusive, so the angle covers 0 through 2π.
+            var a = (float)(i * Math.PI * 2 / segmentCount);
             _vertices[i + 1].Position = new Vector3((float) (radius*Math.Sin(a)), (float) (radius*Math.Cos(a)),
                                                     0.5f);
             _vertices[i + 1].Color = Color.Black;
@@ -673,11 +673,11 @@ public sealed class CircleDrawer
         vertexBuffer.SetData(_vertices);
 
 
-        // Each segment is one triangle of three 16-bit indices. Those indices limit numberIndices
+        // Each segment is one triangle of three 16-bit indices. Those indices limit segmentCount
         // + 1 to 32767.
-        var indices = new short[numberIndices * 3];
+        var indices = new short[segmentCount * 3];
 
-        for (var i = 0; i < numberIndices; i++)
+        for (var i = 0; i < segmentCount; i++)
         {
             indices[i * 3] = 0;
             indices[i*3 + 1] = (short) (i + 1);
@@ -701,8 +701,8 @@ public sealed class CircleDrawer
         {
             var pass = effect.CurrentTechnique.Passes[i];
             pass.Begin();
-            // numberIndices + 2 vertices are drawn as numberIndices triangles.
-            graphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, _numberIndices + 2, 0, _numberIndices);
+            // segmentCount + 2 vertices are drawn as segmentCount triangles.
+            graphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, _segmentCount + 2, 0, _segmentCount);
             pass.End();
         }
         effect.End();

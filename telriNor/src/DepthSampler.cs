@@ -16,7 +16,7 @@ internal sealed class DepthSampler
         this.vc.Position = Vector3.Zero;
         this.vc.Rotation = Quaternion.Identity;
 
-        this.volumeParameters = new DepthMap(
+        this.depthMap = new DepthMap(
                 viewingCamera.ResolutionWidth,
                 viewingCamera.ResolutionHeight,
                 viewingCamera.HorizontalFieldOfViewInDegrees,
@@ -24,13 +24,13 @@ internal sealed class DepthSampler
 
         // The two buffers hold one texel per grid cell. The loop in SampleDepths reads them by the
         // Depths index.
-        this.projectedPoints = new Vector4[this.volumeParameters.Width * this.volumeParameters.Height];
+        this.projectedPoints = new Vector4[this.depthMap.Width * this.depthMap.Height];
         this.projectedPoints2 = new Vector4[this.projectedPoints.Length];
     }
 
     public DepthMap GetGrid()
     {
-        return this.volumeParameters;
+        return this.depthMap;
     }
 
     public void SampleDepths(
@@ -38,7 +38,7 @@ internal sealed class DepthSampler
         Texture2D renderTarget2D2,
         GraphicsDevice graphicsDevice)
     {
-        using (DepthEffect projector = new DepthEffect(graphicsDevice, this.volumeParameters.Width, this.volumeParameters.Height))
+        using (DepthEffect projector = new DepthEffect(graphicsDevice, this.depthMap.Width, this.depthMap.Height))
         {
             projector.ApplyCamera(renderTarget2D, this.vc);
             projector.GetTarget().GetTexture().GetData<Vector4>(this.projectedPoints);
@@ -47,10 +47,10 @@ internal sealed class DepthSampler
             projector.GetTarget().GetTexture().GetData<Vector4>(this.projectedPoints2);
         }
 
-        for (int i = 0; i < this.volumeParameters.Depths.Length; i++)
+        for (int i = 0; i < this.depthMap.Depths.Length; i++)
         {
-            this.volumeParameters.Depths[i] = makeStorageCompatibleSingle(this.projectedPoints[i].Z);
-            this.volumeParameters.Deviations[i] = makeStorageCompatibleSingle(this.projectedPoints2[i].Z);
+            this.depthMap.Depths[i] = makeStorageCompatibleSingle(this.projectedPoints[i].Z);
+            this.depthMap.Deviations[i] = makeStorageCompatibleSingle(this.projectedPoints2[i].Z);
         }
     }
 
@@ -71,7 +71,7 @@ internal sealed class DepthSampler
         return (short)(original * 1000f);
     }
 
-    private readonly DepthMap volumeParameters;
+    private readonly DepthMap depthMap;
     private readonly Camera vc;
     private readonly Vector4[] projectedPoints;
     private readonly Vector4[] projectedPoints2;

@@ -11,15 +11,15 @@ public sealed class DifferentialEvolutionOperator : SurfaceGenerator
             // mutation. Base 1, scale 0.5 and donors 4 and 2 give 2.
             if ((this.source.NextFraction() < crossoverRate) || (this.sampleIndex == dimension))
             {
-                trial[this.sampleCount] = baseVector[this.sampleCount] + (scale * (donors[0][this.sampleCount] - donors[1][this.sampleCount]));
+                trial[this.coordinateIndex] = baseVector[this.coordinateIndex] + (scale * (donors[0][this.coordinateIndex] - donors[1][this.coordinateIndex]));
             }
-            int next = this.sampleCount + 1;
+            int next = this.coordinateIndex + 1;
             // Wraps the coordinate index back below dimension.
             while (next >= dimension)
             {
                 next -= dimension;
             }
-            this.sampleCount = next;
+            this.coordinateIndex = next;
         }
     }
 }

@@ -8,12 +8,12 @@ public sealed class DifferentialEvolutionSolver
     private SurfaceGenerator Optimizer;
     public OptimizationProblem problem;
     private int _nIteration;
-    private int _nChld;
-    private int _nJ;
+    private int _evaluationCount;
+    private int _parameterCount;
     public int populationSize;
     private double[][] _arhsPop;
     private double[][] _arhsChld;
-    private int _minOfInitIteration;
+    private int _bestIndex;
     private RandomSource2 _rand = new RandomSource2();
     private double _minFVal = double.MaxValue; // minimum f value found
     public double crossoverRate = 0.8;
@@ -24,9 +24,9 @@ public sealed class DifferentialEvolutionSolver
     /// parameter count indexes past them.
     /// </summary>
     private double[][] _nPop = new double[1500][];
-    private double[] _tempChild = new double[100];
+    private double[] _bestSolution = new double[100];
     private double[] _tmp = new double[100];
-    private double[] _g = new double[1500];
+    private double[] _scores = new double[1500];
     private double[][] _child = new double[1500][];
     private double[][] _pop = new double[1500][];
     /// <summary>
@@ -55,16 +55,16 @@ public sealed class DifferentialEvolutionSolver
 
     private void Copy(double[] to, double[] from)
     {
-        // Only the first _nJ values are copied. _nJ is refreshed from the problem at the start of
+        // Only the first _parameterCount values are copied. _parameterCount is refreshed from the problem at the start of
         // every run.
-        System.Array.Copy(from, to, _nJ);
+        System.Array.Copy(from, to, _parameterCount);
     }
 
     private double OneRun(OptimizationProblem tOb)
     {
-        _nJ = tOb.GetParameterCount();
+        _parameterCount = tOb.GetParameterCount();
 
-        if (_nChld > 0)
+        if (_evaluationCount > 0)
         {
             for (int j = 0; j < populationSize; j++)
             {
@@ -92,7 +92,7 @@ public sealed class DifferentialEvolutionSolver
                 for (int i = 0; i < 6; i++)
                     _randVectors[i] = _arhsPop[_randNumTab[i]];
 
-                Optimizer.Generate(mutationFactor, crossoverRate, _nJ, _nPop[j], _tmp, _randVectors);
+                Optimizer.Generate(mutationFactor, crossoverRate, _parameterCount, _nPop[j], _tmp, _randVectors);
             }
 
             // The whole trial population is scored at once. f must hold at least populationSize
@@ -101,18 +101,18 @@ public sealed class DifferentialEvolutionSolver
 
             for (int i = 0; i < populationSize; i++)
             {
-                _nChld++;
+                _evaluationCount++;
 
                 // The <= means a trial that ties its parent's score still replaces it.
-                if (f[i] <= _g[i])
+                if (f[i] <= _scores[i])
                 {
                     Copy(_arhsChld[i], _nPop[i]);
-                    _g[i] = f[i];
+                    _scores[i] = f[i];
                     if (f[i] < _minFVal)
                     {
                         _minFVal = f[i];
-                        Copy(_tempChild, _nPop[i]);
-                        _minOfInitIteration = i;
+                        Copy(_bestSolution, _nPop[i]);
+                        _bestIndex = i;
                     }
                 }
                 else
@@ -122,7 +122,7 @@ public sealed class DifferentialEvolutionSolver
             }
 
             // _tmp carries the best vector so far into the next generation's Generate calls.
-            Copy(_tmp, _tempChild);
+            Copy(_tmp, _bestSolution);
 
             // The buffers are swapped so the survivors become the next population without copying.
             double[][] temp = _arhsPop;
@@ -139,44 +139,44 @@ public sealed class DifferentialEvolutionSolver
             {
                 int j;
 
-                for (j = 0; j < _nJ; j++)
+                for (j = 0; j < _parameterCount; j++)
                 {
                     _child[i][j] = _rand.NextSymmetric(range);
                 }
 
-                _nChld++;
+                _evaluationCount++;
             }
 
             double[] f = tOb.Evaluate(this, _child);
 
-            // _g holds each member's current score, and later trials are compared against it.
-            System.Array.Copy(f, _g, f.Length);
+            // _scores holds each member's current score, and later trials are compared against it.
+            System.Array.Copy(f, _scores, f.Length);
 
-            _minFVal = _g[0];
-            _minOfInitIteration = 0;
+            _minFVal = _scores[0];
+            _bestIndex = 0;
 
             for (i = 0; i < populationSize; i++)
             {
-                double d = _g[i];
+                double d = _scores[i];
 
                 if (d < _minFVal)
                 {
                     _minFVal = d;
-                    _minOfInitIteration = i;
+                    _bestIndex = i;
                 }
             }
 
-            Copy(_tempChild, _child[_minOfInitIteration]);
-            Copy(_tmp, _tempChild);
+            Copy(_bestSolution, _child[_bestIndex]);
+            Copy(_tmp, _bestSolution);
             // _child becomes the first population and _pop the spare buffer. From then on they
             // swap every generation.
             _arhsPop = _child;
             _arhsChld = _pop;
         }
 
-        // The best vector so far is written into the problem's own parameter array, _nJ values
+        // The best vector so far is written into the problem's own parameter array, _parameterCount values
         // long.
-        Copy(tOb.GetParameters(), _tempChild);
+        Copy(tOb.GetParameters(), _bestSolution);
         return _minFVal;
     }
 
@@ -199,7 +199,7 @@ public sealed class DifferentialEvolutionSolver
 
     public int GetEvaluationCount()
     {
-        return _nChld;
+        return _evaluationCount;
     }
 
     public double GetBestValue()
@@ -210,6 +210,6 @@ public sealed class DifferentialEvolutionSolver
     public double[] GetBestSolution()
     {
         // This is the internal buffer itself, so later Solve calls overwrite its contents.
-        return _tempChild;
+        return _bestSolution;
     }
 }

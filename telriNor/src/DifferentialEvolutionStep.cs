@@ -7,8 +7,8 @@ public sealed class DifferentialEvolutionStep : SurfaceGenerator
         // The index wraps, so position 2 of 3 is followed by 0.
         do
         {
-            trial[sampleCount] = target[sampleCount] + factor * (donors[0][sampleCount] - donors[1][sampleCount]);
-            sampleCount = (sampleCount + 1) % dimension;
+            trial[coordinateIndex] = target[coordinateIndex] + factor * (donors[0][coordinateIndex] - donors[1][coordinateIndex]);
+            coordinateIndex = (coordinateIndex + 1) % dimension;
             if (!(source.NextFraction() < crossoverRate))
                 break;
         } while (++sampleIndex < dimension);

@@ -19,10 +19,10 @@ public sealed class DifferentialMutation : SurfaceGenerator
             {
                 // This uses candidate 0 plus two scaled differences. For example, 1 + 0.5 * (3 + 2
                 // - 1 - 2) = 2.
-                trial[sampleCount] = candidates[0][sampleCount] + scaleFactor * (candidates[1][sampleCount] + candidates[2][sampleCount] - candidates[3][sampleCount] - candidates[4][sampleCount]);
+                trial[coordinateIndex] = candidates[0][coordinateIndex] + scaleFactor * (candidates[1][coordinateIndex] + candidates[2][coordinateIndex] - candidates[3][coordinateIndex] - candidates[4][coordinateIndex]);
             }
             // The modulo wraps the coordinate back to 0 after the last one.
-            sampleCount = (sampleCount + 1) % dimension;
+            coordinateIndex = (coordinateIndex + 1) % dimension;
         }
     }
 }

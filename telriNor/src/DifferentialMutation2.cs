@@ -1,7 +1,7 @@
 public sealed class DifferentialMutation2 : SurfaceGenerator
 {
     protected double noiseScale;
-    protected int sampleIndex2;
+    protected int drawCount;
 
     public override void Generate(double standartDeviation, double crossoverProbability, 
         int size, double[] results, double[] mean, double[][] alternatives)
@@ -10,11 +10,11 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
 
         // The sum of 12 uniform draws minus 6 approximates a standard normal: mean 0, variance 1.
         noiseScale = 0;
-        sampleIndex2 = 0;
-        while (sampleIndex2 < 12)
+        drawCount = 0;
+        while (drawCount < 12)
         {
             noiseScale += source.NextFraction();
-            sampleIndex2++;
+            drawCount++;
         }
         noiseScale = (noiseScale - 6) * standartDeviation;
 
@@ -23,12 +23,12 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
         {
             if (source.NextFraction() < crossoverProbability)
             {
-                results[sampleCount] = alternatives[0][sampleCount] +
-                    noiseScale * (alternatives[1][sampleCount] - alternatives[2][sampleCount]);
+                results[coordinateIndex] = alternatives[0][coordinateIndex] +
+                    noiseScale * (alternatives[1][coordinateIndex] - alternatives[2][coordinateIndex]);
             }
-            // Visits all size positions exactly once, starting at sampleCount and wrapping modulo
+            // Visits all size positions exactly once, starting at coordinateIndex and wrapping modulo
             // size.
-            sampleCount = (sampleCount + 1) % size;
+            coordinateIndex = (coordinateIndex + 1) % size;
             sampleIndex++;
         }
     }

@@ -79,7 +79,6 @@ sealed class Document : XmlDocumentBase
 		// An empty root element keeps the header, name defaults and empty lists set up by the
 		// default constructor.
 		if (reader.IsEmptyElement) { return; }
-		var parentReader = reader;
 		var deferredActionMap = new Dictionary<string, Action>();
 
 		// Each child element name maps to the reader for that part. All closures capture the same
@@ -94,7 +93,7 @@ sealed class Document : XmlDocumentBase
 		deferredActionMap.Add(StringLookup.LoadString(LinksElementId), () => ReadLinks(reader));
 		deferredActionMap.Add(StringLookup.LoadString(OptionsElementId), () => ReadOptions(reader));
 
-		ReadChildElements(parentReader, deferredActionMap);
+		ReadChildElements(reader, deferredActionMap);
 
 		reader.Skip();
 	}

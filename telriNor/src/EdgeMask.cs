@@ -8,11 +8,11 @@ internal sealed class EdgeMask
     public readonly int Width;
     public readonly int Height;
     private readonly bool[] marks;
-    public EdgeMask(int a, int b)
+    public EdgeMask(int width, int height)
     {
-        this.Width = a;
-        this.Height = b;
-        this.marks = new bool[a * b];
+        this.Width = width;
+        this.Height = height;
+        this.marks = new bool[width * height];
     }
     public void ComputeMask(DepthMap a)
     {
@@ -49,12 +49,12 @@ internal sealed class EdgeMask
             }
         }
     }
-    public bool IsMarked(int a, int b)
+    public bool IsMarked(int x, int y)
     {
-        return this.marks[a + b * Width];
+        return this.marks[x + y * Width];
     }
-    public bool IsMarkedAt(int a)
+    public bool IsMarkedAt(int index)
     {
-        return this.marks[a];
+        return this.marks[index];
     }
 }

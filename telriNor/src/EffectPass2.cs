@@ -79,7 +79,7 @@ public class EffectPass2 : PostProcessEffect
     /// <param name="target">The target.</param>
     /// <param name="texView">The tex view.</param>
     /// <param name="renderView">The render view.</param>
-    public void DrawWithAlphaBlend(TextureSurface texture, RenderTarget2D target, Rectangle texView, Rectangle renderView)
+    public void DrawAdditive(TextureSurface texture, RenderTarget2D target, Rectangle texView, Rectangle renderView)
     {
         // Source and destination factors of One with Add sum the colours: 0.3 over 0.5 gives 0.8,
         // and alpha plays no part in the weighting.

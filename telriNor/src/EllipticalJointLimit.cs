@@ -8,8 +8,8 @@ using Microsoft.Xna.Framework;
 /// </summary>
 public sealed class EllipticalJointLimit : JointLimit3D
 {
-	private Vector2 sideOffset;
-	private Vector2 sideNormal;
+	private Vector2 firstFocus;
+	private Vector2 secondFocus;
 	private float width;
 	private float depth;
 	private float normalHypo;
@@ -26,8 +26,8 @@ public sealed class EllipticalJointLimit : JointLimit3D
 	protected override void OnChanged()
 	{
 		base.OnChanged();
-		this.sideOffset = Vector2.Zero;
-		this.sideNormal = Vector2.Zero;
+		this.firstFocus = Vector2.Zero;
+		this.secondFocus = Vector2.Zero;
 		// Equal sines take this branch, which gives c = 0: both foci are at the origin and the
 		// limit is a circle.
 		if (this.swing2SizeSin >= this.swing1SizeSin)
@@ -35,16 +35,16 @@ public sealed class EllipticalJointLimit : JointLimit3D
 			this.width = this.swing2SizeSin;
 			this.depth = this.swing1SizeSin;
 			this.centerFocal = (float)Math.Sqrt(this.width * this.width - this.depth * this.depth);
-			this.sideOffset.X = this.centerFocal;
-			this.sideNormal.X = -this.centerFocal;
+			this.firstFocus.X = this.centerFocal;
+			this.secondFocus.X = -this.centerFocal;
 			this.normalHypo = this.width * 2f;
 			return;
 		}
 		this.width = this.swing1SizeSin;
 		this.depth = this.swing2SizeSin;
 		this.centerFocal = (float)Math.Sqrt(this.width * this.width - this.depth * this.depth);
-		this.sideOffset.Y = this.centerFocal;
-		this.sideNormal.Y = -this.centerFocal;
+		this.firstFocus.Y = this.centerFocal;
+		this.secondFocus.Y = -this.centerFocal;
 		this.normalHypo = this.width * 2f;
 	}
 
@@ -90,8 +90,7 @@ public sealed class EllipticalJointLimit : JointLimit3D
 		vector.Normalize();
 		Vector3 vector2 = this.DoSwing(vector);
 		Vector3 vector3 = Vector3.Transform(vector2, this.orientation);
-		Quaternion result = VectorMath.RotationBetween(this.boneDirection, vector3);
-		return result;
+		return VectorMath.RotationBetween(this.boneDirection, vector3);
 	}
 
 	private Vector3 DoSwing(Vector3 boneIn)
@@ -101,9 +100,9 @@ public sealed class EllipticalJointLimit : JointLimit3D
 			return boneIn;
 		}
 		Vector2 vector = new Vector2(boneIn.Y, boneIn.Z);
-		Vector2 vector2 = vector - this.sideOffset;
+		Vector2 vector2 = vector - this.firstFocus;
 		float num = vector2.Length();
-		float num2 = (vector - this.sideNormal).Length();
+		float num2 = (vector - this.secondFocus).Length();
 		float num3 = num + num2;
 		// The point lies on a confocal ellipse with a' = s/2 and b' = sqrt(a'² − c²). Dividing by
 		// a'/a along the major axis and by b'/b along the minor axis moves it onto the limit
@@ -165,9 +164,9 @@ public sealed class EllipticalJointLimit : JointLimit3D
 	private double GetCostOfSwing(Vector3 boneIn)
 	{
 		Vector2 vector = new Vector2(boneIn.Y, boneIn.Z);
-		Vector2 vector2 = vector - this.sideOffset;
+		Vector2 vector2 = vector - this.firstFocus;
 		float num = vector2.Length();
-		float num2 = (vector - this.sideNormal).Length();
+		float num2 = (vector - this.secondFocus).Length();
 		float num3 = num + num2;
 		// The 1° tolerance (about 0.01745) avoids cost for points on the boundary. Any other point
 		// costs its angle from +X in radians.
@@ -175,8 +174,7 @@ public sealed class EllipticalJointLimit : JointLimit3D
 		{
 			return 0.0;
 		}
-		float num4 = VectorMath.AngleBetween3D(Vector3.UnitX, boneIn);
-		return num4;
+		return VectorMath.AngleBetween3D(Vector3.UnitX, boneIn);
 	}
 	
 	private float GetTwist(Quaternion value, Quaternion zeroTwist)

@@ -53,42 +53,41 @@ public abstract class EnergyFunctionBase
 	/// </summary>
 	private static double ComputeProjectedScale(Vector3 position, CharacterModel model)
 	{
-		float[] array = FrameItem.ComputeCameraWeights(position, model);
+		float[] cameraWeights = FrameItem.ComputeCameraWeights(position, model);
 		Vector3 offset = model.Character3D.LThigh.Offset;
-		float num = offset.Length();
-		double num2 = 0.0;
+		float thighLength = offset.Length();
+		double scale = 0.0;
 		for (int i = 0; i < model.Cameras.Count; i++)
 		{
-			float num3 = (model.Cameras[i].Position - position).Length();
-			double num4 = model.Cameras[i].Project(num, num3);
-			double num5 = (double)(model.Cameras[i].ResolutionWidth * model.Cameras[i].ResolutionHeight);
-			double num6 = num4 * num4 / num5;
-			num2 += num6 * (double)array[i];
+			float distance = (model.Cameras[i].Position - position).Length();
+			double projectedLength = model.Cameras[i].Project(thighLength, distance);
+			double pixelCount = (double)(model.Cameras[i].ResolutionWidth * model.Cameras[i].ResolutionHeight);
+			double share = projectedLength * projectedLength / pixelCount;
+			scale += share * (double)cameraWeights[i];
 		}
 		// The fallback to 1 keeps the scale from being zero when no camera contributes.
-		if (num2 == 0.0)
+		if (scale == 0.0)
 		{
-			num2 = 1.0;
+			scale = 1.0;
 		}
-		return 0.5 * num2;
+		return 0.5 * scale;
 	}
 
 	public double ComputeWeight(CharacterModel model)
 	{
-		AnimationFrame[] array = new AnimationFrame[]
+		AnimationFrame[] frames = new AnimationFrame[]
 		{
 			new AnimationFrame()
 		};
-		double[] array2 = this.ComputeWeights(array);
-		return array2[0];
+		return this.ComputeWeights(frames)[0];
 	}
 
-	public double[] ComputeWeights(AnimationFrame[] array)
+	public double[] ComputeWeights(AnimationFrame[] frames)
 	{
 		// This is a fresh zeroed array, because ComputeCollisions adds into it.
-		double[] array2 = new double[array.Length];
-		this.ComputeCollisions(array, array2);
-		return array2;
+		double[] weights = new double[frames.Length];
+		this.ComputeCollisions(frames, weights);
+		return weights;
 	}
 
 	public static void Discard(double[] array)

@@ -9,7 +9,7 @@ using Angles = telriNor.EulerAngles.Angles;
 internal sealed class EulerConverter
 {
     /// <summary>
-    /// Indexed by zero-based axis (0 = X, 1 = Y, 2 = Z), the same values that BoneOrder holds.
+    /// Indexed by zero-based axis (0 = X, 1 = Y, 2 = Z), the same values that AxisOrder holds.
     /// </summary>
     static readonly String[] EulerAngleLabel = {"X", "Y", "Z"};
 
@@ -35,7 +35,7 @@ internal sealed class EulerConverter
     /// Zero-based axes in rotation order. Position 0 is the first angle, and each entry is the axis
     /// it rotates about.
     /// </summary>
-    readonly int[] BoneOrder;
+    readonly int[] AxisOrder;
 
     readonly MatrixIndexMap data;
 
@@ -52,7 +52,7 @@ internal sealed class EulerConverter
             throw new ArgumentOutOfRangeException("Izbira osi pri zaporedju osi za pretvorbo je 1 do 3. Prva, druga in tretja os morajo biti razlicne.");
         this.data = args;
         // Converts the 1-based constructor arguments to 0-based array indices.
-        this.BoneOrder = new int[3] { first - 1, second - 1, third - 1 };
+        this.AxisOrder = new int[3] { first - 1, second - 1, third - 1 };
     }
 
     // Get string representation of Euler angles.
@@ -69,11 +69,11 @@ internal sealed class EulerConverter
     {
         // The product starts with the third axis, then multiplies in the second and then the
         // first. Reordering changes the result whenever two or more angles are non-zero.
-        outvalue = Quaternion.CreateFromAxisAngle(UnitVectors[BoneOrder[2]], this.GetEAngleRadians(ref eangles, 2));
+        outvalue = Quaternion.CreateFromAxisAngle(UnitVectors[AxisOrder[2]], this.GetEAngleRadians(ref eangles, 2));
         Quaternion qang;
-        Quaternion.CreateFromAxisAngle(UnitVectors[this.BoneOrder[1]], this.GetEAngleRadians(ref eangles, 1), out qang);
+        Quaternion.CreateFromAxisAngle(UnitVectors[this.AxisOrder[1]], this.GetEAngleRadians(ref eangles, 1), out qang);
         Quaternion.Multiply(ref outvalue, ref qang, out outvalue);
-        Quaternion.CreateFromAxisAngle(UnitVectors[this.BoneOrder[0]], this.GetEAngleRadians(ref eangles, 0), out qang);
+        Quaternion.CreateFromAxisAngle(UnitVectors[this.AxisOrder[0]], this.GetEAngleRadians(ref eangles, 0), out qang);
         Quaternion.Multiply(ref outvalue, ref qang, out outvalue);
         // Removes the small length drift left by the two float multiplications.
         outvalue.Normalize();
@@ -87,9 +87,9 @@ internal sealed class EulerConverter
         Matrix.CreateFromQuaternion(ref quater, out m);
         // The sine of the middle angle, taken from the matrix element that SinIndex names.
         float quatproj = this.ComponentElement(ref m, this.data.SinIndex);
-        // ArcIsOk is true near gimbal lock. There the first and third axes coincide and only their
+        // IsNearGimbalLock is true near gimbal lock. There the first and third axes coincide and only their
         // combination is determined, so the first angle is fixed at 0.
-        if (this.ArcIsOk(quatproj))
+        if (this.IsNearGimbalLock(quatproj))
         {
             this.SizeEAngle(ref outvalue, 0, 0);
             // Here quatproj has magnitude above 0.99999, so Math.Sign returns +1 or -1, never 0.
@@ -143,12 +143,12 @@ internal sealed class EulerConverter
     }
 
     /// <summary>
-    /// The index is a position in the rotation order, and BoneOrder maps it to the X/Y/Z field. The
+    /// The index is a position in the rotation order, and AxisOrder maps it to the X/Y/Z field. The
     /// stored value is used as radians.
     /// </summary>
     private float GetEAngleRadians(ref Angles eangles, int index)
     {
-        return ReadFromEAngles(ref eangles, BoneOrder[index]);
+        return ReadFromEAngles(ref eangles, AxisOrder[index]);
     }
 
     private float GetEAngleDegree(ref Angles eangles, int index)
@@ -186,7 +186,7 @@ internal sealed class EulerConverter
     }
 
     // Detects sine values too close to +-1 for a stable Math.Asin result.
-    private bool ArcIsOk(double sinevalue)
+    private bool IsNearGimbalLock(double sinevalue)
     {
         // 0.99999 means the middle angle is within about 0.0045 rad (about 0.26 degrees) of +-90
         // degrees.
@@ -197,12 +197,12 @@ internal sealed class EulerConverter
     private void SizeEAngle(ref Angles eangles, int index, float value)
     {
         // The index is a position in the rotation order, not an axis.
-        WriteToEAngles(ref eangles, this.BoneOrder[index], value);
+        WriteToEAngles(ref eangles, this.AxisOrder[index], value);
     }
 
     // Return the axis label of the Euler angle at the index.
     private string EAngleAxisLabel(int index)
     {
-        return EulerAngleLabel[this.BoneOrder[index]];
+        return EulerAngleLabel[this.AxisOrder[index]];
     }
 }

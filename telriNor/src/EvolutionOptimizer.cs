@@ -20,10 +20,10 @@ public sealed class EvolutionOptimizer
     public double InitialSpread = 1.0;
 
     public int InnerLoops = 1;
-    private double[] PtsLow = new double[17];
+    private double[] Trial = new double[17];
     public double[] BestVector = new double[17];
-    private double[] MinTol = new double[17];
-    private double[] PtsIni = new double[1500];
+    private double[] GenerationBest = new double[17];
+    private double[] Fitness = new double[1500];
 
     private double[][] ModelIni = new double[1500][];
     private double[][] ModelPts = new double[1500][];
@@ -86,7 +86,7 @@ public sealed class EvolutionOptimizer
                 // more.
                 for (int i = 0; i < PopulationSize; i++)
                 {
-                    DoCopy(PtsLow, ModelCur[i]);
+                    DoCopy(Trial, ModelCur[i]);
                     do
                     {
                         PoolIndex[0] = random.NextIndex(PopulationSize);
@@ -127,24 +127,24 @@ public sealed class EvolutionOptimizer
                         _donorCount++;
                     }
 
-                    // The trial starts as a copy of member i. MinTol holds the best vector as of
+                    // The trial starts as a copy of member i. GenerationBest holds the best vector as of
                     // the start of this generation, because it is only refreshed after the whole
                     // population is processed.
-                    model.Generate(ScaleFactor, CrossoverRate, Dimensions, PtsLow, MinTol, ModelPool);
+                    model.Generate(ScaleFactor, CrossoverRate, Dimensions, Trial, GenerationBest, ModelPool);
 
-                    double s = function.Evaluate(PtsLow);
+                    double s = function.Evaluate(Trial);
                     ++Evaluations;
                     // Greedy selection that accepts ties. Survivors go to ModelOtr, so later
                     // members in this loop still draw donors from the unchanged current
                     // generation.
-                    if (s <= PtsIni[i])
+                    if (s <= Fitness[i])
                     {
-                        DoCopy(ModelOtr[i], PtsLow);
-                        PtsIni[i] = s;
+                        DoCopy(ModelOtr[i], Trial);
+                        Fitness[i] = s;
                         if (s < BestFitness)
                         {
                             BestFitness = s;
-                            DoCopy(BestVector, PtsLow);
+                            DoCopy(BestVector, Trial);
                             _bestIndex = i;
                         }
                     }
@@ -154,7 +154,7 @@ public sealed class EvolutionOptimizer
                     }
                 }
 
-                DoCopy(MinTol, BestVector);
+                DoCopy(GenerationBest, BestVector);
                 // Swap the two generation buffers instead of copying rows.
                 double[][] work = ModelCur;
                 ModelCur = ModelOtr;
@@ -171,17 +171,17 @@ public sealed class EvolutionOptimizer
                 {
                     ptsEval[j] = random.NextSymmetric(InitialSpread);
                 }
-                PtsIni[i] = function.Evaluate(ptsEval);
+                Fitness[i] = function.Evaluate(ptsEval);
                 Evaluations++;
             }
             // Pick the lowest initial fitness. A strict comparison keeps the first of equal
             // values.
-            BestFitness = PtsIni[0];
+            BestFitness = Fitness[0];
             _bestIndex = 0;
             _scanIndex = 0;
             while (_scanIndex < PopulationSize)
             {
-                double m = PtsIni[_scanIndex];
+                double m = Fitness[_scanIndex];
                 if (m < BestFitness)
                 {
                     BestFitness = m;
@@ -191,7 +191,7 @@ public sealed class EvolutionOptimizer
             }
 
             DoCopy(BestVector, ModelIni[_bestIndex]);
-            DoCopy(MinTol, BestVector);
+            DoCopy(GenerationBest, BestVector);
             // ModelCur now aliases ModelIni, so later generations overwrite the initial points in
             // place.
             ModelCur = ModelIni;
@@ -236,7 +236,7 @@ public sealed class EvolutionOptimizer
     {
         for (int i = 0; i < count; i++)
         {
-            PtsLow[i] = a[i];
+            Trial[i] = a[i];
         }
     }
 }

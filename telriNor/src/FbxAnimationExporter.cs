@@ -52,8 +52,8 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
             inverseRootParentInitializationMatrix = Matrix.Invert(rootParentInitializationMatrix);
         }
 
-        // The value is in radians despite the name: 0.01 degrees is about 0.000175 rad.
-        float minimalRotationToIncludeInDegrees = MathHelper.ToRadians(0.01f);
+        // The value is in radians: 0.01 degrees is about 0.000175 rad.
+        float minimalRotationToIncludeInRadians = MathHelper.ToRadians(0.01f);
         // Stops at the shorter of the two lists, so extra bones or nodes get no animation.
         for (int boneIndex = 0; boneIndex < skeleton.Bones.Count && boneIndex < nodes.Count; boneIndex++)
         {
@@ -136,7 +136,7 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
             }
             // Drops the rotation track when every frame stays within the threshold of the initial
             // rotation. Later steps skip null tracks.
-            if (maxRotationDifference < minimalRotationToIncludeInDegrees)
+            if (maxRotationDifference < minimalRotationToIncludeInRadians)
             {
                 nodeAnimation.Rotations = null;
             }
@@ -206,11 +206,11 @@ internal sealed class FbxAnimationExporter : AnimationExporterBase
                 Quaternion annotatedRotationInverted = nodeAnimation.Rotations[rotationIndex];
                 Quaternion fromAxisTransformInverse = Quaternion.Inverse
                         (node.RotationOffset*node.RotationPivot*node.PreRotation);
-                Quaternion toAxisTransput = node.RotationPivot*node.PostRotation;
+                Quaternion toAxisTransform = node.RotationPivot*node.PostRotation;
                 // The result is inverse(offset * pivot * pre) * rotation * (pivot * post).
                 Quaternion transformed = fromAxisTransformInverse*
                                          annotatedRotationInverted*
-                                         toAxisTransput;
+                                         toAxisTransform;
 
                 transformed.Normalize();
 

@@ -30,7 +30,7 @@ public sealed class FbxCharacterImporter : ImporterBase
     /// <summary>
     /// 0.01 degrees in radians. A rotation closer than this to the identity is snapped to it.
     /// </summary>
-    static readonly float quaternionThreshold = (float)MathHelper.ToRadians(0.01f);
+    static readonly float quaternionThreshold = MathHelper.ToRadians(0.01f);
     /// <summary>
     /// A scale within this distance of (1,1,1) is snapped to exactly one.
     /// </summary>
@@ -334,20 +334,20 @@ public sealed class FbxCharacterImporter : ImporterBase
     static HalfVector4 GetWeights(float[] weights)
     {
         int index = 0;
-        float sumX = index >= weights.Length ? 0 : weights[index++];
-        float sumY = index < weights.Length ? weights[index++] : 0;
-        float sumZ = index < weights.Length ? weights[index++] : 0;
-        float sumW = index < weights.Length ? weights[index++] : 0;
+        float first = index >= weights.Length ? 0 : weights[index++];
+        float second = index < weights.Length ? weights[index++] : 0;
+        float third = index < weights.Length ? weights[index++] : 0;
+        float fourth = index < weights.Length ? weights[index++] : 0;
 
-        float sumall = sumX + sumY + sumZ + sumW;
+        float sumall = first + second + third + fourth;
         Vector4 vec;
 
         if (sumall > 0)
         {
-            vec = new Vector4(sumX / sumall,
-                sumY / sumall,
-                sumZ / sumall,
-                sumW / sumall);
+            vec = new Vector4(first / sumall,
+                second / sumall,
+                third / sumall,
+                fourth / sumall);
         }
         else
         {
@@ -443,7 +443,7 @@ public sealed class FbxCharacterImporter : ImporterBase
         return vert;
     }
 
-    public override BoneMapping CreateRenderer(Character3D dst)
+    public override BoneMapping CreateBoneMapping(Character3D dst)
     {
         // Compatible characters map bone i to this character's bone i by name. Without meshes, no
         // mapping is returned.
@@ -482,8 +482,7 @@ public sealed class FbxCharacterImporter : ImporterBase
         {
             // Fallback: an empty mapping.
             Dictionary<Bone3D, string> mapping = new Dictionary<Bone3D, string>();
-            BoneMapping asm = new BoneMapping(dst, GetCharacter(), mapping);
-            return asm;
+            return new BoneMapping(dst, GetCharacter(), mapping);
         }
     }
 

@@ -15,8 +15,7 @@ public sealed class FivePointSmoother : SplineSmoother {
     protected override Quaternion SmoothRotationAt(int i, Quaternion rotation, Vector3[] values) {
         // Weights 1,-3,3,-1 sum to 0, so constant input yields a zero vector. Reads values from
         // i-2 to i+1.
-        Quaternion r = rotation * SplineSmoother.ToQuaternion(recDelta/24f*(values[i-2] - 3f*values[i-1] + 3f*values[i] - values[i+1]));
-        return r;
+        return rotation * SplineSmoother.ToQuaternion(recDelta/24f*(values[i-2] - 3f*values[i-1] + 3f*values[i] - values[i+1]));
     }
 
     protected override Vector3 SmoothPositionAt(int i, Vector3[] values) {

@@ -45,9 +45,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 
 		_xmlWriterClassName = xmlWriterClassName;
 
-		var list = new List<float>(Enumerable1(list3)).AsReadOnly();
-
-		_list = list;
+		_list = new List<float>(FlattenVectors(list3)).AsReadOnly();
 	}
 
 	public FloatBuffer(string xmlWriterClassName, IEnumerable<Matrix> list16)
@@ -64,9 +62,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 
 		_xmlWriterClassName = xmlWriterClassName;
 
-		var list = new List<float>(Enumerable2(list16)).AsReadOnly();
-
-		_list = list;
+		_list = new List<float>(FlattenMatrices(list16)).AsReadOnly();
 	}
 
 	public FloatBuffer(XmlReader reader)
@@ -206,7 +202,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 	}
 
 	/// <summary>
-	/// Reads 16 floats from index i in the same column order that Enumerable2 writes. Throws if
+	/// Reads 16 floats from index i in the same column order that FlattenMatrices writes. Throws if
 	/// fewer than 16 values remain after i.
 	/// </summary>
 	public Matrix ReadMatrix(int i)
@@ -235,7 +231,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 	/// Deferred iterator. The constructor's List copy runs it once, so the source is enumerated
 	/// only at construction.
 	/// </summary>
-	private static IEnumerable<float> Enumerable1(IEnumerable<Vector3> t)
+	private static IEnumerable<float> FlattenVectors(IEnumerable<Vector3> t)
 	{
 		foreach (var v in t)
 		{
@@ -245,7 +241,7 @@ internal sealed class FloatBuffer : XmlDocumentBase
 		}
 	}
 
-	private static IEnumerable<float> Enumerable2(IEnumerable<Matrix> t)
+	private static IEnumerable<float> FlattenMatrices(IEnumerable<Matrix> t)
 	{
 		foreach (var m in t)
 		{

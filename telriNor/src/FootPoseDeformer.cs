@@ -11,7 +11,7 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 {
 	private readonly CharacterModel context;
 
-	private readonly PoseTextureEncoder gridBatch;
+	private readonly PoseTextureEncoder poseEncoder;
 	private readonly EffectPass2 cameraDT;
 	private readonly Texture2D debugEdgesTexture;
 	private readonly EffectParameter gridTexture;
@@ -22,8 +22,8 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 	private readonly EffectParameter rightFoot;
 	private readonly EffectParameter rightToe;
 	private readonly EffectParameter root;
-	private Texture2D[] debugResults;
-	private Texture2D[] debugCamera;
+	private Texture2D[] renderTargets;
+	private Texture2D[] backTargets;
 
 
 	public FootPoseDeformer(CharacterModel context)
@@ -32,7 +32,7 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 
 		// 128 is the candidate capacity. The shader target and the source texture below are 1 wide
 		// and 128 high, one row per candidate, so a call must pass at most 128 frames.
-		this.gridBatch = new PoseTextureEncoder(context.GraphicsDevice, context.Character3D, 128);
+		this.poseEncoder = new PoseTextureEncoder(context.GraphicsDevice, context.Character3D, 128);
 		this.cameraDT = new EffectPass2(context.GraphicsDevice, StringLookup.LoadString(-1634226416), SurfaceFormat.Single, 1, 128);
 		// Source surface for the draw. It is filled with zeros explicitly.
 		this.debugEdgesTexture = new Texture2D(context.GraphicsDevice, 1, 128, 1, TextureUsage.None, SurfaceFormat.Single);
@@ -59,22 +59,22 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 
 	public override Texture2D[] GetRenderTargets()
 	{
-		return this.debugResults;
+		return this.renderTargets;
 	}
 
 	public override void SetRenderTargets(Texture2D[] value)
 	{
-		this.debugResults = value;
+		this.renderTargets = value;
 	}
 
 	public override Texture2D[] GetBackTargets()
 	{
-		return this.debugCamera;
+		return this.backTargets;
 	}
 
 	public override void SetBackTargets(Texture2D[] value)
 	{
-		this.debugCamera = value;
+		this.backTargets = value;
 	}
 
 	public override Texture2D GetOutputTexture()
@@ -97,10 +97,10 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 		{
 			frame[0].pose = context.Character3D.CurrentPose.Clone();
 		}
-		this.gridBatch.UpdateFromStates(frame);
+		this.poseEncoder.UpdateFromStates(frame);
 		this.cameraDT.Reset();
 		// The encoder must be updated first, because RenderFrame binds its texture.
-		this.RenderFrame(frame.Length, this.gridBatch, this.cameraDT.GetTarget());
+		this.RenderFrame(frame.Length, this.poseEncoder, this.cameraDT.GetTarget());
 		this.ApplyOutput(result);
 	}
 
@@ -109,8 +109,8 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 		// Covers rows 0..count-1 of column 0. With 5 candidates this is (0, 0, 1, 5).
 		Rectangle region = new Rectangle(0, 0, 1, count);
 		Rectangle destination = region;
-		this.gridTexture.SetValue(this.gridBatch.WeightTarget.GetTexture());
-		this.cameraDT.DrawWithAlphaBlend((TextureSurface)this.debugEdgesTexture, target, destination, region);
+		this.gridTexture.SetValue(this.poseEncoder.WeightTarget.GetTexture());
+		this.cameraDT.DrawAdditive((TextureSurface)this.debugEdgesTexture, target, destination, region);
 	}
 
 	private float GetBoneValue(Bone3D bone)
@@ -128,7 +128,7 @@ internal sealed class FootPoseDeformer: EnergyFunctionBase
 		float[] costs = new float[result.Length];
 		// Unbinds the render target before its texture is read back. XNA does not allow reading
 		// the target while it is still set.
-		context.GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
+		context.GraphicsDevice.SetRenderTarget(0, null);
 		Rectangle rect = new Rectangle(0, 0, 1, costs.Length);
 		target.GetTexture().GetData<float>(0, rect, costs, 0, costs.Length);
 		for (int i = 0; i < result.Length; i++)

@@ -16,11 +16,11 @@ public abstract class FrameItem : OptimizationProblem
     
     public abstract int MaxIterations();
     
-    protected abstract void Initialize(CharacterModel p0);
+    protected abstract void Initialize(CharacterModel model);
     
-    public abstract void ApplyParameters(double[] p0, AnimationFrame p1);
+    public abstract void ApplyParameters(double[] parameters, AnimationFrame frame);
     
-    protected abstract double ExtraCost(double[] p0);
+    protected abstract double ExtraCost(double[] parameters);
     
     private AnimationFrame resultState = new AnimationFrame();
     

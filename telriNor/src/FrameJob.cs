@@ -72,12 +72,12 @@ public sealed class FrameJob
 
     public double EvaluationRate()
     {
-        return _iterationsPerSecond;
+        return _evaluationsPerSecond;
     }
 
     protected void SetEvaluationRate(double value)
     {
-        _iterationsPerSecond = value;
+        _evaluationsPerSecond = value;
     }
 
     public double MaxFrames()
@@ -180,11 +180,11 @@ public sealed class FrameJob
         // counts 1 through 39 may repaint.
         if (_iterationCount > 0 && _iterationCount < _characterCalibrationContext.MaxIterations() - 10)
         {
-            ApplyConstraints();
+            RepaintIfDue();
         }
     }
 
-    void ApplyConstraints()
+    void RepaintIfDue()
     {
         // Repaints are throttled to at most one per 100 ms, however fast iterations run.
         TimeSpan rspan = DateTime.UtcNow - _lastUpdateTime;
@@ -282,7 +282,7 @@ public sealed class FrameJob
     private int _evaluationCount;
     private Stopwatch _stopwatch;
     private TimeSpan _duration;
-    private double _iterationsPerSecond;
+    private double _evaluationsPerSecond;
     private int _renderCount;
 
     private AnimationFrame _lastResult;

@@ -139,8 +139,8 @@ public abstract class FrameOptimizer : Stage
 
         // These are read before optimizer is set to null below.
         Context.ProcessingTimePerFrame = optimizer.GetElapsed();
-        Context.Evaluations = optimizer.GetFramesProcessed();
-        Context.EvaluationsPerSecond = optimizer.GetElapsedSeconds();
+        Context.Evaluations = optimizer.GetEvaluationCount();
+        Context.EvaluationsPerSecond = optimizer.GetEvaluationsPerSecond();
 
         StoreResultPose();
 

@@ -31,29 +31,29 @@ public sealed class FrameSequenceRunner
 
 	public int FrameCounter;
 
-	private int framesProcessed;
+	private int evaluationCount;
 
 	private TimeSpan elapsed;
 
-	private double elapsedSeconds;
+	private double evaluationsPerSecond;
 
 
-	public FrameSequenceRunner(CharacterModel a, Dispatcher b)
+	public FrameSequenceRunner(CharacterModel model, Dispatcher dispatcher)
 	{
-		model = a;
-		dispatcher = b;
+		this.model = model;
+		this.dispatcher = dispatcher;
 	}
 
-	public int GetFramesProcessed()
+	public int GetEvaluationCount()
 	{
 		
-		return framesProcessed;
+		return evaluationCount;
 		
 	}
 
-	protected void SetFramesProcessed(int a)
+	protected void SetEvaluationCount(int value)
 	{
-		framesProcessed = a;
+		evaluationCount = value;
 	}
 
 	public TimeSpan GetElapsed()
@@ -63,21 +63,21 @@ public sealed class FrameSequenceRunner
 		
 	}
 
-	protected void SetElapsed(TimeSpan a)
+	protected void SetElapsed(TimeSpan value)
 	{
-		elapsed = a;
+		elapsed = value;
 	}
 
-	public double GetElapsedSeconds()
+	public double GetEvaluationsPerSecond()
 	{
 		
-		return elapsedSeconds;
+		return evaluationsPerSecond;
 		
 	}
 
-	protected void SetElapsedSeconds(double a)
+	protected void SetEvaluationsPerSecond(double value)
 	{
-		elapsedSeconds = a;
+		evaluationsPerSecond = value;
 	}
 
 	public double GetLastMeasurement()
@@ -106,10 +106,10 @@ public sealed class FrameSequenceRunner
 		model.ProgressIndicator.SetEnabled(false);
 	}
 
-	public void AddItem(FrameItem a)
+	public void AddItem(FrameItem item)
 	{
 		
-		items.Add(a);					
+		items.Add(item);					
 		
 	}
 
@@ -120,7 +120,7 @@ public sealed class FrameSequenceRunner
 	{
 		model.ProgressIndicator.SetEnabled(true);
 		startTime = DateTime.UtcNow;
-		SetFramesProcessed(0);
+		SetEvaluationCount(0);
 		currentIndex = 0;
 		currentJob = new FrameJob(model, items[currentIndex], dispatcher);
 		currentJob.AddCompleted(OnJobCompleted);
@@ -131,7 +131,7 @@ public sealed class FrameSequenceRunner
 	{
 		// Overwritten by every job, so after the run only the last job's result remains.
 		result = currentJob.LatestFrame().Clone();
-		SetFramesProcessed(GetFramesProcessed() + currentJob.EvaluationCount());
+		SetEvaluationCount(GetEvaluationCount() + currentJob.EvaluationCount());
 		SetElapsed(GetElapsed() + currentJob.ElapsedTime());
 		currentIndex++;
 		// A job reporting this stops the chain; Cancel also sets cancelled so no further job
@@ -149,7 +149,7 @@ public sealed class FrameSequenceRunner
 		}
 		// Frames per second over summed job time, e.g. 300 frames over 12 s gives 25; zero elapsed
 		// time yields infinity or NaN.
-		this.SetElapsedSeconds((double)GetFramesProcessed() / GetElapsed().TotalSeconds);
+		this.SetEvaluationsPerSecond((double)GetEvaluationCount() / GetElapsed().TotalSeconds);
 		if (Completed != null)
 		{
 			Completed.Invoke(this);

@@ -25,8 +25,7 @@ public sealed class FreeJointLimit : JointLimit3D
     /// </summary>
     public override Microsoft.Xna.Framework.Quaternion Clamp(Microsoft.Xna.Framework.Quaternion rotation)
     {
-        Microsoft.Xna.Framework.Quaternion defaultRotation = DefaultRotation;
-        return defaultRotation;
+        return DefaultRotation;
     }
 
     public override Microsoft.Xna.Framework.Vector3 GetMaxSwingFromX(float x)

@@ -116,8 +116,7 @@ public sealed class GhostStrobeRenderer
 		{
 			// Inverse bind pose times the current absolute pose carries a vertex from bind space
 			// into the posed space.
-			Matrix m = _bindPoseMatrices[i] * _absoluteBonePoses[i];
-			_skinTransforms[i] = m;
+			_skinTransforms[i] = _bindPoseMatrices[i] * _absoluteBonePoses[i];
 			// Bone i fills texels i*4 through i*4+3.
 			PostProcessEffect.CopyMatrixRows(_skinTransforms[i], _transformTextureData, i * 4);
 		}
@@ -145,7 +144,7 @@ public sealed class GhostStrobeRenderer
 			_graphicsDevice.RenderState.CullMode = part.CullMode;
 			_skinEffect.CurrentTechnique.Passes[0].Begin();
 			// One triangle per three vertices. Any leftover one or two vertices are not drawn.
-			_graphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, (int)(part.ImportedVertices.Length / 3));
+			_graphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, part.ImportedVertices.Length / 3);
 			_skinEffect.CurrentTechnique.Passes[0].End();
 			_skinEffect.End();
 		}

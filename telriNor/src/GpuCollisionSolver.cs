@@ -120,12 +120,12 @@ public class GpuCollisionSolver : EnergyFunctionBase
 		this.CollisionMatrix.SetData<float>(this.CollisionWeights);
 	}
 
-	public override void ComputeCollisions(AnimationFrame[] array, double[] array2)
+	public override void ComputeCollisions(AnimationFrame[] frames, double[] results)
 	{
 		// Two texels per capsule per frame: the start point and the end point, each with the
 		// radius in W.
-		Vector4[] array3 = new Vector4[this.CapsuleCount * 2 * array.Length];
-		for (int i = 0; i < array.Length; i++)
+		Vector4[] capsuleTexels = new Vector4[this.CapsuleCount * 2 * frames.Length];
+		for (int i = 0; i < frames.Length; i++)
 		{
 			int num = 0;
 			for (int j = 0; j < this.Scene.Character3D.Bones.Count; j++)
@@ -133,26 +133,26 @@ public class GpuCollisionSolver : EnergyFunctionBase
 				Bone3D bone3D = this.Scene.Character3D.Bones[j];
 				for (int k = 0; k < bone3D.CollisionObjects.Count; k++)
 				{
-					this.Capsules[num++] = Capsule.Transform(bone3D.CollisionObjects[k], array[i].matrixCache[bone3D.Index]);
+					this.Capsules[num++] = Capsule.Transform(bone3D.CollisionObjects[k], frames[i].matrixCache[bone3D.Index]);
 				}
 			}
 			for (int l = 0; l < this.CapsuleCount; l++)
 			{
-				array3[i * this.CapsuleCount * 2 + l * 2] = new Vector4(this.Capsules[l].StartPoint, this.Capsules[l].Radius);
-				array3[i * this.CapsuleCount * 2 + l * 2 + 1] = new Vector4(this.Capsules[l].EndPoint, this.Capsules[l].Radius);
+				capsuleTexels[i * this.CapsuleCount * 2 + l * 2] = new Vector4(this.Capsules[l].StartPoint, this.Capsules[l].Radius);
+				capsuleTexels[i * this.CapsuleCount * 2 + l * 2 + 1] = new Vector4(this.Capsules[l].EndPoint, this.Capsules[l].Radius);
 			}
 		}
-		Rectangle rectangle = new Rectangle(0, 0, this.CapsuleCount * 2, array.Length);
+		Rectangle rectangle = new Rectangle(0, 0, this.CapsuleCount * 2, frames.Length);
 		// XNA rejects SetData on a texture still bound to the device, so sampler 0 is cleared
 		// first.
 		this.Scene.GraphicsDevice.Textures[0] = null;
 		// Only the CapsuleCount*2 by frames rectangle is written. It must fit inside the 68 x 256
 		// texture.
-		this.CapsuleData.SetData<Vector4>(0, new Rectangle?(rectangle), array3, 0, array3.Length, SetDataOptions.Discard);
+		this.CapsuleData.SetData<Vector4>(0, rectangle, capsuleTexels, 0, capsuleTexels.Length, SetDataOptions.Discard);
 		this.Projection.RenderWithTextures(this.CapsuleData, this.CollisionMatrix, this.CapsuleCount);
 		// Results are added to, not overwritten, so the caller must supply zeroed or accumulated
 		// values.
-		this.ApplyCorrections(array2);
+		this.ApplyCorrections(results);
 	}
 
 	public Vector4[] ComputeCollisionResults(AnimationFrame[] array)
@@ -184,7 +184,7 @@ public class GpuCollisionSolver : EnergyFunctionBase
 		}
 		Rectangle rectangle = new Rectangle(0, 0, this.CapsuleCount * 2, array.Length);
 		this.Scene.GraphicsDevice.Textures[0] = null;
-		this.CapsuleData.SetData<Vector4>(0, new Rectangle?(rectangle), array2, 0, array2.Length, SetDataOptions.Discard);
+		this.CapsuleData.SetData<Vector4>(0, rectangle, array2, 0, array2.Length, SetDataOptions.Discard);
 		EffectParameter effectParameter = blendEffect.GetEffect().Parameters[StringLookup.LoadString(-1634235070)];
 		if (effectParameter != null)
 		{
@@ -195,7 +195,7 @@ public class GpuCollisionSolver : EnergyFunctionBase
 		Vector4[] array3 = new Vector4[this.CapsuleCount * array.Length];
 		this.Scene.GraphicsDevice.SetRenderTarget(0, null);
 		Rectangle rectangle2 = new Rectangle(0, 0, this.CapsuleCount, array.Length);
-		blendEffect.GetTarget().GetTexture().GetData<Vector4>(0, new Rectangle?(rectangle2), array3, 0, array3.Length);
+		blendEffect.GetTarget().GetTexture().GetData<Vector4>(0, rectangle2, array3, 0, array3.Length);
 		return array3;
 	}
 
@@ -219,7 +219,7 @@ public class GpuCollisionSolver : EnergyFunctionBase
 		this.Scene.GraphicsDevice.SetRenderTarget(0, null);
 		// Unbinding the render target above makes its texture readable. One texel in column 0 per
 		// frame, and only X is used.
-		this.Projection.GetTarget().GetTexture().GetData<HalfVector4>(0, new Rectangle?(new Rectangle(0, 0, 1, values.Length)), values, 0, values.Length);
+		this.Projection.GetTarget().GetTexture().GetData<HalfVector4>(0, new Rectangle(0, 0, 1, values.Length), values, 0, values.Length);
 		for (int i = 0; i < array.Length; i++)
 		{
 			array[i] += (double)values[i].ToVector4().X;
@@ -230,7 +230,7 @@ public class GpuCollisionSolver : EnergyFunctionBase
 	{
 		float[] array2 = new float[array.Length];
 		this.Scene.GraphicsDevice.SetRenderTarget(0, null);
-		this.Projection.GetTarget().GetTexture().GetData<float>(0, new Rectangle?(new Rectangle(0, 0, 1, array2.Length)), array2, 0, array2.Length);
+		this.Projection.GetTarget().GetTexture().GetData<float>(0, new Rectangle(0, 0, 1, array2.Length), array2, 0, array2.Length);
 		for (int i = 0; i < array.Length; i++)
 		{
 			array[i] += (double)array2[i];

@@ -46,33 +46,33 @@ public sealed class GradientPrimitive : ShadedMesh
     {
         // Eighteen vertices form six independent triangles. Four are sides that start at the apex
         // in colour a, and two close the base in colour b.
-        SkinnedVertex2[] flockOfRandomVariables = new SkinnedVertex2[18];
-        Vector3 extremereturnvaluename = new Vector3(0f, 0.01f, 0f);
-        Vector3 reverseBool = new Vector3(0f, 0f, 0.01f);
-        Vector3 obj = new Vector3(0.01f, 0f, 0f);
-        Vector3 nullBootstrapping = new Vector3(0f, 0f, -0.01f);
-        Vector3 planets = new Vector3(-0.01f, 0f, 0f);
-        Vector2 iids = Vector2.Zero;
+        SkinnedVertex2[] vertices = new SkinnedVertex2[18];
+        Vector3 apex = new Vector3(0f, 0.01f, 0f);
+        Vector3 frontCorner = new Vector3(0f, 0f, 0.01f);
+        Vector3 rightCorner = new Vector3(0.01f, 0f, 0f);
+        Vector3 backCorner = new Vector3(0f, 0f, -0.01f);
+        Vector3 leftCorner = new Vector3(-0.01f, 0f, 0f);
+        Vector2 texCoord = Vector2.Zero;
         // All texture coordinates are zero.
-        flockOfRandomVariables[0] = new SkinnedVertex2(extremereturnvaluename, a, iids);
-        flockOfRandomVariables[1] = new SkinnedVertex2(obj, b, iids);
-        flockOfRandomVariables[2] = new SkinnedVertex2(reverseBool, b, iids);
-        flockOfRandomVariables[3] = new SkinnedVertex2(extremereturnvaluename, a, iids);
-        flockOfRandomVariables[4] = new SkinnedVertex2(nullBootstrapping, b, iids);
-        flockOfRandomVariables[5] = new SkinnedVertex2(obj, b, iids);
-        flockOfRandomVariables[6] = new SkinnedVertex2(extremereturnvaluename, a, iids);
-        flockOfRandomVariables[7] = new SkinnedVertex2(planets, b, iids);
-        flockOfRandomVariables[8] = new SkinnedVertex2(nullBootstrapping, b, iids);
-        flockOfRandomVariables[9] = new SkinnedVertex2(extremereturnvaluename, a, iids);
-        flockOfRandomVariables[10] = new SkinnedVertex2(reverseBool, b, iids);
-        flockOfRandomVariables[11] = new SkinnedVertex2(planets, b, iids);
+        vertices[0] = new SkinnedVertex2(apex, a, texCoord);
+        vertices[1] = new SkinnedVertex2(rightCorner, b, texCoord);
+        vertices[2] = new SkinnedVertex2(frontCorner, b, texCoord);
+        vertices[3] = new SkinnedVertex2(apex, a, texCoord);
+        vertices[4] = new SkinnedVertex2(backCorner, b, texCoord);
+        vertices[5] = new SkinnedVertex2(rightCorner, b, texCoord);
+        vertices[6] = new SkinnedVertex2(apex, a, texCoord);
+        vertices[7] = new SkinnedVertex2(leftCorner, b, texCoord);
+        vertices[8] = new SkinnedVertex2(backCorner, b, texCoord);
+        vertices[9] = new SkinnedVertex2(apex, a, texCoord);
+        vertices[10] = new SkinnedVertex2(frontCorner, b, texCoord);
+        vertices[11] = new SkinnedVertex2(leftCorner, b, texCoord);
         // These two triangles split the base square along the X axis corners.
-        flockOfRandomVariables[12] = new SkinnedVertex2(reverseBool, b, iids);
-        flockOfRandomVariables[13] = new SkinnedVertex2(obj, b, iids);
-        flockOfRandomVariables[14] = new SkinnedVertex2(planets, b, iids);
-        flockOfRandomVariables[15] = new SkinnedVertex2(obj, b, iids);
-        flockOfRandomVariables[16] = new SkinnedVertex2(nullBootstrapping, b, iids);
-        flockOfRandomVariables[17] = new SkinnedVertex2(planets, b, iids);
-        return flockOfRandomVariables;
+        vertices[12] = new SkinnedVertex2(frontCorner, b, texCoord);
+        vertices[13] = new SkinnedVertex2(rightCorner, b, texCoord);
+        vertices[14] = new SkinnedVertex2(leftCorner, b, texCoord);
+        vertices[15] = new SkinnedVertex2(rightCorner, b, texCoord);
+        vertices[16] = new SkinnedVertex2(backCorner, b, texCoord);
+        vertices[17] = new SkinnedVertex2(leftCorner, b, texCoord);
+        return vertices;
     }
 }

@@ -31,21 +31,21 @@ public sealed class GridAxesOverlay : SceneComponent
       // Each line is the model stretched to 20 along X and made thin on the other axes. The 45°
       // turn is about that long axis, so the line keeps its direction.
       Matrix ss = Matrix.CreateScale(20.0f, 0.005f, 0.005f) * Matrix.CreateRotationX(MathHelper.ToRadians(45.0f));
-      Matrix posNeg = Matrix.Identity;
+      Matrix lineOffset = Matrix.Identity;
       // 21 lines, at z = -10 to 10 in steps of 1. The matrices apply left to right: scale, then
       // offset, then this component's transform.
       for (float i = -10; i <= 10; ++i)
       {
-        posNeg.Translation = new Vector3(0, 0, i);
-        gridModel.SetTransform(ss * posNeg * GetTransform());
+        lineOffset.Translation = new Vector3(0, 0, i);
+        gridModel.SetTransform(ss * lineOffset * GetTransform());
         gridModel.Draw(scene);
       }
       // Same again with lines along Z, placed at x = -10 to 10.
       ss = Matrix.CreateScale(0.005f, 0.005f, 20.0f) * Matrix.CreateRotationZ(MathHelper.ToRadians(45.0f));
       for (float i = -10; i <= 10; ++i)
       {
-        posNeg.Translation = new Vector3(i, 0, 0);
-        gridModel.SetTransform(ss * posNeg * GetTransform());
+        lineOffset.Translation = new Vector3(i, 0, 0);
+        gridModel.SetTransform(ss * lineOffset * GetTransform());
         gridModel.Draw(scene);
       }
 

@@ -12,9 +12,9 @@ internal sealed class GroundAlignmentJob : ProcessingStep
     private readonly MocapContext m_context;
     private readonly float m_distanceThreshold;
     private readonly int m_cameraIndex;
-    private double? m_principlePointOffsetX;
-    private double? m_principlePointOffsetZ;
-    private double? m_pitchOffset;
+    private double? m_floorSlopeX;
+    private double? m_floorSlopeZ;
+    private double? m_floorHeight;
 
     public GroundAlignmentJob(MocapContext context, float distanceThreshold, int cameraIndex)
     {
@@ -27,17 +27,17 @@ internal sealed class GroundAlignmentJob : ProcessingStep
     {
         // Cleared so a failed fit on this run cannot reapply results left over from an earlier
         // run.
-        m_principlePointOffsetX = null;
-        m_principlePointOffsetZ = null;
-        m_pitchOffset = null;
+        m_floorSlopeX = null;
+        m_floorSlopeZ = null;
+        m_floorHeight = null;
 
         m_context.Scene.ProgressIndicator.SetEnabled(true);
         UpdateScene();
 
-        InvokeOnDispatcher(new Action(BackgroundDilationTask));
+        InvokeOnDispatcher(new Action(FitFloorPlane));
     }
 
-    private void BackgroundDilationTask()
+    private void FitFloorPlane()
     {
         // The property renders the depth buffer every time it is read, so it is read once here.
         Vector3[] positionsOfFlooorPoints = PositionsOfFlooorPoints;
@@ -56,7 +56,7 @@ internal sealed class GroundAlignmentJob : ProcessingStep
     {
         // All three are set only by a successful plane fit. Otherwise only the progress indicator
         // and scene are updated.
-        if (m_principlePointOffsetX.HasValue && m_principlePointOffsetZ.HasValue && m_pitchOffset.HasValue)
+        if (m_floorSlopeX.HasValue && m_floorSlopeZ.HasValue && m_floorHeight.HasValue)
         {
             var camera = m_context.Project.Cameras[m_cameraIndex];
 
@@ -64,9 +64,9 @@ internal sealed class GroundAlignmentJob : ProcessingStep
             Quaternion rotation = camera.Rotation;
 
             // The fitted floor is y = X*x + Z*z + pitch, whose normal is (-X, 1, -Z).
-            Vector3 normal = new Vector3(-(float)m_principlePointOffsetX.Value,
+            Vector3 normal = new Vector3(-(float)m_floorSlopeX.Value,
                                          1.0f,
-                                         -(float)m_principlePointOffsetZ.Value);
+                                         -(float)m_floorSlopeZ.Value);
             normal.Normalize();
             Vector3 axis = Vector3.Cross(Vector3.UnitY, normal);
             // The cross product of two unit vectors has length sin(theta), so this is the tilt
@@ -79,7 +79,7 @@ internal sealed class GroundAlignmentJob : ProcessingStep
 
             // The vertical gap to the plane times cos(tilt) is the perpendicular distance. For X =
             // 0.1 and Z = 0, cos = 1/sqrt(1.01), about 0.995.
-            position.Y = (float)(Math.Cos(angle) * (position.Y - m_principlePointOffsetX.Value * position.X - m_principlePointOffsetZ.Value * position.Z - m_pitchOffset.Value));
+            position.Y = (float)(Math.Cos(angle) * (position.Y - m_floorSlopeX.Value * position.X - m_floorSlopeZ.Value * position.Z - m_floorHeight.Value));
 
             camera.Position = position;
             camera.Rotation = rotation;
@@ -261,12 +261,12 @@ internal sealed class GroundAlignmentJob : ProcessingStep
         double denominator = wSum * xxSum - xOffset * xOffset;
         if (Math.Abs(denominator) > Double.Epsilon)
         {
-            m_principlePointOffsetX = (wSum * xySum - xOffset * yOffset) / denominator;
-            m_pitchOffset = (yOffset * xxSum - xySum * xOffset) / denominator;
+            m_floorSlopeX = (wSum * xySum - xOffset * yOffset) / denominator;
+            m_floorHeight = (yOffset * xxSum - xySum * xOffset) / denominator;
         }
         else
         {
-            m_pitchOffset = m_principlePointOffsetX = null;
+            m_floorHeight = m_floorSlopeX = null;
         }
     }
 
@@ -309,24 +309,24 @@ internal sealed class GroundAlignmentJob : ProcessingStep
                              midSum * midSum;
         if (Math.Abs(denominator) > Double.Epsilon)
         {
-            m_principlePointOffsetX = (((yOffset * zOffset - wSum * yzSum)
+            m_floorSlopeX = (((yOffset * zOffset - wSum * yzSum)
                                         * (wSum * xzSum - xOffset * zOffset) -
                                         (xOffset * yOffset - wSum * xySum)
                                         * (wSum * zzSum - zOffset * zOffset))) / denominator;
 
-            m_principlePointOffsetZ = ((xOffset * yOffset - xySum * wSum)
+            m_floorSlopeZ = ((xOffset * yOffset - xySum * wSum)
                                       * (wSum * xzSum - xOffset * zOffset) -
                                       (yOffset * zOffset - wSum * yzSum)
                                       * (wSum * xxSum - xOffset * xOffset)) / denominator;
 
             // Puts the weighted centroid on the fitted plane.
-            m_pitchOffset = (yOffset - m_principlePointOffsetX.Value * xOffset - m_principlePointOffsetZ.Value * zOffset) / wSum;
+            m_floorHeight = (yOffset - m_floorSlopeX.Value * xOffset - m_floorSlopeZ.Value * zOffset) / wSum;
         }
         else
         {
-            m_principlePointOffsetX = null;
-            m_principlePointOffsetZ = null;
-            m_pitchOffset = null;
+            m_floorSlopeX = null;
+            m_floorSlopeZ = null;
+            m_floorHeight = null;
         }
     }
 }

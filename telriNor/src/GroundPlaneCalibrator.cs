@@ -76,7 +76,7 @@ internal sealed class GroundPlaneCalibrator
     /// True only when every angle of the triangle lies between 20 and 160 degrees, so thin
     /// triangles with unstable normals are rejected.
     /// </summary>
-    bool checkCollinear(Vector3 a, Vector3 b, Vector3 c)
+    bool isWellShaped(Vector3 a, Vector3 b, Vector3 c)
     {
         bool t1 = checkAngle(a, b, c);
         bool t2 = checkAngle(b, c, a);
@@ -178,7 +178,7 @@ internal sealed class GroundPlaneCalibrator
                             {
                                 n = -n;
                             }
-                            if (!checkCollinear(points[index], points[j], points[k]))
+                            if (!isWellShaped(points[index], points[j], points[k]))
                             {
                                 numAbandonedPointCollinear++;
                             }
@@ -230,8 +230,7 @@ internal sealed class GroundPlaneCalibrator
             plane.D = calculateD;
             Quaternion r = VectorMath.RotationBetween(plane.Normal, Vector3.Up);
             //apply transform.
-            float d = plane.D;
-            pProject.CalibrationHeader.CameraSystemGroundTranslation = -d;
+            pProject.CalibrationHeader.CameraSystemGroundTranslation = -plane.D;
             pProject.CalibrationHeader.CameraSystemGroundRotation = r;
             pProject.CalibrationHeader.CameraSystemGroundTranslation3 = Vector3.Zero;
             pProject.CalibrationHeader.CameraSystemScale = 1f;

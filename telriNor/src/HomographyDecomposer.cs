@@ -7,9 +7,7 @@ public sealed class HomographyDecomposer
     {
         var mxBySvd = ComputeHomography(pV1, pV2);
 
-        var arrResult = ComputePoses(mxBySvd);
-
-        return arrResult;
+        return ComputePoses(mxBySvd);
     }
 
     public static double[,] ComputeHomography(Vector2[] arrPoint1, Vector2[] arrPoint2)

@@ -35,10 +35,10 @@ sealed class ImageItem : ItemBase
     /// Total index entries are the sum of polygon vertex counts times the input count. Polygons of
     /// 3 and 4 vertices with 2 inputs give 14.
     /// </summary>
-    protected override int GetFormatVersion()
+    protected override int GetIndexCount()
     {
         int count = 0;
-        for (int p = 0; p < GetVersion(); p++)
+        for (int p = 0; p < GetPrimitiveCount(); p++)
         {
             count += GetPositionIndices()[p];
         }
@@ -58,8 +58,8 @@ sealed class ImageItem : ItemBase
     public override void Build(IList<ItemEntry> sources, IList<ItemGroup2> groups)
     {
         // One array per polygon, sized by that polygon's count from GetPositionIndices.
-        _polygons = new VertexPositionNormalTexture[GetVersion()][];
-        for (int p = 0; p < GetVersion(); p++)
+        _polygons = new VertexPositionNormalTexture[GetPrimitiveCount()][];
+        for (int p = 0; p < GetPrimitiveCount(); p++)
         {
             _polygons[p] = new VertexPositionNormalTexture[GetPositionIndices()[p]];
         }
@@ -68,9 +68,9 @@ sealed class ImageItem : ItemBase
         {
             if (input.GetName() == StringLookup.LoadString(-1634213451))
             {
-                // The input's offset is stored in VertexCount and reused later to look up bone
+                // The input's offset is stored in WeightInputOffset and reused later to look up bone
                 // weights.
-                VertexCount = input.GetIndex();
+                WeightInputOffset = input.GetIndex();
                 ItemGroup2 group = ItemGroup2.FindByName(groups, input.GetLabel());
                 // This input takes positions, normals and texture coordinates from one group. A
                 // null array leaves that field at its default.
@@ -81,7 +81,7 @@ sealed class ImageItem : ItemBase
                 // vertex runs across all polygons, so each input walks the interleaved list in the
                 // same order.
                 int vertex = 0;
-                for (int p = 0; p < GetVersion(); p++)
+                for (int p = 0; p < GetPrimitiveCount(); p++)
                 {
                     for (int v = 0; v < GetPositionIndices()[p]; v++)
                     {
@@ -109,7 +109,7 @@ sealed class ImageItem : ItemBase
                 // an earlier one set.
                 Positions = source.GetBody().ToVector3Array();
                 int vertex = 0;
-                for (int p = 0; p < GetVersion(); p++)
+                for (int p = 0; p < GetPrimitiveCount(); p++)
                 {
                     for (int v = 0; v < GetPositionIndices()[p]; v++)
                     {
@@ -124,7 +124,7 @@ sealed class ImageItem : ItemBase
                 ItemEntry source = ItemEntry.FindByName(sources, input.GetLabel());
                 Normals = source.GetBody().ToVector3Array();
                 int vertex = 0;
-                for (int p = 0; p < GetVersion(); p++)
+                for (int p = 0; p < GetPrimitiveCount(); p++)
                 {
                     for (int v = 0; v < GetPositionIndices()[p]; v++)
                     {
@@ -139,7 +139,7 @@ sealed class ImageItem : ItemBase
                 ItemEntry source = ItemEntry.FindByName(sources, input.GetLabel());
                 TextureCoords = source.GetBody().ToVector2Array();
                 int vertex = 0;
-                for (int p = 0; p < GetVersion(); p++)
+                for (int p = 0; p < GetPrimitiveCount(); p++)
                 {
                     for (int v = 0; v < GetPositionIndices()[p]; v++)
                     {
@@ -154,7 +154,7 @@ sealed class ImageItem : ItemBase
 
     /// <summary>
     /// Looks up each vertex's bone data through the same interleaved index at the offset saved in
-    /// VertexCount. The arrays are stored by reference.
+    /// WeightInputOffset. The arrays are stored by reference.
     /// </summary>
     private void AssignBoneWeights(int[][] boneIndices, float[][] boneWeights)
     {
@@ -167,7 +167,7 @@ sealed class ImageItem : ItemBase
             _boneWeights[p] = new float[_polygons[p].Length][];
             for (int v = 0; v < _polygons[p].Length; v++)
             {
-                int index = GetSourceIndex(VertexCount, vertex);
+                int index = GetSourceIndex(WeightInputOffset, vertex);
                 vertex++;
                 _boneIndices[p][v] = boneIndices[index];
                 _boneWeights[p][v] = boneWeights[index];
@@ -192,7 +192,7 @@ sealed class ImageItem : ItemBase
                 _boneWeights[p] = new float[_polygons[p].Length][];
                 for (int v = 0; v < _polygons[p].Length; v++)
                 {
-                    GetSourceIndex(VertexCount, vertex);
+                    GetSourceIndex(WeightInputOffset, vertex);
                     vertex++;
                     _boneIndices[p][v] = new int[1];
                     _boneWeights[p][v] = new float[] { 1f };

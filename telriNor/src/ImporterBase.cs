@@ -69,7 +69,7 @@ public abstract class ImporterBase
         this._tracks = tracks;
     }
 
-    public abstract BoneMapping CreateRenderer(Character3D character);
+    public abstract BoneMapping CreateBoneMapping(Character3D character);
     public abstract void LoadFromStream(Stream stream, Microsoft.Xna.Framework.Graphics.GraphicsDevice device);
 
     public virtual void LoadFromFile(string xmlPathName, Microsoft.Xna.Framework.Graphics.GraphicsDevice device)
@@ -122,8 +122,7 @@ public abstract class ImporterBase
         // zero.
         double n = double.Parse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
         long t = (long)(n * 10000000);
-        TimeSpan retint = TimeSpan.FromTicks(t);
-        return retint;
+        return TimeSpan.FromTicks(t);
     }
 
     protected bool HasBone(string a)
@@ -186,12 +185,12 @@ public abstract class ImporterBase
     {
         // Load from file.
         System.Drawing.Bitmap bmp = System.Drawing.Image.FromFile(path) as System.Drawing.Bitmap;
-        Microsoft.Xna.Framework.Graphics.Texture2D dummyTexture = new Microsoft.Xna.Framework.Graphics.Texture2D(
+        Microsoft.Xna.Framework.Graphics.Texture2D texture = new Microsoft.Xna.Framework.Graphics.Texture2D(
             device, bmp.Width, bmp.Height, 1, Microsoft.Xna.Framework.Graphics.TextureUsage.None, Microsoft.Xna.Framework.Graphics.SurfaceFormat.Color);
 
         // 4 bytes per pixel matches the 32bpp lock format, so every row is exactly Width * 4 bytes
         // and one copy fills the buffer.
-        byte[] imageData = new byte[dummyTexture.Width * dummyTexture.Height * 4];
+        byte[] imageData = new byte[texture.Width * texture.Height * 4];
         System.Drawing.Imaging.BitmapData btmmap = bmp.LockBits(
             new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height),
             System.Drawing.Imaging.ImageLockMode.ReadOnly,
@@ -201,8 +200,8 @@ public abstract class ImporterBase
         bmp.UnlockBits(btmmap);
         bmp.Dispose();
 
-        dummyTexture.SetData(imageData);
-        return dummyTexture;
+        texture.SetData(imageData);
+        return texture;
     }
 
     protected Microsoft.Xna.Framework.Graphics.Texture2D CreateDefaultTexture(Microsoft.Xna.Framework.Graphics.GraphicsDevice device)

@@ -9,10 +9,10 @@ public sealed class IntegrationStepper : SurfaceGenerator
             // probability rate.
             if (source.NextFraction() < rate || sampleIndex == count)
             {
-                target[sampleCount] = origin[sampleCount] + scale * (differences[0][sampleCount] + differences[1][sampleCount] + differences[2][sampleCount]
-                    - differences[3][sampleCount] - differences[4][sampleCount] - differences[5][sampleCount]);
+                target[coordinateIndex] = origin[coordinateIndex] + scale * (differences[0][coordinateIndex] + differences[1][coordinateIndex] + differences[2][coordinateIndex]
+                    - differences[3][coordinateIndex] - differences[4][coordinateIndex] - differences[5][coordinateIndex]);
             }
-            sampleCount = (sampleCount + 1) % count;
+            coordinateIndex = (coordinateIndex + 1) % count;
         }
     }
 }

@@ -17,15 +17,15 @@ internal abstract class ItemBase : XmlDocumentBase
     protected Vector3[] Positions;
     protected Vector3[] Normals;
     protected Vector2[] TextureCoords;
-    protected int VertexCount;
+    protected int WeightInputOffset;
 
-    private int version;
+    private int primitiveCount;
     private string name;
     private string tag;
 
     public abstract string GetElementName();
 
-    protected abstract int GetFormatVersion();
+    protected abstract int GetIndexCount();
 
     public abstract void Build(IList<ItemEntry> aItems, IList<ItemGroup2> aGroups);
 
@@ -52,14 +52,14 @@ internal abstract class ItemBase : XmlDocumentBase
         // with that version.
         ExpectElement(reader, GetElementName());
         SetName(ReadStringAttribute(reader, StringLookup.LoadString(-1634215467), false));
-        SetVersion(ReadIntAttribute(reader, StringLookup.LoadString(-1634221003), null));
+        SetPrimitiveCount(ReadIntAttribute(reader, StringLookup.LoadString(-1634221003), null));
         SetTag(ReadStringAttribute(reader, StringLookup.LoadString(-1634212409), false));
 
         ReadChildElements(reader, new Dictionary<string, Action>
         {
             { StringLookup.LoadString(-1634220772), () => GetChildren().Add(new SettingEntry(reader)) },
-            { StringLookup.LoadString(-1634213395), () => Keyframes.Add(new IndexGroup(reader, GetVersion())) },
-            { StringLookup.LoadString(-1634213459), () => Bones.Add(new IndexGroup(reader, GetFormatVersion())) }
+            { StringLookup.LoadString(-1634213395), () => Keyframes.Add(new IndexGroup(reader, GetPrimitiveCount())) },
+            { StringLookup.LoadString(-1634213459), () => Bones.Add(new IndexGroup(reader, GetIndexCount())) }
         });
     }
 
@@ -143,21 +143,21 @@ internal abstract class ItemBase : XmlDocumentBase
 
         writer.WriteStartElement(GetElementName());
         WriteStringAttribute(writer, StringLookup.LoadString(-1634215467), GetName());
-        WriteIntAttribute(writer, StringLookup.LoadString(-1634221003), GetVersion());
+        WriteIntAttribute(writer, StringLookup.LoadString(-1634221003), GetPrimitiveCount());
         WriteStringAttribute(writer, StringLookup.LoadString(-1634212409), GetTag());
         WriteObjects(writer, GetChildren(), null);
         WriteObjects(writer, Bones, null);
         writer.WriteEndElement();
     }
 
-    public int GetVersion()
+    public int GetPrimitiveCount()
     {
-        return version;
+        return primitiveCount;
     }
 
-    public void SetVersion(int aVersion)
+    public void SetPrimitiveCount(int aVersion)
     {
-        version = aVersion;
+        primitiveCount = aVersion;
     }
 
     public string GetName()
@@ -196,7 +196,7 @@ internal abstract class ItemBase : XmlDocumentBase
             return false;
 
         return other.GetName() == GetName()
-            && other.GetVersion() == GetVersion()
+            && other.GetPrimitiveCount() == GetPrimitiveCount()
             && other.GetTag() == GetTag()
             && SequenceEquals(other.GetChildren(), GetChildren())
             && SequenceEquals(other.Bones, Bones);
@@ -206,7 +206,7 @@ internal abstract class ItemBase : XmlDocumentBase
     {
         // A null name or tag hashes like an empty string.
         return (GetName() ?? string.Empty).GetHashCode()
-            ^ GetVersion().GetHashCode()
+            ^ GetPrimitiveCount().GetHashCode()
             ^ (GetTag() ?? string.Empty).GetHashCode()
             ^ GetSequenceHash(GetChildren())
             ^ GetSequenceHash(Bones);

@@ -124,49 +124,49 @@ static class JitterRemover
         // a fresh interpolator.
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.Torso - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.Root.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LowerSpine.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.MiddleSpine.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.Chest.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LClavicle.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RClavicle.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.Root.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LowerSpine.Index, smoother, b, e);
+            context.FilterRotations(skeleton.MiddleSpine.Index, smoother, b, e);
+            context.FilterRotations(skeleton.Chest.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LClavicle.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RClavicle.Index, smoother, b, e);
         }
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.Head - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.Neck.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.Head.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.Neck.Index, smoother, b, e);
+            context.FilterRotations(skeleton.Head.Index, smoother, b, e);
         }
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.LeftArm - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.LShoulder.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LForearm.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LHand.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.LShoulder.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LForearm.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LHand.Index, smoother, b, e);
         }
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.RightArm - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.RShoulder.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RForearm.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RHand.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.RShoulder.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RForearm.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RHand.Index, smoother, b, e);
         }
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.LeftLeg - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.LThigh.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LShin.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LFoot.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.LToe.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.LThigh.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LShin.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LFoot.Index, smoother, b, e);
+            context.FilterRotations(skeleton.LToe.Index, smoother, b, e);
         }
         for (int i = 0; i < context.Project.Options.JitterRemovalOptions.RightLeg - 1; i++)
         {
-            var multipliers = new CatmullRomInterpolator();
-            context.FilterRotations(skeleton.RThigh.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RShin.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RFoot.Index, multipliers, b, e);
-            context.FilterRotations(skeleton.RToe.Index, multipliers, b, e);
+            var smoother = new CatmullRomInterpolator();
+            context.FilterRotations(skeleton.RThigh.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RShin.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RFoot.Index, smoother, b, e);
+            context.FilterRotations(skeleton.RToe.Index, smoother, b, e);
         }
 
         // Positions start as the absolute translations of the filtered pose. Null rotations and
@@ -284,11 +284,11 @@ static class JitterRemover
         }
     }
 
-    static float ComputeJt(Project project, int frames, Bone3D bone)
+    static float ComputeJt(Project project, int frame, Bone3D bone)
     {
-        Vector3 p1 = project.Frames[frames].matrixCache[bone.Index].Translation;
-        Vector3 p2 = project.Frames[frames].matrixCache[bone.Children[0].Index].Translation;
-        Vector3 p3 = project.Frames[frames].matrixCache[bone.Children[0].Children[0].Index].Translation;
+        Vector3 p1 = project.Frames[frame].matrixCache[bone.Index].Translation;
+        Vector3 p2 = project.Frames[frame].matrixCache[bone.Children[0].Index].Translation;
+        Vector3 p3 = project.Frames[frame].matrixCache[bone.Children[0].Children[0].Index].Translation;
         Vector3 v1 = p2 - p1;
         Vector3 v2 = p3 - p2;
         float jt = VectorMath.AngleBetweenDegrees3D(v1, v2);                   

@@ -28,7 +28,7 @@ public  sealed class JointLimitRenderer : ShadedMesh
 		float length = 10f;
 		// XNA row vectors apply left to right: the 45-degree turn about Y comes first, then the
 		// scale flips the marker along Y and stretches it by length.
-		Matrix transform = Matrix.CreateRotationY( 0.785398185253143f ) * Matrix.CreateScale( 1f, -length, 1f );
+		Matrix transform = Matrix.CreateRotationY( MathHelper.PiOver4 ) * Matrix.CreateScale( 1f, -length, 1f );
 		// After the flip, a point at GetUpOffset().Y sits at -length times that; this shift brings
 		// it back to the origin.
 		transform.Translation = new  Vector3( 0f, length * GradientPrimitive.GetUpOffset().Y, 0f );
@@ -72,7 +72,6 @@ public  sealed class JointLimitRenderer : ShadedMesh
 
 	protected override SkinnedVertex2[] CreateVertices()
 	{
-		SkinnedVertex2[] result;
 		// 100 segments per side give 200 triangles and 600 vertices, sweeping from
 		// -TwistSizeInDegrees to +TwistSizeInDegrees. For 90 that is 0.9 degrees per triangle. X
 		// stays zero.
@@ -93,7 +92,6 @@ public  sealed class JointLimitRenderer : ShadedMesh
 			vertices[ i * 3 + 2 ].Position.Z = radius * (float)Math.Sin( (double)endAngle );
 			i++;
 		}
-		result = vertices;
-		return result;
+		return vertices;
 	}
 }

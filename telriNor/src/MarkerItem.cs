@@ -15,9 +15,9 @@ internal sealed class MarkerItem : ItemBase
 		return StringLookup.dun(-1634213600);
 	}
 
-	protected override int GetFormatVersion()
+	protected override int GetIndexCount()
 	{
-		return GetChildren().Count * 2 * GetVersion();
+		return GetChildren().Count * 2 * GetPrimitiveCount();
 	}
 
 	public override void Build(IList<ItemEntry> entries, IList<ItemGroup2> groups)

@@ -15,10 +15,10 @@ public sealed class PerturbationStep : SurfaceGenerator
 		{
 			if (source.NextFraction() < crossoverRate || sampleIndex == dimension)
 			{
-				trial[sampleCount] = donors[0][sampleCount] + weight * (donors[1][sampleCount] - donors[2][sampleCount]);
+				trial[coordinateIndex] = donors[0][coordinateIndex] + weight * (donors[1][coordinateIndex] - donors[2][coordinateIndex]);
 			}
-			next = sampleCount + 1;
-			sampleCount = next % dimension;
+			next = coordinateIndex + 1;
+			coordinateIndex = next % dimension;
 		}
 	}
 }

@@ -2,29 +2,29 @@ using telriNor.MotionCapture;
 
 internal sealed class ProjectExportTask : CameraCaptureTask
 {
-    public ProjectExportTask(Project project, CharacterModel character, int frameIndex, int frameCount, float stepSize)
-        : base(project, character, frameIndex, frameCount, stepSize)
+    public ProjectExportTask(Project project, CharacterModel character, int firstCameraIndex, int secondCameraIndex, float stepSize)
+        : base(project, character, firstCameraIndex, secondCameraIndex, stepSize)
     {
     }
 
-    protected override CameraCalibrationObjective CreateCaptureFrame()
+    protected override CameraCalibrationObjective CreateObjective()
     {
-        return new CameraCalibrationObjective(project, frameIndex, frameCount, 0.09f, 0.09f);
+        return new CameraCalibrationObjective(project, firstCameraIndex, secondCameraIndex, 0.09f, 0.09f);
     }
 
     public override void Start()
     {
-        captureFrame = CreateCaptureFrame();
-        solver = new DifferentialEvolutionSolver(captureFrame, new DifferentialEvolutionOperator());
+        objective = CreateObjective();
+        solver = new DifferentialEvolutionSolver(objective, new DifferentialEvolutionOperator());
         solver.range = 1d;
         // One population member per sample of the objective.
-        solver.populationSize = captureFrame.GetSampleCount();
+        solver.populationSize = objective.GetSampleCount();
         solver.crossoverRate = 0.8;
         solver.mutationFactor = 0.9;
 
         character.ProgressIndicator.SetEnabled(true);
 
-        captureFrame.ComputeResidual(stepSize);
+        objective.ComputeResidual(stepSize);
 
         // Each of the 200 steps runs one solver pass and then refreshes the cameras. Cancelling
         // skips the remaining steps, but OnCompleted is still queued.
@@ -36,7 +36,7 @@ internal sealed class ProjectExportTask : CameraCaptureTask
 
                 solver.Solve();
 
-                captureFrame.Calibrate();
+                objective.Calibrate();
                 CameraCalibrator.AllocateCameraResults(project);
                 Refresh();
 

@@ -7,8 +7,8 @@ public sealed class RelaxationSolver : SurfaceGenerator
         do
         {
             // Writes one sample, then wraps the cursor; a count of 0 throws DivideByZeroException.
-            result[sampleCount] = neighbors[0][sampleCount] + weight * (neighbors[1][sampleCount] + neighbors[2][sampleCount] - neighbors[3][sampleCount] - neighbors[4][sampleCount]);
-            sampleCount = (sampleCount + 1) % count;
+            result[coordinateIndex] = neighbors[0][coordinateIndex] + weight * (neighbors[1][coordinateIndex] + neighbors[2][coordinateIndex] - neighbors[3][coordinateIndex] - neighbors[4][coordinateIndex]);
+            coordinateIndex = (coordinateIndex + 1) % count;
 
             // A draw at or above threshold ends the pass early.
             if (!(source.NextFraction() < threshold))

@@ -9,8 +9,8 @@ public sealed class SmoothingOptimizer : SurfaceGenerator
         ResetSamples(max_iter);
         do
         {
-            t[sampleCount] += alpha * (r[sampleCount] - t[sampleCount] + (X_s[0][sampleCount] - X_s[1][sampleCount]));
-            sampleCount = ++sampleCount % max_iter;
+            t[coordinateIndex] += alpha * (r[coordinateIndex] - t[coordinateIndex] + (X_s[0][coordinateIndex] - X_s[1][coordinateIndex]));
+            coordinateIndex = ++coordinateIndex % max_iter;
         } while ((source.NextFraction() < eps) && (++sampleIndex < max_iter));
     }
 }

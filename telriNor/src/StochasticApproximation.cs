@@ -9,10 +9,10 @@ public sealed class StochasticApproximation : SurfaceGenerator
 
         do
         {
-            aTrial[sampleCount] = aBase[sampleCount] + aScale * (aDonors[0][sampleCount] + aDonors[1][sampleCount] - aDonors[2][sampleCount] - aDonors[3][sampleCount]);
+            aTrial[coordinateIndex] = aBase[coordinateIndex] + aScale * (aDonors[0][coordinateIndex] + aDonors[1][coordinateIndex] - aDonors[2][coordinateIndex] - aDonors[3][coordinateIndex]);
 
             // The component index wraps, so a walk can start mid-vector and continue at zero.
-            sampleCount = (sampleCount + 1) % aDimension;
+            coordinateIndex = (coordinateIndex + 1) % aDimension;
 
             // Stops at the first draw not below the crossover rate, or after aDimension steps.
             if (!(source.NextFraction() < aCrossoverRate))

@@ -9,10 +9,10 @@ public sealed class StochasticSmoother : SurfaceGenerator
 			// Each step is applied with probability endCondition. The last step is always applied.
 			if (source.NextFraction() < endCondition || sampleIndex == steps)
 			{
-				values[sampleCount] += speed * (targets[sampleCount] - values[sampleCount] + (deltas[0][sampleCount] - deltas[1][sampleCount]));
+				values[coordinateIndex] += speed * (targets[coordinateIndex] - values[coordinateIndex] + (deltas[0][coordinateIndex] - deltas[1][coordinateIndex]));
 			}
-			// sampleCount wraps modulo steps, so the indices cycle through the arrays.
-			sampleCount = (sampleCount + 1) % steps;
+			// coordinateIndex wraps modulo steps, so the indices cycle through the arrays.
+			coordinateIndex = (coordinateIndex + 1) % steps;
 		}
 	}
 }

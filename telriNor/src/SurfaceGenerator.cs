@@ -4,7 +4,7 @@
 public abstract class SurfaceGenerator
 {
     protected RandomSource2 source;
-    protected int sampleCount;
+    protected int coordinateIndex;
     protected int sampleIndex;
 
     public abstract void Generate(double scale, double crossoverRate, int dimension, double[] trial, double[] baseVector, double[][] donors);
@@ -17,7 +17,7 @@ public abstract class SurfaceGenerator
     // Starts the coordinate walk at a random index below dimension.
     protected void ResetSamples(int dimension)
     {
-        sampleCount = source.NextIndex(dimension);
+        coordinateIndex = source.NextIndex(dimension);
         sampleIndex = 0;
     }
 }

@@ -18,11 +18,11 @@ internal sealed class TextItem : ItemBase
 		return Bones[0].Indices;
 	}
 
-	protected override int GetFormatVersion()
+	protected override int GetIndexCount()
 	{
-		// This is the number of slots GetIndex can address: children times GetVersion() * 3
+		// This is the number of slots GetIndex can address: children times GetPrimitiveCount() * 3
 		// vertices. For example, 3 children and a version of 10 give 90.
-		return GetChildren().Count * 3 * GetVersion();
+		return GetChildren().Count * 3 * GetPrimitiveCount();
 	}
 
 	private int GetIndex(int channel, int vertex)
@@ -39,9 +39,9 @@ internal sealed class TextItem : ItemBase
 		BoneWeights = new float[Vertices.Length][];
 		for (int i = 0; i < Vertices.Length; i++)
 		{
-			// VertexCount holds the channel recorded in Build, so Build must run first. Weights
+			// WeightInputOffset holds the channel recorded in Build, so Build must run first. Weights
 			// are looked up by that channel's source index, not by vertex.
-			int index = GetIndex(VertexCount, i);
+			int index = GetIndex(WeightInputOffset, i);
 			BoneIndices[i] = boneIndices[index];
 			BoneWeights[i] = boneWeights[index];
 		}
@@ -82,7 +82,7 @@ internal sealed class TextItem : ItemBase
 
 	public override void Build(IList<ItemEntry> entries, IList<ItemGroup2> groups)
 	{
-		Vertices = new VertexPositionNormalTexture[GetVersion() * 3];
+		Vertices = new VertexPositionNormalTexture[GetPrimitiveCount() * 3];
 		// Entries are applied in child order, so a later entry for the same attribute overwrites
 		// an earlier one.
 		foreach (SettingEntry entry in GetChildren())
@@ -90,12 +90,12 @@ internal sealed class TextItem : ItemBase
 			if (entry.GetName() == StringLookup.LoadString(-1634213451))
 			{
 				// Records this entry's channel for AssignBoneWeights.
-				VertexCount = entry.GetIndex();
+				WeightInputOffset = entry.GetIndex();
 				ItemGroup2 group = ItemGroup2.FindByName(groups, entry.GetLabel());
 				Positions = group.Vertices;
 				Normals = group.Normals;
 				TextureCoords = group.TexCoords;
-				for (int i = 0; i < GetVersion() * 3; i++)
+				for (int i = 0; i < GetPrimitiveCount() * 3; i++)
 				{
 					int index = GetIndex(entry.GetIndex(), i);
 					// If the group lacks an attribute, that vertex field keeps its default or
@@ -118,7 +118,7 @@ internal sealed class TextItem : ItemBase
 			{
 				ItemEntry item = ItemEntry.FindByName(entries, entry.GetLabel());
 				Positions = item.GetBody().ToVector3Array();
-				for (int i = 0; i < GetVersion() * 3; i++)
+				for (int i = 0; i < GetPrimitiveCount() * 3; i++)
 				{
 					int index = GetIndex(entry.GetIndex(), i);
 					Vertices[i].Position = Positions[index];
@@ -128,7 +128,7 @@ internal sealed class TextItem : ItemBase
 			{
 				ItemEntry item = ItemEntry.FindByName(entries, entry.GetLabel());
 				Normals = item.GetBody().ToVector3Array();
-				for (int i = 0; i < GetVersion() * 3; i++)
+				for (int i = 0; i < GetPrimitiveCount() * 3; i++)
 				{
 					int index = GetIndex(entry.GetIndex(), i);
 					Vertices[i].Normal = Normals[index];
@@ -138,7 +138,7 @@ internal sealed class TextItem : ItemBase
 			{
 				ItemEntry item = ItemEntry.FindByName(entries, entry.GetLabel());
 				TextureCoords = item.GetBody().ToVector2Array();
-				for (int i = 0; i < GetVersion() * 3; i++)
+				for (int i = 0; i < GetPrimitiveCount() * 3; i++)
 				{
 					int index = GetIndex(entry.GetIndex(), i);
 					Vertices[i].TextureCoordinate = TextureCoords[index];

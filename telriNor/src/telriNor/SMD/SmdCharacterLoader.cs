@@ -118,7 +118,7 @@ public sealed class SmdCharacterLoader : ImporterBase
             throw new FormatException(string.Format("SMD line {0}: expected {1}.", lineNumber, expected));
     }
 
-    public override BoneMapping CreateRenderer(Character3D target)
+    public override BoneMapping CreateBoneMapping(Character3D target)
     {
         return GetCharacter().IsCompatible(target) ? null : new BoneMapping(target, GetCharacter(), new Dictionary<Bone3D, string>());
     }
