@@ -64,7 +64,7 @@ public sealed class CameraCaptureSession : EnergyFunctionBase
     public void SetCapturing(bool value)
     {
         this.solver.UseRoot = value;
-        this.projector.SetProjectorFps(value);
+        this.projector.SetUseAllCameras(value);
     }
 
     public bool IsHidden()

@@ -21,7 +21,7 @@ public sealed class DepthPackingPass : ProjectorBase
         m_channels = new ColorWriteChannels[,] { { ColorWriteChannels.Red, ColorWriteChannels.Green }, { ColorWriteChannels.Blue, ColorWriteChannels.Alpha } };
         m_posesPerPass = Columns * Rows * m_channels.GetLength(1);
         m_passCount = (int)Math.Ceiling((double)poseCount / m_posesPerPass);
-        m_tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_passCount * Columns * Rows, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+        m_tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_passCount * Columns * Rows, SurfaceFormat.Vector4, TileSumPass.GetWidth(), TileSumPass.GetHeight(), 1);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ public sealed class DepthPackingPass : ProjectorBase
         scene.GraphicsDevice.DepthStencilBuffer = null;
         // The tile count is capped at the grid size, even when a pass has more poses.
         int tileCount = Math.Min(poseCount, Rows * Columns);
-        return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
+        return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
     }
 
     private RenderTarget2D RenderSeparately(AnimationFrame[] frames, int firstPose, int poseCount)
@@ -244,7 +244,7 @@ public sealed class DepthPackingPass : ProjectorBase
         scene.GraphicsDevice.RenderState.DepthBufferEnable = false;
         scene.GraphicsDevice.DepthStencilBuffer = null;
         int tileCount = Math.Min(poseCount, Rows * Columns);
-        return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
+        return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
     }
 
     protected override Vector4 GetLightPosition()

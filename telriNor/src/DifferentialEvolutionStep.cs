@@ -11,6 +11,6 @@ public sealed class DifferentialEvolutionStep : SurfaceGenerator
             coordinateIndex = (coordinateIndex + 1) % dimension;
             if (!(source.NextFraction() < crossoverRate))
                 break;
-        } while (++sampleIndex < dimension);
+        } while (++stepIndex < dimension);
     }
 }

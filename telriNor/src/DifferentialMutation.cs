@@ -11,11 +11,11 @@ public sealed class DifferentialMutation : SurfaceGenerator
     public override void Generate(double scaleFactor, double crossoverRate, int dimension, double[] trial, double[] current, double[][] candidates)
     {
         ResetSamples(dimension);
-        while (sampleIndex++ < dimension)
+        while (stepIndex++ < dimension)
         {
             // The final pass always takes a mutated value, so at least one coordinate changes. The
             // others change with probability crossoverRate.
-            if (source.NextFraction() < crossoverRate || sampleIndex == dimension)
+            if (source.NextFraction() < crossoverRate || stepIndex == dimension)
             {
                 // This uses candidate 0 plus two scaled differences. For example, 1 + 0.5 * (3 + 2
                 // - 1 - 2) = 2.

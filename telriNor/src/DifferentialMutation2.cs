@@ -18,8 +18,8 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
         }
         noiseScale = (noiseScale - 6) * standartDeviation;
 
-        sampleIndex = 0;
-        while (sampleIndex < size)
+        stepIndex = 0;
+        while (stepIndex < size)
         {
             if (source.NextFraction() < crossoverProbability)
             {
@@ -29,7 +29,7 @@ public sealed class DifferentialMutation2 : SurfaceGenerator
             // Visits all size positions exactly once, starting at coordinateIndex and wrapping modulo
             // size.
             coordinateIndex = (coordinateIndex + 1) % size;
-            sampleIndex++;
+            stepIndex++;
         }
     }
 }

@@ -1,5 +1,5 @@
 public struct GridCell
 {
-  public int Column;
-  public int Row;
+  public int PeriodMin;
+  public int PeriodMax;
 }

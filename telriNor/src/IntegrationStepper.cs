@@ -3,11 +3,11 @@ public sealed class IntegrationStepper : SurfaceGenerator
     public override void Generate(double scale, double rate, int count, double[] target, double[] origin, double[][] differences)
     {
         ResetSamples(count);
-        while (sampleIndex++ < count)
+        while (stepIndex++ < count)
         {
-            // The step where sampleIndex reaches count always writes. Other steps write with
+            // The step where stepIndex reaches count always writes. Other steps write with
             // probability rate.
-            if (source.NextFraction() < rate || sampleIndex == count)
+            if (source.NextFraction() < rate || stepIndex == count)
             {
                 target[coordinateIndex] = origin[coordinateIndex] + scale * (differences[0][coordinateIndex] + differences[1][coordinateIndex] + differences[2][coordinateIndex]
                     - differences[3][coordinateIndex] - differences[4][coordinateIndex] - differences[5][coordinateIndex]);

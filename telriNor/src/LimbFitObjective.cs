@@ -86,8 +86,7 @@ internal sealed class LimbFitObjective : ObjectiveFunction
     public override double Evaluate(double[] parameters)
     {
         ApplyParameters(parameters, workPose);
-        double cost = ComputeCost(workPose);
-        return cost;
+        return ComputeCost(workPose);
     }
 
     public void ApplyParameters(double[] parameters, Pose3D pose)

@@ -10,12 +10,12 @@ using telriNor.Optimization;
 public sealed class LimbPoseAligner
 {
     Limb3D limb;
-    Dictionary<Bone3D, Bone3D> boneTrans;
+    Dictionary<Bone3D, Bone3D> boneMap;
     Vector3[] endPoints;
     Pose3D pose;
     Character3D character;
-    Quaternion[] bindWorldQterns;
-    Quaternion endOriginalWQ;
+    Quaternion[] startWorldRotations;
+    Quaternion endWorldRotation;
     Bone3D endTranslatedBone;
     LimbFitObjective limbFit;
     NelderMeadOptimizer nelderMead;
@@ -29,16 +29,16 @@ public sealed class LimbPoseAligner
     AutoResetEvent resetEvent = new AutoResetEvent(false);
     int completedJobs;
 
-    public LimbPoseAligner(Limb3D limb, Dictionary<Bone3D, Bone3D> charcTrans)
+    public LimbPoseAligner(Limb3D limb, Dictionary<Bone3D, Bone3D> boneMap)
     {
         this.limb = limb;
-        this.boneTrans = charcTrans;
+        this.boneMap = boneMap;
         // First() throws on an empty dictionary, so at least one mapped bone is required.
-        this.character = charcTrans.Values.First().Character;
+        this.character = boneMap.Values.First().Character;
         // Null when the end bone is unmapped. SolveLimb only uses it after checking that
         // limb.EndBone is a key.
-        if (charcTrans.ContainsKey(limb.EndBone))
-            this.endTranslatedBone = charcTrans[limb.EndBone];
+        if (boneMap.ContainsKey(limb.EndBone))
+            this.endTranslatedBone = boneMap[limb.EndBone];
         else this.endTranslatedBone = null;
         this.timer = new Stopwatch();
     }
@@ -51,13 +51,13 @@ public sealed class LimbPoseAligner
         this.pose = currentPose;
         // World rotations captured before fitting, so the end bone's orientation can be restored
         // afterwards.
-        this.bindWorldQterns = character.ToAbsoluteRotations(pose);
-        if (boneTrans.ContainsKey(limb.ParentBone))
+        this.startWorldRotations = character.ToAbsoluteRotations(pose);
+        if (boneMap.ContainsKey(limb.ParentBone))
         {
-            if (boneTrans.ContainsKey(limb.ChildBone) && boneTrans.ContainsKey(limb.EndBone))
+            if (boneMap.ContainsKey(limb.ChildBone) && boneMap.ContainsKey(limb.EndBone))
             {
-                endOriginalWQ = bindWorldQterns[endTranslatedBone.Index];
-                this.limbFit = new LimbFitObjective(limb, boneTrans, endPoints, endOriginalWQ, currentPose, false);
+                endWorldRotation = startWorldRotations[endTranslatedBone.Index];
+                this.limbFit = new LimbFitObjective(limb, boneMap, endPoints, endWorldRotation, currentPose, false);
                 solutionStart = new DoubleVector(limbFit.GetDimension(), 0.0);
                 this.nelderMead = new NelderMeadOptimizer(limbFit, 90);
                 nelderMead.SetZeroStep(10.0);
@@ -65,11 +65,11 @@ public sealed class LimbPoseAligner
                 this.limbFit.ApplyDefaultParameters(currentPose);
                 // The fit moved the parents. Local rotation = inverse(parent world) * original
                 // world keeps the end bone's world rotation unchanged.
-                currentPose.Rotations[endTranslatedBone.Index] = Quaternion.Inverse(endTranslatedBone.Parent.GetAbsoluteRotation(currentPose)) * endOriginalWQ;
+                currentPose.Rotations[endTranslatedBone.Index] = Quaternion.Inverse(endTranslatedBone.Parent.GetAbsoluteRotation(currentPose)) * endWorldRotation;
                 // Assumes the end bone has at least one child.
-                if (boneTrans.ContainsKey(limb.EndBone.Children[0]))
+                if (boneMap.ContainsKey(limb.EndBone.Children[0]))
                 {
-                    this.limbFit2 = new LimbFitObjective(limb, boneTrans, endPoints, endOriginalWQ, currentPose, true);
+                    this.limbFit2 = new LimbFitObjective(limb, boneMap, endPoints, endWorldRotation, currentPose, true);
                     solutionStart2 = new DoubleVector(limbFit2.GetDimension(), 0.0);
                     this.nelderMead2 = new NelderMeadOptimizer(limbFit2, 100);
                     // The second pass starts with a step one tenth of the first pass's step.

@@ -60,8 +60,7 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
     public override double Evaluate(double[] parameters)
     {
         ApplyEulerAngles(parameters, workingPose);
-        double result = ComputeCost(workingPose);
-        return result;
+        return ComputeCost(workingPose);
     }
 
     /// <summary>
@@ -70,12 +69,12 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
     /// </summary>
     public void ApplyEulerAngles(double[] parameters, Pose3D pose)
     {
-        float num = 1f;
+        float scale = 1f;
         EulerAngles123 eulerAngles = default(EulerAngles123);
-        eulerAngles.RXDegrees += num * (float)parameters[0];
-        eulerAngles.RYDegrees += num * (float)parameters[1];
-        eulerAngles.RZDegrees += num * (float)parameters[2];
-        float radians = MathHelper.ToRadians(num * (float)parameters[3]);
+        eulerAngles.RXDegrees += scale * (float)parameters[0];
+        eulerAngles.RYDegrees += scale * (float)parameters[1];
+        eulerAngles.RZDegrees += scale * (float)parameters[2];
+        float radians = MathHelper.ToRadians(scale * (float)parameters[3]);
         Quaternion quaternion = Quaternion.CreateFromAxisAngle(childAxis, radians);
         quaternion.Normalize();
         pose.Rotations[limb.ParentBone.Index] = eulerAngles.ToQuaternion() * initialPose.Rotations[limb.ParentBone.Index];
@@ -84,8 +83,7 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
 
     public void Refine(Pose3D pose)
     {
-        double[] cr = GetParameters();
-        ApplyEulerAngles(cr, pose);
+        ApplyEulerAngles(GetParameters(), pose);
     }
 
     private double ComputeCost(Pose3D pose)
@@ -100,35 +98,35 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
         // Cost is the squared endpoint distance, plus 0.1 × the squared twist error, plus each
         // limit cost squared, plus 0.1 × the body intersections. For example, 2 units off with a
         // twist error of 10 gives 4 + 10 = 14.
-        double num = Length(endpoint - targetPosition);
-        double num2 = num * num;
+        double distance = Length(endpoint - targetPosition);
+        double cost = distance * distance;
         if (limb.ParentBone.Limit != null)
         {
             float twist = limb.ParentBone.Limit.GetTwist(workingPose.Rotations[limb.ParentBone.Index]);
-            double num3 = Math.Abs(twist - targetTwist);
-            num2 += 0.1 * num3 * num3;
+            double twistError = Math.Abs(twist - targetTwist);
+            cost += 0.1 * twistError * twistError;
             double costOfRotation = limb.ParentBone.Limit.GetCostOfRotation(workingPose.Rotations[limb.ParentBone.Index]);
-            num2 += 1.0 * costOfRotation * costOfRotation;
+            cost += 1.0 * costOfRotation * costOfRotation;
         }
         if (limb.ChildBone.Limit != null)
         {
             double costOfRotation2 = limb.ChildBone.Limit.GetCostOfRotation(workingPose.Rotations[limb.ChildBone.Index]);
-            num2 += 1.0 * costOfRotation2 * costOfRotation2;
+            cost += 1.0 * costOfRotation2 * costOfRotation2;
         }
         // Penalises the limb for passing into the torso bones.
-        double num4 = ComputeIntersection(character.Chest);
-        double num5 = ComputeIntersection(character.MiddleSpine);
-        double num6 = ComputeIntersection(character.LowerSpine);
-        double num7 = ComputeIntersection(character.Root);
-        num2 += 0.1 * (num4 + num5 + num6 + num7);
-        return num2;
+        double chestHit = ComputeIntersection(character.Chest);
+        double middleSpineHit = ComputeIntersection(character.MiddleSpine);
+        double lowerSpineHit = ComputeIntersection(character.LowerSpine);
+        double rootHit = ComputeIntersection(character.Root);
+        cost += 0.1 * (chestHit + middleSpineHit + lowerSpineHit + rootHit);
+        return cost;
     }
 
     private float ComputeIntersection(Bone3D bone)
     {
-        float num = limb.ChildBone.Intersect(bone, absoluteTransforms);
-        float num2 = limb.ParentBone.Intersect(bone, absoluteTransforms);
-        return num + num2;
+        float childHit = limb.ChildBone.Intersect(bone, absoluteTransforms);
+        float parentHit = limb.ParentBone.Intersect(bone, absoluteTransforms);
+        return childHit + parentHit;
     }
 
     private double LengthSquared(Vector3 vector)
@@ -141,8 +139,7 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
 
     private double Length(Vector3 vector)
     {
-        Vector3 a2 = vector;
-        return Math.Sqrt(LengthSquared(a2));
+        return Math.Sqrt(LengthSquared(vector));
     }
 
     /// <summary>
@@ -153,13 +150,12 @@ internal sealed class LimbPoseOptimizer : ObjectiveFunction
         Stopwatch stopwatch = new Stopwatch();
         stopwatch.Start();
         LimbPoseOptimizer target = new LimbPoseOptimizer(limb, targetPosition, targetTwist, pose);
-        NelderMeadOptimizer obj = new NelderMeadOptimizer(target, 30);
+        NelderMeadOptimizer optimizer = new NelderMeadOptimizer(target, 30);
         DoubleVector doubleVector = new DoubleVector(target.GetDimension(), 0.0);
-        obj.SetZeroStep(1.0);
-        obj.MinimizeFrom(doubleVector);
+        optimizer.SetZeroStep(1.0);
+        optimizer.MinimizeFrom(doubleVector);
         // Applies the parameters held by this objective to the caller's pose.
         target.Refine(pose);
         stopwatch.Stop();
-        TimeSpan timeSpan = stopwatch.Elapsed;
     }
 }

@@ -68,9 +68,7 @@ internal sealed class LimbPoseOptimizer2 : ObjectiveFunction
         float internalResultTwist;
 
         DecodeParameters(evaluateAt, out internalResult, out internalResultTwist);
-        double result = ComputeFunction(internalResult, internalResultTwist);
-
-        return result;
+        return ComputeFunction(internalResult, internalResultTwist);
     }
 
     public void DecodeParameters(double[] evaluateAt, out Vector3 resultPosition, out float resultTwist)
@@ -86,9 +84,7 @@ internal sealed class LimbPoseOptimizer2 : ObjectiveFunction
 
     public void GetBestSolution(out Vector3 result, out float resultTwist)
     {
-        double[] tempResults = GetParameters();
-
-        DecodeParameters(tempResults, out result, out resultTwist);
+        DecodeParameters(GetParameters(), out result, out resultTwist);
     }
 
     #endregion
@@ -109,22 +105,22 @@ internal sealed class LimbPoseOptimizer2 : ObjectiveFunction
                                                   probePose.Rotations[limb.ParentBone.Index]);
         double distanceErrorChild = computeError(basePose.Rotations[limb.ChildBone.Index],
                                                  probePose.Rotations[limb.ChildBone.Index]);
-        double result1 = distanceErrorParent + distanceErrorChild;
+        double score = distanceErrorParent + distanceErrorChild;
 
         // Order matters: each bone multiplies by its parent's palette entry, so the parent must be
         // updated first.
-        computeAbsoluteAnglesRecursive(limb.ParentBone);
-        computeAbsoluteAnglesRecursive(limb.ChildBone);
-        computeAbsoluteAnglesRecursive(limb.EndBone);
+        computeAbsoluteTransform(limb.ParentBone);
+        computeAbsoluteTransform(limb.ChildBone);
+        computeAbsoluteTransform(limb.EndBone);
         Vector3 absolutePos = limb.GetEndpoint(tempMatrixPalette);
         Vector3 absoluteDifference = absolutePos - targetAbsPos;
         double featureErrorAbsolutePos = 0.01f * absoluteDifference.Length();
-        result1 += featureErrorAbsolutePos;
+        score += featureErrorAbsolutePos;
 
-        return result1;
+        return score;
     }
 
-    private void computeAbsoluteAnglesRecursive(Bone3D bone3D)
+    private void computeAbsoluteTransform(Bone3D bone3D)
     {
         // Uses the preallocated palette to avoid repeated garbage collection.
         Matrix.CreateFromQuaternion(ref probePose.Rotations[bone3D.Index], out tempMatrixPalette[bone3D.Index]);
@@ -136,8 +132,7 @@ internal sealed class LimbPoseOptimizer2 : ObjectiveFunction
     private double computeError(Quaternion baseQuat, Quaternion probeQuat)
     {
         // The returned value is a squared angle, not a plain one.
-        float angleDiffInRadians = SplineSmoother.GetShortestSquaredAngleBetween(baseQuat, probeQuat);
-        return angleDiffInRadians;
+        return SplineSmoother.GetShortestSquaredAngleBetween(baseQuat, probeQuat);
     }
 
     #endregion

@@ -12,7 +12,7 @@ sealed class LinearAlgebra
     {
         int i;
         double f;
-        double vin2norm;
+        double tailNorm;
         double scaler;
         double maxElem;
 
@@ -31,41 +31,41 @@ sealed class LinearAlgebra
             maxElem = Math.Max(Math.Abs(vec[i]), maxElem);
         }
 
-        vin2norm = 0;
+        tailNorm = 0;
         if (maxElem != 0)
         {
             for (i = 2; i <= vlen; i++)
             {
-                vin2norm += NumericHelpers.Square(vec[i] / maxElem);
+                tailNorm += NumericHelpers.Square(vec[i] / maxElem);
             }
 
-            vin2norm = Math.Sqrt(vin2norm) * maxElem;
+            tailNorm = Math.Sqrt(tailNorm) * maxElem;
         }
 
-        if (vin2norm == 0)
+        if (tailNorm == 0)
         {
             s = 0;
             return;
         }
 
-        maxElem = Math.Max(Math.Abs(f), Math.Abs(vin2norm));
+        maxElem = Math.Max(Math.Abs(f), Math.Abs(tailNorm));
         // beta takes the sign opposite to f, so f - beta never cancels. For f = 3 and tail norm 4:
         // beta = -5, s = 1.6, scaler = 1/8.
-        double vio2norm = -(maxElem * Math.Sqrt(NumericHelpers.Square(f / maxElem) + NumericHelpers.Square(vin2norm / maxElem)));
+        double beta = -(maxElem * Math.Sqrt(NumericHelpers.Square(f / maxElem) + NumericHelpers.Square(tailNorm / maxElem)));
         if (f < 0)
         {
-            vio2norm = -vio2norm;
+            beta = -beta;
         }
 
-        s = (vio2norm - f) / vio2norm;
-        scaler = 1 / (f - vio2norm);
+        s = (beta - f) / beta;
+        scaler = 1 / (f - beta);
 
         for (i = 2; i <= vlen; i++)
         {
             vec[i] = scaler * vec[i];
         }
 
-        vec[1] = vio2norm;
+        vec[1] = beta;
     }
 
     /// <summary>

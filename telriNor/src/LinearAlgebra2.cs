@@ -6,7 +6,7 @@ internal sealed class LinearAlgebra2
     /// Householder QR with 0-based indexing into a; column is 1-based, so column[1] maps to a[i,
     /// i]. Returns without setting tau when rows or cols is zero or negative.
     /// </summary>
-    public static void BidiagonalDecompose(ref double[,] a, int rows, int cols, ref double[] tau)
+    public static void QrDecomposeZeroBased(ref double[,] a, int rows, int cols, ref double[] tau)
     {
         if (rows <= 0 || cols <= 0)
         {
@@ -45,7 +45,7 @@ internal sealed class LinearAlgebra2
     }
 
     /// <summary>
-    /// Builds the rows x columns Q from the reflectors and tau left in a by BidiagonalDecompose. It
+    /// Builds the rows x columns Q from the reflectors and tau left in a by QrDecomposeZeroBased. It
     /// starts from the identity, and only the first min(rows, cols, columns) reflectors are used.
     /// </summary>
     public static void ComputeLeftVectors(ref double[,] a, int rows, int cols, ref double[] tau, int columns, ref double[,] q)
@@ -111,7 +111,7 @@ internal sealed class LinearAlgebra2
     }
 
     /// <summary>
-    /// 1-based twin of BidiagonalDecompose: a must be sized [rows+1, cols+1] with row and column 0
+    /// 1-based twin of QrDecomposeZeroBased: a must be sized [rows+1, cols+1] with row and column 0
     /// unused. With rows=5 and cols=3, tau gets slots 1..3 and tau[0] is unused. There is no guard
     /// for zero sizes.
     /// </summary>

@@ -118,7 +118,7 @@ internal sealed class LinearAlgebraKernels
 	 /// Takes the maximum over columns of the absolute column sums. Entries more than one row below
 	 /// the diagonal are skipped, so only the upper Hessenberg part counts.
 	 /// </summary>
-	 public static double MatrixInfinityNorm(ref double[ , ] a, int i1, int i2, int j1, int j2, ref double[] work)
+	 public static double UpperHessenbergOneNorm(ref double[ , ] a, int i1, int i2, int j1, int j2, ref double[] work)
 	{
 		double result = 0;
 		int i = 0;

@@ -17,7 +17,7 @@ public sealed class MarkerPeakLocator
     /// <summary>
     /// Size of the weighting kernel in pixels
     /// </summary>
-    public static readonly int KernelRadius = 11;
+    public static readonly int KernelSize = 11;
 
     /// <summary>
     /// Texture, containing Gaussian weights
@@ -45,7 +45,7 @@ public sealed class MarkerPeakLocator
         GraphicsDevice device, SurfaceFormat surfaceFormat,
         int width, int height)
         : base(device, @"reprojectionReductionBatch",
-        surfaceFormat, 5 * KernelRadius, 5 * KernelRadius)
+        surfaceFormat, 5 * KernelSize, 5 * KernelSize)
     {
         _width = width;
         _height = height;
@@ -56,7 +56,7 @@ public sealed class MarkerPeakLocator
         sizeParameter.SetValue(textureCoordinatesStep);
 
         #region Initialize Gaussian Blur Texture
-        _blurKernelSize = KernelRadius;
+        _blurKernelSize = KernelSize;
         KernelTexture = new Texture2D(device,
             _blurKernelSize, _blurKernelSize,
             1, TextureUsage.None, SurfaceFormat.Vector4);
@@ -79,8 +79,8 @@ public sealed class MarkerPeakLocator
                 x /= _blurKernelSize;
                 x *= 2;
                 x -= 1;
-                float denominator = x * x + y * y;
-                double weight = System.Math.Exp(-Math.PI * (denominator));
+                float radiusSquared = x * x + y * y;
+                double weight = System.Math.Exp(-Math.PI * (radiusSquared));
                 blurWeights[index] = new Vector4((float) weight);
             }
         }

@@ -397,7 +397,7 @@ public sealed class MarkerReprojectionBatch
         FillProjectionArray(localCameras);
         // This counts localCameras entries, one per reprojection, and is used as the output height
         // in rows.
-        int cameras = localCameras.Length;
+        int rowCount = localCameras.Length;
 
         for (int i = 0; i < _batchesCount; i++)
         {
@@ -405,7 +405,7 @@ public sealed class MarkerReprojectionBatch
             int framesInCurrentBatch = System.Math.Min(
                 _framesPerBatch, framesLeft);
             var target = new Microsoft.Xna.Framework.Rectangle(0, 0,
-                framesInCurrentBatch, cameras);
+                framesInCurrentBatch, rowCount);
 
             // Blending is switched off so each pixel is overwritten rather than accumulated across
             // passes.
@@ -416,20 +416,20 @@ public sealed class MarkerReprojectionBatch
 
             // Each batch's sums are added into output, so callers must zero output before
             // rendering.
-            ComputeNextReduction(cameras, output);
+            ComputeNextReduction(rowCount, output);
         }
     }
 
-    private void ComputeNextReduction(int camerasCount, double[] output)
+    private void ComputeNextReduction(int rowCount, double[] output)
     {
         // Unbinding the render target afterwards is required before its texture can be read back.
         _reprojectionReductionBatch.Render(target.GetTexture());
         device.SetRenderTarget(0, (RenderTarget2D) null);
 
         Rectangle reducedOutputRect =
-            new Rectangle(0, 0, 1, camerasCount);
+            new Rectangle(0, 0, 1, rowCount);
         _reprojectionReductionBatch.GetTarget().GetTexture().GetData(
-            0, reducedOutputRect, _reductionOutputArray, 0, camerasCount);
+            0, reducedOutputRect, _reductionOutputArray, 0, rowCount);
 
         // output may not be longer than the reprojection count, otherwise indexing fails.
         for (int i = 0; i < output.Length; i++)
@@ -438,10 +438,10 @@ public sealed class MarkerReprojectionBatch
         }
     }
 
-    protected override void Dispose3(bool disposing)
+    protected override void Dispose(bool disposing)
     {
         // The base class is disposed first, before the disposed guard, so it runs on every call.
-        base.Dispose3(disposing);
+        base.Dispose(disposing);
 
         if (_disposed)
             return;

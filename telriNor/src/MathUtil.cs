@@ -313,22 +313,22 @@ public sealed class CameraCalibrator
     /// </summary>
     private static bool IsGood(float maxReprojectionError, int f, Project project, int a, Microsoft.Xna.Framework.Vector3 p1)
     {
-        Vector3 b = project.Cameras[a].Project(p1);
+        Vector3 projected = project.Cameras[a].Project(p1);
 
-        if (b.Z < 0)
+        if (projected.Z < 0)
         {
             return false;
         }
-        else if (b.Z > 1)
+        else if (projected.Z > 1)
         {
             return false;
         }
 
-        Microsoft.Xna.Framework.Vector2 source1 = new Microsoft.Xna.Framework.Vector2(b.X, b.Y);
-        Microsoft.Xna.Framework.Vector2 sp1 = source1 - GetSyncedMarker(f, project, a);
-        float error1 = sp1.Length();
+        Microsoft.Xna.Framework.Vector2 projectedPoint = new Microsoft.Xna.Framework.Vector2(projected.X, projected.Y);
+        Microsoft.Xna.Framework.Vector2 offset = projectedPoint - GetSyncedMarker(f, project, a);
+        float error = offset.Length();
 
-        if (error1 > maxReprojectionError)
+        if (error > maxReprojectionError)
         {
             return false;
         }
@@ -538,15 +538,15 @@ public sealed class CameraCalibrator
             {
                 if (!goodOnly || (frame.IsActive && !frame.IsFlagSet(cameraIndex)))
                 {
-                    // Despite the name, this is the squared pixel error, not an RMS value.
-                    double rms = GetSquaredError(f, cameraIndex);
-                    double error = Math.Sqrt(rms);
+                    // This is the squared pixel error, not an RMS value.
+                    double squaredError = GetSquaredError(f, cameraIndex);
+                    double error = Math.Sqrt(squaredError);
 
                     reprojError.MinError = Math.Min(reprojError.MinError, error);
                     reprojError.MaxError = Math.Max(reprojError.MaxError, error);
 
                     reprojError.MeanError += error;
-                    reprojError.MeanSquaredError += rms;
+                    reprojError.MeanSquaredError += squaredError;
                     reprojError.FrameCount++;
                 }
             }

@@ -16,7 +16,7 @@ internal sealed class MatrixHelper
     /// <param name="vect">The vector.</param>
     /// <param name="matrix">The matrix.</param>
     /// <returns>The resultant vector.</returns>
-    public static double[] SolveSystem(double[] vect, double[,] matrix)
+    public static double[] MultiplyVector(double[] vect, double[,] matrix)
     {
         // The result has vect.Length entries, so the matrix's row count must equal it.
         double[] result = new double[vect.GetLength(0)];
@@ -42,8 +42,7 @@ internal sealed class MatrixHelper
         LinearAlgebraKernels.MatrixVectorMultiply(ref matrix, 0, matrix.GetLength(0) - 1, 0, matrix.GetLength(1) - 1, false, ref vect, 0, vect.Length - 1, 1.0, ref res, 0, res.Length - 1, 0.0);
 
         // Narrowed back to float, so any precision beyond float is lost.
-        Vector3 result = new Vector3((float)res[0], (float)res[1], (float)res[2]);
-        return result;
+        return new Vector3((float)res[0], (float)res[1], (float)res[2]);
     }
 
     /// <summary>

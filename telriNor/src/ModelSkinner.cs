@@ -8,16 +8,16 @@ using telriNor.Skinning;
 
 public sealed class ModelSkinner
 {
-    public static string[] PrimaryBoneNames = {
+    public static string[] PrimaryMeshNames = {
         StringLookup.LoadString(-1634254482),
         StringLookup.LoadString(-1634254475),
         StringLookup.LoadString(-1634254471)
     };
-    public static string[] SecondaryBoneNames = {
+    public static string[] SecondaryMeshNames = {
         StringLookup.LoadString(-1634254516),
         StringLookup.LoadString(-1634254471)
     };
-    public static string[] TertiaryBoneNames = {
+    public static string[] TertiaryMeshNames = {
         StringLookup.LoadString(-1634254516)
     };
     Model _skinnedModel;
@@ -25,7 +25,7 @@ public sealed class ModelSkinner
     ModelMesh[] _meshesToProcess;
     Vector3[] _relativePositions;
     Vector3[] _individualJointOffsets;
-    Vector3[] _absoluteTransforms;
+    Vector3[] _boneOffsets;
     Vector3[] _individualJointScales;
     bool[] _bonesToRemove;
     int[] _boneMap;
@@ -214,7 +214,7 @@ public sealed class ModelSkinner
 
         _relativePositions= new Vector3[_skinnedModel.Bones.Count];
         _individualJointOffsets = new Vector3[_skinnedModel.Bones.Count];
-        _absoluteTransforms = new Vector3[_skinnedModel.Bones.Count];
+        _boneOffsets = new Vector3[_skinnedModel.Bones.Count];
         _individualJointScales = new Vector3[_skinnedModel.Bones.Count];
         _bonesToRemove = new bool[_skinnedModel.Bones.Count];
 
@@ -233,7 +233,7 @@ public sealed class ModelSkinner
             _relativePositions[i] = _absoluteTransformsMatrix[i].Translation - relativeToParent ;
             // This holds relative positions until ProcessVertexData overwrites it with
             // parent-scaled ones.
-            _absoluteTransforms[i] = _relativePositions[i];
+            _boneOffsets[i] = _relativePositions[i];
             _individualJointScales[i] = Vector3.One;
             // The identity map holds until BuildSkinnedVertices fills in the real targets.
             _boneMap[i]=i;
@@ -360,7 +360,7 @@ public sealed class ModelSkinner
             // This takes a vertex from the bind pose into the reshaped skeleton: it undoes the
             // original absolute transform, then applies the mapped one.
             _renderTransformsMatrix[i] = inverseOriginalTransforms[i] * mappedTransforms[i];
-            _absoluteTransforms[i] = parentScale * _relativePositions[i];
+            _boneOffsets[i] = parentScale * _relativePositions[i];
         }
 
         _maxHeight = float.MinValue;
@@ -460,14 +460,14 @@ public sealed class ModelSkinner
                 _character.Bones.Add(bone);
                 if (i > _skippingLevel)
                 {
-                    bone.DefaultOffset = _absoluteTransforms[i];
+                    bone.DefaultOffset = _boneOffsets[i];
                 }
             }
         }
 
         _boneCount = _character.Bones.Count;
         _character.BindPose = new Pose3D(_boneCount);
-        Vector3 rootTranslation = _absoluteTransforms[_skippingLevel];
+        Vector3 rootTranslation = _boneOffsets[_skippingLevel];
         _character.BindPose.Translation.X = rootTranslation.X;
         _character.BindPose.Translation.Y = rootTranslation.Y;
         _character.BindPose.Translation.Z = rootTranslation.Z;

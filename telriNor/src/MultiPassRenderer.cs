@@ -25,7 +25,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         m_channelMasks = new ColorWriteChannels[] { ColorWriteChannels.Red, ColorWriteChannels.Green, ColorWriteChannels.Blue, ColorWriteChannels.Alpha };
         m_batchSize = Columns * Rows;
         m_batchCount = (int)Math.Ceiling((double)poseCount / m_batchSize);
-        m_results = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_batchCount * m_batchSize, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+        m_results = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", m_batchCount * m_batchSize, SurfaceFormat.Vector4, TileSumPass.GetWidth(), TileSumPass.GetHeight(), 1);
     }
 
     /// <summary>
@@ -106,8 +106,8 @@ public sealed class MultiPassRenderer : ProjectorBase
     {
         // The same test picks both the character preparation and the per-batch draw below, so the
         // two paths stay paired.
-        bool hasDepthFrames = AllPosesEmpty(frames);
-        if (hasDepthFrames)
+        bool allPosesEmpty = AllPosesEmpty(frames);
+        if (allPosesEmpty)
             RenderCharacters(frames);
         else
             RenderCharactersQueued(frames);
@@ -121,17 +121,16 @@ public sealed class MultiPassRenderer : ProjectorBase
             int size = Math.Min(m_batchSize, frames.Length - start);
             
             RenderTarget2D rt;
-            if(hasDepthFrames)
+            if(allPosesEmpty)
                 rt = _drawDepthTriplet(frames, start, size);
             else
                 rt = _drawColorDualShot(frames, start, size);
 
-            int offset = m_batchSize * batchI;
             // Clearing only before the first tile lets later batches add to the same result.
             if (batchI == 0)
                 m_results.Reset();
 
-            m_results.DrawTile((TextureSurface)rt, offset);
+            m_results.DrawTile((TextureSurface)rt, start);
         }
         
         // Contact poses are rendered before the projection, and the result is copied after it.
@@ -163,14 +162,13 @@ public sealed class MultiPassRenderer : ProjectorBase
                 renderer.ApplyCameraParameters(CameraViews[depIndex].View, CameraViews[depIndex].Projection, CameraViews[depIndex].Position, CameraViews[depIndex].Direction, depIndex, CameraViews.Count);
             }
 
-            int prd = depIndex;
             int max = Math.Min(Rows * Columns, size);
             if (max > 0)
             {
-                scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[prd];
+                scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[depIndex];
                 // The first view uses the depth cleared above. Each later view clears depth so
                 // that figures drawn for an earlier view cannot hide its own.
-                if (prd > 0)
+                if (depIndex > 0)
                     scene.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1, 0);
 
                 renderer.DrawInstances(start, max);
@@ -184,8 +182,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         scene.GraphicsDevice.DepthStencilBuffer = null;
 
         int draws = Math.Min(size, Rows * Columns);
-        RenderTarget2D rt = Options.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
-        return rt;
+        return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
     }
 
     private RenderTarget2D _drawColorDualShot(AnimationFrame[] frames, int start, int size)
@@ -197,8 +194,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         {
             BindTextures(depIndex);
 
-            int prd = depIndex;
-            scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[prd];
+            scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[depIndex];
             scene.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.TransparentBlack, 1, 0);
 
             for (int row = 0; row < Rows; row++)
@@ -226,7 +222,7 @@ public sealed class MultiPassRenderer : ProjectorBase
 
                         Camera camera = CameraViews[depIndex];
                         SetupRenderTarget();
-                        scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[prd];
+                        scene.GraphicsDevice.RenderState.ColorWriteChannels = m_channelMasks[depIndex];
                         renderer.BeginCameraPass(camera.View, camera.Projection, camera.Position, camera.Direction, depIndex, CameraViews.Count);
                         renderer.DrawInstances(frameI, 1);
                         renderer.EndPass();
@@ -240,9 +236,7 @@ public sealed class MultiPassRenderer : ProjectorBase
         scene.GraphicsDevice.DepthStencilBuffer = null;
 
         int draws = Math.Min(size, Rows * Columns);
-        RenderTarget2D rt = Options.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
-
-        return rt;
+        return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, draws);
     }
 
     protected override Vector4 GetLightPosition()
@@ -255,8 +249,8 @@ public sealed class MultiPassRenderer : ProjectorBase
         UpdateEffects();
         renderer.ApplyPoses(frames);
 
-        bool hasDepthFrames = AllPosesEmpty(frames);
-        if (hasDepthFrames)
+        bool allPosesEmpty = AllPosesEmpty(frames);
+        if (allPosesEmpty)
         {
             RenderCharacters(frames);
             _drawDepthTriplet(frames, start, size);
@@ -269,8 +263,7 @@ public sealed class MultiPassRenderer : ProjectorBase
 
         // XNA needs the target unbound before its texture is read.
         scene.GraphicsDevice.SetRenderTarget(0, null);
-        Texture2D texture = OutputTarget.GetTexture();
-        return texture;
+        return OutputTarget.GetTexture();
     }
 
     protected override float MeasureSampleUv(Vector2 value, int component)

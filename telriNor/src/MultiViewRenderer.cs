@@ -258,8 +258,8 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
     /// </summary>
     /// <param name="collection"></param>
     /// <param name="offset"></param>
-    /// <param name="depth"></param>
-    private RenderTarget2D RenderFZPile(AnimationFrame[] collection, int offset, int depth)
+    /// <param name="poseCount"></param>
+    private RenderTarget2D RenderFZPile(AnimationFrame[] collection, int offset, int poseCount)
     {
         SetUpPileRendering();
         // Only colour is cleared here. Depth is cleared per chunk below, because the chunks share
@@ -286,7 +286,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
                     {
                         int target = zOffset + x;
                         // Tiles past the last pose of a partial batch are left empty.
-                        if (target < offset + depth)
+                        if (target < offset + poseCount)
                         {
                             // A pose's own cameras overwrite the shared camera objects, and they
                             // stay there for later poses in the batch that have none. The
@@ -320,11 +320,11 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         // At most one channel's worth of tiles is blurred, because every chunk shares the same
         // tile positions.
-        int maximum = Math.Min(depth, TilesPerColumn * TilesPerRow);
+        int maximum = Math.Min(poseCount, TilesPerColumn * TilesPerRow);
         return blurPass.RenderPrimaryPass((TextureSurface)renderTarget, maximum);
     }
 
-    private RenderTarget2D RenderAbsoluteCameraParallel(AnimationFrame[] collection, int offset, int depth)
+    private RenderTarget2D RenderAbsoluteCameraParallel(AnimationFrame[] collection, int offset, int poseCount)
     {
         SetUpPileRendering();
         model.GraphicsDevice.Clear(clearColor);
@@ -345,7 +345,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
                 int start = offset + j * TilesPerColumn * TilesPerRow;
                 // Example with 40 poses and 16 tiles: chunks 0 to 3 get 16, 16, 8 and -8 poses,
                 // and the chunk with -8 is skipped.
-                int count = Math.Min(TilesPerColumn * TilesPerRow, depth - j * TilesPerColumn * TilesPerRow);
+                int count = Math.Min(TilesPerColumn * TilesPerRow, poseCount - j * TilesPerColumn * TilesPerRow);
 
                 if (count > 0)
                 {
@@ -370,7 +370,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
         model.GraphicsDevice.RenderState.DepthBufferEnable = false;
         model.GraphicsDevice.DepthStencilBuffer = null;
 
-        int maximum = Math.Min(depth, TilesPerColumn * TilesPerRow);
+        int maximum = Math.Min(poseCount, TilesPerColumn * TilesPerRow);
         return blurPass.RenderPrimaryPass((TextureSurface)renderTarget, maximum);
     }
 
@@ -384,7 +384,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
     {
         // The sums are normalised by a quarter of the pixel count; for example, 640x480 gives
         // 76800.
-        double stride = resolutionWidth * resolutionHeight / 4;
+        double pixelNormalizer = resolutionWidth * resolutionHeight / 4;
         int batches = (int)Math.Ceiling((float)results.Length / (float)batchSize);
         // This is a one-texel-wide column with one row per tile per batch. Each texel holds four
         // floats, one per write channel.
@@ -413,17 +413,17 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
                     // Tile z in channel j of batch `chunk` belongs to pose batchSize * chunk +
                     // tiles * j + z. Its value sits at readback[tiles * 4 * chunk + z * 4 + j].
                     // With 16 tiles, pose 37 of batch 0 is read from index 22.
-                    int target2 = batchSize * chunk + TilesPerColumn * TilesPerRow * j + z;
+                    int poseIndex = batchSize * chunk + TilesPerColumn * TilesPerRow * j + z;
                     int chunkIndex = z * 4 + j;
                     int actualIndex = TilesPerColumn * TilesPerRow * 4 * chunk + chunkIndex;
                     // Slots past the last pose in the final batch are ignored.
-                    if (target2 < results.Length)
+                    if (poseIndex < results.Length)
                     {
                         float c = readback[actualIndex];
-                        double e = c / stride;
+                        double e = c / pixelNormalizer;
                         // Scores are added to the values already in results, so the caller must
                         // pass in zeros or running totals.
-                        results[target2] += e;
+                        results[poseIndex] += e;
                     }
                 }
             }
@@ -702,10 +702,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         model.GraphicsDevice.SetRenderTarget(0, null);
 
-        Texture2D result = renderTarget.GetTexture();
-
-
-        return result;
+        return renderTarget.GetTexture();
     }
 
 
@@ -746,17 +743,17 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
     }
 
 
-    public double[] ScorePosesTiled(AnimationFrame[] targetIndex)
+    public double[] ScorePosesTiled(AnimationFrame[] frames)
     {
 
 
-        double[] results = new double[targetIndex.Length];
+        double[] results = new double[frames.Length];
 
         // Determine how many tiles to pass each time in.
 
-        int restart = TilesPerRow * TilesPerColumn;
+        int tilesPerBatch = TilesPerRow * TilesPerColumn;
         // This is a ceiling division: 20 poses on a 4x4 grid need 2 renders per camera.
-        int batches = (int)Math.Ceiling((float)targetIndex.Length / (float)restart);
+        int batches = (int)Math.Ceiling((float)frames.Length / (float)tilesPerBatch);
 
         int count = 0;
         // Do loop for EACH camera
@@ -765,21 +762,21 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
             for (int j = 0; j < batches; j++)
             {
-                int count2 = (targetIndex.Length - count); // Determine which pose we are at
-                int count3 = Math.Min(restart, count2); // Number of poses left
+                int remaining = (frames.Length - count); // Determine which pose we are at
+                int posesInBatch = Math.Min(tilesPerBatch, remaining); // Number of poses left
 
-                Texture2D twoText = RenderPoseRange(camera, targetIndex, count, count3);
+                Texture2D tiledTexture = RenderPoseRange(camera, frames, count, posesInBatch);
 
                 for (int y = 0, index = 0; y < TilesPerColumn; y++)
                 {
                     for (int x = 0; x < TilesPerRow; x++, index++)
                     {
-                        if (count < targetIndex.Length)
+                        if (count < frames.Length)
                         {
                             // Tiles are laid out row-major at tile-size steps, matching the pose
                             // order used when the pile is rendered.
                             Rectangle target = new Rectangle(x * resolutionWidth, y * resolutionHeight, resolutionWidth, resolutionHeight);
-                            results[count] += AverageRegion(target, twoText);
+                            results[count] += AverageRegion(target, tiledTexture);
                         }
                         count++;
 
@@ -797,7 +794,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
     {
         // Get Color data
         float val = 0;
-        int stride = (target.Width * target.Height);
+        int pixelCount = (target.Width * target.Height);
 
         // Only HalfVector4 and Vector4 targets are supported. The score is the mean of the red
         // channel over the region.
@@ -805,7 +802,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         if (renderTarget.Format == SurfaceFormat.HalfVector4)
         {
-            var data = new HalfVector4[stride];
+            var data = new HalfVector4[pixelCount];
             texture2D.GetData(
                         0,
                         target,
@@ -824,7 +821,7 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
         }
         else if (renderTarget.Format == SurfaceFormat.Vector4)
         {
-            var data = new Vector4[stride];
+            var data = new Vector4[pixelCount];
             texture2D.GetData(
                         0,
                         target,

@@ -18,7 +18,7 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
     /// </summary>
     private TimerCallback timeProc;
     private TimerCallback killProc;
-    private EventArgsAction completeProc;
+    private EventArgsAction tickProc;
     private bool running;
     private volatile bool disposed;
     private ISynchronizeInvoke synchronizingObject;
@@ -39,8 +39,8 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
     private static extern int timeKillEvent(int timerId);
 
     /// <summary>
-    /// Reads the device capabilities once per process. SetResolution treats Column as the lowest
-    /// allowed resolution and Row as the highest.
+    /// Reads the device capabilities once per process. SetResolution treats PeriodMin as the lowest
+    /// allowed resolution and PeriodMax as the highest.
     /// </summary>
     static MultimediaTimer() {
         MultimediaTimer.timeGetDevCaps(ref MultimediaTimer.timeCaps, Marshal.SizeOf((object)MultimediaTimer.timeCaps));
@@ -96,14 +96,14 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
     private void Construct() {
         this.mode = TimerMode.Periodic;
         // The default resolution is the lowest value SetResolution would accept.
-        this.resolution = MultimediaTimer.GetCaps().Column;
+        this.resolution = MultimediaTimer.GetCaps().PeriodMin;
         this.period = 1;
         this.running = false;
         // Periodic callback. BeginInvoke queues the tick without waiting, so the winmm thread is
         // not blocked by the target thread.
         this.timeProc = delegate(int id, int msg, int user, int param1, int param2) {
             if( this.synchronizingObject != null ) {
-                this.synchronizingObject.BeginInvoke(this.completeProc, new object[] { EventArgs.Empty });
+                this.synchronizingObject.BeginInvoke(this.tickProc, new object[] { EventArgs.Empty });
             } else {
                 this.OnTick(EventArgs.Empty);
             }
@@ -112,14 +112,14 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
         // after one firing and Start can be called again.
         this.killProc = delegate(int id, int msg, int user, int param1, int param2) {
             if( this.synchronizingObject != null ) {
-                this.synchronizingObject.BeginInvoke(this.completeProc, new object[] { EventArgs.Empty });
+                this.synchronizingObject.BeginInvoke(this.tickProc, new object[] { EventArgs.Empty });
                 this.Stop();
             } else {
                 this.OnTick(EventArgs.Empty);
                 this.Stop();
             }
         };
-        this.completeProc = new EventArgsAction(this.OnTick);
+        this.tickProc = new EventArgsAction(this.OnTick);
     }
 
     public void Start() {
@@ -208,7 +208,7 @@ public sealed class MultimediaTimer : IComponent, IDisposable {
     public void SetResolution(int value) {
         if( this.disposed )
             throw new ObjectDisposedException("Timer");
-        if( value < MultimediaTimer.GetCaps().Column || value > MultimediaTimer.GetCaps().Row ) {
+        if( value < MultimediaTimer.GetCaps().PeriodMin || value > MultimediaTimer.GetCaps().PeriodMax ) {
             throw new ArgumentOutOfRangeException("Resolution", value, "Timer resolution out of range.");
         }
         this.resolution = value;

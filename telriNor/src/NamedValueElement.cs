@@ -23,8 +23,7 @@ internal sealed class NamedValueElement : XmlDocumentBase
 
     public string GetValue()
     {
-        NamedValueElement self = this;
-        return self.value;
+        return this.value;
     }
 
     public void SetValue(string newValue)
@@ -64,21 +63,17 @@ internal sealed class NamedValueElement : XmlDocumentBase
 
     public static bool operator ==(NamedValueElement left, NamedValueElement right)
     {
-        NamedValueElement first = left;
         // The cast to object keeps this null test from calling the operator again.
-        if ((object)first == null)
+        if ((object)left == null)
         {
-            NamedValueElement second = right;
-            return (object)second == null;
+            return (object)right == null;
         }
         return left.Equals(right);
     }
 
     public static bool operator !=(NamedValueElement left, NamedValueElement right)
     {
-        NamedValueElement first = left;
-        NamedValueElement second = right;
         // Written in terms of == so the two operators always agree.
-        return !(first == second);
+        return !(left == right);
     }
 }

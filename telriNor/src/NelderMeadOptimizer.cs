@@ -105,22 +105,22 @@ public sealed partial class NelderMeadOptimizer
 	/// </summary>
 	private DoubleVector[] BuildInitialSimplex(DoubleVector start)
 	{
-		int num = start.GetLength();
-		DoubleVector[] array = new DoubleVector[num + 1];
-		array[0] = new DoubleVector(start);
-		for (int i = 1; i <= num; i++)
+		int dimension = start.GetLength();
+		DoubleVector[] vertices = new DoubleVector[dimension + 1];
+		vertices[0] = new DoubleVector(start);
+		for (int i = 1; i <= dimension; i++)
 		{
-			array[i] = new DoubleVector(start);
+			vertices[i] = new DoubleVector(start);
 			if (start.GetElement(i - 1) != 0.0)
 			{
-				array[i].SetElement(i - 1, (1.0 + this.relativeStep) * start.GetElement(i - 1));
+				vertices[i].SetElement(i - 1, (1.0 + this.relativeStep) * start.GetElement(i - 1));
 			}
 			else
 			{
-				array[i].SetElement(i - 1, this.zeroStep);
+				vertices[i].SetElement(i - 1, this.zeroStep);
 			}
 		}
-		return array;
+		return vertices;
 	}
 
 	private void SortSimplex()
@@ -188,60 +188,60 @@ public sealed partial class NelderMeadOptimizer
 		this.spreads = new double[this.maxIterations + 1];
 		// Relative spread between the worst and best values. For values 1 and 3 it is 2*2/4 = 1.
 		// The smallest denormal keeps the division finite when both values are 0.
-		this.spreads[0] = 2.0 * Math.Abs(this.values[this.simplex.Length - 1] - this.values[0]) / (Math.Abs(this.values[this.simplex.Length - 1]) + Math.Abs(this.values[0]) + 4.94065645841247E-324);
+		this.spreads[0] = 2.0 * Math.Abs(this.values[this.simplex.Length - 1] - this.values[0]) / (Math.Abs(this.values[this.simplex.Length - 1]) + Math.Abs(this.values[0]) + double.Epsilon);
 	}
 
 	public void PerformStep()
 	{
 		// Centroid of every vertex except the worst.
-		DoubleVector doubleVector = new DoubleVector(this.simplex[0].GetLength(), 0.0);
+		DoubleVector centroid = new DoubleVector(this.simplex[0].GetLength(), 0.0);
 		for (int i = 0; i < this.simplex.Length - 1; i++)
 		{
-			doubleVector += this.simplex[i];
+			centroid += this.simplex[i];
 		}
-		doubleVector /= (double)(this.simplex.Length - 1);
+		centroid /= (double)(this.simplex.Length - 1);
 		// Reflection: c + r(c - worst).
-		DoubleVector a = (1.0 + this.reflection) * doubleVector - this.reflection * this.simplex[this.simplex.Length - 1];
-		double num = this.Evaluate(a);
+		DoubleVector reflected = (1.0 + this.reflection) * centroid - this.reflection * this.simplex[this.simplex.Length - 1];
+		double reflectedValue = this.Evaluate(reflected);
 		// Reflection is accepted if it beats the second-worst vertex. Expansion is tried only if
 		// it also beats the best.
-		if (num < this.values[this.simplex.Length - 2])
+		if (reflectedValue < this.values[this.simplex.Length - 2])
 		{
-			if (num < this.values[0])
+			if (reflectedValue < this.values[0])
 			{
 				// Expansion goes further along the same direction: c + r*e(c - worst).
-				DoubleVector a2 = (1.0 + this.reflection * this.expansion) * doubleVector - this.reflection * this.expansion * this.simplex[this.simplex.Length - 1];
-				double num2 = this.Evaluate(a2);
-				if (num2 < num)
+				DoubleVector expanded = (1.0 + this.reflection * this.expansion) * centroid - this.reflection * this.expansion * this.simplex[this.simplex.Length - 1];
+				double expandedValue = this.Evaluate(expanded);
+				if (expandedValue < reflectedValue)
 				{
-					this.simplex[this.simplex.Length - 1] = a2;
-					this.values[this.simplex.Length - 1] = num2;
+					this.simplex[this.simplex.Length - 1] = expanded;
+					this.values[this.simplex.Length - 1] = expandedValue;
 					this.lastStep = NelderMeadOptimizer.SimplexStep.Expansion;
 				}
 				else
 				{
-					this.simplex[this.simplex.Length - 1] = a;
-					this.values[this.simplex.Length - 1] = num;
+					this.simplex[this.simplex.Length - 1] = reflected;
+					this.values[this.simplex.Length - 1] = reflectedValue;
 					this.lastStep = NelderMeadOptimizer.SimplexStep.Reflection;
 				}
 			}
 			else
 			{
-				this.simplex[this.simplex.Length - 1] = a;
-				this.values[this.simplex.Length - 1] = num;
+				this.simplex[this.simplex.Length - 1] = reflected;
+				this.values[this.simplex.Length - 1] = reflectedValue;
 				this.lastStep = NelderMeadOptimizer.SimplexStep.Reflection;
 			}
 		}
-		else if (this.values[this.simplex.Length - 2] <= num && num < this.values[this.simplex.Length - 1])
+		else if (this.values[this.simplex.Length - 2] <= reflectedValue && reflectedValue < this.values[this.simplex.Length - 1])
 		{
 			// Outside contraction, for a reflected value between the second-worst and the worst: c
 			// + k*r(c - worst).
-			DoubleVector a3 = (1.0 + this.contraction * this.reflection) * doubleVector - this.contraction * this.reflection * this.simplex[this.simplex.Length - 1];
-			double num3 = this.Evaluate(a3);
-			if (num3 < num)
+			DoubleVector outsideContracted = (1.0 + this.contraction * this.reflection) * centroid - this.contraction * this.reflection * this.simplex[this.simplex.Length - 1];
+			double outsideValue = this.Evaluate(outsideContracted);
+			if (outsideValue < reflectedValue)
 			{
-				this.simplex[this.simplex.Length - 1] = a3;
-				this.values[this.simplex.Length - 1] = num3;
+				this.simplex[this.simplex.Length - 1] = outsideContracted;
+				this.values[this.simplex.Length - 1] = outsideValue;
 				this.lastStep = NelderMeadOptimizer.SimplexStep.OutsideContraction;
 			}
 			else
@@ -260,12 +260,12 @@ public sealed partial class NelderMeadOptimizer
 		{
 			// Inside contraction, used when reflection did no better than the worst: c + k(worst -
 			// c).
-			DoubleVector a4 = (1.0 - this.contraction) * doubleVector + this.contraction * this.simplex[this.simplex.Length - 1];
-			double num4 = this.Evaluate(a4);
-			if (num4 < this.values[this.simplex.Length - 1])
+			DoubleVector insideContracted = (1.0 - this.contraction) * centroid + this.contraction * this.simplex[this.simplex.Length - 1];
+			double insideValue = this.Evaluate(insideContracted);
+			if (insideValue < this.values[this.simplex.Length - 1])
 			{
-				this.simplex[this.simplex.Length - 1] = a4;
-				this.values[this.simplex.Length - 1] = num4;
+				this.simplex[this.simplex.Length - 1] = insideContracted;
+				this.values[this.simplex.Length - 1] = insideValue;
 				this.lastStep = NelderMeadOptimizer.SimplexStep.InsideContraction;
 			}
 			else
@@ -281,7 +281,7 @@ public sealed partial class NelderMeadOptimizer
 		this.SortSimplex();
 		this.bestPoints[this.iteration] = this.simplex[0];
 		this.bestValues[this.iteration] = this.values[0];
-		this.spreads[this.iteration] = 2.0 * Math.Abs(this.values[this.simplex.Length - 1] - this.values[0]) / (Math.Abs(this.values[this.simplex.Length - 1]) + Math.Abs(this.values[0]) + 4.94065645841247E-324);
+		this.spreads[this.iteration] = 2.0 * Math.Abs(this.values[this.simplex.Length - 1] - this.values[0]) / (Math.Abs(this.values[this.simplex.Length - 1]) + Math.Abs(this.values[0]) + double.Epsilon);
 	}
 
 	private double Evaluate(DoubleVector point)

@@ -37,10 +37,10 @@ internal sealed class PendingStage: ProcessingStep
 	private void GrabCurrentImage()
 	{
 		this.GrabCurrentImageMain();
-		this.InvokeOnDispatcher(new Callback(this.CopyCalibrationFrame));
+		this.InvokeOnDispatcher(new Callback(this.DetectRegions));
 	}
 
-	private void CopyCalibrationFrame()
+	private void DetectRegions()
 	{
 		CalibrationFrame frame = this.context.Project.CalibrationFrames[this.context.CurrentFrame];
 		if (frame.ChildCache == null)
@@ -59,10 +59,9 @@ internal sealed class PendingStage: ProcessingStep
 		{
 			if (frame.ChildCache[i] == null)
 			{
-				int j = i;
 				ManualResetEvent done = new ManualResetEvent(false);
-				this.detectors[j].DetectInBackground(() => done.Set());
-				allDone[j] = done;
+				this.detectors[i].DetectInBackground(() => done.Set());
+				allDone[i] = done;
 			}
 		}
 

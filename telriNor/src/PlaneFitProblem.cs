@@ -10,16 +10,16 @@ using telriNor.CharacterAnimation;
 sealed class PlaneFitProblem : OptimizationProblem
 {
     List<Vector3> cloudPoints;
-    int todo;
+    int generationCount;
     Plane plane0;
     float radius;
     Vector3 gradMove1;
     Vector3 gradMove2;
 
-    public PlaneFitProblem(List<Vector3> cloud3, Plane optimalPlane,
+    public PlaneFitProblem(List<Vector3> cloud, Plane optimalPlane,
         float circleRadius)
     {
-        this.cloudPoints = cloud3;
+        this.cloudPoints = cloud;
         this.radius = circleRadius;
         // All three parameters start at 0. ToPlane maps zeros to the starting plane: D is
         // unchanged and the normal is unperturbed.
@@ -69,7 +69,7 @@ sealed class PlaneFitProblem : OptimizationProblem
 
     public override bool IsMaximizing()
     {
-        return todo >= 100;
+        return generationCount >= 100;
     }
 
     public Plane GetBestPlane()
@@ -79,7 +79,7 @@ sealed class PlaneFitProblem : OptimizationProblem
 
     public override double[] Evaluate(DifferentialEvolutionSolver solver, double[][] population)
     {
-        this.todo = solver.GetGenerationCount();
+        this.generationCount = solver.GetGenerationCount();
         double[] theta = new double[GetSampleCount()];
             
         for (int i = 0; i < theta.Length; i++)
@@ -102,8 +102,7 @@ sealed class PlaneFitProblem : OptimizationProblem
         Vector3 vz = this.gradMove2 * ((float)p[i++]);
         Vector3 normal0 = this.plane0.Normal + vx + vz;
         normal0.Normalize();
-        Plane plane1 = new Plane(normal0, newD);
-        return plane1;
+        return new Plane(normal0, newD);
     }
 
     double ErrorMeasure(Plane plane)
@@ -140,7 +139,6 @@ sealed class PlaneFitProblem : OptimizationProblem
             solver.Solve();
         }
 
-        Plane plane2 = function.GetBestPlane();
-        return plane2;
+        return function.GetBestPlane();
     }
 }

@@ -12,7 +12,7 @@ using Microsoft.Xna.Framework.Graphics;
 public sealed class PoseAtlasRenderer : PostProcessEffect
 {
     #region Fields and properties
-    private Character3D sender;
+    private Character3D character;
     private int actualMaxCount;
     private readonly int canvasWidth;
     private readonly int canvasHeight;
@@ -36,10 +36,10 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
     private Rectangle[] rectangles;
     #endregion
 
-    public PoseAtlasRenderer(int width, int height, GraphicsDevice graphics, int maxCount, Character3D sender, int sensorCount)
+    public PoseAtlasRenderer(int width, int height, GraphicsDevice graphics, int maxCount, Character3D character, int sensorCount)
         : base(graphics, StringLookup.LoadString(-1634229694), SurfaceFormat.Vector4, (sensorCount * getNewWidth(width, height, maxCount)), width * height)
     {
-        this.sender = sender;
+        this.character = character;
 
         canvasWidth = width;
         canvasHeight = height;
@@ -56,16 +56,16 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
         effectorIndices = new float[10];
         {
             int index = 0;
-            effectorIndices[index++] = createIndex(sender.Root.Index); // Hip
-            effectorIndices[index++] = createIndex(sender.Neck.Children[0].Index); // Head
-            effectorIndices[index++] = createIndex(sender.LForearm.Children[0].Index); // LHand
-            effectorIndices[index++] = createIndex(sender.RForearm.Children[0].Index); // RHand
-            effectorIndices[index++] = createIndex(sender.LShin.Children[0].Index); // LFoot
-            effectorIndices[index++] = createIndex(sender.RShin.Children[0].Index); // RFoot
-            effectorIndices[index++] = createIndex(sender.LForearm.Index); // LElbow
-            effectorIndices[index++] = createIndex(sender.RForearm.Index); // RElbow
-            effectorIndices[index++] = createIndex(sender.LShin.Index); // LKnee
-            effectorIndices[index++] = createIndex(sender.RShin.Index); // RKnee
+            effectorIndices[index++] = createIndex(character.Root.Index); // Hip
+            effectorIndices[index++] = createIndex(character.Neck.Children[0].Index); // Head
+            effectorIndices[index++] = createIndex(character.LForearm.Children[0].Index); // LHand
+            effectorIndices[index++] = createIndex(character.RForearm.Children[0].Index); // RHand
+            effectorIndices[index++] = createIndex(character.LShin.Children[0].Index); // LFoot
+            effectorIndices[index++] = createIndex(character.RShin.Children[0].Index); // RFoot
+            effectorIndices[index++] = createIndex(character.LForearm.Index); // LElbow
+            effectorIndices[index++] = createIndex(character.RForearm.Index); // RElbow
+            effectorIndices[index++] = createIndex(character.LShin.Index); // LKnee
+            effectorIndices[index++] = createIndex(character.RShin.Index); // RKnee
         }
         effect.Parameters[StringLookup.LoadString(-1634229584)].SetValue(effectorIndices);
         effect.Parameters[StringLookup.LoadString(-1634229618)].SetValue(sensorCount);
@@ -119,9 +119,9 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
     /// Maps channel xy (0..3) and slot to a flat entry index of xy * canvasWidth * canvasHeight +
     /// slot. For example, with a 4x2 canvas, xy = 1 and slot = 3 give 11.
     /// </summary>
-    private float getUvNumber(int xy, int sensorIndex)
+    private float getUvNumber(int xy, int slot)
     {
-        int absoluteTargetIndex = xy * canvasWidth * canvasHeight + sensorIndex;
+        int absoluteTargetIndex = xy * canvasWidth * canvasHeight + slot;
         // Entries at or beyond actualMaxCount become -1, so with actualMaxCount = 10 the entry 11
         // above is -1. Otherwise the index is normalised over actualMaxCount.
         return absoluteTargetIndex < actualMaxCount ? PostProcessEffect.ToNormalized(absoluteTargetIndex, actualMaxCount) : -1.0f;
@@ -139,14 +139,14 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
     /// <summary>
     /// Uses 0.8 of the left shin length as the marker size. A 0.5 shin gives 0.4.
     /// </summary>
-    public static float ComputeScale(Character3D sender)
+    public static float ComputeScale(Character3D character)
     {
-        return sender.LShin.Offset.Length() * 0.8f;
+        return character.LShin.Offset.Length() * 0.8f;
     }
 
     private float createIndex(int index)
     {
-        return PostProcessEffect.ToNormalized(index, sender.Bones.Count);
+        return PostProcessEffect.ToNormalized(index, character.Bones.Count);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public sealed class PoseAtlasRenderer : PostProcessEffect
     public Texture2D Render(Texture2D source, List<Camera> cameras, int pass)
     {
 
-        float ikRoleSphereSizeInMeters = ComputeScale(sender);
+        float ikRoleSphereSizeInMeters = ComputeScale(character);
 
         #region Set parameters
         personWidthParameter.SetValue(new Vector2(ikRoleSphereSizeInMeters, ikRoleSphereSizeInMeters));

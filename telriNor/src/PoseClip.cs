@@ -1,5 +1,5 @@
 internal struct PoseClip
 {
-  public Joint Joint;
-  public int Index;
+  public Joint Kind;
+  public int Rank;
 }

@@ -14,16 +14,16 @@ using Vector3 = Microsoft.Xna.Framework.Vector3;
 /// </summary>
 public sealed class PoseFitness : EnergyFunctionBase
 {
-    private readonly CharacterModel sense;
+    private readonly CharacterModel model;
     private readonly float[] boneWeights;
     private Vector3[] controlPoints;
     private float?[] controlPointWeights;
     private Texture2D[] silhouettes,depthmaps;
 
-    public PoseFitness(CharacterModel sense)
+    public PoseFitness(CharacterModel model)
     {
-        this.sense = sense;
-        boneWeights = ComputeBoneWeights(sense.Character3D);
+        this.model = model;
+        boneWeights = ComputeBoneWeights(model.Character3D);
     }
 
     public override Texture2D[] GetRenderTargets()
@@ -95,19 +95,19 @@ public sealed class PoseFitness : EnergyFunctionBase
 
     private double EvaluateFitness(Pose3D pose)
     {
-        var matrices = sense.Character3D.ToAbsolutePose(pose);
+        var matrices = model.Character3D.ToAbsolutePose(pose);
 
         //Weighted sum of squared distance from each bone
         double fitness = 0.0;
 
         // controlPoints must hold at least one entry per bone, indexed the same way as Bones.
-        for (int i = 0; i < sense.Character3D.Bones.Count; i++)
+        for (int i = 0; i < model.Character3D.Bones.Count; i++)
             fitness += boneWeights[i] * Vector3.DistanceSquared(matrices[i].Translation, controlPoints[i]);
 
 
         // The prior is added unscaled, so its size relative to the distance sum sets how strongly
         // it pulls.
-        double priorFitness = PoseFitnessTerm.ComputePoseError(sense.Character3D, pose, GetCurrentFrame());
+        double priorFitness = PoseFitnessTerm.ComputePoseError(model.Character3D, pose, GetCurrentFrame());
 
         return fitness + priorFitness;
     }

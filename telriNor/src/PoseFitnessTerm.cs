@@ -98,8 +98,7 @@ public sealed class PoseFitnessTerm : EnergyFunctionBase
 		{
 			Quaternion current = pose.Rotations[character.Root.Index];
 			Quaternion target = rotations[character.Root.Index].Value;
-			double error = RootRotationWeight * SplineSmoother.GetShortestAngleBetween(current, target);
-			return error;
+			return RootRotationWeight * SplineSmoother.GetShortestAngleBetween(current, target);
 		}
 		return 0d;
 	}

@@ -16,11 +16,11 @@ public sealed class PoseRefiner : PoseProcessorBase
         base.Initialize(model);
     }
 
-    public override void OnPoseApplied(Pose3D primaryKeyPose)
+    public override void OnPoseApplied(Pose3D pose)
     {
         // Preparation and both passes run in this order on the same pose object.
-        AlignFeet(primaryKeyPose);
-        AlignToes(primaryKeyPose);
-        ResetHands(primaryKeyPose);
+        AlignFeet(pose);
+        AlignToes(pose);
+        ResetHands(pose);
     }
 }

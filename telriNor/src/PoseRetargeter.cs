@@ -143,11 +143,11 @@ public abstract class PoseRetargeter : FrameItem
 
     protected Quaternion ComputeRotation(double[] markerValues, ref int index, float inputOptimizationMultiplier)
     {
-        Vector3 euler;
-        euler.X = (float)markerValues[index++];
-        euler.Y = (float)markerValues[index++];
-        euler.Z = (float)markerValues[index++];
-        return AxisAngleToQuaternion(euler, inputOptimizationMultiplier);
+        Vector3 axisAngle;
+        axisAngle.X = (float)markerValues[index++];
+        axisAngle.Y = (float)markerValues[index++];
+        axisAngle.Z = (float)markerValues[index++];
+        return AxisAngleToQuaternion(axisAngle, inputOptimizationMultiplier);
     }
 
     /// <summary>
@@ -155,17 +155,16 @@ public abstract class PoseRetargeter : FrameItem
     /// scales only the angle: (0, 0.5, 0) with multiplier 2 gives 1 radian about Y. Lengths under
     /// AngleTolerance give identity, so a near-zero vector is never normalized.
     /// </summary>
-    protected static Quaternion AxisAngleToQuaternion(Vector3 euler, float inputOptimizationMultiplier)
+    protected static Quaternion AxisAngleToQuaternion(Vector3 axisAngle, float inputOptimizationMultiplier)
     {
-        Vector3 v = euler;
-        float inputLength = v.Length();
+        float inputLength = axisAngle.Length();
         if (inputLength < VectorMath.AngleTolerance)
         {
             return Quaternion.Identity;
         }
 
-        v.Normalize();
-        Quaternion result = Quaternion.CreateFromAxisAngle(v, inputLength * inputOptimizationMultiplier);
+        axisAngle.Normalize();
+        Quaternion result = Quaternion.CreateFromAxisAngle(axisAngle, inputLength * inputOptimizationMultiplier);
         result.Normalize();
         return result;
     }

@@ -65,8 +65,7 @@ public sealed class PoseScorer : EnergyFunctionBase
 
 	double GetBoneDeviation(Bone3D bone, Pose3D pose)
 	{
-		double angle = SplineSmoother.GetShortestAngleBetween(pose.Rotations[bone.Index], character.BindPose.Rotations[bone.Index]);
-		return angle;
+		return SplineSmoother.GetShortestAngleBetween(pose.Rotations[bone.Index], character.BindPose.Rotations[bone.Index]);
 	}
 
 	double GetForwardLean(Pose3D pose)
@@ -78,7 +77,6 @@ public sealed class PoseScorer : EnergyFunctionBase
 		legs.Normalize();
 		Vector3 spine = Vector3.Transform(Vector3.UnitY, pose.Rotations[character.MiddleSpine.Index]);
 		// Zero when spine and legs have equal Z. A Z difference of 1 gives π/4.
-		double lean = Math.Atan(Math.Abs(spine.Z - legs.Z));
-		return lean;
+		return Math.Atan(Math.Abs(spine.Z - legs.Z));
 	}
 }

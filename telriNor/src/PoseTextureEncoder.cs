@@ -139,10 +139,8 @@ public sealed class PoseTextureEncoder : PostProcessEffect
     
     private void UploadPoseData(int len)
     {
-        int j = 0;
-        int k = 0;
         // Only the top len rows are uploaded. Rows below keep whatever they held before.
-        Microsoft.Xna.Framework.Rectangle updateRect = new Microsoft.Xna.Framework.Rectangle(j, k, this.character.Bones.Count, len);
+        Microsoft.Xna.Framework.Rectangle updateRect = new Microsoft.Xna.Framework.Rectangle(0, 0, this.character.Bones.Count, len);
         // The element count, bones * len, must equal the rectangle's area.
         this.rotationTexture.SetData<Microsoft.Xna.Framework.Quaternion>(0, updateRect, this.rotations, 0, (this.character.Bones.Count * len), Microsoft.Xna.Framework.Graphics.SetDataOptions.None);
         this.TranslationTexture.SetData<Microsoft.Xna.Framework.Vector4>(0, new Microsoft.Xna.Framework.Rectangle(0, 0, 1, len), this.translations, 0, len, Microsoft.Xna.Framework.Graphics.SetDataOptions.None);

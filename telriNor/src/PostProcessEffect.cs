@@ -88,9 +88,7 @@ public class PostProcessEffect : IDisposable
         // still set on the device.
         RestoreTarget();
 
-        Texture2D resultTexture = target.GetTexture();
-
-        return resultTexture;
+        return target.GetTexture();
     }
 
     protected Texture2D ProcessSourceRegion(TextureSurface image, Rectangle sourceRect, Rectangle drawRect)
@@ -100,9 +98,7 @@ public class PostProcessEffect : IDisposable
         sampler.DrawRegionWithEffect(effect, image.GetWidth(), image.GetHeight(), sourceRect, drawRect);
         RestoreTarget();
 
-        Texture2D resultTexture = target.GetTexture();
-
-        return resultTexture;
+        return target.GetTexture();
     }
 
     protected Texture2D ProcessRegion(int textureWidth, int textureHeight, Rectangle sourceRect, Rectangle drawRect)
@@ -112,9 +108,7 @@ public class PostProcessEffect : IDisposable
         sampler.DrawRegionWithEffect(effect, textureWidth, textureHeight, sourceRect, drawRect);
         RestoreTarget();
 
-        Texture2D resultTexture = target.GetTexture();
-
-        return resultTexture;
+        return target.GetTexture();
     }
 
     public void Clear(Color color)
@@ -139,20 +133,20 @@ public class PostProcessEffect : IDisposable
         ActivateTarget(target);
     }
 
-    protected virtual void ActivateTarget(RenderTarget2D renderTarget1)
+    protected virtual void ActivateTarget(RenderTarget2D renderTarget)
     {
         // The depth buffer is detached and depth testing turned off so a depth buffer of a
         // different size cannot conflict with this target.
         device.DepthStencilBuffer = null;
         device.RenderState.DepthBufferEnable = false;
 
-        device.SetRenderTarget(0, renderTarget1);
+        device.SetRenderTarget(0, renderTarget);
 
         Viewport view = device.Viewport;
         view.X = 0;
         view.Y = 0;
-        view.Width = renderTarget1.Width;
-        view.Height = renderTarget1.Height;
+        view.Width = renderTarget.Width;
+        view.Height = renderTarget.Height;
         device.Viewport = view;
     }
 
@@ -182,11 +176,11 @@ public class PostProcessEffect : IDisposable
     {
         // Fields are matched to effect parameters and techniques by field name. A name the effect
         // lacks leaves the field null. Private fields declared in base classes are not returned.
-        System.Reflection.FieldInfo[] industrialTypes = effectObjectToFill.GetType().GetFields(
+        System.Reflection.FieldInfo[] fields = effectObjectToFill.GetType().GetFields(
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance |
             System.Reflection.BindingFlags.Public);
 
-        foreach (System.Reflection.FieldInfo fieldInfo in industrialTypes)
+        foreach (System.Reflection.FieldInfo fieldInfo in fields)
         {
             if (fieldInfo.FieldType == typeof(EffectParameter))
             {
@@ -208,20 +202,20 @@ public class PostProcessEffect : IDisposable
         return ContentSource.Load<Effect>(StringLookup.LoadString(-1634235049) + effectPath).Clone(graphicsDevice);
     }
 
-    public static Texture2D LoadTexture(GraphicsDevice graphicsDevice, string effectPath)
+    public static Texture2D LoadTexture(GraphicsDevice graphicsDevice, string texturePath)
     {
-        return ContentSource.Load<Texture2D>(StringLookup.LoadString(-1634235049) + effectPath);
+        return ContentSource.Load<Texture2D>(StringLookup.LoadString(-1634235049) + texturePath);
     }
 
     #region IDisposable Members
 
     public void Dispose()
     {
-        Dispose3(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 
-    protected virtual void Dispose3(bool itsSafeToAlsoFreeManagedObjects)
+    protected virtual void Dispose(bool itsSafeToAlsoFreeManagedObjects)
     {
         // The flag makes repeated Dispose calls release the target and effect only once.
         if (!m_isDisposed)

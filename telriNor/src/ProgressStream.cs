@@ -81,7 +81,7 @@ public sealed class ProgressStream : StreamWrapper
         {
             // Use the current position into the stream and the total number of bytes to be written to determine
             // what percentage of data has been written.
-            int percent = (int)Math.Round((double)((Position * 100) / expectedLength));
+            int percent = (int)Math.Round((Position * 100) / expectedLength);
 
             // Protect against reporting the same percentage multiple times
             if (percent > percentWritten)

@@ -524,8 +524,7 @@ internal static partial class ProjectSerializer
 
 	private static void WriteIndex(this BinaryWriter s)
 	{
-		int e = 0;
-		s.Write(e);
+		s.Write(0);
 	}
 
 	private static CharacterChannel FindCharacterChannel(int kind)

@@ -25,7 +25,7 @@ public abstract class ProjectorBase : EnergyFunctionBase
     protected readonly SurfaceFormat ResultFormat;
     protected readonly RenderTarget2D OutputTarget;
     protected readonly DepthStencilBuffer DepthBuffer;
-    protected readonly BlurEffectPass Options;
+    protected readonly BlurEffectPass TileSumPass;
     protected readonly string Label;
     protected readonly float Baseline;
     protected Texture2D[] ColorTextures;
@@ -64,7 +64,7 @@ public abstract class ProjectorBase : EnergyFunctionBase
         this.ResultFormat = this.GetFormat(2);
         this.OutputTarget = new RenderTarget2D(device, renderSize, renderSize, 1, this.ResultFormat, MultiSampleType.None, 0, RenderTargetUsage.PreserveContents);
         this.DepthBuffer = new DepthStencilBuffer(device, renderSize, renderSize, DepthFormat.Depth16);
-        this.Options = new BlurEffectPass(device, "TileSum", SurfaceFormat.Single, this.TileWidth, this.TileHeight, this.Columns, this.Rows, useAlternateTechniques);
+        this.TileSumPass = new BlurEffectPass(device, "TileSum", SurfaceFormat.Single, this.TileWidth, this.TileHeight, this.Columns, this.Rows, useAlternateTechniques);
         this.renderer = new SkinnedCharacterRenderer(model.Character3D, this.Columns, this.Rows, model.Content, poseCount, names);
         this.CameraViews = new List<Camera>();
         foreach (Camera camera in model.Cameras)
@@ -94,11 +94,11 @@ public abstract class ProjectorBase : EnergyFunctionBase
         }
     }
 
-    protected abstract SurfaceFormat GetFormat(int cameraIndex);
+    protected abstract SurfaceFormat GetFormat(int size);
 
-    protected abstract int GetTileColumns(int cameraIndex);
+    protected abstract int GetTileColumns(int size);
 
-    protected abstract int GetTileRows(int cameraIndex);
+    protected abstract int GetTileRows(int size);
 
     protected abstract void PrepareCharacters(AnimationFrame[] frames, ContactMapRenderer contactMap);
 
@@ -140,12 +140,12 @@ public abstract class ProjectorBase : EnergyFunctionBase
         this.DepthTextures = textures;
     }
 
-    public bool GetProjectorFps()
+    public bool GetUseAllCameras()
     {
         return this.projector.useAllCameras;
     }
 
-    public void SetProjectorFps(bool value)
+    public void SetUseAllCameras(bool value)
     {
         this.projector.useAllCameras = value;
     }

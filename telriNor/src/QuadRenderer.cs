@@ -160,10 +160,10 @@ public sealed class QuadRenderer {
 
 		// Pixels map to clip space with y flipped. In an 800x600 view, Left 0 gives about -1 and
 		// Top 0 about +1.
-		float xn = ((float)(targetRect.Left - halfViewWidth) / (float)halfViewWidth) + xHPixel;
-		float yn = ((float)(halfViewHeight - targetRect.Top) / (float)halfViewHeight) - yHPixel;
-		float xp = ((float)(targetRect.Right - halfViewWidth) / (float)halfViewWidth) + xHPixel;
-		float yp = ((float)(halfViewHeight - targetRect.Bottom) / (float)halfViewHeight) - yHPixel;
+		float xn = ((targetRect.Left - halfViewWidth) / halfViewWidth) + xHPixel;
+		float yn = ((halfViewHeight - targetRect.Top) / halfViewHeight) - yHPixel;
+		float xp = ((targetRect.Right - halfViewWidth) / halfViewWidth) + xHPixel;
+		float yp = ((halfViewHeight - targetRect.Bottom) / halfViewHeight) - yHPixel;
 		// Source pixels become 0..1 coordinates, so Left 256 of a 512-wide texture gives 0.5.
 		float u1 = ((float)srcRect.Left / (float)texWidth);
 		float v1 = ((float)srcRect.Top / (float)texHeight);

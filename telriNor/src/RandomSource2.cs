@@ -17,9 +17,7 @@ public sealed class RandomSource2 {
     }
 
     public double NextSymmetric(double mul) {
-        const double one = 1.0;
-        const double two = 2.0;
         // The result is in (−mul, mul]: NextDouble 0 gives mul, and values near 1 approach −mul.
-        return mul * (one - two * rand.NextDouble());
+        return mul * (1.0 - 2.0 * rand.NextDouble());
     }
 }

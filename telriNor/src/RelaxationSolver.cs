@@ -14,8 +14,8 @@ public sealed class RelaxationSolver : SurfaceGenerator
             if (!(source.NextFraction() < threshold))
                 break;
 
-            sampleIndex++;
+            stepIndex++;
         }
-        while (sampleIndex < count);
+        while (stepIndex < count);
     }
 }

@@ -33,11 +33,11 @@ public sealed class ReprojectionErrorEvaluator
     EffectParameter m_rowVarHandle;
 
     Camera m_calCamera;
-    Camera m_reuCamera;
+    Camera m_candidateCamera;
     Quaternion[] m_calRotations;
     Vector3[] m_calPositions;
 
-    public ReprojectionErrorEvaluator(CalibrationScene scene, int callbackCount)
+    public ReprojectionErrorEvaluator(CalibrationScene scene, int candidateCount)
     {
         m_scene = scene;
         
@@ -63,24 +63,24 @@ public sealed class ReprojectionErrorEvaluator
 
         // Four Vector4 texels hold one 4x4 matrix per image, so 3 images give 12 texels per
         // candidate row.
-        m_mappedPointValues = new Vector4[scene.Images.Count * 4 * callbackCount];
-        m_modelPointTexture = new Texture2D(scene.GraphicsDevice, scene.Images.Count * 4, callbackCount, 1, TextureUsage.None, SurfaceFormat.Vector4);
+        m_mappedPointValues = new Vector4[scene.Images.Count * 4 * candidateCount];
+        m_modelPointTexture = new Texture2D(scene.GraphicsDevice, scene.Images.Count * 4, candidateCount, 1, TextureUsage.None, SurfaceFormat.Vector4);
         m_modelPointTexture.SetData(m_mappedPointValues);
 
-        m_eigenPointValues = new Vector2[scene.Images.Count * callbackCount];
-        m_eigenPointTexture = new Texture2D(scene.GraphicsDevice, scene.Images.Count, callbackCount, 1, TextureUsage.None, SurfaceFormat.Vector2);
+        m_eigenPointValues = new Vector2[scene.Images.Count * candidateCount];
+        m_eigenPointTexture = new Texture2D(scene.GraphicsDevice, scene.Images.Count, candidateCount, 1, TextureUsage.None, SurfaceFormat.Vector2);
         m_eigenPointTexture.SetData(m_eigenPointValues);
 
-        m_vertexErrorValues = new float[CalibrationPattern.UniqueVertexes.Length * callbackCount];
-        m_vertexErrorTexture = new Texture2D(scene.GraphicsDevice, CalibrationPattern.UniqueVertexes.Length, callbackCount, 1, TextureUsage.None, SurfaceFormat.Single);
+        m_vertexErrorValues = new float[CalibrationPattern.UniqueVertexes.Length * candidateCount];
+        m_vertexErrorTexture = new Texture2D(scene.GraphicsDevice, CalibrationPattern.UniqueVertexes.Length, candidateCount, 1, TextureUsage.None, SurfaceFormat.Single);
         m_vertexErrorTexture.SetData(m_vertexErrorValues);
         
-        m_errorMapEffect = new TiledRenderPass(scene.GraphicsDevice, StringLookup.LoadString(-1634217105), SurfaceFormat.Single, CalibrationPattern.UniqueVertexes.Length, callbackCount);
+        m_errorMapEffect = new TiledRenderPass(scene.GraphicsDevice, StringLookup.LoadString(-1634217105), SurfaceFormat.Single, CalibrationPattern.UniqueVertexes.Length, candidateCount);
 
-        // m_calCamera keeps the base intrinsics and m_reuCamera is overwritten for each candidate,
+        // m_calCamera keeps the base intrinsics and m_candidateCamera is overwritten for each candidate,
         // so deltas are always added to the base and never accumulate.
         m_calCamera = scene.DefaultCamera.Clone();
-        m_reuCamera = scene.DefaultCamera.Clone();
+        m_candidateCamera = scene.DefaultCamera.Clone();
 
         m_calRotations = new Quaternion[scene.Images.Count];
         m_calPositions = new Vector3[scene.Images.Count];
@@ -102,7 +102,7 @@ public sealed class ReprojectionErrorEvaluator
     }
 
     /// <summary>
-    /// outList.Length sets the candidate count and must not exceed callbackCount. Errors are added
+    /// outList.Length sets the candidate count and must not exceed candidateCount. Errors are added
     /// into outList, so it should start at zero.
     /// </summary>
     public void EvaluateResiduals(double[][] paramList, double[] outList)
@@ -110,17 +110,17 @@ public sealed class ReprojectionErrorEvaluator
         for (int q = 0; q < outList.Length; q++)
         {
             CalibrationRefiner.PoseParameters f = CalibrationRefiner.PoseParameters.FromVector(paramList[q]);
-            m_reuCamera.FieldOfView = m_calCamera.FieldOfView + f.FieldOfViewDelta;
-            m_reuCamera.PrincipalPoint = m_calCamera.PrincipalPoint + f.PrincipalPointDelta;
-            m_reuCamera.K1 = m_calCamera.K1 + f.K1Delta;
-            m_reuCamera.K2 = m_calCamera.K2 + f.K2Delta;
-            m_reuCamera.Skew = m_calCamera.Skew + f.SkewDelta;
-            m_reuCamera.PixelAspectRatio = m_calCamera.PixelAspectRatio + f.PixelAspectDelta;
+            m_candidateCamera.FieldOfView = m_calCamera.FieldOfView + f.FieldOfViewDelta;
+            m_candidateCamera.PrincipalPoint = m_calCamera.PrincipalPoint + f.PrincipalPointDelta;
+            m_candidateCamera.K1 = m_calCamera.K1 + f.K1Delta;
+            m_candidateCamera.K2 = m_calCamera.K2 + f.K2Delta;
+            m_candidateCamera.Skew = m_calCamera.Skew + f.SkewDelta;
+            m_candidateCamera.PixelAspectRatio = m_calCamera.PixelAspectRatio + f.PixelAspectDelta;
 
             for (int cam = 0; cam < m_scene.Images.Count; cam++)
             {
                 // This fills f with image cam's pose; the intrinsics were already applied to
-                // m_reuCamera above.
+                // m_candidateCamera above.
                 CalibrationRefiner.PoseParameters.ReadPose(ref f, paramList[q], cam);
                 
                 Vector3 linTrans = m_calPositions[cam] + f.TranslationDelta;
@@ -129,13 +129,13 @@ public sealed class ReprojectionErrorEvaluator
                 // projection.
                 Matrix cameraTransform =
                     Matrix.CreateFromQuaternion(angTrans) *
-                    Matrix.CreateTranslation(linTrans) * m_reuCamera.View * m_reuCamera.Projection;
+                    Matrix.CreateTranslation(linTrans) * m_candidateCamera.View * m_candidateCamera.Projection;
 
                 // For 3 images, candidate 2 image 1 starts at 2*12 + 4 = 28.
                 PostProcessEffect.CopyMatrixRows(cameraTransform, m_mappedPointValues, q * m_scene.Images.Count * 4 + (cam * 4));
                 // K1 and K2 are the same for every image of a candidate, but are stored per image
                 // to match the texture layout.
-                m_eigenPointValues[q * m_scene.Images.Count + cam] = new Vector2(m_reuCamera.K1, m_reuCamera.K2);
+                m_eigenPointValues[q * m_scene.Images.Count + cam] = new Vector2(m_candidateCamera.K1, m_candidateCamera.K2);
             }
         }
 
@@ -161,7 +161,7 @@ public sealed class ReprojectionErrorEvaluator
         float[] results = new float[outList.Length];
         // The target is unbound first so its texture can be read back.
         m_scene.GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
-        Texture2D t = m_errorMapEffect.GetTarget().GetTexture() as Texture2D;
+        Texture2D t = m_errorMapEffect.GetTarget().GetTexture();
         // One float is read per candidate from column 0; when the height already matches, the
         // whole texture is read directly.
         if (t.Height == results.Length)

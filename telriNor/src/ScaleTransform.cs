@@ -110,15 +110,15 @@ internal sealed class ScaleTransform : MatrixNode
     /// <returns>true : 合致。 false : 異なります。</returns>
     public override bool Equals(object obj)
     {
-        ScaleTransform neo = obj as ScaleTransform;
-        if (object.ReferenceEquals(neo, null))
+        ScaleTransform other = obj as ScaleTransform;
+        if (object.ReferenceEquals(other, null))
         {
             return false;
         }
 
         // Label and all three factors must match exactly; float components are compared without
         // tolerance.
-        return neo.GetLabel() == this.GetLabel() && neo.Scale() == this.Scale();
+        return other.GetLabel() == this.GetLabel() && other.Scale() == this.Scale();
     }
 
     /// <summary>

@@ -67,27 +67,27 @@ internal sealed class ScaleUnit : XmlDocumentBase
     /// <summary>
     /// Multiplies by the unit length, so 250 with Centimeter gives 2.5.
     /// </summary>
-    public float ScaleValue(float meters)
+    public float ScaleValue(float length)
     {
-        return meters * GetScale();
+        return length * GetScale();
     }
 
-    public Vector3 ScaleVector(Vector3 meters)
+    public Vector3 ScaleVector(Vector3 length)
     {
-        return meters * GetScale();
+        return length * GetScale();
     }
 
     /// <summary>
     /// This is the inverse of ScaleValue: 2.5 with Centimeter gives 250.
     /// </summary>
-    public float DivideValue(float length)
+    public float DivideValue(float meters)
     {
-        return length / GetScale();
+        return meters / GetScale();
     }
 
-    public Vector3 DivideVector(Vector3 length)
+    public Vector3 DivideVector(Vector3 meters)
     {
-        return length / GetScale();
+        return meters / GetScale();
     }
 
     public override bool Equals(object obj)

@@ -22,7 +22,7 @@ internal abstract class SceneNodeBase : SceneComponent
 
     protected readonly Character3D Context;
     public Vector3 Mask;
-    public Color EightRingActive = Color.Orange;
+    public Color ActiveTint = Color.Orange;
 
     protected SceneNodeBase(CharacterModel model)
     {
@@ -48,7 +48,7 @@ internal abstract class SceneNodeBase : SceneComponent
         {
             if (handler == arrows[i])
             {
-                arrows[i].Tint = EightRingActive;
+                arrows[i].Tint = ActiveTint;
                 Mask = axes[i];
                 return true;
             }
@@ -85,14 +85,14 @@ internal abstract class SceneNodeBase : SceneComponent
             arrows[i].SetTransform(Matrix.CreateScale(0.03f * size) * VectorMath.RotationMatrixBetween(Vector3.UnitX, axes[i]) * GetTransform());
     }
 
-    public virtual void OnSceneLoaded(Scene scene)
+    public virtual void DrawHandles(Scene scene)
     {
         UpdateTransform();
         foreach (ColoredModel arrow in arrows)
             arrow.Draw(scene);
     }
 
-    public virtual void OnSceneUnloaded(Scene scene)
+    public virtual void UpdateHandles(Scene scene)
     {
         UpdateTransform();
         foreach (ColoredModel arrow in arrows)
@@ -101,11 +101,11 @@ internal abstract class SceneNodeBase : SceneComponent
 
     public override void Draw(Scene scene)
     {
-        OnSceneLoaded(scene);
+        DrawHandles(scene);
     }
 
     public override void Update(Scene scene)
     {
-        OnSceneUnloaded(scene);
+        UpdateHandles(scene);
     }
 }

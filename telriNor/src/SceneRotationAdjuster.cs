@@ -6,24 +6,24 @@ using Microsoft.Xna.Framework;
 /// </summary>
 internal sealed class SceneRotationAdjuster : SceneNodeBase
 {
-    public BoneRotationDragger refiner;
+    public BoneRotationDragger dragger;
 
     public SceneRotationAdjuster(CharacterModel model) : base(model)
     {
-        refiner = new BoneRotationDragger(model);
+        dragger = new BoneRotationDragger(model);
     }
 
     public override void RegisterScene(Scene scene)
     {
         // The dragger is bound to the scene before the base node registers.
-        refiner.Initialize(scene);
+        dragger.Initialize(scene);
         base.RegisterScene(scene);
     }
 
     public override void ApplyDefaults()
     {
         base.ApplyDefaults();
-        refiner.Tint = DefaultSettings.Tint;
+        dragger.Tint = DefaultSettings.Tint;
     }
 
     protected override void UpdateTransform()
@@ -33,18 +33,18 @@ internal sealed class SceneRotationAdjuster : SceneNodeBase
         // The handle is scaled to 70% and turned a quarter turn about Z. With XNA row-vector order
         // this local part applies before the node transform.
         var local = Matrix.CreateScale(0.7f) * Matrix.CreateRotationZ(MathHelper.PiOver2);
-        refiner.SetTransform(local * GetTransform());
+        dragger.SetTransform(local * GetTransform());
     }
 
-    public override void OnSceneLoaded(Scene scene)
+    public override void DrawHandles(Scene scene)
     {
-        base.OnSceneLoaded(scene);
-        refiner.Draw(scene);
+        base.DrawHandles(scene);
+        dragger.Draw(scene);
     }
 
-    public override void OnSceneUnloaded(Scene scene)
+    public override void UpdateHandles(Scene scene)
     {
-        base.OnSceneUnloaded(scene);
-        refiner.Update(scene);
+        base.UpdateHandles(scene);
+        dragger.Update(scene);
     }
 }

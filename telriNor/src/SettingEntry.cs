@@ -82,14 +82,14 @@ internal sealed class SettingEntry : XmlDocumentBase
 
     public override bool Equals(Object obj)
     {
-        SettingEntry obj2 = obj as SettingEntry;
-        if (Object.ReferenceEquals(obj2, null))
+        SettingEntry other = obj as SettingEntry;
+        if (Object.ReferenceEquals(other, null))
             return false;
 
-        return obj2.GetName() == this.GetName() &&
-               obj2.GetLabel() == this.GetLabel() &&
-               obj2.GetIndex() == this.GetIndex() &&
-               obj2.GetSlot() == this.GetSlot();
+        return other.GetName() == this.GetName() &&
+               other.GetLabel() == this.GetLabel() &&
+               other.GetIndex() == this.GetIndex() &&
+               other.GetSlot() == this.GetSlot();
     }
 
     public override int GetHashCode()

@@ -136,8 +136,8 @@ public sealed class SkinMesh : SceneComponent
     {
         SetTransform(Matrix.Identity);
         m_graphicsDevice = scene.GraphicsDevice;
-        m_realtimeActor = new SkinnedCharacterRenderer(null, 1, 1, scene.Content, 1, ModelSkinner.PrimaryBoneNames);
-        m_historyActor = new SkinnedCharacterRenderer(null, 1, 1, scene.Content, 1, ModelSkinner.SecondaryBoneNames);
+        m_realtimeActor = new SkinnedCharacterRenderer(null, 1, 1, scene.Content, 1, ModelSkinner.PrimaryMeshNames);
+        m_historyActor = new SkinnedCharacterRenderer(null, 1, 1, scene.Content, 1, ModelSkinner.SecondaryMeshNames);
         Character = m_realtimeActor.character;
         // The appearance is seeded from the realtime actor's colours and character, but it is not
         // applied to the actors here.
@@ -182,14 +182,14 @@ public sealed class SkinMesh : SceneComponent
         actor.SetAmbientLight(ambientLight);
 
         // Holds the AlphaBlendEnable state from before ApplyPoses; it is written back below.
-        bool depthBufferEnable = scene.GraphicsDevice.RenderState.AlphaBlendEnable;
+        bool alphaBlendEnable = scene.GraphicsDevice.RenderState.AlphaBlendEnable;
         actor.ApplyPoses(frames);
 
         //3. Restore some previous state and set clean state
         scene.GraphicsDevice.Viewport = scene.DefaultViewport;
         scene.GraphicsDevice.DepthStencilBuffer = scene.DepthStencilBuffer;
 
-        scene.GraphicsDevice.RenderState.AlphaBlendEnable = depthBufferEnable;
+        scene.GraphicsDevice.RenderState.AlphaBlendEnable = alphaBlendEnable;
         scene.GraphicsDevice.RenderState.DepthBufferEnable = true;
         scene.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
         scene.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;

@@ -12,15 +12,15 @@ public sealed class SkinPoseRenderTarget : PostProcessEffect
     int numPoses;
     telriNor.CharacterAnimation.Character3D character;
 
-    Matrix[] absoluteBones;
+    Matrix[] inverseBindMatrices;
     Vector4[] matrices;
-    Texture2D posDataTex;
+    Texture2D inverseBindTexture;
 
-    EffectParameter posPoseParam;
-    EffectParameter posPerParam;
-    EffectParameter colPerTexParam;
-    EffectParameter colPreTexParam;
-    EffectParameter colPostTexParam;
+    EffectParameter translationTextureParam;
+    EffectParameter poseTargetParam;
+    EffectParameter rotationTargetParam;
+    EffectParameter translationTargetParam;
+    EffectParameter weightTargetParam;
 
     public readonly RenderTarget2D PoseRenderTarget;
 
@@ -34,78 +34,78 @@ public sealed class SkinPoseRenderTarget : PostProcessEffect
             SurfaceFormat.Vector4, MultiSampleType.None, 0,
             RenderTargetUsage.PreserveContents);
 
-        absoluteBones = new Matrix[c.Bones.Count];
+        inverseBindMatrices = new Matrix[c.Bones.Count];
         // Four texels per bone hold one inverse bind matrix, one row each.
         matrices = new Vector4[c.Bones.Count * 4];
-        posDataTex = new Texture2D(device, c.Bones.Count * 4, 1, 1, TextureUsage.None, SurfaceFormat.Vector4);
+        inverseBindTexture = new Texture2D(device, c.Bones.Count * 4, 1, 1, TextureUsage.None, SurfaceFormat.Vector4);
         UpdateBindMatrices();
 
-        effect.Parameters[StringLookup.LoadString(-1634253201)].SetValue(posDataTex);
-        posPoseParam = effect.Parameters[StringLookup.LoadString(-1634252973)];
-        posPerParam = effect.Parameters[StringLookup.LoadString(-1634253245)];
-        colPerTexParam = effect.Parameters[StringLookup.LoadString(-1634253148)];
-        colPreTexParam = effect.Parameters[StringLookup.LoadString(-1634253127)];
-        colPostTexParam = effect.Parameters[StringLookup.LoadString(-1634253158)];
+        effect.Parameters[StringLookup.LoadString(-1634253201)].SetValue(inverseBindTexture);
+        translationTextureParam = effect.Parameters[StringLookup.LoadString(-1634252973)];
+        poseTargetParam = effect.Parameters[StringLookup.LoadString(-1634253245)];
+        rotationTargetParam = effect.Parameters[StringLookup.LoadString(-1634253148)];
+        translationTargetParam = effect.Parameters[StringLookup.LoadString(-1634253127)];
+        weightTargetParam = effect.Parameters[StringLookup.LoadString(-1634253158)];
     }
 
     public void UpdateBindMatrices()
     {
-        // Parents come before children in the bone list, so ddd[idx] is already absolute when a
+        // Parents come before children in the bone list, so bindTransforms[idx] is already absolute when a
         // child is multiplied by it.
-        Matrix[] ddd = new Matrix[character.Bones.Count];
+        Matrix[] bindTransforms = new Matrix[character.Bones.Count];
         for (int i = 0; i < character.Bones.Count; i++)
         {
-            ddd[i] = Matrix.CreateFromQuaternion(character.BindPose.Rotations[i]);
-            ddd[i].Translation = character.Bones[i].DefaultOffset;
+            bindTransforms[i] = Matrix.CreateFromQuaternion(character.BindPose.Rotations[i]);
+            bindTransforms[i].Translation = character.Bones[i].DefaultOffset;
             if (character.Bones[i].Parent == null)
             {
-                ddd[i].Translation += character.DefaultBindPoseTranslation;
+                bindTransforms[i].Translation += character.DefaultBindPoseTranslation;
             }
             else
             {
                 int idx = character.Bones[i].Parent.Index;
-                ddd[i] *= ddd[idx];
+                bindTransforms[i] *= bindTransforms[idx];
             }
             // Inverse bind matrices. Call this again whenever the bind pose or offsets change.
-            absoluteBones[i] = Matrix.Invert(ddd[i]);
-            Matrix zzz = absoluteBones[i];
+            inverseBindMatrices[i] = Matrix.Invert(bindTransforms[i]);
+            Matrix inverseBind = inverseBindMatrices[i];
 
-            matrices[i * 4] = new Vector4(zzz.M11, zzz.M12,
-                zzz.M13, zzz.M14);
-            matrices[i * 4 + 1] = new Vector4(zzz.M21, zzz.M22,
-                zzz.M23, zzz.M24);
-            matrices[i * 4 + 2] = new Vector4(zzz.M31, zzz.M32,
-                zzz.M33, zzz.M34);
-            matrices[i * 4 + 3] = new Vector4(zzz.M41, zzz.M42,
-                zzz.M43, zzz.M44);
+            matrices[i * 4] = new Vector4(inverseBind.M11, inverseBind.M12,
+                inverseBind.M13, inverseBind.M14);
+            matrices[i * 4 + 1] = new Vector4(inverseBind.M21, inverseBind.M22,
+                inverseBind.M23, inverseBind.M24);
+            matrices[i * 4 + 2] = new Vector4(inverseBind.M31, inverseBind.M32,
+                inverseBind.M33, inverseBind.M34);
+            matrices[i * 4 + 3] = new Vector4(inverseBind.M41, inverseBind.M42,
+                inverseBind.M43, inverseBind.M44);
         }
 
-        posDataTex.SetData<Vector4>(matrices);
+        inverseBindTexture.SetData<Vector4>(matrices);
     }
 
-    public void DrawPose(PoseTextureEncoder encoder, int s)
+    public void DrawPose(PoseTextureEncoder encoder, int poseCount)
     {
         device.RenderState.AlphaBlendEnable = false;
 
         BindTarget();
         device.SetRenderTarget(1, PoseRenderTarget);
 
-        posPoseParam.SetValue(encoder.TranslationTexture);
-        posPerParam.SetValue(encoder.GetTarget().GetTexture());
-        colPerTexParam.SetValue(encoder.RotationTarget.GetTexture());
-        colPreTexParam.SetValue(encoder.TranslationTarget.GetTexture());
-        colPostTexParam.SetValue(encoder.WeightTarget.GetTexture());
+        translationTextureParam.SetValue(encoder.TranslationTexture);
+        poseTargetParam.SetValue(encoder.GetTarget().GetTexture());
+        rotationTargetParam.SetValue(encoder.RotationTarget.GetTexture());
+        translationTargetParam.SetValue(encoder.TranslationTarget.GetTexture());
+        weightTargetParam.SetValue(encoder.WeightTarget.GetTexture());
 
         Texture2D tex = encoder.GetTarget().GetTexture();
-        // A full batch processes the whole source. Otherwise only the first s rows, one per pose,
+        // A full batch processes the whole source. Otherwise only the first poseCount rows, one per pose,
         // are drawn.
-        if (s == numPoses)
+        if (poseCount == numPoses)
         {
             ProcessSource((TextureSurface)tex);
         }
         else
         {
-            Rectangle location = new Rectangle(0, 0, character.Bones.Count, s);
+            Rectangle location = new Rectangle(0, 0, character.Bones.Count, poseCount);
             ProcessSourceRegion((TextureSurface)tex, location, location);
         }
 
@@ -118,30 +118,30 @@ public sealed class SkinPoseRenderTarget : PostProcessEffect
     {
         // Results are flattened as pose * boneCount + bone. data must not hold more than numPoses
         // frames.
-        Quaternion[] ansImp = new Quaternion[character.Bones.Count * numPoses];
-        Quaternion[] ans = new Quaternion[character.Bones.Count * numPoses];
+        Quaternion[] realParts = new Quaternion[character.Bones.Count * numPoses];
+        Quaternion[] dualParts = new Quaternion[character.Bones.Count * numPoses];
 
-        Quaternion[][] bothAns = new Quaternion[2][];
-        bothAns[0] = ansImp;
-        bothAns[1] = ans;
+        Quaternion[][] result = new Quaternion[2][];
+        result[0] = realParts;
+        result[1] = dualParts;
 
         for (int i = 0; i < data.Length; i++)
         {
-            Matrix[] abs = character.ToAbsolutePose(data[i].pose);
+            Matrix[] absolutePose = character.ToAbsolutePose(data[i].pose);
 
-            for (int j = 0; j < abs.Length; j++)
+            for (int j = 0; j < absolutePose.Length; j++)
             {
                 // Maps from bind space to the posed space for this bone.
-                Matrix m = absoluteBones[j] * abs[j];
+                Matrix m = inverseBindMatrices[j] * absolutePose[j];
 
                 Quaternion[] temp = ToDualQuaternion(m);
 
-                bothAns[0][character.Bones.Count * i + j] = temp[0];
-                bothAns[1][character.Bones.Count * i + j] = temp[1];
+                result[0][character.Bones.Count * i + j] = temp[0];
+                result[1][character.Bones.Count * i + j] = temp[1];
             }
 
         }
-        return bothAns;
+        return result;
     }
 
 /// <summary>
@@ -155,7 +155,7 @@ public static Quaternion[] ToDualQuaternion(Matrix mat)
     Quaternion[] q = new Quaternion[2];
     Vector3 scale;
     Quaternion orient;
-    bool mirrored = mat.Decompose(out scale, out orient, out t);
+    bool decomposed = mat.Decompose(out scale, out orient, out t);
 
     // quat should be normalized already but do just incase
     orient.Normalize();

@@ -73,11 +73,11 @@ public sealed class SkinnedCharacterRenderer
     /// This is the number of model copies one index batch can address. The constructor may lower it
     /// so that indices stay within 16 bits.
     /// </summary>
-    readonly int instanceTrianglesMax = 64; //max instances per draw call with 16bit indices
+    readonly int maxInstancesPerDraw = 64; //max instances per draw call with 16bit indices
 
     readonly int tableCellsPerRow; //how many table cells are in a row
     readonly int tableCellsPerColumn; //how many table cells in a column
-    readonly int mult; //number of tables needed for all the cells
+    readonly int tableCount; //number of tables needed for all the cells
 
     //texture coordinates and layers
     Vector2[] textureCoordinates;
@@ -103,7 +103,7 @@ public sealed class SkinnedCharacterRenderer
     /// <param name="tableCellsPerColumn">Number of table cells per column.</param>
     /// <param name="content">ContentManager object.</param>
     /// <param name="tableSize">The total number of the cells in the table.</param>
-    public SkinnedCharacterRenderer(Character3D tableCharacter, int tableCellsPerRow, int tableCellsPerColumn, ContentManager content, int tableSize, string[] jointNames)
+    public SkinnedCharacterRenderer(Character3D tableCharacter, int tableCellsPerRow, int tableCellsPerColumn, ContentManager content, int tableSize, string[] meshNames)
     {
         //save table sizes
         this.tableCellsPerRow = tableCellsPerRow;
@@ -118,11 +118,11 @@ public sealed class SkinnedCharacterRenderer
         AppearanceColors = new DisposableBundle(paletteTexture);
         modelDiffuse = paletteTexture.CreateMappedTexture();
 
-        // jointNames must have at least one entry, because its first name forms part of the
+        // meshNames must have at least one entry, because its first name forms part of the
         // texture path.
-        Texture2D secondDiffuse = content.Load<Texture2D>("Media\\uniform_" + jointNames[0]+"_DIFFUSE");
+        Texture2D secondDiffuse = content.Load<Texture2D>("Media\\uniform_" + meshNames[0]+"_DIFFUSE");
 
-        skinner = new ModelSkinner(model, jointNames, secondDiffuse);
+        skinner = new ModelSkinner(model, meshNames, secondDiffuse);
         skinner.MarkExcludedBones();
         skinner.BuildCharacter();
 
@@ -135,7 +135,7 @@ public sealed class SkinnedCharacterRenderer
 
         // A second skinner over the same model keeps reference proportions. Body shape is applied
         // to it, and ApplyAppearance copies the bone scales from it.
-        referenceSkinner = new ModelSkinner(model, jointNames, secondDiffuse);
+        referenceSkinner = new ModelSkinner(model, meshNames, secondDiffuse);
         referenceSkinner.BuildCharacter();
         referenceSkinner.GetCharacter().InitDefaultCharacter();
         bodyShapeApplier = new BodyShapeApplier(referenceSkinner.GetCharacter());
@@ -181,8 +181,7 @@ public sealed class SkinnedCharacterRenderer
                 skinnedBatchVertices[index + i].Position.Y = PostProcessEffect.ToNormalized(q, tableSize);
                 skinnedBatchVertices[index + i].Position.Z = mModelVertices[i].Color.A;
 
-                Vector2 coord = mModelVertices[i].TextureCoordinate;
-                skinnedBatchVertices[index + i].TexCoord = coord;
+                skinnedBatchVertices[index + i].TexCoord = mModelVertices[i].TextureCoordinate;
             }
         }
 
@@ -192,14 +191,14 @@ public sealed class SkinnedCharacterRenderer
         textureCoordinates = new Vector2[tableSize];
 
         //compute the number of dependent tables
-        mult = tableSize / (tableCellsPerRow * tableCellsPerColumn);
-        if (tableSize % (tableCellsPerRow * tableCellsPerColumn) > 0) mult++;
+        tableCount = tableSize / (tableCellsPerRow * tableCellsPerColumn);
+        if (tableSize % (tableCellsPerRow * tableCellsPerColumn) > 0) tableCount++;
 
         int maxLayers = effect.MaxLayers.GetValue();
         layerDepths = new float[maxLayers];
 
         int c = 0;
-        for (int t = 0; t < mult; t++)
+        for (int t = 0; t < tableCount; t++)
         {
             for (int y = 0; y < tableCellsPerColumn; y++)
             {
@@ -263,14 +262,14 @@ public sealed class SkinnedCharacterRenderer
 
         // For example, with 1500 vertices, 64×1500 = 96000 exceeds 65536, so the limit drops to 32
         // (48000).
-        while (mModelVertices.Length * instanceTrianglesMax > System.Math.Pow(2, 16))
-            instanceTrianglesMax /= 2;
+        while (mModelVertices.Length * maxInstancesPerDraw > System.Math.Pow(2, 16))
+            maxInstancesPerDraw /= 2;
 
-        indexBufferSet = new ushort[mModelTriangles.Length * instanceTrianglesMax];
+        indexBufferSet = new ushort[mModelTriangles.Length * maxInstancesPerDraw];
 
         // The model's triangle list is copied once per batch slot, and each copy is offset by slot
         // × vertex count. This lets one draw cover several instances.
-        for (ushort j = 0; j < instanceTrianglesMax; j++)
+        for (ushort j = 0; j < maxInstancesPerDraw; j++)
         {
             int triIndex = j * mModelTriangles.Length;
             ushort vertInd = (ushort)(j * (ushort)mModelVertices.Length);
@@ -521,7 +520,7 @@ public sealed class SkinnedCharacterRenderer
 
     public void DrawInstances(int firstInstance, int instanceCount)
     {
-        int batchSize = instanceTrianglesMax;
+        int batchSize = maxInstancesPerDraw;
         // For example, 100 instances with a batch of 32 gives 4 draws, and the last one covers 4
         // instances.
         int batches = (int)System.Math.Ceiling((double)instanceCount / (double)batchSize);

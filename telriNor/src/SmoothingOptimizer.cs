@@ -11,6 +11,6 @@ public sealed class SmoothingOptimizer : SurfaceGenerator
         {
             t[coordinateIndex] += alpha * (r[coordinateIndex] - t[coordinateIndex] + (X_s[0][coordinateIndex] - X_s[1][coordinateIndex]));
             coordinateIndex = ++coordinateIndex % max_iter;
-        } while ((source.NextFraction() < eps) && (++sampleIndex < max_iter));
+        } while ((source.NextFraction() < eps) && (++stepIndex < max_iter));
     }
 }

@@ -13,14 +13,14 @@ internal abstract class SolverConfigBase : LimbConstraintBase
     {
         return 60;
     }
-    protected override void Initialize(CharacterModel a)
+    protected override void Initialize(CharacterModel model)
     {
-        a.CostFunction.SelectActive();
-        a.CostFunction.SetFlagOne(true);
-        a.CostFunction.SetFlagFour(true);
-        a.CostFunction.SetFlagFive(false);
+        model.CostFunction.SelectActive();
+        model.CostFunction.SetFlagOne(true);
+        model.CostFunction.SetFlagFour(true);
+        model.CostFunction.SetFlagFive(false);
         // The tracker gets zero tolerances and no bones here.
-        this.Source = new PoseTracker(a.Character3D, 0d, 0d, 0d);
+        this.Source = new PoseTracker(model.Character3D, 0d, 0d, 0d);
     }
     protected override void InitializeLimbs()
     {

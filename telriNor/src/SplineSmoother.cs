@@ -14,9 +14,9 @@ public abstract class SplineSmoother
     /// These hold half the given angle, in the units GetShortestAngleBetween returns. Pi evaluates
     /// to about 1.5708, HalfPi to about 0.7854 and QuarterPi to about 0.3927.
     /// </summary>
-    public static readonly float Pi = GetShortestRotationAngle(3.1415927f);
-    public static readonly float HalfPi = GetShortestRotationAngle(1.5707964f);
-    public static readonly float QuarterPi = GetShortestRotationAngle(0.7853982f);
+    public static readonly float Pi = GetShortestRotationAngle(MathHelper.Pi);
+    public static readonly float HalfPi = GetShortestRotationAngle(MathHelper.PiOver2);
+    public static readonly float QuarterPi = GetShortestRotationAngle(MathHelper.PiOver4);
 
     public Quaternion[] SmoothRotations(Quaternion[] rotations)
     {

@@ -18,7 +18,7 @@ public sealed class StepSolver : SurfaceGenerator
                 break;
             }
 
-            sampleIndex++;
-        } while (sampleIndex < dimension);
+            stepIndex++;
+        } while (stepIndex < dimension);
     }
 }

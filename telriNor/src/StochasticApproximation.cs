@@ -5,8 +5,6 @@ public sealed class StochasticApproximation : SurfaceGenerator
         // Each component is the base plus the scaled difference of two donor pairs.
         ResetSamples(aDimension);
 
-        int next;
-
         do
         {
             aTrial[coordinateIndex] = aBase[coordinateIndex] + aScale * (aDonors[0][coordinateIndex] + aDonors[1][coordinateIndex] - aDonors[2][coordinateIndex] - aDonors[3][coordinateIndex]);
@@ -18,8 +16,8 @@ public sealed class StochasticApproximation : SurfaceGenerator
             if (!(source.NextFraction() < aCrossoverRate))
                 break;
 
-            sampleIndex = next = sampleIndex + 1;
+            stepIndex++;
         }
-        while (next < aDimension);
+        while (stepIndex < aDimension);
     }
 }

@@ -4,10 +4,10 @@ public sealed class StochasticSmoother : SurfaceGenerator
 	{
 		ResetSamples(steps);
 
-		while (sampleIndex++ < steps)
+		while (stepIndex++ < steps)
 		{
 			// Each step is applied with probability endCondition. The last step is always applied.
-			if (source.NextFraction() < endCondition || sampleIndex == steps)
+			if (source.NextFraction() < endCondition || stepIndex == steps)
 			{
 				values[coordinateIndex] += speed * (targets[coordinateIndex] - values[coordinateIndex] + (deltas[0][coordinateIndex] - deltas[1][coordinateIndex]));
 			}

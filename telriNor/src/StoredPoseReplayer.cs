@@ -7,34 +7,34 @@ using telriNor.MotionCapture;
 /// </summary>
 internal sealed class StoredPoseReplayer : CameraCalibrationStep
 {
-    private readonly int[] 共通カメラビューIndexes;
-    private readonly Vector3[] offsetsFromVanishingPoints;
-    private readonly Quaternion[] offsetsFromVanishingDirections;
+    private readonly int[] attachedCameraIndices;
+    private readonly Vector3[] positionOffsets;
+    private readonly Quaternion[] rotationOffsets;
 
-    public StoredPoseReplayer(Project project, CharacterModel characterModel, int skipTagCount, float maxKeyPointsOffset, int[] 合成時にスキップするビューIndexes, int[] 共通カメラビューIndexes)
-        : base(project, characterModel, skipTagCount, maxKeyPointsOffset, 合成時にスキップするビューIndexes)
+    public StoredPoseReplayer(Project project, CharacterModel characterModel, int frameUpdateInterval, float errorThreshold, int[] cameraIndices, int[] attachedCameraIndices)
+        : base(project, characterModel, frameUpdateInterval, errorThreshold, cameraIndices)
     {
-        this.共通カメラビューIndexes = 共通カメラビューIndexes;
-        this.offsetsFromVanishingPoints = new Vector3[共通カメラビューIndexes.Length];
-        this.offsetsFromVanishingDirections = new Quaternion[共通カメラビューIndexes.Length];
+        this.attachedCameraIndices = attachedCameraIndices;
+        this.positionOffsets = new Vector3[attachedCameraIndices.Length];
+        this.rotationOffsets = new Quaternion[attachedCameraIndices.Length];
     }
 
     public override void Start()
     {
         // Offsets are stored in the reference camera's local frame, so they stay valid after any
         // rigid move of it.
-        var 共通カメラビューIndex = this.cameraIndices[this.cameraIndices.Length - 1];
-        var common = this.project.Cameras[共通カメラビューIndex];
+        var referenceIndex = this.cameraIndices[this.cameraIndices.Length - 1];
+        var common = this.project.Cameras[referenceIndex];
         var cr = common.Rotation;
         var cri = Quaternion.Inverse(cr);
         var cp = common.Position;
-        for (var vi = 0; vi < 共通カメラビューIndexes.Length; vi++)
+        for (var vi = 0; vi < attachedCameraIndices.Length; vi++)
         {
-            var cam = this.project.Cameras[共通カメラビューIndexes[vi]];
+            var cam = this.project.Cameras[attachedCameraIndices[vi]];
             // The relative rotation is inverse(reference) * camera, so reference * offset gives
             // the camera rotation back.
-            this.offsetsFromVanishingDirections[vi] = cri * cam.Rotation;
-            this.offsetsFromVanishingPoints[vi] = Vector3.Transform(cam.Position - cp, cri);
+            this.rotationOffsets[vi] = cri * cam.Rotation;
+            this.positionOffsets[vi] = Vector3.Transform(cam.Position - cp, cri);
         }
 
         CameraCalibrator.ResetFrameStats(this.project);
@@ -48,13 +48,13 @@ internal sealed class StoredPoseReplayer : CameraCalibrationStep
         var common = this.project.Cameras[this.cameraIndices[this.cameraIndices.Length - 1]];
         var cr = common.Rotation;
         var cp = common.Position;
-        for (var vi = 0; vi < 共通カメラビューIndexes.Length; vi++)
+        for (var vi = 0; vi < attachedCameraIndices.Length; vi++)
         {
-            var cam = this.project.Cameras[共通カメラビューIndexes[vi]];
+            var cam = this.project.Cameras[attachedCameraIndices[vi]];
             // This is the inverse of the capture in Start, applied to the reference camera's new
             // pose.
-            cam.Rotation = cr * this.offsetsFromVanishingDirections[vi];
-            cam.Position = cp + Vector3.Transform(this.offsetsFromVanishingPoints[vi], cr);
+            cam.Rotation = cr * this.rotationOffsets[vi];
+            cam.Position = cp + Vector3.Transform(this.positionOffsets[vi], cr);
         }
 
         CameraCalibrator.AllocateCameraResults(this.project);

@@ -267,7 +267,7 @@ public sealed class SummedAreaFilter : IDisposable
         return result;
     }
 
-    public Texture2D CreateIntegralImage(Texture2D input)
+    public Texture2D RestoreFromSummedArea(Texture2D input)
     {
         return DifferenceByFormat(input);
     }

@@ -5,7 +5,7 @@ public abstract class SurfaceGenerator
 {
     protected RandomSource2 source;
     protected int coordinateIndex;
-    protected int sampleIndex;
+    protected int stepIndex;
 
     public abstract void Generate(double scale, double crossoverRate, int dimension, double[] trial, double[] baseVector, double[][] donors);
 
@@ -18,6 +18,6 @@ public abstract class SurfaceGenerator
     protected void ResetSamples(int dimension)
     {
         coordinateIndex = source.NextIndex(dimension);
-        sampleIndex = 0;
+        stepIndex = 0;
     }
 }

@@ -78,7 +78,7 @@ internal sealed class SvdDecomposition
         {
             if (leftVectorsNeeded == 0)
             {
-                LinearAlgebra2.BidiagonalDecompose(ref matrix, rows, columns, ref tau);
+                LinearAlgebra2.QrDecomposeZeroBased(ref matrix, rows, columns, ref tau);
                 // Clears everything below the diagonal of the leading square block, so the square
                 // bidiagonalization sees only the upper triangle and none of what the first step
                 // left below it.
@@ -99,7 +99,7 @@ internal sealed class SvdDecomposition
             }
             else
             {
-                LinearAlgebra2.BidiagonalDecompose(ref matrix, rows, columns, ref tau);
+                LinearAlgebra2.QrDecomposeZeroBased(ref matrix, rows, columns, ref tau);
                 // Must run before the clearing loop, which overwrites the lower part of the matrix
                 // this call reads.
                 LinearAlgebra2.ComputeLeftVectors(ref matrix, rows, columns, ref tau, uColumns, ref u);
@@ -346,7 +346,7 @@ internal sealed class SvdDecomposition
                 SvdHouseholder.ExtractBidiagonalFull(ref matrix, columns, columns, ref isUpper, ref singularValues, ref superDiagonal);
                 if (additionalMemory < 1)
                 {
-                    SvdHouseholder.ApplyRightRotationsOffset(ref matrix, columns, columns, ref tauQ, ref u, rows, columns, true, false);
+                    SvdHouseholder.ApplyLeftRotationsOneBased(ref matrix, columns, columns, ref tauQ, ref u, rows, columns, true, false);
                     result = BidiagonalSolver.SolveOneBased(ref singularValues, superDiagonal, columns, isUpper, false, ref u, rows, ref matrix, 0, ref vt, vtColumns);
                 }
                 else
@@ -409,7 +409,7 @@ internal sealed class SvdDecomposition
                 LinearAlgebraKernels.TransposeMatrixInPlace(ref u, 1, uRows, 1, uColumns, ref work);
                 if (additionalMemory < 1)
                 {
-                    SvdHouseholder.ApplyRightRotationsBlocked(ref matrix, rows, rows, ref tauP, ref vt, rows, columns, false, true);
+                    SvdHouseholder.ApplyRightRotationsOneBased(ref matrix, rows, rows, ref tauP, ref vt, rows, columns, false, true);
                     result = BidiagonalSolver.SolveOneBased(ref singularValues, superDiagonal, rows, isUpper, false, ref matrix, 0, ref u, uRows, ref vt, columns);
                 }
                 else

@@ -722,7 +722,7 @@ internal  sealed class SvdHouseholder
 	/// Reads the column reflectors with 1-based indices and follows the same order rules as
 	/// ApplyLeftRotations.
 	/// </summary>
-	public static void ApplyRightRotationsOffset( ref double[,] matrix, int rows, int columns, ref double[] tau, ref double[,] target, int targetRows, int targetColumns, bool fromRight, bool transpose )
+	public static void ApplyLeftRotationsOneBased( ref double[,] matrix, int rows, int columns, ref double[] tau, ref double[,] target, int targetRows, int targetColumns, bool fromRight, bool transpose )
 	{
 		int i = 0;
 		int next = 0;
@@ -919,7 +919,7 @@ internal  sealed class SvdHouseholder
 	/// <summary>
 	/// Counterpart of ApplyRightRotations with 1-based indices and the same order rules.
 	/// </summary>
-	public static void ApplyRightRotationsBlocked( ref double[,] matrix, int rows, int columns, ref double[] tau, ref double[,] target, int targetRows, int targetColumns, bool fromRight, bool transpose )
+	public static void ApplyRightRotationsOneBased( ref double[,] matrix, int rows, int columns, ref double[] tau, ref double[,] target, int targetRows, int targetColumns, bool fromRight, bool transpose )
 	{
 		int i = 0;
 		int next = 0;

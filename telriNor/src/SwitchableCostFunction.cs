@@ -14,28 +14,28 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 
 	private CameraCaptureSession poseProvider;
 
-	private bool isOnset;
+	private bool usePrimary;
 
-	public SwitchableCostFunction(CharacterModel sensor, int renderTargetWidth, int cacheSize)
+	public SwitchableCostFunction(CharacterModel model, int renderTargetWidth, int cacheSize)
 	{
-		this.randomTutorialPoseProvider = new CameraCaptureSession(sensor, 256, ModelSkinner.SecondaryBoneNames);
-		this.randomOnsetPoseProvider = new CameraCaptureSession(sensor, 384, ModelSkinner.PrimaryBoneNames);
-		// Matches isOnset starting false, so the same session is active as after
+		this.randomTutorialPoseProvider = new CameraCaptureSession(model, 256, ModelSkinner.SecondaryMeshNames);
+		this.randomOnsetPoseProvider = new CameraCaptureSession(model, 384, ModelSkinner.PrimaryMeshNames);
+		// Matches usePrimary starting false, so the same session is active as after
 		// SetUsePrimary(false).
 		this.poseProvider = this.randomOnsetPoseProvider;
 	}
 
 	public bool GetUsePrimary()
 	{
-		return this.isOnset;
+		return this.usePrimary;
 	}
 
-	public void SetUsePrimary(bool isOnset)
+	public void SetUsePrimary(bool usePrimary)
 	{
-		this.isOnset = isOnset;
-		// True selects the 256 session with secondary bone names. False selects the 384 session
-		// with primary bone names.
-		this.poseProvider = ((!isOnset) ? this.randomOnsetPoseProvider : this.randomTutorialPoseProvider);
+		this.usePrimary = usePrimary;
+		// True selects the 256 session with secondary mesh names. False selects the 384 session
+		// with primary mesh names.
+		this.poseProvider = ((!usePrimary) ? this.randomOnsetPoseProvider : this.randomTutorialPoseProvider);
 	}
 
 	/// <summary>
@@ -168,10 +168,10 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 		return this.randomTutorialPoseProvider.Weights;
 	}
 
-	public void SetWeights(float[] distty)
+	public void SetWeights(float[] weights)
 	{
-		this.randomTutorialPoseProvider.Weights = distty;
-		this.randomOnsetPoseProvider.Weights = distty;
+		this.randomTutorialPoseProvider.Weights = weights;
+		this.randomOnsetPoseProvider.Weights = weights;
 	}
 
 	public override Pose3D GetCurrentPose() {
@@ -197,8 +197,8 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 	/// <summary>
 	/// Goes to the active session only.
 	/// </summary>
-	public override void ComputeCollisions(AnimationFrame[] frames, double[] pose) {
-		this.poseProvider.ComputeCollisions(frames, pose);
+	public override void ComputeCollisions(AnimationFrame[] frames, double[] results) {
+		this.poseProvider.ComputeCollisions(frames, results);
 	}
 
 	public override void PrepareFrame(int index, CharacterModel model) {
@@ -211,7 +211,7 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 	}
 
 	/// <summary>
-	/// Overrides the choice without changing isOnset. SelectActive restores the choice that isOnset
+	/// Overrides the choice without changing usePrimary. SelectActive restores the choice that usePrimary
 	/// implies.
 	/// </summary>
 	public void SelectPrimary()
@@ -221,6 +221,6 @@ public sealed class SwitchableCostFunction : EnergyFunctionBase
 
 	public void SelectActive()
 	{
-		this.poseProvider = this.isOnset ? this.randomTutorialPoseProvider : this.randomOnsetPoseProvider;
+		this.poseProvider = this.usePrimary ? this.randomTutorialPoseProvider : this.randomOnsetPoseProvider;
 	}
 }

@@ -6,14 +6,14 @@ using telriNor;
 /// </summary>
 internal sealed class TextValue : XmlDocumentBase
 {
-    private string activeKeyframeProperties;
+    private string text;
     public TextValue(System.Xml.XmlReader reader)
     {
         SetText(reader.ReadElementContentAsString());
     }
 
-    public string GetText() { return activeKeyframeProperties; }
-    public void SetText(string value) { activeKeyframeProperties = value; }
+    public string GetText() { return text; }
+    public void SetText(string value) { text = value; }
     public override void WriteXml(System.Xml.XmlWriter writer)
     {
         if(ReferenceEquals(writer, null))

@@ -9,8 +9,8 @@ public sealed class TextureBlendEffect2 : PostProcessEffect
 	protected EffectParameter BaseTextureParameter;
 	protected EffectParameter OverlayTextureParameter;
 
-	public TextureBlendEffect2(GraphicsDevice graphicsUniverse, string fileName, SurfaceFormat format, int maxVerticies, int maxMatrices)
-		: base(graphicsUniverse, fileName, format, maxVerticies, maxMatrices)
+	public TextureBlendEffect2(GraphicsDevice graphicsDevice, string effectName, SurfaceFormat format, int width, int height)
+		: base(graphicsDevice, effectName, format, width, height)
 	{
 		BaseTextureParameter = effect.Parameters["WorldPositionTexture"];
 		OverlayTextureParameter = effect.Parameters["WorldNormalTexture"];

@@ -14,8 +14,8 @@ public sealed class TextureOverlay : ShadedMesh
 {
     #region Fields
     private Texture2D _texture;
-    private DepthToColorEffect _scene;
-    private bool m_RegisterColorResolution;
+    private DepthToColorEffect _depthToColor;
+    private bool m_enabled;
     #endregion Fields
 
     #region Constructors
@@ -33,12 +33,12 @@ public sealed class TextureOverlay : ShadedMesh
     #region Properties
     public bool GetEnabled()
     {
-        return m_RegisterColorResolution;
+        return m_enabled;
     }
 
     public void SetEnabled(bool value)
     {
-        this.m_RegisterColorResolution = value;
+        this.m_enabled = value;
     }
     #endregion Properties
 
@@ -49,11 +49,11 @@ public sealed class TextureOverlay : ShadedMesh
         {
             // The effect is rebuilt only when the color image size changes, so the mapped output
             // always has the color image's resolution.
-            if (this._scene == null || this._scene.GetWidth() != colorTexture.Width || this._scene.GetHeight() != colorTexture.Height)
+            if (this._depthToColor == null || this._depthToColor.GetWidth() != colorTexture.Width || this._depthToColor.GetHeight() != colorTexture.Height)
             {
-                _scene = new DepthToColorEffect(device, SurfaceFormat.Vector4, colorTexture.Width, colorTexture.Height);
+                _depthToColor = new DepthToColorEffect(device, SurfaceFormat.Vector4, colorTexture.Width, colorTexture.Height);
             }
-            this._texture = this._scene.ApplyCalibration(undepthTexture, colorTexture, approximation);
+            this._texture = this._depthToColor.ApplyCalibration(undepthTexture, colorTexture, approximation);
         }
         else
         {
@@ -108,8 +108,8 @@ public sealed class TextureOverlay : ShadedMesh
         // the sign that comes from the corner order.
         var size = topLeft - bottomRight;
         size = Vector3.Transform(size, cameraRotationInvert);//Transform into the orientation of the camera
-        size.X = (float)Math.Abs(size.X);
-        size.Y = (float)Math.Abs(size.Y);
+        size.X = Math.Abs(size.X);
+        size.Y = Math.Abs(size.Y);
 
         // The half-size offset centres the quad on the view axis. For a 4 by 3 visible area it
         // spans x -2..2 and y -1.5..1.5 at z = -distance.
@@ -145,16 +145,16 @@ public sealed class TextureOverlay : ShadedMesh
     protected override SkinnedVertex2[] CreateVertices()
     {
         var v = new SkinnedVertex2[6];
-        var U = new Vector2(0, 0);
-        var V = new Vector2(1, 0);
-        var uv = new Vector2(0, 1);
-        var Vv = new Vector2(1, 1);
-        v[0].Position = new Vector3(0, 1, 0); v[0].TexCoord = U;
-        v[1].Position = new Vector3(1, 1, 0); v[1].TexCoord = V;
-        v[2].Position = new Vector3(1, 0, 0); v[2].TexCoord = Vv;
+        var texTopLeft = new Vector2(0, 0);
+        var texTopRight = new Vector2(1, 0);
+        var texBottomLeft = new Vector2(0, 1);
+        var texBottomRight = new Vector2(1, 1);
+        v[0].Position = new Vector3(0, 1, 0); v[0].TexCoord = texTopLeft;
+        v[1].Position = new Vector3(1, 1, 0); v[1].TexCoord = texTopRight;
+        v[2].Position = new Vector3(1, 0, 0); v[2].TexCoord = texBottomRight;
         v[3].Position = v[0].Position; v[3].TexCoord = v[0].TexCoord;
         v[4].Position = v[2].Position; v[4].TexCoord = v[2].TexCoord;
-        v[5].Position = new Vector3(0, 0, 0); v[5].TexCoord = uv;
+        v[5].Position = new Vector3(0, 0, 0); v[5].TexCoord = texBottomLeft;
 
         return v;
     }

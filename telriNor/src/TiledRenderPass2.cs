@@ -12,8 +12,8 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
 /// </summary>
 public sealed class TiledRenderPass2 : PostProcessEffect
 {
-    private int bufferSize;
-    private int cameraBufferSize;
+    private int columnCount;
+    private int rowCount;
     protected EffectParameter SourceParameter;
     protected EffectParameter SecondSourceParameter;
     protected EffectParameter ThirdSourceParameter;
@@ -31,19 +31,19 @@ public sealed class TiledRenderPass2 : PostProcessEffect
         // Tile column count, rounded up so a partial column at the right edge still gets a tile.
         // For example, a 1920-wide camera buffer with a 512-wide filter gives ceil(3.75) = 4
         // columns.
-        bufferSize = (int)Math.Ceiling((double)cameraBufferWidth / (double)jointFilterWidth);
+        columnCount = (int)Math.Ceiling((double)cameraBufferWidth / (double)jointFilterWidth);
         // Tile row count, also rounded up. For example, 1080 rows with a 424-high filter gives
         // ceil(2.55) = 3 rows, so 4 x 3 = 12 tiles in all.
-        cameraBufferSize = (int)Math.Ceiling((double)cameraBufferHeight / (double)jointFilterHeight);
+        rowCount = (int)Math.Ceiling((double)cameraBufferHeight / (double)jointFilterHeight);
         // The quad count must equal columns times rows. Every tileIndex built below falls in
         // 0..count-1 and needs its own slot.
-        sampler = new QuadRenderer(graphicsDevice, target.Width, target.Height, bufferSize * cameraBufferSize);
+        sampler = new QuadRenderer(graphicsDevice, target.Width, target.Height, columnCount * rowCount);
         // Always sits at the target origin. Each tile is drawn over the same corner, and the
         // additive blend in RenderTiles sums the tiles instead of placing them side by side.
         Rectangle customViewportRect = new Rectangle(0,0,0,0);
         Rectangle customCameraBufferRect;
         customCameraBufferRect = new Rectangle();
-        for (int i = 0; i < bufferSize; i++)
+        for (int i = 0; i < columnCount; i++)
         {
             // Reset on every column because the clamp below shrinks the width for the last column
             // only.
@@ -56,7 +56,7 @@ public sealed class TiledRenderPass2 : PostProcessEffect
                 // = 384 pixels wide.
                 customCameraBufferRect.Width = cameraBufferWidth - customCameraBufferRect.X;
             }
-            for (int j = 0; j < cameraBufferSize; j++)
+            for (int j = 0; j < rowCount; j++)
             {
                 // Reset on every row because the previous pass may have clamped it for the bottom
                 // row.
@@ -73,7 +73,7 @@ public sealed class TiledRenderPass2 : PostProcessEffect
                 customViewportRect.Width = customCameraBufferRect.Width;
                 customViewportRect.Height = customCameraBufferRect.Height;
                 // Column-major index. With 3 rows, column 2, row 1 gives 3 * 2 + 1 = 7.
-                int tileIndex = (cameraBufferSize * i) + j;
+                int tileIndex = (rowCount * i) + j;
                 sampler.BuildQuad(cameraBufferWidth, cameraBufferHeight, customViewportRect, customCameraBufferRect, tileIndex);
             }
         }
@@ -147,8 +147,7 @@ public sealed class TiledRenderPass2 : PostProcessEffect
     {
         RenderTiles(smooth,colors,density);
         device.SetRenderTarget(0, null);
-        Texture2D texture = target.GetTexture();
-        return texture;
+        return target.GetTexture();
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 static class TokenKinds
 {
-    public static MetadataTokenKind AlphaOf(int token)
+    public static MetadataTokenKind KindOf(int token)
     {
         // Keeps only the top byte: for example, 0x06000012 gives 0x06000000.
         return (MetadataTokenKind)(token & unchecked((int)0xFF000000));

@@ -1,8 +1,8 @@
 internal sealed class ToleranceDefaults : SettingsBase
 {
-	protected override void Initialize(CharacterModel a)
+	protected override void Initialize(CharacterModel model)
 	{
-		base.Initialize(a);
+		base.Initialize(model);
 		// Both tolerances default to 0.0001, applied after the base defaults so they take
 		// precedence.
 		armRadius = 0.0001f;

@@ -25,52 +25,50 @@ public class TrackingPoseFilter : PoseRetargeter    {
         return 100;
     }
     public override int GetParameterCount() {
-        int hc = base.GetParameterCount();
         // Each entry in Bones adds two parameters to the base count. With Bones null (head
         // tracking off) only the base count remains; one head bone adds 2.
-        return hc + ((this.Bones == null) ? 0 : (this.Bones.Length * 2));
+        return base.GetParameterCount() + ((this.Bones == null) ? 0 : (this.Bones.Length * 2));
     }
-    protected override void Initialize(CharacterModel ik) {
+    protected override void Initialize(CharacterModel model) {
         // All cost terms are cleared first, so only distance and pose count here whatever was set
         // before, and orientation stays off.
-        ik.CostFunction.SelectActive();
-        ik.CostFunction.SetFlagOne(true);
-        ik.CostFunction.SetFlagFour(true);
-        ik.CostFunction.SetFlagFive(false);
-        this.Source = new PoseTracker(ik.Character3D, this.Tolerance, this.Tolerance, this.Tolerance);
-        this.Source.AddBone(ik.Character3D.Root, 0.1f, (float)this.RootWeight, 0.1f);
-        this.Source.AddBone(ik.Character3D.Chest, 0.1f, 0.1f, 0.1f);
-        if (ik.ShoulderTrackingEnabled) {
-            this.Source.AddBone(ik.Character3D.RClavicle, 0f, 0f, 0.3f);
-            this.Source.AddBone(ik.Character3D.LClavicle, 0f, 0f, 0.3f);
+        model.CostFunction.SelectActive();
+        model.CostFunction.SetFlagOne(true);
+        model.CostFunction.SetFlagFour(true);
+        model.CostFunction.SetFlagFive(false);
+        this.Source = new PoseTracker(model.Character3D, this.Tolerance, this.Tolerance, this.Tolerance);
+        this.Source.AddBone(model.Character3D.Root, 0.1f, this.RootWeight, 0.1f);
+        this.Source.AddBone(model.Character3D.Chest, 0.1f, 0.1f, 0.1f);
+        if (model.ShoulderTrackingEnabled) {
+            this.Source.AddBone(model.Character3D.RClavicle, 0f, 0f, 0.3f);
+            this.Source.AddBone(model.Character3D.LClavicle, 0f, 0f, 0.3f);
         }
         // Depends on the child bone's rotation in the current frame of the Context cost function,
         // so it changes with the pose at initialisation.
-        float LShoulderWeightPeriphery = this.ComputeShoulderWeight(ik.Character3D.LShoulder);
-        this.Source.AddBone(ik.Character3D.LShoulder, LShoulderWeightPeriphery, (float)this.DefaultWeight, (float)this.DefaultWeight);
-        float RShoulderWeightPeriphery = this.ComputeShoulderWeight(ik.Character3D.RShoulder);
-        this.Source.AddBone(ik.Character3D.RShoulder, RShoulderWeightPeriphery, (float)this.DefaultWeight, (float)this.DefaultWeight);
-        this.Source.AddBone(ik.Character3D.LForearm, 0f, (float)this.DefaultWeight, 0f);
-        this.Source.AddBone(ik.Character3D.RForearm, 0f, (float)this.DefaultWeight, 0f);
-        this.Source.AddBone(ik.Character3D.LThigh, (float)this.DefaultWeight, (float)this.DefaultWeight, (float)this.DefaultWeight);
-        this.Source.AddBone(ik.Character3D.RThigh, (float)this.DefaultWeight, (float)this.DefaultWeight, (float)this.DefaultWeight);
-        this.Source.AddBone(ik.Character3D.LShin, 0f, (float)this.DefaultWeight, 0f);
-        this.Source.AddBone(ik.Character3D.RShin, 0f, (float)this.DefaultWeight, 0f);
-        if (ik.FootTrackingEnabled) {
-            this.Source.AddBone(ik.Character3D.LFoot, this.FootWeight, this.FootWeight, 0f);
-            this.Source.AddBone(ik.Character3D.RFoot, this.FootWeight, this.FootWeight, 0f);
+        float LShoulderWeightPeriphery = this.ComputeShoulderWeight(model.Character3D.LShoulder);
+        this.Source.AddBone(model.Character3D.LShoulder, LShoulderWeightPeriphery, this.DefaultWeight, this.DefaultWeight);
+        float RShoulderWeightPeriphery = this.ComputeShoulderWeight(model.Character3D.RShoulder);
+        this.Source.AddBone(model.Character3D.RShoulder, RShoulderWeightPeriphery, this.DefaultWeight, this.DefaultWeight);
+        this.Source.AddBone(model.Character3D.LForearm, 0f, this.DefaultWeight, 0f);
+        this.Source.AddBone(model.Character3D.RForearm, 0f, this.DefaultWeight, 0f);
+        this.Source.AddBone(model.Character3D.LThigh, this.DefaultWeight, this.DefaultWeight, this.DefaultWeight);
+        this.Source.AddBone(model.Character3D.RThigh, this.DefaultWeight, this.DefaultWeight, this.DefaultWeight);
+        this.Source.AddBone(model.Character3D.LShin, 0f, this.DefaultWeight, 0f);
+        this.Source.AddBone(model.Character3D.RShin, 0f, this.DefaultWeight, 0f);
+        if (model.FootTrackingEnabled) {
+            this.Source.AddBone(model.Character3D.LFoot, this.FootWeight, this.FootWeight, 0f);
+            this.Source.AddBone(model.Character3D.RFoot, this.FootWeight, this.FootWeight, 0f);
         }
-        this.HeadAngleRadians = MathHelper.ToRadians((float)this.DefaultWeight);
-        if (ik.HeadTrackingEnabled)
+        this.HeadAngleRadians = MathHelper.ToRadians(this.DefaultWeight);
+        if (model.HeadTrackingEnabled)
         {
-            Bone3D[] array = new Bone3D[]
+            this.Bones = new Bone3D[]
             {
-                ik.Character3D.Head
+                model.Character3D.Head
             };
-            this.Bones = array;
         }
         // Runs last, once Source and Bones are filled in.
-        base.Initialize(ik);
+        base.Initialize(model);
     }
     protected float ComputeShoulderWeight(Bone3D bone) {
         Microsoft.Xna.Framework.Vector3 bone_dir = bone.Limit.BoneDirection;
@@ -81,27 +79,27 @@ public class TrackingPoseFilter : PoseRetargeter    {
         float weight = 1 + 2*(float)Math.Exp(-angle*angle/400);
         return weight;
     }
-    public override void ApplyParameters(double[] initialPose, AnimationFrame plugInIKApply) {
-        base.ApplyParameters(initialPose, plugInIKApply);
-        this.AlignChest(plugInIKApply);
+    public override void ApplyParameters(double[] parameters, AnimationFrame frame) {
+        base.ApplyParameters(parameters, frame);
+        this.AlignChest(frame);
         // Clavicles get their own bone terms when shoulder tracking is on, so they are aligned
         // here only when it is off.
         if (!this.Context.ShoulderTrackingEnabled) {
-            this.AlignClavicles(plugInIKApply);
+            this.AlignClavicles(frame);
         }
         if (this.Context.HeadTrackingEnabled) {
-            this.ApplyPositions(initialPose, plugInIKApply, this.HeadAngleRadians);
+            this.ApplyPositions(parameters, frame, this.HeadAngleRadians);
             // After positions are applied, the neck takes the head's rotation, so both end with
             // the same rotation.
-            plugInIKApply.pose.Rotations[this.Context.Character3D.Neck.Index] = plugInIKApply.pose.Rotations[this.Context.Character3D.Head.Index];
+            frame.pose.Rotations[this.Context.Character3D.Neck.Index] = frame.pose.Rotations[this.Context.Character3D.Head.Index];
         }
     }
-    public override void OnBindPose(Pose3D previous) {
-        base.OnBindPose(previous);
+    public override void OnBindPose(Pose3D pose) {
+        base.OnBindPose(pose);
     }
-    public override void OnPoseApplied(Pose3D previous) {
-        this.AlignFeet(previous);
-        this.AlignToes(previous);
-        this.ResetHands(previous);
+    public override void OnPoseApplied(Pose3D pose) {
+        this.AlignFeet(pose);
+        this.AlignToes(pose);
+        this.ResetHands(pose);
     }
 }

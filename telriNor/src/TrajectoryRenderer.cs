@@ -16,18 +16,18 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
     public TimelineClip activeClip;
     public TimelineClip blendClip;
 
-    public override void Initialize(Scene device)
+    public override void Initialize(Scene scene)
     {
         poseSequence = null;
         
-        base.Initialize(device);
+        base.Initialize(scene);
 
         this.Tint = Color.Red;
         // Hidden by default. Draw also requires isEnabled and a non-empty pose sequence.
         this.IsVisible = false;
     }
 
-    public override void Update(Scene device)
+    public override void Update(Scene scene)
     {}
 
     public override void Draw(Scene scene)
@@ -52,10 +52,10 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
 
             var min_color = Color.Pink.ToVector4();
 
-            var shrink = 0f;
+            var outsideAlpha = 0f;
             // Shrink is the alpha for poses outside both clips. It stays 0 when a blend clip spans
             // 3 or more frames, so those poses are dropped by the alpha check below.
-            if (blendClip == null || (blendClip.EndFrame - blendClip.BeginFrame) < 3) { shrink = 0.7f; }
+            if (blendClip == null || (blendClip.EndFrame - blendClip.BeginFrame) < 3) { outsideAlpha = 0.7f; }
 
             for (var i = 0; i < poseSequence.GetCount(); i++)
             {
@@ -86,13 +86,12 @@ public sealed class TrajectoryRenderer : InstancedMeshRenderer
                     chart.World = Matrix.CreateScale(0.4f, scale_factor, 0.4f) *
                                   rot_mat * Matrix.CreateTranslation(pre_pos);
                     chart.Tint = min_color;
-                    chart.Tint.W = shrink;
+                    chart.Tint.W = outsideAlpha;
                     // The bounds are strict, so the BeginFrame and EndFrame poses themselves are
                     // not tinted.
                     if (blendClip != null && i > blendClip.BeginFrame && i < blendClip.EndFrame)
                     {
-                        var col2 = Color.Pink;
-                        chart.Tint = col2.ToVector4();
+                        chart.Tint = Color.Pink.ToVector4();
                         chart.Tint.W = 0.7f;
                     }
 

@@ -12,7 +12,7 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
   float[] Stretches;
   Texture2D[] mTextures;
-  Texture2D[] mTextures2;
+  Texture2D[] mBackTextures;
   float PI45 = MathHelper.ToRadians(20);
 
   public TwistEnergyCalculator(CharacterModel character)
@@ -35,12 +35,12 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
   public override Texture2D[] GetBackTargets()
   {
-    return mTextures2;
+    return mBackTextures;
   }
 
   public override void SetBackTargets(Texture2D[] value)
   {
-    mTextures2 = value;
+    mBackTextures = value;
   }
 
 
@@ -75,17 +75,17 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
 
     if (Frame.pose != null)
     {
-      GetStretchAmount(Character.Character3D.LShoulder);
-      GetStretchAmount(Character.Character3D.RShoulder);
-      GetStretchAmount(Character.Character3D.LThigh);
-      GetStretchAmount(Character.Character3D.RThigh);
+      UpdateStretch(Character.Character3D.LShoulder);
+      UpdateStretch(Character.Character3D.RShoulder);
+      UpdateStretch(Character.Character3D.LThigh);
+      UpdateStretch(Character.Character3D.RThigh);
     }
     #endregion
 
 
   }
 
-  void GetStretchAmount(Bone3D bone)
+  void UpdateStretch(Bone3D bone)
   {
     Vector3 myDir = bone.Limit.BoneDirection;
     // Needs at least one child bone; only the first child decides the weight.
@@ -152,9 +152,9 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
     if (Stretches[bone.Index] > 0)
     {
       float twist = bone.Limit.GetTwist(pose.Rotations[bone.Index]);
-      float riseFall = 1;
+      float directionFactor = 1;
       if (IsInRightDirection(bone, twist))
-        riseFall = 10f;
+        directionFactor = 10f;
 
       float amount = Math.Abs(twist);
       result = amount * Stretches[bone.Index];
@@ -164,7 +164,7 @@ public sealed class TwistEnergyCalculator : EnergyFunctionBase
       // Dividing by PiOver4 then squaring means a twist of pi/4 scores 1 and pi/2 scores 4, before
       // the direction factor of 10.
       result *= result;
-      result *= riseFall;
+      result *= directionFactor;
 
     }
     return result;

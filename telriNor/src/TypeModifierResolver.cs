@@ -28,22 +28,22 @@ internal static class TypeModifierResolver
             {
                 kinds.Push(new PoseClip
                 {
-                    Joint = Joint.SizeOfArray,
-                    Index = type.GetArrayRank(),
+                    Kind = Joint.SizeOfArray,
+                    Rank = type.GetArrayRank(),
                 });
             }
             else if (type.IsByRef)
             {
                 kinds.Push(new PoseClip
                 {
-                    Joint = Joint.SizeOfRef
+                    Kind = Joint.SizeOfRef
                 });
             }
             else if (type.IsPointer)
             {
                 kinds.Push(new PoseClip
                 {
-                    Joint = Joint.SizeOfPointer
+                    Kind = Joint.SizeOfPointer
                 });
             }
             else break;
@@ -62,18 +62,18 @@ internal static class TypeModifierResolver
         {
             var kind = kinds.Pop();
 
-            switch (kind.Joint)
+            switch (kind.Kind)
             {
                 case Joint.SizeOfArray:
                     // Rank 1 uses the parameterless overload because MakeArrayType(1) gives a
                     // multi-dimensional rank-one type, not T[].
-                    if (kind.Index == 1)
+                    if (kind.Rank == 1)
                     {
                         result = result.MakeArrayType();
                     }
                     else
                     {
-                        result = result.MakeArrayType(kind.Index);
+                        result = result.MakeArrayType(kind.Rank);
                     }
                     break;
                 case Joint.SizeOfRef:

@@ -9,29 +9,29 @@ using Microsoft.Xna.Framework;
 internal sealed class VideoFrameExporter : Stage
 {
     private VideoRecorder encoder;
-    ResolveTexture2D dualCamRT;
+    ResolveTexture2D backBufferCopy;
     byte[] data;
     RenderTarget2D destRT;
     int frameWidth, frameHeight;
     int beginFrame, endFrame;
 
-    public VideoFrameExporter(MocapContext ctx, string filePath, TimelineClip c)
+    public VideoFrameExporter(MocapContext ctx, string filePath, TimelineClip clip)
         : base(ctx)
     {
         // Without a clip, the project's region of interest sets the range.
-        if (c == null)
+        if (clip == null)
         {
             beginFrame = ctx.Project.RegionOfInterest.BeginFrame;
             endFrame = ctx.Project.RegionOfInterest.EndFrame;
         }
         else
         {
-            beginFrame = c.BeginFrame;
-            endFrame = c.EndFrame;
+            beginFrame = clip.BeginFrame;
+            endFrame = clip.EndFrame;
         }
 
         // Sized to the back buffer so ResolveBackBuffer can copy all of it.
-        dualCamRT = new ResolveTexture2D(
+        backBufferCopy = new ResolveTexture2D(
             ctx.GraphicsDevice,
             ctx.GraphicsDevice.PresentationParameters.BackBufferWidth,
             ctx.GraphicsDevice.PresentationParameters.BackBufferHeight,
@@ -74,7 +74,7 @@ internal sealed class VideoFrameExporter : Stage
 
         frameHeight = vp.Height;
         // The viewport-sized region is stretched to 640×480, so the aspect ratio is not kept.
-        Context.GraphicsDevice.ResolveBackBuffer(dualCamRT);
+        Context.GraphicsDevice.ResolveBackBuffer(backBufferCopy);
         Context.GraphicsDevice.SetRenderTarget(0, destRT);
         Context.GraphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.Color.Black);
         Context.Scene.SpriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.SaveState);
@@ -95,7 +95,7 @@ internal sealed class VideoFrameExporter : Stage
 
     protected void CopyResolvedTexture()
     {
-        DrawTextureToTarget(dualCamRT, new Rectangle(0, 0, frameWidth, frameHeight));
+        DrawTextureToTarget(backBufferCopy, new Rectangle(0, 0, frameWidth, frameHeight));
     }
 
     protected void DrawTextureToTarget(Texture2D texture, Rectangle source)

@@ -135,7 +135,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 	/// </summary>
 	public void UploadPoses(AnimationFrame[] poses)
 	{
-		bool externalPoseImageNullCheck = true;
+		bool noPoseHasCameras = true;
 		for (int i = 0; i < poses.Length; i++)
 		{
 			if (poses[i].pose == null)
@@ -144,7 +144,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			}
 			if(poses[i].cameras!=null)
 			{
-				externalPoseImageNullCheck = false;
+				noPoseHasCameras = false;
 			}
 		}
 		
@@ -152,7 +152,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 
 		// The atlas is built only when no frame brings its own cameras. Otherwise the blur pass
 		// keeps the texture it already had.
-		if (externalPoseImageNullCheck)
+		if (noPoseHasCameras)
 		{
 			Texture2D posesRenderTarget = this.renderer.batchSkinning.AbsPoseBatch.WeightTarget.GetTexture();
 			Texture2D posesStitched = this.atlasRenderer.Render(posesRenderTarget, this.cameras, poses.Length);
@@ -195,21 +195,21 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 
 		// Chosen once for all poses. A single frame with its own appearance or cameras sends every
 		// batch down the per-pose path.
-		bool useExternalImages = IsUniformBatch(poses);
+		bool isUniformBatch = IsUniformBatch(poses);
 
 		// Batch count rounds up: 70 poses with batchSize 32 give 3 batches, and the last one holds
 		// 6.
-		int renderTargetIndex = poses.Length / this.batchSize;
+		int batchCount = poses.Length / this.batchSize;
 		if (poses.Length % this.batchSize > 0)
 		{
-			renderTargetIndex++;
+			batchCount++;
 		}
-		for(int i=0; i<renderTargetIndex; i++)
+		for(int i=0; i<batchCount; i++)
 		{
 			int currentBatchStart = this.batchSize * i;
 			int currentBatchLength = System.Math.Min(this.batchSize, poses.Length - currentBatchStart);
 			RenderTarget2D renderResult;
-			if (useExternalImages)
+			if (isUniformBatch)
 			{
 				renderResult = this.RenderUniformBatch(poses, currentBatchStart, currentBatchLength);
 			}
@@ -220,23 +220,23 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 
 			// The tile offset is poses per channel times the batch index. With batchSize 64 and 4
 			// masks, batch 2 starts at 32.
-			int hardcodedChannelCount = this.batchSize / this.channelMasks.Length;
-			int subBatchStart = hardcodedChannelCount * i;
+			int posesPerChannel = this.batchSize / this.channelMasks.Length;
+			int subBatchStart = posesPerChannel * i;
 			this.tileRenderer.DrawTile((TextureSurface)renderResult, subBatchStart);
 		}
 	}
 
 	private static bool IsUniformBatch(AnimationFrame[] poses)
 	{
-		bool useExternalImages = true;
+		bool isUniformBatch = true;
 		for (int i = 0; i < poses.Length; i++)
 		{
 			if (poses[i].appearance != null || poses[i].cameras != null)
 			{
-				useExternalImages = false;
+				isUniformBatch = false;
 			}
 		}
-		return useExternalImages;
+		return isUniformBatch;
 	}
 
 	/// <summary>
@@ -318,9 +318,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 		// Capped at one channel's tile count, since later poses reuse the same tiles in other
 		// channels.
 		int renderedImageCount = System.Math.Min(currentBatchLength, this.tileRows * this.tilesPerRow);
-		RenderTarget2D renderTarget = this.blurPass.RenderPrimaryPass((TextureSurface)this.sceneTarget, renderedImageCount);
-
-		return renderTarget;
+		return this.blurPass.RenderPrimaryPass((TextureSurface)this.sceneTarget, renderedImageCount);
 	}
 	
 	/// <summary>
@@ -371,8 +369,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 		int renderedImageCount = System.Math.Min(currentBatchLength, this.tileRows * this.tilesPerRow);
 		// Integer division gives the batch index passed to the atlas lookup.
 		float normalizationCoefficient = this.atlasRenderer.GetWrappedIndex(startPoseIndex / this.batchSize, this.activeCameraIndex);
-		RenderTarget2D renderTarget = this.blurPass.RenderScaledPass((TextureSurface)this.sceneTarget, renderedImageCount, normalizationCoefficient);
-		return renderTarget;
+		return this.blurPass.RenderScaledPass((TextureSurface)this.sceneTarget, renderedImageCount, normalizationCoefficient);
 	}
 
 	/// <summary>
@@ -478,9 +475,9 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 	}
 	
 	[System.Runtime.CompilerServices.SpecialName]
-	public override void PrepareFrame(int value, CharacterModel p)
+	public override void PrepareFrame(int index, CharacterModel model)
 	{
-		base.PrepareFrame(value, p);
+		base.PrepareFrame(index, model);
 		// Sensor textures are resolved before the scene is prepared.
 		this.UpdateSensorTextures();
 		this.PrepareScene();
@@ -623,8 +620,8 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 		this.renderer.SetForegroundTexture(foregroundTexture);
 		this.PrepareScene();
 		this.UploadPoses(poses);
-		bool useExternalImages = IsUniformBatch(poses);
-		if (useExternalImages)
+		bool isUniformBatch = IsUniformBatch(poses);
+		if (isUniformBatch)
 		{
 			this.RenderUniformBatch(poses, startPoseIndex, currentBatchLength);
 		}
@@ -633,8 +630,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			this.RenderPerPoseBatch(poses, startPoseIndex, currentBatchLength);
 		}
 		this.model.GraphicsDevice.SetRenderTarget(0, null);
-		Texture2D allRT = this.sceneTarget.GetTexture();
-		return allRT;
+		return this.sceneTarget.GetTexture();
 	}
 
 	public double ScoreSinglePose(AnimationFrame pose)
@@ -708,8 +704,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			for (int i = 0; i < prefilteredRenderedRGBA.Length; i++)
 			{
 				float color_R = prefilteredRenderedRGBA[i].ToVector4().X;
-				float temp = (color_R - this.neutralLevel) * 2f;
-				returnValue += temp;
+				returnValue += (color_R - this.neutralLevel) * 2f;
 			}
 			returnValue /= (float)prefilteredRenderedRGBA.Length;
 		}
@@ -719,9 +714,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			allRT.GetData<HalfVector4>(0, new Rectangle?(rect), prefilteredRenderedRGBA, 0, prefilteredRenderedRGBA.Length);
 			for (int i = 0; i < prefilteredRenderedRGBA.Length; i++)
 			{				
-				float temp;
-				temp = prefilteredRenderedRGBA[i].ToVector4().X;
-				returnValue += temp;
+				returnValue += prefilteredRenderedRGBA[i].ToVector4().X;
 			}
 			returnValue /= (float)prefilteredRenderedRGBA.Length;
 		}
@@ -731,9 +724,7 @@ public sealed class VideoFrameRenderer : EnergyFunctionBase
 			allRT.GetData<Microsoft.Xna.Framework.Vector4>(0, new Rectangle?(rect), prefilteredRenderedRGBA, 0, prefilteredRenderedRGBA.Length);
 			for (int i = 0; i < prefilteredRenderedRGBA.Length; i++)
 			{				
-				float temp;
-				temp = prefilteredRenderedRGBA[i].X;
-				returnValue += temp;
+				returnValue += prefilteredRenderedRGBA[i].X;
 			}
 			returnValue /= (float)prefilteredRenderedRGBA.Length;
 		}

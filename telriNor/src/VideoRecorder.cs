@@ -132,7 +132,7 @@ public sealed class VideoRecorder
     {
         // A throwaway recorder supplies the compressed stream the dialog needs; it is released
         // below.
-        VideoRecorder recorder = new VideoRecorder(StringLookup.LoadString(-1634254807), 320, 240, TimeSpan.FromSeconds((double) (1.0 / 30.0)));
+        VideoRecorder recorder = new VideoRecorder(StringLookup.LoadString(-1634254807), 320, 240, TimeSpan.FromSeconds(1.0 / 30.0));
         AviNative.PackedCompressionOptions options = new AviNative.PackedCompressionOptions {
             FccType = (uint) AviNative.VideoStreamKind,
             FccHandler = codec,

@@ -25,7 +25,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 		channelMasks = new ColorWriteChannels[] { ColorWriteChannels.Red, ColorWriteChannels.Green, ColorWriteChannels.Blue, ColorWriteChannels.Alpha };
 		batchSize = Columns * Rows * channelMasks.Length;
 		batchCount = (int)Math.Ceiling((double)poseCount / batchSize);
-		tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", CameraViews.Count * batchCount * Columns * Rows, SurfaceFormat.Vector4, Options.GetWidth(), Options.GetHeight(), 1);
+		tileRenderer = new ScreenSpaceTileRenderer(model.GraphicsDevice, "TileSum", CameraViews.Count * batchCount * Columns * Rows, SurfaceFormat.Vector4, TileSumPass.GetWidth(), TileSumPass.GetHeight(), 1);
 	}
 
 	protected override SurfaceFormat GetFormat(int index)
@@ -202,7 +202,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 		scene.GraphicsDevice.RenderState.DepthBufferEnable = false;
 		scene.GraphicsDevice.DepthStencilBuffer = null;
 		int tileCount = Math.Min(count, Rows * Columns);
-		return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
+		return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
 	}
 	 private RenderTarget2D RenderPerFramePass(int view, AnimationFrame[] frames, int first, int count)
 	{
@@ -256,7 +256,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 		scene.GraphicsDevice.DepthStencilBuffer = null;
 
 		int tileCount = Math.Min(count, Rows * Columns);
-		return Options.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
+		return TileSumPass.RenderPrimaryPass((TextureSurface)OutputTarget, tileCount);
 	}
 	/// <summary>
 	/// Builds a one-pixel-wide texture mapping each tile row to four pose indices, one per channel.
@@ -265,7 +265,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 	/// </summary>
 	public override void OnPrepare()
 	{
-		int[,] indices = new int[channelMasks.Length, ((RenderTarget)tileRenderer.GetTarget()).Height];
+		int[,] indices = new int[channelMasks.Length, tileRenderer.GetTarget().Height];
 		int batch = 0;
 		while (batch < batchCount)
 		{
@@ -307,7 +307,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 			cameraIndex = cameraIndex + 1;
 		}
 
-		Vector4[] indexData = new Vector4[((RenderTarget)tileRenderer.GetTarget()).Height];
+		Vector4[] indexData = new Vector4[tileRenderer.GetTarget().Height];
 		int i = 0;
 		while (i < indexData.Length)
 		{
@@ -350,8 +350,7 @@ public sealed class ViewTileRenderer : ProjectorBase
 		}
 
 		scene.GraphicsDevice.SetRenderTarget(0, null);
-		Texture2D texture = OutputTarget.GetTexture();
-		return texture;
+		return OutputTarget.GetTexture();
 	}
 	/// <summary>
 	/// Only the first channel is taken as the sample cost.

@@ -8,9 +8,9 @@ internal sealed class WorkerDispatcher
         ThreadPool.GetMaxThreads(out int _, out int maxIoThreads);
         // At least 8 writers are always created, more if the thread pool's minimum worker count is
         // higher.
-        int processorCount = System.Math.Max(minWorkerThreads, 8);
+        int writerCount = System.Math.Max(minWorkerThreads, 8);
 
-        writers = new AsyncFrameWriter[processorCount];
+        writers = new AsyncFrameWriter[writerCount];
 
         for (var i = 0; i < writers.Length; i++)
         {

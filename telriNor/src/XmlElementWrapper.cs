@@ -14,19 +14,19 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
     /// <summary>
     /// Reads a wrapper from XML.
     /// </summary>
-    /// <param name="xmlElement">Xml element</param>
-    public XmlElementWrapper(XmlReader xmlElement)
+    /// <param name="reader">Xml element</param>
+    public XmlElementWrapper(XmlReader reader)
     {
-        if (xmlElement == null)
+        if (reader == null)
             throw new ArgumentNullException("xmlElement");
 
         // The reader must be positioned on a TimelineTrackSet element.
-        ExpectElement(xmlElement, "TimelineTrackSet");
+        ExpectElement(reader, "TimelineTrackSet");
 
         // Each TimelineTrack child replaces the payload, so with several only the last is kept; a
         // set without one leaves the payload null.
-        ReadChildElements(xmlElement, new System.Collections.Generic.Dictionary<string, Action>{
-            {"TimelineTrack", delegate { this.SetPayload(new Group(xmlElement)); }}
+        ReadChildElements(reader, new System.Collections.Generic.Dictionary<string, Action>{
+            {"TimelineTrack", delegate { this.SetPayload(new Group(reader)); }}
         });
     }
 
@@ -51,17 +51,17 @@ internal sealed class XmlElementWrapper : XmlDocumentBase
     /// <summary>
     /// Serializes the wrapper to the stream.
     /// </summary>
-    /// <param name="stream">Destination stream</param>
-    public override void WriteXml(XmlWriter stream)
+    /// <param name="writer">Destination stream</param>
+    public override void WriteXml(XmlWriter writer)
     {
-        if (stream == null)
+        if (writer == null)
         {
             throw new ArgumentNullException("stream");
         }
 
-        stream.WriteStartElement("TimelineTrackSet");
-        WriteObject(stream, GetPayload());
-        stream.WriteEndElement();
+        writer.WriteStartElement("TimelineTrackSet");
+        WriteObject(writer, GetPayload());
+        writer.WriteEndElement();
     }
 
     public override bool Equals(object obj)

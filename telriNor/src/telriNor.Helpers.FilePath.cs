@@ -9,45 +9,45 @@ internal sealed class PathHelper
     /// <summary>
     /// Creates a relative path from one file or folder to another.
     /// </summary>
-    /// <param name="strPath">
+    /// <param name="fromPath">
     /// Contains the path that defines the start of the relative path.
     /// </param>
-    /// <param name="strFromPath">
+    /// <param name="toPath">
     /// Contains the path that defines the endpoint of the relative path.
     /// </param>
     /// <returns>
     /// The relative path from the start directory to the end path or
-    /// <c>strFromPath</c> if the paths are not related.
+    /// <c>toPath</c> if the paths are not related.
     /// </returns>
     /// <exception cref="ArgumentNullException">
-    /// <paramref name="strPath"/> or <paramref name="strFromPath"/> is <c>null</c>.
+    /// <paramref name="fromPath"/> or <paramref name="toPath"/> is <c>null</c>.
     /// </exception>
-    public static string MakeRelativePath(string strPath, string strFromPath)
+    public static string MakeRelativePath(string fromPath, string toPath)
     {
-        // strPath is the start and strFromPath is the end, despite the names.
-        if (strPath == null)
+        // fromPath is the start and toPath is the end.
+        if (fromPath == null)
             throw new ArgumentNullException("strPath");
 
-        if (strFromPath == null)
+        if (toPath == null)
             throw new ArgumentNullException("strFromPath");
 
         // Paths on different roots cannot be related, so the end path is returned unchanged.
-        bool isRooted = Path.IsPathRooted(strPath) && Path.IsPathRooted(strFromPath);
+        bool isRooted = Path.IsPathRooted(fromPath) && Path.IsPathRooted(toPath);
 
         if (isRooted)
         {
-            bool isDifferentRoot = string.Compare(Path.GetPathRoot(strPath),
-                Path.GetPathRoot(strFromPath), true) != 0;
+            bool isDifferentRoot = string.Compare(Path.GetPathRoot(fromPath),
+                Path.GetPathRoot(toPath), true) != 0;
 
             if (isDifferentRoot)
-                return strFromPath;
+                return toPath;
         }
 
         List<string> lstRelativePath = new List<string>();
         // Only DirectorySeparatorChar splits segments, and segments are compared
         // case-insensitively.
-        string[] strFromDirectories = strPath.Split(Path.DirectorySeparatorChar);
-        string[] strToDirectories = strFromPath.Split(Path.DirectorySeparatorChar);
+        string[] strFromDirectories = fromPath.Split(Path.DirectorySeparatorChar);
+        string[] strToDirectories = toPath.Split(Path.DirectorySeparatorChar);
 
         int nLenght = Math.Min(strFromDirectories.Length, strToDirectories.Length);
         int nLastCommonRoot = -1;
@@ -65,7 +65,7 @@ internal sealed class PathHelper
 
         // With not even the first segment in common, the end path is returned unchanged.
         if (nLastCommonRoot == -1)
-            return strFromPath;
+            return toPath;
 
         // Empty segments from a trailing separator add no "..". For example, "C:\a\b\" to
         // "C:\a\c\d.txt" gives "..\c\d.txt".

@@ -11,7 +11,7 @@ namespace telriNor.AnimationEditor
 {
     /// <summary>
     /// Moves the character root with a translation gizmo, and rotates the root through the
-    /// visualizer's refiner ring.
+    /// visualizer's dragger ring.
     /// </summary>
     public class MoveTool : ToolBase
     {
@@ -49,19 +49,19 @@ namespace telriNor.AnimationEditor
                 point = animationEditor.ToBackBufferCoords(e.Location);
                 SceneComponent handler = scene.HitTest(point);
 
-                // Compares references, whatever equality operators apply. The refiner is tested
+                // Compares references, whatever equality operators apply. The dragger is tested
                 // before IsMine, so a hit on it starts a rotation, not a move.
-                if ((object)handler == (object)this.toolVisualizer.refiner)
+                if ((object)handler == (object)this.toolVisualizer.dragger)
                 {
                     initialRotation = character.CurrentPose.Rotations[character.Root.Index];
-                    toolVisualizer.refiner.pivotOffset = -character.BindPose.Translation;
+                    toolVisualizer.dragger.pivotOffset = -character.BindPose.Translation;
                     
                     // The ring is oriented by UnitY taken through the inverse of the root rotation
                     // at mouse-down.
                     Vector3 lookAt = Vector3.Transform(Vector3.UnitY, Quaternion.Inverse(initialRotation));
 
-                    toolVisualizer.refiner.BeginDrag(character.Root, lookAt, point);
-                    toolVisualizer.refiner.Tint = toolVisualizer.EightRingActive;
+                    toolVisualizer.dragger.BeginDrag(character.Root, lookAt, point);
+                    toolVisualizer.dragger.Tint = toolVisualizer.ActiveTint;
                     animationEditor.Capture = true;
                     isRotating = true;
                     animationEditor.Invalidate();
@@ -109,7 +109,7 @@ namespace telriNor.AnimationEditor
 
             if (isRotating)
             {
-                Quaternion q = toolVisualizer.refiner.ComputeRotation(newPoint);
+                Quaternion q = toolVisualizer.dragger.ComputeRotation(newPoint);
 
                 // The delta is applied to the rotation captured at mouse-down, so each move
                 // replaces the previous result instead of stacking on it.
