@@ -44,17 +44,7 @@ public sealed class RestorableTexture2D : Texture2D
         // Copies the source's texels into this texture straight away.
         NotifyContextReset();
 
-        // The handler is removed when this texture is disposed.
-        GraphicsDevice device = GraphicsDevice;
-        EventHandler onReset = delegate(object sender, EventArgs e)
-        {
-            NotifyContextReset();
-        };
-        device.DeviceReset += onReset;
-        Disposing += delegate(object sender, EventArgs e)
-        {
-            device.DeviceReset -= onReset;
-        };
+        RestoreOnDeviceReset();
     }
 
     public RestorableTexture2D(GraphicsDevice graphicsDevice, int width, int height, byte[] data)
@@ -80,6 +70,15 @@ public sealed class RestorableTexture2D : Texture2D
         m_scratchAreaForRetrieve = new byte[width * height * bpp];
         // The copy is read back after SetData, so it matches what the texture holds.
         GetData(m_scratchAreaForRetrieve);
+        RestoreOnDeviceReset();
+    }
+
+    /// <summary>
+    /// Copies the kept texels back after every device reset; the handler is removed when this
+    /// texture is disposed.
+    /// </summary>
+    private void RestoreOnDeviceReset()
+    {
         GraphicsDevice device = GraphicsDevice;
         EventHandler onReset = delegate(object sender, EventArgs e)
         {
