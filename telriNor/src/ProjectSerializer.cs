@@ -500,7 +500,7 @@ internal static partial class ProjectSerializer
 		using (var memory = new MemoryStream(buffer))
 		using (var deflate = new DeflateStream(memory, CompressionMode.Decompress))
 		{
-			var formatter = new BinaryFormatter();
+			var formatter = new BinaryFormatter { Binder = new SavedTypesBinder() };
 			return (ProjectHeader)formatter.Deserialize(deflate);
 		}
 	}

@@ -385,7 +385,7 @@ namespace telriNor.MotionCapture
         /// <param name="path">path file</param>
         public void Load(string path)
         {
-            IFormatter formatter = new BinaryFormatter();
+            IFormatter formatter = new BinaryFormatter { Binder = new Persistence.SavedTypesBinder() };
             Stream stream = new FileStream(path,
                                       FileMode.Open,
                                       FileAccess.Read, FileShare.None);

@@ -560,7 +560,7 @@ namespace telriNor.MotionCapture
             // Get number of cameras to compare with.
             var oldCams = this.Cameras;
 
-            IFormatter formatter = new BinaryFormatter();
+            IFormatter formatter = new BinaryFormatter { Binder = new SavedTypesBinder() };
             Stream streamRead = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
             var cameras = formatter.Deserialize(streamRead) as List<Camera>;
             this.Light = formatter.Deserialize(streamRead) as Light;
