@@ -3,6 +3,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using telriNor.CharacterAnimation;
 using telriNor.SceneGraph;
+using Camera = telriNor.Optics.Camera;
 using Xunit;
 
 public class SceneTests
@@ -103,5 +104,27 @@ public class SceneTests
 			AssertNear(hip, pose[1].Translation);
 			AssertNear(reached, pose[3].Translation);
 		}
+	}
+
+	[Fact]
+	public void LeafBoneFreeLimit_KeepsTheRotationTheToolsClampThroughIt()
+	{
+		// Character3D gives end bones a FreeJointLimit; RotateTool and ZCorrect clamp the selection through it.
+		var character = CreateChain(("Hips", Vector3.Zero), ("HeadEnd", new Vector3(0, 0.2f, 0)));
+		var limit = new FreeJointLimit(character.Bones[1].Limit);
+		Quaternion turn = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 0.4f);
+		Assert.Equal(turn, limit.Clamp(turn));
+		Assert.Equal(0.0, limit.GetCostOfRotation(turn));
+	}
+
+	[Fact]
+	public void CameraCopyTo_CarriesTheFieldOfViewInBothDirections()
+	{
+		// As the projectors copy the scene's cameras into their own before drawing.
+		var source = new Camera { FieldOfView = 75f, ResolutionWidth = 640, ResolutionHeight = 480 };
+		var target = new Camera { FieldOfView = 40f, ResolutionWidth = 320, ResolutionHeight = 320 };
+		source.CopyTo(target);
+		Assert.Equal(source.VerticalFieldOfViewInDegrees, target.VerticalFieldOfViewInDegrees);
+		Assert.Equal(source.HorizontalFieldOfViewInDegrees, target.HorizontalFieldOfViewInDegrees);
 	}
 }

@@ -21,11 +21,11 @@ public sealed class FreeJointLimit : JointLimit3D
     }
 
     /// <summary>
-    /// Ignores the input and always returns DefaultRotation.
+    /// Every rotation is allowed, so it is returned as given.
     /// </summary>
     public override Microsoft.Xna.Framework.Quaternion Clamp(Microsoft.Xna.Framework.Quaternion rotation)
     {
-        return DefaultRotation;
+        return rotation;
     }
 
     public override Microsoft.Xna.Framework.Vector3 GetMaxSwingFromX(float x)

@@ -639,6 +639,7 @@ namespace telriNor.Optics
 			c.unitHeightAtUnitDistance = unitHeightAtUnitDistance;
 			c.up = up;
 			c.verticalFov = verticalFov;
+			c.horizontalFov = horizontalFov;
 			c.view = view;
 			c.viewProjection = viewProjection;
 			c.width = width;
@@ -720,8 +721,8 @@ namespace telriNor.Optics
 		/// <summary>
 		/// The caller must invoke this after loading, because it rebuilds all the non-serialized
 		/// caches. A zero pixel aspect ratio, from streams without that field, becomes 1; otherwise
-		/// the aspect ratio would be 0. ResetProjection runs last so the caches use the rebuilt
-		/// projection.
+		/// the aspect ratio would be 0. Streams without the stats field get empty statistics.
+		/// ResetProjection runs last so the caches use the rebuilt projection.
 		/// </summary>
 		public void OnDeserialized()
 		{
@@ -730,6 +731,10 @@ namespace telriNor.Optics
 			if (pixelAspectRatio == 0f)
 			{
 				pixelAspectRatio = 1f;
+			}
+			if (stats == null)
+			{
+				stats = new MultiCameraSystemCalibrationStatistics();
 			}
 
 			ResetView();
