@@ -232,4 +232,38 @@ public class AnimationFormatTests
 			File.Delete(path);
 		}
 	}
+
+	[Fact]
+	public void ColladaSceneNode_ComposesOnlyTheElementsItHoldsAndReadsThemBack()
+	{
+		// As the importer builds a node's transform from its elements; cleared elements no longer count.
+		var node = new SceneNode();
+		var element = new SettingsXmlWriter();
+		element.SetMatrix(Matrix.CreateTranslation(5, 0, 0));
+		node.AddElement(element);
+		node.ClearElements();
+		element = new SettingsXmlWriter();
+		element.SetMatrix(Matrix.CreateScale(2) * Matrix.CreateTranslation(0, 1, 0));
+		node.AddElement(element);
+		Assert.Equal(Matrix.CreateScale(2) * Matrix.CreateTranslation(0, 1, 0), node.GetWorldMatrix());
+		AssertNear(new Vector3(0, 1, 0), node.GetLocalPosition());
+		AssertNear(new Vector3(2), node.GetLocalScale());
+	}
+
+	[Fact]
+	public void WeightedIndexSet_WrittenAndReadBackKeepsItsGroupSizesAndIndices()
+	{
+		string xml = "<" + Key(-1634213851) + " " + Key(-1634221003) + "=\"2\"><" + Key(-1634213395) + ">3 2</" + Key(-1634213395) + "><" + Key(-1634213633) + "/></" + Key(-1634213851) + ">";
+		Func<string, WeightedIndexSet> read = text =>
+		{
+			var reader = System.Xml.XmlReader.Create(new StringReader(text));
+			reader.MoveToContent();
+			return new WeightedIndexSet(reader);
+		};
+		var set = read(xml);
+		var written = new StringWriter();
+		using (var writer = System.Xml.XmlWriter.Create(written))
+			set.WriteXml(writer);
+		Assert.Equal(set, read(written.ToString()));
+	}
 }

@@ -569,13 +569,16 @@ public sealed class ColladaCharacterImporter : ImporterBase
 
     /// <summary>
     /// Static geometry is bound rigidly: each vertex gets the bone of the node, or of its nearest
-    /// bone ancestor, with weight 1. The node's world matrix is baked into the geometry before
-    /// vertices are read.
+    /// bone ancestor, with weight 1. The node's world matrix is applied to the vertices as they
+    /// are read; the geometry itself, which other nodes may instance too, is left as it is.
     /// </summary>
     private void ReadClassicMesh(ContentReference geometry, SceneNode node)
     {
         int selfIndex = node == null ? 0 : FindBoneIndexForNode(node);
-        geometry.ApplyTransform(node.GetWorldMatrix());
+        Microsoft.Xna.Framework.Matrix world = node.GetWorldMatrix();
+        // Normals take only the rotation and scale, as in ItemBase.TransformVertices.
+        Microsoft.Xna.Framework.Matrix rotation = world;
+        rotation.Translation = Microsoft.Xna.Framework.Vector3.Zero;
         foreach (ItemBase part in geometry.Parts.GetItems())
         {
             Bone mesh = new Bone();
@@ -585,8 +588,8 @@ public sealed class ColladaCharacterImporter : ImporterBase
                 telriNor.CharacterAnimation.ImportedSkinnedVertex[] vertices = new telriNor.CharacterAnimation.ImportedSkinnedVertex[part.Vertices.Length];
                 for (int vertIndex = 0; vertIndex < vertices.Length; vertIndex++)
                 {
-                    vertices[vertIndex].Position = this.m_lengthConverter.ScaleVector(part.Vertices[vertIndex].Position);
-                    vertices[vertIndex].Normal = part.Vertices[vertIndex].Normal;
+                    vertices[vertIndex].Position = this.m_lengthConverter.ScaleVector(Microsoft.Xna.Framework.Vector3.Transform(part.Vertices[vertIndex].Position, world));
+                    vertices[vertIndex].Normal = Microsoft.Xna.Framework.Vector3.Transform(part.Vertices[vertIndex].Normal, rotation);
                     vertices[vertIndex].TextureCoordinate = part.Vertices[vertIndex].TextureCoordinate;
                     //上下反転しているようなので戻す
                     vertices[vertIndex].TextureCoordinate.Y = 1.0f - vertices[vertIndex].TextureCoordinate.Y;

@@ -143,12 +143,13 @@ internal sealed class SceneNode : XmlDocumentBase
     }
 
     /// <summary>
-    /// Only the list is cleared. The composed local transform keeps the product of every element
-    /// added so far.
+    /// The composed local transform goes back to the identity with the list, so elements added
+    /// after this compose from the start.
     /// </summary>
     public void ClearElements()
     {
         this.elements.Clear();
+        this.localTransform.SetMatrix(XnaMatrix.Identity);
     }
 
     public override void WriteXml(XmlWriter writer)
@@ -293,7 +294,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
     public XnaVector3 GetLocalPosition()
     {
-        return this.localTransform.GetScale();
+        return this.localTransform.GetTranslation();
     }
 
     public XnaQuaternion GetLocalRotation()
@@ -303,7 +304,7 @@ internal sealed class SceneNode : XmlDocumentBase
 
     public XnaVector3 GetLocalScale()
     {
-        return this.localTransform.GetTranslation();
+        return this.localTransform.GetScale();
     }
 
     public int GetElementCount()

@@ -97,6 +97,11 @@ internal sealed class WeightedIndexSet : XmlDocumentBase
         writer.WriteStartElement(StringLookup.LoadString(-1634213851));
         WriteIntAttribute(writer, StringLookup.LoadString(-1634221003), GetColumnCount());
         WriteObjects(writer, GetItems(), null);
+        // Sizes, then the flat data, in the order the reader needs them.
+        if (_sizesSet != null)
+            writer.WriteElementString(StringLookup.LoadString(-1634213395), string.Join(" ", _sizesSet));
+        if (_idx != null)
+            writer.WriteElementString(StringLookup.LoadString(-1634213633), string.Join(" ", _idx));
         writer.WriteEndElement();
     }
 
