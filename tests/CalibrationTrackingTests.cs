@@ -108,6 +108,21 @@ public class CalibrationTrackingTests
 		Assert.True(SplineSmoother.GetShortestAngleBetween(tilt, project.Cameras[0].Rotation) < 1e-5f);
 	}
 
+	[Fact]
+	public void PlaneFitProblem_FitsTheTiltedPlaneThePointsLieOn()
+	{
+		// Points on a tilted plane, 2 m from the origin along its normal; the fit starts from a plane off in both.
+		Vector3 normal = Vector3.Normalize(new Vector3(0.3f, 1f, 0.2f));
+		Vector3 u = Vector3.Normalize(Vector3.Cross(normal, Vector3.UnitX)), v = Vector3.Cross(normal, u);
+		var points = new List<Vector3>();
+		for (int i = -2; i <= 2; i++)
+			for (int j = -2; j <= 2; j++)
+				points.Add(normal * 2f + u * i + v * j);
+		Plane fitted = PlaneFitProblem.FitPlane(points, new Plane(Vector3.Normalize(normal + new Vector3(0.1f, 0f, 0f)), -1.8f), 0.5f);
+		Assert.True(Vector3.Dot(fitted.Normal, normal) > 0.999f, fitted.ToString());
+		Assert.Equal(-2f, fitted.D, 2);
+	}
+
 	// Stands in for the AnimationEditor control, which serves its device to Scene.Init.
 	sealed class DeviceService : IGraphicsDeviceService
 	{

@@ -420,9 +420,10 @@ internal sealed class PlanarRegionDetector
                     if (!region.Contains(point, scaleU, scaleV, tolerance))
                         continue;
 
-                    // Edge magnitude is scaled to 0..1024 between the map's min and max.
-                    // Multiplying before dividing keeps integer precision.
-                    int level = (_edges.GetMagnitude(x, y) - _edges.GetMinMagnitude()) * 1024 / (_edges.GetMaxMagnitude() - _edges.GetMinMagnitude());
+                    // Edge magnitude is scaled to 0..1024 between the map's min and max; a map with
+                    // one magnitude throughout has no edges, and every level is 0. Multiplying
+                    // before dividing keeps integer precision.
+                    int level = (_edges.GetMagnitude(x, y) - _edges.GetMinMagnitude()) * 1024 / Math.Max(1, _edges.GetMaxMagnitude() - _edges.GetMinMagnitude());
                     if (level < 16)
                         continue;
 

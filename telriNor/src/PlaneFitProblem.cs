@@ -107,10 +107,10 @@ sealed class PlaneFitProblem : OptimizationProblem
 
     double ErrorMeasure(Plane plane)
     {
-        // The normal is rotated onto Up and then shifted by -D, so a point's Y after the transform
-        // is taken as its height above the plane.
-        Matrix direction = VectorMath.RotationMatrixBetween(Vector3.Up, plane.Normal);
-        Matrix center = Matrix.CreateTranslation(0, -plane.D, 0);
+        // The normal is rotated onto Up and then shifted by D, so a point's Y after the transform
+        // is normal·point + D, its height above the plane.
+        Matrix direction = VectorMath.RotationMatrixBetween(plane.Normal, Vector3.Up);
+        Matrix center = Matrix.CreateTranslation(0, plane.D, 0);
         Matrix toAxis = direction * center;
         // An empty cloud scores 0 for every plane.
         double heightSum = 0;
