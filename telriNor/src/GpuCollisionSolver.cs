@@ -157,7 +157,8 @@ public class GpuCollisionSolver : EnergyFunctionBase
 
 	public Vector4[] ComputeCollisionResults(AnimationFrame[] array)
 	{
-		// This replaces the shared CapsuleData texture and builds a separate effect on each call.
+		// This replaces the shared CapsuleData texture and builds a separate effect on each call,
+		// disposed once its results are read back.
 		if (this.CapsuleData != null)
 		{
 			this.CapsuleData.Dispose();
@@ -196,6 +197,7 @@ public class GpuCollisionSolver : EnergyFunctionBase
 		this.Scene.GraphicsDevice.SetRenderTarget(0, null);
 		Rectangle rectangle2 = new Rectangle(0, 0, this.CapsuleCount, array.Length);
 		blendEffect.GetTarget().GetTexture().GetData<Vector4>(0, rectangle2, array3, 0, array3.Length);
+		blendEffect.Dispose();
 		return array3;
 	}
 

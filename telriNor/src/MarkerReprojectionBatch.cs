@@ -182,10 +182,9 @@ public sealed class MarkerReprojectionBatch
                     int currentFrameIndexInBatch = b * _framesPerBatch + f;
                     int currentGlobalFrameIndex = motionProject.RegionOfInterest.BeginFrame +
                         currentFrameIndexInBatch;
-                    // Data is laid out camera-major: each camera's frames are contiguous, with the
-                    // stride set by the frames actually in this batch. In a partial batch this
-                    // stride is narrower than the texture width.
-                    int outputIndex = cameraIndex * framesInCurrentBatch + f;
+                    // Data is laid out camera-major: each camera's frames fill one texture row, so
+                    // the stride is the texture width even in a partial batch.
+                    int outputIndex = cameraIndex * _framesPerBatch + f;
 
                     var frame = motionProject.CalibrationFrames[currentGlobalFrameIndex];
 
@@ -196,20 +195,19 @@ public sealed class MarkerReprojectionBatch
                         _measurements[b][outputIndex] = frame.Points[activeCameraIndices[cameraIndex]];
                     }
                 }
-
-                // The texture is recreated and re-uploaded on every camera iteration; only the
-                // last one created for a batch is kept, after the whole batch's data has been
-                // filled.
-                _measurementTextures[b] = new Texture2D(
-                    device, _framesPerBatch, activeCameraIndices.Length,
-                    1, TextureUsage.None, SurfaceFormat.Vector2);
-
-                _measurementTextures[b].SetData(_measurements[b]);
-
-                _occlusionTextures[b] = new Texture2D(
-                    device, _framesPerBatch, activeCameraIndices.Length,
-                    1, TextureUsage.None, SurfaceFormat.Single);
             }
+
+            // The textures are created and the data uploaded once per batch, after every
+            // camera's data has been filled.
+            _measurementTextures[b] = new Texture2D(
+                device, _framesPerBatch, activeCameraIndices.Length,
+                1, TextureUsage.None, SurfaceFormat.Vector2);
+
+            _measurementTextures[b].SetData(_measurements[b]);
+
+            _occlusionTextures[b] = new Texture2D(
+                device, _framesPerBatch, activeCameraIndices.Length,
+                1, TextureUsage.None, SurfaceFormat.Single);
         }
         #region Send global data
         // Occlusion textures are created above but only filled here, so this call must come after
@@ -365,7 +363,7 @@ public sealed class MarkerReprojectionBatch
                     int currentFrameIndexInBatch = b * _framesPerBatch + f;
                     int currentGlobalFrameIndex = _motionProject.RegionOfInterest.BeginFrame +
                         currentFrameIndexInBatch;
-                    int outputIndex = cameraIndex * framesInCurrentBatch + f;
+                    int outputIndex = cameraIndex * _framesPerBatch + f;
 
                     var frame = _motionProject.CalibrationFrames[currentGlobalFrameIndex];
 

@@ -707,7 +707,8 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
 
     /// <summary>
-    /// Compute the photoconsistency of a specific pose for one camera.
+    /// Compute the photoconsistency of a specific pose. camIndex picks the textures bound first;
+    /// the pile adds every camera's render, so the score covers all cameras.
     /// Used for Local Optimization.
     /// </summary>
     /// <param name="camIndex"></param>
@@ -731,12 +732,9 @@ public sealed class MultiViewRenderer : EnergyFunctionBase
 
         for (int i = 0; i < scores.Length; i++)
         {
-            // Each pose costs one full render per camera, and the scores are summed across
-            // cameras.
-            for (int j = 0; j < model.Cameras.Count; j++)
-            {
-                scores[i] = scores[i] + ScoreView(j, frames[i]);
-            }
+            // One render draws the pose for every camera and adds their tiles, so each pose is
+            // scored once.
+            scores[i] = ScoreView(0, frames[i]);
         }
 
         return scores;

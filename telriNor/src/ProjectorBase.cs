@@ -318,10 +318,10 @@ public abstract class ProjectorBase : EnergyFunctionBase
     public override void PrepareFrame(int frameIndex, CharacterModel model)
     {
         // The base call must come first, because UpdateEffects reads the pose of the new current
-        // frame.
+        // frame. UpdateEffects copies this frame's cameras, which MergeDepth then reads.
         base.PrepareFrame(frameIndex, model);
-        this.MergeDepth();
         this.UpdateEffects();
+        this.MergeDepth();
     }
 
     protected void UpdateEffects()
